@@ -15,7 +15,7 @@ namespace UltimateAscent.Compat;
 // Effect Preview: its cards are corrected to the numbers the ascents give.
 internal static class EffectPreview
 {
-    internal const string Guid = "PreviewMaker.EffectPreview";
+    internal const string Guid = "OnlyCook.EffectPreview";
     const string Ns = "EffectPreview.";
 
     static bool? present;

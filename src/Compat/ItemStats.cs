@@ -15,7 +15,7 @@ namespace UltimateAscent.Compat
     // switched off on a rebuilt slot are switched back on.
     internal static class ItemStats
     {
-        internal const string Guid = "com.github.examplemodder.ItemStats";
+        internal const string Guid = "com.github.boxofbiscuits97.ItemStats";
 
         private static bool? present;
         /// <summary>

@@ -16,7 +16,7 @@ namespace UltimateAscent.Compat;
 internal static class Tfa
 {
     // The mod's GUID, as TFA ships it.
-    internal const string Guid = "com.DortaTra.peak.truefinalascent";
+    internal const string Guid = "com.CptPICHU.peak.truefinalascent";
 
     private const string Ns = "TrueFinalAscent.";
 

@@ -1,6 +1,8 @@
 namespace UltimateAscent.Core;
 
 using Zorro.Core;
+using HarmonyLib;
+using UnityEngine;
 using I = Plugin;
 
 /// <summary>

@@ -3,6 +3,7 @@ namespace UltimateAscent.Core;
 using Features;
 using Photon.Pun;
 using Zorro.Core;
+using UnityEngine.SceneManagement;
 
 /// <summary>
 /// Whether the climb is actually being played, and what level it is at.
@@ -29,6 +30,16 @@ static class Rules
 
 	/// <summary>Whether this ascent counts, as far as the host is concerned too.</summary>
 	internal static bool Enabled(int level) => Plugin.Ready && InRun && ByAscent && Ascents._currentAscent >= level && HostOptions.AscentOn(level);
+
+	/// <summary>Ascent 17, where hazards are more dangerous.</summary>
+	internal const int InjuryHazards = 17;
+
+	/// <summary>Ascents asked for by the name of their rule.</summary>
+	internal static class Id
+	{
+		/// <summary>Ascent 17, where campfires are extremely hot, and so are burned items.</summary>
+		internal const int BurnedItems = 17;
+	}
 
 	/// <summary>
 	/// Whether a vanilla threat is part of this run. Outside a custom run it always
@@ -63,4 +74,30 @@ static class Rules
 	/// Starts empty and is only set from a non-null name, so ActiveScene never returns null.
 	/// </summary>
 	static string activeScene = "";
+}
+
+/// <summary>Ascent 14, where cold, drowsiness, poison, spores and heat apply more.</summary>
+static class Flag
+{
+	internal const int Overheat = 14;
+}
+
+/// <summary>Ascent 17, where hazards, the mushroom zombies among them, are more dangerous.</summary>
+static class Rule
+{
+	/// <summary>A zombie takes more of the Ritual Dagger's stabs.</summary>
+	internal const int WormIsBigger = 17;
+
+	/// <summary>The zombies share the scouts out among themselves.</summary>
+	internal const int GlobalNetwork = 17;
+}
+
+/// <summary>What the Alpine loot tables are cast from.</summary>
+static class Cast
+{
+	/// <summary>Ascent 10, which changes what big luggage holds.</summary>
+	internal const int Mutators = 10;
+
+	/// <summary>The custom run's option that randomises the items.</summary>
+	internal const RunSettings.SETTINGTYPE Randomize = RunSettings.SETTINGTYPE.RandomizeItems;
 }

@@ -4,6 +4,8 @@ using Features;
 using Features.Fixes;
 using Features.Weather;
 using Compat;
+using System;
+using UnityEngine.SceneManagement;
 
 /// <summary>
 /// Wipes per-run state when the world changes, so nothing earned on one level leaks

@@ -6,6 +6,7 @@ using Features.Weather;
 using Compat;
 using Photon.Pun;
 using Photon.Realtime;
+using System;
 
 /// <summary>
 /// The mod's own clock and party line: the per-frame work of every feature runs

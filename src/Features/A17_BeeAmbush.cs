@@ -159,7 +159,7 @@ internal static class A17_BeeAmbush {
     internal static void Reset() { lastTime = -1f; lastCheckAt = -1000f; moments.Clear(); beeDay = 0; ambushedOn.Clear(); sent.Clear(); fireSeen = false; }
 
     // True once the climb has gone past the Tropics.
-    internal static bool TropicsFireLit => Core.Map.CurrentPlace is not (Core.Place.None or Core.Place.Tropics or Core.Place.Unknown);
+    internal static bool TropicsFireLit => Core.Map.CurrentPlace is not (Core.Place.Shore or Core.Place.Tropics or Core.Place.Unknown);
 
     // The stretch the moments were drawn over.
     internal static (bool isDay, float from, float to) Stretch => (stretchIsDay, stretchFrom, stretchTo);

@@ -5,7 +5,6 @@ using HarmonyLib;
 using Peak;
 using Photon.Pun;
 using UltimateAscent.Core;
-using UltimateAscent.UI;
 using UnityEngine;
 
 namespace UltimateAscent.Features

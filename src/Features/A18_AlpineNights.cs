@@ -1,7 +1,6 @@
 using HarmonyLib;
 using Peak;
 using UltimateAscent.Core;
-using UltimateAscent.World;
 using UnityEngine;
 
 namespace UltimateAscent.Features

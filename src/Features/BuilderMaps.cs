@@ -45,7 +45,7 @@ namespace UltimateAscent.Features
         /// For example "Builder: MAP 7".
         /// </summary>
         internal static string Name(Map map)
-            => "Builder: " + (LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.RUSSIAN ? "КАРТА " : "MAP ") + map.Number;
+            => "Builder: " + (LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.Russian ? "КАРТА " : "MAP ") + map.Number;
 
         // -- The files --------------------------------------------------------
 

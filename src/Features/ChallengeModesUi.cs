@@ -3,7 +3,6 @@ using System.Linq;
 using HarmonyLib;
 using UltimateAscent.Core;
 using TMPro;
-using UltimateAscent.Loot;
 using UnityEngine;
 using UnityEngine.UI;
 using Zorro.Core;
@@ -48,7 +47,7 @@ internal static class ChallengeModesUi
     internal static Toggle BlindBox => blind;
     internal static Toggle HotBox => hot;
 
-    private static bool Russian => LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.RUSSIAN;
+    private static bool Russian => LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.Russian;
 
     private static void Show(BoardingPass pass)
     {

@@ -4,8 +4,6 @@ using System.Linq;
 using HarmonyLib;
 using Peak.Afflictions;
 using UltimateAscent.Core;
-using UltimateAscent.Items;
-using UltimateAscent.Loot;
 using UnityEngine;
 
 namespace UltimateAscent.Features;

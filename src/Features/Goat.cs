@@ -203,9 +203,9 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
                 Quaternion.identity, GoatBody.HoofMesh, skins);
         }
 
-        SphereCollider head = this.head.gameObject.AddComponent<SphereCollider>();
-        head.center = new Vector3(0f, 0.01f, 0.1f);
-        head.radius = 0.13f;
+        SphereCollider skull = head.gameObject.AddComponent<SphereCollider>();
+        skull.center = new Vector3(0f, 0.01f, 0.1f);
+        skull.radius = 0.13f;
     }
 
     private static Transform Part(string name, Transform parent, Vector3 at, Quaternion turn, Mesh mesh, Material[] skins)

@@ -71,6 +71,8 @@ internal static class GoatBody
     /// </summary>
     internal static Mesh Upper(int leg) => (uppers ??= Enumerable.Range(0, 4)
         .Select(i => MakeUpper(front: i < 2, side: i % 2 == 0 ? 1 : -1)).ToArray())[leg];
+    internal static Mesh Lower(int leg) => (lowers ??= Enumerable.Range(0, 4)
+        .Select(i => MakeLower(front: i < 2)).ToArray())[leg];
     internal static Mesh HoofMesh => hoof ??= MakeHoof();
 
     /// <summary>Rounds a run of rings off with a Catmull-Rom spline, <paramref name="between"/> extra rings per gap.</summary>
@@ -282,7 +284,7 @@ internal static class GoatBody
     private static Mesh MakeBody()
     {
         var mesh = new GoatMesh(Kinds);
-        mesh.Tube(Coat, Torso, around: 20, seam: Vector3.up, textureLength: 0.5f, false, 2);
+        mesh.Tube(Coat, Torso, sides: 20, up: Vector3.up, tile: 0.5f, false, 2);
         // Long hair over the back and sides, falling down and back, further back toward the rump;
         // lighter, longer hair under the belly.
         var dice = new System.Random(11);
@@ -330,7 +332,7 @@ internal static class GoatBody
             new GoatRing(0f, 0.010f, +0.32f, 0.092f, 0.098f, 2.2f),
             new GoatRing(0f, 0.010f, +0.39f, 0.060f, 0.065f, 2.0f),
         ];
-        mesh.Tube(Face, rings, around: 16, seam: Vector3.up, textureLength: 0.5f, true, 2);
+        mesh.Tube(Face, rings, sides: 16, up: Vector3.up, tile: 0.5f, true, 2);
         // Hair all around the neck, hanging down and back at rest; the throat gets the lighter hair.
         var down = Quaternion.Inverse(NeckWorldRest) * Vector3.down;
         var dice = new System.Random(13);
@@ -358,7 +360,7 @@ internal static class GoatBody
             new GoatRing(0f,-0.018f, +0.280f, 0.058f, 0.068f, 2.3f),
             new GoatRing(0f,-0.020f, +0.315f, 0.035f, 0.042f, 2.0f),    // chin
         ];
-        mesh.Tube(Face, rings, around: 16, seam: Vector3.up, textureLength: 0.4f, true, 2);
+        mesh.Tube(Face, rings, sides: 16, up: Vector3.up, tile: 0.4f, true, 2);
 
         // Hair over the back half of the head: on the sides, and over the poll on the first row.
         var toHead = Quaternion.Inverse(HeadWorldRest);
@@ -385,7 +387,7 @@ internal static class GoatBody
                 new GoatRing(ear + outward * 0.080f, 0.026f, 0.008f, 2.2f),
                 new GoatRing(ear + outward * 0.115f, 0.007f, 0.004f, 2.0f),
             ];
-            mesh.Tube(Face, earRings, around: 10, seam: Vector3.up, textureLength: 0.3f, false, 1);
+            mesh.Tube(Face, earRings, sides: 10, up: Vector3.up, tile: 0.3f, false, 1);
 
             // The horn: a short hook sweeping up and back from the poll, tapering to a point.
             var hornRoot = new Vector3(side * 0.050f, 0.085f, 0.040f);
@@ -397,7 +399,7 @@ internal static class GoatBody
             // Offsets are turned into head space, so the hook sweeps up and back in the world at
             // rest pose.
             GoatRing[] horn = segments.Select((r, i) => new GoatRing(hornRoot + toHead * r, radius[i], radius[i], 2.0f)).ToArray();
-            mesh.Tube(Horn, horn, around: 12, seam: Vector3.right, textureLength: 0.38f, true, 2);
+            mesh.Tube(Horn, horn, sides: 12, up: Vector3.right, tile: 0.38f, true, 2);
         }
 
         // The beard, hanging from under the jaw.
@@ -430,7 +432,7 @@ internal static class GoatBody
             new GoatRing(rest * -0.04f, 0.097f, 0.102f, 2.2f),
             new GoatRing(rest *  0.09f, 0.092f, 0.097f, 2.2f), new GoatRing(rest *  0.19f, 0.070f, 0.074f, 2.2f),
             new GoatRing(rest *  0.262f, 0.055f, 0.057f, 2.1f), };
-        mesh.Tube(Face, rings, around: 12, seam: Vector3.forward, textureLength: 0.4f, true, 1);
+        mesh.Tube(Face, rings, sides: 12, up: Vector3.forward, tile: 0.4f, true, 1);
 
         // Three rows of hair locks around the leg; the lowest row wears the lighter hair.
         for (var pin = 0; pin < 3; pin++)
@@ -448,7 +450,7 @@ internal static class GoatBody
                 var pinRest = rest * along + direction * (radius - 0.012f);
                 var pinLength = 0.10f + 0.05f * Dice(dice);
                 var pinTip = pinRest + rest * pinLength + direction * pinLength * 0.3f;
-                mesh.Lock(pin == 2 ? Shade : Face, pinRest, pinTip, direction, width: 0.07f, neck: 0.024f);
+                mesh.Lock(pin == 2 ? Shade : Face, pinRest, pinTip, direction, width: 0.07f, thickness: 0.024f);
             }
         }
         return mesh.Build("UA_Goat Upper Leg");
@@ -465,7 +467,7 @@ internal static class GoatBody
             new GoatRing(0f, -shin * 0.85f, 0f, 0.043f, 0.042f, 2.2f),
             new GoatRing(0f, -shin - 0.015f, 0f, 0.044f, 0.043f, 2.2f),   // just over the hoof top
         ];
-        mesh.Tube(Face, rings, around: 12, seam: Vector3.forward, textureLength: 0.4f, true, 1);
+        mesh.Tube(Face, rings, sides: 12, up: Vector3.forward, tile: 0.4f, true, 1);
 
         // Three rows of short hair locks down the shin.
         var dice = new System.Random(front ? 31 : 37);
@@ -479,7 +481,7 @@ internal static class GoatBody
                 var pinRest = new Vector3(0f, -along, 0f) + direction * 0.038f;
                 var pinLength = 0.06f + 0.03f * Dice(dice);
                 mesh.Lock(Face, pinRest, pinRest + Vector3.down * pinLength + direction * pinLength * 0.25f,
-                    direction, width: 0.05f, neck: 0.018f);
+                    direction, width: 0.05f, thickness: 0.018f);
             }
         }
         return mesh.Build(front ? "UA_Goat Front Shin" : "UA_Goat Back Shin");
@@ -494,7 +496,7 @@ internal static class GoatBody
             new GoatRing(0f, -0.015f, 0.003f, 0.043f, 0.042f, 2.2f),
             new GoatRing(0f, -0.030f, 0.005f, 0.046f, 0.045f, 2.2f),
         ];
-        mesh.Tube(Face, rings, around: 12, seam: Vector3.forward, textureLength: 0.2f, true, 1);
+        mesh.Tube(Face, rings, sides: 12, up: Vector3.forward, tile: 0.2f, true, 1);
 
         // The boot starts 0.005 above the coat's last ring, hiding the seam; it flares to 0.055
         // and closes to 0.035 at the sole.
@@ -505,7 +507,7 @@ internal static class GoatBody
             new GoatRing(0f, -0.086f, 0.010f, 0.055f, 0.053f, 2.6f),
             new GoatRing(0f, -0.090f, 0.010f, 0.035f, 0.033f, 2.0f),
         ];
-        mesh.Tube(Hoof, boot, around: 12, seam: Vector3.forward, textureLength: 0.2f, true, 1);
+        mesh.Tube(Hoof, boot, sides: 12, up: Vector3.forward, tile: 0.2f, true, 1);
         return mesh.Build("UA_Goat Hoof");
     }
 }

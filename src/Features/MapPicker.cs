@@ -479,7 +479,7 @@ namespace UltimateAscent.Features
         internal static GameObject Line => line;
 
         // The pick text follows the game language.
-        static bool Russian => LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.RU;
+        static bool Russian => LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.Russian;
 
         const string DayKey = "map.day", PickKey = "map.pick";
         const float LabelSize = 22f, ChevronSize = 66f, ChevronLift = 12f, PillHeight = 36f, Outline = 5f;

@@ -307,6 +307,34 @@ internal static partial class MoreNests {
     private static float Flat(Vector3 a, Vector3 b) =>
         new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
+    /// <summary>
+    /// The biome's extent on the flat, from its colliders, and the height band of its new nests:
+    /// over the lava's surface in the Caldera, over the fog's top in the Gloom. The fog's top is
+    /// the Gloom's hill foot; the Caldera has none (NaN). False with nothing to measure from.
+    /// </summary>
+    private static bool Area(Biome biome, Kind kind, out Rect area, out float low, out float high, out float hillFoot) {
+        area = default;
+        low = high = hillFoot = float.NaN;
+        Bounds[] ground = biome.GetComponentsInChildren<Collider>(true).Select(c => c.bounds).ToArray();
+        if (ground.Length == 0) return false;
+        Rect extent = area = Rect.MinMaxRect(ground.Min(b => b.min.x), ground.Min(b => b.min.z),
+            ground.Max(b => b.max.x), ground.Max(b => b.max.z));
+        bool Inside(Vector3 p) => extent.Contains(new Vector2(p.x, p.z));
+        // The lava's surface is its height; the fog is a gloom field with no rising behind it.
+        float[] levels = kind == Caldera
+            ? UnityEngine.Object.FindObjectsByType<Lava>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Where(l => Inside(l.transform.position)).Select(l => l.transform.position.y).ToArray()
+            : UnityEngine.Object.FindObjectsByType<StatusFieldGloom>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Where(f => f.GetComponentInParent<LavaRising>() == null).Select(f => f.GetComponent<Collider>())
+                .Where(c => c != null && Inside(c.bounds.center)).Select(c => c.bounds.max.y).ToArray();
+        if (levels.Length == 0) return false; // no lava or fog to go by
+        float level = levels.Max();
+        low = level + (kind == Caldera ? AboveLavaLeast : AboveFogLeast);
+        high = level + (kind == Caldera ? AboveLavaMost : AboveFogMost);
+        if (kind == Gloom) hillFoot = level;
+        return true;
+    }
+
     /// <summary>The Gloom's area for new nests, inside the edge walls, and the fog's top there.</summary>
     internal static bool GloomArea(Biome biome, out Rect area, out float fogTop) {
         fogTop = 0f;

@@ -11,6 +11,16 @@ using Zorro.Core;
 
 namespace UltimateAscent.Features;
 
+internal static class NadirRules // NadirRules.cs
+{
+    /// <summary>
+    /// The share of the usual recovery of drowsiness, heat, poison and spores: all of it away from
+    /// the Nadir, half of it in it.
+    /// </summary>
+    const float InNadir = 0.5f;
+    internal static float RecoveryShare => Core.Map.CurrentPlace == Core.Place.Nadir ? InNadir : 1f;
+}
+
 internal static class SpruceNeedles // NadirRules.cs
 {
     const string Message = "spruceneedle", ItemMessage = "spruceneedleitem";

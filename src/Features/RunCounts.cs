@@ -61,7 +61,7 @@ namespace UltimateAscent.Features
         /// </summary>
         static string fullName, shortName;
 
-        static bool Russian => LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.RU;
+        static bool Russian => LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.Russian;
 
         /// <summary>
         /// A missing or unparsable value reads as 0.

@@ -8,7 +8,6 @@ using HarmonyLib;
 using Peak;
 using Photon.Pun;
 using UltimateAscent.Core;
-using UltimateAscent.Localization;
 using UnityEngine;
 using Zorro.Core.Serizalization;
 using Debug = UnityEngine.Debug;

@@ -906,3 +906,18 @@ internal static class Snakes
         return pattern;
     }
 }
+
+/// <summary>The scorpion item's effects, copied onto a snake's fangs.</summary>
+internal static class ScorpionFangs
+{
+    internal static class Effects
+    {
+        /// <summary>Starts a copy made by ScorpionEffect, counted as a fang glint or spark by the effect it copies.</summary>
+        internal static void Play(ParticleSystem effect)
+        {
+            effect.Play(true);
+            if (effect.name.EndsWith(Snakes.ScorpionGlintName)) Snakes.FangGlints++;
+            else if (effect.name.EndsWith(Snakes.ScorpionSparksName)) Snakes.FangSparks++;
+        }
+    }
+}

@@ -140,8 +140,7 @@ namespace UltimateAscent.Features.Fixes
 
             private static bool Prefix(object __instance, ref bool __result)
             {
-                bool create = owner.GetValue(__instance) is Scoutmaster scoutmaster;
-                if (!create || scoutmaster == null) return true;
+                if (owner.GetValue(__instance) is not Scoutmaster scoutmaster || scoutmaster == null) return true;
 
                 // The throw goes on only while he has both a target and a held player. Otherwise
                 // every step of it is ended before it runs.
@@ -157,8 +156,7 @@ namespace UltimateAscent.Features.Fixes
             {
                 if (__exception == null) return null;
 
-                bool create = owner.GetValue(__instance) is Scoutmaster scoutmaster;
-                if (!create || scoutmaster == null) return __exception;
+                if (owner.GetValue(__instance) is not Scoutmaster scoutmaster || scoutmaster == null) return __exception;
 
                 End(scoutmaster);
                 // Once the throw has been ended, null swallows the exception. If no Scoutmaster is

@@ -1,0 +1,506 @@
+// Stand-ins for the game's hazards: AOE (blasts), traps (arrows, axes, rollers, spikes, saws), lava,
+// bounce surfaces, the scout cannon, the anti-gravity sphere and the sleepy orb: only what src/ uses.
+using System.Collections;
+using System.Collections.Generic;
+using Photon.Pun;
+using UnityEngine;
+
+// An area effect: a blast that knocks back what is in range.
+public class AOE : MonoBehaviour
+{
+    public float range = 5f;
+    public float knockback = 10f;
+    public float fallTime;
+    public float itemKnockbackMultiplier = 1f;
+    public bool explodeOnStart = true;
+
+    private void Start()
+    {
+        if (explodeOnStart)
+        {
+            Explode();
+        }
+    }
+
+    // Pushes every rigidbody within range away from the centre, harder the nearer it is.
+    public void Explode()
+    {
+        Vector3 centre = transform.position;
+        foreach (Rigidbody body in FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
+        {
+            if (Vector3.Distance(body.position, centre) > range)
+            {
+                continue;
+            }
+            Vector3 away = body.position - centre;
+            float share = 1f - Mathf.Clamp01(away.magnitude / range);
+            float push = knockback * share;
+            if (body.GetComponentInParent<Item>() != null)
+            {
+                push *= itemKnockbackMultiplier;
+            }
+            body.AddForce(away.normalized * push, ForceMode.Impulse);
+        }
+    }
+}
+
+// A trap that fires arrows along its line.
+public class ArrowShooter : MonoBehaviourPun
+{
+    public bool empty;
+    public bool reloading;
+    public float range = 30f;
+    public LineRenderer lineRenderer;
+    public float reloadTime = 3f;
+    private float reloadLeft;
+
+    public Vector3 pos => transform.position;
+
+    public Vector3 forward => transform.forward;
+
+    private void OnEnable()
+    {
+        if (lineRenderer != null)
+        {
+            lineRenderer.enabled = !empty;
+        }
+    }
+
+    // Shows the line along which it fires.
+    public void DrawWarningLine()
+    {
+        if (lineRenderer == null)
+        {
+            return;
+        }
+        lineRenderer.useWorldSpace = true;
+        lineRenderer.positionCount = 2;
+        lineRenderer.SetPosition(0, pos);
+        lineRenderer.SetPosition(1, pos + forward * range);
+        lineRenderer.enabled = !empty;
+    }
+
+    // Fires when something crosses its line, then reloads.
+    private void FixedUpdate()
+    {
+        if (reloading)
+        {
+            reloadLeft -= Time.fixedDeltaTime;
+            if (reloadLeft <= 0f)
+            {
+                reloading = false;
+                empty = false;
+            }
+            return;
+        }
+        if (!empty && Physics.Raycast(pos, forward, out RaycastHit hit, range) && hit.collider.GetComponentInParent<Character>() != null)
+        {
+            empty = true;
+            reloading = true;
+            reloadLeft = reloadTime;
+        }
+    }
+}
+
+// A swinging spike ball.
+public class SwingingAxe : MonoBehaviour
+{
+    public float swingSpeed = 1f;
+    public float spikeHeadRotateSpeed = 1f;
+    public float maxAngle = 60f;
+    public float maxInjury = 0.3f;
+    public Transform spikeHead;
+
+    private void Update()
+    {
+        SetAxeRotation();
+    }
+
+    private void SetAxeRotation()
+    {
+        transform.localRotation = Quaternion.Euler(0f, 0f, Mathf.Sin(Time.time * swingSpeed) * maxAngle);
+        if (spikeHead != null)
+        {
+            spikeHead.localRotation = spikeHead.localRotation * Quaternion.Euler(0f, spikeHeadRotateSpeed * Time.deltaTime, 0f);
+        }
+    }
+
+    private void OnCollisionEnter(Collision collision)
+    {
+    }
+}
+
+// A rolling log of spikes.
+public class SpikeRoller : MonoBehaviour
+{
+    public Rigidbody rb;
+    public Transform[] roller = new Transform[0];
+    public float spinnerSpeed = 10f;
+    public float _finalRollerSpeed = 10f;
+    public float injury = 0.2f;
+    private float angle;
+
+    private void FixedUpdate()
+    {
+        UpdateSpin();
+    }
+
+    private void UpdateSpin()
+    {
+        angle += spinnerSpeed * Time.fixedDeltaTime;
+        transform.rotation = Quaternion.Euler(0f, angle, 0f);
+    }
+
+    private void OnCollisionEnter(Collision collision)
+    {
+    }
+}
+
+// A plate of spikes that springs up.
+public class SpikeTrap : MonoBehaviourPun
+{
+    public float spikeWaitTime = 3f;
+    public float readyTweenTime = 1f;
+    public bool sprung;
+
+    [PunRPC]
+    private void SpikeTrapRPC()
+    {
+        sprung = true;
+    }
+}
+
+// A saw moving to and fro along a path.
+public class MovingSawBlade : MonoBehaviour
+{
+    public float initialInjury;
+    public float initialInjuryCooldown;
+    public float timeout;
+    public float pathLength = 10f;
+    public float sawOscillateSpeed = 1f;
+    private Vector3 start;
+    private bool started;
+
+    private void Update()
+    {
+        if (!started)
+        {
+            start = transform.localPosition;
+            started = true;
+        }
+        transform.localPosition = start + Vector3.right * (Mathf.Sin(Time.time * sawOscillateSpeed) * pathLength * 0.5f);
+    }
+
+    private void OnTriggerStay(Collider other)
+    {
+    }
+}
+
+// Lava that heats those in it: its box is bounds (set from its transform when empty).
+public class Lava : MonoBehaviour
+{
+    public float heatPerSecond = 0.1f;
+    private Bounds bounds;
+
+    public bool OutsideBounds(Vector3 point)
+    {
+        return point.x < bounds.min.x || point.x > bounds.max.x || point.z < bounds.min.z || point.z > bounds.max.z;
+    }
+
+    private void Awake()
+    {
+        if (bounds.size == Vector3.zero)
+        {
+            bounds = new Bounds(transform.position, transform.localScale);
+        }
+    }
+
+    private void Update()
+    {
+        Heat();
+    }
+
+    private void FixedUpdate()
+    {
+        TryCookItems();
+    }
+
+    // Heats the local character while in the box, below the surface.
+    public void Heat()
+    {
+        Character local = Character.localCharacter;
+        if (local == null)
+        {
+            return;
+        }
+        Vector3 at = local.transform.position;
+        if (bounds.Contains(new Vector3(at.x, bounds.center.y, at.z)) && at.y < transform.position.y)
+        {
+            local.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, heatPerSecond * Time.deltaTime);
+        }
+    }
+
+    private void TryCookItems()
+    {
+    }
+}
+
+// A river of lava.
+public class LavaRiver : MonoBehaviour
+{
+}
+
+// Lava (or another field) that rises through a segment over its travel time.
+public class LavaRising : MonoBehaviour
+{
+    public enum RisingFieldType
+    {
+        Volcano,
+        Realtime,
+        CalderaFire,
+        CITADEL,
+        Nadir,
+    }
+
+    public static List<LavaRising> ALL_LAVA = new List<LavaRising>();
+
+    public RisingFieldType risingFieldType;
+    public Segment requiredSegment;
+    public Transform lava;
+    public Transform topTransform;
+    public float initialWaitTime = 30f;
+    public float travelTime = 600f;
+    public float timeTraveled;
+    public bool started;
+    public bool ended;
+    private float waited;
+    private Vector3 startPosition;
+
+    private void Awake()
+    {
+        ALL_LAVA.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        ALL_LAVA.Remove(this);
+    }
+
+    public void Update()
+    {
+        if (ended || lava == null || topTransform == null)
+        {
+            return;
+        }
+        if (!started)
+        {
+            waited += Time.deltaTime;
+            if (waited < initialWaitTime)
+            {
+                return;
+            }
+            started = true;
+            startPosition = lava.position;
+        }
+        timeTraveled += Time.deltaTime;
+        float share = Mathf.Clamp01(timeTraveled / travelTime);
+        lava.position = Vector3.Lerp(startPosition, new Vector3(startPosition.x, topTransform.position.y, startPosition.z), share);
+        ended = share >= 1f;
+    }
+}
+
+// Spawns the Kiln's eruptions.
+public class EruptionSpawner : MonoBehaviour
+{
+    public GameObject eruption;
+}
+
+// One extra status a collision modifier adds.
+[System.Serializable]
+public class CollisionMod
+{
+    public CharacterAfflictions.STATUSTYPE statusType;
+    public float amount;
+}
+
+// A surface that bounces what touches it, and may hurt or add statuses.
+public class CollisionModifier : MonoBehaviour
+{
+    public bool applyEffects = true;
+    public bool applyPetrify;
+    public CharacterAfflictions.STATUSTYPE statusType;
+    public float damage;
+    public CollisionMod[] additionalMods = new CollisionMod[0];
+    public float knockback = 10f;
+    public float sinceGroundedOffset;
+    public bool useBounceCoroutine;
+    public float staminaBackOnBounce;
+
+    // A character touching the surface is bounced off along the normal.
+    public void Collide(Character character, Vector3 normal)
+    {
+        if (character == null)
+        {
+            return;
+        }
+        if (applyEffects && character.IsLocal)
+        {
+            CharacterAfflictions afflictions = character.refs.afflictions;
+            if (damage > 0f)
+            {
+                afflictions.AddStatus(statusType, damage);
+            }
+            foreach (CollisionMod mod in additionalMods)
+            {
+                afflictions.AddStatus(mod.statusType, mod.amount);
+            }
+        }
+        if (useBounceCoroutine)
+        {
+            StartCoroutine(BounceRoutine(normal * knockback));
+        }
+        else
+        {
+            Push(character, normal * knockback);
+        }
+
+        IEnumerator BounceRoutine(Vector3 kb)
+        {
+            yield return new WaitForFixedUpdate();
+            Push(character, kb);
+        }
+    }
+
+    private void Push(Character character, Vector3 kb)
+    {
+        Rigidbody body = character.GetComponent<Rigidbody>();
+        if (body != null)
+        {
+            body.AddForce(kb, ForceMode.VelocityChange);
+        }
+    }
+}
+
+// The cannon that shoots scouts and items up the mountain.
+public class ScoutCannon : MonoBehaviourPun
+{
+    public float launchForce = 50f;
+    public bool lit;
+    private Transform tube;
+
+    private void Awake()
+    {
+        tube = transform;
+    }
+
+    [PunRPC]
+    private void RPCA_Light()
+    {
+        lit = true;
+    }
+
+    [PunRPC]
+    private void RPCA_LaunchTarget(int targetID)
+    {
+        Launch(targetID);
+    }
+
+    [PunRPC]
+    private void RPCA_LaunchItem(int targetID)
+    {
+        Launch(targetID);
+    }
+
+    private void Launch(int targetID)
+    {
+        PhotonView target = PhotonView.Find(targetID);
+        Rigidbody body = target != null ? target.GetComponent<Rigidbody>() : null;
+        if (body != null)
+        {
+            body.position = tube.position;
+            body.AddForce(tube.forward * launchForce, ForceMode.VelocityChange);
+        }
+        lit = false;
+    }
+}
+
+// An orb that makes those near it drowsy; its glow pulses at animSpeed.
+public class OrbThatMakesYouSleepy : MonoBehaviour
+{
+    public float animSpeed = 1f;
+    private float phase;
+
+    private void LateUpdate()
+    {
+        phase += Time.deltaTime * animSpeed;
+    }
+}
+
+// A trap plant that snaps shut and drags a character in.
+public class VenusFlyTrap : MonoBehaviourPun
+{
+    public Transform trapRoot;
+    public Transform dragToPoint;
+    public float extraDrag;
+    public float dragForce = 10f;
+    public AnimationCurve forceCurve;
+}
+
+// The wall that keeps the players off the void.
+public class VoidInvisWall : MonoBehaviour
+{
+    public GameObject wall;
+}
+
+namespace Peak
+{
+    // A bubble that lifts the characters inside it for its lifetime.
+    public class AntiSphere : MonoBehaviour
+    {
+        public SphereCollider coll;
+        public float lifetime = 20f;
+        public float lift = 10f;
+        private List<Character> ACTIVE_CHARACTERS = new List<Character>();
+
+        private void Awake()
+        {
+            coll = GetComponent<SphereCollider>();
+        }
+
+        private void OnTriggerEnter(Collider other)
+        {
+            Character character = other.GetComponentInParent<Character>();
+            if (character != null && !ACTIVE_CHARACTERS.Contains(character))
+            {
+                ACTIVE_CHARACTERS.Add(character);
+            }
+        }
+
+        private void OnTriggerExit(Collider other)
+        {
+            Character character = other.GetComponentInParent<Character>();
+            if (character != null)
+            {
+                ACTIVE_CHARACTERS.Remove(character);
+            }
+        }
+
+        private void FixedUpdate()
+        {
+            lifetime -= Time.fixedDeltaTime;
+            if (lifetime <= 0f)
+            {
+                Destroy(gameObject);
+                return;
+            }
+            foreach (Character character in ACTIVE_CHARACTERS)
+            {
+                Rigidbody body = character != null ? character.GetComponent<Rigidbody>() : null;
+                if (body != null)
+                {
+                    body.AddForce(Vector3.up * lift, ForceMode.Acceleration);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,139 @@
+// Stand-ins for other world objects of the game: Campfire, the peak's handler and sequence, the
+// scout statue, the flare spawner, perches, grass, shelf mushrooms, the worm and the optimizer: only what src/ uses.
+using System.Collections.Generic;
+using Photon.Pun;
+using UnityEngine;
+using Zorro.Core;
+
+// A campfire: the checkpoint of a segment; lit, it burns for burnsFor seconds.
+public class Campfire : MonoBehaviourPun
+{
+    public static List<Campfire> ALL_CAMPFIRES = new List<Campfire>();
+
+    public string nameOverride;
+    public float burnsFor = 180f;
+    public bool Lit;
+    public GameObject safeZone;
+
+    private void Awake()
+    {
+        ALL_CAMPFIRES.Add(this);
+        UpdateSafeZone();
+    }
+
+    private void OnDestroy()
+    {
+        ALL_CAMPFIRES.Remove(this);
+    }
+
+    private void Update()
+    {
+        if (!Lit)
+        {
+            return;
+        }
+        burnsFor -= Time.deltaTime;
+        if (burnsFor <= 0f)
+        {
+            Extinguish_Rpc();
+        }
+    }
+
+    [PunRPC]
+    public void Light_Rpc()
+    {
+        Lit = true;
+        UpdateSafeZone();
+    }
+
+    [PunRPC]
+    private void Extinguish_Rpc()
+    {
+        Lit = false;
+        UpdateSafeZone();
+    }
+
+    // The safe zone is on while the fire burns.
+    public void UpdateSafeZone()
+    {
+        if (safeZone != null)
+        {
+            safeZone.SetActive(Lit);
+        }
+    }
+}
+
+// The peak's final stretch handler.
+public class PeakHandler : Singleton<PeakHandler>
+{
+}
+
+// The sequence played at the peak.
+public class PeakSequence : MonoBehaviour
+{
+}
+
+
+// A chunk of grass on the map: where its blades stand.
+public class GrassChunk : MonoBehaviour
+{
+    [System.Serializable]
+    public struct GrassPoint
+    {
+        public Vector3 worldPos;
+    }
+
+    public List<GrassPoint> GrassPoints = new List<GrassPoint>();
+}
+
+// A shelf mushroom growing on a wall; it leaves something behind when broken.
+public class ShelfShroom : MonoBehaviour
+{
+    public GameObject instantiateOnBreak;
+}
+
+namespace Peak.Island
+{
+    // A raven that steals voices; it sits on a perch until sent off.
+    public class VoiceThief : MonoBehaviourPun
+    {
+        public bool IsAssigned;
+        public bool IsLeaving;
+    }
+
+    // A perch the Gloom's ravens sit on.
+    public class RavenPerch : MonoBehaviour
+    {
+        public VoiceThief PerchedRaven;
+        public VoiceThief voiceThiefPrefab;
+    }
+}
+
+namespace Peak
+{
+    // The statue at the peak.
+    public class ScoutStatue : MonoBehaviour
+    {
+    }
+
+    // Spawns the rescue flares at the summit.
+    public class EndgameFlareSpawner : MonoBehaviour
+    {
+    }
+
+    // The worm that comes out early: an item the crows go for.
+    public class EarlyWorm : MonoBehaviour
+    {
+        public Item item;
+
+        private void Awake()
+        {
+            item = GetComponent<Item>();
+        }
+    }
+
+    // Turns far-off things off.
+    public class GenericOptimizer : MonoBehaviour
+    {
+    }
+}
