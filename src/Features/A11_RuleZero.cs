@@ -315,7 +315,7 @@ internal static class A11_RuleZero
             return true;
         }
 
-        Player? owner = PhotonNetwork.CurrentRoom.GetPlayer(scout.photonView.OwnerActorNr);
+        Photon.Realtime.Player? owner = PhotonNetwork.CurrentRoom.GetPlayer(scout.photonView.OwnerActorNr);
         return owner != null && !owner.IsInactive;
     }
 

@@ -74,8 +74,8 @@ internal static class A18_ExtremeWeather
                 A18_AlpineNights.DarkQuarterNow(sun))
             {
                 __instance.AddStatus(CharacterAfflictions.STATUSTYPE.Cold,
-                    Time.deltaTime * Ascents.nightColdRate, addToIcon: false, playSound: true,
-                    showPopup: true, overfillable: false, displayOnlyWhenOverMax: false);
+                    Time.deltaTime * Ascents.nightColdRate, fromRPC: false, playEffects: true,
+                    notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
             }
         }
 
@@ -158,7 +158,7 @@ internal static class A18_ExtremeWeather
                     character.refs.afflictions.AddStatus(__instance.statusType,
                         amount: __instance.windPlayerFactor * __instance.statusApplicationPerSecond *
                             Time.deltaTime * Mathf.Clamp01(__instance.hasBeenActiveFor * 0.2f),
-                        addToIcon: false, playSound: true, showPopup: true, overfillable: false, displayOnlyWhenOverMax: false);
+                        fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
                 }
                 if (__instance.setSlippy) character.data.slippy = Mathf.Clamp01(Mathf.Max(character.data.slippy, __instance.windPlayerFactor * 10f));
                 return false;
@@ -189,20 +189,20 @@ internal static class A18_ExtremeWeather
                     if (alpineOrMesa || Core.Map.IsNight)
                     {
                         character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, delta * 1.2f,
-                            addToIcon: false, playSound: true, showPopup: true, overfillable: false, displayOnlyWhenOverMax: false);
+                            fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
                     }
                     else if (!caldera)
                     {
                         if (!character.data.wearingSunscreen)
                         {
                             character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, delta,
-                                addToIcon: false, playSound: true, showPopup: true, overfillable: false, displayOnlyWhenOverMax: false);
+                                fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
                         }
                         else if (A14_Items.SunscreenLeaks)
                         {
                             // Leaking sunscreen lets a quarter of the heat through.
                             character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, delta * 0.25f,
-                                addToIcon: false, playSound: true, showPopup: true, overfillable: false, displayOnlyWhenOverMax: false);
+                                fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
                         }
                     }
                 }
@@ -212,7 +212,7 @@ internal static class A18_ExtremeWeather
                 // A25: no temperature status on its mountain.
                 if (!a25Weather || !Temperature(__instance.statusType))
                     character.refs.afflictions.AddStatus(__instance.statusType, delta,
-                        addToIcon: false, playSound: true, showPopup: true, overfillable: false, displayOnlyWhenOverMax: false);
+                        fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
             }
             // Slip takes the higher of the existing value and factor × 10, capped at 1. A factor
             // of 0.05 gives 0.5, and 0.1 or more gives full slip.
@@ -386,7 +386,7 @@ internal static class A18_ExtremeWeather
             if (character != null && __instance.caughtCharacters.Contains(character) && !__instance.ignoredCharacters.Contains(character))
             {
                 character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Drowsy,
-                    CitadelGloomDrowsiness * Time.deltaTime, addToIcon: false, playSound: true, showPopup: true, overfillable: false, displayOnlyWhenOverMax: false);
+                    CitadelGloomDrowsiness * Time.deltaTime, fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
             }
         }
 

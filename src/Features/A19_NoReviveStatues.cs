@@ -138,7 +138,7 @@ internal static class A19_NoReviveStatues
             if (__instance.data.petrifyAmount < __state) __instance.data.SetPetrify(__state);
             // A revive with status adds no curse here.
             if (!applyStatus) __instance.refs.afflictions.AddStatus(
-                CharacterAfflictions.STATUSTYPE.Curse, ReviveCurse, addToIcon: false, playSound: true, showPopup: true, overfillable: false, displayOnlyWhenOverMax: false);
+                CharacterAfflictions.STATUSTYPE.Curse, ReviveCurse, fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
         }
     }
 }

@@ -249,7 +249,7 @@ internal static class A20_BingBong
             // Read before adding so the red starts only once the crab status has actually grown.
             float before = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Crab);
             afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Crab, CrabPerSecond * Time.deltaTime,
-                fromRPC: false, propagate: false, showEffects: true);
+                fromRPC: false, playEffects: true, notify: false);
             // The red starts when the crab is first seen coming, not when the
             // clock passes the mark.
             if (redSince < 0f && afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Crab) > before) redSince = neglectedFor;

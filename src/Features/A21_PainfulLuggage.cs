@@ -49,9 +49,9 @@ internal static class A21_PainfulLuggage
         }
         if (Pain(__instance, out float injury, out float curse))
         {
-            afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, injury, fromRPC: false, propagate: true, showEffects: true);
+            afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, injury, fromRPC: false, playEffects: true, notify: true);
             // Only respawn chests and the scout statue carry a curse.
-            if (curse > 0f) afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, curse, fromRPC: false, propagate: true, showEffects: true);
+            if (curse > 0f) afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, curse, fromRPC: false, playEffects: true, notify: true);
         }
     }
 
@@ -119,6 +119,6 @@ internal static class A21_PainfulLuggage
         // The amount goes through A15_StrongerAilments.Raw rather than being added as 0.45
         // directly.
         afflictions.AddStatus(type, A15_StrongerAilments.Raw(type, TrickAmount),
-            fromRPC: false, propagate: true, showEffects: true);
+            fromRPC: false, playEffects: true, notify: true);
     }
 }

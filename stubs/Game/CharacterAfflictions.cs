@@ -93,22 +93,22 @@ public class CharacterAfflictions : MonoBehaviour
 
     // Adds to a status at once. False when nothing was added (an invincible scout, or a status a
     // skeleton does not feel).
-    public bool AddStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool propagate = true,
-        bool showEffects = true, bool ignoreInvincibility = false, bool ignoreSkeleton = false)
+    public bool AddStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool playEffects = true,
+        bool notify = true, bool ignoreInvincibility = false, bool ignoreSkeleton = false)
     {
         if (amount <= 0f || character.statusesLocked) return false;
         if (!ignoreInvincibility && character.data.isInvincible && statusType != STATUSTYPE.Curse) return false;
         if (!ignoreSkeleton && character.data.isSkeleton && !StatusAffectsSkeleton(statusType)) return false;
         int i = (int)statusType;
         currentStatuses[i] += amount;
-        if (showEffects)
+        if (playEffects)
         {
             StatusSFX(statusType, amount);
             if (character == Character.observedCharacter && GUIManager.instance != null) GUIManager.instance.AddStatusFX(statusType, amount);
             PlayParticle(statusType);
         }
         character.ClampStamina();
-        if (propagate && !fromRPC) PushStatuses();
+        if (notify && !fromRPC) PushStatuses();
         return true;
     }
 

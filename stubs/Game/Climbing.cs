@@ -1,22 +1,23 @@
 // Stand-ins for the game's climbable world pieces: ClimbHandle, JungleVine, ClimbModifierSurface: only what src/ uses.
+using Photon.Pun;
 using UnityEngine;
 
 // A handle (piton) a character hangs from.
 public class ClimbHandle : MonoBehaviour
 {
-    public Character hanging;
-
     public void Interact(Character interactor)
     {
-        hanging = interactor;
+        interactor.data.currentClimbHandle = this;
     }
 }
 
 // A vine strung through its child points, climbed along from 0 (first child) to 1 (last child).
 public class JungleVine : MonoBehaviour
 {
+    // The interactor takes hold at the child nearest to it.
     public void Interact(Character interactor)
     {
+        interactor.refs.vineClimbing.GrabVineRpc(GetComponent<PhotonView>(), GetClosestChild(interactor.transform.position));
     }
 
     // How long the vine is against a standard 10 m vine.
@@ -49,8 +50,8 @@ public class JungleVine : MonoBehaviour
         return Vector3.Lerp(from, to, along - index);
     }
 
-    // The percent along the vine of the child nearest to the point.
-    public float GetClosestChild(Vector3 pos)
+    // The index of the child nearest to the point.
+    public int GetClosestChild(Vector3 pos)
     {
         int count = transform.childCount;
         int best = 0;
@@ -64,7 +65,7 @@ public class JungleVine : MonoBehaviour
                 bestDistance = distance;
             }
         }
-        return count > 1 ? (float)best / (count - 1) : 0f;
+        return best;
     }
 }
 

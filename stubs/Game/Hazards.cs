@@ -1,5 +1,6 @@
-// Stand-ins for the game's hazards: AOE (blasts), traps (arrows, axes, rollers, spikes, saws), lava,
-// bounce surfaces, the scout cannon, the anti-gravity sphere and the sleepy orb: only what src/ uses.
+// Stand-ins for the game's hazards: AOE (blasts), traps (arrows, axes, rollers, spikes, saws), lava (with
+// rising lava, lava rivers and eruptions), bounce surfaces (CollisionModifier, CollisionMod), the scout
+// cannon, the fly trap, the void wall, the anti-gravity sphere and the sleepy orb: only what src/ uses.
 using System.Collections;
 using System.Collections.Generic;
 using Photon.Pun;
@@ -40,6 +41,14 @@ public class AOE : MonoBehaviour
                 push *= itemKnockbackMultiplier;
             }
             body.AddForce(away.normalized * push, ForceMode.Impulse);
+        }
+        // The blast cooks what it reaches.
+        foreach (ItemCooking cooking in FindObjectsByType<ItemCooking>(FindObjectsSortMode.None))
+        {
+            if (Vector3.Distance(cooking.transform.position, centre) <= range)
+            {
+                cooking.FinishCooking();
+            }
         }
     }
 }
@@ -127,6 +136,7 @@ public class SwingingAxe : MonoBehaviour
 
     private void OnCollisionEnter(Collision collision)
     {
+        Hurt.Local(collision.collider, maxInjury);
     }
 }
 
@@ -153,6 +163,7 @@ public class SpikeRoller : MonoBehaviour
 
     private void OnCollisionEnter(Collision collision)
     {
+        Hurt.Local(collision.collider, injury);
     }
 }
 
@@ -180,6 +191,7 @@ public class MovingSawBlade : MonoBehaviour
     public float sawOscillateSpeed = 1f;
     private Vector3 start;
     private bool started;
+    private float nextHit;
 
     private void Update()
     {
@@ -191,8 +203,32 @@ public class MovingSawBlade : MonoBehaviour
         transform.localPosition = start + Vector3.right * (Mathf.Sin(Time.time * sawOscillateSpeed) * pathLength * 0.5f);
     }
 
+    // The first touch hurts by initialInjury, then again once the cooldown has passed.
     private void OnTriggerStay(Collider other)
     {
+        if (Time.time < nextHit)
+        {
+            return;
+        }
+        if (Hurt.Local(other, initialInjury))
+        {
+            nextHit = Time.time + Mathf.Max(initialInjuryCooldown, timeout);
+        }
+    }
+}
+
+// Adds injury to the local character a collider belongs to.
+internal static class Hurt
+{
+    public static bool Local(Collider collider, float injury)
+    {
+        Character character = collider != null ? collider.GetComponentInParent<Character>() : null;
+        if (character == null || !character.IsLocal || injury <= 0f)
+        {
+            return false;
+        }
+        character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, injury);
+        return true;
     }
 }
 
@@ -201,6 +237,7 @@ public class Lava : MonoBehaviour
 {
     public float heatPerSecond = 0.1f;
     private Bounds bounds;
+    private readonly HashSet<ItemCooking> cooked = new HashSet<ItemCooking>();
 
     public bool OutsideBounds(Vector3 point)
     {
@@ -240,8 +277,18 @@ public class Lava : MonoBehaviour
         }
     }
 
+    // Cooks the items that fall in, once each.
     private void TryCookItems()
     {
+        foreach (ItemCooking cooking in FindObjectsByType<ItemCooking>(FindObjectsSortMode.None))
+        {
+            Vector3 at = cooking.transform.position;
+            if (!cooked.Contains(cooking) && !OutsideBounds(at) && at.y < transform.position.y)
+            {
+                cooked.Add(cooking);
+                cooking.FinishCooking();
+            }
+        }
     }
 }
 

@@ -26,6 +26,7 @@ public class MushroomZombie : MonoBehaviourPun
     public Character currentTarget;
     public float stunnedFor;
     public int lastSfx = -1;
+    public int outfitIndex = -1;
 
     private void Start()
     {
@@ -54,9 +55,11 @@ public class MushroomZombie : MonoBehaviourPun
         }
     }
 
+    // Dresses the zombie's character in the outfit of the given index.
     [PunRPC]
-    private void RPC_SetOutfit()
+    private void RPC_SetOutfit(int outfit)
     {
+        outfitIndex = outfit;
     }
 
     [PunRPC]
@@ -457,6 +460,7 @@ public class Tornado : MonoBehaviour
     public Vector3 vel;
     public Transform target;
     public float captureRadius = 8f;
+    public float targetRange = 100f;
     public List<Character> caughtCharacters = new List<Character>();
     public List<Character> ignoredCharacters = new List<Character>();
 
@@ -499,8 +503,20 @@ public class Tornado : MonoBehaviour
         }
     }
 
+    // Heads for the nearest character within its reach.
     public void TargetSelection()
     {
+        target = null;
+        float best = targetRange;
+        foreach (Character character in FindObjectsByType<Character>(FindObjectsSortMode.None))
+        {
+            float distance = Vector3.Distance(character.transform.position, tornadoPos);
+            if (distance < best)
+            {
+                best = distance;
+                target = character.transform;
+            }
+        }
     }
 
     public void Movement()

@@ -1,5 +1,6 @@
 // Stand-ins for the game's weather and status zones: WindChillZone (storms), FogSphere, OrbFogHandler,
-// HotSun, StatusField and the Peak status fields, StormVisual, FogConfig, waterfalls and water: only what src/ uses.
+// HotSun, StatusField and the Peak status fields, StatusEmitter, GloomSafeZone, StormVisual, FogConfig,
+// WindHeightEffect, waterfalls and water: only what src/ uses.
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;

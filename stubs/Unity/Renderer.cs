@@ -1,5 +1,5 @@
 // Stand-in for the engine's renderers: Renderer (materials, property block, world bounds), MeshRenderer,
-// SkinnedMeshRenderer, LineRenderer, MeshFilter, LODGroup and Light.
+// SkinnedMeshRenderer, LineRenderer, MeshFilter and LODGroup.
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
@@ -160,10 +160,5 @@ namespace UnityEngine
 
         public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
         public LOD[] GetLODs() => (LOD[])lods.Clone();
-    }
-
-    public class Light : Behaviour
-    {
-        public float intensity = 1f;
     }
 }
