@@ -131,10 +131,15 @@ public static class LoadingScreenHandler
 public class MainCamera : MonoBehaviour
 {
     public static MainCamera instance;
+    public Camera cam;
 
     private void Awake()
     {
         instance = this;
+        if (cam == null)
+        {
+            cam = GetComponent<Camera>();
+        }
     }
 }
 

@@ -210,6 +210,7 @@ namespace Photon.Pun
                 view.OwnerActorNr = owner;
                 view.CreatorActorNr = owner;
                 view.InstantiationData = data;
+                view.isRuntimeInstantiated = true;
             }
             instantiated.Add(made);
             // The pool hands the copy over inactive, so its views are set before its Awake runs.

@@ -55,6 +55,9 @@ namespace Photon.Pun
 
         public object[] InstantiationData { get; set; }
 
+        /// <summary>Made by PhotonNetwork.Instantiate (not placed in a scene).</summary>
+        public bool isRuntimeInstantiated { get; internal set; }
+
         public List<Component> ObservedComponents { get; set; }
 
         public ViewSynchronization Synchronization { get; set; }

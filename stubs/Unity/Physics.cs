@@ -335,6 +335,9 @@ namespace UnityEngine
             set => transform.position = value;
         }
 
+        // With no simulation, the move is made at once.
+        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
+
         // Kinematic bodies take no forces.
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
