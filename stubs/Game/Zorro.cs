@@ -80,7 +80,6 @@ namespace Zorro.Core.Serizalization
         public void WriteInt(int value) => writer.Write(value);
         public void WriteByte(byte value) => writer.Write(value);
         public void WriteBool(bool value) => writer.Write(value);
-        public void WriteFloat(float value) => writer.Write(value);
         public void WriteUShort(ushort value) => writer.Write(value);
         public void WriteBytes(byte[] value) => writer.Write(value);
         public void WriteString(string value) => writer.Write(value ?? string.Empty);
@@ -102,11 +101,9 @@ namespace Zorro.Core.Serizalization
             reader = new BinaryReader(new MemoryStream(data ?? new byte[0]), Encoding.UTF8);
         }
 
-        public bool AtEnd => reader.BaseStream.Position >= reader.BaseStream.Length;
         public int ReadInt() => reader.ReadInt32();
         public byte ReadByte() => reader.ReadByte();
         public bool ReadBool() => reader.ReadBoolean();
-        public float ReadFloat() => reader.ReadSingle();
         public ushort ReadUShort() => reader.ReadUInt16();
         public byte[] ReadBytes(int count) => reader.ReadBytes(count);
         public string ReadString() => reader.ReadString();

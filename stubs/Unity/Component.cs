@@ -15,12 +15,6 @@ namespace UnityEngine
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject.transform;
 
-        public string tag
-        {
-            get => m_GameObject.tag;
-            set => m_GameObject.tag = value;
-        }
-
         internal override string GetObjectName() => m_GameObject != null ? m_GameObject.name : base.GetObjectName();
 
         internal override void SetObjectName(string value)
@@ -31,7 +25,6 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
@@ -86,12 +79,6 @@ namespace UnityEngine
             if (routine != null && routine.behaviour == this) routine.done = true;
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in EngineLoop.CoroutinesOf(this))
-                if (c.Holds(routine)) c.done = true;
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in EngineLoop.CoroutinesOf(this)) c.done = true;
@@ -115,13 +102,6 @@ namespace UnityEngine
         {
             this.behaviour = behaviour;
             stack.Push(routine);
-        }
-
-        internal bool Holds(IEnumerator routine)
-        {
-            foreach (IEnumerator e in stack)
-                if (ReferenceEquals(e, routine)) return true;
-            return false;
         }
     }
 

@@ -16,7 +16,6 @@ namespace UnityEngine.Events
     public enum UnityEventCallState
     {
         Off = 0,
-        EditorAndRuntime = 1,
         RuntimeOnly = 2,
     }
 
@@ -29,8 +28,6 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => persistentCalls.Count;
 
         public void SetPersistentListenerState(int index, UnityEventCallState state) => persistentStates[index] = state;
-
-        public void RemoveAllListeners() => listeners.Clear();
 
         // Stand-in only: what the engine's editor would have saved with the object.
         public void AddPersistentListener(Delegate call)
@@ -63,14 +60,12 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() => InvokeAll(Array.Empty<object>());
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void Invoke(T0 arg0) => InvokeAll(new object[] { arg0 });
     }
 }

@@ -23,10 +23,6 @@ namespace UnityEngine
         {
         }
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             SetObjectName(name);

@@ -21,11 +21,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61,
@@ -113,9 +108,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => Place(original, null, position, rotation);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => Place(original, parent, position, rotation);
 
         static Transform TransformOf(Object o) => o is GameObject g ? g.transform : o is Component c ? c.transform : null;
 
@@ -339,10 +331,6 @@ namespace UnityEngine
 
     public class UnityException : Exception
     {
-        public UnityException()
-        {
-        }
-
         public UnityException(string message) : base(message)
         {
         }

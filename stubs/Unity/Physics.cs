@@ -44,7 +44,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -273,8 +272,6 @@ namespace UnityEngine
             hitInfo = new RaycastHit { point = ray.GetPoint(t), normal = n, distance = t, collider = this };
             return true;
         }
-
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
@@ -383,8 +380,6 @@ namespace UnityEngine
         public Collider collider { get; }
         public Vector3 relativeVelocity { get; }
         public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public int contactCount => contacts.Length;
 
         public ContactPoint GetContact(int index) => contacts[index];

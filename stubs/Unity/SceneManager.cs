@@ -29,7 +29,7 @@ namespace UnityEngine.SceneManagement
         internal SceneData(string name) => this.name = name;
     }
 
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         readonly SceneData data;
 
@@ -37,17 +37,8 @@ namespace UnityEngine.SceneManagement
 
         public string name => data?.name;
         public int handle => data?.handle ?? 0;
-        public bool isLoaded => data != null && data.loaded;
-        public int rootCount => data?.roots.Count ?? 0;
 
         public bool IsValid() => data != null && data.loaded;
-        public GameObject[] GetRootGameObjects() => data?.roots.ToArray() ?? Array.Empty<GameObject>();
-
-        public static bool operator ==(Scene lhs, Scene rhs) => lhs.data == rhs.data;
-        public static bool operator !=(Scene lhs, Scene rhs) => lhs.data != rhs.data;
-        public bool Equals(Scene other) => data == other.data;
-        public override bool Equals(object other) => other is Scene s && Equals(s);
-        public override int GetHashCode() => handle;
     }
 
     public static class SceneManager
@@ -86,11 +77,7 @@ namespace UnityEngine.SceneManagement
             return all;
         }
 
-        public static int sceneCount => loaded.Count;
-
         public static Scene GetActiveScene() => new Scene(ActiveSceneData);
-
-        public static Scene GetSceneAt(int index) => new Scene(loaded[index]);
 
         // Stand-in only: what LoadScene(sceneName) builds.
         public static void Register(string sceneName, Action build) => builders[sceneName] = build;

@@ -122,7 +122,6 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width => 1920;
         public static int height => 1080;
     }
 }

@@ -87,7 +87,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)

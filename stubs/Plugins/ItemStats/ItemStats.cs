@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
+using Peak.Afflictions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
