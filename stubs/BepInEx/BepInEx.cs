@@ -53,6 +53,7 @@ namespace BepInEx
         public Version Version { get; }
     }
 
+    // The loader orders and refuses plugins by these; the stand-in loader does neither.
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
@@ -60,21 +61,15 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-
-        public DependencyFlags Flags { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInIncompatibility : Attribute
     {
-        public BepInIncompatibility(string IncompatibilityGUID) => this.IncompatibilityGUID = IncompatibilityGUID;
-
-        public string IncompatibilityGUID { get; }
+        public BepInIncompatibility(string IncompatibilityGUID)
+        {
+        }
     }
 
     public class PluginInfo

@@ -50,7 +50,6 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, Scene> activeSceneChanged;
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
 
         internal static SceneData ActiveSceneData
         {
@@ -92,7 +91,6 @@ namespace UnityEngine.SceneManagement
                     foreach (GameObject g in s.roots.ToArray()) Object.DestroyNow(g);
                     s.loaded = false;
                     loaded.Remove(s);
-                    sceneUnloaded?.Invoke(new Scene(s));
                 }
             }
             var next = new SceneData(sceneName);
