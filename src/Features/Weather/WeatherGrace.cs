@@ -24,6 +24,9 @@ internal static class WeatherGrace
     private static double start;
     private static bool known;
 
+    /// <summary>The clock at which the grace started; this run's once Blocking is false.</summary>
+    internal static double Start => start;
+
     /// <summary>
     /// start is left as it is; clearing known is enough, because Blocking and Tick check known
     /// before using start.
