@@ -407,7 +407,7 @@ internal static class A20_BingBong
         voiceRead = true;
         // When more than one item matches, the one with the shortest name is taken.
         Item? pocketable = ItemDatabase.Instance.itemLookup.Values
-            .Where(candidate => candidate != null && (candidate.itemTags & ItemTag.Pocketable) != 0
+            .Where(candidate => candidate != null && (candidate.itemTags & Item.ItemTags.Pocketable) != 0
                 && candidate.GetComponent<Action_AskBingBong>() != null)
             .OrderBy(candidate => candidate.gameObject.name.Length)
             .FirstOrDefault();
@@ -472,7 +472,7 @@ internal static class A20_BingBong
             Item held = character.data.currentItem;
             // Every living, non-bot character counts, the local player included; a burned doll
             // does not.
-            if (held != null && (held.itemTags & ItemTag.Pocketable) != 0 && !BurnedItems.IsBurned(held)) return true;
+            if (held != null && (held.itemTags & Item.ItemTags.Pocketable) != 0 && !BurnedItems.IsBurned(held)) return true;
         }
         return false;
     }
