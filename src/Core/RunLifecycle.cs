@@ -44,7 +44,7 @@ static class RunLifecycle
 		Overrides.RestoreAll, BoardingPassUi.OnSceneChanged,
 		FogSphereRules.Reset, A11_RuleZero.Reset, A19_NoReviveStatues.Reset, A20_BingBong.Reset, A23_HotSun.Reset, BurnedItems.Reset,
 		A17_BeeAmbush.Reset, A17_Hazards.Reset, A17_ClimbingHazards.Reset, A17_BananaDarkness.Reset, A17_Looker.Reset, A17_ScoutmasterRoutes.Reset, A17_Traps.Reset, GloomCrows.Reset, PeakZombies.Reset,
-		ScatteredBees.Reset, A22_Episodes.Reset, CalderaPathEruptions.Reset, ZombieTargets.Reset, A15_FoodPoison.Reset, ToxicDrink.Reset, A13_ButterFingers.Reset, A14_Items.Reset, ClimbingChalkItem.Reset, ClimbingChalkHands.Reset, ExactStatus.Reset, A14_WorseItems.Reset, Crabs.Reset,
+		ScatteredBees.Reset, A22_Episodes.Reset, CalderaPathEruptions.Reset, ZombieTargets.Reset, A15_FoodPoison.Reset, ToxicDrink.Reset, A13_ButterFingers.Reset, A14_Items.Reset, ClimbingChalkItem.Reset, ClimbingChalkHands.Reset, ExactStatus.Reset, A14_WorseItems.Reset, Crabs.Reset, Snakes.Venom.EndAll,
 		A18_AlpineNights.Reset, CalderaTide.Reset, MoreNests.Reset, GloomFood.Reset, MoreWildFood.Reset, KilnAsh.Reset, AlpineSnowfall.Reset,
 		ChallengeModes.Reset, WeatherPhases.Reset, WeatherGrace.Reset, A25_AllWeather.Reset, ExtraTornadoes.Reset,
 		Tfa.Reset, WildFoods.OnMapLoaded,
