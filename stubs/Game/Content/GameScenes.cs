@@ -1,0 +1,491 @@
+// Stand-in for the game's scenes: "Airport" (the HUD, the boarding pass and its kiosk, the passport,
+// the game's services and the scout) and the level scenes MapBaker names ("Level_0".., one per map,
+// its biomes from MapBaker.BiomeIDs): a mountain of six segments with ground, campfires, spawners,
+// luggage, weather zones and hazards, the sky's clock, and the local scout on the beach.
+using System.Collections.Generic;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Zorro.Core;
+
+namespace Game.Content
+{
+    internal static class GameScenes
+    {
+        internal const string Airport = "Airport";
+
+        // The segments' lengths along the climb and their rise.
+        const float Length = 300f, Rise = 100f, Width = 120f;
+
+        // The roots a scene build makes, switched on together at its end, as a scene wakes up once it is loaded.
+        static readonly List<GameObject> roots = new List<GameObject>();
+
+        internal static void Register()
+        {
+            SceneManager.Register(Airport, BuildAirport);
+            MapBaker maps = SingletonAsset<MapBaker>.Instance;
+            for (int i = 0; i < maps.ScenePaths.Length; i++)
+            {
+                string code = i < maps.BiomeIDs.Count ? maps.BiomeIDs[i] : "STAV";
+                SceneManager.Register(maps.GetLevel(i), () => BuildLevel(code));
+            }
+        }
+
+        static GameObject Root(string name)
+        {
+            var root = new GameObject(name);
+            root.SetActive(false);
+            roots.Add(root);
+            return root;
+        }
+
+        static void WakeUp()
+        {
+            foreach (GameObject root in roots) root.SetActive(true);
+            roots.Clear();
+        }
+
+        // ---- the airport ----
+
+        static void BuildAirport()
+        {
+            Services();
+            GameObject airport = Root("Airport");
+            GameObject kiosk = Parts.Child(airport.transform, "AirportCheckInKiosk", new Vector3(0f, 0f, 10f));
+            kiosk.AddComponent<PhotonView>();
+            AirportCheckInKiosk checkIn = kiosk.AddComponent<AirportCheckInKiosk>();
+            Parts.Child(airport.transform, "Floor", Vector3.down).AddComponent<BoxCollider>().size = new Vector3(100f, 2f, 100f);
+            GUIManager gui = Hud();
+            gui.boardingPass = Pass(gui.transform, checkIn);
+            Passport(gui.transform);
+            WakeUp();
+            Character scout = Scout(Vector3.zero);
+            if (scout != null)
+            {
+                scout.inAirport = true;
+                scout.refs.afflictions.m_inAirport = true;
+            }
+        }
+
+        // The game's services, present in every scene.
+        static void Services()
+        {
+            GameObject game = Root("GAME");
+            game.AddComponent<PhotonView>();
+            game.AddComponent<GameUtils>();
+            game.AddComponent<SFX_Player>();
+            game.AddComponent<GamefeelHandler>();
+            game.AddComponent<Interaction>();
+            game.AddComponent<AchievementManager>();
+            game.AddComponent<Customization>();
+            game.AddComponent<ZombieManager>();
+            game.AddComponent<MushroomManager>();
+            GameObject camera = Parts.Child(game.transform, "MainCamera", new Vector3(0f, 1.7f, -3f));
+            camera.AddComponent<MainCamera>().cam = camera.AddComponent<Camera>();
+            camera.AddComponent<MainCameraMovement>();
+            foreach (string sound in new[] { "SFXI Dmg Impact 1", "SFXI Dmg Impact 2", "SFXI Dmg Fire 1", "SFXI Torch Impact 2",
+                                             "SFXI KickAttempt", "SFXI ScoutMaster Grab Swing 1", "SFXI Heal Hunger Normal" })
+                Parts.Sound(sound);
+        }
+
+        // The HUD: the stamina bar, the item in hand, and the notice that the gloom rises.
+        static GUIManager Hud()
+        {
+            GameObject root = Root("GUIManager");
+            root.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
+            root.AddComponent<Canvas>();
+            GUIManager gui = root.AddComponent<GUIManager>();
+            gui.bar = Ui(root.transform, "StaminaBar", new Vector2(0f, -480f), new Vector2(600f, 40f)).gameObject.AddComponent<StaminaBar>();
+            gui.bar.gameObject.AddComponent<Image>();
+            RectTransform item = Ui(root.transform, "TemporaryItem", new Vector2(0f, -400f), new Vector2(80f, 80f));
+            InventoryItemUI slot = item.gameObject.AddComponent<InventoryItemUI>();
+            slot.icon = Ui(item, "Icon", Vector2.zero, new Vector2(64f, 64f)).gameObject.AddComponent<RawImage>();
+            slot.nameText = Text(item, "Name", "", new Vector2(0f, 50f), Color.white);
+            slot.fuelBar = Ui(item, "Fuel", new Vector2(0f, -45f), new Vector2(64f, 6f)).gameObject.AddComponent<Image>();
+            gui.temporaryItem = slot;
+            gui.gloomRises = Ui(root.transform, "GloomRises", new Vector2(0f, 300f), new Vector2(800f, 80f)).gameObject;
+            Text(gui.gloomRises.transform, "Text", "THE GLOOM RISES", Vector2.zero, Color.white);
+            gui.gloomRises.SetActive(false);
+            return gui;
+        }
+
+        // The boarding pass: a card with the ascent roundel (gate, attempts and completions), the
+        // ascent's title and description, the reward, the arrows and the start button, and the
+        // custom run's options.
+        static BoardingPass Pass(Transform canvas, AirportCheckInKiosk kiosk)
+        {
+            RectTransform root = Ui(canvas, "BoardingPass", Vector2.zero, new Vector2(1400f, 700f));
+            RectTransform card = Ui(root, "Card", Vector2.zero, new Vector2(1400f, 700f));
+            card.gameObject.AddComponent<Image>().color = new Color(0.95f, 0.93f, 0.85f);
+            RectTransform header = Ui(card, "Header", new Vector2(0f, 300f), new Vector2(1400f, 100f));
+            header.gameObject.AddComponent<Image>().color = new Color(0.2f, 0.4f, 0.8f);
+            Text(header, "Title", "BOARDING PASS", Vector2.zero, Color.white);
+            BoardingPass pass = root.gameObject.AddComponent<BoardingPass>();
+            pass.kiosk = kiosk;
+            pass.playerName = Text(card, "PlayerName", "SCOUT", new Vector2(-450f, 200f), Color.black);
+
+            RectTransform roundel = Ui(card, "Ascent", new Vector2(-200f, 0f), new Vector2(600f, 400f));
+            Text(roundel, "Gate", "ASCENT", new Vector2(-250f, 150f), Color.black);
+            Text(roundel, "Gate (1)", "0", new Vector2(-250f, 110f), Color.black);
+            Text(roundel, "From", "FROM:", new Vector2(-100f, 150f), Color.black);
+            Text(roundel, "From (1)", "AIRPORT", new Vector2(-100f, 110f), Color.black);
+            Text(roundel, "To", "TO:", new Vector2(50f, 150f), Color.black);
+            Text(roundel, "To (1)", "PEAK", new Vector2(50f, 110f), Color.black);
+            Ui(roundel, "DottedLine", new Vector2(280f, 0f), new Vector2(4f, 380f)).gameObject.AddComponent<Image>();
+            RectTransform texts = Ui(roundel, "Description", new Vector2(0f, -60f), new Vector2(560f, 240f));
+            pass.ascentTitle = Text(texts, "AscentTitle", "PEAK", new Vector2(0f, 90f), new Color(0.2f, 0.4f, 0.8f));
+            pass.ascentDesc = Text(texts, "AscentDesc", "", new Vector2(0f, -20f), Color.black);
+            pass.ascentDesc.fontSize = 24f;
+
+            RectTransform reward = Ui(card, "Reward", new Vector2(350f, 0f), new Vector2(300f, 200f));
+            pass.reward = reward.gameObject;
+            Text(reward, "RewardLabel", "REWARD:", new Vector2(0f, 70f), Color.black);
+            pass.rewardText = Text(reward, "RewardText", "", new Vector2(0f, 20f), Color.black);
+            pass.rewardImage = Ui(reward, "RewardImage", new Vector2(0f, -50f), new Vector2(80f, 40f)).gameObject.AddComponent<Image>();
+
+            pass.startGameButton = Button(card, "StartGame", new Vector2(450f, -250f), pass.StartGame);
+            pass.incrementAscentButton = Button(card, "IncrementAscent", new Vector2(150f, -250f), pass.IncrementAscent);
+            pass.decrementAscentButton = Button(card, "DecrementAscent", new Vector2(-550f, -250f), pass.DecrementAscent);
+
+            RectTransform options = Ui(card, "CustomOptions", new Vector2(0f, -600f), new Vector2(1400f, 400f));
+            CustomOptionsWindow window = options.gameObject.AddComponent<CustomOptionsWindow>();
+            window.spawnPoolList = Ui(options, "SpawnPoolList", new Vector2(-300f, 0f), new Vector2(600f, 400f));
+            window.mysticalSpawnPoolList = Ui(options, "MysticalSpawnPoolList", new Vector2(300f, 0f), new Vector2(600f, 400f));
+            RectTransform toggleRow = Ui(card, "ItemToggle", Vector2.zero, new Vector2(200f, 40f));
+            toggleRow.gameObject.SetActive(false);
+            CustomOptionItemToggle itemToggle = toggleRow.gameObject.AddComponent<CustomOptionItemToggle>();
+            itemToggle.toggle = Toggle(toggleRow);
+            window.itemTogglePrefab = itemToggle;
+            RectTransform gameplay = Ui(options, "Gameplay", new Vector2(-450f, 0f), new Vector2(400f, 400f));
+            RunSettings.SETTINGTYPE[] rows = { RunSettings.SETTINGTYPE.AirportCheck, RunSettings.SETTINGTYPE.ClimbingStamina, RunSettings.SETTINGTYPE.SwitchMiniRunStart };
+            for (int i = 0; i < rows.Length; i++) Multi(gameplay, rows[i], new Vector2(0f, 150f - 60f * i));
+            RectTransform threats = Ui(options, "Threats", new Vector2(450f, 0f), new Vector2(400f, 400f));
+            // The threats in columns: a grid filled top to bottom, rows as many as fit.
+            GridLayoutGroup grid = threats.gameObject.AddComponent<GridLayoutGroup>();
+            grid.startAxis = GridLayoutGroup.Axis.Vertical;
+            grid.cellSize = new Vector2(200f, 50f);
+            grid.spacing = new Vector2(0f, 5f);
+            RunSettings.SETTINGTYPE[] kinds =
+            {
+                RunSettings.SETTINGTYPE.Sun, RunSettings.SETTINGTYPE.StormRain, RunSettings.SETTINGTYPE.StormSnow, RunSettings.SETTINGTYPE.StormWind,
+                RunSettings.SETTINGTYPE.Tornado, RunSettings.SETTINGTYPE.Bees, RunSettings.SETTINGTYPE.Scorps, RunSettings.SETTINGTYPE.Snake,
+                RunSettings.SETTINGTYPE.MtnGoats, RunSettings.SETTINGTYPE.Treacherous, RunSettings.SETTINGTYPE.BigEruption, RunSettings.SETTINGTYPE.Traps,
+                RunSettings.SETTINGTYPE.Hazard_Mimic,
+            };
+            for (int i = 0; i < kinds.Length; i++)
+            {
+                RectTransform row = Ui(threats, "Option_" + kinds[i], new Vector2(0f, 180f - 30f * i), new Vector2(300f, 30f));
+                CustomOptionToggle option = row.gameObject.AddComponent<CustomOptionToggle>();
+                option.settingType = kinds[i];
+                option.toggle = Toggle(row);
+                option.sfxClick = Parts.Sound("SFXI UI Click");
+                Localized(Text(row, "Label", kinds[i].ToString().ToUpperInvariant(), new Vector2(40f, 0f), Color.white), "THREAT_" + kinds[i].ToString().ToUpperInvariant());
+            }
+            pass.customOptionsWindow = window;
+            root.gameObject.SetActive(true);
+            return pass;
+        }
+
+        // The passport: its name, a page of buttons for the looks, and the scout it dresses.
+        static void Passport(Transform canvas)
+        {
+            RectTransform root = Ui(canvas, "Passport", Vector2.zero, new Vector2(1200f, 800f));
+            Ui(root, "BG", new Vector2(0f, -200f), new Vector2(1200f, 400f)).gameObject.AddComponent<Image>();
+            Ui(root, "BG (1)", new Vector2(0f, 200f), new Vector2(1200f, 400f)).gameObject.AddComponent<Image>();
+            PassportManager manager = root.gameObject.AddComponent<PassportManager>();
+            manager.nameText = Text(root, "Name", "SCOUT", new Vector2(0f, -20f), Color.black);
+            var buttons = new PassportButton[8];
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                RectTransform button = Ui(root, "PassportButton (" + i + ")", new Vector2(-350f + 100f * i, -250f), new Vector2(90f, 90f));
+                button.gameObject.AddComponent<Image>();
+                buttons[i] = button.gameObject.AddComponent<PassportButton>();
+                buttons[i].manager = manager;
+            }
+            manager.buttons = buttons;
+            GameObject dummy = Parts.Child(root, "Dummy", new Vector3(400f, 0f, 0f));
+            manager.dummy = dummy.AddComponent<PlayerCustomizationDummy>();
+            GameObject scout = Object.Instantiate(Resources.Load<GameObject>("Character").transform.Find("Scout").gameObject, dummy.transform);
+            scout.name = "Scout";
+            manager.dummy.refs = scout.GetComponent<CustomizationRefs>();
+            root.gameObject.SetActive(false);
+        }
+
+        // ---- a level ----
+
+        static readonly (Segment segment, string name)[] Climb =
+        {
+            (Segment.Beach, "Beach_Segment"), (Segment.Tropics, "Jungle_Segment"), (Segment.Alpine, "Snow_Segment"),
+            (Segment.Caldera, "Caldera_Segment"), (Segment.TheKiln, "Volcano_Segment"), (Segment.Peak, "Peak_Segment"),
+        };
+
+        // The map whose biomes the code names, one letter per slot: S; T or R; A or M; V (the volcano) or S (the Gloom).
+        static void BuildLevel(string code)
+        {
+            Services();
+            Hud();
+            GameObject sky = Root("Sky");
+            DayNightManager day = sky.AddComponent<DayNightManager>();
+            day.sun = Parts.Child(sky.transform, "Sun", Vector3.up * 500f).AddComponent<Light>();
+
+            GameObject map = Root("Map");
+            map.AddComponent<MountainProgressHandler>();
+            var segments = new MapHandler.MapSegment[Climb.Length];
+            bool gloom = code.Length > 3 && code[3] == 'S';
+            for (int i = 0; i < Climb.Length; i++)
+            {
+                Biome.BiomeType biome = BiomeOf(i, code);
+                string name = i == 4 && gloom ? "Temple_Segment" : Climb[i].name;
+                GameObject part = Parts.Child(map.transform, name, new Vector3(0f, Rise * i, Length * i));
+                part.AddComponent<Biome>().biomeType = biome;
+                GameObject ground = Parts.Child(part.transform, biome == Biome.BiomeType.Alpine ? "Cliff" : "Terrain", new Vector3(0f, -1f, Length / 2f));
+                ground.layer = LayerMask.NameToLayer("Terrain");
+                ground.AddComponent<BoxCollider>().size = new Vector3(Width, 2f, Length);
+                segments[i] = new MapHandler.MapSegment
+                {
+                    biome = biome,
+                    segmentParent = part,
+                    segmentCampfire = i < Climb.Length - 1 ? Campfire(part.transform) : null,
+                    wallNext = i < Climb.Length - 1 ? Wall(part.transform) : null,
+                    wallPrevious = i > 0 ? segments[i - 1].wallNext : null,
+                };
+                Furnish(part.transform, i, biome);
+            }
+            MapHandler handler = map.AddComponent<MapHandler>();
+            handler.segments = segments;
+            map.AddComponent<LevelStart>();
+            WakeUp();
+            Scout(new Vector3(0f, 0.1f, 5f));
+        }
+
+        static Biome.BiomeType BiomeOf(int segment, string code)
+        {
+            char letter = segment < code.Length ? code[segment] : ' ';
+            switch (segment)
+            {
+                case 0: return Biome.BiomeType.Shore;
+                case 1: return letter == 'R' ? Biome.BiomeType.Roots : Biome.BiomeType.Tropics;
+                case 2: return letter == 'M' ? Biome.BiomeType.Mesa : Biome.BiomeType.Alpine;
+                case 3: return letter == 'S' ? Biome.BiomeType.Caldera : Biome.BiomeType.Volcano;
+                case 4: return code.Length > 3 && code[3] == 'S' ? Biome.BiomeType.Kiln : Biome.BiomeType.Volcano;
+                default: return Biome.BiomeType.Peak;
+            }
+        }
+
+        // A segment's campfire, at its far end.
+        static GameObject Campfire(Transform part)
+        {
+            GameObject root = Parts.Child(part, "Campfire", new Vector3(0f, 0f, Length - 20f));
+            GameObject fire = Parts.Child(root.transform, "Campfire");
+            fire.AddComponent<PhotonView>();
+            Campfire campfire = fire.AddComponent<Campfire>();
+            campfire.safeZone = Parts.Child(fire.transform, "SafeZone");
+            fire.AddComponent<SphereCollider>().radius = 1f;
+            return root;
+        }
+
+        // The fog wall between a segment and the next.
+        static GameObject Wall(Transform part)
+        {
+            GameObject wall = Parts.Child(part, "FogWall", new Vector3(0f, 50f, Length));
+            wall.AddComponent<BoxCollider>().size = new Vector3(Width, 120f, 1f);
+            return wall;
+        }
+
+        // What lies in each segment: spawners, luggage and what its biome brings.
+        static void Furnish(Transform part, int segment, Biome.BiomeType biome)
+        {
+            Luggage(part, "LuggageSmall", new Vector3(-20f, 0f, 60f), SpawnPool.Luggage_01, 1);
+            Luggage(part, "LuggageBig", new Vector3(20f, 0f, 120f), SpawnPool.Luggage_02, 2);
+            Luggage(part, "LuggageEpic", new Vector3(-10f, 0f, 200f), segment >= 2 ? SpawnPool.Luggage_03 : SpawnPool.Luggage_02, 3);
+            Shrooms(part, new Vector3(15f, 0f, 40f));
+            Shrooms(part, new Vector3(-25f, 0f, 160f));
+            Shrooms(part, new Vector3(30f, 0f, 100f));
+            Shrooms(part, new Vector3(-5f, 0f, 240f));
+            switch (biome)
+            {
+                case Biome.BiomeType.Shore:
+                    for (int i = 0; i < 4; i++) Parts.Child(part, "SpawnPoint (" + i + ")", new Vector3(-3f + 2f * i, 0f, 5f)).AddComponent<SpawnPoint>();
+                    GameObject plane = Parts.Child(part, "crashed plane", new Vector3(8f, 0f, 12f));
+                    Parts.Child(plane.transform, "BackpackSpawner").AddComponent<SingleItemSpawner>().prefab = GameItems.All["Backpack"].gameObject;
+                    Bush(part, new Vector3(-15f, 0f, 30f), SpawnPool.BerryBushBeach);
+                    Parts.Child(part, "Sea", new Vector3(60f, -1f, 150f)).AddComponent<WaterZone>().zoneBounds = new Bounds(new Vector3(60f, -1f, 150f), new Vector3(10f, 2f, 300f));
+                    break;
+                case Biome.BiomeType.Tropics:
+                case Biome.BiomeType.Roots:
+                    Bush(part, new Vector3(10f, 0f, 80f), SpawnPool.BerryBushJungle);
+                    GameObject vine = Parts.Child(part, "BerryVine", new Vector3(-5f, 4f, 100f));
+                    Spots(vine.AddComponent<BerryVine>(), SpawnPool.JungleVine, 2);
+                    Transform trees = Parts.Child(part, "Trees").transform;
+                    for (int i = 0; i < 3; i++)
+                    {
+                        GameObject tree = Parts.Child(trees, "GiantTree", new Vector3(-30f + 30f * i, 0f, 150f));
+                        tree.layer = LayerMask.NameToLayer("Terrain");
+                        tree.AddComponent<BoxCollider>().size = new Vector3(3f, 40f, 3f);
+                        tree.GetComponent<BoxCollider>().center = new Vector3(0f, 20f, 0f);
+                    }
+                    Zone(part, "RainStorm", CharacterAfflictions.STATUSTYPE.Cold);
+                    break;
+                case Biome.BiomeType.Alpine:
+                case Biome.BiomeType.Mesa:
+                    Zone(part, biome == Biome.BiomeType.Alpine ? "SnowStorm" : "WindStorm", CharacterAfflictions.STATUSTYPE.Cold);
+                    if (biome == Biome.BiomeType.Mesa) Parts.Child(part, "HotSun").AddComponent<HotSun>().bounds = new Bounds(part.position + Vector3.forward * Length / 2f, new Vector3(Width, 200f, Length));
+                    break;
+                case Biome.BiomeType.Volcano when segment == 3:
+                    GameObject river = Parts.Child(part, "River", new Vector3(30f, -0.5f, 150f));
+                    river.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 200f);
+                    river.AddComponent<Lava>();
+                    break;
+                case Biome.BiomeType.Caldera:
+                    Parts.Child(part, "CattailSpawner", new Vector3(5f, 0f, 70f)).AddComponent<SingleItemSpawner>().prefab = GameItems.All["Glizzy_CattailVariant"].gameObject;
+                    Parts.Child(part, "GloomField", new Vector3(0f, 0f, 150f)).AddComponent<Peak.StatusFieldGloom>().radius = 40f;
+                    break;
+                case Biome.BiomeType.Volcano:
+                case Biome.BiomeType.Kiln:
+                    Parts.Child(part, "RisingLava", new Vector3(0f, -10f, 150f)).AddComponent<LavaRising>().requiredSegment = Segment.TheKiln;
+                    break;
+                case Biome.BiomeType.Peak:
+                    Parts.Child(part, "PeakHandler", new Vector3(0f, 20f, 150f)).AddComponent<PeakHandler>();
+                    break;
+            }
+        }
+
+        static void Luggage(Transform part, string name, Vector3 at, SpawnPool pool, int spots)
+        {
+            GameObject luggage = Parts.Child(part, name, at);
+            luggage.AddComponent<PhotonView>();
+            Luggage spawner = luggage.AddComponent<Luggage>();
+            spawner.spawnOnStart = false;
+            Spots(spawner, pool, spots);
+            GameObject lid = Parts.Child(luggage.transform, "Lid", Vector3.up * 0.5f);
+            Parts.Look(luggage.transform, "luggage", "Luggage_Body", "M_" + name, new Vector3(0.8f, 0.5f, 0.4f));
+            Parts.Look(lid.transform, "Mesh", "Luggage_Lid", "M_" + name, new Vector3(0.8f, 0.1f, 0.4f), collider: false);
+        }
+
+        static void Bush(Transform part, Vector3 at, SpawnPool pool)
+        {
+            GameObject bush = Parts.Child(part, "BerryBush", at);
+            bush.AddComponent<PhotonView>();
+            Spots(bush.AddComponent<BerryBush>(), pool, 3);
+        }
+
+        // A patch of mushrooms on the ground.
+        static void Shrooms(Transform part, Vector3 at)
+        {
+            GameObject patch = Parts.Child(part, "MushroomPatch", at);
+            SpawnList list = patch.AddComponent<SpawnList>();
+            list.items.Add(new SpawnList.SpawnEntry { prefab = GameItems.All["Mushroom Cluster"].gameObject, weight = 10 });
+            list.items.Add(new SpawnList.SpawnEntry { prefab = GameItems.All["Mushroom Glow"].gameObject, weight = 2 });
+            GroundPlaceSpawner spawner = patch.AddComponent<GroundPlaceSpawner>();
+            spawner.spawnMode = Spawner.SpawnMode.SpawnList;
+            spawner.spawns = list;
+            Spots(spawner, SpawnPool.None, 2);
+        }
+
+        static void Spots(Spawner spawner, SpawnPool pool, int count)
+        {
+            spawner.spawnPool = pool;
+            for (int i = 0; i < count; i++)
+                spawner.spawnSpots.Add(Parts.Child(spawner.transform, "SpawnSpot (" + i + ")", new Vector3(0.5f * i, 0.6f, 0f)).transform);
+        }
+
+        static void Zone(Transform part, string name, CharacterAfflictions.STATUSTYPE status)
+        {
+            GameObject zone = Parts.Child(part, name, new Vector3(0f, 20f, Length / 2f));
+            WindChillZone wind = zone.AddComponent<WindChillZone>();
+            wind.windZoneBounds = new Bounds(part.position + new Vector3(0f, 20f, Length / 2f), new Vector3(Width, 60f, Length));
+            wind.statusType = status;
+            zone.SetActive(false);
+        }
+
+        // ---- the scout and the UI's parts ----
+
+        // The local player's scout, made by the network as the game makes it.
+        static Character Scout(Vector3 at)
+        {
+            GameObject scout = PhotonNetwork.Instantiate("Character", at, Quaternion.identity);
+            if (scout == null) return null;
+            scout.name = "Character [" + PhotonNetwork.LocalPlayer.NickName + "]";
+            return scout.GetComponent<Character>();
+        }
+
+        static RectTransform Ui(Transform parent, string name, Vector2 at, Vector2 size)
+        {
+            GameObject ui = Parts.Child(parent, name);
+            RectTransform rect = ui.AddComponent<RectTransform>();
+            rect.sizeDelta = size;
+            rect.anchoredPosition = at;
+            return rect;
+        }
+
+        static readonly TMP_FontAsset font = new TMP_FontAsset { name = "DarumaDropOne-Regular SDF", material = Parts.Material("DarumaDropOne-Regular SDF Material"), atlasTexture = new Texture2D(64, 64) };
+
+        static TextMeshProUGUI Text(Transform parent, string name, string text, Vector2 at, Color color)
+        {
+            TextMeshProUGUI label = Ui(parent, name, at, new Vector2(300f, 50f)).gameObject.AddComponent<TextMeshProUGUI>();
+            label.text = text;
+            label.font = font;
+            label.color = color;
+            return label;
+        }
+
+        static Button Button(Transform parent, string name, Vector2 at, UnityEngine.Events.UnityAction click)
+        {
+            RectTransform rect = Ui(parent, name, at, new Vector2(200f, 80f));
+            Button button = rect.gameObject.AddComponent<Button>();
+            button.image = rect.gameObject.AddComponent<Image>();
+            button.targetGraphic = button.image;
+            button.onClick.AddListener(click);
+            rect.gameObject.AddComponent<NicksButtonSFX>().sfxClick = Parts.Sound("SFXI UI Click");
+            return button;
+        }
+
+        // A row of the custom run's gameplay settings: its label, a button that steps the value, and a tooltip.
+        static void Multi(Transform column, RunSettings.SETTINGTYPE setting, Vector2 at)
+        {
+            RectTransform row = Ui(column, "Option_" + setting, at, new Vector2(400f, 50f));
+            CustomOptionMulti multi = row.gameObject.AddComponent<CustomOptionMulti>();
+            multi.settingType = setting;
+            multi.labels = new[] { "OFF", "ON" };
+            multi.sfxClick = Parts.Sound("SFXI UI Click");
+            multi.label = Localized(Text(row, "Label", setting.ToString().ToUpperInvariant(), new Vector2(-100f, 0f), Color.white), "SETTING_" + setting.ToString().ToUpperInvariant());
+            multi.button = Button(row, "Button", new Vector2(120f, 0f), multi.OnClick);
+            multi.buttonImage = multi.button.image;
+            multi.buttonText = Localized(Text(multi.button.transform, "Text", "OFF", Vector2.zero, Color.black), "OFF");
+            multi.tooltip = Ui(row, "Tooltip", new Vector2(0f, -40f), new Vector2(300f, 40f)).gameObject;
+            multi.tooltip.SetActive(false);
+        }
+
+        static LocalizedText Localized(TMP_Text text, string index)
+        {
+            LocalizedText localized = text.gameObject.AddComponent<LocalizedText>();
+            localized.tmp = text;
+            localized.index = index;
+            return localized;
+        }
+
+        static Toggle Toggle(RectTransform row)
+        {
+            Toggle toggle = row.gameObject.AddComponent<Toggle>();
+            Image box = Ui(row, "Box", new Vector2(-120f, 0f), new Vector2(40f, 40f)).gameObject.AddComponent<Image>();
+            toggle.targetGraphic = box;
+            toggle.graphic = Ui(box.transform, "Check", Vector2.zero, new Vector2(30f, 30f)).gameObject.AddComponent<Image>();
+            return toggle;
+        }
+    }
+
+    // The level's start: once the map is set up, the host spawns the first segment's things.
+    internal sealed class LevelStart : MonoBehaviour
+    {
+        private bool spawned;
+
+        private void Update()
+        {
+            if (spawned || !MapHandler.ExistsAndInitialized) return;
+            spawned = true;
+            if (PhotonNetwork.IsMasterClient) StandInGame.EnterSegment(0);
+        }
+    }
+}

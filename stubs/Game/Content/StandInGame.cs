@@ -1,0 +1,57 @@
+// Stand-in for the game's start: the one entry that boots the stand-in game (its content made once,
+// a room of single play unless a run already joined one, then the "Airport" scene), the climb the
+// boarding pass starts, the next segment reached, and the loader's part for a plugin.
+//
+//     StandInGame.Boot();                  items, prefabs and scenes made; "Airport" loaded
+//     StandInGame.LoadPlugin<Plugin>();    the loader's part: the plugin on its own GameObject (Awake runs)
+//     StandInGame.Climb(ascent);           the kiosk loads today's level (or the map picked) at that ascent
+//     EngineLoop.RunFrames(n);             the game runs
+//     StandInGame.EnterSegment(i);         the scouts reach segment i: its spawners spawn
+using BepInEx;
+using BepInEx.Bootstrap;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Game.Content
+{
+    public static class StandInGame
+    {
+        public static bool Built { get; private set; }
+
+        public static void Boot()
+        {
+            if (!Built)
+            {
+                Built = true;
+                GamePrefabs.Build();
+                GameItems.Build();
+                GameScenes.Register();
+            }
+            // The player's name, as the game takes it from the player's account.
+            if (string.IsNullOrEmpty(PhotonNetwork.LocalPlayer.NickName)) PhotonNetwork.LocalPlayer.NickName = "Scout";
+            if (!PhotonNetwork.InRoom) PhotonNetwork.StartRoom();
+            SceneManager.LoadScene(GameScenes.Airport);
+        }
+
+        // What the loader does for a plugin type: its component on a GameObject of its own.
+        public static T LoadPlugin<T>() where T : BaseUnityPlugin => Chainloader.Load<T>();
+
+        // The boarding pass's start at the kiosk: every client loads the level at that ascent.
+        public static void Climb(int ascent)
+        {
+            AirportCheckInKiosk kiosk = Object.FindAnyObjectByType<AirportCheckInKiosk>();
+            if (kiosk == null) throw new System.InvalidOperationException("Not in the airport: Boot first.");
+            kiosk.StartGame(ascent);
+        }
+
+        // The scouts reach a segment of the mountain: it becomes the current one and its spawners spawn.
+        public static void EnterSegment(int segment)
+        {
+            MapHandler map = MapHandler.Instance;
+            if (map == null || segment < 0 || segment >= map.segments.Length) return;
+            map.currentSegment = segment;
+            map.SpawnCurrentSegment();
+        }
+    }
+}

@@ -1,0 +1,47 @@
+// The one fixture: the plug-in started as the start starts it (example/Program.cs), once per test
+// process, with the other plug-ins' stand-ins registered first so that their jobs can run too.
+// Tests run one at a time: the plug-in's state is static.
+using System.Collections.Generic;
+using System.Linq;
+using Game.Content;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UltimateAscent.Tests
+{
+    internal static class Host
+    {
+        private static bool started;
+
+        /// <summary>The plug-in loaded into the stand-in game, in its airport.</summary>
+        internal static void Start()
+        {
+            if (started) return;
+            started = true;
+            TrueFinalAscent.Plugin.Register();
+            EffectPreview.Plugin.Register();
+            ItemStats.Plugin.Register();
+            PlayersInfo.Plugin.Register();
+            StandInGame.Boot();
+            StandInGame.LoadPlugin<Plugin>();
+        }
+
+        /// <summary>Back to the airport, then a climb at that ascent started at the kiosk, and a few frames.</summary>
+        internal static void Climb(int ascent, int frames = 3)
+        {
+            Start();
+            StandInGame.Boot();
+            StandInGame.Climb(ascent);
+            Frames(frames);
+        }
+
+        internal static void Frames(int count = 1) => EngineLoop.RunFrames(count);
+
+        /// <summary>The log lines written since the mark.</summary>
+        internal static int Mark() => BepInEx.Logging.Logger.Lines.Count;
+
+        internal static List<string> LogSince(int mark) => BepInEx.Logging.Logger.Lines.Skip(mark).ToList();
+    }
+}
