@@ -190,7 +190,7 @@ namespace Photon.Pun
         // the game's items themselves; the stand-in has no use for it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static GameObject InstantiateItemRoom(string itemName, Vector3 position, Quaternion rotation, bool flag = false)
-            => InstantiateRoomObject(itemName, position, rotation);
+            => InstantiateRoomObject("0_Items/" + itemName, position, rotation);
 
         private static GameObject Spawn(string prefabName, Vector3 position, Quaternion rotation, object[] data, int owner)
         {

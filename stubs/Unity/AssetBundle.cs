@@ -65,6 +65,7 @@ namespace UnityEngine
             {
                 case nameof(GameObject):
                     var prefab = new GameObject(name);
+                    prefab.MoveToScene(null);
                     prefab.AddComponent<ParticleSystem>();
                     prefab.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit")) { name = name };
                     return prefab;

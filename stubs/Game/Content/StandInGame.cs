@@ -42,6 +42,8 @@ namespace Game.Content
         {
             AirportCheckInKiosk kiosk = Object.FindAnyObjectByType<AirportCheckInKiosk>();
             if (kiosk == null) throw new System.InvalidOperationException("Not in the airport: Boot first.");
+            // A player presses start only once the airport runs: its first frame starts its components.
+            EngineLoop.RunFrame();
             kiosk.StartGame(ascent);
         }
 
