@@ -264,7 +264,7 @@ internal static class A18_ExtremeWeather
             // On a flat surface whose normal is straight up, the projection is zero and normalized
             // stays zero, so nothing is added.
             Vector3 along = Vector3.ProjectOnPlane(Vector3.up, character.data.climbNormal).normalized;
-            __result += along * ((GameWetSlide - OutsideTropicsSlide) * amount * __instance.climbSpeed * Time.fixedDeltaTime * __instance.climbSpeedMod);
+            __result -= along * ((GameWetSlide - OutsideTropicsSlide) * amount * __instance.climbSpeed * Time.fixedDeltaTime * __instance.climbSpeedMod);
         }
     }
 

@@ -16,6 +16,9 @@ public abstract class Affliction
 
     public abstract AfflictionType GetAfflictionType();
 
+    // What a character is given: a copy of an item's affliction, so the item's own stays as built.
+    internal virtual Affliction Copy() => (Affliction)MemberwiseClone();
+
     public virtual void OnApplied() { }
 
     public virtual void OnRemoved() { }
@@ -58,6 +61,14 @@ namespace Peak.Afflictions
         {
             if (character.data.isClimbing && timeElapsed < climbDelay) return;
             character.data.currentStamina = character.GetMaxStamina();
+        }
+
+        // The drowsy partner is copied along, as it is at the time.
+        internal override Affliction Copy()
+        {
+            var copy = (Affliction_InfiniteStamina)base.Copy();
+            copy.drowsyAffliction = drowsyAffliction?.Copy();
+            return copy;
         }
 
         public override void Stack(Affliction incomingAffliction)

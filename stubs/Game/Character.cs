@@ -222,11 +222,15 @@ public class Character : MonoBehaviourPun
         photonView.RPC("RPCA_Fall", RpcTarget.All, seconds);
     }
 
+    // Told of every fall, with its length.
+    internal static event System.Action<Character, float> Fell;
+
     [PunRPC]
     public void RPCA_Fall(float seconds)
     {
         data.fallSeconds = Mathf.Max(data.fallSeconds, seconds);
         data.currentRagdollControll = 0f;
+        Fell?.Invoke(this, seconds);
     }
 
     [PunRPC]
@@ -277,6 +281,8 @@ public class Character : MonoBehaviourPun
         data.passedOut = false;
         data.fullyPassedOut = false;
         data.zombified = false;
+        // A scout comes back flesh, not stone.
+        data.SetPetrify(0);
         data.currentStamina = GetMaxStamina();
         if (applyStatus) ApplyPostReviveStatus(refs.afflictions);
     }

@@ -227,6 +227,8 @@ public class CharacterVineClimbing : MonoBehaviour
         if (character.IsLocal)
         {
             _currentClimbInput = character.input.movementInput.y;
+            // Hanging on costs stamina, climbing more.
+            character.UseStamina(0.05f * Mathf.Max(0.5f, Mathf.Abs(_currentClimbInput)) * Time.deltaTime);
             if (character.input.jumpWasPressed) Stop();
         }
     }
@@ -344,6 +346,8 @@ public class CharacterItems : MonoBehaviourPun
         currentSelectedSlot = slotID < 0 ? Optionable<byte>.None : Optionable<byte>.Some((byte)slotID);
         PhotonView view = objectViewID >= 0 ? PhotonView.Find(objectViewID) : null;
         character.data.currentItem = view != null ? view.GetComponent<Item>() : null;
+        // The item taken out is held by this scout.
+        if (character.data.currentItem != null) character.data.currentItem.SetState(ItemState.Held, character);
     }
 
     // The held item thrown: velocity is the throw direction, scaled between the throw forces by the charge.
@@ -688,9 +692,10 @@ public class CharacterInteractible : MonoBehaviour
         return interactor != null && interactor != character && (character.data.passedOut || character.data.fullyPassedOut || character.data.dead);
     }
 
+    // Someone holding an item may use it on a scout (feed them, or the dagger).
     public bool IsSecondaryInteractible(Character interactor)
     {
-        return IsInteractible(interactor) && interactor.data.currentItem != null;
+        return interactor != null && interactor != character && interactor.data.currentItem != null;
     }
 
     public string GetName()
@@ -739,7 +744,8 @@ public class CharacterSpawner : MonoBehaviourPun
         {
             GameObject part = new GameObject(type.ToString());
             part.transform.SetParent(rig.transform, false);
-            part.transform.localPosition = Vector3.up * (type == BodypartType.Head ? 1.6f : type == BodypartType.Hip ? 0.9f : 1.2f);
+            part.transform.localPosition = Vector3.up * (type == BodypartType.Head ? 1.6f : type == BodypartType.Hip ? 0.9f
+                : type == BodypartType.Foot_L || type == BodypartType.Foot_R ? 0.1f : 1.2f);
             part.AddComponent<Rigidbody>();
             part.AddComponent<SphereCollider>();
             part.AddComponent<Bodypart>().partType = type;

@@ -27,6 +27,7 @@ public class GUIManager : MonoBehaviour
     public BackpackReference openBackpack;
     public int wheelSlotCount;
     public BackpackSlot.BackpackType wheelBackpackType;
+    public BackpackWheel backpackWheel;
 
     private void Awake()
     {
@@ -45,6 +46,9 @@ public class GUIManager : MonoBehaviour
         openBackpack = backpackReference;
         wheelSlotCount = slotCount;
         wheelBackpackType = backpackType;
+        if (backpackWheel == null) return;
+        backpackWheel.gameObject.SetActive(true);
+        backpackWheel.InitWheel(backpackReference, slotCount, backpackType);
     }
 }
 
@@ -155,6 +159,9 @@ public class MainCameraMovement : MonoBehaviour
         if (observed != null)
         {
             transform.position = observed.Head;
+            // The view looks where the scout looks.
+            Vector3 look = observed.data != null ? observed.data.lookDirection : Vector3.zero;
+            transform.rotation = look.sqrMagnitude > 0f ? Quaternion.LookRotation(look) : Quaternion.identity;
         }
     }
 }

@@ -278,6 +278,7 @@ public class Lava : MonoBehaviour
     }
 
     // Cooks the items that fall in, once each.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void TryCookItems()
     {
         foreach (ItemCooking cooking in FindObjectsByType<ItemCooking>(FindObjectsSortMode.None))

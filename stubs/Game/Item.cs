@@ -145,6 +145,24 @@ public class Item : MonoBehaviourPun, IInteractible
         if (CanUsePrimary()) isUsingPrimary = true;
     }
 
+    // A use under way: the cast fills over usingTimePrimary, then the item's cast-finished actions run for its holder.
+    private float castProgress;
+
+    private void Update()
+    {
+        if (!isUsingPrimary || holderCharacter == null) return;
+        castProgress = usingTimePrimary > 0f ? castProgress + Time.deltaTime / usingTimePrimary : 1f;
+        if (castProgress < 1f) return;
+        isUsingPrimary = false;
+        castProgress = 0f;
+        foreach (ItemAction action in GetComponents<ItemAction>())
+        {
+            if (!action.OnCastFinished || !action.enabled) continue;
+            action.character = holderCharacter;
+            action.RunAction();
+        }
+    }
+
     public void StartUseSecondary()
     {
         if (CanUseSecondary()) isUsingSecondary = true;

@@ -109,10 +109,10 @@ public class Action_ApplyAffliction : ItemAction
     public override void RunAction()
     {
         if (character == null) return;
-        if (affliction != null) character.refs.afflictions.AddAffliction(affliction);
+        if (affliction != null) character.refs.afflictions.AddAffliction(affliction.Copy());
         if (extraAfflictions != null)
             foreach (Affliction extra in extraAfflictions)
-                if (extra != null) character.refs.afflictions.AddAffliction(extra);
+                if (extra != null) character.refs.afflictions.AddAffliction(extra.Copy());
     }
 }
 

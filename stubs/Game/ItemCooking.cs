@@ -31,6 +31,7 @@ public class ItemCooking : MonoBehaviourPun
         return Color.Lerp(Color.white, new Color(0.15f, 0.1f, 0.05f, 1f), Mathf.Clamp01(cookedAmount / 4f));
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void FinishCooking()
     {
         Send(NetworkedCooking.Cooked);

@@ -136,13 +136,20 @@ public class DayNightManager : MonoBehaviour
 
     private void Update()
     {
+        timeOfDay = Mathf.Repeat(timeOfDay + Time.deltaTime / (dayLengthInMinutes * 60f) * 24f, 24f);
+        isDay = timeOfDay >= dayStart && timeOfDay < dayEnd ? 1f : 0f;
         UpdateCycle();
     }
 
+    // Draws the sky at timeOfDay: the sun turns with the hour (overhead at noon) and shines by day,
+    // brightest at midday.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void UpdateCycle()
     {
-        timeOfDay = Mathf.Repeat(timeOfDay + Time.deltaTime / (dayLengthInMinutes * 60f) * 24f, 24f);
-        isDay = timeOfDay >= dayStart && timeOfDay < dayEnd ? 1f : 0f;
+        if (sun == null) return;
+        sun.transform.rotation = Quaternion.Euler(timeOfDay * 15f - 90f, 0f, 0f);
+        bool day = timeOfDay >= dayStart && timeOfDay < dayEnd;
+        sun.intensity = day ? 6f * Mathf.Sin(Mathf.InverseLerp(dayStart, dayEnd, timeOfDay) * Mathf.PI) : 0f;
     }
 
     public string FloatToTimeString(float time)

@@ -37,6 +37,17 @@ public class MushroomZombie : MonoBehaviourPun
         }
     }
 
+    // Every character's fall is told to the zombies; each checks whether it was its own body.
+    private void OnEnable()
+    {
+        Character.Fell += TestCharacterFell;
+    }
+
+    private void OnDisable()
+    {
+        Character.Fell -= TestCharacterFell;
+    }
+
     private void Update()
     {
         if (currentState == State.Stunned)
@@ -268,6 +279,7 @@ public class BeeSwarm : MonoBehaviourPun
         UpdateDisperse();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void TryGetBeehive()
     {
         if (beehive == null && beehiveID >= 0)
@@ -281,6 +293,7 @@ public class BeeSwarm : MonoBehaviourPun
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void TryDeAggro()
     {
         if (currentAggroCharacter != null && angryFor <= 0f && currentLastSawHiveDistance > maxHiveDistance)
@@ -289,12 +302,14 @@ public class BeeSwarm : MonoBehaviourPun
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateAggro()
     {
         angryFor -= Time.deltaTime;
         TryDeAggro();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateDisperse()
     {
         if (dispersing)
@@ -534,11 +549,7 @@ public class Tornado : MonoBehaviour
         {
             return;
         }
-        Rigidbody body = character.GetComponent<Rigidbody>();
-        if (body != null)
-        {
-            body.AddForce((tornadoPos - character.transform.position + Vector3.up * 4f) * Time.fixedDeltaTime, ForceMode.VelocityChange);
-        }
+        character.AddForce((tornadoPos - character.transform.position + Vector3.up * 4f) * Time.fixedDeltaTime);
     }
 }
 
@@ -604,6 +615,7 @@ namespace Peak
             UpdateAnimations();
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void UpdateMovement()
         {
             if (target == null)
@@ -613,6 +625,7 @@ namespace Peak
             transform.position = Vector3.MoveTowards(transform.position, target.transform.position, speed * Time.deltaTime);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void UpdateLifetime()
         {
             alive += Time.deltaTime;
@@ -628,6 +641,7 @@ namespace Peak
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void UpdateAnimations()
         {
             if (anim != null)

@@ -82,7 +82,8 @@ public static class RunSettings
         }
     }
 
-    // The items of the database, each with its own switch, on by default.
+    // The items of the database, each with its own switch, on by default; the list the Custom Run
+    // screen shows holds those that the spawners bring.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitModifiableItemNames()
     {
@@ -96,7 +97,10 @@ public static class RunSettings
         {
             if (item != null)
             {
-                ModifiableItemPrefabs.Add(item);
+                if (item.TryGetComponent(out LootData loot) && loot.spawnLocations != SpawnPool.None)
+                {
+                    ModifiableItemPrefabs.Add(item);
+                }
                 AddDefaultSetting("Item_" + item.gameObject.name, 1, 1);
             }
         }

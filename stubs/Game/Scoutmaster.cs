@@ -127,8 +127,10 @@ public class Scoutmaster : MonoBehaviour
         }
     }
 
+    // He walks on the ground he stands on: the spot is taken at his own height.
     public void WalkTowards(Vector3 pos, float mult)
     {
+        pos.y = transform.position.y;
         transform.position = Vector3.MoveTowards(transform.position, pos, walkSpeed * mult * Time.deltaTime);
     }
 

@@ -301,7 +301,12 @@ public class Spawner : MonoBehaviourPun, ISpawner
             {
                 continue;
             }
-            GameObject made = Instantiate(picked[i], spawnSpots[i].position, spawnSpots[i].rotation);
+            // The game spawns items as room objects from the item folder, by the prefab's name.
+            GameObject made = PhotonNetwork.InstantiateItemRoom(picked[i].name, spawnSpots[i].position, spawnSpots[i].rotation);
+            if (made == null)
+            {
+                continue;
+            }
             made.name = picked[i].name;
             PhotonView view = made.GetComponent<PhotonView>();
             if (view != null)
@@ -351,7 +356,11 @@ public class SingleItemSpawner : MonoBehaviour, ISpawner
         tried = true;
         if (Random.value <= baseSpawnChance)
         {
-            GameObject made = Instantiate(prefab, transform.position, transform.rotation);
+            GameObject made = PhotonNetwork.InstantiateItemRoom(prefab.name, transform.position, transform.rotation);
+            if (made == null)
+            {
+                return spawned;
+            }
             made.name = prefab.name;
             PhotonView view = made.GetComponent<PhotonView>();
             if (view != null)

@@ -85,6 +85,7 @@ public class WindChillZone : MonoBehaviour
     }
 
     // Counts down to the next switch of the wind, on or off.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void HandleTime()
     {
         untilSwitch -= Time.deltaTime;
@@ -273,6 +274,7 @@ public class StatusField : MonoBehaviour
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void TickStatus()
     {
         CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
@@ -472,6 +474,7 @@ namespace Peak
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void TickStatus()
         {
             CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;

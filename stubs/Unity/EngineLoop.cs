@@ -7,6 +7,8 @@
 // (Time.fixedDeltaTime), each followed by the coroutines waiting on WaitForFixedUpdate; then Update,
 // the coroutines waiting on null, WaitForSeconds, WaitForSecondsRealtime or another Coroutine (a
 // yielded IEnumerator runs nested at once), LateUpdate, and last the Destroy calls that are due.
+// There is no physics simulation: SendCollision(target, collision) is the engine's report of a
+// contact, OnCollisionEnter(Collision) to the object's components.
 //
 // Outside RunFrame the lifecycle follows the engine: a MonoBehaviour gets Awake once its GameObject
 // is active in a loaded scene (on AddComponent, Instantiate, SetActive, SetParent or scene load),
@@ -47,6 +49,21 @@ namespace UnityEngine
         public static void RunFrames(int count, float deltaTime = 1f / 60f)
         {
             for (int i = 0; i < count; i++) RunFrame(deltaTime);
+        }
+
+        // The physics engine reports a contact of the object: OnCollisionEnter(Collision) to each of its live components.
+        public static void SendCollision(GameObject target, Collision collision)
+        {
+            foreach (Component c in target.components.ToArray())
+            {
+                if (!(c is MonoBehaviour mb) || mb.m_Destroyed || !target.activeInHierarchy) continue;
+                MethodInfo method = null;
+                for (Type t = mb.GetType(); method == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    method = t.GetMethod("OnCollisionEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                        null, new[] { typeof(Collision) }, null);
+                try { method?.Invoke(mb, new object[] { collision }); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
         }
 
         static void RunStarts()

@@ -40,7 +40,9 @@ namespace Game.Content
             Status(Food("Scorchberry", "Scorchberry", Berries, 0.05f), STATUS.Hot, 0.2f);
             Status(Food("Shroomberry_Red", "Shroomberry", Berries, 0.05f), STATUS.Spores, 0.1f);
             Food("Glizzy_CattailVariant", "Cattail Dog", SpawnPool.None, 0.3f);
-            Food("Egg", "Egg", SpawnPool.BirdNest, 0.1f);
+            Food("Egg", "Egg", SpawnPool.None, 0.1f);
+            // The egg a bird lays in its nest.
+            Food("NestEgg", "Egg", SpawnPool.BirdNest, 0.1f);
             Item mallow = Food("Marshmallow", "Marshmallow", SpawnPool.None, 0.1f);
             mallow.gameObject.AddComponent<ItemUseFeedback>().sfxUsed = Parts.Sound("SFXI Heal Hunger Normal");
 
@@ -69,9 +71,9 @@ namespace Game.Content
             Make<Item>("MedicinalRoot", "Medicinal Root", SpawnPool.None).gameObject.AddComponent<Action_ModifyStatus>().Set(STATUS.Injury, -0.2f);
 
             // Light and fire.
-            Lamp("Lantern", "Lantern", SpawnPool.Luggage_02 | SpawnPool.Luggage_03, Rarity.Uncommon);
-            Lamp("Lantern_Faerie", "Faerie Lantern", SpawnPool.Luggage_Ancient, Rarity.Rare);
-            Lamp("Torch", "Torch", SpawnPool.None, Rarity.Uncommon);
+            Lamp("Lantern", "Lantern", SpawnPool.Luggage_02 | SpawnPool.Luggage_03, Rarity.Uncommon, STATUS.Cold);
+            Lamp("Lantern_Faerie", "Faerie Lantern", SpawnPool.Luggage_Ancient, Rarity.Rare, STATUS.Injury);
+            Lamp("Torch", "Torch", SpawnPool.None, Rarity.Uncommon, STATUS.Cold);
             Item stick = Make<Item>("FireWood", "Stick", SpawnPool.None, look: "ShitStick", size: new Vector3(0.05f, 0.05f, 0.8f));
             stick.defaultPos = new Vector3(0.3f, -0.2f, 0.6f);
             Item coconut = Make<Item>("Item_Coconut", "Coconut", SpawnPool.Coast, Rarity.Common, "Coconut", "M_Coconut");
@@ -87,13 +89,16 @@ namespace Game.Content
             Backpacks();
             Chalk();
             Pitons();
-            Make<Item>("Warp Compass", "Warp Compass", SpawnPool.None, Rarity.Rare).gameObject.AddComponent<Action_WarpToRandomPlayer>();
+            Item compass = Make<Item>("Warp Compass", "Warp Compass", SpawnPool.None, Rarity.Rare);
+            compass.gameObject.AddComponent<Action_WarpToRandomPlayer>();
+            compass.gameObject.AddComponent<Action_ReduceUses>();
             Make<Item>("Parasol", "Parasol", SpawnPool.Luggage_02, Rarity.Uncommon).gameObject.AddComponent<Parasol>();
-            Make<Item>("Parasol_Roots Variant", "Parasol", SpawnPool.None, Rarity.Uncommon).gameObject.AddComponent<Parasol>();
+            RootsParasol();
             Make<Item>("Glider", "Glider", SpawnPool.Luggage_Mystical, Rarity.Epic).gameObject.AddComponent<Glider>();
             Item parachute = Make<Item>("Parachute", "Auto-Parachute", SpawnPool.None, Rarity.Rare);
             parachute.gameObject.tag = "Parachute";
             parachute.gameObject.AddComponent<Parachute>();
+            parachute.gameObject.AddComponent<Animator>();
             Parts.Look(parachute.transform, "PChute", "Parachute_Pack", "M_Parachute", new Vector3(0.4f, 0.5f, 0.2f));
 
             // Things with a story.
@@ -102,6 +107,10 @@ namespace Game.Content
             Make<Item>("BalloonBunch", "Balloon Bunch", SpawnPool.Luggage_02, Rarity.Uncommon);
             Make<Item>("AncientIdol", "Ancient Idol", SpawnPool.Luggage_Ancient, Rarity.Legendary).itemTags = Item.ItemTags.Mystical;
             Make<Item>("Cursed Skull", "Cursed Skull", SpawnPool.Luggage_Mystical, Rarity.Epic).itemTags = Item.ItemTags.Mystical;
+            // The dagger: used on a scout, it sacrifices them for its reward.
+            Item dagger = Make<Item>("RitualDagger", "Ritual Dagger", SpawnPool.None, Rarity.Legendary);
+            dagger.gameObject.AddComponent<Action_SacrificeFriend>();
+            dagger.gameObject.AddComponent<RitualDaggerFeedBehavior>();
             BingBong();
             Creatures();
         }
@@ -171,11 +180,17 @@ namespace Game.Content
             return action;
         }
 
-        static void Lamp(string prefab, string itemName, SpawnPool pools, Rarity rarity)
+        // A lamp: its flame, and the field that eases a status around it (switched off, as on an unlit lamp).
+        static void Lamp(string prefab, string itemName, SpawnPool pools, Rarity rarity, STATUS eases)
         {
             Item lamp = Make<Item>(prefab, itemName, pools, rarity);
             lamp.gameObject.AddComponent<Lantern>();
             Parts.Effect(lamp.transform, "VFX_Flame");
+            GameObject field = Parts.Child(lamp.transform, "StatusField");
+            StatusField easing = field.AddComponent<StatusField>();
+            easing.statusType = eases;
+            easing.statusAmountPerSecond = -0.05f;
+            field.SetActive(false);
         }
 
         // ---- the items src/ copies or rebuilds, with the parts it looks for ----
@@ -213,6 +228,8 @@ namespace Game.Content
             for (int i = 0; i < anchors.Length; i++)
                 anchors[i] = Parts.Child(pack.heldMesh.transform, "Slot " + i, new Vector3(i % 2 == 0 ? -0.2f : 0.2f, 0.1f * (i / 2), -0.2f)).transform;
             visuals.backpackSlots = anchors;
+            // The smoke it gives off while it cooks.
+            pack.gameObject.AddComponent<ItemParticles>().smoke = Parts.Effect(pack.transform, "VFX_Smoke");
 
             Backpack jetpack = Make<Backpack>("Jetpack", "Jetpack", SpawnPool.Luggage_Mystical, Rarity.Epic);
             jetpack.backpackType = BackpackSlot.BackpackType.Jetpack;
@@ -246,6 +263,20 @@ namespace Game.Content
             Parts.Effect(cloud.transform, "Sparkle");
             cloud.AddComponent<RemoveAfterSeconds>().seconds = 3f;
             chalk.gameObject.AddComponent<Action_Spawn>().objectToSpawn = cloud;
+        }
+
+        // The roots' parasol: its canopy a model of its own, and it browns when cooked.
+        static void RootsParasol()
+        {
+            Item parasol = Make<Item>("Parasol_Roots Variant", "Parasol", SpawnPool.None, Rarity.Uncommon);
+            parasol.gameObject.AddComponent<Parasol>();
+            GameObject canopy = Parts.Child(parasol.transform, "Canopy", Vector3.up * 0.8f);
+            canopy.AddComponent<MeshFilter>().sharedMesh = Parts.Triangle("Canopy", new Vector3(1f, 0.3f, 1f));
+            MeshRenderer cloth = canopy.AddComponent<MeshRenderer>();
+            cloth.sharedMaterial = Parts.Material("M_Parasol_Roots");
+            ItemCooking cooking = parasol.gameObject.AddComponent<ItemCooking>();
+            cooking.item = parasol;
+            cooking.renderers = new Renderer[] { parasol.mainRenderer, cloth };
         }
 
         // The piton and what it becomes once hammered in; the Alps' cracking one lies under "0_Items/".

@@ -90,7 +90,7 @@ namespace Game.Content
                 Parts.Sound(sound);
         }
 
-        // The HUD: the stamina bar, the item in hand, and the notice that the gloom rises.
+        // The HUD: the stamina bar, the item in hand, the notice that the gloom rises and the backpack wheel.
         static GUIManager Hud()
         {
             GameObject root = Root("GUIManager");
@@ -108,6 +108,19 @@ namespace Game.Content
             gui.gloomRises = Ui(root.transform, "GloomRises", new Vector2(0f, 300f), new Vector2(800f, 80f)).gameObject;
             Text(gui.gloomRises.transform, "Text", "THE GLOOM RISES", Vector2.zero, Color.white);
             gui.gloomRises.SetActive(false);
+            // The backpack wheel: slice 0 wears the pack, the next four are its slots; two spare slices lie beside them.
+            RectTransform wheel = Ui(root.transform, "BackpackWheel", Vector2.zero, new Vector2(600f, 600f));
+            gui.backpackWheel = wheel.gameObject.AddComponent<BackpackWheel>();
+            gui.backpackWheel.chosenItemText = Text(wheel, "ChosenItem", "", Vector2.zero, Color.white);
+            var slices = new BackpackWheelSlice[7];
+            for (int i = 0; i < slices.Length; i++)
+            {
+                RectTransform slice = Ui(wheel, "UI_BackpackSegment (" + (i + 1) + ")", Vector2.zero, new Vector2(300f, 300f));
+                slices[i] = slice.gameObject.AddComponent<BackpackWheelSlice>();
+                slices[i].image = Ui(slice, "Icon", new Vector2(0f, 200f), new Vector2(64f, 64f)).gameObject.AddComponent<RawImage>();
+            }
+            gui.backpackWheel.slices = new[] { slices[0], slices[1], slices[2], slices[3], slices[4] };
+            wheel.gameObject.SetActive(false);
             return gui;
         }
 
@@ -151,12 +164,15 @@ namespace Game.Content
 
             RectTransform options = Ui(card, "CustomOptions", new Vector2(0f, -600f), new Vector2(1400f, 400f));
             CustomOptionsWindow window = options.gameObject.AddComponent<CustomOptionsWindow>();
-            window.spawnPoolList = Ui(options, "SpawnPoolList", new Vector2(-300f, 0f), new Vector2(600f, 400f));
-            window.mysticalSpawnPoolList = Ui(options, "MysticalSpawnPoolList", new Vector2(300f, 0f), new Vector2(600f, 400f));
+            // The item switches in a column of their own: the mystical items' list under the others'.
+            RectTransform items = Ui(options, "Items", Vector2.zero, new Vector2(500f, 400f));
+            window.spawnPoolList = ItemList(items, "SpawnPoolList", new Vector2(0f, 100f), 200f);
+            window.mysticalSpawnPoolList = ItemList(items, "MysticalSpawnPoolList", new Vector2(0f, -125f), 150f);
             RectTransform toggleRow = Ui(card, "ItemToggle", Vector2.zero, new Vector2(200f, 40f));
             toggleRow.gameObject.SetActive(false);
             CustomOptionItemToggle itemToggle = toggleRow.gameObject.AddComponent<CustomOptionItemToggle>();
             itemToggle.toggle = Toggle(toggleRow);
+            itemToggle.text = Localized(Text(toggleRow, "Label", "", new Vector2(40f, 0f), Color.white), "");
             window.itemTogglePrefab = itemToggle;
             RectTransform gameplay = Ui(options, "Gameplay", new Vector2(-450f, 0f), new Vector2(400f, 400f));
             RunSettings.SETTINGTYPE[] rows = { RunSettings.SETTINGTYPE.AirportCheck, RunSettings.SETTINGTYPE.ClimbingStamina, RunSettings.SETTINGTYPE.SwitchMiniRunStart };
@@ -186,6 +202,18 @@ namespace Game.Content
             pass.customOptionsWindow = window;
             root.gameObject.SetActive(true);
             return pass;
+        }
+
+        // A list of item switches, two to a row.
+        static RectTransform ItemList(Transform parent, string name, Vector2 at, float height)
+        {
+            RectTransform list = Ui(parent, name, at, new Vector2(500f, height));
+            GridLayoutGroup grid = list.gameObject.AddComponent<GridLayoutGroup>();
+            grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+            grid.constraintCount = 2;
+            grid.cellSize = new Vector2(240f, 40f);
+            grid.spacing = new Vector2(10f, 5f);
+            return list;
         }
 
         // The passport: its name, a page of buttons for the looks, and the scout it dresses.
@@ -225,10 +253,19 @@ namespace Game.Content
         static void BuildLevel(string code)
         {
             Services();
-            Hud();
+            GUIManager gui = Hud();
+            // The ascent line the HUD shows as the climb starts.
+            AscentUI ascentLine = Ui(gui.transform, "AscentUI", new Vector2(0f, 450f), new Vector2(800f, 60f)).gameObject.AddComponent<AscentUI>();
+            ascentLine.text = Text(ascentLine.transform, "Text", "", Vector2.zero, Color.white);
             GameObject sky = Root("Sky");
             DayNightManager day = sky.AddComponent<DayNightManager>();
             day.sun = Parts.Child(sky.transform, "Sun", Vector3.up * 500f).AddComponent<Light>();
+            // The fog round the island, far out until it closes in, and what moves it.
+            GameObject fog = Root("FogSphere");
+            FogSphere sphere = fog.AddComponent<FogSphere>();
+            sphere.rend = Parts.Look(fog.transform, "Sphere", "FogSphere", "M_FogSphere", Vector3.one, collider: false);
+            sphere.currentSize = 5000f;
+            fog.AddComponent<OrbFogHandler>().sphere = sphere;
 
             GameObject map = Root("Map");
             map.AddComponent<MountainProgressHandler>();
@@ -239,8 +276,9 @@ namespace Game.Content
                 Biome.BiomeType biome = BiomeOf(i, code);
                 string name = i == 4 && gloom ? "Temple_Segment" : Climb[i].name;
                 GameObject part = Parts.Child(map.transform, name, new Vector3(0f, Rise * i, Length * i));
-                part.AddComponent<Biome>().biomeType = biome;
-                GameObject ground = Parts.Child(part.transform, biome == Biome.BiomeType.Alpine ? "Cliff" : "Terrain", new Vector3(0f, -1f, Length / 2f));
+                // The ground's own biome: under the volcano's fourth segment the caldera, under the Gloom's the Gloom, its floor a swamp.
+                part.AddComponent<Biome>().biomeType = i == 3 ? (gloom ? Biome.BiomeType.Gloom : Biome.BiomeType.Caldera) : biome;
+                GameObject ground = Parts.Child(part.transform, biome == Biome.BiomeType.Alpine ? "Cliff" : i == 3 && gloom ? "SwampGround" : "Terrain", new Vector3(0f, -1f, Length / 2f));
                 ground.layer = LayerMask.NameToLayer("Terrain");
                 ground.AddComponent<BoxCollider>().size = new Vector3(Width, 2f, Length);
                 segments[i] = new MapHandler.MapSegment
@@ -256,6 +294,12 @@ namespace Game.Content
             MapHandler handler = map.AddComponent<MapHandler>();
             handler.segments = segments;
             map.AddComponent<LevelStart>();
+            // Where players who join late are made.
+            GameObject spawner = Root("CharacterSpawner");
+            spawner.AddComponent<PhotonView>();
+            spawner.AddComponent<CharacterSpawner>().spawnPoint = new Vector3(0f, 0.1f, 5f);
+            GameHandler.PlayersHaveLeftShore = false;
+            MapHandler.LastSeenCampfireIsSafe = false;
             WakeUp();
             Scout(new Vector3(0f, 0.1f, 5f));
         }
@@ -304,6 +348,10 @@ namespace Game.Content
             Shrooms(part, new Vector3(-25f, 0f, 160f));
             Shrooms(part, new Vector3(30f, 0f, 100f));
             Shrooms(part, new Vector3(-5f, 0f, 240f));
+            Shrooms(part, new Vector3(-40f, 0f, 20f));
+            Shrooms(part, new Vector3(40f, 0f, 130f));
+            Shrooms(part, new Vector3(-35f, 0f, 220f));
+            Shrooms(part, new Vector3(20f, 0f, 265f));
             switch (biome)
             {
                 case Biome.BiomeType.Shore:
@@ -327,24 +375,72 @@ namespace Game.Content
                         tree.GetComponent<BoxCollider>().center = new Vector3(0f, 20f, 0f);
                     }
                     Zone(part, "RainStorm", CharacterAfflictions.STATUSTYPE.Cold);
+                    Waterfall(part, new Vector3(40f, 0f, 200f));
                     break;
                 case Biome.BiomeType.Alpine:
                 case Biome.BiomeType.Mesa:
                     Zone(part, biome == Biome.BiomeType.Alpine ? "SnowStorm" : "WindStorm", CharacterAfflictions.STATUSTYPE.Cold);
-                    if (biome == Biome.BiomeType.Mesa) Parts.Child(part, "HotSun").AddComponent<HotSun>().bounds = new Bounds(part.position + Vector3.forward * Length / 2f, new Vector3(Width, 200f, Length));
+                    if (biome == Biome.BiomeType.Mesa)
+                    {
+                        // The sun's box: the transform's place and scale.
+                        GameObject sun = Parts.Child(part, "HotSun", Vector3.forward * Length / 2f);
+                        sun.transform.localScale = new Vector3(Width, 200f, Length);
+                        sun.AddComponent<HotSun>().bounds = new Bounds(sun.transform.position, sun.transform.localScale);
+                    }
                     break;
                 case Biome.BiomeType.Volcano when segment == 3:
-                    GameObject river = Parts.Child(part, "River", new Vector3(30f, -0.5f, 150f));
+                    // The lava river runs in its channel below the trail.
+                    GameObject river = Parts.Child(part, "River", new Vector3(30f, -10f, 150f));
                     river.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 200f);
                     river.AddComponent<Lava>();
+                    // Its own animation moves it up and down.
+                    river.AddComponent<Animator>();
+                    // High rocks over the lava, two of them with nests.
+                    for (int i = 0; i < 6; i++) Rock(part, new Vector3(i % 2 == 0 ? -40f : 40f, 0f, 70f + 50f * (i / 2)), new Vector3(8f, 30f, 8f), i < 2);
                     break;
                 case Biome.BiomeType.Caldera:
                     Parts.Child(part, "CattailSpawner", new Vector3(5f, 0f, 70f)).AddComponent<SingleItemSpawner>().prefab = GameItems.All["Glizzy_CattailVariant"].gameObject;
-                    Parts.Child(part, "GloomField", new Vector3(0f, 0f, 150f)).AddComponent<Peak.StatusFieldGloom>().radius = 40f;
+                    GameObject field = Parts.Child(part, "GloomField", new Vector3(0f, 0f, 150f));
+                    field.AddComponent<Peak.StatusFieldGloom>().radius = 40f;
+                    // The fog lies over the swamp, five metres deep.
+                    BoxCollider fog = field.AddComponent<BoxCollider>();
+                    fog.isTrigger = true;
+                    fog.size = new Vector3(Width, 10f, Length);
+                    // A hill out of the fog with two nests, and a banana vine.
+                    Rock(part, new Vector3(0f, 0f, 200f), new Vector3(60f, 20f, 60f), false);
+                    Nest(part, new Vector3(-20f, 20f, 185f));
+                    Nest(part, new Vector3(20f, 20f, 215f));
+                    GameObject bananas = Parts.Child(part, "BerryVine", new Vector3(-30f, 4f, 100f));
+                    BerryVine bunches = bananas.AddComponent<BerryVine>();
+                    bunches.spawns = bananas.AddComponent<SpawnList>();
+                    bunches.spawns.items.Add(new SpawnList.SpawnEntry { prefab = GameItems.All["Berrynana Yellow"].gameObject, weight = 1 });
+                    bunches.spawnMode = Spawner.SpawnMode.SpawnList;
+                    bunches.baseSpawnChance = 0.2f;
+                    Spots(bunches, SpawnPool.None, 2);
                     break;
                 case Biome.BiomeType.Volcano:
                 case Biome.BiomeType.Kiln:
-                    Parts.Child(part, "RisingLava", new Vector3(0f, -10f, 150f)).AddComponent<LavaRising>().requiredSegment = Segment.TheKiln;
+                    LavaRising rising = Parts.Child(part, "RisingLava", new Vector3(0f, -10f, 150f)).AddComponent<LavaRising>();
+                    rising.requiredSegment = Segment.TheKiln;
+                    // The Citadel's rising walls are its own kind of rising field.
+                    if (biome == Biome.BiomeType.Kiln) rising.risingFieldType = LavaRising.RisingFieldType.CITADEL;
+                    else
+                    {
+                        // The Kiln's lava rises in real time from the segment's floor to its top.
+                        rising.risingFieldType = LavaRising.RisingFieldType.Realtime;
+                        rising.lava = Parts.Look(rising.transform, "Lava", "Lava", "M_Lava", new Vector3(Width, 1f, Length), collider: false).transform;
+                        rising.topTransform = Parts.Child(rising.transform, "Top", Vector3.up * 90f).transform;
+                        // And the volcano's own rising field, which rises over its travel time once its wait is over.
+                        LavaRising volcano = Parts.Child(part, "VolcanoLava", new Vector3(0f, -10f, 150f)).AddComponent<LavaRising>();
+                        volcano.requiredSegment = Segment.TheKiln;
+                        volcano.risingFieldType = LavaRising.RisingFieldType.Volcano;
+                    }
+                    // The Kiln's eruptions: a blast, kept as an inactive template under its spawner.
+                    GameObject eruptions = Parts.Child(part, "EruptionSpawner", new Vector3(0f, 0f, 200f));
+                    GameObject eruption = Parts.Child(eruptions.transform, "Eruption");
+                    eruption.AddComponent<AOE>();
+                    eruption.SetActive(false);
+                    eruptions.AddComponent<EruptionSpawner>().eruption = eruption;
                     break;
                 case Biome.BiomeType.Peak:
                     Parts.Child(part, "PeakHandler", new Vector3(0f, 20f, 150f)).AddComponent<PeakHandler>();
@@ -359,9 +455,43 @@ namespace Game.Content
             Luggage spawner = luggage.AddComponent<Luggage>();
             spawner.spawnOnStart = false;
             Spots(spawner, pool, spots);
-            GameObject lid = Parts.Child(luggage.transform, "Lid", Vector3.up * 0.5f);
-            Parts.Look(luggage.transform, "luggage", "Luggage_Body", "M_" + name, new Vector3(0.8f, 0.5f, 0.4f));
-            Parts.Look(lid.transform, "Mesh", "Luggage_Lid", "M_" + name, new Vector3(0.8f, 0.1f, 0.4f), collider: false);
+            // The chest's body, with its lid on it.
+            MeshRenderer body = Parts.Look(luggage.transform, "luggage", "Luggage_Body", "M_" + name, new Vector3(0.8f, 0.5f, 0.4f));
+            Parts.Look(body.transform, "Lid", "Luggage_Lid", "M_" + name, new Vector3(0.8f, 0.1f, 0.4f), collider: false).transform.localPosition = Vector3.up * 0.3f;
+        }
+
+        // A rock of the mountain, standing on the ground; a nest on its top if asked.
+        static void Rock(Transform part, Vector3 at, Vector3 size, bool nest)
+        {
+            GameObject rock = Parts.Child(part, "Rock", at + Vector3.up * size.y / 2f);
+            rock.layer = LayerMask.NameToLayer("Terrain");
+            rock.AddComponent<BoxCollider>().size = size;
+            if (nest) Nest(part, at + Vector3.up * size.y);
+        }
+
+        // A bird's nest, where eggs are laid.
+        static void Nest(Transform part, Vector3 at)
+        {
+            GameObject nest = Parts.Child(part, "BirdNest", at);
+            nest.AddComponent<PhotonView>();
+            Spots(nest.AddComponent<BerryBush>(), SpawnPool.BirdNest, 3);
+        }
+
+        // A waterfall: its stream down the cliff, and the splash at its foot.
+        static void Waterfall(Transform part, Vector3 at)
+        {
+            GameObject stream = Parts.Child(part, "WaterfallStream", at + Vector3.up * 10f);
+            CapsuleCollider flow = stream.AddComponent<CapsuleCollider>();
+            flow.isTrigger = true;
+            flow.radius = 1.5f;
+            flow.height = 20f;
+            stream.AddComponent<WaterfallTrigger>();
+            GameObject splash = Parts.Child(part, "WaterfallSplash", at + Vector3.up * 2f);
+            CapsuleCollider foot = splash.AddComponent<CapsuleCollider>();
+            foot.isTrigger = true;
+            foot.radius = 4f;
+            foot.height = 4f;
+            splash.AddComponent<WaterfallPusher>().sfx = splash.AddComponent<AudioSource>();
         }
 
         static void Bush(Transform part, Vector3 at, SpawnPool pool)

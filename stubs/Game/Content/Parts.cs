@@ -42,6 +42,20 @@ namespace Game.Content
             return renderer;
         }
 
+        // A single triangle spanning that size, one per name: a model whose only use is its name and
+        // vertex count (a body or a canopy the plug-in replaces by matching both).
+        internal static Mesh Triangle(string name, Vector3 size)
+        {
+            if (meshes.TryGetValue(name, out Mesh found)) return found;
+            Vector3 h = size * 0.5f;
+            var mesh = new Mesh { name = name };
+            mesh.vertices = new[] { new Vector3(-h.x, -h.y, -h.z), new Vector3(h.x, -h.y, -h.z), new Vector3(0f, h.y, h.z) };
+            mesh.triangles = new[] { 0, 2, 1 };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return meshes[name] = mesh;
+        }
+
         // A box mesh of that size centred on its origin, one per name.
         internal static Mesh Box(string name, Vector3 size)
         {

@@ -53,6 +53,8 @@ namespace Game.Content
             MapHandler map = MapHandler.Instance;
             if (map == null || segment < 0 || segment >= map.segments.Length) return;
             map.currentSegment = segment;
+            // Past the beach the scouts have left the shore, by the campfire that ended the last segment.
+            if (segment > 0) GameHandler.PlayersHaveLeftShore = MapHandler.LastSeenCampfireIsSafe = true;
             map.SpawnCurrentSegment();
         }
     }

@@ -1,0 +1,674 @@
+using System.Collections.Generic;
+using System.Linq;
+using UltimateAscent.Core;
+using UnityEngine;
+using Xunit;
+using Game.Content;
+using HarmonyLib;
+using Photon.Pun;
+using UltimateAscent.Features;
+using Peak;
+using Peak.Afflictions;
+using S = CharacterAfflictions.STATUSTYPE;
+
+namespace UltimateAscent.Tests
+{
+    public class Ascents9To16ATests
+    {
+
+        // A climb in an online room hosted here, with a friend's scout (born long enough ago to count).
+        private static Photon.Realtime.Player friendPlayer;
+
+        private static void Online(int ascent, System.Action<Character, Character> test, float age = 0f)
+        {
+            PhotonNetwork.LeaveRoom();
+            PhotonNetwork.StartRoom(online: true);
+            GameObject body = null;
+            try
+            {
+                Host.Climb(ascent);
+                friendPlayer = PhotonNetwork.AddRemotePlayer("Friend");
+                var friend = friendPlayer;
+                body = PhotonNetwork.PrefabPool.Instantiate("Character", new Vector3(2f, 0.1f, 5f), Quaternion.identity);
+                foreach (PhotonView view in body.GetComponentsInChildren<PhotonView>(true)) view.OwnerActorNr = friend.ActorNumber;
+                body.SetActive(true);
+                if (age > 0f) EngineLoop.RunFrame(age);
+                test(Character.localCharacter, body.GetComponent<Character>());
+            }
+            finally
+            {
+                if (body != null) Object.Destroy(body);
+                PhotonNetwork.LeaveRoom();
+                PhotonNetwork.StartRoom();
+            }
+        }
+
+        private static bool Ignored(Collider a, Collider b)
+            => Traverse.Create(typeof(Physics)).Field<HashSet<(Collider, Collider)>>("ignoredPairs").Value.Contains((a, b));
+
+        private static float Status(Character c, CharacterAfflictions.STATUSTYPE type) => c.refs.afflictions.GetCurrentStatus(type);
+
+        // An item of the game that the stand-in's database lacks: its view, body and Item, then its parts.
+        private static Item Made(string name, params System.Type[] parts)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<PhotonView>();
+            go.AddComponent<Rigidbody>();
+            Item item = go.AddComponent<Item>();
+            item.UIData.itemName = name;
+            foreach (System.Type part in parts) go.AddComponent(part);
+            return item;
+        }
+
+        // The local scout runs the item's action as its user.
+        private static T Use<T>(Item item, Character user) where T : ItemAction
+        {
+            T action = item.GetComponent<T>();
+            action.character = user;
+            action.RunAction();
+            return action;
+        }
+
+        private static Scoutmaster Scoutmaster(Vector3 at)
+            => PhotonNetwork.InstantiateRoomObject("Character_Scoutmaster", at, Quaternion.identity).GetComponent<Scoutmaster>();
+
+        [Fact] // J45
+        public void FogWaitsTwentySecondsThenMovesTwiceAsFast()
+        {
+            Host.Climb(9);
+            var orb = new GameObject("FogOrb");
+            FogSphere sphere = orb.AddComponent<FogSphere>();
+            OrbFogHandler fog = orb.AddComponent<OrbFogHandler>();
+            fog.sphere = sphere;
+            fog.origins = new[] { new OrbFogHandler.FogSphereOrigin() };
+            try
+            {
+                fog.currentWaitTime = 20.5f;
+                Host.Frames(1);
+                Assert.Equal(500f - 0.6f / 60f, sphere.currentSize, 4);
+                Assert.Equal(0.3f, fog.speed);
+            }
+            finally { Object.Destroy(orb); }
+        }
+
+        [Fact] // J46
+        public void KilnLavaRisesInSevenTwelfthsOfItsTime()
+        {
+            Host.Climb(9);
+            StandInGame.EnterSegment(4);
+            LavaRising lava = Object.FindObjectsByType<LavaRising>(FindObjectsSortMode.None).Single(l => l.requiredSegment == Segment.TheKiln && l.risingFieldType != LavaRising.RisingFieldType.Realtime);
+            lava.initialWaitTime = 45f;
+            Host.Frames(2);
+            Assert.Equal(350f, lava.travelTime, 3);
+            Assert.Equal(30f, lava.initialWaitTime);
+        }
+
+        [Fact] // J47
+        public void BigLuggageSpawnsAtItsFirstSpotHalfTheTime()
+        {
+            Host.Climb(10);
+            Random.InitState(47);
+            var counts = new List<int>();
+            foreach (Luggage bag in Luggage.ALL_LUGGAGE.Where(l => !l._hasTriedToSpawn && l.name != "LuggageSmall"))
+            {
+                int n = bag.TrySpawnItems().Count;
+                Assert.True(n == 1 || n == bag.spawnSpots.Count, bag.name + " " + n);
+                counts.Add(n);
+            }
+            Assert.Contains(1, counts);
+            Assert.Contains(counts, n => n > 1);
+        }
+        [Fact] // J48
+        public void ScoutmasterHuntsALoneLeaderUntilItHasCompany()
+        {
+            Online(11, (me, friend) =>
+            {
+                me.transform.position = new Vector3(0f, 100f, 300f);
+                Scoutmaster sm = Scoutmaster(new Vector3(0f, 100f, 200f));
+                for (int i = 0; i < 6 && sm.currentTarget == null; i++) EngineLoop.RunFrame(1f);
+                Assert.Same(me, sm.currentTarget);
+                Assert.InRange(Traverse.Create(sm).Field<float>("forcedFor").Value, 28.9f, 30f);
+                friend.transform.position = me.transform.position + Vector3.right * 3f;
+                EngineLoop.RunFrames(6, 1f);
+                Assert.Null(sm.currentTarget);
+                Object.Destroy(sm.gameObject);
+            });
+        }
+
+        [Fact] // J49
+        public void ScoutmasterGivesUpOnlyPast35Metres()
+        {
+            Host.Climb(11);
+            Character me = Character.localCharacter;
+            Scoutmaster sm = Scoutmaster(me.transform.position + Vector3.back * 30f);
+            sm.SetCurrentTarget(me);
+            sm.VerifyTarget();
+            Assert.Same(me, sm.currentTarget);
+            sm.transform.position = me.transform.position + Vector3.back * 36f;
+            sm.VerifyTarget();
+            Assert.Null(sm.currentTarget);
+        }
+
+        [Fact] // J50
+        public void AFriendsDeathCursesTheLocalScoutAfterTheGrace()
+        {
+            Online(11, (me, friend) =>
+            {
+                float before = Status(me, S.Curse);
+                friend.RPCA_Die(friend.Center);
+                EngineLoop.RunFrame(1f);
+                Assert.Equal(before, Status(me, S.Curse));
+                EngineLoop.RunFrame(1f);
+                Assert.Equal(before + 0.12f, Status(me, S.Curse), 4);
+            }, age: 11f);
+        }
+
+        [Fact] // J51
+        public void EatingAScoutPoisonsAndCursesTheEater()
+        {
+            Online(15, (me, friend) =>
+            {
+                float poison = Status(me, S.Poison), curse = Status(me, S.Curse);
+                friend.data.dead = true;
+                friend.GetComponent<CharacterInteractible>().GetEaten(me);
+                Assert.Equal(poison + 0.5f, Status(me, S.Poison), 3);
+                Assert.Equal(curse + 0.15f, Status(me, S.Curse), 4);
+            });
+        }
+
+        [Fact] // J52
+        public void TheScoutmastersThrowCursesItsTarget()
+        {
+            Host.Climb(11);
+            Character me = Character.localCharacter;
+            Scoutmaster sm = Scoutmaster(me.transform.position + Vector3.back);
+            float before = Status(me, S.Curse);
+            sm.SetCurrentTarget(me);
+            Host.Frames(1);
+            Assert.Equal(before + 0.04f, Status(me, S.Curse), 4);
+        }
+
+        [Fact] // J53
+        public void HelpingAScoutUpMakesTheHelperDrowsy()
+        {
+            Online(12, (me, friend) =>
+            {
+                friend.transform.position = me.transform.position + Vector3.forward * 2f;
+                friend.data.passedOut = true;
+                float before = Status(me, S.Drowsy);
+                var reach = AccessTools.Method(typeof(CharacterGrabbing), "Reach");
+                reach.Invoke(me.refs.grabbing, null);
+                reach.Invoke(me.refs.grabbing, null);
+                Assert.Equal(before + 0.075f, Status(me, S.Drowsy), 3);
+            });
+        }
+
+        // A scout falling at 17 m/s grabs a jungle tree: 0.3 injury.
+        private static void GrabTreeFalling(Character me)
+        {
+            me.transform.position = new Vector3(-2.5f, 100.1f, 450f);
+            me.GetBodypartRig(BodypartType.Hip).linearVelocity = Vector3.down * 17f;
+            me.refs.climbing.TryToStartWallClimb(true, Vector3.right, false, 2f);
+        }
+
+        [Fact] // J54
+        public void AFallInjuryMakesTheScoutDrowsy()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            float injury = Status(me, S.Injury), drowsy = Status(me, S.Drowsy);
+            GrabTreeFalling(me);
+            Assert.True(Status(me, S.Injury) > injury);
+            Assert.Equal(drowsy + 0.6f, Status(me, S.Drowsy), 3);
+        }
+
+        [Fact] // J55
+        public void PassingOutKeepsTheRagdollsVelocity()
+        {
+            Host.Climb(12);
+            Character me = Character.localCharacter;
+            Rigidbody hip = me.GetBodypartRig(BodypartType.Hip);
+            hip.linearVelocity = new Vector3(1f, -5f, 2f);
+            me.RPCA_PassOut();
+            Assert.True(me.data.passedOut);
+            Assert.Equal(new Vector3(1f, -5f, 2f), hip.linearVelocity);
+        }
+
+        [Fact] // J56
+        public void AFallInjuryDropsEverything()
+        {
+            Host.Climb(13);
+            Character me = Character.localCharacter;
+            ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
+            me.player.itemSlots[1].SetItem(lollipop, null);
+            GrabTreeFalling(me);
+            Assert.True(me.player.itemSlots[1].IsEmpty());
+            Assert.Single(me.refs.items.droppedItems);
+        }
+
+        [Fact] // J57
+        public void DroppedItemsIgnoreTheDropperUntilClear()
+        {
+            Host.Climb(13);
+            Character me = Character.localCharacter;
+            ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
+            me.player.itemSlots[0].SetItem(lollipop, null);
+            me.refs.items.DropItemFromSlotRPC(0, me.Center);
+            Collider item = me.refs.items.droppedItems[0].GetComponentInChildren<Collider>();
+            Collider body = me.refs.ragdoll.colliderList[0];
+            Assert.True(Ignored(item, body));
+            item.transform.position += Vector3.up * 20f;
+            EngineLoop.RunFrame(0.5f);
+            Assert.Equal(1, A13_ButterFingers.Clearing);
+            EngineLoop.RunFrame(0.6f);
+            Assert.Equal(0, A13_ButterFingers.Clearing);
+            Assert.False(Ignored(item, body));
+        }
+        [Fact] // J58
+        public void GemsAndAmuletsAreWeaker()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            Item gem = Made("Gem", typeof(Action_HealingGem), typeof(Action_CloneSelectedItem), typeof(Action_SuperJumpAmulet));
+            float petrify = Status(me, S.Petrify);
+            Use<Action_SuperJumpAmulet>(gem, me);
+            Assert.Equal(petrify + 0.1501f, Status(me, S.Petrify), 4);
+            Action_HealingGem heal = Use<Action_HealingGem>(gem, me);
+            Assert.Equal((0.2001f, 1.5f), (heal.minPetrify, heal.healingToPetrifyRatio));
+            Assert.Equal(0.6001f, heal.maxPetrify, 4);
+            Action_CloneSelectedItem clone = Use<Action_CloneSelectedItem>(gem, me);
+            Assert.Equal((35, 60), (clone.petrify, clone.petrifyMystical));
+        }
+
+        [Fact] // J59
+        public void ARawEggPoisons()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            me.refs.items.SpawnItemInHand("Egg");
+            float poison = Status(me, S.Poison);
+            Use<Action_RestoreHunger>(me.data.currentItem, me);
+            Assert.Equal(poison + 0.05f, Status(me, S.Poison), 3);
+        }
+
+        [Fact] // J60
+        public void SunscreenLetsAQuarterOfTheSunsHeatThrough()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            me.data.wearingSunscreen = true;
+            float hot = Status(me, S.Hot);
+            me.refs.afflictions.AddSunHeat(0.1f);
+            Assert.Equal(hot + 0.025f * A15_StrongerAilments.Factor(S.Hot), Status(me, S.Hot), 4);
+        }
+
+        [Fact] // J61
+        public void AnEnergyDrinkLastsSixSecondsWithNoClimbDelay()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            me.refs.items.SpawnItemInHand("Energy Drink");
+            Use<Action_ApplyAffliction>(me.data.currentItem, me);
+            var boost = (Affliction_FasterBoi)me.refs.afflictions.afflictionList.Single(a => a is Affliction_FasterBoi);
+            Assert.Equal((6f, 0f), (boost.totalTime, boost.climbDelay));
+        }
+
+        [Fact] // J62
+        public void ASpoolHoldsLessRopeAndARopeAtMostTwentySegments()
+        {
+            Host.Climb(15);
+            Item item = Made("RopeSpool", typeof(RopeSpool));
+            RopeSpool spool = item.GetComponent<RopeSpool>();
+            Assert.Equal((25f, 25f), (spool.ropeStartFuel, spool.ropeFuel));
+            spool.rope = new GameObject("Rope").AddComponent<Rope>();
+            spool.ropeFuel = 30f;
+            spool.Segments = 24f;
+            item.isUsingPrimary = true;
+            EngineLoop.RunFrame(0.02f);
+            Assert.Equal((20f, 20f), (spool.Segments, spool.rope.Segments));
+        }
+
+        [Fact] // J63
+        public void AShelfShroomIsThrownWithLessForce()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            Item shroom = Made("ShelfShroom");
+            Resources.Register("0_Items/ShelfShroom", shroom.gameObject);
+            me.player.tempFullSlot.SetItem(shroom, null);
+            me.refs.items.SpawnItemInHand("ShelfShroom");
+            me.refs.items.DropItemRpc(1f, Player.HandSlotID, me.Center, Vector3.forward, Quaternion.identity, null, false);
+            Rigidbody thrown = me.refs.items.droppedItems.Last().GetComponent<Rigidbody>();
+            Assert.Equal(25f / 1.5f, thrown.linearVelocity.z, 3);
+            Assert.Equal(25f, me.refs.items.maxThrowForce);
+        }
+
+        // A bean vine grown where the scout stands.
+        private static MagicBeanVine VineUnder(Character me)
+        {
+            var vine = new GameObject("MagicBeanVine");
+            vine.transform.position = me.transform.position;
+            vine.AddComponent<BoxCollider>().size = Vector3.one;
+            me.data.isGrounded = true;
+            return vine.AddComponent<MagicBeanVine>();
+        }
+
+        [Fact] // J64
+        public void StandingOnABeanVineGrowsThornsAndVinesAreShorter()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            MagicBeanVine vine = VineUnder(me);
+            EngineLoop.RunFrames(4, 1f);
+            Assert.Equal(0.025f, Status(me, S.Thorns), 4);
+            MagicBean bean = new GameObject("MagicBean").AddComponent<MagicBean>();
+            bean.transform.position = Vector3.up * 500f;
+            bean.plantPrefab = vine;
+            Assert.Equal(30f, bean.GetVineDistance());
+        }
+
+        // A snowball in the local scout's hand.
+        private static Item Snowball(Character me)
+        {
+            Item ball = Made("Snowball", typeof(Snowball), typeof(Bonkable));
+            me.data.currentItem = ball;
+            ball.SetState(ItemState.Held, me);
+            return ball;
+        }
+
+        [Fact] // J65
+        public void AHeldSnowballChillsAndMeltsInTwentySeconds()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            Item ball = Snowball(me);
+            float cold = Status(me, S.Cold);
+            EngineLoop.RunFrames(10, 1f);
+            Assert.Equal(cold + 0.25f, Status(me, S.Cold), 2);
+            Assert.Equal(0.5f, ball.useRemainingPercentage, 1);
+            EngineLoop.RunFrames(11, 1f);
+            Assert.True(ball == null || ball.consuming);
+        }
+
+        [Fact] // J66
+        public void ASnowballHitKnocksDownAndChills()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            Item ball = Made("Snowball", typeof(Snowball), typeof(Bonkable));
+            float cold = Status(me, S.Cold);
+            var hit = new Collision(me.refs.ragdoll.colliderList[0], Vector3.forward * 20f);
+            EngineLoop.SendCollision(ball.gameObject, hit);
+            Assert.Equal(2f, me.data.fallSeconds);
+            Assert.Equal(cold + 0.3f, Status(me, S.Cold), 3);
+            Assert.Equal(1f, ball.GetComponent<Bonkable>().ragdollTime);
+        }
+
+        [Fact] // J67
+        public void AHammeredPitonCracksButHangsLonger()
+        {
+            Host.Climb(15);
+            CharacterItems items = Character.localCharacter.refs.items;
+            ItemDatabase.TryGetItem("ClimbingSpike", out Item spike);
+            items.currentClimbingSpikeComponent = spike.GetComponent<ClimbingSpikeComponent>();
+            GameObject hammered = items.currentClimbingSpikeComponent.hammeredVersionPrefab;
+            var hit = new RaycastHit { point = new Vector3(3f, 2f, 7f), normal = Vector3.back };
+            AccessTools.Method(typeof(CharacterItems), "HammerClimbingSpike").Invoke(items, new object[] { hit });
+            Host.Frames(1);
+            ShittyPiton piton = Object.FindObjectsByType<ShittyPiton>(FindObjectsSortMode.None).Single(p => p.transform.position == hit.point);
+            Assert.Equal((13f, 5), (piton.totalSecondsOfHang, piton.cracksToBreak));
+            Assert.Same(hammered, items.currentClimbingSpikeComponent.hammeredVersionPrefab);
+        }
+
+        [Fact] // J68
+        public void TheBugleCallsTheScoutmasterForThreeMinutes()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            Scoutmaster sm = Scoutmaster(me.transform.position + Vector3.back * 50f);
+            Use<Action_CallScoutmaster>(Made("Bugle", typeof(Action_CallScoutmaster)), me);
+            Assert.Same(me, sm.currentTarget);
+            Assert.Equal(180f, Traverse.Create(sm).Field<float>("forcedFor").Value);
+        }
+
+        [Fact] // J69
+        public void TheIdolIsHeavyAndBalloonsLift()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            string[] carried = { "AncientIdol", "Balloon", "BalloonBunch" };
+            for (int i = 0; i < 3; i++) me.player.itemSlots[i].SetItem(GameItemsNamed(carried[i]), null);
+            me.refs.afflictions.UpdateWeight();
+            Assert.Equal(20 * 0.025f - 0.02f - 0.08f, Status(me, S.Weight), 4);
+        }
+
+        private static Item GameItemsNamed(string prefab) => Resources.Load<GameObject>("0_Items/" + prefab).GetComponent<Item>();
+        // ---- the rules, branches and error paths these jobs rest on ----
+
+        [Theory] // J45: in the volcano, or from the caldera's fog origin on, the fog is the game's
+        [InlineData(3, 0)]
+        [InlineData(0, 3)]
+        public void FogKeepsTheGamesPaceInTheVolcanoOrPastTheThirdOrigin(int segment, int origin)
+        {
+            Host.Climb(9);
+            StandInGame.EnterSegment(segment);
+            var orb = new GameObject("FogOrb");
+            OrbFogHandler fog = orb.AddComponent<OrbFogHandler>();
+            fog.sphere = orb.AddComponent<FogSphere>();
+            fog.origins = Enumerable.Range(0, 4).Select(_ => new OrbFogHandler.FogSphereOrigin()).ToArray();
+            fog.currentID = origin;
+            try
+            {
+                fog.currentWaitTime = 20.5f;
+                Host.Frames(1);
+                Assert.Equal(500f, fog.sphere.currentSize);
+            }
+            finally { Object.Destroy(orb); }
+        }
+
+        [Fact] // J46: the Nadir's lava rises in 1/2.5 of its time and keeps its wait
+        public void NadirLavaRisesInTwoFifthsOfItsTime()
+        {
+            Host.Climb(9);
+            MapHandler.Instance.inNadir = true;
+            LavaRising lava = new GameObject("NadirLava").AddComponent<LavaRising>();
+            lava.risingFieldType = LavaRising.RisingFieldType.Nadir;
+            lava.requiredSegment = Segment.Beach;
+            lava.initialWaitTime = 45f;
+            Host.Frames(2);
+            Assert.Equal((240f, 45f), (lava.travelTime, lava.initialWaitTime));
+        }
+
+        [Fact] // J49: a VerifyTarget without exactly one 15 m literal stays the game's, with a warning
+        public void TheGiveUpDistanceIsLeftAloneWhenNotFoundOnce()
+        {
+            Host.Start();
+            int mark = Host.Mark();
+            var codes = new[] { new CodeInstruction(System.Reflection.Emit.OpCodes.Ldc_R4, 15f), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldc_R4, 15f) };
+            var transpiler = AccessTools.Method(AccessTools.Inner(typeof(A11_RuleZero), "GivesUpNearOthers"), "Transpiler");
+            var result = ((IEnumerable<CodeInstruction>)transpiler.Invoke(null, new object[] { codes })).ToList();
+            Assert.All(result, c => Assert.Equal(15f, c.operand));
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("give-up distance was found 2 times"));
+        }
+
+        [Fact] // J50: a player who leaves during the grace curses nobody
+        public void NoCurseWhenTheDeadPlayerLeftDuringTheGrace()
+        {
+            Online(11, (me, friend) =>
+            {
+                float before = Status(me, S.Curse);
+                friend.RPCA_Die(friend.Center);
+                PhotonNetwork.RemovePlayer(friendPlayer);
+                EngineLoop.RunFrames(2, 1f);
+                Assert.Equal(before, Status(me, S.Curse));
+            }, age: 11f);
+        }
+
+        [Fact] // J50: a zombification curses, and the death of one already dead does not again
+        public void AZombifiedFriendCursesOnce()
+        {
+            Online(11, (me, friend) =>
+            {
+                float before = Status(me, S.Curse);
+                friend.FinishZombifying();
+                friend.RPCA_Die(friend.Center);
+                EngineLoop.RunFrames(2, 1f);
+                Assert.Equal(before + 0.12f, Status(me, S.Curse), 4);
+            }, age: 11f);
+        }
+
+        [Fact] // J50: a friend who has just arrived curses nobody
+        public void AFriendWhoJustArrivedCursesNobody()
+        {
+            Online(11, (me, friend) =>
+            {
+                float before = Status(me, S.Curse);
+                friend.RPCA_Die(friend.Center);
+                EngineLoop.RunFrames(2, 1f);
+                Assert.Equal(before, Status(me, S.Curse));
+            });
+        }
+
+        [Fact] // J51: only the eater's own machine poisons and curses it
+        public void ARemoteEaterIsNotPoisonedHere()
+        {
+            Online(15, (me, friend) =>
+            {
+                me.data.dead = true;
+                float poison = Status(friend, S.Poison), curse = Status(friend, S.Curse);
+                me.GetComponent<CharacterInteractible>().GetEaten(friend);
+                Assert.Equal((poison, curse), (Status(friend, S.Poison), Status(friend, S.Curse)));
+            });
+        }
+
+        [Fact] // J53: reaching at nobody helpable in front costs nothing and starts no cooldown
+        public void ReachingAtNobodyInFrontCostsNothing()
+        {
+            Online(12, (me, friend) =>
+            {
+                friend.transform.position = me.transform.position + Vector3.back * 2f;
+                friend.data.passedOut = true;
+                float before = Status(me, S.Drowsy);
+                var reach = AccessTools.Method(typeof(CharacterGrabbing), "Reach");
+                reach.Invoke(me.refs.grabbing, null);
+                Assert.Equal(before, Status(me, S.Drowsy));
+                me.data.lookDirection = Vector3.back;
+                reach.Invoke(me.refs.grabbing, null);
+                Assert.True(Status(me, S.Drowsy) > before);
+            });
+        }
+
+        [Theory] // J54, J56: a fall injury puts to sleep from 12 and drops everything from 13; a soft grab does neither
+        [InlineData(11, 17f, false, false)]
+        [InlineData(12, 17f, true, false)]
+        [InlineData(13, 17f, true, true)]
+        [InlineData(13, 14f, false, false)]
+        public void AFallInjuryAnswersByAscent(int ascent, float fallSpeed, bool drowsy, bool drops)
+        {
+            Host.Climb(ascent);
+            Character me = Character.localCharacter;
+            ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
+            me.player.itemSlots[1].SetItem(lollipop, null);
+            float before = Status(me, S.Drowsy);
+            me.transform.position = new Vector3(-2.5f, 100.1f, 450f);
+            me.GetBodypartRig(BodypartType.Hip).linearVelocity = Vector3.down * fallSpeed;
+            me.refs.climbing.TryToStartWallClimb(true, Vector3.right, false, 2f);
+            Assert.True(me.data.isClimbing);
+            Assert.Equal(drowsy, Status(me, S.Drowsy) > before);
+            Assert.Equal(drops, me.player.itemSlots[1].IsEmpty());
+        }
+
+        [Fact] // J57: an item still inside its dropper is ignored for 60 s at most
+        public void AnItemStuckInItsDropperIsIgnoredForAMinuteAtMost()
+        {
+            Host.Climb(13);
+            Character me = Character.localCharacter;
+            ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
+            me.player.itemSlots[0].SetItem(lollipop, null);
+            me.refs.items.DropItemFromSlotRPC(0, me.Center);
+            Item dropped = me.refs.items.droppedItems[0].GetComponent<Item>();
+            dropped.rig.isKinematic = true;
+            EngineLoop.RunFrame(30f);
+            Assert.Equal(1, A13_ButterFingers.Clearing);
+            EngineLoop.RunFrame(31f);
+            Assert.Equal(0, A13_ButterFingers.Clearing);
+        }
+
+        [Fact] // J59: cooked food is safe; a raw mandrake gives spores
+        public void CookedEggsAreSafeAndRawMandrakesGiveSpores()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            me.refs.items.SpawnItemInHand("Egg");
+            me.data.currentItem.GetData<IntItemData>(DataEntryKey.CookedAmount).Value = 1;
+            float poison = Status(me, S.Poison), spores = Status(me, S.Spores);
+            Use<Action_RestoreHunger>(me.data.currentItem, me);
+            Use<Action_RestoreHunger>(Made("Mandrake", typeof(Action_RestoreHunger)), me);
+            Assert.Equal(poison, Status(me, S.Poison));
+            Assert.Equal(spores + 0.3f, Status(me, S.Spores), 3);
+        }
+
+        [Theory] // J60: an open parasol or a held glider shades the sunscreen completely
+        [InlineData("Parasol")]
+        [InlineData("Glider")]
+        public void ShadeStopsTheLeak(string held)
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            me.data.wearingSunscreen = true;
+            me.refs.items.SpawnItemInHand(held);
+            Item item = me.data.currentItem;
+            item.gliderHold = held == "Glider";
+            if (item.TryGetComponent(out Parasol parasol)) parasol.isOpen = true;
+            float hot = Status(me, S.Hot);
+            me.refs.afflictions.AddSunHeat(0.1f);
+            Assert.Equal(hot, Status(me, S.Hot));
+        }
+
+        [Fact] // J61: the big lollipop's drowsiness comes as 0.85 over 12 s
+        public void TheBigLollipopsDrowsinessIsSpreadOverTwelveSeconds()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            me.refs.items.SpawnItemInHand("Lollipop");
+            Use<Action_ApplyAffliction>(me.data.currentItem, me);
+            var stamina = (Affliction_InfiniteStamina)me.refs.afflictions.afflictionList.Single(a => a is Affliction_InfiniteStamina);
+            var drowsy = (Affliction_AdjustDrowsyOverTime)stamina.drowsyAffliction;
+            Assert.Equal((12f, 0.85f / 12f), (drowsy.totalTime, drowsy.statusPerSecond));
+        }
+
+        [Fact] // J64: a checkpoint pulls the bean thorns out
+        public void ACheckpointClearsTheBeanThorns()
+        {
+            Host.Climb(15);
+            Character me = Character.localCharacter;
+            VineUnder(me);
+            EngineLoop.RunFrames(4, 1f);
+            Assert.True(Status(me, S.Thorns) > 0f);
+            new GameObject("Flag").AddComponent<CheckpointFlag>().owner = me;
+            Assert.True(me.TryCheckpoint());
+            me.refs.afflictions.UpdateWeight();
+            Assert.Equal(0f, Status(me, S.Thorns));
+        }
+
+        [Fact] // J66: the snowball's mark is turned into a plain 2 s fall even where the rule is off
+        public void TheSnowballMarkNeverReachesAFall()
+        {
+            Host.Climb(0);
+            Character me = Character.localCharacter;
+            float cold = Status(me, S.Cold);
+            me.RPCA_Fall(2.0004f);
+            Assert.Equal((2f, cold), (me.data.fallSeconds, Status(me, S.Cold)));
+        }
+
+        [Fact] // J67: a cracking piton not hammered in just now keeps the game's numbers
+        public void TheAlpsCrackingPitonsStayTheGames()
+        {
+            Host.Climb(15);
+            GameObject made = Object.Instantiate(Resources.Load<GameObject>("0_Items/ClimbingSpikeHammered_Shitty"), new Vector3(1f, 2f, 3f), Quaternion.identity);
+            Host.Frames(1);
+            ShittyPiton piton = made.GetComponent<ShittyPiton>();
+            Assert.Equal((10f, 3), (piton.totalSecondsOfHang, piton.cracksToBreak));
+        }
+    }
+}
