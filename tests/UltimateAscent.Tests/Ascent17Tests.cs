@@ -174,11 +174,11 @@ namespace UltimateAscent.Tests
 
         [Theory] // J116: none below 17, none off the stretch
         [InlineData(16, 1100f)]
-        [InlineData(17, 910f)]
+        [InlineData(17, 880f)]
         public void NoEruptionsBelow17OrOffTheStretch(int ascent, float z)
         {
             ClimbCaldera(ascent);
-            Me.transform.position = new Vector3(0f, 300.5f, z - (z < 1000f ? 300f : 0f));
+            Me.transform.position = new Vector3(0f, 300.5f, z);
             Assert.Equal(0, Eruptions(25));
         }
 
@@ -210,11 +210,13 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(17);
             var sound = Make<AudioSource>("Sound", Me.Center);
+            var screen = PhotonNetwork.Instantiate("Character_Scoutmaster", Me.Center + Vector3.right * 300f, Quaternion.identity).GetComponent<Scoutmaster>();
             var eat = Spawn("Berrynana Yellow").GetComponent<Action_RestoreHunger>();
             eat.character = Me;
             eat.RunAction();
             UnityEngine.EngineLoop.RunFrames(25, 0.2f);
             Assert.Equal(1f, A17_BananaDarkness.Strength);
+            Assert.Equal(1f, screen.mat.GetFloat(screen.STRENGTHID));
             SettingsHandler.OriginalMixer.GetFloat("SFXVolume", out float sfx);
             SettingsHandler.OriginalMixer.GetFloat("MusicVolume", out float music);
             Assert.Equal(-8f, sfx, 2);
@@ -699,11 +701,13 @@ namespace UltimateAscent.Tests
             var vine = Make<JungleVine>("Vine", at);
             vine.gameObject.AddComponent<PhotonView>();
             for (int i = 0; i < 6; i++) Child(vine.transform, "Point" + i).transform.position = at + new Vector3(0.5f, 1f + i, 0f);
-            var scoutmaster = PhotonNetwork.Instantiate("Character_Scoutmaster", at + new Vector3(0f, 0f, -12f), Quaternion.identity).GetComponent<Scoutmaster>();
+            var scoutmaster = PhotonNetwork.Instantiate("Character_Scoutmaster", at + new Vector3(0f, 0f, -3f), Quaternion.identity).GetComponent<Scoutmaster>();
             int vines = A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine];
             scoutmaster.SetCurrentTarget(Me, 60f);
-            UnityEngine.EngineLoop.RunFrames(90, 0.1f);
-            Assert.Equal(vines + 1, A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine]);
+            UnityEngine.EngineLoop.RunFrames(60, 0.1f);
+            Assert.Equal(vines, A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine]);
+            for (int i = 0; i < 30 && A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine] == vines; i++) UnityEngine.EngineLoop.RunFrame(0.1f);
+            Assert.Equal(A17_ScoutmasterRoutes.Way.Vine, A17_ScoutmasterRoutes.LastWay);
             Assert.True(scoutmaster.character.data.isVineClimbing);
             Assert.Same(vine, scoutmaster.character.data.heldVine);
         }

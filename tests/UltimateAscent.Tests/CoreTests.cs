@@ -564,9 +564,11 @@ namespace UltimateAscent.Tests
                 for (int i = 0; i < 100 && !(wind.windActive && wind.windIntensity > 0.5f && wind.untilSwitch > 4f); i++)
                     EngineLoop.RunFrame(!wind.windActive ? (wind.untilSwitch > 1f ? Mathf.Min(wind.untilSwitch - 0.5f, 10f) : 3f) : wind.untilSwitch > 4f ? 1f : wind.untilSwitch + 0.5f);
                 Assert.True(wind.windActive && wind.untilSwitch > 4f);
-                Item branch = GroundItems.Placed["Jungle_Segment"].First(SpruceBranch.IsBranch);
+                Vector3 downwind = Vector3.ProjectOnPlane(wind.currentWindDirection, Vector3.up).normalized;
+                Item branch = GroundItems.Placed["Jungle_Segment"].Where(SpruceBranch.IsBranch)
+                    .First(b => Physics.RaycastAll(b.Center(), downwind, 4f).All(h => h.collider.GetComponentInParent<Item>() == b));
                 Character scout = Character.localCharacter;
-                scout.transform.position = branch.transform.position + Vector3.ProjectOnPlane(wind.currentWindDirection, Vector3.up).normalized * 3f + Vector3.down * 0.5f;
+                scout.transform.position = branch.transform.position + downwind * 3f + Vector3.down * 0.5f;
                 var roof = new GameObject("Overhang");
                 roof.transform.position = scout.Head + Vector3.up * 2f;
                 roof.AddComponent<BoxCollider>().size = new Vector3(2f, 0.5f, 2f);
