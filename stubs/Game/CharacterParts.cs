@@ -502,6 +502,10 @@ public class CharacterGrabbing : MonoBehaviour
         if (target == null) return;
         character.data.grabbedPlayer = target;
         target.data.grabbingPlayer = character;
+        // The hold: a joint from the grabber to the held scout's hip.
+        FixedJoint joint = gameObject.AddComponent<FixedJoint>();
+        joint.connectedBody = target.GetBodypartRig(BodypartType.Hip);
+        character.data.grabJoint = joint;
     }
 
     [PunRPC]
@@ -509,6 +513,8 @@ public class CharacterGrabbing : MonoBehaviour
     {
         if (character.data.grabbedPlayer != null) character.data.grabbedPlayer.data.grabbingPlayer = null;
         character.data.grabbedPlayer = null;
+        if (character.data.grabJoint != null) Object.Destroy(character.data.grabJoint);
+        character.data.grabJoint = null;
     }
 
     // Scouts within kickDistance and kickAngle of the look direction are knocked down and pushed.

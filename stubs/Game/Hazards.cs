@@ -89,7 +89,7 @@ public class ArrowShooter : MonoBehaviourPun
         lineRenderer.enabled = !empty;
     }
 
-    // Fires when something crosses its line, then reloads.
+    // Fires when a body (a scout, a thrown thing, a swinging spike ball) crosses its line, then reloads.
     private void FixedUpdate()
     {
         if (reloading)
@@ -102,7 +102,7 @@ public class ArrowShooter : MonoBehaviourPun
             }
             return;
         }
-        if (!empty && Physics.Raycast(pos, forward, out RaycastHit hit, range) && hit.collider.GetComponentInParent<Character>() != null)
+        if (!empty && Physics.Raycast(pos, forward, out RaycastHit hit, range) && hit.rigidbody != null)
         {
             empty = true;
             reloading = true;
@@ -384,12 +384,17 @@ public class CollisionModifier : MonoBehaviour
     public bool useBounceCoroutine;
     public float staminaBackOnBounce;
 
-    // A character touching the surface is bounced off along the normal.
+    // A character touching the surface is bounced off along the normal, and gets staminaBackOnBounce back.
     public void Collide(Character character, Vector3 normal)
     {
         if (character == null)
         {
             return;
+        }
+        character.data.lastBouncedTime = Time.time;
+        if (character.IsLocal && staminaBackOnBounce > 0f)
+        {
+            character.data.currentStamina = Mathf.Min(character.data.currentStamina + staminaBackOnBounce, character.GetMaxStamina());
         }
         if (applyEffects && character.IsLocal)
         {
@@ -419,13 +424,10 @@ public class CollisionModifier : MonoBehaviour
         }
     }
 
+    // The push goes into the scout's body parts.
     private void Push(Character character, Vector3 kb)
     {
-        Rigidbody body = character.GetComponent<Rigidbody>();
-        if (body != null)
-        {
-            body.AddForce(kb, ForceMode.VelocityChange);
-        }
+        character.AddForce(kb);
     }
 }
 
@@ -543,10 +545,9 @@ namespace Peak
             }
             foreach (Character character in ACTIVE_CHARACTERS)
             {
-                Rigidbody body = character != null ? character.GetComponent<Rigidbody>() : null;
-                if (body != null)
+                if (character != null)
                 {
-                    body.AddForce(Vector3.up * lift, ForceMode.Acceleration);
+                    character.AddForce(Vector3.up * lift);
                 }
             }
         }

@@ -111,14 +111,20 @@ public class Scoutmaster : MonoBehaviour
         LookAt(at);
         if (Vector3.Distance(transform.position, at) <= throwRange)
         {
+            // He takes hold of the target, then throws.
+            view.RPC("RPCA_GrabAttach", RpcTarget.All, currentTarget.photonView);
             StartCoroutine(IThrow());
             return;
         }
         WalkTowards(at, 1f);
     }
 
+    // He turns his body and his look (yaw, pitch in degrees) toward the point, seen from his head.
     public void LookAt(Vector3 lookAtPos)
     {
+        Vector3 look = lookAtPos - character.Head;
+        character.data.lookValues = new Vector2(Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg,
+            Mathf.Atan2(look.y, new Vector2(look.x, look.z).magnitude) * Mathf.Rad2Deg);
         Vector3 flat = lookAtPos - transform.position;
         flat.y = 0f;
         if (flat.sqrMagnitude > 0.0001f)
@@ -150,7 +156,7 @@ public class Scoutmaster : MonoBehaviour
         mat.SetFloat(STRENGTHID, huntingMe ? 1f : 0f);
     }
 
-    // The throw: he holds his target a second, then flings it away and up.
+    // The throw: he holds his target a second, then flings it away and up and lets go.
     public IEnumerator IThrow()
     {
         isThrowing = true;
@@ -163,6 +169,7 @@ public class Scoutmaster : MonoBehaviour
                 body.AddForce((transform.forward + Vector3.up) * throwForce, ForceMode.VelocityChange);
             }
         }
+        view.RPC("RPCA_GrabUnattach", RpcTarget.All);
         SetCurrentTarget(null);
         isThrowing = false;
         chillForSeconds = 2f;

@@ -170,6 +170,12 @@ public class RopeAnchorWithRope : MonoBehaviourPun
     public GameObject ropePrefab;
     public float ropeSegmentLength = 20f;
 
+    // An anchor placed in the scene: the master hangs its rope once the scene runs.
+    private void Start()
+    {
+        if (rope == null && PhotonNetwork.IsMasterClient) SpawnRope();
+    }
+
     public Rope SpawnRope()
     {
         if (ropePrefab == null || anchor == null) return null;

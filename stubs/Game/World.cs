@@ -15,10 +15,10 @@ public class Campfire : MonoBehaviourPun
     public bool Lit;
     public GameObject safeZone;
 
+    // Waking and going out leave the safe zone as it was; only lighting refreshes it.
     private void Awake()
     {
         ALL_CAMPFIRES.Add(this);
-        UpdateSafeZone();
     }
 
     private void OnDestroy()
@@ -50,7 +50,6 @@ public class Campfire : MonoBehaviourPun
     private void Extinguish_Rpc()
     {
         Lit = false;
-        UpdateSafeZone();
     }
 
     // The safe zone is on while the fire burns.

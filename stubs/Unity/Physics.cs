@@ -2,7 +2,7 @@
 // check queries, tested against the world bounds of the enabled colliders of active objects in the
 // loaded scenes; there is no simulation), LayerMask with the layer names the game uses, RaycastHit,
 // the colliders (bounds from their shape and transform), Rigidbody (AddForce changes the velocity),
-// Collision and ContactPoint (made by the stand-in game when it reports a hit).
+// FixedJoint, Collision and ContactPoint (made by the stand-in game when it reports a hit).
 using System;
 using System.Collections.Generic;
 
@@ -347,6 +347,12 @@ namespace UnityEngine
                 _ => force,
             };
         }
+    }
+
+    // A joint holding this object's body to another.
+    public class FixedJoint : Component
+    {
+        public Rigidbody connectedBody { get; set; }
     }
 
     public struct ContactPoint

@@ -1,5 +1,5 @@
 // Stand-in for the game's other prefabs that src/ loads or instantiates by name: "Character" (the
-// scout the network makes for each player), "MushroomZombie", "Character_Scoutmaster", "Tornado",
+// scout the network makes for each player), "MushroomZombie", "Character_Scoutmaster", "Rope", "Tornado",
 // "BeeSwarm", "BugfixOnYou" and the spore bursts; each in Resources under its name.
 using Photon.Pun;
 using UnityEngine;
@@ -36,8 +36,16 @@ namespace Game.Content
 
             GameObject scoutmaster = Body("Character_Scoutmaster");
             scoutmaster.GetComponent<Character>().isScoutmaster = true;
+            scoutmaster.GetComponent<CharacterData>().isScoutmaster = true;
             scoutmaster.AddComponent<Scoutmaster>().mat = Parts.Material("M_ScoutmasterScreen");
             Resources.Register("Character_Scoutmaster", scoutmaster);
+
+            // A rope as an anchor hangs it: a chain of segments down from its top.
+            GameObject rope = Parts.Prefab("Rope");
+            rope.AddComponent<PhotonView>();
+            rope.AddComponent<Rope>();
+            for (int i = 0; i < 4; i++) Parts.Child(rope.transform, "RopeSegment (" + i + ")", Vector3.down * i).AddComponent<RopeSegment>();
+            Resources.Register("Rope", rope);
 
             GameObject tornado = Parts.Prefab("Tornado");
             tornado.AddComponent<PhotonView>();

@@ -1,5 +1,5 @@
 // Stand-in for the game's scenes: "Airport" (the HUD, the boarding pass and its kiosk, the passport,
-// the game's services and the scout) and the level scenes MapBaker names ("Level_0".., one per map,
+// a rope on its anchor, the game's services and the scout) and the level scenes MapBaker names ("Level_0".., one per map,
 // its biomes from MapBaker.BiomeIDs): a mountain of six segments with ground, campfires, spawners,
 // luggage, weather zones and hazards, the sky's clock, and the local scout on the beach.
 using System.Collections.Generic;
@@ -57,6 +57,12 @@ namespace Game.Content
             kiosk.AddComponent<PhotonView>();
             AirportCheckInKiosk checkIn = kiosk.AddComponent<AirportCheckInKiosk>();
             Parts.Child(airport.transform, "Floor", Vector3.down).AddComponent<BoxCollider>().size = new Vector3(100f, 2f, 100f);
+            // The climbing wall's rope, hung from its anchor.
+            GameObject hang = Parts.Child(airport.transform, "RopeAnchorWithRope", new Vector3(-10f, 6f, 10f));
+            hang.AddComponent<PhotonView>();
+            RopeAnchorWithRope withRope = hang.AddComponent<RopeAnchorWithRope>();
+            withRope.anchor = Parts.Child(hang.transform, "Anchor").AddComponent<RopeAnchor>();
+            withRope.ropePrefab = Resources.Load<GameObject>("Rope");
             GUIManager gui = Hud();
             gui.boardingPass = Pass(gui.transform, checkIn);
             Passport(gui.transform);
@@ -373,7 +379,19 @@ namespace Game.Content
                         tree.layer = LayerMask.NameToLayer("Terrain");
                         tree.AddComponent<BoxCollider>().size = new Vector3(3f, 40f, 3f);
                         tree.GetComponent<BoxCollider>().center = new Vector3(0f, 20f, 0f);
+                        // Two boughs off the trunk, wide enough to rest on.
+                        for (int b = 0; b < 2; b++)
+                        {
+                            GameObject bough = Parts.Child(tree.transform, "Branch", new Vector3(b == 0 ? 3f : -3f, 14f + 13f * b, 0f));
+                            bough.layer = tree.layer;
+                            bough.AddComponent<BoxCollider>().size = new Vector3(3f, 1f, 3f);
+                        }
                     }
+                    // The jungle floor's grass: a blade every metre along the middle of the segment.
+                    GrassChunk grass = Parts.Child(part, "GrassChunk").AddComponent<GrassChunk>();
+                    for (float x = -20f; x <= 20f; x += 1f)
+                        for (float z = 30f; z <= 270f; z += 1f)
+                            grass.GrassPoints.Add(new GrassChunk.GrassPoint { worldPos = part.position + new Vector3(x, 0f, z) });
                     Zone(part, "RainStorm", CharacterAfflictions.STATUSTYPE.Cold);
                     Waterfall(part, new Vector3(40f, 0f, 200f));
                     break;
