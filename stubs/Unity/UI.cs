@@ -9,7 +9,8 @@ namespace UnityEngine.UI
         public Color color = new Color(1f, 1f, 1f, 1f);
         public bool raycastTarget = true;
 
-        public RectTransform rectTransform => transform as RectTransform ?? GetComponent<RectTransform>();
+        // The engine gives every graphic a RectTransform; a plain Transform is swapped for one on first use here.
+        public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
         public Canvas canvas => GetComponentInParent<Canvas>();
 
         // The engine gives every graphic a CanvasRenderer; it is added on first use here.

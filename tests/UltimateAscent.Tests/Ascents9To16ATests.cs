@@ -13,12 +13,12 @@ using S = CharacterAfflictions.STATUSTYPE;
 
 namespace UltimateAscent.Tests
 {
+    // Jobs J45-J69 of "3. Ascents 9-16", then the rules, branches and error paths they rest on.
     public class Ascents9To16ATests
     {
-
-        // A climb in an online room hosted here, with a friend's scout (born long enough ago to count).
         private static Photon.Realtime.Player friendPlayer;
 
+        // A climb in an online room hosted here, with a friend's scout (aged so its arrival is over).
         private static void Online(int ascent, System.Action<Character, Character> test, float age = 0f)
         {
             PhotonNetwork.LeaveRoom();
@@ -28,9 +28,8 @@ namespace UltimateAscent.Tests
             {
                 Host.Climb(ascent);
                 friendPlayer = PhotonNetwork.AddRemotePlayer("Friend");
-                var friend = friendPlayer;
                 body = PhotonNetwork.PrefabPool.Instantiate("Character", new Vector3(2f, 0.1f, 5f), Quaternion.identity);
-                foreach (PhotonView view in body.GetComponentsInChildren<PhotonView>(true)) view.OwnerActorNr = friend.ActorNumber;
+                foreach (PhotonView view in body.GetComponentsInChildren<PhotonView>(true)) view.OwnerActorNr = friendPlayer.ActorNumber;
                 body.SetActive(true);
                 if (age > 0f) EngineLoop.RunFrame(age);
                 test(Character.localCharacter, body.GetComponent<Character>());

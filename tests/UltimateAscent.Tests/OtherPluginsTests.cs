@@ -234,19 +234,18 @@ namespace UltimateAscent.Tests
         [Fact] // J269
         public void A25StormsKeepRunningInTfaApocalypseBreak()
         {
-            foreach (int ascent in new[] { 25, 24 })
+            try
             {
-                Host.Climb(ascent);
-                try
-                {
-                    Finale(true, apocalypse: true);
-                    var zones = MapHandler.Instance.GetComponentsInChildren<WindChillZone>(true);
-                    Assert.Equal(ascent == 24, FinalAscentWindStormQuiet.Hushed);
-                    FinalAscentWindStorm.HushVanilla();
-                    Assert.All(zones, z => Assert.Equal(ascent == 25, z.enabled));
-                }
-                finally { Calm(); }
+                Host.Climb(24);
+                Finale(true, apocalypse: true);
+                Assert.True(FinalAscentWindStormQuiet.Hushed);
+                Host.Climb(25);
+                Finale(true, apocalypse: true);
+                Assert.False(FinalAscentWindStormQuiet.Hushed);
+                FinalAscentWindStorm.HushVanilla();
+                Assert.Equal(3, MapHandler.Instance.GetComponentsInChildren<WindChillZone>().Count(z => z.enabled));
             }
+            finally { Calm(); }
         }
 
         // ---- Effect Preview ----

@@ -379,12 +379,12 @@ namespace Game.Content
                         tree.layer = LayerMask.NameToLayer("Terrain");
                         tree.AddComponent<BoxCollider>().size = new Vector3(3f, 40f, 3f);
                         tree.GetComponent<BoxCollider>().center = new Vector3(0f, 20f, 0f);
-                        // Two boughs off the trunk, wide enough to rest on.
-                        for (int b = 0; b < 2; b++)
+                        // Three boughs off the trunk, wide enough to rest on.
+                        for (int b = 0; b < 3; b++)
                         {
-                            GameObject bough = Parts.Child(tree.transform, "Branch", new Vector3(b == 0 ? 3f : -3f, 14f + 13f * b, 0f));
+                            GameObject bough = Parts.Child(tree.transform, "Branch", new Vector3(b == 0 ? 4f : b == 1 ? -4f : 0f, 10f + 10f * b, b == 2 ? 4f : 0f));
                             bough.layer = tree.layer;
-                            bough.AddComponent<BoxCollider>().size = new Vector3(3f, 1f, 3f);
+                            bough.AddComponent<BoxCollider>().size = new Vector3(5f, 1f, 5f);
                         }
                     }
                     // The jungle floor's grass: a blade every metre along the middle of the segment.
