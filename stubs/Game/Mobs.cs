@@ -35,6 +35,11 @@ public class MushroomZombie : MonoBehaviourPun
         {
             character = GetComponent<Character>();
         }
+        // The scene's manager keeps every zombie in it.
+        if (ZombieManager.Instance != null)
+        {
+            ZombieManager.Instance.RegisterZombie(this);
+        }
     }
 
     // Every character's fall is told to the zombies; each checks whether it was its own body.

@@ -163,11 +163,7 @@ public class Scoutmaster : MonoBehaviour
         yield return new WaitForSeconds(1f);
         if (currentTarget != null)
         {
-            Rigidbody body = currentTarget.GetComponent<Rigidbody>();
-            if (body != null)
-            {
-                body.AddForce((transform.forward + Vector3.up) * throwForce, ForceMode.VelocityChange);
-            }
+            currentTarget.AddForce((transform.forward + Vector3.up) * throwForce);
         }
         view.RPC("RPCA_GrabUnattach", RpcTarget.All);
         SetCurrentTarget(null);

@@ -79,10 +79,13 @@ namespace UnityEngine
             bool hitTriggers = triggers == QueryTriggerInteraction.Collide
                 || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             var found = new List<Collider>();
-            foreach (Collider c in Object.InScenes<Collider>(false, true))
+            // Every collider made (the destroyed dropped) is looked at, rather than every object of the scenes.
+            Collider.All.RemoveAll(c => c.m_Destroyed);
+            foreach (Collider c in Collider.All)
             {
-                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                if (c.gameObject is null || !c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && !hitTriggers) continue;
+                if (!c.gameObject.InScene || !c.gameObject.activeInHierarchy) continue;
                 found.Add(c);
             }
             return found;
@@ -244,6 +247,11 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Every collider made, in the order made, for the queries.
+        internal static readonly List<Collider> All = new();
+
+        public Collider() => All.Add(this);
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
 

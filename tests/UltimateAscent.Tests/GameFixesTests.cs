@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Game.Content;
 using HarmonyLib;
 using Peak.Afflictions;
 using Photon.Pun;
 using UltimateAscent.Core;
+using UltimateAscent.Features;
 using UltimateAscent.Features.Fixes;
 using UnityEngine;
 using Xunit;
@@ -96,10 +99,9 @@ namespace UltimateAscent.Tests
             Assert.True(trap.empty);
         }
 
-        [Fact] // J242
-        public void J242_ACampfireRefreshesItsSafeZoneWhenItWakesAndWhenItGoesOut()
+        // A stove that wakes lit, its safe zone still off.
+        static Campfire Stove()
         {
-            Host.Climb(9);
             var stove = new GameObject("Stove");
             stove.SetActive(false);
             stove.AddComponent<PhotonView>();
@@ -109,6 +111,14 @@ namespace UltimateAscent.Tests
             fire.safeZone.transform.SetParent(stove.transform, false);
             fire.safeZone.SetActive(false);
             stove.SetActive(true);
+            return fire;
+        }
+
+        [Fact] // J242
+        public void J242_ACampfireRefreshesItsSafeZoneWhenItWakesAndWhenItGoesOut()
+        {
+            Host.Climb(9);
+            var fire = Stove();
             Assert.True(fire.safeZone.activeSelf);
             fire.photonView.RPC("Extinguish_Rpc", RpcTarget.All);
             Assert.False(fire.safeZone.activeSelf);
@@ -132,7 +142,7 @@ namespace UltimateAscent.Tests
         [InlineData(9, 35, 0.5f, 15, 0.75f)]
         [InlineData(17, 35, 0.5f, 25, 0.75f)]
         [InlineData(9, 60, 0.5f, 40, 0.6f)]
-        [InlineData(9, 10, 0.9f, 0, 0.99f)]
+        [InlineData(9, 10, 0.9f, 0, 1f)]
         public void J244_ACampfireSaveKeepsStatus12AndSettlesPetrifyAndStamina(int ascent, int petrify, float stamina, int petrifyAfter, float staminaAfter)
         {
             Host.Climb(ascent);
@@ -261,6 +271,566 @@ namespace UltimateAscent.Tests
                 Assert.Equal(new object[] { "warp", me.photonView.ViewID, to, true }, (object[])content);
                 Assert.Equal(new[] { player.ActorNumber }, options.TargetActors);
             });
+        }
+        [Fact] // J251
+        public void J251_DropsStopShortOfAWallAndApartFromEachOther()
+        {
+            Host.Climb(9);
+            Rock(Me.Center + Vector3.forward * 1.5f, new Vector3(4f, 4f, 0.2f));
+            var stone = Resources.Load<GameObject>("0_Items/Stone").GetComponent<Item>();
+            int moved = ItemFixes.DropsMoved;
+            for (byte i = 0; i < 2; i++)
+            {
+                Me.player.itemSlots[i].SetItem(stone, null);
+                Me.refs.items.photonView.RPC("DropItemFromSlotRPC", RpcTarget.All, i, Me.Center + Vector3.forward * 3f);
+            }
+            var landed = Me.refs.items.droppedItems.TakeLast(2).Select(v => v.transform.position.z - Me.Center.z).ToArray();
+            Assert.Equal(1.23f, landed[0], 3);
+            Assert.True(landed[0] - landed[1] >= 0.25f);
+            Assert.Equal(moved + 2, ItemFixes.DropsMoved);
+        }
+
+        static T Made<T>(string name, Vector3 at, params Type[] before) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = at;
+            foreach (var type in before) go.AddComponent(type);
+            var made = go.AddComponent<T>();
+            go.SetActive(true);
+            return made;
+        }
+
+        [Fact] // J252
+        public void J252_DynamiteBlowsOnlyOnce()
+        {
+            Host.Climb(9);
+            var blast = new GameObject("DynamiteBlast");
+            blast.SetActive(false);
+            var dynamite = Made<Dynamite>("Dynamite", Me.Center + Vector3.forward * 3f, typeof(PhotonView), typeof(Item), typeof(ItemCooking));
+            dynamite.explosionPrefab = dynamite.GetComponent<ItemCooking>().explosionPrefab = blast;
+            int repeats = ItemFixes.RepeatBlasts;
+            dynamite.photonView.RPC("RPC_Explode", RpcTarget.All);
+            dynamite.GetComponent<ItemCooking>().CookingExplodeImpl();
+            dynamite.RPC_Explode();
+            Assert.Equal(1, Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == "DynamiteBlast(Clone)"));
+            Assert.Same(blast, dynamite.GetComponent<ItemCooking>().explosionPrefab);
+            Assert.False(dynamite.gameObject.activeSelf);
+            Assert.Equal(repeats + 2, ItemFixes.RepeatBlasts);
+        }
+
+        [Fact] // J253
+        public void J253_ACheckpointFlagCatchesAnInvincibleScout()
+        {
+            Host.Climb(9);
+            var flag = Make<CheckpointFlag>("Flag", Me.transform.position + Vector3.forward * 20f);
+            flag.owner = Me;
+            flag.statuses = new float[CharacterAfflictions.StatusCount];
+            Me.data.isInvincible = true;
+            int flags = ItemFixes.FlagsPastInvincibility;
+            Me.PassOutInstantly();
+            Assert.False(Me.data.passedOut);
+            Assert.Equal(flag.transform.position, Me.transform.position);
+            Assert.False(Me.data.isInvincible);
+            Assert.Equal(flags + 1, ItemFixes.FlagsPastInvincibility);
+        }
+
+        static TiedBalloon Balloon(Vector3 at, Character owner = null)
+        {
+            var balloon = Made<TiedBalloon>("Balloon", at, typeof(PhotonView), typeof(Rigidbody));
+            balloon.rb = balloon.GetComponent<Rigidbody>();
+            (owner ?? Me).refs.balloons.tiedBalloons.Add(balloon);
+            return balloon;
+        }
+
+        static Lava Pool(Vector3 at)
+        {
+            var go = new GameObject("LavaPool");
+            go.transform.position = at;
+            go.transform.localScale = new Vector3(4f, 1f, 4f);
+            return go.AddComponent<Lava>();
+        }
+
+        static AOE Blast(Vector3 at, float itemKnockback = 1f, float knockback = 10f)
+        {
+            var aoe = Make<AOE>("Blast", at);
+            aoe.explodeOnStart = false;
+            aoe.knockback = knockback;
+            aoe.itemKnockbackMultiplier = itemKnockback;
+            aoe.Explode();
+            return aoe;
+        }
+
+        [Fact] // J254
+        public void J254_BalloonsPopInLavaAndInBlasts()
+        {
+            Host.Climb(9);
+            var pool = Pool(Me.Center + Vector3.right * 10f);
+            int popped = ItemFixes.BalloonsPopped;
+            var blasted = Balloon(Me.Center + Vector3.up);
+            Blast(Me.Center);
+            Assert.Equal("blast", ItemFixes.LastPop);
+            var touched = Balloon(Me.Center + Vector3.up * 20f);
+            var skin = Make<TiedBalloonCollision>("BalloonSkin", touched.transform.position, touched.transform);
+            skin.tiedBalloon = touched;
+            var lava = Make<CollisionModifier>("Lava", Me.Center + Vector3.up * 21f).gameObject.AddComponent<BoxCollider>();
+            EngineLoop.SendCollision(skin.gameObject, new Collision(lava, Vector3.zero));
+            var dipped = Balloon(pool.transform.position + Vector3.down * 0.2f);
+            EngineLoop.RunFrame(0.02f);
+            Assert.Equal("lava", ItemFixes.LastPop);
+            Assert.Equal(popped + 3, ItemFixes.BalloonsPopped);
+            Assert.True(blasted == null && touched == null && dipped == null);
+        }
+
+        [Fact] // J255
+        public void J255_NoJetpackWhileKnockedDownAndAPushScaledByControlAndFrameTime()
+        {
+            Host.Climb(9);
+            var movement = Me.refs.movement;
+            int held = LaunchFixes.JetpackHeld;
+            Me.data.fallSeconds = 1f;
+            Assert.False((bool)Call(movement, "TryJetpack"));
+            Assert.Equal(held + 1, LaunchFixes.JetpackHeld);
+            EngineLoop.RunFrame(1f / 30f);
+            Me.data.currentRagdollControll = 0.5f;
+            Me.photonView.RPC("JetpackRPC", RpcTarget.All);
+            float pushed = 25f * 0.5f * (1f / 30f) / Time.fixedDeltaTime;
+            Assert.Equal(pushed, movement.jetpackForce, 3);
+            Assert.Equal(pushed * Time.fixedDeltaTime, Me.GetBodypart(BodypartType.Torso).forcesToAdd.y, 3);
+        }
+
+        static Peak.AntiSphere Bubble(Vector3 at)
+        {
+            var bubble = Made<Peak.AntiSphere>("AntiSphere", at, typeof(SphereCollider));
+            bubble.coll.radius = 3f;
+            bubble.coll.isTrigger = true;
+            Call(bubble, "OnTriggerEnter", Me.refs.ragdoll.colliderList[0]);
+            return bubble;
+        }
+
+        static List<Character> Inside(Peak.AntiSphere bubble) => Traverse.Create(bubble).Field("ACTIVE_CHARACTERS").GetValue<List<Character>>();
+
+        [Fact] // J256
+        public void J256_OneAntiZookaBubbleLiftsAScoutAndOnlyOnceOutOfItsSphere()
+        {
+            Host.Climb(9);
+            var first = Bubble(Me.Center);
+            Bubble(Me.Center + Vector3.up);
+            Call(first, "OnTriggerExit", Me.refs.ragdoll.colliderList[0]);
+            Assert.Contains(Me, Inside(first));
+            EngineLoop.RunFrame(0.1f);
+            Assert.Equal(first.lift, Me.GetBodypart(BodypartType.Torso).forcesToAdd.y, 3);
+            Me.transform.position += Vector3.forward * 10f;
+            Call(first, "OnTriggerExit", Me.refs.ragdoll.colliderList[0]);
+            Assert.DoesNotContain(Me, Inside(first));
+        }
+
+        [Fact] // J257
+        public void J257_ALimpBounceIsCutToUnitLengthAndKeepsItsDrag()
+        {
+            Host.Climb(9);
+            var pad = Make<CollisionModifier>("Spring", Me.Center);
+            pad.useBounceCoroutine = true;
+            pad.knockback = 4f;
+            Me.data.currentRagdollControll = 0.5f;
+            Me.data.sinceGrounded = 5f;
+            int eased = LaunchFixes.LimpBouncesEased, kept = LaunchFixes.LimpFlightDragKept;
+            pad.Collide(Me, Vector3.up);
+            Assert.Equal(1f, Me.data.sinceGrounded);
+            EngineLoop.RunFrame(0.02f);
+            var torso = Me.GetBodypart(BodypartType.Torso);
+            Assert.Equal(1f, torso.forcesToAdd.y, 4);
+            Me.data.currentRagdollControll = 0.5f;
+            torso.Rig.linearVelocity = Vector3.up * 2f;
+            torso.Drag(1f);
+            Assert.Equal(2f * (1f - Time.fixedDeltaTime), torso.Rig.linearVelocity.y, 4);
+            Assert.Equal((eased + 1, kept + 1), (LaunchFixes.LimpBouncesEased, LaunchFixes.LimpFlightDragKept));
+        }
+
+        [Fact] // J258
+        public void J258_ABackpackFiredFromTheCannonIgnoresTheCrewAtItsTube()
+        {
+            Host.Climb(9);
+            var cannon = Made<ScoutCannon>("ScoutCannon", Me.Center + Vector3.forward * 2f, typeof(PhotonView));
+            var pack = PhotonNetwork.InstantiateItemRoom("Backpack", cannon.transform.position, Quaternion.identity).GetComponent<Item>();
+            var stone = PhotonNetwork.InstantiateItemRoom("Stone", cannon.transform.position, Quaternion.identity).GetComponent<Item>();
+            int alone = LaunchFixes.BackpacksAlone;
+            var ignored = GameUtils.instance.ignoredCollidersCache;
+            cannon.photonView.RPC("RPCA_LaunchItem", RpcTarget.All, stone.photonView.ViewID);
+            Assert.Equal(alone, LaunchFixes.BackpacksAlone);
+            cannon.photonView.RPC("RPCA_LaunchItem", RpcTarget.All, pack.photonView.ViewID);
+            Assert.Equal(alone + 1, LaunchFixes.BackpacksAlone);
+            Assert.Contains(ignored, p => p.colliderA.GetComponentInParent<Character>() == Me && p.colliderB.GetComponentInParent<Item>() == pack);
+            Assert.DoesNotContain(ignored, p => p.colliderB.GetComponentInParent<Item>() == stone);
+        }
+
+        static RopeAnchorWithRope AirportAnchor()
+        {
+            Host.Start();
+            StandInGame.Boot();
+            EngineLoop.RunFrame();
+            return Object.FindAnyObjectByType<RopeAnchorWithRope>();
+        }
+
+        [Fact] // J259
+        public void J259_TheHostPutsBackAnAirportRopeThatWentMissing()
+        {
+            var anchor = AirportAnchor();
+            Assert.NotNull(anchor.rope);
+            int put = RopeFixes.PutUpAgain;
+            PhotonNetwork.Destroy(anchor.rope.gameObject);
+            EngineLoop.RunFrames(3, 1.1f);
+            Assert.NotNull(anchor.rope);
+            Assert.Equal(put + 1, RopeFixes.PutUpAgain);
+        }
+
+        [Fact] // J260
+        public void J260_RopesOutliveAHostChangeAndTheirMakersLeaving()
+        {
+            Online(9, (me, friend, player) =>
+            {
+                var rope = PhotonNetwork.Instantiate("Rope", me.Center + Vector3.forward, Quaternion.identity).GetComponent<Rope>();
+                rope.photonView.OwnerActorNr = rope.photonView.CreatorActorNr = player.ActorNumber;
+                rope.attachmenState = Rope.ATTACHMENT.Anchored;
+                int kept = RopeFixes.KeptAtHostChange, left = RopeFixes.KeptAfterLeaving;
+                PhotonNetwork.SetMasterClient(player);
+                PhotonNetwork.SetMasterClient(PhotonNetwork.LocalPlayer);
+                Assert.False(rope.creatorLeft);
+                Assert.Equal(kept + 2, RopeFixes.KeptAtHostChange);
+                PhotonNetwork.RemovePlayer(player);
+                EngineLoop.RunFrame();
+                Assert.True(rope != null && rope.creatorLeft);
+                Assert.Equal(left + 1, RopeFixes.KeptAfterLeaving);
+                var sent = new List<Transform> { Make<Transform>("Sent", rope.transform.position), Make<Transform>("Sent", rope.transform.position) };
+                Traverse.Create(rope).Field("remoteColliderSegments").SetValue(sent);
+                Assert.Same(sent, rope.GetRopeSegments());
+                Assert.Equal(2, rope.SegmentCount);
+            });
+        }
+
+        [Fact] // J261
+        public void J261_AnAnchorWithARopeGivesThatOneBack()
+        {
+            var anchor = AirportAnchor();
+            var rope = anchor.rope;
+            Assert.Same(rope, anchor.SpawnRope());
+            EngineLoop.RunFrame();
+            Assert.Single(Object.FindObjectsByType<Rope>(FindObjectsSortMode.None));
+        }
+
+        static Scoutmaster Scoutmaster(Vector3 at) => PhotonNetwork.InstantiateRoomObject("Character_Scoutmaster", at, Quaternion.identity).GetComponent<Scoutmaster>();
+
+        [Fact] // J262
+        public void J262_TheScoutmastersGrabPullsYouOffHoldsAndKeepsYouOff()
+        {
+            Host.Climb(9);
+            var handle = Make<ClimbHandle>("ClimbHandle", Me.Center + Vector3.forward);
+            var segment = PhotonNetwork.Instantiate("Rope", Me.Center + Vector3.back, Quaternion.identity).GetComponentInChildren<RopeSegment>();
+            handle.Interact(Me);
+            segment.Interact(Me);
+            var sm = Scoutmaster(Me.Center + Vector3.back * 30f);
+            int pulled = ScoutmasterFixes.PulledOff, refused = ScoutmasterFixes.HoldsRefused;
+            sm.view.RPC("RPCA_GrabAttach", RpcTarget.All, Me.photonView);
+            Assert.False(Me.data.currentClimbHandle != null || Me.data.isRopeClimbing);
+            handle.Interact(Me);
+            segment.Interact(Me);
+            Assert.False(Me.data.currentClimbHandle != null || Me.data.isRopeClimbing);
+            Assert.Equal((pulled + 1, refused + 2), (ScoutmasterFixes.PulledOff, ScoutmasterFixes.HoldsRefused));
+        }
+
+        [Fact] // J263
+        public void J263_AThrowWhoseHeldScoutIsLostEndsCleanly()
+        {
+            Host.Climb(9);
+            var sm = Scoutmaster(Me.transform.position + Vector3.back);
+            sm.SetCurrentTarget(Me);
+            Host.Frames(1);
+            Assert.True(sm.isThrowing);
+            Assert.Same(sm.character, Me.data.grabbingPlayer);
+            int ended = ScoutmasterFixes.ThrowsEnded;
+            Me.data.grabbingPlayer = sm.character.data.grabbedPlayer = null;
+            EngineLoop.RunFrame(1.1f);
+            Assert.False(sm.isThrowing);
+            Assert.Equal(2f, sm.chillForSeconds);
+            Assert.Equal(Vector3.zero, Me.GetBodypart(BodypartType.Torso).forcesToAdd);
+            Assert.Equal(ended + 1, ScoutmasterFixes.ThrowsEnded);
+        }
+
+        [Fact] // J264
+        public void J264_TheScoutmasterTurnsTheShortWayAndNotToPointsUnderHisHead()
+        {
+            Host.Climb(9);
+            var sm = Scoutmaster(Me.transform.position + Vector3.back * 30f);
+            var data = sm.character.data;
+            data.lookValues = new Vector2(350f, 5f);
+            Vector3 head = sm.character.Head;
+            sm.LookAt(head + new Vector3(Mathf.Sin(10f * Mathf.Deg2Rad), 0f, Mathf.Cos(10f * Mathf.Deg2Rad)) * 10f);
+            Assert.Equal(370f, data.lookValues.x, 2);
+            sm.LookAt(head + new Vector3(0.5f, -3f, 0.2f));
+            Assert.Equal(370f, data.lookValues.x, 2);
+        }
+
+        [Fact] // J265
+        public void J265_AWarpArrivalCountsAsJustGrounded()
+        {
+            Host.Climb(9);
+            Me.data.sinceGrounded = 5f;
+            Me.refs.ragdoll.ToggleCollision(true);
+            Assert.Equal(5f, Me.data.sinceGrounded);
+            Me.photonView.RPC("WarpPlayerRPC", RpcTarget.All, Me.transform.position + Vector3.forward * 5f, true);
+            Assert.Equal(0f, Me.data.sinceGrounded);
+        }
+
+        static WarpOnThrow WarpItem(Vector3 at)
+        {
+            var warp = Made<WarpOnThrow>("WarpItem", at, typeof(PhotonView), typeof(Rigidbody), typeof(Item));
+            warp.item.lastThrownCharacter = Me;
+            warp.item.lastThrownTime = Time.time - 1f;
+            return warp;
+        }
+
+        // The thrown item hits a wall at the point, whose face looks along the normal.
+        static void Hit(WarpOnThrow warp, Collider wall, Vector3 point, Vector3 normal)
+            => EngineLoop.SendCollision(warp.gameObject, new Collision(wall, normal * -10f, new ContactPoint(point, normal, null, wall)));
+
+        [Fact] // J266
+        public void J266_AWarpLandsWhereTheBodyFitsOrFizzlesAcrossAVoidWall()
+        {
+            Host.Climb(9);
+            Vector3 at = Me.Center;
+            var soul = Make<VoidInvisWall>("VoidInvisWall", at + -Vector3.right * 10f);
+            soul.wall = Make<BoxCollider>("Wall", soul.transform.position, soul.transform).gameObject;
+            soul.wall.GetComponent<BoxCollider>().size = new Vector3(0.5f, 10f, 10f);
+            int moved = WarpFixes.WarpsMoved, fizzled = WarpFixes.WarpsFizzled;
+            var far = Rock(at + new Vector3(-15.5f, 0f, 0f), new Vector3(1f, 6f, 6f));
+            var across = WarpItem(at + new Vector3(-14f, 0f, 0f));
+            Hit(across, far, at + new Vector3(-15f, 0f, 0f), Vector3.right);
+            Assert.Equal(at, Me.Center);
+            Assert.Equal(fizzled + 1, WarpFixes.WarpsFizzled);
+            var cliff = Rock(at + new Vector3(5.5f, 0f, 15f), new Vector3(1f, 6f, 6f));
+            Rock(at + new Vector3(4f, 0f, 15f), Vector3.one);
+            Hit(WarpItem(at + new Vector3(4f, 0f, 15f)), cliff, at + new Vector3(5f, 0f, 15f), -Vector3.right);
+            Assert.Equal(at + new Vector3(3f, 0f, 15f), WarpFixes.LastWarp);
+            Assert.Equal(WarpFixes.LastWarp, Me.transform.position);
+            Assert.Equal(moved + 1, WarpFixes.WarpsMoved);
+            Host.Frames(1);
+            Assert.True(across != null);
+        }
+
+        [Fact] // J267
+        public void J267_ABlastPushesAWarpItemOnceAsAVelocityChange()
+        {
+            Host.Climb(9);
+            Vector3 at = Me.Center + Vector3.forward * 20f;
+            var warp = WarpItem(at + Vector3.right * 2.5f).GetComponent<Rigidbody>();
+            var stone = PhotonNetwork.InstantiateItemRoom("Stone", at + -Vector3.right * 2.5f, Quaternion.identity).GetComponent<Rigidbody>();
+            int eased = WarpFixes.BlastsEased;
+            Blast(at, 5f);
+            Assert.Equal(10f * 0.5f * Time.fixedDeltaTime, warp.linearVelocity.x, 4);
+            Assert.Equal(-10f * 0.5f * 5f, stone.linearVelocity.x, 3);
+            Assert.Equal(eased + 1, WarpFixes.BlastsEased);
+        }
+        // ---- the rules the jobs rest on ----
+
+        [Fact] // J240 (and A17_Traps' cut lines): a trap's own body ahead of it is its bore, not a wall
+        public void ATrapsOwnBodyIsItsBoreNotAWall()
+        {
+            Host.Climb(9);
+            var trap = Trap(Me.Center + Vector3.right * 10f);
+            var housing = Make<BoxCollider>("Housing", trap.pos, trap.transform);
+            housing.center = new Vector3(0f, 0f, 0.95f);
+            housing.size = new Vector3(0.4f, 0.4f, 2.1f);
+            housing.gameObject.layer = LayerMask.NameToLayer("Terrain");
+            var (bore, set) = GameFixes.Bore(trap);
+            Assert.Equal(2f, bore, 3);
+            Assert.False(set);
+            EngineLoop.RunFrame(0.1f);
+            Assert.True(trap.lineRenderer.enabled);
+        }
+
+        [Fact] // J242: the safe zone fix is for ascents 9 and up
+        public void BelowAscent9ACampfireWakesAsTheGameLeavesIt()
+        {
+            Host.Climb(5);
+            Assert.False(Stove().safeZone.activeSelf);
+        }
+
+        [Fact] // J245: a carried scout who has passed out is carried as usual
+        public void APassedOutScoutIsNotDroppedFromACarry()
+        {
+            Online(9, (me, friend, _) =>
+            {
+                int asked = CarryFixes.DropsAsked;
+                friend.refs.carriying.RPCA_StartCarry(me.photonView);
+                me.data.fullyPassedOut = true;
+                EngineLoop.RunFrame(3.5f);
+                Assert.True(me.data.isCarried);
+                Assert.Equal(asked, CarryFixes.DropsAsked);
+            });
+        }
+
+        [Fact] // J247: lava is known by a name up the hierarchy or by a lava river above
+        public void LavaIsKnownByNameUpTheHierarchyOrByItsRiver()
+        {
+            Host.Climb(9);
+            var mods = new[]
+            {
+                Make<CollisionModifier>("Stone", Me.Center, Make<LavaRiver>("River", Me.Center).transform),
+                Make<CollisionModifier>("Stone", Me.Center, Make<Transform>("LavaFlow", Me.Center)),
+                Make<CollisionModifier>("Stone", Me.Center),
+            };
+            Me.data.currentStamina = 0.2f;
+            foreach (var mod in mods)
+            {
+                mod.staminaBackOnBounce = 0.2f;
+                mod.Collide(Me, Vector3.up);
+            }
+            Assert.Equal(0.4f, Me.data.currentStamina, 4);
+        }
+
+        [Theory] // J249: off a hold, a stuck scout waits 1 s since it used stamina, 2 s when it has none
+        [InlineData(0.3f, 1.5f, true)]
+        [InlineData(0f, 1.5f, false)]
+        [InlineData(0f, 2.5f, true)]
+        public void AStuckScoutWaitsLongerWithNoStamina(float stamina, float sinceUse, bool regenerates)
+        {
+            Host.Climb(9);
+            Me.data.isGrounded = false;
+            Me.data.sinceGrounded = 0f;
+            Me.data.currentStamina = stamina;
+            Me.data.sinceUseStamina = sinceUse;
+            EngineLoop.RunFrame(0.1f);
+            Assert.Equal(regenerates, Me.data.currentStamina > stamina);
+        }
+
+        [Fact] // J251: the dropper's own held item does not block its drop
+        public void ADropPassesTheItemInTheDroppersHand()
+        {
+            Host.Climb(9);
+            var held = PhotonNetwork.InstantiateItemRoom("Stone", Me.Center + Vector3.forward * 0.6f, Quaternion.identity);
+            Me.refs.items.EquipSlotRpc(0, held.GetComponent<PhotonView>().ViewID);
+            Me.player.itemSlots[1].SetItem(Resources.Load<GameObject>("0_Items/Stone").GetComponent<Item>(), null);
+            int moved = ItemFixes.DropsMoved;
+            Vector3 spot = Me.Center + Vector3.forward * 3f;
+            Me.refs.items.photonView.RPC("DropItemFromSlotRPC", RpcTarget.All, (byte)1, spot);
+            Assert.Equal(spot, Me.refs.items.droppedItems.Last().transform.position);
+            Assert.Equal(moved, ItemFixes.DropsMoved);
+        }
+
+        [Fact] // J253: invincibility is dropped only for a checkpoint that happens, then recalculated
+        public void OnlyARealCheckpointDropsInvincibilityAndWhatStillAppliesComesBack()
+        {
+            Host.Climb(9);
+            Me.refs.afflictions.AddAffliction(new Affliction_Invincibility());
+            int flags = ItemFixes.FlagsPastInvincibility;
+            Assert.False(Me.TryCheckpoint());
+            Assert.True(Me.data.isInvincible);
+            Assert.Equal(flags, ItemFixes.FlagsPastInvincibility);
+            Make<CheckpointFlag>("Flag", Me.transform.position + Vector3.forward * 20f).owner = Me;
+            Assert.True(Me.TryCheckpoint());
+            Assert.True(Me.data.isInvincible);
+        }
+
+        [Fact] // J254: only the owner pops a balloon, and only a blast with knockback does
+        public void OnlyTheOwnersBalloonsPopAndOnlyInBlasts()
+        {
+            Online(9, (me, friend, player) =>
+            {
+                int popped = ItemFixes.BalloonsPopped;
+                var theirs = Balloon(me.Center + Vector3.up, friend);
+                theirs.photonView.OwnerActorNr = player.ActorNumber;
+                var mine = Balloon(me.Center + Vector3.up);
+                Blast(me.Center, knockback: 0f);
+                Assert.Equal(popped, ItemFixes.BalloonsPopped);
+                Blast(me.Center);
+                EngineLoop.RunFrame();
+                Assert.True(mine == null && theirs != null);
+                Assert.Equal(popped + 1, ItemFixes.BalloonsPopped);
+            });
+        }
+
+        [Fact] // J255: the jetpack's frame pace is capped at 3, and a remote scout's push is not paced
+        public void AJetpackPushIsPacedOnlyForTheLocalScoutAndAtMostThreefold()
+        {
+            Online(9, (me, friend, _) =>
+            {
+                EngineLoop.RunFrame(0.2f);
+                me.data.currentRagdollControll = friend.data.currentRagdollControll = 1f;
+                me.photonView.RPC("JetpackRPC", RpcTarget.All);
+                friend.photonView.RPC("JetpackRPC", RpcTarget.All);
+                Assert.Equal(75f, me.refs.movement.jetpackForce, 3);
+                Assert.Equal(25f, friend.refs.movement.jetpackForce, 3);
+            });
+        }
+
+        [Fact] // J257: a scout in control lands and bounces as the game has it
+        public void AScoutInControlBouncesAtFullPush()
+        {
+            Host.Climb(9);
+            var pad = Make<CollisionModifier>("Spring", Me.Center);
+            pad.useBounceCoroutine = true;
+            pad.knockback = 4f;
+            Me.data.sinceGrounded = 5f;
+            pad.Collide(Me, Vector3.up);
+            Assert.Equal(5f, Me.data.sinceGrounded);
+            EngineLoop.RunFrame(0.02f);
+            Assert.Equal(4f, Me.GetBodypart(BodypartType.Torso).forcesToAdd.y, 4);
+        }
+
+        [Fact] // J259: an anchor whose rope still hangs from it, though it lost hold of it, gets no second
+        public void AnAirportAnchorWhoseRopeStillHangsGetsNoSecond()
+        {
+            var anchor = AirportAnchor();
+            int put = RopeFixes.PutUpAgain;
+            anchor.rope = null;
+            EngineLoop.RunFrames(2, 1.1f);
+            Assert.Single(Object.FindObjectsByType<Rope>(FindObjectsSortMode.None));
+            Assert.Equal(put, RopeFixes.PutUpAgain);
+        }
+
+        [Fact] // J260: a leaver's rope that was never anchored goes with them
+        public void ALeaversUnanchoredRopeGoesWithThem()
+        {
+            Online(9, (me, friend, player) =>
+            {
+                var rope = PhotonNetwork.Instantiate("Rope", me.Center + Vector3.forward, Quaternion.identity).GetComponent<Rope>();
+                rope.photonView.OwnerActorNr = player.ActorNumber;
+                int left = RopeFixes.KeptAfterLeaving;
+                PhotonNetwork.RemovePlayer(player);
+                EngineLoop.RunFrame();
+                Assert.True(rope == null);
+                Assert.Equal(left, RopeFixes.KeptAfterLeaving);
+            });
+        }
+
+        [Fact] // J262: only the Scoutmaster's hold pulls a scout off holds and keeps it off
+        public void AnOrdinaryGrabNeitherPullsOffNorBlocksHolds()
+        {
+            Host.Climb(9);
+            var handle = Make<ClimbHandle>("ClimbHandle", Me.Center + Vector3.forward);
+            handle.Interact(Me);
+            var zombie = PhotonNetwork.InstantiateRoomObject("MushroomZombie", Me.Center + Vector3.back * 2f, Quaternion.identity).GetComponent<Character>();
+            zombie.photonView.RPC("RPCA_GrabAttach", RpcTarget.All, Me.photonView);
+            Assert.Same(handle, Me.data.currentClimbHandle);
+            Me.refs.climbing.CancelHandle(false);
+            handle.Interact(Me);
+            Assert.Same(handle, Me.data.currentClimbHandle);
+        }
+
+        [Fact] // J266: a spot with room is kept as it is; with no room in reach the warp fizzles
+        public void AWarpKeepsAFreeSpotAndFizzlesWithNoRoomInReach()
+        {
+            Host.Climb(9);
+            Vector3 at = Me.Center + Vector3.forward * 15f;
+            int moved = WarpFixes.WarpsMoved, fizzled = WarpFixes.WarpsFizzled;
+            var cliff = Rock(at + Vector3.right * 1.5f, new Vector3(1f, 6f, 6f));
+            Hit(WarpItem(at), cliff, at + Vector3.right, -Vector3.right);
+            Assert.Equal(at, Me.transform.position);
+            Assert.Equal(moved, WarpFixes.WarpsMoved);
+            var mass = Rock(at + Vector3.forward * 20f, Vector3.one * 8f);
+            Hit(WarpItem(mass.transform.position), mass, mass.transform.position, Vector3.up);
+            Assert.Equal(at, Me.transform.position);
+            Assert.Equal(fizzled + 1, WarpFixes.WarpsFizzled);
         }
     }
 }

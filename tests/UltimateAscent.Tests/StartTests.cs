@@ -37,6 +37,7 @@ namespace UltimateAscent.Tests
             Assert.DoesNotContain("failed and was switched off", log);
             Assert.DoesNotContain("Resetting ", log);
             Assert.Equal(args.Contains("--with-plugins"), log.Contains("True Final Ascent detected."));
+            Assert.Equal(args.Contains("--with-plugins"), log.Contains("True Final Ascent integration ready."));
         }
     }
 }

@@ -379,10 +379,10 @@ namespace Game.Content
                         tree.layer = LayerMask.NameToLayer("Terrain");
                         tree.AddComponent<BoxCollider>().size = new Vector3(3f, 40f, 3f);
                         tree.GetComponent<BoxCollider>().center = new Vector3(0f, 20f, 0f);
-                        // Three boughs off the trunk, wide enough to rest on.
-                        for (int b = 0; b < 3; b++)
+                        // Four boughs up the trunk, one to each side, wide enough to rest on.
+                        for (int b = 0; b < 4; b++)
                         {
-                            GameObject bough = Parts.Child(tree.transform, "Branch", new Vector3(b == 0 ? 4f : b == 1 ? -4f : 0f, 10f + 10f * b, b == 2 ? 4f : 0f));
+                            GameObject bough = Parts.Child(tree.transform, "Branch", Quaternion.Euler(0f, 90f * b, 0f) * new Vector3(4f, 8f + 9f * b, 0f));
                             bough.layer = tree.layer;
                             bough.AddComponent<BoxCollider>().size = new Vector3(5f, 1f, 5f);
                         }
