@@ -79,8 +79,9 @@ namespace UnityEngine
             bool hitTriggers = triggers == QueryTriggerInteraction.Collide
                 || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             var found = new List<Collider>();
-            // Every collider made (the destroyed dropped) is looked at, rather than every object of the scenes.
-            Collider.All.RemoveAll(c => c.m_Destroyed);
+            // Every collider made is looked at, rather than every object of the scenes; those destroyed or
+            // left in an unloaded scene are dropped (a prefab's, in no scene, are kept).
+            Collider.All.RemoveAll(c => c.m_Destroyed || c.gameObject is not null && !c.gameObject.InScene && c.gameObject.scene.name != null);
             foreach (Collider c in Collider.All)
             {
                 if (c.gameObject is null || !c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;

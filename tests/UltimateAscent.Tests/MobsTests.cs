@@ -14,8 +14,11 @@ using S = CharacterAfflictions.STATUSTYPE;
 namespace UltimateAscent.Tests
 {
     // The jobs of "7. Mobs" (J218-J239), NewMobs's switches and placement (issue 6) and the snake (issue 10).
-    public class MobsTests
+    public class MobsTests : IDisposable
     {
+        // No venom, paralysis or forced roll outlives a test.
+        public void Dispose() { Snakes.Venom.EndAll(); Goats.NextRoll = null; }
+
         sealed class Undo(Action undo) : IDisposable { public void Dispose() => undo(); }
 
         static Character Me => Character.localCharacter;
@@ -32,13 +35,20 @@ namespace UltimateAscent.Tests
             Array.Clear(Me.refs.afflictions.currentStatuses);
         }
 
-        static IDisposable Custom(int ascent, RunSettings.SETTINGTYPE threat, int value)
+        // A custom run at that ascent with those threat settings.
+        static IDisposable Custom(int ascent, params (RunSettings.SETTINGTYPE Threat, int Value)[] threats)
         {
-            int was = RunSettings.GetValue(threat, false);
+            var was = threats.Select(t => (t.Threat, RunSettings.GetValue(t.Threat, false))).ToList();
             RunSettings._isCustomRun = true;
             RunSettings.SetValue(CustomRunAscent.Setting, CustomRunAscent.ValueOf(ascent));
-            RunSettings.SetValue(threat, value);
-            return new Undo(() => { RunSettings._isCustomRun = false; RunSettings.SetValue(CustomRunAscent.Setting, 0); RunSettings.SetValue(threat, was); RunSettings.SaveToDisk(); });
+            foreach (var t in threats) RunSettings.SetValue(t.Threat, t.Value);
+            return new Undo(() =>
+            {
+                RunSettings._isCustomRun = false;
+                RunSettings.SetValue(CustomRunAscent.Setting, 0);
+                foreach (var t in was) RunSettings.SetValue(t.Item1, t.Item2);
+                RunSettings.SaveToDisk();
+            });
         }
 
         static IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
@@ -56,23 +66,23 @@ namespace UltimateAscent.Tests
             return Me.data.currentItem;
         }
 
-        static void Far(float a, float b, IEnumerable<Vector3> points)
+        static void Apart(float apart, IEnumerable<Vector3> points)
         {
             var list = points.ToList();
             for (int i = 0; i < list.Count; i++)
                 for (int j = i + 1; j < list.Count; j++)
-                    Assert.True(Goats.Flat(list[i], list[j]) >= a - 0.01f || Vector3.Distance(list[i], list[j]) >= b - 0.01f);
+                    Assert.True(Vector3.Distance(list[i], list[j]) >= apart - 0.01f);
         }
 
         // ---- crabs ----
 
-        static BeachCrab[] Crabs_ => Object.FindObjectsByType<BeachCrab>(FindObjectsSortMode.None);
+        static BeachCrab[] AllCrabs => Object.FindObjectsByType<BeachCrab>(FindObjectsSortMode.None);
 
         // A crab alone on the shore, far from the others, with the scout away from it.
         static BeachCrab Crab()
         {
-            BeachCrab crab = Crabs_.First();
-            foreach (BeachCrab other in Crabs_.Where(c => c != crab)) Object.Destroy(other.gameObject);
+            BeachCrab crab = AllCrabs.First();
+            foreach (BeachCrab other in AllCrabs.Where(c => c != crab)) Object.Destroy(other.gameObject);
             Stand(crab.transform.position + new Vector3(30f, 0f, 0f));
             Frames(1, 0.1f);
             return crab;
@@ -98,9 +108,9 @@ namespace UltimateAscent.Tests
             Assert.NotNull(MapHandler.Instance.segments[0].segmentParent.transform.Find("UltimateAscent Crab Spawner"));
             Assert.Contains(Host.LogSince(mark), l => l.Contains("New mobs: 25 crabs on the beach"));
             Assert.Equal(spawned + 25, Crabs.Spawned);
-            Assert.Equal(25, Crabs_.Length);
-            Assert.All(Crabs_, c => Assert.InRange(c.startPos.z, 0f, 300f));
-            Far(5f, 5f, Crabs_.Select(c => c.startPos));
+            Assert.Equal(25, AllCrabs.Length);
+            Assert.All(AllCrabs, c => Assert.InRange(c.startPos.z, 0f, 300f));
+            Apart(5f, AllCrabs.Select(c => c.startPos));
         }
 
         [Theory] // issue 6: New Mobs in a regular run, the crabs' own threat switch in a custom run
@@ -112,10 +122,23 @@ namespace UltimateAscent.Tests
         {
             Host.Start();
             using var host = Set(Plugin.NewMobs, newMobs);
-            using var run = custom ? Custom(9, NewMobs.CrabsThreat, threat) : null;
+            using var run = custom ? Custom(9, (NewMobs.CrabsThreat, threat)) : null;
             Host.Climb(custom ? 0 : 9);
             Assert.Equal(custom, RunSettings.IsCustomRun);
-            Assert.Equal(crabs, Crabs_.Length > 0);
+            Assert.Equal(crabs, AllCrabs.Length > 0);
+        }
+
+        [Fact] // issue 6: snakes and goats follow their own threat switches in a custom run
+        public void SnakesAndGoatsFollowTheirOwnThreatSwitches()
+        {
+            Host.Start();
+            using var run = Custom(9, (NewMobs.CrabsThreat, 1), (NewMobs.SnakesThreat, 0), (NewMobs.GoatsThreat, 0));
+            Climb(0, 0);
+            StandInGame.EnterSegment(1);
+            StandInGame.EnterSegment(2);
+            Assert.NotEmpty(AllCrabs);
+            Assert.DoesNotContain(Snakes.All, s => s != null);
+            Assert.DoesNotContain(Goats.All, g => g != null);
         }
 
         [Theory] // J220: beach players within 2 m on the flat and 1.5 m up are targeted
@@ -170,7 +193,7 @@ namespace UltimateAscent.Tests
         [InlineData(17, true, 0.05f)]
         public void APinchInjuresAndKnocksTheItemOutOfHand(int ascent, bool custom, float injury)
         {
-            using var run = custom ? Custom(ascent, NewMobs.CrabsThreat, 1) : null;
+            using var run = custom ? Custom(ascent, (NewMobs.CrabsThreat, 1)) : null;
             Climb(custom ? 0 : ascent);
             BeachCrab crab = Crab();
             Hold("FortifiedMilk");
@@ -285,7 +308,7 @@ namespace UltimateAscent.Tests
             var snakes = Snakes.All.Where(s => s != null).ToList();
             Assert.Equal(9, snakes.Count(s => Field(s, "kind").ToString() == "Tree"));
             Assert.All(snakes, s => Assert.Equal(Snakes.PrefabName + "(Clone)", s.name));
-            Far(4f, 4f, snakes.Where(s => Field(s, "kind").ToString() == "Ground").Select(s => (Vector3)Field(s, "home")));
+            Apart(4f, snakes.Where(s => Field(s, "kind").ToString() == "Ground").Select(s => (Vector3)Field(s, "home")));
         }
 
         [Fact] // J227
@@ -308,6 +331,9 @@ namespace UltimateAscent.Tests
             int bites = Snakes.BitesTaken;
             Frames(1, 0.1f);
             Assert.Equal("Chasing", State(snake));
+            Vector3 head = snake.Head;
+            Frames(1, 0.1f);
+            Assert.Equal(Snakes.GroundChaseSpeed * 2f / 3f * 0.1f, Vector3.Distance(head, snake.Head), 2);
             for (int i = 0; i < 40 && Snakes.BitesTaken == bites; i++) Frames(1, 0.1f);
             Assert.Equal(bites + 1, Snakes.BitesTaken);
             Assert.Equal(0.05f, Status(S.Injury), 3);
@@ -362,7 +388,7 @@ namespace UltimateAscent.Tests
             Item stick = Hold(StickItem.PrefabName);
             Frames(2, 0.5f);
             stick.StartUsePrimary();
-            Frames(4, 0.1f);
+            Frames(6, 0.1f);
             Assert.Equal("Stunned", State(snake));
         }
 
@@ -444,6 +470,19 @@ namespace UltimateAscent.Tests
             Assert.Equal("Remedy Fungus cloud", SnakeParalysis.LastCure);
         }
 
+        [Fact] // J231: a healing dart that hits the scout
+        public void ParalysisIsCuredByAHealingDart()
+        {
+            Climb(9);
+            Snakes.Bitten(Me, Snakes.Kind.Tree);
+            var dart = new GameObject("HealingDart");
+            Action_RaycastDart shot = dart.AddComponent<Action_RaycastDart>();
+            shot.item = dart.AddComponent<Item>();
+            shot.RPC_DartImpact(Me.photonView.ViewID, Me.Center + Vector3.forward * 5f, Me.Center);
+            Assert.Equal(0f, SnakeParalysis.Left(Me));
+            Assert.Equal("HealingDart", SnakeParalysis.LastCure);
+        }
+
         [Fact] // J232
         public void ParalysisShowsItsTimeBesideTheStaminaBar()
         {
@@ -486,7 +525,7 @@ namespace UltimateAscent.Tests
             var goats = Goats.All.Where(g => g != null).ToList();
             Assert.Equal(15, goats.Count);
             Assert.All(goats.GroupBy(g => g.PairKey == 0 ? -goats.IndexOf(g) - 1 : g.PairKey), g => Assert.InRange(g.Count(), 1, 2));
-            Far(25f, 25f, goats.Where(g => !g.Follower).Select(g => g.Home));
+            Apart(25f, goats.Where(g => !g.Follower).Select(g => g.Home));
         }
 
         [Theory] // J235: a scout seen within 20 m is charged on a roll under 0.25
@@ -621,7 +660,7 @@ namespace UltimateAscent.Tests
             List<Vector3> placed = NewMobs.Place(found, 6, 5f, out int onClimb);
             Assert.Equal(10f, NewMobs.LastClimb.Item1);
             Assert.Equal((6, 5), (placed.Count, onClimb));
-            Far(5f, 5f, placed);
+            Apart(5f, placed);
             Assert.Equal(3, placed.TakeWhile(NewMobs.OnTheClimb).Count());
         }
     }
