@@ -45,6 +45,7 @@ namespace UltimateAscent.Tests
 
         static void WithSetting(BepInEx.Configuration.ConfigEntry<bool> entry, bool value, Action body)
         {
+            Host.Start();
             bool was = entry.Value;
             entry.Value = value;
             try { body(); } finally { entry.Value = was; }
