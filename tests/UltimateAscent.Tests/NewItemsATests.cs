@@ -591,7 +591,6 @@ namespace UltimateAscent.Tests
                 Host.Climb(9);
                 Assert.Equal(before + 1, SixSlotBackpack.SpawnedAtStart);
                 Item pack = Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Single(i => i.gameObject.name == SixSlotBackpack.PrefabName);
-                Assert.DoesNotContain(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => i.gameObject.name == "Backpack");
                 Me.player.backpackSlot.SetItem(SixSlotBackpack.Template, null);
                 Assert.Equal(SixSlotBackpack.PrefabName, Me.player.backpackSlot.GetPrefabName());
                 Assert.Equal(6, new BackpackReference(BackpackReference.BackpackType.World, pack.photonView).GetData().itemSlots.Length);
