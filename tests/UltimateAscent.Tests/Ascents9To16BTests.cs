@@ -308,7 +308,7 @@ namespace UltimateAscent.Tests
             var vine = Make<VineShooter>("VineShooter");
             var rope = Make<RopeShooter>("RopeShooter");
             var claw = Make<RescueHook>("RescueClaw");
-            Host.Frames(1);
+            Host.Frames(2);
             claw.GetHit();
             Near(5f, balloon.floatForce, 1e-5f);
             Near(30f, balloon.popTime, 1e-5f);
