@@ -41,7 +41,8 @@ public class Character : MonoBehaviourPun
     // Screen statuses shown outside the status bar, by name, with the seconds they last.
     private readonly Dictionary<string, float> illegalStatuses = new Dictionary<string, float>();
 
-    public bool IsLocal => photonView != null && photonView.IsMine;
+    // A bot this client owns is not its local character.
+    public bool IsLocal => photonView != null && photonView.IsMine && !isBot;
 
     public string characterName => photonView != null && photonView.Owner != null ? photonView.Owner.NickName : name;
 
@@ -319,6 +320,8 @@ public class Character : MonoBehaviourPun
     {
         if (data.isInvincible || !WillDoCheckpoint(out CheckpointFlag flag)) return false;
         transform.position = flag.transform.position;
+        // Back at the flag the scout is flesh again, as after a revive.
+        data.SetPetrify(0);
         refs.afflictions.ApplyStatusesFromFloatArray(flag.statuses ?? new float[refs.afflictions.currentStatuses.Length]);
         Object.Destroy(flag.gameObject);
         return true;

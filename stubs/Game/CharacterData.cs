@@ -117,12 +117,15 @@ public class CharacterInput : MonoBehaviour
     public bool sprintWasPressed;
     public bool jumpIsPressed;
     public bool jumpWasPressed;
+    public bool usePrimaryIsPressed;
+    public bool usePrimaryWasPressed;
 
     // What the player presses this frame; the stand-in has no device, so a run sets the fields.
     private void Sample()
     {
         jumpWasPressed &= jumpIsPressed;
         sprintWasPressed &= sprintIsPressed;
+        usePrimaryWasPressed &= usePrimaryIsPressed;
     }
 
     private void Update()

@@ -35,7 +35,7 @@ public class CharacterMovement : MonoBehaviour
         Rigidbody hip = character.GetBodypartRig(BodypartType.Hip);
         if (hip == null) return;
         if (!character.data.isGrounded) maxFallSpeed = Mathf.Max(maxFallSpeed, -hip.linearVelocity.y);
-        if (character.IsLocal && !character.data.isClimbingAnything && character.data.fallSeconds <= 0f)
+        if (character.photonView.IsMine && !character.data.isClimbingAnything && character.data.fallSeconds <= 0f)
         {
             Vector2 move = character.input.movementInput;
             Vector3 flat = character.data.lookDirection_Flat;
@@ -133,7 +133,7 @@ public class CharacterClimbing : MonoBehaviour
     private void FixedUpdate()
     {
         if (!character.data.isClimbing) return;
-        if (character.IsLocal)
+        if (character.photonView.IsMine)
         {
             float multiplier = character.data.climbMod != null ? character.data.climbMod.staminaUsageMultiplier : 1f;
             float usage = climbingStamUsage * Mathf.Max(climbingStamMinimumMultiplier, character.input.movementInput.magnitude) * multiplier;
@@ -346,6 +346,7 @@ public class CharacterItems : MonoBehaviourPun
         currentSelectedSlot = slotID < 0 ? Optionable<byte>.None : Optionable<byte>.Some((byte)slotID);
         PhotonView view = objectViewID >= 0 ? PhotonView.Find(objectViewID) : null;
         character.data.currentItem = view != null ? view.GetComponent<Item>() : null;
+        currentClimbingSpikeComponent = character.data.currentItem != null ? character.data.currentItem.GetComponent<ClimbingSpikeComponent>() : null;
         // The item taken out is held by this scout.
         if (character.data.currentItem != null) character.data.currentItem.SetState(ItemState.Held, character);
     }
@@ -396,6 +397,14 @@ public class CharacterItems : MonoBehaviourPun
     {
         GameObject made = PhotonNetwork.InstantiateItemRoom(itemName, character.Center, Quaternion.identity, true);
         photonView.RPC("EquipSlotRpc", RpcTarget.All, (int)Player.HandSlotID, made.GetComponent<PhotonView>().ViewID);
+    }
+
+    // Using a held climbing spike at a wall within reach hammers it in.
+    private void Update()
+    {
+        if (character.IsLocal && currentClimbingSpikeComponent != null && character.input.usePrimaryWasPressed
+            && Physics.Raycast(character.Center, character.data.lookDirection, out RaycastHit hit, 2f, HelperFunctions.terrainMapMask))
+            HammerClimbingSpike(hit);
     }
 
     // The climbing spike held is driven into the wall that was hit, as its hammered version.
@@ -482,6 +491,12 @@ public class CharacterGrabbing : MonoBehaviour
     {
         return target != null && helper != null && target != helper && !target.data.dead
             && (target.data.isClimbing || target.data.fullyPassedOut || target.data.passedOut);
+    }
+
+    // A scout with empty hands reaches out while the use button is held.
+    private void Update()
+    {
+        if (character.IsLocal && character.data.currentItem == null && character.input.usePrimaryIsPressed) Reach();
     }
 
     // Reaching out grabs the first helpable scout in front.

@@ -202,13 +202,13 @@ public class RopeShooter : MonoBehaviour
     {
         if (item == null) item = GetComponent<Item>();
         Character holder = item != null ? item.holderCharacter : null;
-        inRange = holder != null && Physics.Raycast(holder.Center, holder.data.lookDirection, out RaycastHit _, maxLength);
+        inRange = holder != null && Physics.Raycast(holder.Center, holder.data.lookDirection, out RaycastHit _, maxLength, HelperFunctions.terrainMapMask);
     }
 
     public void OnPrimaryFinishedCast()
     {
         Character holder = item != null ? item.holderCharacter : null;
-        if (holder == null || !Physics.Raycast(holder.Center, holder.data.lookDirection, out RaycastHit hit, maxLength)) return;
+        if (holder == null || !Physics.Raycast(holder.Center, holder.data.lookDirection, out RaycastHit hit, maxLength, HelperFunctions.terrainMapMask)) return;
         GameObject made = PhotonNetwork.Instantiate(ropeAnchorPrefab, hit.point, Quaternion.LookRotation(hit.normal), 0, null);
         RopeAnchorWithRope anchor = made != null ? made.GetComponent<RopeAnchorWithRope>() : null;
         if (anchor != null)

@@ -710,6 +710,9 @@ namespace UltimateAscent.Tests
             Assert.Equal(A17_ScoutmasterRoutes.Way.Vine, A17_ScoutmasterRoutes.LastWay);
             Assert.True(scoutmaster.character.data.isVineClimbing);
             Assert.Same(vine, scoutmaster.character.data.heldVine);
+            float from = scoutmaster.character.data.vinePercent;
+            UnityEngine.EngineLoop.RunFrames(5, 0.1f);
+            Assert.True(scoutmaster.character.data.vinePercent > from);
         }
     }
 }

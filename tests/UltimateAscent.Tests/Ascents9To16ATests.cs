@@ -195,11 +195,11 @@ namespace UltimateAscent.Tests
                 friend.transform.position = me.transform.position + Vector3.forward * 2f;
                 friend.data.passedOut = true;
                 float before = Status(me, S.Drowsy);
-                var reach = AccessTools.Method(typeof(CharacterGrabbing), "Reach");
-                reach.Invoke(me.refs.grabbing, null);
-                reach.Invoke(me.refs.grabbing, null);
+                me.input.usePrimaryIsPressed = true;
+                try { Host.Frames(2); }
+                finally { me.input.usePrimaryIsPressed = false; }
                 Assert.Equal(before + 0.075f, Status(me, S.Drowsy), 3);
-            });
+            }, 1.1f);
         }
 
         // A scout falling at 17 m/s grabs a jungle tree: 0.3 injury.
@@ -407,14 +407,19 @@ namespace UltimateAscent.Tests
         public void AHammeredPitonCracksButHangsLonger()
         {
             Host.Climb(15);
-            CharacterItems items = Character.localCharacter.refs.items;
-            ItemDatabase.TryGetItem("ClimbingSpike", out Item spike);
-            items.currentClimbingSpikeComponent = spike.GetComponent<ClimbingSpikeComponent>();
+            Character me = Character.localCharacter;
+            CharacterItems items = me.refs.items;
+            items.SpawnItemInHand("ClimbingSpike");
             GameObject hammered = items.currentClimbingSpikeComponent.hammeredVersionPrefab;
-            var hit = new RaycastHit { point = new Vector3(3f, 2f, 7f), normal = Vector3.back };
-            AccessTools.Method(typeof(CharacterItems), "HammerClimbingSpike").Invoke(items, new object[] { hit });
+            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+            wall.size = new Vector3(4f, 4f, 0.2f);
+            wall.gameObject.layer = LayerMask.NameToLayer("Terrain");
+            wall.transform.position = me.Center + Vector3.forward * 1.5f;
+            me.input.usePrimaryIsPressed = me.input.usePrimaryWasPressed = true;
+            try { Host.Frames(1); }
+            finally { me.input.usePrimaryIsPressed = me.input.usePrimaryWasPressed = false; }
             Host.Frames(1);
-            ShittyPiton piton = Object.FindObjectsByType<ShittyPiton>(FindObjectsSortMode.None).Single(p => p.transform.position == hit.point);
+            ShittyPiton piton = Object.FindObjectsByType<ShittyPiton>(FindObjectsSortMode.None).Single(p => p.transform.position.z < me.Center.z + 2f && p.transform.position.z > me.Center.z);
             Assert.Equal((13f, 5), (piton.totalSecondsOfHang, piton.cracksToBreak));
             Assert.Same(hammered, items.currentClimbingSpikeComponent.hammeredVersionPrefab);
         }
@@ -548,13 +553,17 @@ namespace UltimateAscent.Tests
                 friend.transform.position = me.transform.position + Vector3.back * 2f;
                 friend.data.passedOut = true;
                 float before = Status(me, S.Drowsy);
-                var reach = AccessTools.Method(typeof(CharacterGrabbing), "Reach");
-                reach.Invoke(me.refs.grabbing, null);
-                Assert.Equal(before, Status(me, S.Drowsy));
-                me.data.lookDirection = Vector3.back;
-                reach.Invoke(me.refs.grabbing, null);
+                me.input.usePrimaryIsPressed = true;
+                try
+                {
+                    Host.Frames(1);
+                    Assert.Equal(before, Status(me, S.Drowsy));
+                    me.data.lookDirection = Vector3.back;
+                    Host.Frames(1);
+                }
+                finally { me.input.usePrimaryIsPressed = false; me.data.lookDirection = Vector3.forward; }
                 Assert.True(Status(me, S.Drowsy) > before);
-            });
+            }, 1.1f);
         }
 
         [Theory] // J54, J56: a fall injury puts to sleep from 12 and drops everything from 13; a soft grab does neither

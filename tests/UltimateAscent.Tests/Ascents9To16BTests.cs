@@ -318,6 +318,24 @@ namespace UltimateAscent.Tests
             Near(30f, claw.rangeDownward, 1e-5f);
         }
 
+        [Fact] // J84: the rope cannon hangs three quarters of its rope, and keeps its length
+        public void J84_RopeCannonRopeShorter()
+        {
+            Climb(15);
+            Item cannon = Spawn("Stone");
+            var shooter = cannon.gameObject.AddComponent<RopeShooter>();
+            cannon.SetState(ItemState.Held, Me);
+            var wall = Make<BoxCollider>("Wall");
+            wall.size = new Vector3(10f, 10f, 1f);
+            wall.gameObject.layer = LayerMask.NameToLayer("Terrain");
+            wall.transform.position = Me.Center + Me.data.lookDirection * 10f;
+            Host.Frames(1);
+            shooter.OnPrimaryFinishedCast();
+            Rope rope = UnityEngine.Object.FindObjectsByType<RopeAnchorWithRope>(FindObjectsSortMode.None).Single(a => a.rope != null && a.transform.position.z > Me.Center.z).rope;
+            Near(30f, rope.Segments, 1e-4f);
+            Near(40f, shooter.length, 1e-5f);
+        }
+
         [Theory] // J84: two uses spent while two are left
         [InlineData(4, 2)]
         [InlineData(1, 0)]
@@ -416,9 +434,23 @@ namespace UltimateAscent.Tests
             statue.AddComponent<RespawnChest>();
             statue.transform.position = Me.Center;
             Aff.SetStatus(S.Poison, 0.8f);
+            Me.data.SetPetrify(30);
             Me.data.dead = true;
             Me.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, Me.Center + Vector3.right, true, 0);
             Near(0f, Of(S.Poison), 1e-6f);
+            Assert.Equal(30, Me.data.petrifyAmount);
+        }
+
+        [Fact] // J87: a checkpoint taken keeps petrify
+        public void J87_CheckpointKeepsPetrify()
+        {
+            Climb(15);
+            var flag = new GameObject("Flag").AddComponent<CheckpointFlag>();
+            flag.owner = Me;
+            Me.data.SetPetrify(30);
+            Me.PassOutInstantly();
+            Assert.False(Me.data.passedOut);
+            Assert.Equal(30, Me.data.petrifyAmount);
         }
 
         [Fact] // J87: a revive without the game's statuses costs curse and hunger

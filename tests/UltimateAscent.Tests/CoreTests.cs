@@ -578,7 +578,8 @@ namespace UltimateAscent.Tests
                 List<Item> items = Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Where(i => SpruceNeedles.InItem(i) > 0).ToList();
                 Assert.NotEmpty(items);
                 Object.DestroyImmediate(roof);
-                EngineLoop.RunFrame(1.05f);
+                // A second or two of the gust still ahead.
+                for (int i = 0; i < 2 && !thorns.Any(t => t.stuckIn); i++) EngineLoop.RunFrame(1.05f);
                 ThornOnMe stuck = Assert.Single(thorns, t => t.stuckIn);
                 Assert.True(SpruceNeedles.Shows(stuck));
                 Assert.False(stuck.GetComponentInChildren<MeshRenderer>().enabled);

@@ -18,6 +18,8 @@ namespace UltimateAscent.Tests
         /// <summary>The plug-in loaded into the stand-in game, in its airport.</summary>
         internal static void Start()
         {
+            // Each test draws the same random numbers, whatever ran before it.
+            Random.InitState(1);
             if (started) return;
             started = true;
             TrueFinalAscent.Plugin.Register();

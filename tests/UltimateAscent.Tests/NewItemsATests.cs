@@ -731,17 +731,17 @@ namespace UltimateAscent.Tests
         public void AStoneHitKnocksDownAndABreakingHitInjures(float speed, int injuring, float injury)
         {
             Host.Climb(9);
-            Character zombie = Zombie(Me.Center + Vector3.forward * 2f);
             Item stone = Thrown(Vector3.forward * speed);
-            stone.lastThrownCharacter = zombie;
+            stone.lastThrownCharacter = Me;
             stone.GetComponent<Bonkable>().thrown = true;
             int hits = StoneItem.Hits, injurings = StoneItem.Injuring;
-            EngineLoop.SendCollision(stone.gameObject, new Collision(zombie.GetComponentInChildren<Collider>(), Vector3.forward * speed));
+            Me.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Injury, 0f);
+            EngineLoop.SendCollision(stone.gameObject, new Collision(Me.GetComponentInChildren<Collider>(), Vector3.forward * speed));
             Assert.Equal(hits + 1, StoneItem.Hits);
             Assert.Equal(injurings + injuring, StoneItem.Injuring);
-            Assert.Equal(2f, zombie.data.fallSeconds, 1);
+            Assert.Equal(2f, Me.data.fallSeconds, 1);
             Host.Frames(20);
-            Assert.Equal(injury, zombie.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
+            Assert.Equal(injury, Me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
         }
 
         [Fact] // J185: another scout is hit only above the break speed, and not again within two seconds

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UltimateAscent.Core;
 using UltimateAscent.Features;
@@ -316,7 +317,7 @@ namespace UltimateAscent.Tests
             finally { Dress(d => d.currentSkin = 0); }
             Assert.Equal(Color.clear, skin.GetColor("_Color3"));
         }
-            [Fact] // J205
+        [Fact] // J205
         public void AlpineSuitcasesDrawFromTheirOwnTablesUnlessItemsAreRandomized()
         {
             ClimbOn(0, 9);
@@ -325,6 +326,12 @@ namespace UltimateAscent.Tests
                 .GetObjectsToSpawn(2, true).Count(o => explorers.Contains(o.name)));
             Assert.Equal(0, Drawn(0));
             Assert.InRange(Drawn(2), 1, 200);
+            foreach (var (prefab, count) in AlpineLoot.Targets.Where(t => explorers.Contains(t.prefab)))
+                Assert.InRange(AlpineLoot.Expected[prefab], count - 0.05f, count + 0.05f);
+            Dictionary<ushort, int> stock = LootData.AllSpawnWeightData[SpawnPool.Luggage_03], ancient = AlpineLoot.Tables()[SpawnPool.Luggage_03];
+            float Share(Dictionary<ushort, int> table, string prefab) => (float)table[Prefab(prefab).itemID] / table.Values.Sum();
+            foreach (string prefab in new[] { AlpineLoot.FaerieLanternPrefab, AlpineLoot.CureAllPrefab })
+                Assert.Equal(AlpineLoot.AncientFactor * Share(stock, prefab), Share(ancient, prefab), 4);
             RunSettings.SetValue(Cast.Randomize, 1);
             try { Assert.Equal(0, Drawn(2)); }
             finally { RunSettings.SetValue(Cast.Randomize, 0); }

@@ -262,6 +262,19 @@ namespace UltimateAscent.Tests
             Assert.False(Card(Spawn("Cure-All")).ClearsCurableStatusOnUse);
         }
 
+        [Theory] // J270: a raw tick and a raw mandrake, and a scorpion cooked or not, show their extra status
+        [InlineData("Bugfix", 0, S.Poison, 0.05f)]
+        [InlineData("Mandrake", 0, S.Spores, 0.3f)]
+        [InlineData("Scorpion", 1, S.Poison, 0.15f)]
+        public void EffectPreviewCardsShowTheRawExtras(string name, int cooked, S status, float extra)
+        {
+            Host.Climb(15);
+            Item item = name == "Mandrake" ? new GameObject(name).AddComponent<Item>() : Spawn(name);
+            if (name == "Mandrake") (item.UIData.itemName, item.gameObject.AddComponent<Action_RestoreHunger>().restorationAmount) = (name, 0.1f);
+            item.GetData<IntItemData>(DataEntryKey.CookedAmount).Value = cooked;
+            Assert.Equal(extra, Card(item).Statuses[status], 4);
+        }
+
         [Fact]
         public void EffectPreviewCardsBelowAscent15KeepTheGameNumbers()
         {

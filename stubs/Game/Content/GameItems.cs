@@ -59,20 +59,20 @@ namespace Game.Content
             Item vanilla = Food("ScoutCookies_Vanilla", "Vanilla Cookies", SpawnPool.None, 0.15f);
             Object.DestroyImmediate(vanilla.GetComponent<ItemCooking>());
             vanilla.gameObject.AddComponent<Action_GiveExtraStamina>().amount = 0.1f;
-            Make<Item>("Heat Pack", "Heat Pack", SpawnPool.Luggage_03, Rarity.Uncommon);
-            Status(Food("FortifiedMilk", "Fortified Milk", SpawnPool.Luggage_03, 0.1f), STATUS.Cold, -0.2f);
-            Make<Item>("PortableStovetopItem", "Portable Stove", SpawnPool.Luggage_03, Rarity.Rare);
+            Make<Item>("Heat Pack", "Heat Pack", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, Rarity.Uncommon);
+            Status(Food("FortifiedMilk", "Fortified Milk", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, 0.1f), STATUS.Cold, -0.2f);
+            Make<Item>("PortableStovetopItem", "Portable Stove", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, Rarity.Rare);
 
             // Cures.
             Make<Item>("FirstAidKit", "First-Aid Kit", SpawnPool.Medic | Luggage, Rarity.Uncommon)
                 .gameObject.AddComponent<Action_ModifyStatus>().Set(STATUS.Injury, -0.5f);
-            Make<Item>("Cure-All", "Cure-All", SpawnPool.Luggage_Ancient | SpawnPool.Medic, Rarity.Rare)
+            Make<Item>("Cure-All", "Cure-All", SpawnPool.Luggage_03 | SpawnPool.Luggage_Ancient | SpawnPool.Medic, Rarity.Rare)
                 .gameObject.AddComponent<Action_ClearAllStatus>();
             Make<Item>("MedicinalRoot", "Medicinal Root", SpawnPool.None).gameObject.AddComponent<Action_ModifyStatus>().Set(STATUS.Injury, -0.2f);
 
             // Light and fire.
             Lamp("Lantern", "Lantern", SpawnPool.Luggage_02 | SpawnPool.Luggage_03, Rarity.Uncommon, STATUS.Cold);
-            Lamp("Lantern_Faerie", "Faerie Lantern", SpawnPool.Luggage_Ancient, Rarity.Rare, STATUS.Injury);
+            Lamp("Lantern_Faerie", "Faerie Lantern", SpawnPool.Luggage_03 | SpawnPool.Luggage_Ancient, Rarity.Rare, STATUS.Injury);
             Lamp("Torch", "Torch", SpawnPool.None, Rarity.Uncommon, STATUS.Cold);
             Item stick = Make<Item>("FireWood", "Stick", SpawnPool.None, look: "ShitStick", size: new Vector3(0.05f, 0.05f, 0.8f));
             stick.defaultPos = new Vector3(0.3f, -0.2f, 0.6f);

@@ -1,6 +1,6 @@
 // Stand-in for the game's other prefabs that src/ loads or instantiates by name: "Character" (the
-// scout the network makes for each player), "MushroomZombie", "Character_Scoutmaster", "Rope", "Tornado",
-// "BeeSwarm", "BugfixOnYou" and the spore bursts; each in Resources under its name.
+// scout the network makes for each player), "MushroomZombie", "Character_Scoutmaster", "Rope",
+// "RopeAnchorForRopeShooter", "Tornado", "BeeSwarm", "BugfixOnYou" and the spore bursts; each in Resources under its name.
 using Photon.Pun;
 using UnityEngine;
 
@@ -35,6 +35,8 @@ namespace Game.Content
             Resources.Register("MushroomZombie", zombie);
 
             GameObject scoutmaster = Body("Character_Scoutmaster");
+            // He is a bot too.
+            scoutmaster.GetComponent<Character>().isBot = true;
             scoutmaster.GetComponent<Character>().isScoutmaster = true;
             scoutmaster.GetComponent<CharacterData>().isScoutmaster = true;
             scoutmaster.AddComponent<Scoutmaster>().mat = Parts.Material("M_ScoutmasterScreen");
@@ -46,6 +48,14 @@ namespace Game.Content
             rope.AddComponent<Rope>();
             for (int i = 0; i < 4; i++) Parts.Child(rope.transform, "RopeSegment (" + i + ")", Vector3.down * i).AddComponent<RopeSegment>();
             Resources.Register("Rope", rope);
+
+            // The rope cannon's shot: an anchor that hangs a rope from where it lands.
+            GameObject shot = Parts.Prefab("RopeAnchorForRopeShooter");
+            shot.AddComponent<PhotonView>();
+            RopeAnchorWithRope anchor = shot.AddComponent<RopeAnchorWithRope>();
+            anchor.anchor = shot.AddComponent<RopeAnchor>();
+            anchor.ropePrefab = rope;
+            Resources.Register("RopeAnchorForRopeShooter", shot);
 
             GameObject tornado = Parts.Prefab("Tornado");
             tornado.AddComponent<PhotonView>();

@@ -398,6 +398,9 @@ namespace Game.Content
                 case Biome.BiomeType.Alpine:
                 case Biome.BiomeType.Mesa:
                     Zone(part, biome == Biome.BiomeType.Alpine ? "SnowStorm" : "WindStorm", CharacterAfflictions.STATUSTYPE.Cold);
+                    // The Alpine's climbers' suitcases, two spots each, along both sides of the trail.
+                    if (biome == Biome.BiomeType.Alpine)
+                        for (int i = 0; i < 12; i++) Luggage(part, "LuggageSmall (" + (i + 1) + ")", new Vector3(i % 2 == 0 ? -45f : 45f, 0f, 30f + 20f * i), SpawnPool.Luggage_01, 2);
                     if (biome == Biome.BiomeType.Mesa)
                     {
                         // The sun's box: the transform's place and scale.
