@@ -737,44 +737,12 @@ public class CharacterSpawner : MonoBehaviourPun
 {
     public Vector3 spawnPoint;
 
+    // A scout made by the network from the "Character" prefab, under the given name.
     public static Character CreateScout(string scoutName, Vector3 position)
     {
-        GameObject scout = new GameObject(scoutName);
-        // Built inactive so every component's Awake runs together, the Character's last.
-        scout.SetActive(false);
-        scout.transform.position = position;
-        scout.AddComponent<PhotonView>();
-        scout.AddComponent<CharacterData>();
-        scout.AddComponent<CharacterInput>();
-        scout.AddComponent<Player>();
-        scout.AddComponent<CharacterAfflictions>();
-        scout.AddComponent<CharacterMovement>();
-        scout.AddComponent<CharacterClimbing>();
-        scout.AddComponent<CharacterVineClimbing>();
-        scout.AddComponent<CharacterRopeHandling>();
-        scout.AddComponent<CharacterItems>();
-        scout.AddComponent<CharacterBackpackHandler>();
-        scout.AddComponent<CharacterGrabbing>();
-        scout.AddComponent<CharacterCarrying>();
-        scout.AddComponent<CharacterBalloons>();
-        scout.AddComponent<CharacterInteractible>();
-        scout.AddComponent<CharacterStats>();
-        GameObject rig = new GameObject("Rig");
-        rig.transform.SetParent(scout.transform, false);
-        foreach (BodypartType type in System.Enum.GetValues(typeof(BodypartType)))
-        {
-            GameObject part = new GameObject(type.ToString());
-            part.transform.SetParent(rig.transform, false);
-            part.transform.localPosition = Vector3.up * (type == BodypartType.Head ? 1.6f : type == BodypartType.Hip ? 0.9f
-                : type == BodypartType.Foot_L || type == BodypartType.Foot_R ? 0.1f : 1.2f);
-            part.AddComponent<Rigidbody>();
-            part.AddComponent<SphereCollider>();
-            part.AddComponent<Bodypart>().partType = type;
-        }
-        rig.AddComponent<CharacterRagdoll>();
-        Character character = scout.AddComponent<Character>();
-        scout.SetActive(true);
-        return character;
+        GameObject scout = PhotonNetwork.Instantiate("Character", position, Quaternion.identity);
+        scout.name = scoutName;
+        return scout.GetComponent<Character>();
     }
 
     private Character SpawnMyPlayerCharacter(SpawnFlavor spawnFlavor, bool initializeNewScout)

@@ -78,8 +78,8 @@ namespace Game.Content
             Spores("VFX_SporeExploExploEdibleSpawn_NoKnockback", 0f);
         }
 
-        // A scout's body as CharacterSpawner.CreateScout makes one, but as a prefab: the character's
-        // components, and a rig of body parts with its ragdoll. Its Awake runs on each copy.
+        // A scout's body as a prefab: the character's components, and a rig of body parts with its
+        // ragdoll. Its Awake runs on each copy.
         internal static GameObject Body(string name)
         {
             GameObject body = Parts.Prefab(name);
