@@ -1,5 +1,6 @@
-// Stand-in for the game's achievements and stats (kept locally, in place of the store's):
-// AchievementManager, STEAMSTATTYPE and ACHIEVEMENTTYPE. Only what src/ uses.
+// Stand-in for the game's achievements and stats (kept locally, in place of the store's, for the
+// whole run of the game: they outlive scene loads as the store's do): AchievementManager,
+// STEAMSTATTYPE and ACHIEVEMENTTYPE. Only what src/ uses.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -19,11 +20,12 @@ public enum ACHIEVEMENTTYPE
 
 public class AchievementManager : Singleton<AchievementManager>
 {
-    private readonly Dictionary<STEAMSTATTYPE, int> stats = new Dictionary<STEAMSTATTYPE, int>();
-    private readonly HashSet<ACHIEVEMENTTYPE> achievements = new HashSet<ACHIEVEMENTTYPE>();
+    // The store's: one for the game, whichever scene's manager asks.
+    private static readonly Dictionary<STEAMSTATTYPE, int> stats = new Dictionary<STEAMSTATTYPE, int>();
+    private static readonly HashSet<ACHIEVEMENTTYPE> achievements = new HashSet<ACHIEVEMENTTYPE>();
 
     // The ascents whose badge has been earned.
-    public readonly HashSet<int> ascentBadges = new HashSet<int>();
+    public static readonly HashSet<int> ascentBadges = new HashSet<int>();
 
     public bool GetSteamStatInt(STEAMSTATTYPE steamStatType, out int value)
     {

@@ -1,4 +1,5 @@
 // Stand-in for the game's CharacterData, CharacterInput and CharacterStats (a scout's state, input and run stats): only what src/ uses.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class CharacterData : MonoBehaviour
@@ -145,7 +146,9 @@ public class CharacterStats : MonoBehaviour
         character = GetComponent<Character>();
     }
 
-    private void Win(bool viaNadir)
+    // The scout has won the run.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal void Win(bool viaNadir)
     {
         won = true;
         wonViaNadir = viaNadir;

@@ -102,7 +102,7 @@ public class EndScreen : MonoBehaviour
         {
             yield break;
         }
-        foreach (int ascent in achievements.ascentBadges)
+        foreach (int ascent in AchievementManager.ascentBadges)
         {
             BadgeUI shown = Object.Instantiate(badge, badgeParentTF);
             shown.name = "Badge " + ascent;

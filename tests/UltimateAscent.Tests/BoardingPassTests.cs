@@ -75,9 +75,6 @@ namespace UltimateAscent.Tests
 
         static string Roundel(BoardingPass pass, string name) => pass.ascentDesc.transform.parent.parent.Find(name).GetComponent<TMPro.TMP_Text>().text;
 
-        static void Win(bool viaNadir) => typeof(CharacterStats).GetMethod("Win", BindingFlags.NonPublic | BindingFlags.Instance)
-            .Invoke(Character.localCharacter.GetComponent<CharacterStats>(), new object[] { viaNadir });
-
         static void Forget(Type type, string field) => type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
         // ---- the pass ----
@@ -107,22 +104,22 @@ namespace UltimateAscent.Tests
             Assert.Null(BoardingPassUi.NoticeShown);
         }
 
-        [Theory] // J16
-        [InlineData(false, 0, 0, 0)]
-        [InlineData(false, 5, 20, 5)]
-        [InlineData(false, 9, 14, 14)]
-        [InlineData(false, 12, 0, 9)]
-        [InlineData(true, 0, 0, 25)]
-        public void PassOffersTheAscentsEarnedOrAllWhenUnlocked(bool all, int stat, int saved, int highest)
+        [Fact] // J16
+        public void PassOffersTheAscentsWonOrAllWhenUnlocked()
         {
-            using var unlock = Set(Plugin.UnlockAll, all);
-            using var progress = Set(Plugin.ExtendedProgress, saved);
-            BoardingPass pass = Airport();
-            AchievementManager achievements = Singleton<AchievementManager>.Instance;
-            achievements.SetSteamStat(STEAMSTATTYPE.ASCENTS_BEAT, stat);
-            Open(99, pass);
-            Assert.Equal(highest, pass.ascentIndex);
-            Assert.Equal(Math.Min(stat, 9), achievements.GetMaxAscent());
+            using var kept = Host.KeepProgress();
+            using var progress = Set(Plugin.ExtendedProgress, 0);
+            using var unlock = Set(Plugin.UnlockAll, false);
+            Host.Climb(8);
+            StandInGame.Escape(viaNadir: true);
+            Host.Climb(9);
+            StandInGame.Escape(viaNadir: true);
+            BoardingPass pass = Open(0);
+            for (int i = 0; i < 11; i++) pass.incrementAscentButton.onClick.Invoke();
+            Assert.Equal("ASCENT 10", pass.ascentTitle.text);
+            Plugin.UnlockAll.Value = true;
+            pass.incrementAscentButton.onClick.Invoke();
+            Assert.Equal(11, pass.ascentIndex);
         }
 
         [Theory] // J17
@@ -385,35 +382,43 @@ namespace UltimateAscent.Tests
         [Fact] // J28
         public void RunsStartedAndWonAreCountedOncePerRun()
         {
+            using var kept = Host.KeepProgress();
             using var save = Save("runs.started.3", "", "runs.won.3", "", "runs.started.ids", "", "runs.won.ids", "");
             Host.Climb(3, 2);
             Assert.Equal("1", ModSave.Get("runs.started.3"));
             Assert.Equal(RunManager.Instance.RunId.ToString("N"), ModSave.Get("runs.started.ids"));
-            GlobalEvents.TriggerSomeoneWonRun();
-            GlobalEvents.TriggerSomeoneWonRun();
-            Assert.Equal("1", ModSave.Get("runs.won.3"));
+            Assert.True(StandInGame.Escape());
+            Assert.Equal(("1", RunManager.Instance.RunId.ToString("N")), (ModSave.Get("runs.won.3"), ModSave.Get("runs.won.ids")));
         }
 
-        [Fact] // J28: custom runs are not counted
-        public void CustomRunsAreNotCounted()
+        [Fact] // J28, J10: a custom run is not counted and unlocks nothing
+        public void CustomRunsAreNotCountedAndUnlockNothing()
         {
-            using var save = Save("runs.started.0", "", "runs.won.0", "");
+            using var kept = Host.KeepProgress();
+            using var progress = Set(Plugin.ExtendedProgress, 0);
+            using var save = Save("runs.started.12", "", "runs.won.12", "");
             using var custom = Custom(null);
-            Host.Climb(0, 2);
-            GlobalEvents.TriggerSomeoneWonRun();
-            Assert.Equal(("", ""), (ModSave.Get("runs.started.0"), ModSave.Get("runs.won.0")));
+            Host.Climb(12, 2);
+            Assert.True(StandInGame.Escape());
+            Assert.Equal(("", "", 0), (ModSave.Get("runs.started.12"), ModSave.Get("runs.won.12"), Plugin.ExtendedProgress.Value));
         }
 
         [Fact] // J29
         public void PassShowsAttemptsAndCompletionsAndShortensTheName()
         {
-            using var unlock = Set(Plugin.UnlockAll, true);
-            using var save = Save("runs.started.3", "4", "runs.won.3", "2");
-            BoardingPass pass = Airport();
-            pass.playerName.text = "A VERY LONG NAME FOR A SCOUT, LONGER THAN THE CARD HAS ROOM FOR";
-            Open(3, pass);
-            Assert.Equal(("ATTEMPTS:", "4", "COMPLETIONS:", "2"), (Roundel(pass, "From"), Roundel(pass, "From (1)"), Roundel(pass, "To"), Roundel(pass, "To (1)")));
-            Assert.EndsWith("...", pass.playerName.text);
+            using var kept = Host.KeepProgress();
+            using var save = Save("runs.started.3", "", "runs.won.3", "");
+            string name = PhotonNetwork.LocalPlayer.NickName;
+            PhotonNetwork.LocalPlayer.NickName = "A VERY LONG NAME FOR A SCOUT, LONGER THAN THE CARD HAS ROOM FOR";
+            try
+            {
+                Host.Climb(3, 2);
+                StandInGame.Escape();
+                BoardingPass pass = Open(3);
+                Assert.Equal(("ATTEMPTS:", "1", "COMPLETIONS:", "1"), (Roundel(pass, "From"), Roundel(pass, "From (1)"), Roundel(pass, "To"), Roundel(pass, "To (1)")));
+                Assert.Equal("A VERY LONG N...", pass.playerName.text);
+            }
+            finally { PhotonNetwork.LocalPlayer.NickName = name; }
         }
 
         // ---- the Custom Run screen ----
@@ -635,27 +640,36 @@ namespace UltimateAscent.Tests
         }
 
         [Theory] // J43
-        [InlineData(3, false, "blindmode", "vrheadset")]
-        [InlineData(3, false, "hotmode", "orangespacesuit")]
+        [InlineData(3, false, "blind", "vrheadset")]
+        [InlineData(3, false, "hot", "orangespacesuit")]
         [InlineData(25, true, "", "painsash,burntskin")]
         [InlineData(24, true, "", "burntskin")]
         [InlineData(25, false, "", "")]
         public void WinningUnlocksWhatTheClimbEarned(int ascent, bool viaNadir, string mode, string unlocked)
         {
-            using var save = Save("unlocked", "", "blindmode", mode == "blindmode" ? "1" : "", "hotmode", mode == "hotmode" ? "1" : "");
-            Host.Start();
-            CharacterCustomizationData data = CharacterCustomization.GetCustomizationData(PhotonNetwork.LocalPlayer);
-            data.currentOutfit = mode == "hotmode" ? Array.FindIndex(Singleton<Customization>.Instance.fits, f => f.name == "Fit_Astronaut") : 0;
+            using var kept = Host.KeepProgress();
+            using var save = Save("unlocked", "", "blindmode", "", "hotmode", "");
+            Open(0);
+            if (mode == "blind") ChallengeModesUi.BlindBox.isOn = true;
+            if (mode == "hot")
+            {
+                ChallengeModesUi.HotBox.isOn = true;
+                PassportManager passport = UnityEngine.Object.FindAnyObjectByType<PassportManager>(FindObjectsInactive.Include);
+                passport.gameObject.SetActive(true);
+                passport.OpenTab(Customization.Type.Fit);
+                passport.buttons[Array.FindIndex(Singleton<Customization>.Instance.fits, f => f.name == "Fit_Astronaut")].Click();
+            }
             try
             {
+                Host.Frames(1);
                 Host.Climb(ascent, 2);
                 int mark = Host.Mark();
-                Win(viaNadir);
+                Assert.Equal(ascent < 8 || viaNadir, StandInGame.Escape(viaNadir));
                 Assert.Equal(unlocked, ModSave.Get("unlocked"));
                 Assert.Equal(unlocked.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(u => $"[Info   :Ultimate Ascent] Cosmetics unlocked: {u}."),
                     Host.LogSince(mark).Where(l => l.Contains("Cosmetics unlocked")));
             }
-            finally { data.currentOutfit = 0; }
+            finally { CharacterCustomization.GetCustomizationData(PhotonNetwork.LocalPlayer).currentOutfit = 0; }
         }
 
         [Fact] // J41: a saved piece that is locked now is not put back on
@@ -669,25 +683,14 @@ namespace UltimateAscent.Tests
         [Fact] // J44
         public void EndScreenShowsTheNewSashAfterTheBadges()
         {
+            using var kept = Host.KeepProgress();
             using var save = Save("unlocked", "");
             Host.Climb(25, 2);
-            Win(true);
-            var screen = new GameObject("EndScreen");
-            screen.SetActive(false);
-            EndScreen end = screen.AddComponent<EndScreen>();
-            end.badgeParentTF = new GameObject("Badges").transform;
-            end.badge = new GameObject("Badge").AddComponent<BadgeUI>();
-            end.badge.icon = end.badge.gameObject.AddComponent<RawImage>();
-            end.cosmeticUnlockTitle = screen.AddComponent<TMPro.TextMeshProUGUI>();
-            screen.SetActive(true);
-            string title = null;
-            for (int i = 0; i < 20 && title == null; i++)
-            {
-                Seconds(0.25f);
-                if (end.cosmeticUnlockTitle.text == "NEW SASH") title = end.cosmeticUnlockTitle.text;
-            }
-            Assert.Equal("NEW SASH", title);
-            Assert.Contains(end.badgeParentTF.Cast<Transform>(), t => t.name == "UltimateAscentCosmetic UA_Sash_PainSash");
+            StandInGame.Escape(viaNadir: true);
+            EndScreen end = UnityEngine.Object.FindAnyObjectByType<EndScreen>();
+            for (int i = 0; i < 40 && end.cosmeticUnlockTitle.text != "NEW SASH"; i++) Seconds(0.25f);
+            Assert.Equal("NEW SASH", end.cosmeticUnlockTitle.text);
+            Assert.Equal(new[] { "Badge 9", "UltimateAscentCosmetic UA_Sash_PainSash" }, end.badgeParentTF.Cast<Transform>().Select(t => t.name).Where(n => n == "Badge 9" || n.StartsWith("UltimateAscentCosmetic")));
         }
     }
 }

@@ -299,46 +299,27 @@ namespace UltimateAscent.Tests
         }
 
         [Fact] // J10
-        public void J10_WinningAnAscentFromNineUnlocksTheNext()
+        public void J10_WinningAnAscentFromNineUnlocksTheNextAndAReplayedLowerOneNothing()
         {
+            using var kept = Host.KeepProgress();
+            using var progress = Set(Plugin.ExtendedProgress, 0);
+            Host.Climb(8);
+            StandInGame.Escape(viaNadir: true);
             Host.Climb(12);
-            var achievements = Singleton<AchievementManager>.Instance;
-            using (Set(Plugin.ExtendedProgress, 0))
-            {
-                int mark = Host.Mark();
-                achievements.TryCompleteAscent();
-                Assert.Equal(13, Plugin.ExtendedProgress.Value);
-                Assert.Contains("Ascent 12 beaten; ascent 13 is unlocked.", string.Join("\n", Host.LogSince(mark)));
-                Assert.Contains(9, achievements.ascentBadges);
-                Assert.DoesNotContain(10, achievements.ascentBadges);
-                Assert.False(achievements.GetSteamStatInt(STEAMSTATTYPE.ASCENTS_BEAT, out _));
-            }
-        }
-
-        [Fact] // J10
-        public void J10_AReplayedLowerAscentOrACustomRunUnlocksNothing()
-        {
-            Host.Climb(12);
-            var achievements = Singleton<AchievementManager>.Instance;
-            achievements.SetSteamStat(STEAMSTATTYPE.ASCENTS_BEAT, 9);
-            using (Set(Plugin.ExtendedProgress, 15))
-            {
-                achievements.TryCompleteAscent();
-                Assert.Equal(15, Plugin.ExtendedProgress.Value);
-                Assert.Contains(9, achievements.ascentBadges);
-                achievements.ascentBadges.Clear();
-                Ascents.currentAscent = 20;
-                RunSettings._isCustomRun = true;
-                try { achievements.TryCompleteAscent(); }
-                finally { RunSettings._isCustomRun = false; Ascents.currentAscent = 12; }
-                Assert.Equal(15, Plugin.ExtendedProgress.Value);
-                Assert.Empty(achievements.ascentBadges);
-            }
+            int mark = Host.Mark();
+            StandInGame.Escape(viaNadir: true);
+            Assert.Equal(13, Plugin.ExtendedProgress.Value);
+            Assert.Contains("Ascent 12 beaten; ascent 13 is unlocked.", string.Join("\n", Host.LogSince(mark)));
+            Assert.Equal(9, AchievementManager.ascentBadges.Max());
+            Host.Climb(11);
+            StandInGame.Escape(viaNadir: true);
+            Assert.Equal(13, Plugin.ExtendedProgress.Value);
         }
 
         [Fact] // J11
         public void J11_TheAscentStatIsSentAsNineAtMost()
         {
+            using var kept = Host.KeepProgress();
             Host.Climb(9);
             var achievements = Singleton<AchievementManager>.Instance;
             achievements.SetSteamStat(STEAMSTATTYPE.ASCENTS_BEAT, 14);

@@ -41,6 +41,24 @@ namespace UltimateAscent.Tests
 
         internal static void Frames(int count = 1) => EngineLoop.RunFrames(count);
 
+        private sealed class Undo(System.Action undo) : System.IDisposable { public void Dispose() => undo(); }
+
+        /// <summary>What won climbs keep (the game's ascent stat and badges, the plug-in's highest ascent), put back once disposed.</summary>
+        internal static System.IDisposable KeepProgress()
+        {
+            Start();
+            Zorro.Core.Singleton<AchievementManager>.Instance.GetSteamStatInt(STEAMSTATTYPE.ASCENTS_BEAT, out int stat);
+            int[] badges = AchievementManager.ascentBadges.ToArray();
+            int saved = Plugin.ExtendedProgress.Value;
+            return new Undo(() =>
+            {
+                Zorro.Core.Singleton<AchievementManager>.Instance.SetSteamStat(STEAMSTATTYPE.ASCENTS_BEAT, stat);
+                AchievementManager.ascentBadges.Clear();
+                AchievementManager.ascentBadges.UnionWith(badges);
+                Plugin.ExtendedProgress.Value = saved;
+            });
+        }
+
         /// <summary>The log lines written since the mark.</summary>
         internal static int Mark() => BepInEx.Logging.Logger.Lines.Count;
 

@@ -1,7 +1,7 @@
 // Stand-in for the game's scenes: "Airport" (the HUD, the boarding pass and its kiosk, the passport,
 // a rope on its anchor, the game's services and the scout) and the level scenes MapBaker names ("Level_0".., one per map,
 // its biomes from MapBaker.BiomeIDs): a mountain of six segments with ground, campfires, spawners,
-// luggage, weather zones and hazards, the sky's clock, and the local scout on the beach.
+// luggage, weather zones and hazards, the sky's clock, the end screen, and the local scout on the beach.
 using System.Collections.Generic;
 using Photon.Pun;
 using TMPro;
@@ -143,15 +143,16 @@ namespace Game.Content
             Text(header, "Title", "BOARDING PASS", Vector2.zero, Color.white);
             BoardingPass pass = root.gameObject.AddComponent<BoardingPass>();
             pass.kiosk = kiosk;
-            pass.playerName = Text(card, "PlayerName", "SCOUT", new Vector2(-450f, 200f), Color.black);
+            // The player's name at the card's left, the roundel's columns to the right of it.
+            pass.playerName = Text(card, "PlayerName", PhotonNetwork.LocalPlayer.NickName, new Vector2(-520f, 200f), Color.black);
 
             RectTransform roundel = Ui(card, "Ascent", new Vector2(-200f, 0f), new Vector2(600f, 400f));
-            Text(roundel, "Gate", "ASCENT", new Vector2(-250f, 150f), Color.black);
-            Text(roundel, "Gate (1)", "0", new Vector2(-250f, 110f), Color.black);
-            Text(roundel, "From", "FROM:", new Vector2(-100f, 150f), Color.black);
-            Text(roundel, "From (1)", "AIRPORT", new Vector2(-100f, 110f), Color.black);
-            Text(roundel, "To", "TO:", new Vector2(50f, 150f), Color.black);
-            Text(roundel, "To (1)", "PEAK", new Vector2(50f, 110f), Color.black);
+            Text(roundel, "Gate", "ASCENT", new Vector2(-50f, 150f), Color.black);
+            Text(roundel, "Gate (1)", "0", new Vector2(-50f, 110f), Color.black);
+            Text(roundel, "From", "FROM:", new Vector2(100f, 150f), Color.black);
+            Text(roundel, "From (1)", "AIRPORT", new Vector2(100f, 110f), Color.black);
+            Text(roundel, "To", "TO:", new Vector2(250f, 150f), Color.black);
+            Text(roundel, "To (1)", "PEAK", new Vector2(250f, 110f), Color.black);
             Ui(roundel, "DottedLine", new Vector2(280f, 0f), new Vector2(4f, 380f)).gameObject.AddComponent<Image>();
             RectTransform texts = Ui(roundel, "Description", new Vector2(0f, -60f), new Vector2(560f, 240f));
             pass.ascentTitle = Text(texts, "AscentTitle", "PEAK", new Vector2(0f, 90f), new Color(0.2f, 0.4f, 0.8f));
@@ -263,6 +264,16 @@ namespace Game.Content
             // The ascent line the HUD shows as the climb starts.
             AscentUI ascentLine = Ui(gui.transform, "AscentUI", new Vector2(0f, 450f), new Vector2(800f, 60f)).gameObject.AddComponent<AscentUI>();
             ascentLine.text = Text(ascentLine.transform, "Text", "", Vector2.zero, Color.white);
+            // The end screen, shut until the run is won: a row of badges, and a new cosmetic's title and icon.
+            RectTransform end = Ui(gui.transform, "EndScreen", Vector2.zero, new Vector2(1200f, 800f));
+            EndScreen screen = end.gameObject.AddComponent<EndScreen>();
+            screen.badgeParentTF = Ui(end, "Badges", new Vector2(0f, 200f), new Vector2(1000f, 120f));
+            screen.badge = Ui(end, "Badge", Vector2.zero, new Vector2(100f, 100f)).gameObject.AddComponent<BadgeUI>();
+            screen.badge.icon = screen.badge.gameObject.AddComponent<RawImage>();
+            screen.badge.gameObject.SetActive(false);
+            screen.cosmeticUnlockTitle = Text(end, "CosmeticUnlockTitle", "", new Vector2(0f, -100f), Color.white);
+            screen.cosmeticUnlockIcon = Ui(end, "CosmeticUnlockIcon", new Vector2(0f, -200f), new Vector2(100f, 100f)).gameObject.AddComponent<RawImage>();
+            end.gameObject.SetActive(false);
             GameObject sky = Root("Sky");
             DayNightManager day = sky.AddComponent<DayNightManager>();
             day.sun = Parts.Child(sky.transform, "Sun", Vector3.up * 500f).AddComponent<Light>();

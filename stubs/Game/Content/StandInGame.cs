@@ -1,12 +1,14 @@
 // Stand-in for the game's start: the one entry that boots the stand-in game (its content made once,
 // a room of single play unless a run already joined one, then the "Airport" scene), the climb the
-// boarding pass starts, the next segment reached, and the loader's part for a plugin.
+// boarding pass starts, the next segment reached, the way off the mountain (the won run), and the
+// loader's part for a plugin.
 //
 //     StandInGame.Boot();                  items, prefabs and scenes made; "Airport" loaded
 //     StandInGame.LoadPlugin<Plugin>();    the loader's part: the plugin on its own GameObject (Awake runs)
 //     StandInGame.Climb(ascent);           the kiosk loads today's level (or the map picked) at that ascent
 //     EngineLoop.RunFrames(n);             the game runs
 //     StandInGame.EnterSegment(i);         the scouts reach segment i: its spawners spawn
+//     StandInGame.Escape(viaNadir);        the scouts take the way off: the run is won, its end screen opens
 using BepInEx;
 using BepInEx.Bootstrap;
 using Photon.Pun;
@@ -56,6 +58,25 @@ namespace Game.Content
             // Past the beach the scouts have left the shore, by the campfire that ended the last segment.
             if (segment > 0) GameHandler.PlayersHaveLeftShore = MapHandler.LastSeenCampfireIsSafe = true;
             map.SpawnCurrentSegment();
+        }
+
+        // The scouts take the way off the mountain: the helicopter the peak's flares call (from ascent 8
+        // they call none), or the way out of the Nadir. The game's win: every scout wins, the run is won,
+        // the ascent completed, then the end screen opens. False where there is no way off.
+        public static bool Escape(bool viaNadir = false)
+        {
+            MapHandler map = MapHandler.Instance;
+            if (map == null || !viaNadir && !Ascents.shouldSpawnFlare) return false;
+            map.inNadir = viaNadir;
+            foreach (Character scout in Character.AllCharacters.ToArray())
+            {
+                CharacterStats stats = scout.GetComponent<CharacterStats>();
+                if (stats != null) stats.Win(viaNadir);
+            }
+            GlobalEvents.TriggerSomeoneWonRun();
+            Zorro.Core.Singleton<AchievementManager>.Instance.TryCompleteAscent();
+            Object.FindAnyObjectByType<EndScreen>(FindObjectsInactive.Include).gameObject.SetActive(true);
+            return true;
         }
     }
 }
