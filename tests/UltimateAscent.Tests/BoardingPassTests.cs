@@ -259,13 +259,12 @@ namespace UltimateAscent.Tests
         }
 
         // A Builder map, and two files that are not maps, in a folder BuilderMaps reads.
-        static Undo BuilderFolder(out string map)
+        static Undo BuilderFolder()
         {
             string root = Path.Combine(BepInEx.Paths.PluginPath, "SomeMaps");
             string folder = Path.Combine(root, "BuilderMaps");
             Directory.CreateDirectory(folder);
-            map = Path.Combine(folder, "7_cliffs.map");
-            File.WriteAllText(map, "TFAMap 1\nkey=a\tb|ch=S1,R2,M3,G4|c\n");
+            File.WriteAllText(Path.Combine(folder, "7_cliffs.map"), "TFAMap 1\nkey=a\tb|ch=S1,R2,M3,G4|c\n");
             File.WriteAllText(Path.Combine(folder, "8_notes.map"), "notes\nkey=a\n");
             File.WriteAllText(Path.Combine(folder, "cliffs.map"), "TFAMap 1\nkey=a\n");
             Forget(typeof(BuilderMaps), "found");
@@ -276,16 +275,15 @@ namespace UltimateAscent.Tests
         public void BuilderMapIsOfferedAndStartsThroughTrueFinalAscent()
         {
             using var save = Save("map.pick", "", "map.day", "");
-            using var folder = BuilderFolder(out string map);
+            using var folder = BuilderFolder();
             int mark = Host.Mark();
             Open(0);
             Assert.Contains("[Info   :Ultimate Ascent] Builder maps: 1 found.", Host.LogSince(mark));
             for (int i = 0; i < MapPicker.Total && !MapPicker.Label.text.StartsWith("Builder"); i++) Click("Next");
             Assert.Equal("Builder: MAP 7", MapPicker.Label.text);
             Assert.Equal("b7", ModSave.Get("map.pick"));
-            TrueFinalAscent.FinalAscentBuilderMaps.Path = null;
             Host.Climb(5, 1);
-            Assert.Equal((map, 5), (TrueFinalAscent.FinalAscentBuilderMaps.Path, TrueFinalAscent.FinalAscentBuilderMaps.Ascent));
+            Assert.Equal(("Level_0", 5), (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name, Ascents.currentAscent));
             Assert.Contains("[Info   :Ultimate Ascent] Map picker: loading Builder: MAP 7 (7_cliffs.map) as TFA's FINAL ASCENT on ascent 5.", Host.LogSince(mark));
         }
 
@@ -299,7 +297,7 @@ namespace UltimateAscent.Tests
             try
             {
                 using var save = Save("map.pick", "b7", "map.day", MapPicker.Day.ToString());
-                using var folder = BuilderFolder(out _);
+                using var folder = BuilderFolder();
                 int mark = Host.Mark();
                 Open(0);
                 Assert.Contains("[Info   :Ultimate Ascent] Builder maps: 1 found (True Final Ascent is needed to play them).", Host.LogSince(mark));

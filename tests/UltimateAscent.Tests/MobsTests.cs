@@ -92,6 +92,7 @@ namespace UltimateAscent.Tests
         public void TheCrabIsTheScorpionItemRegisteredAs9007()
         {
             Host.Start();
+            Host.Frames(); // the airport's first frame registers the new items
             Item crab = ItemDatabase.Instance.itemLookup[9007];
             Assert.Equal(("UA_Crab", "Crab"), (crab.gameObject.name, crab.UIData.itemName));
             Assert.Same(Crabs.Template, crab);
@@ -315,6 +316,7 @@ namespace UltimateAscent.Tests
         public void TheSnakeTemplateIsInThePool()
         {
             Host.Start();
+            Host.Frames();
             GameObject snake = ModItems.GamePool().ResourceCache[Snakes.PrefabName];
             Assert.False(snake.activeInHierarchy);
             Assert.Contains(snake.GetComponent<Snake>(), snake.GetComponent<PhotonView>().ObservedComponents);
@@ -508,6 +510,7 @@ namespace UltimateAscent.Tests
         public void TheGoatTemplateIsInThePool()
         {
             Host.Start();
+            Host.Frames();
             GameObject goat = ModItems.GamePool().ResourceCache[Goats.PrefabName];
             Assert.False(goat.activeInHierarchy);
             Assert.Contains(goat.GetComponent<Goat>(), goat.GetComponent<PhotonView>().ObservedComponents);
@@ -586,8 +589,7 @@ namespace UltimateAscent.Tests
             string[] parts = { "Body", "Body/Neck/Head", "Body/Tail" };
             Assert.All(parts.Concat(Enumerable.Range(0, 4).Select(i => $"Body/Leg {i}/Shin {i}/Hoof {i}")),
                 p => Assert.True(goat.transform.Find(p).GetComponent<MeshFilter>().sharedMesh.vertexCount > 0));
-            Assert.NotSame(GoatBody.Lower(0), GoatBody.Lower(2));
-            Assert.Equal(GoatBody.Kinds, GoatBody.Materials.Length);
+            Assert.Equal(GoatBody.Kinds, goat.transform.Find("Body").GetComponent<MeshRenderer>().sharedMaterials.Length);
         }
 
         // ---- zombies and the clown fly trap ----

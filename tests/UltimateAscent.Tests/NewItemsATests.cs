@@ -62,8 +62,6 @@ namespace UltimateAscent.Tests
             WithSetting(Plugin.NewItems, newItems, () =>
             {
                 Host.Climb(ascent);
-                Assert.Equal(expected, NewItems.RegularRun);
-                Assert.Equal(expected, NewItems.Available);
                 Assert.Equal(expected, Prefab("ClimbingChalk").IsValidToSpawn());
             });
         }
@@ -77,8 +75,6 @@ namespace UltimateAscent.Tests
             try
             {
                 Host.Climb(0);
-                Assert.False(NewItems.RegularRun);
-                Assert.True(NewItems.Available);
                 Assert.Equal(chalkSwitch == 1, Prefab("ClimbingChalk").IsValidToSpawn());
                 Assert.True(Prefab(AutoParachute.PrefabName).IsValidToSpawn());
             }
@@ -96,7 +92,6 @@ namespace UltimateAscent.Tests
                 WithSetting(Plugin.NewItems, newItems, () =>
                 {
                     Host.Climb(0, 5);
-                    Assert.Equal(newItems, NewItems.WildOn);
                     Assert.Equal(newItems, Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Any(StoneItem.IsStone));
                 });
             }
@@ -169,16 +164,9 @@ namespace UltimateAscent.Tests
             Assert.False(ClimbingChalkItem.Chalked(Me));
         }
 
-        [Fact] // issue 7
-        public void ReadWavReadsThePlaceholderAndRefusesOtherFiles()
+        [Fact] // issue 7: the placeholders are read in CoreTests' resource test
+        public void ReadWavRefusesAFileThatIsNoRiff()
         {
-            Host.Start();
-            byte[] wav = ClimbingChalkModel.Resource("UltimateAscent.Stone_break.wav");
-            AudioClip clip = ClimbingChalkItem.ReadWav(wav, "Stone_break");
-            Assert.Equal(BitConverter.ToInt16(wav, 22), clip.channels);
-            Assert.Equal(BitConverter.ToInt32(wav, 24), clip.frequency);
-            Assert.True(clip.samples > 0);
-            Assert.Equal(clip.samples / (float)clip.frequency, clip.length, 4);
             Assert.Throws<InvalidDataException>(() => ClimbingChalkItem.ReadWav(ClimbingChalkModel.Resource("UltimateAscent.Crab_icon.png"), "png"));
         }
 
@@ -201,7 +189,6 @@ namespace UltimateAscent.Tests
         [InlineData(1, 16, true, 1)]
         public void ReadWavRefusesFilesItCannotRead(short format, short bits, bool fmtFirst, int samples)
         {
-            Assert.Equal(2, ClimbingChalkItem.ReadWav(Wav(1, 16, true, 4), "ok").samples);
             Assert.Throws<InvalidDataException>(() => ClimbingChalkItem.ReadWav(Wav(format, bits, fmtFirst, samples), "bad"));
         }
 

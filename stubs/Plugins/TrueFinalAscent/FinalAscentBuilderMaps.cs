@@ -5,17 +5,11 @@ using Zorro.Core;
 
 namespace TrueFinalAscent
 {
-    // Keeps the Builder map and ascent it is asked to load, then starts the island through the kiosk as the game does.
+    // Starts the island at the ascent through the kiosk as the game does (the first level stands in for the Builder map).
     public static class FinalAscentBuilderMaps
     {
-        public static string Path { get; set; }
-
-        public static int Ascent { get; set; }
-
         public static void Load(AirportCheckInKiosk kiosk, string path, int ascent, byte[] serializedRunSettings)
         {
-            Path = path;
-            Ascent = ascent;
             kiosk.photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, SingletonAsset<MapBaker>.Instance.GetLevel(0), ascent, serializedRunSettings);
         }
     }
