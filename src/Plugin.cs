@@ -249,7 +249,6 @@ public sealed class Plugin : BaseUnityPlugin
             + "it (the extra food lies beside the game's own). It is decided as the run starts: players "
             + "joining later do not bring it, players leaving do not end it; alone in your lobby, or "
             + "solo, the game's amounts. Off: the game's amounts. Only the host's settings count.");
-        MoreWildFood.SettingChanged += (_, _) => HostOptions.Invalidate();
         NewMobs = Config.Bind("Mobs", "New Mobs", true,
             "The mod's new creatures live in regular runs on every ascent: crabs on the beach, snakes in "
             + "the Tropics and mountain goats in the Alps. Below ascent 17 all they do to you is half as "

@@ -7,8 +7,7 @@ namespace UltimateAscent.Core
 {
     /// <summary>
     /// The features that change what a client sees or expects of the mountain are switched by the room's host, so the
-    /// menus never disagree: new high ascents, cold nights, new items, the Ascent-8 storm, new mobs, hot campfires
-    /// and more wild food in multiplayer.
+    /// menus never disagree: new high ascents, cold nights, new items, the Ascent-8 storm, new mobs and hot campfires.
     /// Clients read the room's bits; offline, or as the host, they read their own settings.
     /// </summary>
     internal static class HostOptions
@@ -24,7 +23,6 @@ namespace UltimateAscent.Core
         private const int Ascent8Off    = 1 << 19;
         private const int NewMobsOff    = 1 << 20;
         private const int HotCampfiresOff = 1 << 21;
-        private const int MoreWildFoodOff = 1 << 22;
 
         private static int cachedMask;
         private static int cachedFrame = -1;
@@ -42,7 +40,6 @@ namespace UltimateAscent.Core
         internal static bool Ascent8On => (Mask & Ascent8Off) == 0;
         internal static bool NewMobsOn => (Mask & NewMobsOff) == 0;
         internal static bool HotCampfiresOn => (Mask & HotCampfiresOff) == 0;
-        internal static bool MoreWildFoodOn => (Mask & MoreWildFoodOff) == 0;
 
         /// <summary>Makes the next read look at the settings again instead of this frame's copy.</summary>
         internal static void Invalidate() => cachedFrame = -1;
@@ -83,7 +80,6 @@ namespace UltimateAscent.Core
                 if (Plugin.Ascent8 != null && !Plugin.Ascent8.Value) mask |= Ascent8Off;
                 if (Plugin.NewMobs != null && !Plugin.NewMobs.Value) mask |= NewMobsOff;
                 if (Plugin.HotCampfires != null && !Plugin.HotCampfires.Value) mask |= HotCampfiresOff;
-                if (Plugin.MoreWildFood != null && !Plugin.MoreWildFood.Value) mask |= MoreWildFoodOff;
                 return mask;
             }
         }

@@ -19,7 +19,7 @@ internal static class MoreWildFood
     internal static bool On { get; private set; }
 
     internal static void Reset() =>
-        On = Rules.InRun && HostOptions.MoreWildFoodOn && PhotonNetwork.PlayerList.Length > 1;
+        On = Rules.InRun && Plugin.MoreWildFood.Value && PhotonNetwork.PlayerList.Length > 1;
 
     /// Berry bushes (with the palms), vines and mushroom patches; a bird's nest is no food plant.
     internal static bool Grows(Spawner spawner) =>

@@ -18,7 +18,7 @@ internal static class NadirRules // NadirRules.cs
     /// the Nadir, half of it in it.
     /// </summary>
     const float InNadir = 0.5f;
-    internal static float RecoveryShare => Core.Map.CurrentPlace == Core.Place.Nadir ? InNadir : 1f;
+    internal static float RecoveryShare => Core.Map.InNadir ? InNadir : 1f;
 }
 
 internal static class SpruceNeedles // NadirRules.cs

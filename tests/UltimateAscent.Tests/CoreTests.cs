@@ -227,22 +227,15 @@ namespace UltimateAscent.Tests
                 using (Set(Plugin.Ascent8, false))
                 using (Set(Plugin.NewMobs, false))
                 using (Set(Plugin.HotCampfires, false))
-                using (Set(Plugin.MoreWildFood, true))
                 {
                     Host.Frames(1);
                     Assert.Equal(0x1FFFF & ~(1 << 1) | 0x1F << 17, (int)Net.GetRoom("UA.asc"));
-                }
-                using (Set(Plugin.MoreWildFood, false))
-                {
-                    Host.Frames(1);
-                    Assert.Equal(0x1FFFF | 1 << 22, (int)Net.GetRoom("UA.asc"));
                 }
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["UA.asc"] = 0x1FFFF & ~(1 << 3) | 1 << 17 });
                 PhotonNetwork.SetMasterClient(PhotonNetwork.PlayerList[1]);
                 Host.Frames(1);
                 Assert.False(HostOptions.AscentOn(12));
                 Assert.False(HostOptions.ColdNightsOn);
-                Assert.True(HostOptions.MoreWildFoodOn);
                 Assert.True(HostOptions.AscentOn(11) && HostOptions.AscentOn(8));
             }
         }
@@ -518,21 +511,6 @@ namespace UltimateAscent.Tests
                 Host.Climb(2);
                 Assert.False(MoreWildFood.On);
                 Assert.All(GrowNextSegment(), g => Assert.Equal(0, g.extra));
-            }
-        }
-
-        [Theory] // J279
-        [InlineData(true)]
-        [InlineData(false)]
-        public void J279_AClientsRunFollowsTheHostsBit(bool hostOn)
-        {
-            Host.Start();
-            using (Room(0, host: false))
-            using (Set(Plugin.MoreWildFood, !hostOn))
-            {
-                PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["UA.asc"] = 0x1FFFF | (hostOn ? 0 : 1 << 22) });
-                Load(SingletonAsset<MapBaker>.Instance.GetLevel(0), 3);
-                Assert.Equal(hostOn, MoreWildFood.On);
             }
         }
 
