@@ -11,7 +11,7 @@ using Zorro.Core;
 
 public static class Ascents
 {
-    // The ascent of the run: -1 Tenderfoot, 0 Peak, 1 and up the numbered ascents.
+    // The ascent of the run: -1 Tenderfoot, 0 Summit, 1 and up the numbered ascents.
     public static int _currentAscent;
 
     public static int currentAscent
@@ -118,11 +118,9 @@ public class AscentData : SingletonAsset<AscentData>
         public Sprite sashSprite;
 
         public string localizedTitle => LocalizedText.GetText(title);
-
-        public string localizedDescription => LocalizedText.GetText(LocalizedText.GetDescriptionIndex(title));
     }
 
-    // Index = ascent + 2: index 1 is Tenderfoot (-1), index 2 Peak (0), index 10 ascent 8.
+    // Index = ascent + 2: index 1 is Tenderfoot (-1), index 2 Summit (0), index 10 ascent 8.
     public List<AscentInstanceData> ascents = WithSashes(DefaultAscents());
 
     // The game's 11 entries, for ascents -2 to 8.
@@ -131,7 +129,7 @@ public class AscentData : SingletonAsset<AscentData>
         var list = new List<AscentInstanceData>();
         for (int level = -2; level <= 8; level++)
         {
-            string title = level == -1 ? "Tenderfoot" : level == 0 ? "Peak" : "Ascent " + level;
+            string title = level == -1 ? "Tenderfoot" : level == 0 ? "Summit" : "Ascent " + level;
             float shade = (level + 2) / 10f;
             list.Add(new AscentInstanceData
             {

@@ -95,7 +95,7 @@ public class BoardingPass : MonoBehaviour
         }
         if (ascentDesc != null)
         {
-            ascentDesc.text = ascent.localizedDescription
+            ascentDesc.text = LocalizedText.GetText(LocalizedText.GetDescriptionIndex(ascent.title))
                 + (ascentIndex >= 1 ? "\n\n<alpha=#CC><size=70%>" + "Modifiers of ascents 1 to " + ascentIndex : string.Empty);
         }
         if (reward != null)

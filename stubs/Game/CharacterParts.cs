@@ -517,10 +517,8 @@ public class CharacterGrabbing : MonoBehaviour
         if (target == null) return;
         character.data.grabbedPlayer = target;
         target.data.grabbingPlayer = character;
-        // The hold: a joint from the grabber to the held scout's hip.
-        FixedJoint joint = gameObject.AddComponent<FixedJoint>();
-        joint.connectedBody = target.GetBodypartRig(BodypartType.Hip);
-        character.data.grabJoint = joint;
+        // The hold: a joint on the grabber.
+        character.data.grabJoint = gameObject.AddComponent<FixedJoint>();
     }
 
     [PunRPC]
@@ -560,11 +558,6 @@ public class CharacterCarrying : MonoBehaviour
     {
         Character carrier = character.data.carrier;
         if (character.data.isCarried && carrier != null) character.transform.position = carrier.Center + Vector3.up * 0.5f;
-    }
-
-    public void StartCarry(Character target)
-    {
-        character.photonView.RPC("RPCA_StartCarry", RpcTarget.All, target.photonView);
     }
 
     // The carried scout's backpack falls off: the master drops it as an item.

@@ -667,5 +667,4 @@ public class Bugfix : MonoBehaviourPun
 public class BugPhobia : MonoBehaviour
 {
     public GameObject[] defaultGameObjects = new GameObject[0];
-    public GameObject[] bugPhobiaGameObjects = new GameObject[0];
 }

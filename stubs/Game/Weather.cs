@@ -336,11 +336,6 @@ public class WindHeightEffect : MonoBehaviour
     public float to;
     public float fromHeight;
     public float toHeight;
-
-    public float ValueAt(float height)
-    {
-        return Mathf.Lerp(from, to, Mathf.InverseLerp(fromHeight, toHeight, height));
-    }
 }
 
 // A zone in the Gloom where scouts are safe from its status.

@@ -32,8 +32,6 @@ namespace Zorro.Core
         public bool IsSome { get; private set; }
         public T Value { get; private set; }
 
-        public bool IsNone => !IsSome;
-
         public static Optionable<T> None => default;
 
         public static Optionable<T> Some(T value) => new Optionable<T> { IsSome = true, Value = value };
@@ -78,10 +76,7 @@ namespace Zorro.Core.Serizalization
         }
 
         public void WriteInt(int value) => writer.Write(value);
-        public void WriteByte(byte value) => writer.Write(value);
         public void WriteBool(bool value) => writer.Write(value);
-        public void WriteUShort(ushort value) => writer.Write(value);
-        public void WriteBytes(byte[] value) => writer.Write(value);
         public void WriteString(string value) => writer.Write(value ?? string.Empty);
 
         public byte[] GetBytes()

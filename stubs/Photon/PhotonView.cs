@@ -261,8 +261,6 @@ namespace Photon.Pun
 
         public bool IsWriting { get; }
 
-        public bool IsReading => !IsWriting;
-
         public void SendNext(object obj) => values.Add(obj);
 
         public object ReceiveNext() => values[read++];

@@ -46,8 +46,6 @@ namespace Photon.Realtime
 
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
 
-        public int PlayerCount => Players.Count;
-
         public int MasterClientId { get; internal set; }
 
         public Hashtable CustomProperties { get; } = new Hashtable();

@@ -1,30 +1,13 @@
 // Stand-in for the engine's animation: Animator (parameters and the state last played), RuntimeAnimatorController
-// and AnimationClip (curves on child transforms' local positions, applied by SampleAnimation).
-using System;
+// and AnimationClip (the stand-in game's clips have no curves: sampling one moves nothing).
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public class AnimationClip : Object
     {
-        private readonly List<(string path, string property, AnimationCurve curve)> curves = new List<(string, string, AnimationCurve)>();
-
-        // Properties "m_LocalPosition.x", ".y" or ".z" of the transform at relativePath ("" for the root).
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve) => curves.Add((relativePath, propertyName, curve));
-
         public void SampleAnimation(GameObject go, float time)
         {
-            foreach (var (path, property, curve) in curves)
-            {
-                Transform target = string.IsNullOrEmpty(path) ? go.transform : go.transform.Find(path);
-                if (target == null) continue;
-                Vector3 p = target.localPosition;
-                float v = curve.Evaluate(time);
-                if (property.EndsWith(".x")) p.x = v;
-                else if (property.EndsWith(".y")) p.y = v;
-                else if (property.EndsWith(".z")) p.z = v;
-                target.localPosition = p;
-            }
         }
     }
 

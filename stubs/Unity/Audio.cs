@@ -127,7 +127,6 @@ namespace UnityEngine
         }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out AnimationCurve c) ? c : null;
     }
 
     public class AudioLowPassFilter : Behaviour

@@ -29,13 +29,6 @@ namespace UnityEngine.Events
 
         public void SetPersistentListenerState(int index, UnityEventCallState state) => persistentStates[index] = state;
 
-        // Stand-in only: what the engine's editor would have saved with the object.
-        public void AddPersistentListener(Delegate call)
-        {
-            persistentCalls.Add(call);
-            persistentStates.Add(UnityEventCallState.RuntimeOnly);
-        }
-
         // A listener that throws is logged and the others still run, as in the engine.
         protected void InvokeAll(object[] args)
         {

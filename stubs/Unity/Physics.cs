@@ -358,10 +358,9 @@ namespace UnityEngine
         }
     }
 
-    // A joint holding this object's body to another.
+    // A joint on this object's body.
     public class FixedJoint : Component
     {
-        public Rigidbody connectedBody { get; set; }
     }
 
     public struct ContactPoint

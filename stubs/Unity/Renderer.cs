@@ -159,6 +159,5 @@ namespace UnityEngine
         public float size = 1f;
 
         public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
-        public LOD[] GetLODs() => (LOD[])lods.Clone();
     }
 }

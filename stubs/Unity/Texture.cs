@@ -67,9 +67,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, colors.Length);
         }
 
-        // Row by row from the bottom-left, as the engine lays them out.
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;

@@ -536,13 +536,15 @@ namespace UltimateAscent.Tests
         public void ArrivingBackpackContentsAreResizedToWhatWasSent(int sent, int slots)
         {
             Host.Climb(9);
-            var writer = new Zorro.Core.Serizalization.BinarySerializer();
-            writer.WriteByte((byte)sent);
-            for (int i = 0; i < sent; i++) { writer.WriteUShort(Prefab("Lollipop").itemID); writer.WriteBytes(Guid.NewGuid().ToByteArray()); }
+            // The sync data as it travels: a count, then each slot's item id and instance id.
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            writer.Write((byte)sent);
+            for (int i = 0; i < sent; i++) { writer.Write(Prefab("Lollipop").itemID); writer.Write(Guid.NewGuid().ToByteArray()); }
             var data = new BackpackData { itemSlots = new ItemSlot[6] };
             data.Init();
             data.itemSlots[5].SetItem(Prefab("Egg"), null);
-            data.DeserializeValue(new Zorro.Core.Serizalization.BinaryDeserializer(writer.GetBytes()));
+            data.DeserializeValue(new Zorro.Core.Serizalization.BinaryDeserializer(stream.ToArray()));
             Assert.Equal(slots, data.itemSlots.Length);
             Assert.All(data.itemSlots.Take(sent), slot => Assert.Same(Prefab("Lollipop"), slot.prefab));
             Assert.All(data.itemSlots.Skip(sent), slot => Assert.True(slot.IsEmpty()));

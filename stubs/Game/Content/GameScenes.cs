@@ -151,10 +151,10 @@ namespace Game.Content
             Text(roundel, "From", "FROM:", new Vector2(-100f, 150f), Color.black);
             Text(roundel, "From (1)", "AIRPORT", new Vector2(-100f, 110f), Color.black);
             Text(roundel, "To", "TO:", new Vector2(50f, 150f), Color.black);
-            Text(roundel, "To (1)", "PEAK", new Vector2(50f, 110f), Color.black);
+            Text(roundel, "To (1)", "SUMMIT", new Vector2(50f, 110f), Color.black);
             Ui(roundel, "DottedLine", new Vector2(280f, 0f), new Vector2(4f, 380f)).gameObject.AddComponent<Image>();
             RectTransform texts = Ui(roundel, "Description", new Vector2(0f, -60f), new Vector2(560f, 240f));
-            pass.ascentTitle = Text(texts, "AscentTitle", "PEAK", new Vector2(0f, 90f), new Color(0.2f, 0.4f, 0.8f));
+            pass.ascentTitle = Text(texts, "AscentTitle", "", new Vector2(0f, 90f), new Color(0.2f, 0.4f, 0.8f));
             pass.ascentDesc = Text(texts, "AscentDesc", "", new Vector2(0f, -20f), Color.black);
             pass.ascentDesc.fontSize = 24f;
 
