@@ -7,7 +7,7 @@ public abstract class Affliction
     public enum AfflictionType
     {
         InfiniteStamina, FasterBoi, AdjustDrowsyOverTime, AdjustColdOverTime, Chaos, Glowing, Blind, ClearAllStatus,
-        Invincibility, LowGravity, MassSuperJump, Numb, RadiateInfiniteStam, PoisonOverTime
+        Invincibility, LowGravity, MassSuperJump, Numb, RadiateInfiniteStam, PoisonOverTime, HealOverTime
     }
 
     public float totalTime;
@@ -278,6 +278,19 @@ namespace Peak.Afflictions
                 other.AddForce(Vector3.up * jumpForce);
                 other.refs.afflictions.AddAffliction(new Affliction_LowGravity(1, lowGravTime));
             }
+        }
+    }
+
+    // Heals injury evenly over its time, maxHealing in all.
+    public class Affliction_HealOverTime : Affliction
+    {
+        public float maxHealing;
+
+        public override AfflictionType GetAfflictionType() => AfflictionType.HealOverTime;
+
+        public override void UpdateEffect()
+        {
+            character.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury, maxHealing * Time.deltaTime / totalTime);
         }
     }
 

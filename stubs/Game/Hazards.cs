@@ -431,11 +431,15 @@ public class CollisionModifier : MonoBehaviour
     }
 }
 
-// The cannon that shoots scouts and items up the mountain.
-public class ScoutCannon : MonoBehaviourPun
+// The cannon that shoots scouts and items up the mountain: lit by a scout, after its fuse it fires
+// the scouts, then the items lying in its tube.
+public class ScoutCannon : MonoBehaviourPun, IInteractible
 {
     public float launchForce = 50f;
+    public float fuseTime = 3f;
+    public float tubeRadius = 1.5f;
     public bool lit;
+    private float litFor;
     private Transform tube;
 
     private void Awake()
@@ -443,10 +447,30 @@ public class ScoutCannon : MonoBehaviourPun
         tube = transform;
     }
 
+    public void Interact(Character interactor)
+    {
+        if (!lit) photonView.RPC("RPCA_Light", RpcTarget.All);
+    }
+
     [PunRPC]
     private void RPCA_Light()
     {
         lit = true;
+        litFor = 0f;
+    }
+
+    private void Update()
+    {
+        if (!lit || !photonView.IsMine || (litFor += Time.deltaTime) < fuseTime) return;
+        var targets = new List<PhotonView>();
+        foreach (Character character in Character.AllCharacters)
+            if (Vector3.Distance(character.Center, tube.position) < tubeRadius) targets.Add(character.photonView);
+        int scouts = targets.Count;
+        foreach (Item item in FindObjectsByType<Item>(FindObjectsSortMode.None))
+            if (item.itemState == ItemState.Ground && Vector3.Distance(item.transform.position, tube.position) < tubeRadius) targets.Add(item.photonView);
+        for (int i = 0; i < targets.Count; i++)
+            photonView.RPC(i < scouts ? "RPCA_LaunchTarget" : "RPCA_LaunchItem", RpcTarget.All, targets[i].ViewID);
+        lit = false;
     }
 
     [PunRPC]

@@ -305,9 +305,17 @@ public class Action_AskBingBong : ItemAction
     }
 }
 
-// The scout cannon scroll (its use is building the cannon).
+// The scout cannon scroll: its use builds the cannon on the ground before its user.
 public class Action_ConstructableScoutCannonScroll : ItemAction
 {
+    public GameObject constructedPrefab;
+
+    public override void RunAction()
+    {
+        if (character == null || constructedPrefab == null) return;
+        Vector3 ahead = Vector3.ProjectOnPlane(character.data.lookDirection, Vector3.up).normalized;
+        PhotonNetwork.Instantiate(constructedPrefab.name, character.transform.position + ahead * 2f, Quaternion.LookRotation(ahead + Vector3.up));
+    }
 }
 
 namespace Peak
@@ -354,10 +362,9 @@ namespace Peak
         {
             if (target == null) return;
             CharacterAfflictions afflictions = target.refs.afflictions;
-            float healed = afflictions.statusSum;
+            afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Petrify, Mathf.Clamp(afflictions.statusSum * healingToPetrifyRatio, minPetrify, maxPetrify));
             if (healingAffliction != null) afflictions.AddAffliction(healingAffliction);
             if (invincibilityAffliction != null) afflictions.AddAffliction(invincibilityAffliction);
-            afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Petrify, Mathf.Clamp(healed * healingToPetrifyRatio, minPetrify, maxPetrify));
         }
     }
 

@@ -239,7 +239,9 @@ public class RopeSpool : MonoBehaviourPun
 
     private void FixedUpdate()
     {
-        if (rope == null || !photonView.IsMine || item == null || !item.isUsingPrimary) return;
+        if (!photonView.IsMine || item == null || !item.isUsingPrimary) return;
+        // The rope comes off the spool as its use starts.
+        if (rope == null) rope = PhotonNetwork.Instantiate("Rope", transform.position, transform.rotation).GetComponent<Rope>();
         Segments = Mathf.Min(Segments + segmentsPerSecond * Time.fixedDeltaTime, Mathf.Max(minSegments, ropeFuel));
         rope.Segments = Segments;
     }

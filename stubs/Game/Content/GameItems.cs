@@ -113,6 +113,7 @@ namespace Game.Content
             dagger.gameObject.AddComponent<RitualDaggerFeedBehavior>();
             BingBong();
             Creatures();
+            TunedItems();
         }
 
         // ---- the plain parts of every item ----
@@ -345,6 +346,69 @@ namespace Game.Content
             Item tick = Make<Item>("Bugfix", "Tick", SpawnPool.None);
             tick.gameObject.AddComponent<Action_RestoreHunger>().restorationAmount = 0.05f;
             GamePrefabs.TickOnYou.bugItem = tick;
+        }
+
+        // ---- the items whose values the plug-in tunes, each used on its cast's finish ----
+
+        static void TunedItems()
+        {
+            var made = new List<Item>();
+            Item Add(Item item) { made.Add(item); return item; }
+
+            // Food and fungi.
+            Add(Food("Mandrake", "Mandrake", SpawnPool.None, 0.1f)).gameObject.AddComponent<Mandrake>();
+            Item button = Add(Food("Mushroom Button", "Button Shroom", SpawnPool.None, 0.05f));
+            Action_InflictPoison poison = button.gameObject.AddComponent<Action_InflictPoison>();
+            (poison.delay, poison.inflictionTime, poison.poisonPerSecond) = (1f, 6f, 0.25f);
+            Item worm = Add(Status(Food("EarlyWorm", "Early Worm", SpawnPool.None, 0.05f), STATUS.Drowsy, -0.4f));
+            worm.gameObject.AddComponent<Peak.EarlyWorm>();
+            Make<Item>("ShelfShroom", "Shelf Shroom", SpawnPool.None);
+            Make<Item>("CloudFungus", "Cloud Fungus", SpawnPool.None);
+            Make<Item>("WarpFungus", "Warp Fungus", SpawnPool.None).gameObject.AddComponent<WarpOnThrow>();
+            // A shroomberry's effect is its kind's entry in the MushroomManager's table.
+            All["Shroomberry_Red"].gameObject.AddComponent<Action_RandomMushroomEffect>().OnCastFinished = true;
+
+            // The heat pack warms for a while; fortified milk makes its drinker invincible.
+            Add(All["Heat Pack"]).gameObject.AddComponent<Action_ApplyAffliction>().affliction
+                = new Affliction_AdjustColdOverTime { totalTime = 60f, statusPerSecond = -0.01f };
+            Add(All["FortifiedMilk"]).gameObject.AddComponent<Action_ApplyAffliction>().affliction
+                = new Affliction_Invincibility { totalTime = 15f, isFromMilk = true };
+
+            // Things thrown.
+            Item snowball = Make<Item>("Snowball", "Snowball", SpawnPool.None);
+            snowball.gameObject.AddComponent<Snowball>();
+            snowball.gameObject.AddComponent<Bonkable>();
+            Make<Item>("CactusBall", "Cactus Ball", SpawnPool.None).gameObject.AddComponent<CactusBall>();
+
+            // Tools: the bugle, the rope spool (a use pays all its rope out) and the cannon's scroll, which builds the cannon.
+            Add(Make<Item>("Bugle", "Bugle", SpawnPool.None)).gameObject.AddComponent<Action_CallScoutmaster>();
+            Item spoolItem = Make<Item>("RopeSpool", "Rope Spool", SpawnPool.None);
+            RopeSpool spool = spoolItem.gameObject.AddComponent<RopeSpool>();
+            spoolItem.usingTimePrimary = spool.ropeStartFuel / spool.segmentsPerSecond;
+            GameObject cannon = Parts.Prefab("ScoutCannon");
+            cannon.AddComponent<PhotonView>();
+            cannon.AddComponent<ScoutCannon>();
+            Parts.Look(cannon.transform, "Tube", "ScoutCannon_Tube", "M_ScoutCannon", new Vector3(1f, 1f, 2f), collider: false);
+            Resources.Register(cannon.name, cannon);
+            Add(Make<Item>("ScoutCannonItem", "Scout Cannon", SpawnPool.None))
+                .gameObject.AddComponent<Action_ConstructableScoutCannonScroll>().constructedPrefab = cannon;
+
+            // The gems and the amulet, each paid for in petrification.
+            Item initiative = Add(Make<Item>("Gem_Initiative", "Scout's Initiative", SpawnPool.None));
+            initiative.gameObject.AddComponent<Peak.Action_SuperJumpAmulet>().affliction = new Affliction_MassSuperJump();
+            Item tenacity = Add(Make<Item>("Gem_Tenacity", "Scout's Tenacity", SpawnPool.None));
+            Peak.Action_HealingGem heal = tenacity.gameObject.AddComponent<Peak.Action_HealingGem>();
+            heal.healingAffliction = new Affliction_HealOverTime { totalTime = 10f, maxHealing = 0.6f };
+            heal.invincibilityAffliction = new Affliction_Invincibility { totalTime = 10f };
+            Add(Make<Item>("Gem_Generosity", "Scout's Generosity", SpawnPool.None))
+                .gameObject.AddComponent<Peak.Action_CloneSelectedItem>();
+            Item ambition = Add(Make<Item>("Amulet_Ambition", "Scout's Ambition", SpawnPool.None));
+            ambition.gameObject.AddComponent<AmuletBase>();
+            ambition.gameObject.AddComponent<Action_ApplyAffliction>().affliction = new Affliction_RadiateInfiniteStam { totalTime = 10f };
+            ambition.gameObject.AddComponent<Action_ModifyStatus>().Set(STATUS.InfiniteStamina, 0.25f);
+
+            foreach (Item item in made)
+                foreach (ItemAction action in item.GetComponents<ItemAction>()) action.OnCastFinished = true;
         }
     }
 }

@@ -87,7 +87,10 @@ namespace Game.Content
             game.AddComponent<AchievementManager>();
             game.AddComponent<Customization>();
             game.AddComponent<ZombieManager>();
-            game.AddComponent<MushroomManager>();
+            // The mushrooms' table: each kind's effect and the stamina it gives.
+            MushroomManager mushrooms = game.AddComponent<MushroomManager>();
+            mushrooms.mushroomEffects = new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 };
+            mushrooms.mushroomStamAmt = new[] { 2f, 1f, 1f, 0.5f, 1f, 0.5f, 0f, 0f, 0.5f, 0f };
             GameObject camera = Parts.Child(game.transform, "MainCamera", new Vector3(0f, 1.7f, -3f));
             camera.AddComponent<MainCamera>().cam = camera.AddComponent<Camera>();
             camera.AddComponent<MainCameraMovement>();
