@@ -674,9 +674,8 @@ namespace UltimateAscent.Tests
                 Child(raven.transform, "View");
                 perch.voiceThiefPrefab = raven.AddComponent<Peak.Island.VoiceThief>();
                 raven.SetActive(false);
-                GameObject worm = Spawn("Apple Berry Red");
+                GameObject worm = Spawn("EarlyWorm");
                 worm.transform.position = eye.position + eye.forward * 6f;
-                worm.AddComponent<Peak.EarlyWorm>();
                 worm.GetComponent<Item>().SetState(ItemState.Ground);
                 int eaten = GloomCrows.Eaten, heard = GloomCrows.EatingHeard;
                 Host.Frames(30);

@@ -47,15 +47,13 @@ namespace UltimateAscent.Tests
 
         private static float Status(Character c, CharacterAfflictions.STATUSTYPE type) => c.refs.afflictions.GetCurrentStatus(type);
 
-        // An item of the game that the stand-in's database lacks: its view, body and Item, then its parts.
-        private static Item Made(string name, params System.Type[] parts)
+        // The item from the database in the local scout's hand, used as a player uses it; its cast runs a frame.
+        private static Item Eat(Character me, string prefab, float seconds = 0.02f)
         {
-            var go = new GameObject(name);
-            go.AddComponent<PhotonView>();
-            go.AddComponent<Rigidbody>();
-            Item item = go.AddComponent<Item>();
-            item.UIData.itemName = name;
-            foreach (System.Type part in parts) go.AddComponent(part);
+            me.refs.items.SpawnItemInHand(prefab);
+            Item item = me.data.currentItem;
+            item.StartUsePrimary();
+            EngineLoop.RunFrame(seconds);
             return item;
         }
 
@@ -268,15 +266,25 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            Item gem = Made("Gem", typeof(Action_HealingGem), typeof(Action_CloneSelectedItem), typeof(Action_SuperJumpAmulet));
             float petrify = Status(me, S.Petrify);
-            Use<Action_SuperJumpAmulet>(gem, me);
+            Eat(me, "Gem_Initiative");
             Assert.Equal(petrify + 0.1501f, Status(me, S.Petrify), 4);
-            Action_HealingGem heal = Use<Action_HealingGem>(gem, me);
-            Assert.Equal((0.2001f, 1.5f), (heal.minPetrify, heal.healingToPetrifyRatio));
-            Assert.Equal(0.6001f, heal.maxPetrify, 4);
-            Action_CloneSelectedItem clone = Use<Action_CloneSelectedItem>(gem, me);
-            Assert.Equal((35, 60), (clone.petrify, clone.petrifyMystical));
+            PhotonNetwork.InstantiateItemRoom("Stone", me.Center + me.data.lookDirection * 2f, Quaternion.identity);
+            Eat(me, "Gem_Generosity");
+            Assert.Equal(petrify + 0.5001f, Status(me, S.Petrify), 4);
+            Eat(me, "Amulet_Ambition");
+            Assert.Equal(0.3501f, Status(me, S.InfiniteStamina), 4);
+            Assert.True(me.refs.afflictions.HasAfflictionType(Affliction.AfflictionType.InfiniteStamina, out Affliction stamina));
+            Assert.Equal(6f, stamina.totalTime);
+            Host.Climb(15);
+            me = Character.localCharacter;
+            float cost = Mathf.Clamp(me.refs.afflictions.statusSum * 1.5f, 0.2001f, 0.6001f);
+            Eat(me, "Gem_Tenacity");
+            Assert.Equal(cost, Status(me, S.Petrify), 4);
+            var healing = (Affliction_HealOverTime)me.refs.afflictions.afflictionList.Single(a => a is Affliction_HealOverTime);
+            Assert.Equal(0.4f, healing.maxHealing);
+            Assert.True(me.refs.afflictions.HasAfflictionType(Affliction.AfflictionType.Invincibility, out Affliction tenacity));
+            Assert.Equal(A14_Gems.TenacitySeconds, tenacity.totalTime);
         }
 
         [Fact] // J59
@@ -302,7 +310,7 @@ namespace UltimateAscent.Tests
         }
 
         [Fact] // J61
-        public void AnEnergyDrinkLastsSixSecondsWithNoClimbDelay()
+        public void EnergyDrinkHeatPackAndMilkAreShorter()
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
@@ -310,20 +318,19 @@ namespace UltimateAscent.Tests
             Use<Action_ApplyAffliction>(me.data.currentItem, me);
             var boost = (Affliction_FasterBoi)me.refs.afflictions.afflictionList.Single(a => a is Affliction_FasterBoi);
             Assert.Equal((6f, 0f), (boost.totalTime, boost.climbDelay));
+            Eat(me, "Heat Pack");
+            Assert.Equal(20f, me.refs.afflictions.afflictionList.Single(a => a is Affliction_AdjustColdOverTime).totalTime);
+            Eat(me, "FortifiedMilk");
+            Assert.Equal(12f, me.refs.afflictions.afflictionList.Single(a => a is Affliction_Invincibility).totalTime);
         }
 
         [Fact] // J62
         public void ASpoolHoldsLessRopeAndARopeAtMostTwentySegments()
         {
             Host.Climb(15);
-            Item item = Made("RopeSpool", typeof(RopeSpool));
-            RopeSpool spool = item.GetComponent<RopeSpool>();
+            RopeSpool spool = Eat(Character.localCharacter, "RopeSpool").GetComponent<RopeSpool>();
             Assert.Equal((25f, 25f), (spool.ropeStartFuel, spool.ropeFuel));
-            spool.rope = new GameObject("Rope").AddComponent<Rope>();
-            spool.ropeFuel = 30f;
-            spool.Segments = 24f;
-            item.isUsingPrimary = true;
-            EngineLoop.RunFrame(0.02f);
+            EngineLoop.RunFrames(6, 1f);
             Assert.Equal((20f, 20f), (spool.Segments, spool.rope.Segments));
         }
 
@@ -332,8 +339,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            Item shroom = Made("ShelfShroom");
-            Resources.Register("0_Items/ShelfShroom", shroom.gameObject);
+            ItemDatabase.TryGetItem("ShelfShroom", out Item shroom);
             me.player.tempFullSlot.SetItem(shroom, null);
             me.refs.items.SpawnItemInHand("ShelfShroom");
             me.refs.items.DropItemRpc(1f, Player.HandSlotID, me.Center, Vector3.forward, Quaternion.identity, null, false);
@@ -366,21 +372,13 @@ namespace UltimateAscent.Tests
             Assert.Equal(30f, bean.GetVineDistance());
         }
 
-        // A snowball in the local scout's hand.
-        private static Item Snowball(Character me)
-        {
-            Item ball = Made("Snowball", typeof(Snowball), typeof(Bonkable));
-            me.data.currentItem = ball;
-            ball.SetState(ItemState.Held, me);
-            return ball;
-        }
-
         [Fact] // J65
         public void AHeldSnowballChillsAndMeltsInTwentySeconds()
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            Item ball = Snowball(me);
+            me.refs.items.SpawnItemInHand("Snowball");
+            Item ball = me.data.currentItem;
             float cold = Status(me, S.Cold);
             EngineLoop.RunFrames(10, 1f);
             Assert.Equal(cold + 0.25f, Status(me, S.Cold), 2);
@@ -394,7 +392,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            Item ball = Made("Snowball", typeof(Snowball), typeof(Bonkable));
+            Item ball = PhotonNetwork.InstantiateItemRoom("Snowball", me.Center + Vector3.back, Quaternion.identity).GetComponent<Item>();
             float cold = Status(me, S.Cold);
             var hit = new Collision(me.refs.ragdoll.colliderList[0], Vector3.forward * 20f);
             EngineLoop.SendCollision(ball.gameObject, hit);
@@ -430,7 +428,7 @@ namespace UltimateAscent.Tests
             Host.Climb(15);
             Character me = Character.localCharacter;
             Scoutmaster sm = Scoutmaster(me.transform.position + Vector3.back * 50f);
-            Use<Action_CallScoutmaster>(Made("Bugle", typeof(Action_CallScoutmaster)), me);
+            Eat(me, "Bugle");
             Assert.Same(me, sm.currentTarget);
             Assert.Equal(180f, Traverse.Create(sm).Field<float>("forcedFor").Value);
         }
@@ -611,7 +609,7 @@ namespace UltimateAscent.Tests
             me.data.currentItem.GetData<IntItemData>(DataEntryKey.CookedAmount).Value = 1;
             float poison = Status(me, S.Poison), spores = Status(me, S.Spores);
             Use<Action_RestoreHunger>(me.data.currentItem, me);
-            Use<Action_RestoreHunger>(Made("Mandrake", typeof(Action_RestoreHunger)), me);
+            Eat(me, "Mandrake");
             Assert.Equal(poison, Status(me, S.Poison));
             Assert.Equal(spores + 0.3f, Status(me, S.Spores), 3);
         }

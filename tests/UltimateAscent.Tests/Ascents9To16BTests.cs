@@ -44,6 +44,16 @@ namespace UltimateAscent.Tests
             return made.AddComponent<T>();
         }
 
+        // The item from the database in the local scout's hand, used as a player uses it.
+        private static Item Eat(string prefab)
+        {
+            Me.refs.items.SpawnItemInHand(prefab);
+            Item item = Me.data.currentItem;
+            item.StartUsePrimary();
+            EngineLoop.RunFrame(0.02f);
+            return item;
+        }
+
         [Theory] // J70
         [InlineData(15, "Lantern", -0.02f)]
         [InlineData(15, "Lantern_Faerie", -0.025f)]
@@ -158,31 +168,23 @@ namespace UltimateAscent.Tests
         public void J78_OwnMushroomEffectAfterThreeSeconds()
         {
             Climb(15);
-            var shroom = Make<Action_RandomMushroomEffect>("Shroom");
-            shroom.useDebugEffect = true;
-            shroom.debugEffect = 0;
-            shroom.character = Me;
-            shroom.RunAction();
-            Assert.Equal(-1, shroom.lastEffect);
+            Me.data.extraStamina = 0f;
+            Assert.Equal(-1, Eat("Shroomberry_Red").GetComponent<Action_RandomMushroomEffect>().lastEffect);
+            Near(0.1f, Me.data.extraStamina, 1e-4f);
             EngineLoop.RunFrames(2, 1.4f);
             Assert.False(Aff.HasAfflictionType(Affliction.AfflictionType.InfiniteStamina, out _));
             EngineLoop.RunFrames(1, 0.3f);
             Assert.True(Aff.HasAfflictionType(Affliction.AfflictionType.InfiniteStamina, out _));
         }
 
-        [Fact] // J78: the table's effect by type, 5% of its stamina, the spores at once
+        [Fact] // J78: the table's effect for the kind, wrapped to the table's length; invincibility at once
         public void J78_ManagerTablePicksEffect()
         {
             Climb(15);
-            MushroomManager.instance.mushroomEffects = new[] { 8, 3 };
-            MushroomManager.instance.mushroomStamAmt = new[] { 2f, 1f };
-            Me.data.extraStamina = 0f;
-            var shroom = Make<Action_RandomMushroomEffect>("Shroom");
-            shroom.mushroomTypeIndex = 2;
-            shroom.character = Me;
-            shroom.RunAction();
-            Near(0.1f, Me.data.extraStamina, 1e-4f);
-            Near(0.3f, Of(S.Spores));
+            MushroomManager.instance.mushroomEffects = new[] { 3 };
+            Eat("Shroomberry_Red");
+            Assert.True(Aff.HasAfflictionType(Affliction.AfflictionType.Invincibility, out Affliction invincible));
+            Assert.Equal(5f, invincible.totalTime);
         }
 
         [Fact] // J79
@@ -385,12 +387,18 @@ namespace UltimateAscent.Tests
         public void J86_CannonHeatsThenKnocksOut()
         {
             Climb(15);
-            var cannon = Make<ScoutCannon>("ScoutCannon");
-            cannon.photonView.RPC("RPCA_Light", RpcTarget.All);
-            cannon.photonView.RPC("RPCA_LaunchTarget", RpcTarget.All, Me.photonView.ViewID);
-            cannon.photonView.RPC("RPCA_LaunchTarget", RpcTarget.All, Me.photonView.ViewID);
-            Near(0.5f * A15_StrongerAilments.Factor(S.Hot), Of(S.Hot));
-            cannon.photonView.RPC("RPCA_LaunchItem", RpcTarget.All, Spawn("Stone").photonView.ViewID);
+            Eat("ScoutCannonItem");
+            ScoutCannon cannon = UnityEngine.Object.FindAnyObjectByType<ScoutCannon>();
+            void Fire(bool stone)
+            {
+                Me.transform.position = cannon.transform.position;
+                if (stone) Spawn("Stone");
+                cannon.Interact(Me);
+                EngineLoop.RunFrames(31, 0.1f);
+            }
+            Fire(false);
+            Near(0.5f * A15_StrongerAilments.Factor(S.Hot), Of(S.Hot), 0.005f);
+            Fire(true);
             Near(200f, Of(S.Crab), 0.01f);
             Near(0f, Of(S.Hot), 1e-6f);
             Assert.True(Me.data.passedOut);
@@ -400,19 +408,13 @@ namespace UltimateAscent.Tests
         public void J86_ScrollAndCactusThrownWeaker()
         {
             Climb(15);
-            Item scroll = Spawn("Stone");
-            scroll.gameObject.AddComponent<Action_ConstructableScoutCannonScroll>();
-            Me.data.currentItem = scroll;
-            Me.player.itemSlots[0].SetItem(Resources.Load<GameObject>("0_Items/Stone").GetComponent<Item>(), null);
+            ItemDatabase.TryGetItem("ScoutCannonItem", out Item scroll);
+            Me.player.tempFullSlot.SetItem(scroll, null);
             CharacterItems items = Me.refs.items;
-            items.DropItemRpc(1f, 0, Me.Center, Vector3.forward, Quaternion.identity, null, false);
+            items.SpawnItemInHand("ScoutCannonItem");
+            items.DropItemRpc(1f, Player.HandSlotID, Me.Center, Vector3.forward, Quaternion.identity, null, false);
             Near(items.maxThrowForce * 0.5f, items.droppedItems.Last().GetComponent<Rigidbody>().linearVelocity.z, 1e-4f);
-            var ball = new GameObject("CactusBall");
-            ball.SetActive(false);
-            Item cactus = ball.AddComponent<Item>();
-            ball.AddComponent<CactusBall>();
-            ball.SetActive(true);
-            Near(1f / 1.5f, cactus.throwForceMultiplier, 1e-5f);
+            Near(1f / 1.5f, Spawn("CactusBall").throwForceMultiplier, 1e-5f);
         }
 
         [Fact] // J87
@@ -500,18 +502,12 @@ namespace UltimateAscent.Tests
         public void J90_GradualExactFoodPoison(string how, float poison)
         {
             Climb(14);
-            Item shroom = Spawn("Mushroom Cluster");
-            var inflict = shroom.gameObject.AddComponent<Action_InflictPoison>();
-            inflict.delay = 1f;
-            inflict.inflictionTime = 2f;
-            inflict.poisonPerSecond = 1f;
-            inflict.character = Me;
-            inflict.RunAction();
+            Eat("Mushroom Button");
             if (how == "cured") Aff.ClearPoisonAfflictions();
             if (how == "recovered") Aff.SetStatus(S.Poison, 0.001f);
             EngineLoop.RunFrames(2, 0.75f);
             Assert.InRange(Of(S.Poison), 0f, 0.25f);
-            EngineLoop.RunFrames(3, 0.75f);
+            EngineLoop.RunFrames(2, 1.25f);
             Near(poison, Of(S.Poison), 0.03f);
         }
 

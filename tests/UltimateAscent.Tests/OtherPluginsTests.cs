@@ -269,8 +269,7 @@ namespace UltimateAscent.Tests
         public void EffectPreviewCardsShowTheRawExtras(string name, int cooked, S status, float extra)
         {
             Host.Climb(15);
-            Item item = name == "Mandrake" ? new GameObject(name).AddComponent<Item>() : Spawn(name);
-            if (name == "Mandrake") (item.UIData.itemName, item.gameObject.AddComponent<Action_RestoreHunger>().restorationAmount) = (name, 0.1f);
+            Item item = Spawn(name);
             item.GetData<IntItemData>(DataEntryKey.CookedAmount).Value = cooked;
             Assert.Equal(extra, Card(item).Statuses[status], 4);
         }
