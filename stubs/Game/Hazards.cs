@@ -464,7 +464,7 @@ public class ScoutCannon : MonoBehaviourPun, IInteractible
         if (!lit || !photonView.IsMine || (litFor += Time.deltaTime) < fuseTime) return;
         var targets = new List<PhotonView>();
         foreach (Character character in Character.AllCharacters)
-            if (Vector3.Distance(character.Center, tube.position) < tubeRadius) targets.Add(character.photonView);
+            if (character != null && Vector3.Distance(character.Center, tube.position) < tubeRadius) targets.Add(character.photonView);
         int scouts = targets.Count;
         foreach (Item item in FindObjectsByType<Item>(FindObjectsSortMode.None))
             if (item.itemState == ItemState.Ground && Vector3.Distance(item.transform.position, tube.position) < tubeRadius) targets.Add(item.photonView);
