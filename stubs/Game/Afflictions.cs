@@ -7,7 +7,7 @@ public abstract class Affliction
     public enum AfflictionType
     {
         InfiniteStamina, FasterBoi, AdjustDrowsyOverTime, AdjustColdOverTime, Chaos, Glowing, Blind, ClearAllStatus,
-        Invincibility, LowGravity, MassSuperJump, Numb, RadiateInfiniteStam, PoisonOverTime
+        Invincibility, LowGravity, MassSuperJump, Numb, RadiateInfiniteStam, PoisonOverTime, Sunscreen
     }
 
     public float totalTime;
@@ -229,6 +229,16 @@ namespace Peak.Afflictions
         {
             character.refs.afflictions.ClearAllStatus(excludeCurse);
         }
+    }
+
+    // Sunscreen on the scout while it lasts.
+    public class Affliction_Sunscreen : Affliction
+    {
+        public override AfflictionType GetAfflictionType() => AfflictionType.Sunscreen;
+
+        public override void OnApplied() => character.data.wearingSunscreen = true;
+
+        public override void OnRemoved() => character.data.wearingSunscreen = false;
     }
 
     public class Affliction_Invincibility : Affliction

@@ -97,6 +97,12 @@ public class Character : MonoBehaviourPun
         if (observedCharacter == this) observedCharacter = null;
     }
 
+    // A scout whose statuses fill the bar passes out.
+    private void Update()
+    {
+        if (IsLocal && data != null && !data.dead && !data.passedOut && refs.afflictions.shouldPassOut) PassOutInstantly();
+    }
+
     private void FixedUpdate()
     {
         if (data != null) UpdateVariablesFixed();
@@ -377,6 +383,12 @@ public class Bodypart : MonoBehaviour
     private void LateUpdate()
     {
         SaveAnimationData();
+    }
+
+    // The part touching something: the scout's movement hears of it (a landing).
+    private void OnCollisionEnter(Collision collision)
+    {
+        if (character != null && character.refs.movement != null) character.refs.movement.OnCollision(collision);
     }
 
     private void SaveAnimationData()

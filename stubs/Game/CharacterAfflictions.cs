@@ -193,6 +193,8 @@ public class CharacterAfflictions : MonoBehaviour
         }
     }
 
+    // The sun's heat, kept off by sunscreen.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void AddSunHeat(float amount)
     {
         if (!character.data.wearingSunscreen) AddStatus(STATUSTYPE.Hot, amount);

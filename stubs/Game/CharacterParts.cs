@@ -91,7 +91,8 @@ public class CharacterMovement : MonoBehaviour
     }
 
     // Touching something solid grounds the scout.
-    private void OnCollision(Collision collision)
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    internal void OnCollision(Collision collision)
     {
         if (collision.collider == null) return;
         character.data.isGrounded = true;
@@ -100,6 +101,7 @@ public class CharacterMovement : MonoBehaviour
     }
 
     // Landing faster than fallDamageSpeed hurts, a tenth per unit of speed past it.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void CheckFallDamage()
     {
         float over = maxFallSpeed - fallDamageSpeed;
@@ -399,9 +401,10 @@ public class CharacterItems : MonoBehaviourPun
         photonView.RPC("EquipSlotRpc", RpcTarget.All, (int)Player.HandSlotID, made.GetComponent<PhotonView>().ViewID);
     }
 
-    // Using a held climbing spike at a wall within reach hammers it in.
+    // Pressing use uses the held item; using a held climbing spike at a wall within reach hammers it in.
     private void Update()
     {
+        if (character.IsLocal && character.input.usePrimaryWasPressed && character.data.currentItem != null) character.data.currentItem.StartUsePrimary();
         if (character.IsLocal && currentClimbingSpikeComponent != null && character.input.usePrimaryWasPressed
             && Physics.Raycast(character.Center, character.data.lookDirection, out RaycastHit hit, 2f, HelperFunctions.terrainMapMask))
             HammerClimbingSpike(hit);

@@ -50,6 +50,14 @@ public class AOE : MonoBehaviour
                 cooking.FinishCooking();
             }
         }
+        // It knocks down the local scout in range for fallTime.
+        foreach (Character character in Character.AllCharacters)
+        {
+            if (fallTime > 0f && character.IsLocal && Vector3.Distance(character.Center, centre) <= range)
+            {
+                character.Fall(fallTime);
+            }
+        }
     }
 }
 
@@ -232,7 +240,7 @@ internal static class Hurt
     }
 }
 
-// Lava that heats those in it: its box is bounds (set from its transform when empty).
+// Lava that heats those in it: its box is bounds (set from its collider, or its transform without one, when empty).
 public class Lava : MonoBehaviour
 {
     public float heatPerSecond = 0.1f;
@@ -248,7 +256,8 @@ public class Lava : MonoBehaviour
     {
         if (bounds.size == Vector3.zero)
         {
-            bounds = new Bounds(transform.position, transform.localScale);
+            Collider box = GetComponent<Collider>();
+            bounds = box != null ? box.bounds : new Bounds(transform.position, transform.localScale);
         }
     }
 

@@ -145,16 +145,22 @@ public class Item : MonoBehaviourPun, IInteractible
         if (CanUsePrimary()) isUsingPrimary = true;
     }
 
-    // A use under way: the cast fills over usingTimePrimary, then the item's cast-finished actions run for its holder.
+    // A use under way: the cast fills over usingTimePrimary, then the item's cast-finished actions run for its holder;
+    // the use then lasts while the holder holds the button (a parasol held open).
     private float castProgress;
 
     private void Update()
     {
         if (!isUsingPrimary || holderCharacter == null) return;
+        if (castProgress >= 1f)
+        {
+            if (holderCharacter.input.usePrimaryIsPressed) return;
+            isUsingPrimary = false;
+            castProgress = 0f;
+            return;
+        }
         castProgress = usingTimePrimary > 0f ? castProgress + Time.deltaTime / usingTimePrimary : 1f;
         if (castProgress < 1f) return;
-        isUsingPrimary = false;
-        castProgress = 0f;
         foreach (ItemAction action in GetComponents<ItemAction>())
         {
             if (!action.OnCastFinished || !action.enabled) continue;

@@ -75,7 +75,6 @@ public class WindChillZone : MonoBehaviour
         }
         if (windActive && localCharacterInsideBounds)
         {
-            windPlayerFactor = GetWindIntensityAtPoint(local.transform.position, lightVolumeSampleThreshold_lower, lightVolumeSampleThreshold_margin);
             ApplyStatus(local);
         }
         else
@@ -122,8 +121,10 @@ public class WindChillZone : MonoBehaviour
         currentWindDirection = windDir;
     }
 
+    // The wind on the character's body, as open as it stands to the sky, brings the zone's status.
     public void ApplyStatus(Character character)
     {
+        windPlayerFactor = GetWindIntensityAtPoint(character.Center, lightVolumeSampleThreshold_lower, lightVolumeSampleThreshold_margin);
         float amount = windPlayerFactor * statusApplicationPerSecond * Time.deltaTime;
         if (amount > 0f)
         {
@@ -140,10 +141,10 @@ public class WindChillZone : MonoBehaviour
         }
     }
 
-    // How open a point is to the sky: 1 in the open, 0 under cover (any collider straight above).
+    // How open a point is to the sky: 1 in the open, 0 under cover (terrain or map straight above).
     public static float GetWindIntensityAtPoint(Vector3 point, float lowerThreshold, float margin)
     {
-        return Physics.Raycast(point + Vector3.up, Vector3.up, 100f) ? 0f : 1f;
+        return Physics.Raycast(point + Vector3.up, Vector3.up, 100f, HelperFunctions.terrainMapMask) ? 0f : 1f;
     }
 }
 
@@ -230,7 +231,7 @@ public class OrbFogHandler : MonoBehaviour
     }
 }
 
-// The Mesa's sun: those standing in its box in sunlight get hot.
+// The Mesa's sun: those standing in its box in sunlight get hot, unless sunscreen keeps it off.
 public class HotSun : MonoBehaviour
 {
     public Bounds bounds;
@@ -250,7 +251,7 @@ public class HotSun : MonoBehaviour
         {
             return;
         }
-        local.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, heatPerSecond * counter);
+        local.refs.afflictions.AddSunHeat(heatPerSecond * counter);
         counter = 0f;
     }
 }

@@ -569,7 +569,7 @@ namespace UltimateAscent.Tests
                     .First(b => Physics.RaycastAll(b.Center(), downwind, 4f).All(h => h.collider.GetComponentInParent<Item>() == b));
                 Character scout = Character.localCharacter;
                 scout.transform.position = branch.transform.position + downwind * 3f + Vector3.down * 0.5f;
-                var roof = new GameObject("Overhang");
+                var roof = new GameObject("Overhang") { layer = LayerMask.NameToLayer("Terrain") };
                 roof.transform.position = scout.Head + Vector3.up * 2f;
                 roof.AddComponent<BoxCollider>().size = new Vector3(2f, 0.5f, 2f);
                 List<ThornOnMe> thorns = scout.refs.afflictions.physicalThorns;

@@ -60,6 +60,7 @@ namespace Game.Content
             Object.DestroyImmediate(vanilla.GetComponent<ItemCooking>());
             vanilla.gameObject.AddComponent<Action_GiveExtraStamina>().amount = 0.1f;
             Make<Item>("Heat Pack", "Heat Pack", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, Rarity.Uncommon);
+            Apply(Make<Item>("Sunscreen", "Sunscreen", SpawnPool.None), new Affliction_Sunscreen { totalTime = 120f });
             Status(Food("FortifiedMilk", "Fortified Milk", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, 0.1f), STATUS.Cold, -0.2f);
             Make<Item>("PortableStovetopItem", "Portable Stove", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, Rarity.Rare);
 
@@ -94,7 +95,9 @@ namespace Game.Content
             compass.gameObject.AddComponent<Action_ReduceUses>();
             Make<Item>("Parasol", "Parasol", SpawnPool.Luggage_02, Rarity.Uncommon).gameObject.AddComponent<Parasol>();
             RootsParasol();
-            Make<Item>("Glider", "Glider", SpawnPool.Luggage_Mystical, Rarity.Epic).gameObject.AddComponent<Glider>();
+            Item glider = Make<Item>("Glider", "Glider", SpawnPool.Luggage_Mystical, Rarity.Epic);
+            glider.gliderHold = true;
+            glider.gameObject.AddComponent<Glider>();
             Item parachute = Make<Item>("Parachute", "Auto-Parachute", SpawnPool.None, Rarity.Rare);
             parachute.gameObject.tag = "Parachute";
             parachute.gameObject.AddComponent<Parachute>();

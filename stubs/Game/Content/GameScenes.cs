@@ -332,6 +332,10 @@ namespace Game.Content
             fire.AddComponent<PhotonView>();
             Campfire campfire = fire.AddComponent<Campfire>();
             campfire.safeZone = Parts.Child(fire.transform, "SafeZone");
+            // Its flames, which burn whoever stands in them while it burns.
+            StatusEmitter flames = Parts.Child(campfire.safeZone.transform, "Flames").AddComponent<StatusEmitter>();
+            flames.statusType = CharacterAfflictions.STATUSTYPE.Hot;
+            flames.radius = 1f;
             fire.AddComponent<SphereCollider>().radius = 1f;
             return root;
         }
@@ -548,7 +552,6 @@ namespace Game.Content
             WindChillZone wind = zone.AddComponent<WindChillZone>();
             wind.windZoneBounds = new Bounds(part.position + new Vector3(0f, 20f, Length / 2f), new Vector3(Width, 60f, Length));
             wind.statusType = status;
-            zone.SetActive(false);
         }
 
         // ---- the scout and the UI's parts ----
