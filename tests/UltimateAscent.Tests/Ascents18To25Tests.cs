@@ -259,17 +259,21 @@ namespace UltimateAscent.Tests
             Assert.True(tornado == null);
         }
 
-        [Fact] // J153
-        public void RockUpwindSheltersFromTheSnowstorm()
+        [Theory] // J153; issue 30: the game's own storm below 18 too
+        [InlineData(18)]
+        [InlineData(17)]
+        public void RockUpwindSheltersFromTheSnowstorm(int ascent)
         {
-            ClimbMap(18, 0);
+            ClimbMap(ascent, 0);
+            Place(2, new Vector3(0f, 200.1f, 750f));
             WindChillZone snow = Zone("SnowStorm");
-            snow.currentWindDirection = Vector3.forward;
-            snow.ApplyStatus(Me);
+            Until(() => snow.windActive && snow.untilSwitch > 4f);
+            float cold = Status(CharacterAfflictions.STATUSTYPE.Cold);
+            Seconds(1f);
             Assert.Equal(1f, snow.windPlayerFactor);
-            Rock(Me.Head + Vector3.back * 10f, new Vector3(60f, 80f, 2f));
-            Seconds(0.5f, 0.25f);
-            snow.ApplyStatus(Me);
+            Assert.True(Status(CharacterAfflictions.STATUSTYPE.Cold) > cold);
+            Rock(Me.Head - Vector3.ProjectOnPlane(snow.currentWindDirection, Vector3.up).normalized * 30f, new Vector3(30f, 80f, 30f));
+            Seconds(1f);
             Assert.Equal(0f, SnowstormShelter.LastOpen);
             Assert.Equal(0f, snow.windPlayerFactor);
         }
@@ -865,13 +869,14 @@ namespace UltimateAscent.Tests
             Assert.Contains(Host.LogSince(mark), l => l.Contains("burned in the sun"));
         }
 
-        [Theory] // J147
+        [Theory] // J147: a scout who stays in the lava river until he passes out
         [InlineData(24, true)]
         [InlineData(23, false)]
         public void PassingOutKillsOnAscent24(int ascent, bool dies)
         {
             ClimbMap(ascent, 0);
-            Me.PassOutInstantly();
+            Place(3, new Vector3(33f, 289f, 1100f));
+            Until(() => Me.data.dead || Me.data.passedOut, 30);
             Assert.Equal(dies, Me.data.dead);
             Assert.Equal(!dies, Me.data.passedOut);
         }

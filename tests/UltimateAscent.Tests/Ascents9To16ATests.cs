@@ -210,13 +210,18 @@ namespace UltimateAscent.Tests
             me.refs.climbing.TryToStartWallClimb(true, Vector3.right, false, 2f);
         }
 
-        [Fact] // J54
+        [Fact] // J54: a scout landing from a fall at 18 m/s, the engine reporting the ground under his hip
         public void AFallInjuryMakesTheScoutDrowsy()
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
             float injury = Status(me, S.Injury), drowsy = Status(me, S.Drowsy);
-            GrabTreeFalling(me);
+            Rigidbody hip = me.GetBodypartRig(BodypartType.Hip);
+            hip.linearVelocity = Vector3.down * 18f;
+            EngineLoop.RunFrame(0.05f);
+            Physics.Raycast(me.Center, Vector3.down, out RaycastHit ground, 5f, HelperFunctions.terrainMapMask);
+            EngineLoop.SendCollision(hip.gameObject, new Collision(ground.collider, Vector3.up * 18f));
+            Assert.True(me.data.isGrounded);
             Assert.True(Status(me, S.Injury) > injury);
             Assert.Equal(drowsy + 0.6f, Status(me, S.Drowsy), 3);
         }
@@ -290,15 +295,33 @@ namespace UltimateAscent.Tests
             Assert.Equal(poison + 0.05f, Status(me, S.Poison), 3);
         }
 
+        // A scout on the Mesa map (Level_2) at 15 puts on sunscreen, then holds the item named with its use held, in the sun.
+        private static Character InTheSunInSunscreen(string held = null)
+        {
+            Host.Start();
+            StandInGame.Boot();
+            Host.Frames();
+            Object.FindAnyObjectByType<AirportCheckInKiosk>().photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "Level_2", 15, RunSettings.Serialize());
+            Host.Frames(3);
+            Character me = Character.localCharacter;
+            foreach (string item in new[] { "Sunscreen", held }.Where(i => i != null))
+            {
+                me.refs.items.SpawnItemInHand(item);
+                me.input.usePrimaryIsPressed = me.input.usePrimaryWasPressed = true;
+                Host.Frames(2);
+                me.input.usePrimaryIsPressed = me.input.usePrimaryWasPressed = item != "Sunscreen";
+            }
+            me.transform.position = new Vector3(0f, 200.1f, 750f);
+            return me;
+        }
+
         [Fact] // J60
         public void SunscreenLetsAQuarterOfTheSunsHeatThrough()
         {
-            Host.Climb(15);
-            Character me = Character.localCharacter;
-            me.data.wearingSunscreen = true;
-            float hot = Status(me, S.Hot);
-            me.refs.afflictions.AddSunHeat(0.1f);
-            Assert.Equal(hot + 0.025f * A15_StrongerAilments.Factor(S.Hot), Status(me, S.Hot), 4);
+            Character me = InTheSunInSunscreen();
+            HotSun sun = Object.FindAnyObjectByType<HotSun>();
+            for (int i = 0; i < 40 && Status(me, S.Hot) == 0f; i++) Host.Frames(1);
+            Assert.InRange(Status(me, S.Hot), 0.2f * sun.heatPerSecond * sun.rate, 0.27f * sun.heatPerSecond * sun.rate);
         }
 
         [Fact] // J61
@@ -621,16 +644,10 @@ namespace UltimateAscent.Tests
         [InlineData("Glider")]
         public void ShadeStopsTheLeak(string held)
         {
-            Host.Climb(15);
-            Character me = Character.localCharacter;
-            me.data.wearingSunscreen = true;
-            me.refs.items.SpawnItemInHand(held);
-            Item item = me.data.currentItem;
-            item.gliderHold = held == "Glider";
-            if (item.TryGetComponent(out Parasol parasol)) parasol.isOpen = true;
-            float hot = Status(me, S.Hot);
-            me.refs.afflictions.AddSunHeat(0.1f);
-            Assert.Equal(hot, Status(me, S.Hot));
+            Character me = InTheSunInSunscreen(held);
+            Host.Frames(40);
+            Assert.True(me.data.wearingSunscreen);
+            Assert.Equal(0f, Status(me, S.Hot));
         }
 
         [Fact] // J61: the big lollipop's drowsiness comes as 0.85 over 12 s
