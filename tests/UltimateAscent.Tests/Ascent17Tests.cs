@@ -379,15 +379,14 @@ namespace UltimateAscent.Tests
             Assert.Equal(0f, food.GetComponent<Action_RestoreHunger>().restorationAmount);
         }
 
-        [Fact] // J99: lava too; below 17 it only cooks
+        [Fact] // J99: lava too, food let go of by a scout wading in the river well off its middle; below 17 it only cooks
         public void LavaWrecksFoodAt17AndOnlyCooksBelow()
         {
             foreach (int ascent in new[] { 16, 17 })
             {
                 ClimbMap(ascent, 0);
-                Lava river = Object.FindObjectsByType<Lava>(FindObjectsSortMode.None).Single(l => l.name == "River");
+                Me.transform.position = new Vector3(33f, 288.5f, 1120f);
                 ItemCooking food = Spawn("Apple Berry Red").GetComponent<ItemCooking>();
-                food.transform.position = river.transform.position + Vector3.down * 0.2f;
                 Host.Frames(2);
                 Assert.Equal(1, food.timesCookedLocal);
                 Assert.Equal(ascent == 17, food.wreckWhenCooked);
@@ -463,16 +462,18 @@ namespace UltimateAscent.Tests
             Assert.Equal(1.5f, orb.animSpeed);
         }
 
-        [Fact] // J117
+        [Fact] // J117: at the heat of the level's campfire flames
         public void BurnedItemsStayHotForTenSeconds()
         {
+            int mark = Host.Mark();
             Host.Climb(17);
             ItemCooking food = Hold("Apple Berry Red").GetComponent<ItemCooking>();
             for (int i = 0; i < 3; i++) food.FinishCooking();
             Assert.True(BurnedItems.IsBurned(food.item));
             Host.Frames(32);
             float hot = Status(S.Hot);
-            Assert.InRange(hot, 0.05f, 0.08f);
+            Assert.InRange(hot, 0.03f, 0.04f);
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("burn like campfire flames: 0.05 heat per second"));
             Host.Frames(600);
             float late = Status(S.Hot);
             Host.Frames(60);

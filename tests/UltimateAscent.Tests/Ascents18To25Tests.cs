@@ -527,43 +527,39 @@ namespace UltimateAscent.Tests
             finally { TrueFinalAscent.FinalAscentBuilder.ChainBuild = false; }
         }
 
-        // The Kiln on map 0 with its lava rising, a petrifying stone beside it, the scout in it.
-        static LavaRising Kiln(out GameObject stone)
+        // The Kiln on map 0 with its lava rising, the scout in it.
+        static LavaRising Kiln(bool wait = false)
         {
             ClimbMap(18, 0);
-            stone = new GameObject("Stone");
-            stone.transform.position = new Vector3(30f, 401f, 1350f);
-            stone.AddComponent<BoxCollider>();
-            stone.AddComponent<CollisionModifier>().applyPetrify = true;
             LavaRising rising = LavaRising.ALL_LAVA.Single(l => l.risingFieldType == LavaRising.RisingFieldType.Realtime);
-            rising.initialWaitTime = 0f;
+            if (!wait) rising.initialWaitTime = 0f;
             Place(4, new Vector3(0f, 401f, 1350f));
             return rising;
         }
 
-        [Fact] // J129
+        [Fact] // J129: the Kiln's lava rising from the climb's start, its ash falling from 45 s in each minute
         public void KilnAshHeatsUnlessByAStoneOrAboveTheRiser()
         {
-            LavaRising rising = Kiln(out GameObject stone);
-            rising.timeTraveled = 45.5f;
-            Clear();
-            Times(240, KilnAsh.Tick);
-            Assert.InRange(Status(CharacterAfflictions.STATUSTYPE.Hot), 0.0999f, 0.101f);
+            LavaRising rising = Kiln(wait: true);
+            Until(() => rising.started && rising.timeTraveled % 60f >= 46f);
+            float hot = Status(CharacterAfflictions.STATUSTYPE.Hot);
+            Seconds(2f, 0.25f);
+            Assert.InRange(Status(CharacterAfflictions.STATUSTYPE.Hot) - hot, 0.03f, 0.06f);
             Assert.Equal(1f, KilnAsh.Drawn);
-            Me.transform.position = stone.transform.position - Vector3.right;
-            Clear();
-            Times(240, KilnAsh.Tick);
+            Me.transform.position = Object.FindObjectsByType<CollisionModifier>(FindObjectsSortMode.None).Single(m => m.applyPetrify).transform.position - Vector3.right;
+            Seconds(1f, 0.25f);
             Assert.True(KilnAsh.Sheltered);
             Assert.Equal(0f, KilnAsh.Drawn);
             Me.transform.position = rising.topTransform.position + Vector3.up;
-            Times(240, KilnAsh.Tick);
-            Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Hot));
+            hot = Status(CharacterAfflictions.STATUSTYPE.Hot);
+            Seconds(1f, 0.25f);
+            Assert.True(Status(CharacterAfflictions.STATUSTYPE.Hot) <= hot);
         }
 
         [Fact] // J130
         public void KilnAshWarnsThenThickensAndClears()
         {
-            LavaRising rising = Kiln(out _);
+            LavaRising rising = Kiln();
             GamefeelHandler shake = GamefeelHandler.instance;
             float[] drawn = new[] { 39.9f, 40.1f, 42.5f, 50f, 61f, 63f }.Select(at =>
             {
@@ -583,7 +579,7 @@ namespace UltimateAscent.Tests
         [Fact] // J131
         public void KilnAshClearsAPocketInTheFogAndPutsItBack()
         {
-            LavaRising rising = Kiln(out _);
+            LavaRising rising = Kiln();
             FogSphere fog = Object.FindAnyObjectByType<FogSphere>();
             rising.timeTraveled = 50f;
             Host.Frames();

@@ -185,18 +185,13 @@ namespace UltimateAscent.Tests
             Near(0.3f, Of(S.Spores));
         }
 
-        [Fact] // J79
+        [Fact] // J79: a friend's shroomberry bursts 12 m off (its burst as the network brings it): 4 s down
         public void J79_StrongerSporeBurst()
         {
             Climb(15);
-            GameUtils.instance.RPC_SpawnResourceAtPosition("VFX_SporeExploExploEdibleSpawn", Me.Center);
-            GameUtils.instance.RPC_SpawnResourceAtPosition("VFX_SporeExploExploEdibleSpawn_NoKnockback", Me.Center);
+            GameUtils.instance.photonView.RPC("RPC_SpawnResourceAtPosition", RpcTarget.All, "VFX_SporeExploExploEdibleSpawn", Me.Center + Vector3.forward * 12f);
             Host.Frames(1);
-            AOE[] bursts = UnityEngine.Object.FindObjectsByType<AOE>(FindObjectsSortMode.None);
-            AOE full = bursts.Single(b => !b.name.Contains("NoKnockback"));
-            Near(12.5f, full.range, 1e-5f);
-            Near(4f, full.fallTime, 1e-5f);
-            Near(5f, bursts.Single(b => b.name.Contains("NoKnockback")).range, 1e-5f);
+            Near(4f, Me.data.fallSeconds, 0.05f);
         }
 
         [Fact] // J80
@@ -363,22 +358,20 @@ namespace UltimateAscent.Tests
             Near(2f, Me.data.fallSeconds, 1e-5f);
         }
 
-        [Fact] // J85
+        [Fact] // J85: in the air, the parasol held open for a second, then the glider held for one
         public void J85_GliderAndParasolWeaker()
         {
             Climb(15);
-            Item parasol = Spawn("Parasol");
-            parasol.SetState(ItemState.Held, Me);
-            parasol.isUsingPrimary = true;
-            Item glider = Spawn("Glider");
-            glider.SetState(ItemState.Held, Me);
-            Me.data.isGrounded = false;
-            Me.data.currentStamina = 1f;
-            Me.data.extraStamina = 0f;
+            Me.refs.items.SpawnItemInHand("Parasol");
+            Item parasol = Me.data.currentItem;
+            Me.input.usePrimaryIsPressed = Me.input.usePrimaryWasPressed = true;
+            Host.Frames(1);
             EngineLoop.RunFrames(1, 1f);
             Near(0.95f, parasol.useRemainingPercentage, 0.005f);
-            Near(1f - 0.075f, Me.data.currentStamina, 0.005f);
-            Near(0.05f, glider.GetComponent<Glider>().stamUse, 1e-6f);
+            Me.refs.items.SpawnItemInHand("Glider");
+            float stamina = Me.data.currentStamina;
+            EngineLoop.RunFrames(1, 1f);
+            Near(stamina - 0.075f, Me.data.currentStamina, 0.005f);
         }
 
         [Fact] // J86

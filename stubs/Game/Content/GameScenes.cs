@@ -459,6 +459,10 @@ namespace Game.Content
                         LavaRising volcano = Parts.Child(part, "VolcanoLava", new Vector3(0f, -10f, 150f)).AddComponent<LavaRising>();
                         volcano.requiredSegment = Segment.TheKiln;
                         volcano.risingFieldType = LavaRising.RisingFieldType.Volcano;
+                        // A stone on the Kiln's floor that turns those who touch it to stone.
+                        GameObject stone = Parts.Child(part, "PetrifyingStone", new Vector3(30f, 1f, 150f));
+                        stone.AddComponent<BoxCollider>();
+                        stone.AddComponent<CollisionModifier>().applyPetrify = true;
                     }
                     // The Kiln's eruptions: a blast, kept as an inactive template under its spawner.
                     GameObject eruptions = Parts.Child(part, "EruptionSpawner", new Vector3(0f, 0f, 200f));
