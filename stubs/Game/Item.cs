@@ -140,6 +140,7 @@ public class Item : MonoBehaviourPun, IInteractible
         return UIData.hasSecondInteract && !consuming;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void StartUsePrimary()
     {
         if (CanUsePrimary()) isUsingPrimary = true;

@@ -122,6 +122,7 @@ public class WindChillZone : MonoBehaviour
     }
 
     // The wind on the character's body, as open as it stands to the sky, brings the zone's status.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ApplyStatus(Character character)
     {
         windPlayerFactor = GetWindIntensityAtPoint(character.Center, lightVolumeSampleThreshold_lower, lightVolumeSampleThreshold_margin);
@@ -142,6 +143,7 @@ public class WindChillZone : MonoBehaviour
     }
 
     // How open a point is to the sky: 1 in the open, 0 under cover (terrain or map straight above).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static float GetWindIntensityAtPoint(Vector3 point, float lowerThreshold, float margin)
     {
         return Physics.Raycast(point + Vector3.up, Vector3.up, 100f, HelperFunctions.terrainMapMask) ? 0f : 1f;
