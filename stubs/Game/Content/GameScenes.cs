@@ -346,6 +346,10 @@ namespace Game.Content
             fire.AddComponent<PhotonView>();
             Campfire campfire = fire.AddComponent<Campfire>();
             campfire.safeZone = Parts.Child(fire.transform, "SafeZone");
+            // Its flames, which burn whoever stands in them while it burns.
+            StatusEmitter flames = Parts.Child(campfire.safeZone.transform, "Flames").AddComponent<StatusEmitter>();
+            flames.statusType = CharacterAfflictions.STATUSTYPE.Hot;
+            flames.radius = 1f;
             fire.AddComponent<SphereCollider>().radius = 1f;
             return root;
         }
@@ -469,6 +473,10 @@ namespace Game.Content
                         LavaRising volcano = Parts.Child(part, "VolcanoLava", new Vector3(0f, -10f, 150f)).AddComponent<LavaRising>();
                         volcano.requiredSegment = Segment.TheKiln;
                         volcano.risingFieldType = LavaRising.RisingFieldType.Volcano;
+                        // A stone on the Kiln's floor that turns those who touch it to stone.
+                        GameObject stone = Parts.Child(part, "PetrifyingStone", new Vector3(30f, 1f, 150f));
+                        stone.AddComponent<BoxCollider>();
+                        stone.AddComponent<CollisionModifier>().applyPetrify = true;
                     }
                     // The Kiln's eruptions: a blast, kept as an inactive template under its spawner.
                     GameObject eruptions = Parts.Child(part, "EruptionSpawner", new Vector3(0f, 0f, 200f));
@@ -562,7 +570,6 @@ namespace Game.Content
             WindChillZone wind = zone.AddComponent<WindChillZone>();
             wind.windZoneBounds = new Bounds(part.position + new Vector3(0f, 20f, Length / 2f), new Vector3(Width, 60f, Length));
             wind.statusType = status;
-            zone.SetActive(false);
         }
 
         // ---- the scout and the UI's parts ----
