@@ -142,6 +142,7 @@ public class CharacterClimbing : MonoBehaviour
         RaycastHit hit = SampleWall(-character.data.climbNormal);
         if (hit.transform == null) { StopClimbing(); return; }
         character.data.climbHit = hit;
+        character.data.climbMod = hit.collider.GetComponent<ClimbModifierSurface>();
         character.data.climbPos = GetRequestedPostition();
         character.transform.position = character.data.climbPos + character.data.climbNormal * 0.5f;
     }
@@ -169,6 +170,8 @@ public class CharacterClimbing : MonoBehaviour
         if (!Physics.Raycast(character.Center, direction, out RaycastHit hit, raycastDistance)) return;
         Rigidbody hip = character.GetBodypartRig(BodypartType.Hip);
         fallSpeedAtGrab = hip != null ? -hip.linearVelocity.y : 0f;
+        // A surface such as a ladder sets how the climb goes.
+        character.data.climbMod = hit.collider.GetComponent<ClimbModifierSurface>();
         character.photonView.RPC("StartClimbRpc", RpcTarget.All, hit.point, hit.normal);
     }
 

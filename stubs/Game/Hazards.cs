@@ -67,6 +67,12 @@ public class ArrowShooter : MonoBehaviourPun
 
     public Vector3 forward => transform.forward;
 
+    // A loaded trap shows its line.
+    private void Start()
+    {
+        DrawWarningLine();
+    }
+
     private void OnEnable()
     {
         if (lineRenderer != null)

@@ -363,6 +363,12 @@ public class GhostBallSpawner : MonoBehaviourPun
     public float currentSpawnTime;
     public Peak.GhostBall ghostPrefab;
 
+    // The first ghost comes one wait after the Gloom wakes.
+    private void Start()
+    {
+        currentSpawnTime = Random.Range(timeBetweenSpawns.x, timeBetweenSpawns.y);
+    }
+
     private void Update()
     {
         UpdateSpawning();

@@ -85,10 +85,23 @@ public class GrassChunk : MonoBehaviour
     public List<GrassPoint> GrassPoints = new List<GrassPoint>();
 }
 
-// A shelf mushroom growing on a wall; it leaves something behind when broken.
-public class ShelfShroom : MonoBehaviour
+// A fungus that bursts when thrown at something, leaving instantiateOnBreak there on every client.
+public class ShelfShroom : MonoBehaviourPun
 {
     public GameObject instantiateOnBreak;
+
+    private void OnCollisionEnter(Collision collision)
+    {
+        Item item = GetComponent<Item>();
+        if (item != null && item.itemState == ItemState.Ground && photonView.IsMine) photonView.RPC("RPC_Break", RpcTarget.All);
+    }
+
+    [PunRPC]
+    private void RPC_Break()
+    {
+        if (instantiateOnBreak != null) Instantiate(instantiateOnBreak, transform.position, Quaternion.identity);
+        if (photonView.IsMine) PhotonNetwork.Destroy(gameObject);
+    }
 }
 
 namespace Peak.Island

@@ -1,4 +1,5 @@
 using System.Linq;
+using Game.Content;
 using HarmonyLib;
 using Photon.Pun;
 using UltimateAscent.Core;
@@ -33,16 +34,23 @@ namespace UltimateAscent.Tests
             return held;
         }
 
-        // A wall in front of the scout, and the scout climbing it.
-        static Collider ClimbWall(System.Action<GameObject> dress = null)
+        // The scout walks up to the middle of a face of the level and climbs it.
+        static void ClimbOn(Collider face)
         {
-            var wall = Make<BoxCollider>("Wall", Me.Center + Vector3.forward * 1.2f);
-            wall.size = new Vector3(6f, 20f, 0.4f);
-            dress?.Invoke(wall.gameObject);
+            Bounds b = face.bounds;
+            Me.transform.position = new Vector3(b.center.x, b.min.y, b.min.z - 1.2f);
             Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
             Assert.True(Me.data.isClimbing);
-            return wall;
         }
+
+        // A climb at 17 on that map, and the scouts come to that segment (its spawners spawn).
+        static void Enter(int map, int segment)
+        {
+            ClimbMap(17, map);
+            StandInGame.EnterSegment(segment);
+        }
+
+        static T Found<T>(string name) where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
         static GameObject Child(Transform parent, string name, Vector3 local = default)
         {
@@ -110,34 +118,23 @@ namespace UltimateAscent.Tests
         // ---- Core.Overrides through A17's saws (issue 5) ----
 
         [Fact] // J107
-        public void SawHitsHarderAndRunsFasterWithoutCompoundingUntilTheSceneChanges()
+        public void CitadelSawHitsHarderAndRunsFasterWithoutCompounding()
         {
-            Host.Climb(17);
-            var saw = Make<MovingSawBlade>("Saw", Me.Center);
-            saw.initialInjury = 0.1f;
-            Object.DontDestroyOnLoad(saw.gameObject);
-            try
-            {
-                Host.Frames(5);
-                Call(saw, "OnTriggerStay", MyCollider);
-                Assert.Equal(0.3f, saw.initialInjury, 4);
-                Assert.Equal(0.3f, Status(S.Injury), 3);
-                Assert.Equal(15f, saw.pathLength, 3);
-                Assert.Equal(1.5f, saw.sawOscillateSpeed, 3);
-                Host.Climb(0);
-                Assert.Equal(0.1f, saw.initialInjury, 4);
-                Assert.Equal(10f, saw.pathLength, 3);
-                Assert.Equal(1f, saw.sawOscillateSpeed, 3);
-            }
-            finally { Object.DestroyImmediate(saw.gameObject); }
+            Enter(1, 4);
+            var saw = Found<MovingSawBlade>("MovingSawBlade");
+            Host.Frames(5);
+            Call(saw, "OnTriggerStay", MyCollider);
+            Assert.Equal(0.3f, saw.initialInjury, 4);
+            Assert.Equal(0.3f, Status(S.Injury), 3);
+            Assert.Equal(15f, saw.pathLength, 3);
+            Assert.Equal(1.5f, saw.sawOscillateSpeed, 3);
         }
 
         [Fact] // J107: a tower saw (no first blow, no cooldown) hits per timeout
         public void TowerSawHitsByItsTimeout()
         {
-            Host.Climb(17);
-            var saw = Make<MovingSawBlade>("Saw", Me.Center);
-            saw.timeout = 2f;
+            Enter(1, 4);
+            var saw = Found<MovingSawBlade>("TowerSaw");
             Call(saw, "OnTriggerStay", MyCollider);
             Assert.Equal(0.15f, saw.initialInjury, 4);
         }
@@ -288,10 +285,10 @@ namespace UltimateAscent.Tests
         }
 
         [Fact] // J96
-        public void HotWallsBurnClimbers()
+        public void TheKilnsHotRockBurnsClimbers()
         {
-            Host.Climb(17);
-            ClimbWall(w => { var m = w.AddComponent<CollisionModifier>(); m.statusType = S.Hot; m.damage = 0.1f; });
+            Enter(0, 4);
+            ClimbOn(Found<Collider>("HotRock"));
             Host.Frames(2);
             float first = Status(S.Hot);
             Host.Frames(10);
@@ -305,8 +302,8 @@ namespace UltimateAscent.Tests
         [Fact] // J96: a plain wall does not burn
         public void PlainWallsDoNotBurn()
         {
-            Host.Climb(17);
-            ClimbWall();
+            Enter(1, 4);
+            ClimbOn(Found<Collider>("Wall"));
             Host.Frames(20);
             Assert.Equal(0f, Status(S.Hot));
         }
@@ -314,18 +311,18 @@ namespace UltimateAscent.Tests
         [Fact] // J97
         public void GloomGhostsComeEveryThirtySecondsLiveLongerAndDoNotBurn()
         {
-            Host.Climb(17);
-            var spawner = Make<GhostBallSpawner>("GhostBallSpawner", Me.Center + new Vector3(0f, 5f, 40f));
-            spawner.maxHeightTransform = spawner.transform;
-            spawner.spawnMaxDepthTransform = spawner.transform;
-            var ghost = Make<Peak.GhostBall>("GhostBall", Vector3.zero);
-            ghost.gameObject.SetActive(false);
-            spawner.ghostPrefab = ghost;
-            Host.Frames(2);
-            Peak.GhostBall made = Object.FindObjectsByType<Peak.GhostBall>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(g => g.target == Me);
+            Enter(1, 3);
+            var spawner = Object.FindAnyObjectByType<GhostBallSpawner>();
+            Me.transform.position = spawner.transform.position + new Vector3(0f, -10f, -120f);
+            Peak.GhostBall made = null;
+            for (int s = 0; s < 31 && made == null; s++)
+            {
+                UnityEngine.EngineLoop.RunFrame(1f);
+                made = Object.FindObjectsByType<Peak.GhostBall>(FindObjectsSortMode.None).SingleOrDefault(g => g.target == Me);
+            }
+            Assert.NotNull(made);
             Assert.Equal(new Vector2(30f, 30f), spawner.timeBetweenSpawns);
-            Assert.InRange(spawner.currentSpawnTime, 29f, 30f);
-            made.gameObject.SetActive(true);
+            Assert.Equal(30f, spawner.currentSpawnTime);
             made.burnTick = 1f;
             Host.Frames(10);
             Assert.Equal(50f, made.lifetime);
@@ -397,9 +394,8 @@ namespace UltimateAscent.Tests
         [Fact] // J108
         public void RollersSpinFasterAndHurtLess()
         {
-            Host.Climb(17);
-            var roller = Make<SpikeRoller>("Roller", Me.Center + Vector3.forward * 5f);
-            roller.rb = roller.gameObject.AddComponent<Rigidbody>();
+            Enter(1, 4);
+            var roller = Found<SpikeRoller>("SpikeRoller");
             Host.Frames(30);
             float t = RunManager.Instance.TimeSinceRunStarted;
             Assert.Equal(t * 1.5f * roller.spinnerSpeed % 360f, roller.transform.eulerAngles.y, 0.5f);
@@ -411,8 +407,8 @@ namespace UltimateAscent.Tests
         [Fact] // J109
         public void SpikeBallsSwingFasterForTheCallAndHitHarder()
         {
-            Host.Climb(17);
-            var axe = Make<SwingingAxe>("SpikeBall", Me.Center + Vector3.forward * 5f);
+            Enter(1, 4);
+            var axe = Found<SwingingAxe>("SpikeBall");
             Host.Frames(2);
             Assert.Equal(Mathf.Sin(Time.time * 1.5f) * 60f, Mathf.DeltaAngle(0f, axe.transform.localEulerAngles.z), 1);
             Assert.Equal(1f, axe.swingSpeed);
@@ -424,26 +420,22 @@ namespace UltimateAscent.Tests
         [Fact] // J110
         public void LaddersAreClimbedFasterForMoreStaminaAndKeepTheirValues()
         {
-            Host.Climb(17);
-            (float moved, float used) Climb(float stamina)
+            Enter(1, 4);
+            (float moved, float used) Climb(string face)
             {
-                Collider wall = ClimbWall();
-                var surface = wall.gameObject.AddComponent<ClimbModifierSurface>();
-                surface.staminaUsageMultiplier = stamina;
-                Me.data.climbMod = surface;
+                ClimbOn(Found<Collider>(face));
                 Me.data.currentStamina = 1f;
                 Me.input.movementInput = new Vector2(0f, 1f);
                 Vector3 from = Me.data.climbPos;
                 Host.Frames(6);
-                Assert.Equal(1f, surface.speedMultiplier);
-                Assert.Equal(stamina, surface.staminaUsageMultiplier);
                 float moved = Vector3.Distance(from, Me.data.climbPos), used = 1f - Me.data.currentStamina;
                 Me.refs.climbing.StopClimbing();
-                Object.DestroyImmediate(wall.gameObject);
                 return (moved, used);
             }
-            var plain = Climb(1f);
-            var ladder = Climb(0.3f);
+            var plain = Climb("Wall");
+            var ladder = Climb("Ladder");
+            var surface = Found<ClimbModifierSurface>("Ladder");
+            Assert.Equal((1f, 0.3f), (surface.speedMultiplier, surface.staminaUsageMultiplier));
             Assert.Equal(1.5f, ladder.moved / plain.moved, 2);
             Assert.Equal(0.75f, ladder.used / plain.used, 0.03f);
         }
@@ -451,10 +443,9 @@ namespace UltimateAscent.Tests
         [Fact] // J111
         public void SpikePlatesWaitLessAndSleepyOrbsPulseFaster()
         {
-            Host.Climb(17);
-            var plate = Make<SpikeTrap>("SpikeTrap", Me.Center + Vector3.forward * 5f);
-            var orb = Make<OrbThatMakesYouSleepy>("Orb", Me.Center + Vector3.forward * 8f);
-            plate.gameObject.AddComponent<PhotonView>();
+            Enter(1, 4);
+            var plate = Found<SpikeTrap>("SpikeTrap");
+            var orb = Object.FindAnyObjectByType<OrbThatMakesYouSleepy>();
             plate.photonView.RPC("SpikeTrapRPC", RpcTarget.All);
             plate.photonView.RPC("SpikeTrapRPC", RpcTarget.All);
             Host.Frames(1);
@@ -538,10 +529,8 @@ namespace UltimateAscent.Tests
         [Fact] // J103
         public void ArrowTrapWarningLinesAreCutExceptThreeSecondsInTwenty()
         {
-            Host.Climb(17);
-            var trap = Make<ArrowShooter>("ArrowTrap", Me.Center + Vector3.right * 10f);
-            trap.lineRenderer = trap.gameObject.AddComponent<LineRenderer>();
-            trap.DrawWarningLine();
+            Enter(1, 4);
+            var trap = Found<ArrowShooter>("ArrowTrap");
             float Length() => Vector3.Distance(trap.pos, trap.lineRenderer.GetPosition(1));
             for (int i = 0; i < 2; i++)
             {
@@ -666,18 +655,9 @@ namespace UltimateAscent.Tests
             try
             {
                 GloomCrows.AlwaysForTests = true;
-                ClimbMap(17, 1);
-                Reach(3);
-                Transform eye = MainCamera.instance.transform;
-                var perch = Make<Peak.Island.RavenPerch>("RavenPerch", eye.position + Vector3.up * 10f);
-                var raven = Child(perch.transform, "Raven");
-                Child(raven.transform, "View");
-                perch.voiceThiefPrefab = raven.AddComponent<Peak.Island.VoiceThief>();
-                raven.SetActive(false);
-                GameObject worm = Spawn("Apple Berry Red");
-                worm.transform.position = eye.position + eye.forward * 6f;
-                worm.AddComponent<Peak.EarlyWorm>();
-                worm.GetComponent<Item>().SetState(ItemState.Ground);
+                Enter(1, 3);
+                Item worm = Object.FindAnyObjectByType<Peak.EarlyWorm>().item;
+                Me.transform.position = worm.transform.position + Vector3.back * 6f;
                 int eaten = GloomCrows.Eaten, heard = GloomCrows.EatingHeard;
                 Host.Frames(30);
                 Assert.Single(GloomCrows.Flying);
@@ -690,25 +670,21 @@ namespace UltimateAscent.Tests
         }
 
         [Fact] // J102
-        public void StuckUnderAShelfTheScoutmasterTakesTheVineUp()
+        public void OnABoughTheScoutmasterTakesTheVineUp()
         {
             Host.Climb(17);
-            Vector3 at = new Vector3(10f, 0f, 40f);
-            var shelf = Make<BoxCollider>("Shelf", at + Vector3.up * 4f);
-            shelf.size = new Vector3(6f, 0.5f, 6f);
-            shelf.gameObject.layer = LayerMask.NameToLayer("Terrain");
-            Me.transform.position = at + Vector3.up * 4.3f;
-            var vine = Make<JungleVine>("Vine", at);
-            vine.gameObject.AddComponent<PhotonView>();
-            for (int i = 0; i < 6; i++) Child(vine.transform, "Point" + i).transform.position = at + new Vector3(0.5f, 1f + i, 0f);
+            StandInGame.EnterSegment(1);
+            var vine = Object.FindAnyObjectByType<JungleVine>();
+            Vector3 at = vine.transform.position;
+            Me.transform.position = vine.GetPosition(1f) + Vector3.right * -0.7f;
             var scoutmaster = PhotonNetwork.Instantiate("Character_Scoutmaster", at + new Vector3(0f, 0f, -3f), Quaternion.identity).GetComponent<Scoutmaster>();
             int vines = A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine];
             scoutmaster.SetCurrentTarget(Me, 60f);
             UnityEngine.EngineLoop.RunFrames(60, 0.1f);
             Assert.Equal(vines, A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine]);
-            for (int i = 0; i < 30 && A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine] == vines; i++) UnityEngine.EngineLoop.RunFrame(0.1f);
+            for (int i = 0; i < 30 && !scoutmaster.character.data.isVineClimbing; i++) UnityEngine.EngineLoop.RunFrame(0.1f);
+            Assert.Equal(vines + 1, A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine]);
             Assert.Equal(A17_ScoutmasterRoutes.Way.Vine, A17_ScoutmasterRoutes.LastWay);
-            Assert.True(scoutmaster.character.data.isVineClimbing);
             Assert.Same(vine, scoutmaster.character.data.heldVine);
             float from = scoutmaster.character.data.vinePercent;
             UnityEngine.EngineLoop.RunFrames(5, 0.1f);

@@ -412,12 +412,8 @@ namespace UltimateAscent.Tests
         public void WetVinesSlideAndCostDoubleStaminaInTheTropics()
         {
             ClimbMap(18, 0);
-            Place(1);
-            GameObject vine = new GameObject("Vine");
-            vine.AddComponent<PhotonView>();
-            JungleVine jungle = vine.AddComponent<JungleVine>();
-            new GameObject("Low").transform.SetParent(vine.transform);
-            new GameObject("High") { transform = { position = Vector3.up * 10f } }.transform.SetParent(vine.transform);
+            JungleVine jungle = Object.FindAnyObjectByType<JungleVine>();
+            Place(1, jungle.Center());
             jungle.Interact(Me);
             (Me.data.vinePercent, Me.data.currentStamina) = (0.5f, 1f);
             Zone("RainStorm").ApplyStatus(Me);
@@ -436,14 +432,13 @@ namespace UltimateAscent.Tests
         public void TornadoesComeOftenAndPullHarderAndTireInTheMesa()
         {
             ClimbMap(18, 2);
-            Place(2);
-            TornadoSpawner spawner = new GameObject("TornadoSpawner").AddComponent<TornadoSpawner>();
-            spawner.untilNext = 500f;
-            Host.Frames();
+            TornadoSpawner spawner = Object.FindAnyObjectByType<TornadoSpawner>();
+            Tornado tornado = Object.FindAnyObjectByType<Tornado>();
+            Place(2, tornado.transform.position + Vector3.right);
+            Host.Frames(2);
             Assert.Equal((20f, 120f), (spawner.minSpawnTime, spawner.maxSpawnTime));
             Assert.InRange(spawner.untilNext, 20f, 120f);
-            Tornado tornado = PhotonNetwork.Instantiate("Tornado", Me.transform.position + Vector3.right, Quaternion.identity).GetComponent<Tornado>();
-            tornado.caughtCharacters.Add(Me);
+            Assert.Contains(Me, tornado.caughtCharacters);
             Clear();
             Bodypart hip = Me.GetBodypart(BodypartType.Hip);
             Vector3 before = hip.forcesToAdd;
@@ -469,16 +464,14 @@ namespace UltimateAscent.Tests
         public void GloomFogMakesDrowsyTwiceInCalderaFire()
         {
             ClimbMap(18, 1);
-            Peak.StatusFieldGloom field = Object.FindAnyObjectByType<Peak.StatusFieldGloom>();
+            var fields = Object.FindObjectsByType<Peak.StatusFieldGloom>(FindObjectsSortMode.None);
+            Peak.StatusFieldGloom field = fields.Single(f => f.GetComponentInParent<LavaRising>() == null);
             Place(3, field.transform.position);
             Clear();
             Call(field, "TickStatus", 240);
             Assert.InRange(Status(CharacterAfflictions.STATUSTYPE.Drowsy), 0.0999f, 0.101f);
-            LavaRising fire = new GameObject("CalderaFire").AddComponent<LavaRising>();
-            fire.risingFieldType = LavaRising.RisingFieldType.CalderaFire;
-            field.transform.SetParent(fire.transform);
             Clear();
-            Call(field, "TickStatus", 240);
+            Call(fields.Single(f => f != field), "TickStatus", 240);
             Assert.InRange(Status(CharacterAfflictions.STATUSTYPE.Drowsy), 0.1999f, 0.2015f);
         }
 

@@ -69,10 +69,11 @@ namespace UltimateAscent.Tests
         [Fact] // J72
         public void J72_BouncePadGivesLittleStamina()
         {
-            Climb(15);
-            var pad = Make<CollisionModifier>("Bounce");
-            pad.useBounceCoroutine = true;
-            pad.staminaBackOnBounce = 0.3f;
+            MapPicker.Picked = 1; // the Roots
+            try { Climb(15); }
+            finally { MapPicker.Picked = MapPicker.Today; }
+            StandInGame.EnterSegment(1);
+            var pad = UnityEngine.Object.FindObjectsByType<CollisionModifier>(FindObjectsSortMode.None).Single(m => m.name == "Bounce");
             pad.Collide(Me, Vector3.up);
             Near(0.025f, pad.staminaBackOnBounce, 1e-5f);
         }
@@ -93,21 +94,24 @@ namespace UltimateAscent.Tests
         public void J74_ShorterLivedHelpers()
         {
             Climb(15);
-            var cloud = new GameObject("Cloud");
-            cloud.transform.SetParent(new GameObject("HealingPuffShroomSpawn(Clone)").transform);
-            var remove = cloud.AddComponent<RemoveAfterSeconds>();
-            remove.seconds = 30f;
-            var bubble = new GameObject("AntiSphere_Projectile(Clone)");
-            var sphere = bubble.AddComponent<Peak.AntiSphere>();
-            var grow = bubble.AddComponent<GrowOverTime>();
-            var stove = new GameObject("Stove");
-            stove.SetActive(false);
-            var fire = stove.AddComponent<Campfire>();
-            fire.nameOverride = "NAME_PORTABLE STOVE";
-            stove.SetActive(true);
+            // The stove set down and the anti-zooka fired, then the remedy fungus thrown to burst on the ground.
+            foreach (string used in new[] { "PortableStovetopItem", "AntiZooka" })
+            {
+                Item item = Spawn(used);
+                Me.refs.items.EquipSlotRpc(0, item.photonView.ViewID);
+                item.StartUsePrimary();
+                Host.Frames(1);
+            }
+            Me.player.tempFullSlot.SetItem(Resources.Load<GameObject>("0_Items/HealingPuffShroom").GetComponent<Item>(), null);
+            Me.refs.items.SpawnItemInHand("HealingPuffShroom");
+            Me.refs.items.DropItemRpc(1f, Player.HandSlotID, Me.Center, Vector3.forward, Quaternion.identity, null, false);
+            EngineLoop.SendCollision(Me.refs.items.droppedItems.Last().gameObject, new Collision(null, Vector3.forward * 10f));
             Host.Frames(1);
-            Near(8f, remove.seconds, 1e-5f);
-            Near(8f, grow.endScale, 1e-5f);
+            var cloud = UnityEngine.Object.FindObjectsByType<RemoveAfterSeconds>(FindObjectsSortMode.None).Single(r => r.transform.parent?.name == "HealingPuffShroomSpawn(Clone)");
+            var sphere = UnityEngine.Object.FindAnyObjectByType<Peak.AntiSphere>();
+            Campfire fire = Campfire.ALL_CAMPFIRES.Single(c => c.nameOverride == "NAME_PORTABLE STOVE");
+            Near(8f, cloud.seconds, 1e-5f);
+            Near(8f, sphere.GetComponent<GrowOverTime>().endScale, 1e-5f);
             Assert.InRange(sphere.lifetime, 39.9f, 40f);
             Assert.InRange(fire.burnsFor, 29.9f, 30f);
         }

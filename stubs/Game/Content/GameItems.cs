@@ -113,6 +113,7 @@ namespace Game.Content
             dagger.gameObject.AddComponent<RitualDaggerFeedBehavior>();
             BingBong();
             Creatures();
+            LeaveBehind();
         }
 
         // ---- the plain parts of every item ----
@@ -313,6 +314,37 @@ namespace Game.Content
                 new Action_AskBingBong.BingBongResponse { sfx = Parts.Sound("SFXI BingBong Yes") },
                 new Action_AskBingBong.BingBongResponse { sfx = Parts.Sound("SFXI BingBong No") },
             };
+        }
+
+        // Items that leave something in the world: the stove set down, the anti-zooka's bubble, the remedy
+        // fungus's healing puff where it bursts; and the Gloom's worm come out early, which cures drowsiness.
+        static void LeaveBehind()
+        {
+            GameObject stove = Parts.Prefab("PortableStovetop");
+            stove.AddComponent<PhotonView>();
+            Campfire fire = stove.AddComponent<Campfire>();
+            (fire.nameOverride, fire.burnsFor, fire.Lit) = ("NAME_PORTABLE STOVE", 120f, true);
+            fire.safeZone = Parts.Child(stove.transform, "SafeZone");
+            Spawns(All["PortableStovetopItem"], stove);
+            GameObject bubble = Parts.Prefab("AntiSphere_Projectile");
+            bubble.AddComponent<SphereCollider>().isTrigger = true;
+            bubble.AddComponent<Peak.AntiSphere>();
+            bubble.AddComponent<GrowOverTime>().endScale = 12f;
+            Spawns(Make<Item>("AntiZooka", "Anti-Zooka", SpawnPool.None, Rarity.Epic), bubble);
+            GameObject puff = Parts.Prefab("HealingPuffShroomSpawn");
+            GameObject cloud = Parts.Effect(puff.transform, "Cloud").gameObject;
+            cloud.AddComponent<Peak.StatusFieldBase>().radius = 3f;
+            cloud.AddComponent<RemoveAfterSeconds>().seconds = 15f;
+            Make<Item>("HealingPuffShroom", "Remedy Fungus", SpawnPool.None, Rarity.Uncommon).gameObject.AddComponent<ShelfShroom>().instantiateOnBreak = puff;
+            Status(Food("EarlyWorm", "Early Worm", SpawnPool.None, 0.05f), STATUS.Drowsy, -0.2f).gameObject.AddComponent<Peak.EarlyWorm>();
+        }
+
+        // Used, the item sets the thing down where it is.
+        static void Spawns(Item item, GameObject thing)
+        {
+            Action_Spawn spawn = item.gameObject.AddComponent<Action_Spawn>();
+            spawn.objectToSpawn = thing;
+            spawn.OnCastFinished = true;
         }
 
         // Items that are creatures: the scorpion (a mob in hand), the beehive and the tick.

@@ -1,6 +1,7 @@
 // Stand-in for the game's other prefabs that src/ loads or instantiates by name: "Character" (the
 // scout the network makes for each player), "MushroomZombie", "Character_Scoutmaster", "Rope",
 // "RopeAnchorForRopeShooter", "Tornado", "BeeSwarm", "BugfixOnYou" and the spore bursts; each in Resources under its name.
+// Beside them the Gloom's ghost and raven, which its spawner and perches hold.
 using Photon.Pun;
 using UnityEngine;
 
@@ -10,6 +11,8 @@ namespace Game.Content
     {
         internal static BeeSwarm Swarm;
         internal static Bugfix TickOnYou;
+        internal static Peak.GhostBall Ghost;
+        internal static Peak.Island.VoiceThief Raven;
 
         internal static void Build()
         {
@@ -76,6 +79,23 @@ namespace Game.Content
 
             Spores("VFX_SporeExploExploEdibleSpawn", 8f);
             Spores("VFX_SporeExploExploEdibleSpawn_NoKnockback", 0f);
+            Gloom();
+        }
+
+        // The Gloom's ghost, floating on its own, and the raven with its model under "View".
+        static void Gloom()
+        {
+            GameObject ghost = Parts.Prefab("GhostBall");
+            ghost.AddComponent<PhotonView>();
+            Ghost = ghost.AddComponent<Peak.GhostBall>();
+            Ghost.rig = ghost.AddComponent<Rigidbody>();
+            Ghost.rig.useGravity = false;
+            Ghost.flame = Parts.Effect(ghost.transform, "VFX_GhostFlame");
+            Ghost.anim = ghost.AddComponent<Animator>();
+            GameObject raven = Parts.Prefab("Raven");
+            raven.AddComponent<PhotonView>();
+            Raven = raven.AddComponent<Peak.Island.VoiceThief>();
+            Parts.Look(Parts.Child(raven.transform, "View").transform, "Body", "Raven", "M_Raven", new Vector3(0.2f, 0.2f, 0.4f), collider: false);
         }
 
         // A scout's body as a prefab: the character's components, and a rig of body parts with its

@@ -467,6 +467,113 @@ namespace Game.Content
                     Parts.Child(part, "PeakHandler", new Vector3(0f, 20f, 150f)).AddComponent<PeakHandler>();
                     break;
             }
+            Hazards(part, segment, biome);
+        }
+
+        // ---- the biomes' climbing aids, traps and creatures ----
+
+        static void Hazards(Transform part, int segment, Biome.BiomeType biome)
+        {
+            switch (biome)
+            {
+                case Biome.BiomeType.Tropics:
+                case Biome.BiomeType.Roots:
+                    // A vine hangs from the middle tree's lowest bough down to a metre over the ground.
+                    GameObject vine = Parts.Child(part, "JungleVine", new Vector3(7f, 0f, 150f));
+                    vine.AddComponent<PhotonView>();
+                    vine.AddComponent<JungleVine>();
+                    for (int i = 0; i < 6; i++) Parts.Child(vine.transform, "Point (" + i + ")", Vector3.up * (1f + 1.5f * i));
+                    if (biome != Biome.BiomeType.Roots) break;
+                    // The Roots' bouncy mushroom, and a napberry's sleepy orb.
+                    GameObject pad = Parts.Child(part, "Bounce", new Vector3(-15f, 0.5f, 120f));
+                    pad.AddComponent<BoxCollider>().size = new Vector3(3f, 1f, 3f);
+                    CollisionModifier bounce = pad.AddComponent<CollisionModifier>();
+                    bounce.useBounceCoroutine = true;
+                    bounce.staminaBackOnBounce = 0.3f;
+                    Parts.Child(part, "SleepyOrb", new Vector3(25f, 1f, 70f)).AddComponent<OrbThatMakesYouSleepy>();
+                    break;
+                case Biome.BiomeType.Mesa:
+                    // Where the Mesa's tornadoes rise, in a corner off the trail.
+                    Parts.Child(part, "TornadoSpawner", new Vector3(50f, 0f, 20f)).AddComponent<TornadoSpawner>().tornadoPrefab = Resources.Load<GameObject>("Tornado").GetComponent<Tornado>();
+                    break;
+                case Biome.BiomeType.Caldera:
+                    Gloom(part);
+                    break;
+                case Biome.BiomeType.Kiln:
+                    Citadel(part);
+                    break;
+                case Biome.BiomeType.Volcano when segment == 4:
+                    // A face of hot rock in the Kiln.
+                    CollisionModifier hot = Rockface(part, "HotRock", new Vector3(20f, 10f, 100f), new Vector3(6f, 20f, 1f)).AddComponent<CollisionModifier>();
+                    hot.statusType = CharacterAfflictions.STATUSTYPE.Hot;
+                    hot.damage = 0.1f;
+                    break;
+            }
+        }
+
+        // The Gloom's ghosts, its ravens' perch, a worm come out early, and the Caldera's fire rising from under the swamp with its own fog.
+        static void Gloom(Transform part)
+        {
+            // Ghosts come for the scouts below the fog's top and short of the far end.
+            GameObject ghosts = Parts.Child(part, "GhostBallSpawner", new Vector3(0f, 10f, 150f));
+            ghosts.AddComponent<PhotonView>();
+            GhostBallSpawner spawner = ghosts.AddComponent<GhostBallSpawner>();
+            spawner.maxHeightTransform = ghosts.transform;
+            spawner.spawnMaxDepthTransform = Parts.Child(ghosts.transform, "MaxDepth", Vector3.forward * 130f).transform;
+            spawner.ghostPrefab = GamePrefabs.Ghost;
+            Parts.Child(part, "RavenPerch", new Vector3(20f, 8f, 70f)).AddComponent<Peak.Island.RavenPerch>().voiceThiefPrefab = GamePrefabs.Raven;
+            Parts.Child(part, "EarlyWormSpawner", new Vector3(10f, 0f, 60f)).AddComponent<SingleItemSpawner>().prefab = GameItems.All["EarlyWorm"].gameObject;
+            LavaRising fire = Parts.Child(part, "CalderaFire", new Vector3(0f, -30f, 150f)).AddComponent<LavaRising>();
+            fire.risingFieldType = LavaRising.RisingFieldType.CalderaFire;
+            fire.requiredSegment = Segment.Caldera;
+            GameObject fog = Parts.Child(fire.transform, "GloomField");
+            fog.AddComponent<Peak.StatusFieldGloom>().radius = 20f;
+            fire.lava = fog.transform;
+            fire.topTransform = Parts.Child(fire.transform, "Top", Vector3.up * 40f).transform;
+        }
+
+        // The Citadel's traps along its hall, and a wall with a ladder up it.
+        static void Citadel(Transform part)
+        {
+            // The arrow trap shoots across the hall.
+            GameObject arrows = Parts.Child(part, "ArrowTrap", new Vector3(-20f, 1.5f, 100f));
+            arrows.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
+            arrows.AddComponent<PhotonView>();
+            arrows.AddComponent<ArrowShooter>().lineRenderer = arrows.AddComponent<LineRenderer>();
+            // A saw running to and fro that bites at first touch, and a tower's saw that bites by its timeout.
+            Saw(part, "MovingSawBlade", new Vector3(-10f, 1f, 130f), 0.1f, 1f, 0f);
+            Saw(part, "TowerSaw", new Vector3(10f, 1f, 130f), 0f, 0f, 2f);
+            GameObject roller = Parts.Child(part, "SpikeRoller", new Vector3(0f, 1f, 160f));
+            roller.AddComponent<BoxCollider>().size = new Vector3(6f, 1f, 1f);
+            SpikeRoller spin = roller.AddComponent<SpikeRoller>();
+            spin.rb = roller.AddComponent<Rigidbody>();
+            spin.rb.isKinematic = true;
+            spin.roller = new[] { Parts.Child(roller.transform, "Roller").transform };
+            SwingingAxe ball = Parts.Child(part, "SpikeBall", new Vector3(10f, 8f, 180f)).AddComponent<SwingingAxe>();
+            ball.spikeHead = Parts.Child(ball.transform, "SpikeHead", Vector3.down * 6f).transform;
+            ball.spikeHead.gameObject.AddComponent<SphereCollider>();
+            GameObject plate = Parts.Child(part, "SpikeTrap", new Vector3(-10f, 0f, 70f));
+            plate.AddComponent<PhotonView>();
+            plate.AddComponent<SpikeTrap>();
+            Rockface(part, "Wall", new Vector3(20f, 10f, 100f), new Vector3(12f, 20f, 1f));
+            Rockface(part, "Ladder", new Vector3(23f, 10f, 99.4f), new Vector3(1f, 20f, 0.2f)).AddComponent<ClimbModifierSurface>().staminaUsageMultiplier = 0.3f;
+        }
+
+        static void Saw(Transform part, string name, Vector3 at, float injury, float cooldown, float timeout)
+        {
+            GameObject blade = Parts.Child(part, name, at);
+            blade.AddComponent<SphereCollider>().isTrigger = true;
+            MovingSawBlade saw = blade.AddComponent<MovingSawBlade>();
+            (saw.initialInjury, saw.initialInjuryCooldown, saw.timeout) = (injury, cooldown, timeout);
+        }
+
+        // A face of rock to climb, on the terrain's layer, its front toward the climb's start.
+        static GameObject Rockface(Transform part, string name, Vector3 at, Vector3 size)
+        {
+            GameObject face = Parts.Child(part, name, at);
+            face.layer = LayerMask.NameToLayer("Terrain");
+            face.AddComponent<BoxCollider>().size = size;
+            return face;
         }
 
         static void Luggage(Transform part, string name, Vector3 at, SpawnPool pool, int spots)
