@@ -2,6 +2,7 @@
 // points): only what src/ uses.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 using Random = UnityEngine.Random;
@@ -411,6 +412,7 @@ public class Luggage : Spawner
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OpenLuggageRPC(bool spawnItems)
     {
         if (state == LuggageState.Opened)

@@ -188,7 +188,8 @@ public class FogSphere : MonoBehaviour
     }
 }
 
-// Moves the fog up the mountain: it waits at each origin, then closes in at its speed.
+// Moves the fog up the mountain: it waits at each origin (the one of the segment the scouts have reached), then
+// closes in at its speed.
 public class OrbFogHandler : MonoBehaviour
 {
     [System.Serializable]
@@ -206,8 +207,19 @@ public class OrbFogHandler : MonoBehaviour
     public float waitTime = 120f;
     public float currentWaitTime;
 
+    private void Start()
+    {
+        SetFogOrigin(currentID);
+    }
+
     private void Update()
     {
+        // The fog goes on to the origin of each segment the scouts reach.
+        MapHandler map = MapHandler.Instance;
+        if (map != null && map.currentSegment > currentID && map.currentSegment < origins.Length)
+        {
+            SetFogOrigin(map.currentSegment);
+        }
         if (sphere == null || currentID < 0 || currentID >= origins.Length)
         {
             return;
@@ -227,6 +239,18 @@ public class OrbFogHandler : MonoBehaviour
     public bool TimeToMove()
     {
         return currentWaitTime > waitTime;
+    }
+
+    // The fog starts over at an origin: the sphere round it at its size, and the wait begun again.
+    public void SetFogOrigin(int id)
+    {
+        currentID = id;
+        currentWaitTime = 0f;
+        if (sphere != null && id >= 0 && id < origins.Length)
+        {
+            sphere.fogPoint = origins[id].position;
+            sphere.currentSize = origins[id].size;
+        }
     }
 }
 

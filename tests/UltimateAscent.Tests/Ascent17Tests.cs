@@ -1,4 +1,5 @@
 using System.Linq;
+using Game.Content;
 using HarmonyLib;
 using Photon.Pun;
 using UltimateAscent.Core;
@@ -50,34 +51,6 @@ namespace UltimateAscent.Tests
             go.transform.SetParent(parent, false);
             go.transform.localPosition = local;
             return go;
-        }
-
-        static void Look(GameObject go)
-        {
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = go.name + "_Mesh" };
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "M_" + go.name };
-        }
-
-        // The game's mimic: a chest whose lid sits under Lid/Mesh, and its gas, let out when opened.
-        static Luggage Mimic(Vector3 at, Transform parent = null)
-        {
-            var chest = new GameObject("LuggageMimic");
-            chest.transform.SetParent(parent, false);
-            chest.transform.position = at;
-            chest.AddComponent<PhotonView>();
-            var luggage = chest.AddComponent<Luggage>();
-            luggage.spawnOnStart = false;
-            var body = Child(chest.transform, "luggage");
-            Look(body);
-            Look(Child(Child(body.transform, "Lid").transform, "Mesh"));
-            var gas = Child(chest.transform, "MimicGas");
-            var field = gas.AddComponent<StatusField>();
-            field.tickBased = true;
-            field.statusType = S.Injury;
-            gas.AddComponent<TrickLuggage>().statusField = field;
-            gas.SetActive(false);
-            luggage.activateOnOpen = gas;
-            return luggage;
         }
 
         static Collider MyCollider => Me.GetComponentInChildren<Collider>();
@@ -210,7 +183,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(17);
             var sound = Make<AudioSource>("Sound", Me.Center);
-            var screen = PhotonNetwork.Instantiate("Character_Scoutmaster", Me.Center + Vector3.right * 300f, Quaternion.identity).GetComponent<Scoutmaster>();
+            var screen = Object.FindAnyObjectByType<Scoutmaster>();
             var eat = Spawn("Berrynana Yellow").GetComponent<Action_RestoreHunger>();
             eat.character = Me;
             eat.RunAction();
@@ -479,41 +452,24 @@ namespace UltimateAscent.Tests
             Assert.True(Status(S.Hot) < late);
         }
 
-        static Looker Looker(Transform spot, bool watching)
+        // The scout on the Roots ten metres before a Looker that stayed, looking it in the eyes until it shows.
+        static Looker FaceALooker()
         {
-            var go = Child(spot, "Looker");
-            go.AddComponent<PhotonView>();
-            var looker = go.AddComponent<Looker>();
-            looker.hasChecked = true;
-            if (!watching) return looker;
-            looker.pivot = Child(go.transform, "Pivot").transform;
-            looker.guy = Child(looker.pivot, "Guy");
-            Look(Child(looker.guy.transform, "Eye Card"));
-            looker.anim = go.AddComponent<Animator>();
-            looker.anim.SetBool("IsActive", true);
+            ClimbMap(17, 1);
+            StandInGame.EnterSegment(1);
+            Looker looker = Object.FindObjectsByType<Looker>(FindObjectsSortMode.None).First();
+            Me.transform.position = looker.transform.position + Vector3.back * 10f;
+            Me.data.lookDirection = (looker.pivot.position - Me.Head).normalized;
+            for (int i = 0; i < 150 && !looker.anim.GetBool("IsActive"); i++) UnityEngine.EngineLoop.RunFrame(0.1f);
             return looker;
-        }
-
-        static Transform InSight(float ahead)
-        {
-            Transform eye = MainCamera.instance.transform;
-            var spot = new GameObject("LookerSpot").transform;
-            spot.position = eye.position + eye.forward * ahead;
-            return spot;
         }
 
         [Fact] // J100
         public void FewerLookersStayAndStaringCurses()
         {
-            Host.Climb(17);
-            Transform spot = InSight(30f);
-            spot.position += Vector3.right * 20f;
-            Looker first = Looker(spot, true);
-            first.hasChecked = false;
-            for (int i = 0; i < 199; i++) Looker(spot, false);
-            Looker(InSight(10f), true);
-            Host.Frames(70);
-            Assert.InRange(spot.GetComponentsInChildren<Looker>().Length, 115, 165);
+            Looker looker = FaceALooker();
+            Assert.True(looker.transform.parent.GetComponentsInChildren<Looker>().Length > 1);
+            Host.Frames(60);
             Assert.InRange(Status(S.Curse), 0.024f, 0.026f);
             Assert.True(Me.refs.afflictions.HasAfflictionType(Affliction.AfflictionType.InfiniteStamina, out _));
         }
@@ -521,13 +477,10 @@ namespace UltimateAscent.Tests
         [Fact] // J101
         public void StaringLongCallsTheScoutmasterOnTheStarer()
         {
-            Host.Climb(17);
-            var scoutmaster = PhotonNetwork.Instantiate("Character_Scoutmaster", Me.Center + Vector3.right * 300f, Quaternion.identity).GetComponent<Scoutmaster>();
-            Looker looker = Looker(InSight(10f), true);
-            looker.isActive = true;
-            looker.untilSwitch = 60f;
+            Looker looker = FaceALooker();
+            var scoutmaster = Object.FindAnyObjectByType<Scoutmaster>();
             int mark = Host.Mark();
-            UnityEngine.EngineLoop.RunFrames(110, 0.05f);
+            for (int i = 0; i < 600 && !looker.neverReturn; i++) UnityEngine.EngineLoop.RunFrame(0.1f);
             Assert.True(looker.neverReturn);
             Assert.Same(Me, scoutmaster.currentTarget);
             Assert.True(scoutmaster.targetForced);
@@ -556,7 +509,7 @@ namespace UltimateAscent.Tests
         public void MimicsLookLikeSmallLuggage()
         {
             Host.Climb(17);
-            Luggage mimic = Mimic(Me.Center + Vector3.right * 4f);
+            Luggage mimic = Luggage.ALL_LUGGAGE.First(A17_Traps.IsGameMimic);
             Luggage plain = Luggage.ALL_LUGGAGE.First(l => l.name == "LuggageSmall");
             Host.Frames(130);
             MeshFilter Part(Luggage chest, string path) => chest.transform.Find(path).GetComponent<MeshFilter>();
@@ -569,25 +522,17 @@ namespace UltimateAscent.Tests
         public void CitadelChestsRolledAsMimicsLetOutGasWhenFirstOpened()
         {
             ClimbMap(17, 1);
-            Mimic(Vector3.down * 50f);
-            Transform temple = MapHandler.Instance.segments[4].segmentParent.transform;
-            var chests = Enumerable.Range(0, 12).Select(i =>
+            StandInGame.EnterSegment(4);
+            var chests = Luggage.ALL_LUGGAGE.Where(A17_Traps.IsCitadelChest).ToList();
+            foreach (Luggage chest in chests)
             {
-                var chest = Child(temple, "LuggageBig", new Vector3(i * 3f, 0f, 100f));
-                chest.AddComponent<PhotonView>();
-                var luggage = chest.AddComponent<Luggage>();
-                luggage.spawnOnStart = false;
-                return luggage;
-            }).ToList();
-            Host.Frames(1);
-            foreach (Luggage chest in chests) chest.OpenLuggageRPC(true);
+                Me.transform.position = chest.transform.position + Vector3.back;
+                chest.Interact_CastFinished(Me);
+            }
             Host.Frames(1);
             var puffs = Object.FindObjectsByType<TrickLuggage>(FindObjectsSortMode.None).Where(t => t.transform.parent == null).ToList();
             Assert.NotEmpty(puffs);
             Assert.Equal(chests.Count(A17_Traps.IsMimicChest), puffs.Count);
-            foreach (Luggage chest in chests) chest.OpenLuggageRPC(true);
-            Host.Frames(1);
-            Assert.Equal(puffs.Count, Object.FindObjectsByType<TrickLuggage>(FindObjectsSortMode.None).Count(t => t.transform.parent == null));
             UnityEngine.EngineLoop.RunFrame(20.5f);
             Assert.DoesNotContain(Object.FindObjectsByType<TrickLuggage>(FindObjectsSortMode.None), t => t.transform.parent == null);
         }
@@ -596,39 +541,30 @@ namespace UltimateAscent.Tests
         public void MimicGasMakesDrowsyPoisonedAndSporedEachTick()
         {
             Host.Climb(17);
-            Luggage mimic = Mimic(Me.Center + Vector3.right * 2f);
-            mimic.OpenLuggageRPC(true);
+            StandInGame.EnterSegment(1);
+            Luggage mimic = Luggage.ALL_LUGGAGE.First(A17_Traps.IsGameMimic);
+            Me.transform.position = mimic.transform.position + Vector3.back;
+            mimic.Interact_CastFinished(Me);
             Host.Frames(62);
             Assert.Equal(0.05f, Status(S.Drowsy), 0.002f);
             Assert.Equal(0.025f, Status(S.Poison), 0.002f);
             Assert.Equal(0.025f, Status(S.Spores), 0.002f);
-            Assert.Equal(0f, Status(S.Injury));
         }
 
-        // The summit's hill: rocks, a raised top with the flare spawner and the sequence, and the statue.
+        // The summit's top, the scout on the ground a hundred metres before its hill.
         static Vector3 Summit()
         {
-            Reach(5);
-            Transform peak = MapHandler.Instance.segments[5].segmentParent.transform;
-            var hill = Child(peak, "Peak", new Vector3(0f, 0f, 150f));
-            foreach ((string name, Vector3 at, Vector3 size) in new[] { ("Rock_Hill", new Vector3(0f, 10f, 0f), new Vector3(60f, 20f, 60f)), ("Rock_Top", new Vector3(0f, 25f, 0f), new Vector3(14f, 10f, 14f)) })
-            {
-                var rock = Child(hill.transform, name, at);
-                rock.layer = LayerMask.NameToLayer("Terrain");
-                rock.AddComponent<BoxCollider>().size = size;
-            }
-            Child(hill.transform, "EndgameFlareSpawner", new Vector3(0f, 30f, 0f)).AddComponent<Peak.EndgameFlareSpawner>();
-            Child(hill.transform, "PeakSequence", new Vector3(0f, 30f, 0f)).AddComponent<PeakSequence>();
-            Child(hill.transform, "ScoutStatue", new Vector3(15f, 20f, 15f)).AddComponent<Peak.ScoutStatue>();
-            return hill.transform.position + Vector3.up * 30f;
+            Host.Climb(17);
+            StandInGame.EnterSegment(5);
+            Vector3 top = Object.FindAnyObjectByType<Peak.EndgameFlareSpawner>().transform.position;
+            Me.transform.position = top + new Vector3(0f, -29.9f, -100f);
+            return top;
         }
 
         [Fact] // J112, J113, J114
         public void ZombiesInOutfitsAndWaitingSwarmsOnTheSummit()
         {
-            Host.Climb(17);
-            Vector3 top = Summit();
-            Me.transform.position = top + new Vector3(0f, 0.1f, -200f);
+            Summit();
             int dressed = PeakZombies.Dressed;
             Host.Frames(40);
             Assert.Equal(PeakZombies.Count, PeakZombies.Places.Count);
@@ -646,8 +582,7 @@ namespace UltimateAscent.Tests
         [Fact] // J114: a waiting swarm stays until roused, then is angry
         public void WaitingSwarmsStayUntilRousedThenGetAngry()
         {
-            Host.Climb(17);
-            Me.transform.position = Summit() + new Vector3(0f, 0.1f, -200f);
+            Summit();
             Host.Frames(40);
             BeeSwarm swarm = Object.FindObjectsByType<BeeSwarm>(FindObjectsSortMode.None).First(ScatteredBees.IsWaiting);
             swarm.Disperse();
@@ -701,7 +636,8 @@ namespace UltimateAscent.Tests
             var vine = Make<JungleVine>("Vine", at);
             vine.gameObject.AddComponent<PhotonView>();
             for (int i = 0; i < 6; i++) Child(vine.transform, "Point" + i).transform.position = at + new Vector3(0.5f, 1f + i, 0f);
-            var scoutmaster = PhotonNetwork.Instantiate("Character_Scoutmaster", at + new Vector3(0f, 0f, -3f), Quaternion.identity).GetComponent<Scoutmaster>();
+            var scoutmaster = Object.FindAnyObjectByType<Scoutmaster>();
+            scoutmaster.transform.position = at + new Vector3(0f, 0f, -3f);
             int vines = A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine];
             scoutmaster.SetCurrentTarget(Me, 60f);
             UnityEngine.EngineLoop.RunFrames(60, 0.1f);

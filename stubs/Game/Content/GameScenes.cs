@@ -271,7 +271,9 @@ namespace Game.Content
             FogSphere sphere = fog.AddComponent<FogSphere>();
             sphere.rend = Parts.Look(fog.transform, "Sphere", "FogSphere", "M_FogSphere", Vector3.one, collider: false);
             sphere.currentSize = 5000f;
-            fog.AddComponent<OrbFogHandler>().sphere = sphere;
+            OrbFogHandler orb = fog.AddComponent<OrbFogHandler>();
+            orb.sphere = sphere;
+            orb.origins = FogOrigins();
 
             GameObject map = Root("Map");
             map.AddComponent<MountainProgressHandler>();
@@ -296,6 +298,7 @@ namespace Game.Content
                     wallPrevious = i > 0 ? segments[i - 1].wallNext : null,
                 };
                 Furnish(part.transform, i, biome);
+                Landmarks(part.transform, i, biome);
             }
             MapHandler handler = map.AddComponent<MapHandler>();
             handler.segments = segments;
@@ -551,6 +554,118 @@ namespace Game.Content
             zone.SetActive(false);
         }
 
+        // ---- what the plug-in finds in the level by name or type ----
+
+        // The fog's origins, one a segment: round its far end, reaching back over it and the one below.
+        static OrbFogHandler.FogSphereOrigin[] FogOrigins()
+        {
+            var origins = new OrbFogHandler.FogSphereOrigin[Climb.Length];
+            for (int i = 0; i < origins.Length; i++)
+                origins[i] = new OrbFogHandler.FogSphereOrigin { position = new Vector3(0f, Rise * i, Length * (i + 1) - 20f), size = 2f * Length };
+            return origins;
+        }
+
+        // A revive statue and a mimic in each middle segment; the Roots' Lookers, the Tropics' fly trap, the
+        // Citadel's chests and the summit's hill.
+        static void Landmarks(Transform part, int segment, Biome.BiomeType biome)
+        {
+            if (segment >= 1 && segment <= 4)
+            {
+                Statue(part, new Vector3(25f, 0f, 180f));
+                Mimic(part, new Vector3(-25f, 0f, 240f));
+            }
+            switch (biome)
+            {
+                case Biome.BiomeType.Roots:
+                    Lookers(part, new Vector3(-45f, 0f, 90f), 8);
+                    break;
+                case Biome.BiomeType.Tropics:
+                    FlyTrap(part, new Vector3(20f, 0f, 230f));
+                    break;
+                case Biome.BiomeType.Kiln:
+                    for (int i = 0; i < 12; i++) Luggage(part, "LuggageBig (" + (i + 1) + ")", new Vector3(i % 2 == 0 ? -30f : 30f, 0f, 40f + 18f * i), SpawnPool.Luggage_02, 2);
+                    break;
+                case Biome.BiomeType.Peak:
+                    Summit(part, new Vector3(0f, 0f, 250f));
+                    break;
+            }
+        }
+
+        // The revive statue: a chest of the ancients on the scout statue, seen and solid.
+        static void Statue(Transform part, Vector3 at)
+        {
+            GameObject statue = Parts.Child(part, "scout statue", at);
+            statue.AddComponent<PhotonView>();
+            RespawnChest chest = statue.AddComponent<RespawnChest>();
+            chest.spawnOnStart = false;
+            Spots(chest, SpawnPool.Luggage_Ancient, 1);
+            Parts.Look(statue.transform, "Statue", "ScoutStatue", "M_ScoutStatue", new Vector3(1f, 2.5f, 1f)).transform.localPosition = Vector3.up * 1.25f;
+        }
+
+        // The mimic: a chest of its own look (its lid one level deeper, under Lid/Mesh) and its gas, let out when opened.
+        static void Mimic(Transform part, Vector3 at)
+        {
+            GameObject mimic = Parts.Child(part, "LuggageMimic", at);
+            mimic.AddComponent<PhotonView>();
+            Luggage chest = mimic.AddComponent<Luggage>();
+            chest.spawnOnStart = false;
+            MeshRenderer body = Parts.Look(mimic.transform, "luggage", "Mimic_Body", "M_Mimic", new Vector3(0.8f, 0.5f, 0.4f));
+            Parts.Look(Parts.Child(body.transform, "Lid", Vector3.up * 0.3f).transform, "Mesh", "Mimic_Lid", "M_Mimic", new Vector3(0.8f, 0.1f, 0.4f), collider: false);
+            GameObject gas = Parts.Child(mimic.transform, "MimicGas", Vector3.up * 0.5f);
+            StatusField field = gas.AddComponent<StatusField>();
+            field.statusType = CharacterAfflictions.STATUSTYPE.Poison;
+            field.tickBased = true;
+            gas.AddComponent<TrickLuggage>().statusField = field;
+            gas.SetActive(false);
+            chest.activateOnOpen = gas;
+        }
+
+        // A spot of Lookers in a row: each a pivot that turns to the onlooker, the guy on it with two eye cards,
+        // and an animator whose IsActive shows him.
+        static void Lookers(Transform part, Vector3 at, int count)
+        {
+            Transform spot = Parts.Child(part, "LookerSpot", at).transform;
+            for (int i = 0; i < count; i++)
+            {
+                GameObject body = Parts.Child(spot, "Looker", Vector3.right * 2f * i);
+                body.AddComponent<PhotonView>();
+                Looker looker = body.AddComponent<Looker>();
+                looker.anim = body.AddComponent<Animator>();
+                looker.pivot = Parts.Child(body.transform, "Pivot", Vector3.up * 1.5f).transform;
+                looker.guy = Parts.Child(looker.pivot, "Guy");
+                for (int e = -1; e <= 1; e += 2)
+                    Parts.Look(looker.guy.transform, "Eye Card", "EyeCard", "M_EyeCard", new Vector3(0.1f, 0.1f, 0.01f), collider: false).transform.localPosition = new Vector3(0.1f * e, 0f, 0.2f);
+            }
+        }
+
+        // The Venus fly trap: its jaw (the trap's root) with the point it drags its catch to, and its animator.
+        static void FlyTrap(Transform part, Vector3 at)
+        {
+            GameObject plant = Parts.Child(part, "VenusFlyTrap", at);
+            plant.AddComponent<PhotonView>();
+            plant.AddComponent<Animator>();
+            VenusFlyTrap trap = plant.AddComponent<VenusFlyTrap>();
+            trap.trapRoot = Parts.Child(plant.transform, "TrapRoot", Vector3.up * 0.5f).transform;
+            trap.dragToPoint = Parts.Child(trap.trapRoot, "DragToPoint", Vector3.up * 0.5f).transform;
+            // The pull weakens with the catch's squared distance, gone at 5 m.
+            trap.forceCurve = AnimationCurve.Linear(0f, 1f, 25f, 0f);
+        }
+
+        // The summit's hill: its rocks, the raised top with the flare spawner and the end's sequence, and the scout statue.
+        static void Summit(Transform part, Vector3 at)
+        {
+            Transform hill = Parts.Child(part, "Peak", at).transform;
+            foreach ((string name, float y, Vector3 size) in new[] { ("Rock_Hill", 10f, new Vector3(60f, 20f, 60f)), ("Rock_Top", 25f, new Vector3(14f, 10f, 14f)) })
+            {
+                GameObject rock = Parts.Child(hill, name, Vector3.up * y);
+                rock.layer = LayerMask.NameToLayer("Terrain");
+                rock.AddComponent<BoxCollider>().size = size;
+            }
+            Parts.Child(hill, "EndgameFlareSpawner", Vector3.up * 30f).AddComponent<Peak.EndgameFlareSpawner>();
+            Parts.Child(hill, "PeakSequence", Vector3.up * 30f).AddComponent<PeakSequence>();
+            Parts.Child(hill, "ScoutStatue", new Vector3(15f, 20f, 15f)).AddComponent<Peak.ScoutStatue>();
+        }
+
         // ---- the scout and the UI's parts ----
 
         // The local player's scout, made by the network as the game makes it.
@@ -636,7 +751,11 @@ namespace Game.Content
         {
             if (spawned || !MapHandler.ExistsAndInitialized) return;
             spawned = true;
-            if (PhotonNetwork.IsMasterClient) StandInGame.EnterSegment(0);
+            if (!PhotonNetwork.IsMasterClient) return;
+            StandInGame.EnterSegment(0);
+            // The Scoutmaster waits off the trail at the beach's end, unless his spawning is prevented.
+            GameObject scoutmaster = Resources.Load<GameObject>("Character_Scoutmaster");
+            if (!scoutmaster.GetComponent<Scoutmaster>().preventSpawning) PhotonNetwork.InstantiateRoomObject(scoutmaster.name, new Vector3(-50f, 0.1f, 250f), Quaternion.identity);
         }
     }
 }

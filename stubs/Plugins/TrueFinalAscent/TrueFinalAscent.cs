@@ -1,4 +1,5 @@
-// Stand-in for the True Final Ascent plug-in: only what src/Compat/Tfa.cs and src/Features/A25_AllWeather.cs reach by name.
+// Stand-in for the True Final Ascent plug-in: only what src/Compat/Tfa.cs and src/Features/A25_AllWeather.cs reach by name,
+// and the rest islands its builder puts beside the lava rivers (src/Features/CalderaTide.cs finds them by name).
 // Its state is plain static properties that a run sets as the plug-in would; Plugin.Register() installs it.
 
 using System.Collections.Generic;
@@ -13,6 +14,22 @@ namespace TrueFinalAscent
     public class Plugin : BaseUnityPlugin
     {
         public static Plugin Register() => Chainloader.Load<Plugin>();
+
+        // While its builder chains, each lava river gets its rest island beside it: a rock out of its
+        // channel at the river's place, level with the ground round it.
+        private void Update()
+        {
+            if (!FinalAscentBuilder.ChainBuild) return;
+            foreach (Lava river in Object.FindObjectsByType<Lava>(FindObjectsSortMode.None))
+            {
+                Transform beside = river.transform.parent;
+                if (river.name != "River" || beside == null || beside.Find("TFA_CalderaRest") != null) continue;
+                var rest = new GameObject("TFA_CalderaRest") { layer = LayerMask.NameToLayer("Terrain") };
+                rest.transform.SetParent(beside, false);
+                rest.transform.localPosition = new Vector3(river.transform.localPosition.x, -1f, river.transform.localPosition.z);
+                rest.AddComponent<BoxCollider>().size = new Vector3(6f, 2f, 6f);
+            }
+        }
     }
 
     // Whether the final ascent runs the rest of the way.
