@@ -503,22 +503,20 @@ namespace UltimateAscent.Tests
         public void NoLavaHeatOnTheRestIsland()
         {
             ClimbMap(18, 0);
+            Place(3);
             Lava river = Object.FindObjectsByType<Lava>(FindObjectsSortMode.None).Single(l => l.name == "River");
-            Me.transform.position = river.transform.position + Vector3.down * 5f;
-            Clear();
-            river.Heat();
-            Assert.True(Status(CharacterAfflictions.STATUSTYPE.Hot) > 0f);
-            GameObject rest = new GameObject("TFA_CalderaRest");
-            rest.transform.SetParent(river.transform.parent);
-            rest.transform.position = Me.Center + Vector3.down;
-            rest.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 4f);
             TrueFinalAscent.FinalAscentBuilder.ChainBuild = true;
             try
             {
                 Host.Frames();
+                Bounds rest = river.transform.parent.Find("TFA_CalderaRest").GetComponent<Collider>().bounds;
+                Me.transform.position = new Vector3(river.transform.position.x, rest.max.y + 0.1f, river.transform.position.z);
                 Clear();
-                river.Heat();
+                Seconds(2f);
                 Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Hot));
+                TrueFinalAscent.FinalAscentBuilder.ChainBuild = false;
+                Seconds(2f);
+                Assert.True(Status(CharacterAfflictions.STATUSTYPE.Hot) > 0f);
             }
             finally { TrueFinalAscent.FinalAscentBuilder.ChainBuild = false; }
         }
@@ -581,13 +579,14 @@ namespace UltimateAscent.Tests
         {
             LavaRising rising = Kiln(out _);
             FogSphere fog = Object.FindAnyObjectByType<FogSphere>();
+            var clear = (fog.currentSize, fog.ENABLE, fog.fogPoint);
             rising.timeTraveled = 50f;
             Host.Frames();
             Assert.Equal((3f, 0.999f, 0f), (fog.currentSize, fog.ENABLE, fog.REVEAL_AMOUNT));
             Assert.True(Vector3.Distance(MainCamera.instance.transform.position, fog.fogPoint) < 0.01f);
             rising.timeTraveled = 63f;
             Host.Frames();
-            Assert.Equal((5000f, 1f, Vector3.zero), (fog.currentSize, fog.ENABLE, fog.fogPoint));
+            Assert.Equal(clear, (fog.currentSize, fog.ENABLE, fog.fogPoint));
         }
 
         [Fact] // J132
@@ -611,19 +610,15 @@ namespace UltimateAscent.Tests
         public void ReviveStatuesAreHiddenAndGiveNothing()
         {
             ClimbMap(19, 0);
-            GameObject statue = new GameObject("RespawnChest");
-            statue.AddComponent<PhotonView>();
-            RespawnChest chest = statue.AddComponent<RespawnChest>();
-            GameObject look = new GameObject("Statue");
-            look.transform.SetParent(statue.transform);
-            MeshRenderer shown = look.AddComponent<MeshRenderer>();
-            BoxCollider solid = look.AddComponent<BoxCollider>();
+            Place(1);
+            RespawnChest statue = Object.FindObjectsByType<RespawnChest>(FindObjectsSortMode.None).First();
+            Me.transform.position = statue.transform.position + Vector3.back * 2f;
             Seconds(1.1f, 0.25f);
-            Assert.False(shown.enabled || solid.enabled);
-            Assert.False(chest.IsInteractible(Me));
-            chest.Interact_CastFinished(Me);
-            Assert.Equal(Luggage.LuggageState.Closed, chest.state);
-            Assert.Empty(chest.SpawnItems(new List<Transform> { statue.transform }));
+            Assert.False(statue.GetComponentsInChildren<Renderer>().Any(r => r.enabled) || statue.GetComponentsInChildren<Collider>().Any(c => c.enabled));
+            Assert.False(statue.IsInteractible(Me));
+            statue.Interact_CastFinished(Me);
+            Assert.Equal(Luggage.LuggageState.Closed, statue.state);
+            Assert.DoesNotContain(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => Vector3.Distance(i.transform.position, statue.transform.position) < 3f);
         }
 
         [Fact] // J134
@@ -690,18 +685,25 @@ namespace UltimateAscent.Tests
             }
         }
 
-        [Theory] // J138
-        [InlineData("LuggageSmall", 0.06f)]
-        [InlineData("LuggageBig", 0.1f)]
-        [InlineData("LuggageEpic", 0.16f)]
-        public void LuggageHurtsByItsGrade(string name, float injury)
+        [Theory] // J138; the revive statue (with ascent 19 switched off) curses too
+        [InlineData("LuggageSmall", 0.06f, 0f)]
+        [InlineData("LuggageBig", 0.1f, 0f)]
+        [InlineData("LuggageEpic", 0.16f, 0f)]
+        [InlineData("scout statue", 0.2f, 0.06f)]
+        public void LuggageHurtsByItsGrade(string name, float injury, float curse)
         {
             ClimbMap(21, 0);
-            Luggage luggage = Luggage.ALL_LUGGAGE.First(l => l.name == name);
-            Clear();
-            luggage.Interact_CastFinished(Me);
-            Assert.Equal(injury, Status(CharacterAfflictions.STATUSTYPE.Injury), 5);
-            Assert.Equal(Luggage.LuggageState.Opened, luggage.state);
+            Plugin.AscentSwitches[19].Value = false;
+            try
+            {
+                Luggage luggage = Luggage.ALL_LUGGAGE.First(l => l.name == name);
+                Clear();
+                luggage.Interact_CastFinished(Me);
+                Assert.Equal(injury, Status(CharacterAfflictions.STATUSTYPE.Injury), 5);
+                Assert.Equal(curse, Status(CharacterAfflictions.STATUSTYPE.Curse), 5);
+                Assert.Equal(Luggage.LuggageState.Opened, luggage.state);
+            }
+            finally { Plugin.AscentSwitches[19].Value = true; }
         }
 
         [Fact] // J138

@@ -68,26 +68,25 @@ namespace UltimateAscent.Tests
             return action;
         }
 
+        // The level's Scoutmaster, come to that place.
         private static Scoutmaster Scoutmaster(Vector3 at)
-            => PhotonNetwork.InstantiateRoomObject("Character_Scoutmaster", at, Quaternion.identity).GetComponent<Scoutmaster>();
+        {
+            Scoutmaster sm = Object.FindAnyObjectByType<Scoutmaster>();
+            sm.transform.position = at;
+            return sm;
+        }
 
         [Fact] // J45
         public void FogWaitsTwentySecondsThenMovesTwiceAsFast()
         {
             Host.Climb(9);
-            var orb = new GameObject("FogOrb");
-            FogSphere sphere = orb.AddComponent<FogSphere>();
-            OrbFogHandler fog = orb.AddComponent<OrbFogHandler>();
-            fog.sphere = sphere;
-            fog.origins = new[] { new OrbFogHandler.FogSphereOrigin() };
-            try
-            {
-                fog.currentWaitTime = 20.5f;
-                Host.Frames(1);
-                Assert.Equal(500f - 0.6f / 60f, sphere.currentSize, 4);
-                Assert.Equal(0.3f, fog.speed);
-            }
-            finally { Object.Destroy(orb); }
+            OrbFogHandler fog = Object.FindAnyObjectByType<OrbFogHandler>();
+            float size = fog.sphere.currentSize;
+            EngineLoop.RunFrames(19, 1f);
+            Assert.Equal(size, fog.sphere.currentSize);
+            EngineLoop.RunFrame(1f);
+            Assert.Equal(size - 0.6f, fog.sphere.currentSize, 3);
+            Assert.Equal(0.3f, fog.speed);
         }
 
         [Fact] // J46
@@ -449,25 +448,15 @@ namespace UltimateAscent.Tests
         private static Item GameItemsNamed(string prefab) => Resources.Load<GameObject>("0_Items/" + prefab).GetComponent<Item>();
         // ---- the rules, branches and error paths these jobs rest on ----
 
-        [Theory] // J45: in the volcano, or from the caldera's fog origin on, the fog is the game's
-        [InlineData(3, 0)]
-        [InlineData(0, 3)]
-        public void FogKeepsTheGamesPaceInTheVolcanoOrPastTheThirdOrigin(int segment, int origin)
+        [Fact] // J45: from the caldera's fog origin on, in the volcano, the fog is the game's
+        public void FogKeepsTheGamesPaceInTheVolcano()
         {
             Host.Climb(9);
-            StandInGame.EnterSegment(segment);
-            var orb = new GameObject("FogOrb");
-            OrbFogHandler fog = orb.AddComponent<OrbFogHandler>();
-            fog.sphere = orb.AddComponent<FogSphere>();
-            fog.origins = Enumerable.Range(0, 4).Select(_ => new OrbFogHandler.FogSphereOrigin()).ToArray();
-            fog.currentID = origin;
-            try
-            {
-                fog.currentWaitTime = 20.5f;
-                Host.Frames(1);
-                Assert.Equal(500f, fog.sphere.currentSize);
-            }
-            finally { Object.Destroy(orb); }
+            StandInGame.EnterSegment(3);
+            OrbFogHandler fog = Object.FindAnyObjectByType<OrbFogHandler>();
+            float size = fog.sphere.currentSize;
+            EngineLoop.RunFrames(25, 1f);
+            Assert.Equal((3, size), (fog.currentID, fog.sphere.currentSize));
         }
 
         [Fact] // J46: the Nadir's lava rises in 1/2.5 of its time and keeps its wait

@@ -345,7 +345,7 @@ namespace UltimateAscent.Tests
         {
             using var save = Save("blindmode", "1");
             Host.Climb(3, 2);
-            Scoutmaster scoutmaster = PhotonNetwork.Instantiate("Character_Scoutmaster", Vector3.zero, Quaternion.identity).GetComponent<Scoutmaster>();
+            Scoutmaster scoutmaster = UnityEngine.Object.FindAnyObjectByType<Scoutmaster>();
             Assert.Equal(1f, scoutmaster.mat.GetFloat("_Strength"));
             scoutmaster.mat.SetFloat("_Strength", 0f);
             scoutmaster.DoVisuals();

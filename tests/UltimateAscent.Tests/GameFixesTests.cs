@@ -518,7 +518,13 @@ namespace UltimateAscent.Tests
             Assert.Single(Object.FindObjectsByType<Rope>(FindObjectsSortMode.None));
         }
 
-        static Scoutmaster Scoutmaster(Vector3 at) => PhotonNetwork.InstantiateRoomObject("Character_Scoutmaster", at, Quaternion.identity).GetComponent<Scoutmaster>();
+        // The level's Scoutmaster, come to that place.
+        static Scoutmaster Scoutmaster(Vector3 at)
+        {
+            var sm = Object.FindAnyObjectByType<Scoutmaster>();
+            sm.transform.position = at;
+            return sm;
+        }
 
         [Fact] // J262
         public void J262_TheScoutmastersGrabPullsYouOffHoldsAndKeepsYouOff()

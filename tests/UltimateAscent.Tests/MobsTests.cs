@@ -619,12 +619,6 @@ namespace UltimateAscent.Tests
         public void TheClownChestGrowsAFlyTrapThatHoldsTheScout()
         {
             Climb(21, 0);
-            var trap = new GameObject("VenusFlyTrap");
-            VenusFlyTrap source = trap.AddComponent<VenusFlyTrap>();
-            source.trapRoot = new GameObject("Jaw").transform;
-            source.trapRoot.SetParent(trap.transform, false);
-            source.dragToPoint = new GameObject("DragTo").transform;
-            source.dragToPoint.SetParent(source.trapRoot, false);
             int shown = ClownFlyTrap.Shown;
             ClownChest();
             Assert.Equal(shown + 1, ClownFlyTrap.Shown);
@@ -638,10 +632,10 @@ namespace UltimateAscent.Tests
             Assert.Empty(ClownFlyTrap.Plants);
         }
 
-        [Fact] // J239: no fly trap in the level
+        [Fact] // J239: no fly trap in the level (the Roots have none)
         public void WithoutAFlyTrapTheClownChestKnocksTheScoutDown()
         {
-            Climb(21, 0);
+            Climb(21, 1);
             int paralyses = ClownFlyTrap.Paralyses;
             ClownChest();
             Assert.Equal(paralyses + 1, ClownFlyTrap.Paralyses);
