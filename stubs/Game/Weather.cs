@@ -242,7 +242,7 @@ public class OrbFogHandler : MonoBehaviour
     }
 
     // The fog starts over at an origin: the sphere round it at its size, and the wait begun again.
-    public void SetFogOrigin(int id)
+    private void SetFogOrigin(int id)
     {
         currentID = id;
         currentWaitTime = 0f;

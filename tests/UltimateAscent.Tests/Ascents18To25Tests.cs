@@ -611,7 +611,7 @@ namespace UltimateAscent.Tests
         {
             ClimbMap(19, 0);
             Place(1);
-            RespawnChest statue = Object.FindObjectsByType<RespawnChest>(FindObjectsSortMode.None).First();
+            RespawnChest statue = MapHandler.Instance.segments[1].segmentParent.GetComponentInChildren<RespawnChest>();
             Me.transform.position = statue.transform.position + Vector3.back * 2f;
             Seconds(1.1f, 0.25f);
             Assert.False(statue.GetComponentsInChildren<Renderer>().Any(r => r.enabled) || statue.GetComponentsInChildren<Collider>().Any(c => c.enabled));

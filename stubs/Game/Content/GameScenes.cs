@@ -1,7 +1,8 @@
 // Stand-in for the game's scenes: "Airport" (the HUD, the boarding pass and its kiosk, the passport,
 // a rope on its anchor, the game's services and the scout) and the level scenes MapBaker names ("Level_0".., one per map,
 // its biomes from MapBaker.BiomeIDs): a mountain of six segments with ground, campfires, spawners,
-// luggage, weather zones and hazards, the sky's clock, and the local scout on the beach.
+// luggage, weather zones and hazards, what the plug-in finds there (Lookers, mimics, revive statues, a fly trap, the
+// summit's hill), the sky's clock, the fog and its origins, the local scout on the beach and the Scoutmaster.
 using System.Collections.Generic;
 using Photon.Pun;
 using TMPro;
