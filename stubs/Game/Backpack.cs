@@ -84,6 +84,7 @@ public class BackpackSlot : ItemSlot
     {
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public string GetPrefabName()
     {
         return backpackType.ToString();

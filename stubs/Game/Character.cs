@@ -118,11 +118,13 @@ public class Character : MonoBehaviourPun
         data.UpdateHasParachute();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private bool CanRegenStamina()
     {
         return !data.dead && !data.isClimbingAnything && data.sinceUseStamina >= 1f;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void AddStamina(float add)
     {
         data.currentStamina = Mathf.Clamp(data.currentStamina + add, 0f, GetMaxStamina());
@@ -192,6 +194,7 @@ public class Character : MonoBehaviourPun
     }
 
     // Queued on every part for its next physics step.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void AddForce(Vector3 move, float minRandomMultiplier = 1f, float maxRandomMultiplier = 1f)
     {
         if (refs.ragdoll == null) return;
@@ -276,6 +279,7 @@ public class Character : MonoBehaviourPun
         data.dead = true;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ReviveCharacter(bool applyStatus = true)
     {
         data.dead = false;
@@ -296,6 +300,7 @@ public class Character : MonoBehaviourPun
     }
 
     // A revived scout starts over with the revival curse.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static void ApplyPostReviveStatus(CharacterAfflictions afflictions)
     {
         afflictions.ClearAllStatus(true, true);
@@ -316,6 +321,7 @@ public class Character : MonoBehaviourPun
         return flag != null;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool TryCheckpoint()
     {
         if (data.isInvincible || !WillDoCheckpoint(out CheckpointFlag flag)) return false;
@@ -379,12 +385,14 @@ public class Bodypart : MonoBehaviour
         SaveAnimationData();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SaveAnimationData()
     {
         animationPosition = transform.position;
         animationRotation = transform.rotation;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     internal void SnapToAnim()
     {
         transform.position = animationPosition;

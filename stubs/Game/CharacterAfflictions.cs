@@ -147,6 +147,7 @@ public class CharacterAfflictions : MonoBehaviour
 
     // The statuses the owner sent.
     [PunRPC]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ApplyStatusesFromFloatArray(float[] statuses)
     {
         for (int i = 0; i < statuses.Length && i < currentStatuses.Length; i++) currentStatuses[i] = statuses[i];
@@ -166,6 +167,7 @@ public class CharacterAfflictions : MonoBehaviour
         return true;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ClearAllStatus(bool excludeCurse = true, bool excludePetrify = true)
     {
         for (int i = 0; i < currentStatuses.Length; i++)
@@ -174,6 +176,7 @@ public class CharacterAfflictions : MonoBehaviour
     }
 
     // A skeleton has no flesh to starve, tire, burn or poison; the fog still chills its bones.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool StatusAffectsSkeleton(STATUSTYPE type)
     {
         switch (type)
@@ -203,6 +206,7 @@ public class CharacterAfflictions : MonoBehaviour
         character.data.SetPetrify(character.data.petrifyAmount + amount);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DieToRitualDagger()
     {
         character.DieInstantly();
@@ -241,6 +245,7 @@ public class CharacterAfflictions : MonoBehaviour
     }
 
     // A status's sound, from an AudioSource on a child named after the status.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void StatusSFX(STATUSTYPE sT, float amount)
     {
         Transform child = transform.Find(sT.ToString());
@@ -281,6 +286,7 @@ public class CharacterAfflictions : MonoBehaviour
         return affliction != null;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ClearPoisonAfflictions()
     {
         foreach (Affliction affliction in afflictionList.ToArray())

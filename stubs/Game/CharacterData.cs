@@ -100,6 +100,7 @@ public class CharacterData : MonoBehaviour
     }
 
     // A parachute in the scout's pockets.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateHasParachute()
     {
         hasParachute = false;
@@ -121,6 +122,7 @@ public class CharacterInput : MonoBehaviour
     public bool usePrimaryWasPressed;
 
     // What the player presses this frame; the stand-in has no device, so a run sets the fields.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Sample()
     {
         jumpWasPressed &= jumpIsPressed;

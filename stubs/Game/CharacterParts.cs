@@ -46,6 +46,7 @@ public class CharacterMovement : MonoBehaviour
         extraDrag = 0f;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private float GetMovementForce()
     {
         float force = movementForce * (1f + movementModifier);
@@ -59,6 +60,7 @@ public class CharacterMovement : MonoBehaviour
         extraDrag = Mathf.Max(extraDrag, drag);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void TryToJump()
     {
         if (character.CheckJump() && character.data.sinceJump >= 0.3f) character.photonView.RPC("JumpRpc", RpcTarget.All, false);
@@ -75,6 +77,7 @@ public class CharacterMovement : MonoBehaviour
     }
 
     // A worn jetpack lifts a scout in the air.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private bool TryJetpack()
     {
         Player player = character.player;
@@ -100,6 +103,7 @@ public class CharacterMovement : MonoBehaviour
     }
 
     // Landing faster than fallDamageSpeed hurts, a tenth per unit of speed past it.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void CheckFallDamage()
     {
         float over = maxFallSpeed - fallDamageSpeed;
@@ -156,6 +160,7 @@ public class CharacterClimbing : MonoBehaviour
         return character.data.climbPos + (up * move.y + side * move.x) * speed * Time.fixedDeltaTime;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public RaycastHit SampleWall(Vector3 direction)
     {
         Physics.Raycast(character.Center, direction, out RaycastHit hit, reach * 1.5f);
@@ -195,6 +200,7 @@ public class CharacterClimbing : MonoBehaviour
     }
 
     // A grab that stops a fast fall hurts.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void CheckFallDamage()
     {
         float over = fallSpeedAtGrab - character.refs.movement.fallDamageSpeed;
@@ -371,6 +377,7 @@ public class CharacterItems : MonoBehaviourPun
     }
 
     [PunRPC]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DropItemFromSlotRPC(byte slotID, Vector3 spawnPosition)
     {
         ItemSlot slot = character.player.GetItemSlot(slotID);
@@ -408,6 +415,7 @@ public class CharacterItems : MonoBehaviourPun
     }
 
     // The climbing spike held is driven into the wall that was hit, as its hammered version.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void HammerClimbingSpike(RaycastHit hit)
     {
         if (currentClimbingSpikeComponent == null || currentClimbingSpikeComponent.hammeredVersionPrefab == null) return;
@@ -427,6 +435,7 @@ public class CharacterBackpackHandler : MonoBehaviour
     // The model on the back: the jetpack's for anything but a backpack.
     public BackpackOnBackVisuals activeBackpackVisuals
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         get
         {
             BackpackSlot slot = character.player != null ? character.player.backpackSlot : null;
@@ -661,12 +670,14 @@ public class CharacterRagdoll : MonoBehaviour
     }
 
     // Where the head should stand above the hip, for the animation.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SaveAdditionalTransformPositions()
     {
         Bodypart hip = character.GetBodypart(BodypartType.Hip), head = character.GetBodypart(BodypartType.Head);
         if (hip != null && head != null) character.data.targetHeadHeight = head.transform.position.y - hip.transform.position.y;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ToggleCollision(bool enableCollision)
     {
         foreach (Collider collider in colliderList) if (collider != null) collider.enabled = enableCollision;
@@ -745,6 +756,7 @@ public class CharacterSpawner : MonoBehaviourPun
         return scout.GetComponent<Character>();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private Character SpawnMyPlayerCharacter(SpawnFlavor spawnFlavor, bool initializeNewScout)
     {
         Character scout = CreateScout("Character [" + PhotonNetwork.LocalPlayer.NickName + "]", spawnPoint);

@@ -125,6 +125,7 @@ public class SwingingAxe : MonoBehaviour
         SetAxeRotation();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SetAxeRotation()
     {
         transform.localRotation = Quaternion.Euler(0f, 0f, Mathf.Sin(Time.time * swingSpeed) * maxAngle);
@@ -155,6 +156,7 @@ public class SpikeRoller : MonoBehaviour
         UpdateSpin();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void UpdateSpin()
     {
         angle += spinnerSpeed * Time.fixedDeltaTime;

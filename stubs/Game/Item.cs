@@ -41,6 +41,7 @@ public class Item : MonoBehaviourPun, IInteractible
         public Vector3 iconRotationOffset;
         public Vector3 iconScaleOffset = Vector3.one;
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Texture2D GetIcon()
         {
             return hasAltIcon && altIcon != null ? altIcon : icon;
@@ -83,6 +84,7 @@ public class Item : MonoBehaviourPun, IInteractible
 
     public int CarryWeight
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         get { return carryWeight + Ascents.itemWeightModifier; }
     }
 
@@ -94,11 +96,13 @@ public class Item : MonoBehaviourPun, IInteractible
         if (particles == null) particles = GetComponent<ItemParticles>();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual void Start()
     {
         SetState(itemState);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SetState(ItemState setState, Character setHolder = null)
     {
         itemState = setState;
@@ -114,17 +118,20 @@ public class Item : MonoBehaviourPun, IInteractible
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public string GetName()
     {
         return UIData.itemName;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public string GetItemName(ItemInstanceData data = null)
     {
         return GetName();
     }
 
     // Whether the item may come out of a spawner in this run.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool IsValidToSpawn()
     {
         return RunSettings.IsItemEnabled(gameObject.name);
@@ -135,6 +142,7 @@ public class Item : MonoBehaviourPun, IInteractible
         return UIData.hasMainInteract && !consuming;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CanUseSecondary()
     {
         return UIData.hasSecondInteract && !consuming;

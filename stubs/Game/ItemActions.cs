@@ -127,6 +127,7 @@ public class Action_ApplyMassAffliction : ItemAction
         TryAddAfflictionToLocalCharacter();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void TryAddAfflictionToLocalCharacter()
     {
         Character local = Character.localCharacter;
@@ -263,6 +264,7 @@ public class Action_PlayItemAnimation : ItemAction
     }
 
     [PunRPC]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void PlayAnimationRPC()
     {
         Animator animator = GetComponentInChildren<Animator>();

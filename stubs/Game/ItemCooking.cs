@@ -49,12 +49,14 @@ public class ItemCooking : MonoBehaviourPun
     }
 
     [PunRPC]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SyncCookingStateRPC(NetworkedCooking newState)
     {
         if (newState == NetworkedCooking.Cooked) FinishCookingImpl();
         else if (newState == NetworkedCooking.Exploded) CookingExplodeImpl();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void FinishCookingImpl()
     {
         IntItemData cooked = item.GetData<IntItemData>(DataEntryKey.CookedAmount);
@@ -67,6 +69,7 @@ public class ItemCooking : MonoBehaviourPun
     }
 
     // Wrecked food feeds nothing once cooked.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ChangeStatsCooked(int cookedAmount)
     {
         if (!wreckWhenCooked) return;
@@ -74,6 +77,7 @@ public class ItemCooking : MonoBehaviourPun
         foreach (Action_GiveExtraStamina extra in GetComponents<Action_GiveExtraStamina>()) extra.amount = 0f;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void CookVisually(int cookedAmount)
     {
         if (renderers == null) return;
@@ -82,6 +86,7 @@ public class ItemCooking : MonoBehaviourPun
                 foreach (Material material in renderer.materials) material.SetColor("_Color", GetCookColor(cookedAmount));
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void CookingExplodeImpl()
     {
         if (explosionPrefab != null) Instantiate(explosionPrefab, transform.position, transform.rotation);

@@ -34,12 +34,14 @@ public class Bonkable : MonoBehaviour
         if (VelocityAboveThreshold(coll)) Bonk(coll);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private bool VelocityAboveThreshold(Collision coll)
     {
         float least = decreaseMinVelocityIfRecentlyThrown && thrown ? minBonkVelocityThrown : minBonkVelocity;
         return coll.relativeVelocity.magnitude >= least;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Bonk(Collision coll)
     {
         Character hit = coll.gameObject.GetComponentInParent<Character>();

@@ -69,6 +69,7 @@ public class MapHandler : Singleton<MapHandler>
         InitializeMap();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void InitializeMap()
     {
         initialized = true;

@@ -90,6 +90,7 @@ public class MushroomZombie : MonoBehaviourPun
     }
 
     // The nearest living character within distanceToEnable becomes the target.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void TryLookForTarget()
     {
         Character best = null;
@@ -230,6 +231,7 @@ public class Mob : MonoBehaviourPun
     }
 
     // A forced target, else the nearest character within aggroDistance.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Targeting()
     {
         targetChar = forcedCharacterTarget;
@@ -249,6 +251,7 @@ public class Mob : MonoBehaviourPun
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void GetNewPatrolPos()
     {
         patrolPos = startPos + new Vector3(Random.Range(-patrolRadius, patrolRadius), 0f, Random.Range(-patrolRadius, patrolRadius));
@@ -368,6 +371,7 @@ public class GhostBallSpawner : MonoBehaviourPun
         UpdateSpawning();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool IsValidTarget(Character c)
     {
         if (c == null || maxHeightTransform == null || spawnMaxDepthTransform == null)
@@ -433,6 +437,7 @@ public class Looker : MonoBehaviourPun
     }
 
     // Only one Looker among its siblings stays.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ToggleLookers()
     {
         if (transform.parent == null)
@@ -524,6 +529,7 @@ public class Tornado : MonoBehaviour
     }
 
     // Heads for the nearest character within its reach.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void TargetSelection()
     {
         target = null;
@@ -539,6 +545,7 @@ public class Tornado : MonoBehaviour
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Movement()
     {
         Vector3 goal = target != null ? target.position : tornadoPos;
@@ -548,6 +555,7 @@ public class Tornado : MonoBehaviour
     }
 
     // Whirls a caught character up and around.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void CapturedCharacter(Character character)
     {
         if (ignoredCharacters.Contains(character))

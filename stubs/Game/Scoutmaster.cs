@@ -26,7 +26,7 @@ public class Scoutmaster : MonoBehaviour
     public float throwForce = 20f;
     private float forcedFor;
 
-    public bool preventSpawning => spawningPrevented;
+    public bool preventSpawning { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => spawningPrevented; }
 
     public static bool GetPrimaryScoutmaster(out Scoutmaster scoutmaster)
     {
@@ -91,6 +91,7 @@ public class Scoutmaster : MonoBehaviour
     }
 
     // Gives up an unforced target that is more than 15 m away.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void VerifyTarget()
     {
         if (currentTarget == null || targetForced)
@@ -146,6 +147,7 @@ public class Scoutmaster : MonoBehaviour
     }
 
     // Darkens the local screen while he hunts the local character.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DoVisuals()
     {
         if (mat == null)
@@ -157,6 +159,7 @@ public class Scoutmaster : MonoBehaviour
     }
 
     // The throw: he holds his target a second, then flings it away and up and lets go.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public IEnumerator IThrow()
     {
         isThrowing = true;

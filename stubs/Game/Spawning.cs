@@ -115,6 +115,7 @@ public class LootData : MonoBehaviour
     }
 
     // Draws items from the pool's table by weight.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static List<GameObject> GetRandomItems(SpawnPool spawnPool, int count, bool canRepeat = true)
     {
         if (AllSpawnWeightData == null)
@@ -252,6 +253,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
     }
 
     // Once only: rolls the spawn chance, then spawns at the spots.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual List<PhotonView> TrySpawnItems()
     {
         if (_hasTriedToSpawn || spawnMode == SpawnMode.None)
@@ -317,6 +319,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
         return spawned;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public List<GameObject> GetObjectsToSpawn(int spawnCount, bool canRepeat)
     {
         switch (spawnMode)
@@ -397,11 +400,13 @@ public class Luggage : Spawner
         ALL_LUGGAGE.Remove(this);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual bool IsConstantlyInteractable(Character interactor)
     {
         return false;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual void Interact_CastFinished(Character interactor)
     {
         if (state == LuggageState.Closed)
@@ -411,6 +416,7 @@ public class Luggage : Spawner
     }
 
     [PunRPC]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void OpenLuggageRPC(bool spawnItems)
     {
         if (state == LuggageState.Opened)

@@ -87,9 +87,11 @@ public class Rope : MonoBehaviourPunCallbacks
 
     public int SegmentCount
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         get { return GetRopeSegments().Count; }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public List<Transform> GetRopeSegments()
     {
         if (photonView != null && !photonView.IsMine) return remoteColliderSegments;

@@ -116,12 +116,14 @@ public class WindChillZone : MonoBehaviour
     }
 
     [PunRPC]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RPCA_ToggleWind(bool set, Vector3 windDir)
     {
         windActive = set;
         currentWindDirection = windDir;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ApplyStatus(Character character)
     {
         float amount = windPlayerFactor * statusApplicationPerSecond * Time.deltaTime;
@@ -131,6 +133,7 @@ public class WindChillZone : MonoBehaviour
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void AddWindForceToItem(Item item)
     {
         Rigidbody body = item.GetComponent<Rigidbody>();
@@ -141,6 +144,7 @@ public class WindChillZone : MonoBehaviour
     }
 
     // How open a point is to the sky: 1 in the open, 0 under cover (any collider straight above).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static float GetWindIntensityAtPoint(Vector3 point, float lowerThreshold, float margin)
     {
         return Physics.Raycast(point + Vector3.up, Vector3.up, 100f) ? 0f : 1f;
@@ -219,11 +223,13 @@ public class OrbFogHandler : MonoBehaviour
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Move()
     {
         sphere.currentSize = Mathf.Max(0f, sphere.currentSize - speed * Time.deltaTime);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool TimeToMove()
     {
         return currentWaitTime > waitTime;

@@ -47,6 +47,7 @@ public class Campfire : MonoBehaviourPun
     }
 
     [PunRPC]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Extinguish_Rpc()
     {
         Lit = false;
