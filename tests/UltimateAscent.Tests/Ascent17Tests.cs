@@ -211,9 +211,7 @@ namespace UltimateAscent.Tests
             Host.Climb(17);
             var sound = Make<AudioSource>("Sound", Me.Center);
             var screen = PhotonNetwork.Instantiate("Character_Scoutmaster", Me.Center + Vector3.right * 300f, Quaternion.identity).GetComponent<Scoutmaster>();
-            var eat = Spawn("Berrynana Yellow").GetComponent<Action_RestoreHunger>();
-            eat.character = Me;
-            eat.RunAction();
+            Hold("Berrynana Yellow").StartUsePrimary();
             UnityEngine.EngineLoop.RunFrames(25, 0.2f);
             Assert.Equal(1f, A17_BananaDarkness.Strength);
             Assert.Equal(1f, screen.mat.GetFloat(screen.STRENGTHID));
@@ -222,7 +220,7 @@ namespace UltimateAscent.Tests
             Assert.Equal(-8f, sfx, 2);
             Assert.Equal(-80f, music, 2);
             Assert.Equal(900f, sound.GetComponent<AudioLowPassFilter>().cutoffFrequency, 0);
-            UnityEngine.EngineLoop.RunFrames(90, 0.2f);
+            UnityEngine.EngineLoop.RunFrames(95, 0.2f);
             Assert.False(A17_BananaDarkness.Active);
             SettingsHandler.OriginalMixer.GetFloat("SFXVolume", out sfx);
             Assert.Equal(0f, sfx);
@@ -234,9 +232,7 @@ namespace UltimateAscent.Tests
             foreach ((int ascent, string food) in new[] { (17, "Apple Berry Red"), (16, "Berrynana Yellow") })
             {
                 Host.Climb(ascent);
-                var eat = Spawn(food).GetComponent<Action_RestoreHunger>();
-                eat.character = Me;
-                eat.RunAction();
+                Hold(food).StartUsePrimary();
                 UnityEngine.EngineLoop.RunFrames(20, 0.2f);
                 Assert.False(A17_BananaDarkness.Active);
             }

@@ -403,16 +403,18 @@ namespace UltimateAscent.Tests
             Assert.Equal((20, 20), (roots.Count(StoneItem.IsStone), roots.Count(i => i.itemID == SpruceBranch.Template.itemID)));
         }
 
-        [Fact] // J211
-        public void FirstAidKitCuresBlindness()
+        [Theory] // J211
+        [InlineData(BlindnessCures.FirstAidKitPrefab, true)]
+        [InlineData(BlindnessCures.CureAllPrefab, true)]
+        [InlineData("FortifiedMilk", false)]
+        public void MedkitsCureBlindness(string prefab, bool cures)
         {
             Host.Climb(9);
             CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
             afflictions.AddAffliction(new Peak.Afflictions.Affliction_Blind { totalTime = 60f });
-            Use<Action_ModifyStatus>(Hold("Lantern"));
-            Assert.True(afflictions.HasAfflictionType(Affliction.AfflictionType.Blind, out _));
-            Use<Action_ModifyStatus>(Hold(BlindnessCures.FirstAidKitPrefab));
-            Assert.False(afflictions.HasAfflictionType(Affliction.AfflictionType.Blind, out _));
+            Hold(prefab).StartUsePrimary();
+            Host.Frames(2);
+            Assert.Equal(cures, !afflictions.HasAfflictionType(Affliction.AfflictionType.Blind, out _));
         }
 
         [Fact] // J212

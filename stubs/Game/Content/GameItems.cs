@@ -55,20 +55,21 @@ namespace Game.Content
             });
             EnergyDrink(Luggage);
             Item cookies = Food("ScoutCookies", "Scout Cookies", Luggage, 0.15f);
-            cookies.gameObject.AddComponent<Action_GiveExtraStamina>().amount = 0.1f;
+            Use<Action_GiveExtraStamina>(cookies).amount = 0.1f;
             Item vanilla = Food("ScoutCookies_Vanilla", "Vanilla Cookies", SpawnPool.None, 0.15f);
             Object.DestroyImmediate(vanilla.GetComponent<ItemCooking>());
-            vanilla.gameObject.AddComponent<Action_GiveExtraStamina>().amount = 0.1f;
+            Use<Action_GiveExtraStamina>(vanilla).amount = 0.1f;
             Make<Item>("Heat Pack", "Heat Pack", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, Rarity.Uncommon);
             Status(Food("FortifiedMilk", "Fortified Milk", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, 0.1f), STATUS.Cold, -0.2f);
             Make<Item>("PortableStovetopItem", "Portable Stove", SpawnPool.Luggage_01 | SpawnPool.Luggage_03, Rarity.Rare);
 
             // Cures.
-            Make<Item>("FirstAidKit", "First-Aid Kit", SpawnPool.Medic | Luggage, Rarity.Uncommon)
-                .gameObject.AddComponent<Action_ModifyStatus>().Set(STATUS.Injury, -0.5f);
-            Make<Item>("Cure-All", "Cure-All", SpawnPool.Luggage_03 | SpawnPool.Luggage_Ancient | SpawnPool.Medic, Rarity.Rare)
-                .gameObject.AddComponent<Action_ClearAllStatus>();
-            Make<Item>("MedicinalRoot", "Medicinal Root", SpawnPool.None).gameObject.AddComponent<Action_ModifyStatus>().Set(STATUS.Injury, -0.2f);
+            Status(Make<Item>("FirstAidKit", "First-Aid Kit", SpawnPool.Medic | Luggage, Rarity.Uncommon), STATUS.Injury, -0.5f);
+            // The Cure-All clears every status, then runs a status change of no amount of its own.
+            Item cureAll = Make<Item>("Cure-All", "Cure-All", SpawnPool.Luggage_03 | SpawnPool.Luggage_Ancient | SpawnPool.Medic, Rarity.Rare);
+            Use<Action_ClearAllStatus>(cureAll);
+            Status(cureAll, STATUS.Injury, 0f);
+            Status(Make<Item>("MedicinalRoot", "Medicinal Root", SpawnPool.None), STATUS.Injury, -0.2f);
 
             // Light and fire.
             Lamp("Lantern", "Lantern", SpawnPool.Luggage_02 | SpawnPool.Luggage_03, Rarity.Uncommon, STATUS.Cold);
@@ -90,8 +91,8 @@ namespace Game.Content
             Chalk();
             Pitons();
             Item compass = Make<Item>("Warp Compass", "Warp Compass", SpawnPool.None, Rarity.Rare);
-            compass.gameObject.AddComponent<Action_WarpToRandomPlayer>();
-            compass.gameObject.AddComponent<Action_ReduceUses>();
+            Use<Action_WarpToRandomPlayer>(compass);
+            Use<Action_ReduceUses>(compass);
             Make<Item>("Parasol", "Parasol", SpawnPool.Luggage_02, Rarity.Uncommon).gameObject.AddComponent<Parasol>();
             RootsParasol();
             Make<Item>("Glider", "Glider", SpawnPool.Luggage_Mystical, Rarity.Epic).gameObject.AddComponent<Glider>();
@@ -153,23 +154,29 @@ namespace Game.Content
         static Item Food(string prefab, string itemName, SpawnPool pools, float hunger, string look = "Mesh", string material = null)
         {
             Item food = Make<Item>(prefab, itemName, pools, Rarity.Common, look, material);
-            food.gameObject.AddComponent<Action_RestoreHunger>().restorationAmount = hunger;
+            Use<Action_RestoreHunger>(food).restorationAmount = hunger;
             ItemCooking cooking = food.gameObject.AddComponent<ItemCooking>();
             cooking.item = food;
             cooking.renderers = new Renderer[] { food.mainRenderer };
             return food;
         }
 
+        // An action the item runs for its user when the use's cast finishes.
+        static T Use<T>(Item item) where T : ItemAction
+        {
+            T action = item.gameObject.AddComponent<T>();
+            action.OnCastFinished = true;
+            return action;
+        }
+
         static void Apply(Item item, Affliction affliction)
         {
-            Action_ApplyAffliction apply = item.gameObject.AddComponent<Action_ApplyAffliction>();
-            apply.affliction = affliction;
-            apply.OnCastFinished = true;
+            Use<Action_ApplyAffliction>(item).affliction = affliction;
         }
 
         static Item Status(Item item, STATUS status, float amount)
         {
-            item.gameObject.AddComponent<Action_ModifyStatus>().Set(status, amount);
+            Use<Action_ModifyStatus>(item).Set(status, amount);
             return item;
         }
 
@@ -200,12 +207,12 @@ namespace Game.Content
         {
             Item drink = Food("Energy Drink", "Energy Drink", pools, 0.02f, material: "M_EnergyDrink");
             GameObject root = drink.gameObject;
-            Action_ApplyAffliction fresh = root.AddComponent<Action_ApplyAffliction>();
+            Action_ApplyAffliction fresh = Use<Action_ApplyAffliction>(drink);
             fresh.affliction = new Affliction_FasterBoi { totalTime = 15f, moveSpeedMod = 0.5f, climbSpeedMod = 1.5f, drowsyOnEnd = 0.3f, climbDelay = 1f };
-            Action_ApplyAffliction cooked = root.AddComponent<Action_ApplyAffliction>();
+            Action_ApplyAffliction cooked = Use<Action_ApplyAffliction>(drink);
             cooked.affliction = new Affliction_FasterBoi { totalTime = 25f, moveSpeedMod = 0.5f, climbSpeedMod = 1.5f, drowsyOnEnd = 0.3f, climbDelay = 1f };
             cooked.enabled = false;
-            root.AddComponent<Action_ModifyStatus>().Set(STATUS.Hot, -0.1f);
+            Status(drink, STATUS.Hot, -0.1f);
             ItemCooking cooking = root.GetComponent<ItemCooking>();
             cooking.additionalCookingBehaviors = new AdditionalCookingBehavior[]
             {
@@ -214,7 +221,7 @@ namespace Game.Content
             };
             ParticleSystem burst = Parts.Effect(null, "VFX_EnergyDrinkBurst");
             burst.gameObject.AddComponent<RemoveAfterSeconds>().seconds = 2f;
-            root.AddComponent<Action_Spawn>().objectToSpawn = burst.gameObject;
+            Use<Action_Spawn>(drink).objectToSpawn = burst.gameObject;
             root.AddComponent<ItemUseFeedback>().sfxUsed = Parts.Sound("SFXI Drink Energy");
         }
 
@@ -320,7 +327,7 @@ namespace Game.Content
         {
             MobItem scorpionItem = Make<MobItem>("Scorpion", "Scorpion", SpawnPool.None, Rarity.Rare);
             GameObject scorpion = scorpionItem.gameObject;
-            scorpionItem.gameObject.AddComponent<Action_RestoreHunger>().restorationAmount = 0.1f;
+            Use<Action_RestoreHunger>(scorpionItem).restorationAmount = 0.1f;
             ItemCooking cooking = scorpion.AddComponent<ItemCooking>();
             cooking.item = scorpionItem;
             Scorpion mob = scorpion.AddComponent<Scorpion>();
@@ -343,7 +350,7 @@ namespace Game.Content
             hive.gameObject.AddComponent<Beehive>().beeSwarmPrefab = GamePrefabs.Swarm;
 
             Item tick = Make<Item>("Bugfix", "Tick", SpawnPool.None);
-            tick.gameObject.AddComponent<Action_RestoreHunger>().restorationAmount = 0.05f;
+            Use<Action_RestoreHunger>(tick).restorationAmount = 0.05f;
             GamePrefabs.TickOnYou.bugItem = tick;
         }
     }
