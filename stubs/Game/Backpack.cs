@@ -78,7 +78,8 @@ public class BackpackSlot : ItemSlot
         BugVac
     }
 
-    public BackpackType backpackType;
+    // The kind of the pack worn; back to a plain Backpack once the slot is emptied.
+    public BackpackType backpackType => prefab is Backpack pack ? pack.backpackType : BackpackType.Backpack;
 
     public BackpackSlot(byte slotID) : base(slotID)
     {

@@ -26,12 +26,7 @@ namespace UltimateAscent.Tests
             return Me.data.currentItem;
         }
 
-        static void Wear(string name)
-        {
-            Backpack pack = (Backpack)Prefab(name);
-            Me.player.backpackSlot.SetItem(pack, null);
-            Me.player.backpackSlot.backpackType = pack.backpackType;
-        }
+        static void Wear(string name) => Me.player.backpackSlot.SetItem(Prefab(name), null);
 
         // The run settings as the host sends them with the island load.
         static void Settings(bool custom, params (string key, int value)[] values)
@@ -290,10 +285,10 @@ namespace UltimateAscent.Tests
             Assert.Equal(left / 8f, fuel.Value);
             Me.refs.balloons.SetParachute(true);
             Assert.Equal(left, AutoParachute.ChargesLeft(data));
-            AutoParachute.SetCharges(data, 1);
-            Me.refs.balloons.SetParachute(false);
-            Me.refs.balloons.SetParachute(true);
+            for (int i = 0; i < 8; i++) { Me.refs.balloons.SetParachute(false); Me.refs.balloons.SetParachute(true); }
             Assert.True(Me.player.backpackSlot.IsEmpty());
+            Host.Frames(1);
+            Assert.False(Me.data.hasParachute);
         }
 
         [Fact] // J163
