@@ -114,7 +114,7 @@ public class LootData : MonoBehaviour
         return picked.Count > 0 ? picked[0] : null;
     }
 
-    // Draws items from the pool's table by weight.
+    // Draws items from the pool's table by weight, among those that may spawn in this run.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static List<GameObject> GetRandomItems(SpawnPool spawnPool, int count, bool canRepeat = true)
     {
@@ -127,7 +127,14 @@ public class LootData : MonoBehaviour
         {
             return result;
         }
-        Dictionary<ushort, int> table = new Dictionary<ushort, int>(stock);
+        Dictionary<ushort, int> table = new Dictionary<ushort, int>();
+        foreach (KeyValuePair<ushort, int> entry in stock)
+        {
+            if (ItemDatabase.TryGetItem(entry.Key, out Item valid) && valid != null && valid.IsValidToSpawn())
+            {
+                table[entry.Key] = entry.Value;
+            }
+        }
         for (int i = 0; i < count && table.Count > 0; i++)
         {
             ushort id = Draw(table);

@@ -515,7 +515,7 @@ namespace UltimateAscent.Tests
             try
             {
                 foreach (var (key, value) in values) SetItem(key, value);
-                Assert.Equal(valid, ItemDatabase.TryGetItem(item, out Item found) && found.IsValidToSpawn());
+                Assert.Equal(valid, LootData.GetRandomItems(SpawnPool.Luggage_01, 2000).Any(o => o.name == item));
             }
             finally { foreach (var (key, _) in values) SetItem(key, 1); }
         }

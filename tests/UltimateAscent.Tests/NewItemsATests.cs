@@ -353,8 +353,9 @@ namespace UltimateAscent.Tests
         public void TheParachuteSpawnsOnlyWithNewItems(int ascent, bool spawns)
         {
             Host.Climb(ascent);
-            Assert.Equal(spawns, AutoParachute.Template.IsValidToSpawn());
-            Assert.True(Prefab("Jetpack").IsValidToSpawn());
+            var drawn = LootData.GetRandomItems(SpawnPool.Luggage_Mystical, 500);
+            Assert.Equal(spawns, drawn.Contains(AutoParachute.Template.gameObject));
+            Assert.Contains(Prefab("Jetpack").gameObject, drawn);
         }
 
         // ---- the Cherry Lollipop ----

@@ -90,11 +90,12 @@ namespace UltimateAscent.Tests
         [Fact] // J191
         public void TorchSpawnsWhereTheLanternDoesOnlyWithNewItems()
         {
-            Host.Climb(0);
             Item torch = TorchItem.Template;
-            Assert.False(torch.IsValidToSpawn());
+            int Torches() => LootData.GetRandomItems(SpawnPool.Medic, 2000).Count(o => o == torch.gameObject);
+            Host.Climb(0);
+            Assert.Equal(0, Torches());
             Host.Climb(9);
-            Assert.True(torch.IsValidToSpawn());
+            Assert.True(Torches() > 0);
             LootData lantern = Prefab("Lantern").GetComponent<LootData>(), loot = torch.GetComponent<LootData>();
             Assert.Equal(lantern.spawnLocations, loot.spawnLocations);
             Assert.Equal(lantern.Rarity, loot.Rarity);
@@ -170,7 +171,7 @@ namespace UltimateAscent.Tests
             Assert.Equal((true, 1), (uses.HasData, uses.Value));
             Use<Action_ReduceUses>(compass);
             Assert.Equal(1, uses.Value);
-            Assert.True(WarpCompass.Template.IsValidToSpawn());
+            Assert.Contains(WarpCompass.Template.gameObject, LootData.GetRandomItems(SpawnPool.Overworld, 20));
         }
 
         [Fact] // J197
@@ -513,15 +514,16 @@ namespace UltimateAscent.Tests
             // The rules under the jobs.
 
         [Theory] // J191, J194, J196: no mod item spawns with New Items off
-        [InlineData("Torch")]
-        [InlineData(ToxicDrink.PrefabName)]
-        [InlineData(WarpCompass.PrefabName)]
-        public void ModItemsDoNotSpawnWithNewItemsOff(string prefab)
+        [InlineData("Torch", SpawnPool.Medic)]
+        [InlineData(ToxicDrink.PrefabName, SpawnPool.Luggage_Ancient)]
+        [InlineData(WarpCompass.PrefabName, SpawnPool.Overworld)]
+        public void ModItemsDoNotSpawnWithNewItemsOff(string prefab, SpawnPool pool)
         {
             Host.Climb(9);
-            Assert.True(Prefab(prefab).IsValidToSpawn());
+            int Drawn() => LootData.GetRandomItems(pool, 2000).Count(o => o == Prefab(prefab).gameObject);
+            Assert.True(Drawn() > 0);
             Plugin.NewItems.Value = false;
-            try { Assert.False(Prefab(prefab).IsValidToSpawn()); }
+            try { Assert.Equal(0, Drawn()); }
             finally { Plugin.NewItems.Value = true; }
         }
 

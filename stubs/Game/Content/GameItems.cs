@@ -272,10 +272,10 @@ namespace Game.Content
             chalk.gameObject.AddComponent<Action_Spawn>().objectToSpawn = cloud;
         }
 
-        // The roots' parasol: its canopy a model of its own, and it browns when cooked.
+        // The roots' parasol: its canopy a model of its own, it browns when cooked, and it spawns where the parasol does.
         static void RootsParasol()
         {
-            Item parasol = Make<Item>("Parasol_Roots Variant", "Parasol", SpawnPool.None, Rarity.Uncommon);
+            Item parasol = Make<Item>("Parasol_Roots Variant", "Parasol", SpawnPool.Luggage_02, Rarity.Uncommon);
             parasol.gameObject.AddComponent<Parasol>();
             GameObject canopy = Parts.Child(parasol.transform, "Canopy", Vector3.up * 0.8f);
             canopy.AddComponent<MeshFilter>().sharedMesh = Parts.Triangle("Canopy", new Vector3(1f, 0.3f, 1f));
