@@ -70,8 +70,10 @@ namespace EffectPreview.Preview
     // The card for the next cooking level: cooking takes raw poison away.
     public static class CookingPreviewCalculator
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool CanPreviewNextStage(Item item) => item != null && item.cooking != null;
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Func<ItemAction, bool> BuildNextStageActiveOverride(ItemCooking cooking, int stage)
             => action => action.enabled && (stage == 0 || !(action is Action_InflictPoison));
 
