@@ -269,7 +269,7 @@ namespace Game.Content
             emission.SetBurst(0, new ParticleSystem.Burst { time = 0f, count = 30f });
             Parts.Effect(cloud.transform, "Sparkle");
             cloud.AddComponent<RemoveAfterSeconds>().seconds = 3f;
-            chalk.gameObject.AddComponent<Action_Spawn>().objectToSpawn = cloud;
+            Use<Action_Spawn>(chalk).objectToSpawn = cloud;
         }
 
         // The roots' parasol: its canopy a model of its own, it browns when cooked, and it spawns where the parasol does.
