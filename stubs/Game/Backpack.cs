@@ -78,12 +78,14 @@ public class BackpackSlot : ItemSlot
         BugVac
     }
 
-    public BackpackType backpackType;
+    // The kind of the pack worn; back to a plain Backpack once the slot is emptied.
+    public BackpackType backpackType => prefab is Backpack pack ? pack.backpackType : BackpackType.Backpack;
 
     public BackpackSlot(byte slotID) : base(slotID)
     {
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public string GetPrefabName()
     {
         return backpackType.ToString();

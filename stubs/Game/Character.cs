@@ -124,11 +124,13 @@ public class Character : MonoBehaviourPun
         data.UpdateHasParachute();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private bool CanRegenStamina()
     {
         return !data.dead && !data.isClimbingAnything && data.sinceUseStamina >= 1f;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void AddStamina(float add)
     {
         data.currentStamina = Mathf.Clamp(data.currentStamina + add, 0f, GetMaxStamina());
@@ -198,6 +200,7 @@ public class Character : MonoBehaviourPun
     }
 
     // Queued on every part for its next physics step.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void AddForce(Vector3 move, float minRandomMultiplier = 1f, float maxRandomMultiplier = 1f)
     {
         if (refs.ragdoll == null) return;
@@ -282,6 +285,7 @@ public class Character : MonoBehaviourPun
         data.dead = true;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ReviveCharacter(bool applyStatus = true)
     {
         data.dead = false;
@@ -302,6 +306,7 @@ public class Character : MonoBehaviourPun
     }
 
     // A revived scout starts over with the revival curse.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static void ApplyPostReviveStatus(CharacterAfflictions afflictions)
     {
         afflictions.ClearAllStatus(true, true);
@@ -322,6 +327,7 @@ public class Character : MonoBehaviourPun
         return flag != null;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool TryCheckpoint()
     {
         if (data.isInvincible || !WillDoCheckpoint(out CheckpointFlag flag)) return false;
@@ -391,12 +397,14 @@ public class Bodypart : MonoBehaviour
         if (character != null && character.refs.movement != null) character.refs.movement.OnCollision(collision);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SaveAnimationData()
     {
         animationPosition = transform.position;
         animationRotation = transform.rotation;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     internal void SnapToAnim()
     {
         transform.position = animationPosition;

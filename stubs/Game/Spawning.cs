@@ -115,7 +115,8 @@ public class LootData : MonoBehaviour
         return picked.Count > 0 ? picked[0] : null;
     }
 
-    // Draws items from the pool's table by weight.
+    // Draws items from the pool's table by weight, among those that may spawn in this run.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static List<GameObject> GetRandomItems(SpawnPool spawnPool, int count, bool canRepeat = true)
     {
         if (AllSpawnWeightData == null)
@@ -127,7 +128,14 @@ public class LootData : MonoBehaviour
         {
             return result;
         }
-        Dictionary<ushort, int> table = new Dictionary<ushort, int>(stock);
+        Dictionary<ushort, int> table = new Dictionary<ushort, int>();
+        foreach (KeyValuePair<ushort, int> entry in stock)
+        {
+            if (ItemDatabase.TryGetItem(entry.Key, out Item valid) && valid != null && valid.IsValidToSpawn())
+            {
+                table[entry.Key] = entry.Value;
+            }
+        }
         for (int i = 0; i < count && table.Count > 0; i++)
         {
             ushort id = Draw(table);
@@ -253,6 +261,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
     }
 
     // Once only: rolls the spawn chance, then spawns at the spots.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual List<PhotonView> TrySpawnItems()
     {
         if (_hasTriedToSpawn || spawnMode == SpawnMode.None)
@@ -318,6 +327,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
         return spawned;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public List<GameObject> GetObjectsToSpawn(int spawnCount, bool canRepeat)
     {
         switch (spawnMode)
@@ -398,11 +408,13 @@ public class Luggage : Spawner
         ALL_LUGGAGE.Remove(this);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual bool IsConstantlyInteractable(Character interactor)
     {
         return false;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual void Interact_CastFinished(Character interactor)
     {
         if (state == LuggageState.Closed)

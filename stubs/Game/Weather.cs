@@ -115,6 +115,7 @@ public class WindChillZone : MonoBehaviour
     }
 
     [PunRPC]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RPCA_ToggleWind(bool set, Vector3 windDir)
     {
         windActive = set;
@@ -133,6 +134,7 @@ public class WindChillZone : MonoBehaviour
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void AddWindForceToItem(Item item)
     {
         Rigidbody body = item.GetComponent<Rigidbody>();
@@ -234,11 +236,13 @@ public class OrbFogHandler : MonoBehaviour
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Move()
     {
         sphere.currentSize = Mathf.Max(0f, sphere.currentSize - speed * Time.deltaTime);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool TimeToMove()
     {
         return currentWaitTime > waitTime;
