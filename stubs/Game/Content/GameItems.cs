@@ -350,12 +350,7 @@ namespace Game.Content
         }
 
         // Used, the item sets the thing down where it is.
-        static void Spawns(Item item, GameObject thing)
-        {
-            Action_Spawn spawn = item.gameObject.AddComponent<Action_Spawn>();
-            spawn.objectToSpawn = thing;
-            spawn.OnCastFinished = true;
-        }
+        static void Spawns(Item item, GameObject thing) => Use<Action_Spawn>(item).objectToSpawn = thing;
 
         // Items that are creatures: the scorpion (a mob in hand), the beehive and the tick.
         static void Creatures()
@@ -393,27 +388,20 @@ namespace Game.Content
 
         static void TunedItems()
         {
-            var made = new List<Item>();
-            Item Add(Item item) { made.Add(item); return item; }
-
             // Food and fungi.
-            Add(Food("Mandrake", "Mandrake", SpawnPool.None, 0.1f)).gameObject.AddComponent<Mandrake>();
-            Item button = Add(Food("Mushroom Button", "Button Shroom", SpawnPool.None, 0.05f));
-            Action_InflictPoison poison = button.gameObject.AddComponent<Action_InflictPoison>();
+            Food("Mandrake", "Mandrake", SpawnPool.None, 0.1f).gameObject.AddComponent<Mandrake>();
+            Action_InflictPoison poison = Use<Action_InflictPoison>(Food("Mushroom Button", "Button Shroom", SpawnPool.None, 0.05f));
             (poison.delay, poison.inflictionTime, poison.poisonPerSecond) = (1f, 6f, 0.25f);
-            Item worm = Add(Status(Food("EarlyWorm", "Early Worm", SpawnPool.None, 0.05f), STATUS.Drowsy, -0.4f));
-            worm.gameObject.AddComponent<Peak.EarlyWorm>();
+            Status(Food("EarlyWorm", "Early Worm", SpawnPool.None, 0.05f), STATUS.Drowsy, -0.4f).gameObject.AddComponent<Peak.EarlyWorm>();
             Make<Item>("ShelfShroom", "Shelf Shroom", SpawnPool.None);
             Make<Item>("CloudFungus", "Cloud Fungus", SpawnPool.None);
             Make<Item>("WarpFungus", "Warp Fungus", SpawnPool.None).gameObject.AddComponent<WarpOnThrow>();
             // A shroomberry's effect is its kind's entry in the MushroomManager's table.
-            All["Shroomberry_Red"].gameObject.AddComponent<Action_RandomMushroomEffect>().OnCastFinished = true;
+            Use<Action_RandomMushroomEffect>(All["Shroomberry_Red"]);
 
             // The heat pack warms for a while; fortified milk makes its drinker invincible.
-            Add(All["Heat Pack"]).gameObject.AddComponent<Action_ApplyAffliction>().affliction
-                = new Affliction_AdjustColdOverTime { totalTime = 60f, statusPerSecond = -0.01f };
-            Add(All["FortifiedMilk"]).gameObject.AddComponent<Action_ApplyAffliction>().affliction
-                = new Affliction_Invincibility { totalTime = 15f, isFromMilk = true };
+            Apply(All["Heat Pack"], new Affliction_AdjustColdOverTime { totalTime = 60f, statusPerSecond = -0.01f });
+            Apply(All["FortifiedMilk"], new Affliction_Invincibility { totalTime = 15f, isFromMilk = true });
 
             // Things thrown.
             Item snowball = Make<Item>("Snowball", "Snowball", SpawnPool.None);
@@ -422,7 +410,7 @@ namespace Game.Content
             Make<Item>("CactusBall", "Cactus Ball", SpawnPool.None).gameObject.AddComponent<CactusBall>();
 
             // Tools: the bugle, the rope spool (a use pays all its rope out) and the cannon's scroll, which builds the cannon.
-            Add(Make<Item>("Bugle", "Bugle", SpawnPool.None)).gameObject.AddComponent<Action_CallScoutmaster>();
+            Use<Action_CallScoutmaster>(Make<Item>("Bugle", "Bugle", SpawnPool.None));
             Item spoolItem = Make<Item>("RopeSpool", "Rope Spool", SpawnPool.None);
             RopeSpool spool = spoolItem.gameObject.AddComponent<RopeSpool>();
             spoolItem.usingTimePrimary = spool.ropeStartFuel / spool.segmentsPerSecond;
@@ -431,25 +419,18 @@ namespace Game.Content
             cannon.AddComponent<ScoutCannon>();
             Parts.Look(cannon.transform, "Tube", "ScoutCannon_Tube", "M_ScoutCannon", new Vector3(1f, 1f, 2f), collider: false);
             Resources.Register(cannon.name, cannon);
-            Add(Make<Item>("ScoutCannonItem", "Scout Cannon", SpawnPool.None))
-                .gameObject.AddComponent<Action_ConstructableScoutCannonScroll>().constructedPrefab = cannon;
+            Use<Action_ConstructableScoutCannonScroll>(Make<Item>("ScoutCannonItem", "Scout Cannon", SpawnPool.None)).constructedPrefab = cannon;
 
             // The gems and the amulet, each paid for in petrification.
-            Item initiative = Add(Make<Item>("Gem_Initiative", "Scout's Initiative", SpawnPool.None));
-            initiative.gameObject.AddComponent<Peak.Action_SuperJumpAmulet>().affliction = new Affliction_MassSuperJump();
-            Item tenacity = Add(Make<Item>("Gem_Tenacity", "Scout's Tenacity", SpawnPool.None));
-            Peak.Action_HealingGem heal = tenacity.gameObject.AddComponent<Peak.Action_HealingGem>();
+            Use<Peak.Action_SuperJumpAmulet>(Make<Item>("Gem_Initiative", "Scout's Initiative", SpawnPool.None)).affliction = new Affliction_MassSuperJump();
+            Peak.Action_HealingGem heal = Use<Peak.Action_HealingGem>(Make<Item>("Gem_Tenacity", "Scout's Tenacity", SpawnPool.None));
             heal.healingAffliction = new Affliction_HealOverTime { totalTime = 10f, maxHealing = 0.6f };
             heal.invincibilityAffliction = new Affliction_Invincibility { totalTime = 10f };
-            Add(Make<Item>("Gem_Generosity", "Scout's Generosity", SpawnPool.None))
-                .gameObject.AddComponent<Peak.Action_CloneSelectedItem>();
-            Item ambition = Add(Make<Item>("Amulet_Ambition", "Scout's Ambition", SpawnPool.None));
+            Use<Peak.Action_CloneSelectedItem>(Make<Item>("Gem_Generosity", "Scout's Generosity", SpawnPool.None));
+            Item ambition = Make<Item>("Amulet_Ambition", "Scout's Ambition", SpawnPool.None);
             ambition.gameObject.AddComponent<AmuletBase>();
-            ambition.gameObject.AddComponent<Action_ApplyAffliction>().affliction = new Affliction_RadiateInfiniteStam { totalTime = 10f };
-            ambition.gameObject.AddComponent<Action_ModifyStatus>().Set(STATUS.InfiniteStamina, 0.25f);
-
-            foreach (Item item in made)
-                foreach (ItemAction action in item.GetComponents<ItemAction>()) action.OnCastFinished = true;
+            Apply(ambition, new Affliction_RadiateInfiniteStam { totalTime = 10f });
+            Status(ambition, STATUS.InfiniteStamina, 0.25f);
         }
     }
 }
