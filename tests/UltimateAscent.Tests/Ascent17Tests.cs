@@ -95,9 +95,10 @@ namespace UltimateAscent.Tests
             Enter(1, 4);
             var saw = Found<MovingSawBlade>("MovingSawBlade");
             Host.Frames(5);
+            float before = Status(S.Injury);
             Call(saw, "OnTriggerStay", MyCollider);
             Assert.Equal(0.3f, saw.initialInjury, 4);
-            Assert.Equal(0.3f, Status(S.Injury), 3);
+            Assert.Equal(0.3f, Status(S.Injury) - before, 3);
             Assert.Equal(15f, saw.pathLength, 3);
             Assert.Equal(1.5f, saw.sawOscillateSpeed, 3);
         }
@@ -366,9 +367,10 @@ namespace UltimateAscent.Tests
             Host.Frames(30);
             float t = RunManager.Instance.TimeSinceRunStarted;
             Assert.Equal(t * 1.5f * roller.spinnerSpeed % 360f, roller.transform.eulerAngles.y, 0.5f);
+            float before = Status(S.Injury);
             Call(roller, "OnCollisionEnter", new Collision(MyCollider, Vector3.zero));
             Assert.Equal(0.1f, roller.injury);
-            Assert.Equal(0.1f, Status(S.Injury), 3);
+            Assert.Equal(0.1f, Status(S.Injury) - before, 3);
         }
 
         [Fact] // J109
