@@ -372,6 +372,9 @@ public class CharacterItems : MonoBehaviourPun
             GameObject dropped = PhotonNetwork.InstantiateItemRoom(slot.prefab.gameObject.name, spawnPos, rotation, true);
             Rigidbody rig = dropped.GetComponent<Rigidbody>();
             if (rig != null) rig.linearVelocity = velocity * Mathf.Lerp(minThrowForce, maxThrowForce, throwCharge);
+            // The item remembers who threw it, and when.
+            Item thrown = dropped.GetComponent<Item>();
+            (thrown.lastThrownCharacter, thrown.lastThrownTime) = (character, Time.time);
             droppedItems.Add(dropped.GetComponent<PhotonView>());
         }
         if (character.data.currentItem != null) Object.Destroy(character.data.currentItem.gameObject);
@@ -720,6 +723,12 @@ public class CharacterInteractible : MonoBehaviour
     public bool IsInteractible(Character interactor)
     {
         return interactor != null && interactor != character && (character.data.passedOut || character.data.fullyPassedOut || character.data.dead);
+    }
+
+    // A scout down is picked up and carried by whoever interacts with him.
+    public void Interact(Character interactor)
+    {
+        if (IsInteractible(interactor)) interactor.photonView.RPC("RPCA_StartCarry", RpcTarget.All, character.photonView);
     }
 
     // Someone holding an item may use it on a scout (feed them, or the dagger).

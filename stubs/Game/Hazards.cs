@@ -401,6 +401,13 @@ public class CollisionModifier : MonoBehaviour
     public bool useBounceCoroutine;
     public float staminaBackOnBounce;
 
+    // The engine reports a scout's body touching the surface: he collides with it, along the contact's normal.
+    private void OnCollisionEnter(Collision collision)
+    {
+        Character character = collision.collider != null ? collision.collider.GetComponentInParent<Character>() : null;
+        if (character != null) Collide(character, collision.contactCount > 0 ? collision.GetContact(0).normal : transform.up);
+    }
+
     // A character touching the surface is bounced off along the normal, and gets staminaBackOnBounce back.
     public void Collide(Character character, Vector3 normal)
     {

@@ -5,6 +5,7 @@
 //   PhotonNetwork.StartRoom(online: true)        an online room with the local player as master client.
 //   PhotonNetwork.StartRoom(true, asMaster: false)  an online room joined as a client: a remote master is there first.
 //   PhotonNetwork.AddRemotePlayer("name")        another player enters (OnPlayerEnteredRoom).
+//   PhotonNetwork.InstantiateAs(player, name, at) an object another player made arrives (his scout, say).
 //   PhotonNetwork.RemovePlayer(player)           a player leaves: its objects go, the master passes on if it was the master.
 //   PhotonNetwork.SetMasterClient(player)        the master changes (OnMasterClientSwitched).
 //   PhotonNetwork.ReceiveEvent(code, data, from) an event arrives from another player (IOnEventCallback.OnEvent).
@@ -181,6 +182,9 @@ namespace Photon.Pun
 
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
             => Spawn(prefabName, position, rotation, data, LocalPlayer.ActorNumber);
+
+        public static GameObject InstantiateAs(Player player, string prefabName, Vector3 position, Quaternion rotation)
+            => Spawn(prefabName, position, rotation, null, player.ActorNumber);
 
         // Only the master client makes room objects.
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)

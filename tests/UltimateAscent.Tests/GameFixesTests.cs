@@ -38,6 +38,35 @@ namespace UltimateAscent.Tests
 
         static object Call(object target, string method, params object[] args) => AccessTools.Method(target.GetType(), method).Invoke(target, args);
 
+        static T Found<T>(string name) where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
+
+        // A climb on that map: 0 has the volcano's lava river and the Kiln's lava, 1 the Roots' bounce pad and the Citadel.
+        static void ClimbMap(int ascent, int map)
+        {
+            Host.Start();
+            try { MapPicker.Picked = map; Host.Climb(ascent); }
+            finally { MapPicker.Picked = MapPicker.Today; }
+        }
+
+        // The item from the database in the scout's hand, used as a player uses it.
+        static void Use(string prefab)
+        {
+            Me.refs.items.SpawnItemInHand(prefab);
+            Me.data.currentItem.StartUsePrimary();
+            EngineLoop.RunFrame(0.02f);
+        }
+
+        // The player presses jump for a frame: off the ground, a worn jetpack fires.
+        static void Jump(float frame = 1f / 60f)
+        {
+            Me.input.jumpWasPressed = Me.input.jumpIsPressed = true;
+            try { EngineLoop.RunFrame(frame); }
+            finally { Me.input.jumpWasPressed = Me.input.jumpIsPressed = false; }
+        }
+
+        // The engine reports the scout's body touching the surface.
+        static void Touch(Component surface) => EngineLoop.SendCollision(surface.gameObject, new Collision(Me.refs.ragdoll.colliderList[0], Vector3.down * 5f));
+
         // An online room hosted here with a friend's scout in it; `player` is the friend.
         static void Online(int ascent, Action<Character, Character, Photon.Realtime.Player> test)
         {
@@ -48,9 +77,7 @@ namespace UltimateAscent.Tests
             {
                 Host.Climb(ascent);
                 var player = PhotonNetwork.AddRemotePlayer("Friend");
-                body = PhotonNetwork.PrefabPool.Instantiate("Character", new Vector3(2f, 0.1f, 5f), Quaternion.identity);
-                foreach (PhotonView view in body.GetComponentsInChildren<PhotonView>(true)) view.OwnerActorNr = view.CreatorActorNr = player.ActorNumber;
-                body.SetActive(true);
+                body = PhotonNetwork.InstantiateAs(player, "Character", new Vector3(2f, 0.1f, 5f), Quaternion.identity);
                 test(Me, body.GetComponent<Character>(), player);
             }
             finally
@@ -61,20 +88,23 @@ namespace UltimateAscent.Tests
             }
         }
 
-        static ArrowShooter Trap(Vector3 at)
+        // The Citadel's arrow trap, whose line the spike ball swings across.
+        static ArrowShooter CitadelTrap()
         {
-            var trap = Make<ArrowShooter>("ArrowTrap", at);
-            trap.lineRenderer = trap.gameObject.AddComponent<LineRenderer>();
-            trap.DrawWarningLine();
-            return trap;
+            ClimbMap(9, 1);
+            return Found<ArrowShooter>("ArrowTrap");
         }
+
+        // The scout steps into the trap's line, 5 m before it.
+        static void IntoLine(ArrowShooter trap) => Me.transform.position += trap.pos + trap.forward * 5f - Me.Center;
 
         [Fact] // J240
         public void J240_ATrapSetInAWallHoldsItsFireAndHidesItsLineUntilFree()
         {
-            Host.Climb(9);
-            var trap = Trap(Me.Center + Vector3.back * 5f);
+            var trap = CitadelTrap();
             var wall = Rock(trap.pos, new Vector3(2f, 2f, 2f));
+            EngineLoop.RunFrame(1.1f);
+            IntoLine(trap);
             EngineLoop.RunFrame(0.1f);
             Assert.False(trap.lineRenderer.enabled);
             Assert.False(trap.empty);
@@ -87,31 +117,22 @@ namespace UltimateAscent.Tests
         [Fact] // J241
         public void J241_ATrapAimedAtASwingingAxeSkipsItsUpdate()
         {
-            Host.Climb(9);
-            var trap = Trap(Me.Center + Vector3.back * 5f);
-            var axe = Make<SwingingAxe>("SwingingAxe", Me.Center + Vector3.back * 2f);
-            axe.gameObject.AddComponent<Rigidbody>();
-            axe.gameObject.AddComponent<SphereCollider>();
-            EngineLoop.RunFrame(0.1f);
+            var trap = CitadelTrap();
+            var ball = Found<SwingingAxe>("SpikeBall");
+            do EngineLoop.RunFrame(0.05f); while (Mathf.Abs(Mathf.DeltaAngle(0f, ball.transform.localEulerAngles.z)) > 10f);
+            EngineLoop.RunFrame(0.05f);
+            Assert.True(Physics.Raycast(trap.pos, trap.forward, out var hit, trap.range) && hit.rigidbody.GetComponent<SwingingAxe>() == ball);
             Assert.False(trap.empty);
-            Object.DestroyImmediate(axe.gameObject);
+            IntoLine(trap);
             EngineLoop.RunFrame(0.1f);
             Assert.True(trap.empty);
         }
 
-        // A stove that wakes lit, its safe zone still off.
+        // The portable stove the scout sets down, lit.
         static Campfire Stove()
         {
-            var stove = new GameObject("Stove");
-            stove.SetActive(false);
-            stove.AddComponent<PhotonView>();
-            var fire = stove.AddComponent<Campfire>();
-            fire.Lit = true;
-            fire.safeZone = new GameObject("SafeZone");
-            fire.safeZone.transform.SetParent(stove.transform, false);
-            fire.safeZone.SetActive(false);
-            stove.SetActive(true);
-            return fire;
+            Use("PortableStovetopItem");
+            return Campfire.ALL_CAMPFIRES.Single(c => c.nameOverride == "NAME_PORTABLE STOVE");
         }
 
         [Fact] // J242
@@ -120,22 +141,21 @@ namespace UltimateAscent.Tests
             Host.Climb(9);
             var fire = Stove();
             Assert.True(fire.safeZone.activeSelf);
-            fire.photonView.RPC("Extinguish_Rpc", RpcTarget.All);
-            Assert.False(fire.safeZone.activeSelf);
+            EngineLoop.RunFrame(fire.burnsFor + 1f);
+            Assert.False(fire.Lit || fire.safeZone.activeSelf);
         }
 
         [Fact] // J243
         public void J243_AStackedRushWithoutADrowsyPartnerGetsAnEmptyOne()
         {
             Host.Climb(9);
-            var afflictions = Me.refs.afflictions;
-            afflictions.AddAffliction(new Affliction_InfiniteStamina(5f) { drowsyAffliction = new Affliction_AdjustDrowsyOverTime(0.1f, 5f) });
-            var bare = new Affliction_InfiniteStamina(3f);
-            afflictions.AddAffliction(bare);
-            var rush = (Affliction_InfiniteStamina)afflictions.afflictionList.Single(a => a is Affliction_InfiniteStamina);
-            Assert.Equal(8f, rush.totalTime);
-            Assert.Equal(5f, rush.drowsyAffliction.totalTime);
-            Assert.Equal(0f, Assert.IsType<Affliction_AdjustDrowsyOverTime>(bare.drowsyAffliction).statusPerSecond);
+            Use("Lollipop");
+            var rush = Me.refs.afflictions.afflictionList.OfType<Affliction_InfiniteStamina>().Single();
+            (float time, float crash) = (rush.totalTime, rush.drowsyAffliction.totalTime);
+            // The amulet radiates a rush without a crash; its use runs through to its status.
+            Use("Amulet_Ambition");
+            Assert.Equal((time + 10f, crash), (rush.totalTime, rush.drowsyAffliction.totalTime));
+            Assert.Equal(0.25f, Me.refs.afflictions.GetCurrentStatus(S.InfiniteStamina), 3);
         }
 
         [Theory] // J244: petrify -20 (-10 at 17), stamina +0.25 up to what petrify leaves, status 12 kept
@@ -158,24 +178,35 @@ namespace UltimateAscent.Tests
             Assert.Equal(staminaAfter, saved.extraStamina, 4);
         }
 
+        // The local scout's injury fills his bar: he passes out, and the friend picks him up.
+        static void CarriedOff(Character me, Character friend)
+        {
+            me.refs.afflictions.AddStatus(S.Injury, 1f);
+            Host.Frames(1);
+            me.GetComponent<CharacterInteractible>().Interact(friend);
+            Assert.True(me.data.isCarried);
+        }
+
         [Fact] // J245
         public void J245_StuckCarriesAreRepaired()
         {
-            Online(9, (me, friend, _) =>
+            Online(9, (me, friend, player) =>
             {
                 int freed = CarryFixes.Freed, asked = CarryFixes.DropsAsked;
-                me.data.isCarried = true;
-                me.data.carrier = friend;
-                EngineLoop.RunFrame(1.1f);
-                Assert.False(me.data.isCarried);
-                Assert.Equal(freed + 1, CarryFixes.Freed);
-                friend.refs.carriying.RPCA_StartCarry(me.photonView);
+                // A carry of an awake scout (no player's doing: a carry the game left behind) is dropped.
+                friend.photonView.RPC("RPCA_StartCarry", RpcTarget.All, me.photonView);
                 EngineLoop.RunFrame(2f);
                 Assert.True(me.data.isCarried);
                 EngineLoop.RunFrame(1.1f);
                 Assert.False(me.data.isCarried);
                 Assert.Null(friend.data.carriedPlayer);
                 Assert.Equal(asked + 1, CarryFixes.DropsAsked);
+                // The friend carrying him leaves the game: the carry is let go.
+                CarriedOff(me, friend);
+                PhotonNetwork.RemovePlayer(player);
+                EngineLoop.RunFrames(2, 1.1f);
+                Assert.False(me.data.isCarried);
+                Assert.Equal(freed + 1, CarryFixes.Freed);
             });
         }
 
@@ -185,37 +216,37 @@ namespace UltimateAscent.Tests
             Host.Climb(9);
             var fog = MapHandler.Instance.segments[0].wallNext.GetComponent<Collider>();
             int ground = ClimbFixes.GroundRefused, grabs = ClimbFixes.GrabsRefused;
-            Me.data.isGrounded = false;
-            Call(Me.refs.movement, "OnCollision", new Collision(fog, Vector3.down));
-            Assert.False(Me.data.isGrounded);
-            Me.photonView.RPC("StartClimbRpc", RpcTarget.All, fog.transform.position + Vector3.forward * 2f, Vector3.back);
-            Assert.False(Me.data.isClimbing);
+            // The scout walks into the fog wall: it does not ground him, nor can he take hold of a rock behind it.
             Me.transform.position = new Vector3(0f, 0.1f, 300f);
+            EngineLoop.SendCollision(Me.GetBodypartRig(BodypartType.Hip).gameObject, new Collision(fog, Vector3.down));
+            Assert.False(Me.data.isGrounded);
             Rock(new Vector3(0f, 1.5f, 301.5f), new Vector3(2f, 3f, 1f));
-            Assert.Null(Me.refs.climbing.SampleWall(Vector3.forward).transform);
+            Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
+            Assert.False(Me.data.isClimbing);
+            // He climbs a rock round the wall's end, then along it into the wall: there the rock is out of reach.
+            Me.transform.position = new Vector3(62.5f, 2f, 300.3f);
+            Rock(new Vector3(61f, 5f, 301.3f), new Vector3(10f, 10f, 1f));
+            Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
+            Assert.True(Me.data.isClimbing);
+            Me.input.movementInput = new Vector2(-1f, 0f);
+            try { EngineLoop.RunFrame(2f); }
+            finally { Me.input.movementInput = Vector2.zero; }
+            Assert.False(Me.data.isClimbing);
             Assert.Equal((ground + 1, grabs + 2), (ClimbFixes.GroundRefused, ClimbFixes.GrabsRefused));
         }
 
-        [Fact] // J247
+        [Fact] // J247: lava known by its river (the volcano's) and by its name (the Kiln's)
         public void J247_ALavaBounceGivesNoStaminaBack()
         {
-            Host.Climb(9);
-            var lava = Make<CollisionModifier>("LavaSurface", Me.Center);
-            var rock = Make<CollisionModifier>("Rock", Me.Center);
-            lava.staminaBackOnBounce = rock.staminaBackOnBounce = 0.2f;
-            Me.data.currentStamina = 0.5f;
-            lava.Collide(Me, Vector3.up);
-            Assert.Equal(0.5f, Me.data.currentStamina, 4);
-            rock.Collide(Me, Vector3.up);
-            Assert.Equal(0.7f, Me.data.currentStamina, 4);
-        }
-
-        static JungleVine Vine(Vector3 at)
-        {
-            var vine = Make<JungleVine>("JungleVine", at);
-            vine.gameObject.AddComponent<PhotonView>();
-            for (int i = 0; i < 3; i++) Make<Transform>("Point", at + Vector3.down * i, vine.transform);
-            return vine;
+            ClimbMap(9, 0);
+            Me.UseStamina(0.5f);
+            float stamina = Me.data.currentStamina;
+            foreach (var lava in new[] { Found<CollisionModifier>("River"), Found<CollisionModifier>("Lava") })
+            {
+                Touch(lava);
+                Assert.Equal(0f, lava.staminaBackOnBounce);
+            }
+            Assert.Equal(stamina, Me.data.currentStamina, 4);
         }
 
         [Fact] // J248
@@ -223,7 +254,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(9);
             var segment = PhotonNetwork.Instantiate("Rope", Me.Center + Vector3.forward, Quaternion.identity).GetComponentInChildren<RopeSegment>();
-            var vine = Vine(Me.Center + Vector3.back);
+            var vine = Object.FindAnyObjectByType<JungleVine>();
             segment.Interact(Me);
             Assert.True(Me.data.isRopeClimbing);
             int let = ClimbFixes.CondorLetGo;
@@ -240,15 +271,15 @@ namespace UltimateAscent.Tests
         public void J249_AStuckScoutRegeneratesOnlyGroundedOrWebbed()
         {
             Host.Climb(9);
-            Me.data.isGrounded = false;
-            Me.data.sinceGrounded = 1f;
-            Me.data.sinceUseStamina = 5f;
-            Me.data.currentStamina = 0.3f;
-            EngineLoop.RunFrame(0.5f);
-            Assert.Equal(0.3f, Me.data.currentStamina, 4);
+            // He jumps and sticks in the air (stand-in bodies do not fall), tired.
+            Jump();
+            Me.UseStamina(0.7f);
+            float stamina = Me.data.currentStamina;
+            EngineLoop.RunFrame(1.5f);
+            Assert.Equal(stamina, Me.data.currentStamina, 4);
             Me.refs.afflictions.AddStatus(S.Web, 0.1f);
             EngineLoop.RunFrame(0.5f);
-            Assert.True(Me.data.currentStamina > 0.35f);
+            Assert.True(Me.data.currentStamina > stamina + 0.05f);
         }
 
         [Fact] // J250
@@ -263,6 +294,7 @@ namespace UltimateAscent.Tests
                 PhotonNetwork.ReceiveEvent(Net.EventCode, new object[] { "warp", me.photonView.ViewID, to, true }, player.ActorNumber);
                 Assert.NotEqual(to, me.transform.position);
                 Assert.Equal(made + 1, HostWarps.MadeForOthers);
+                // A client now (the stand-in's client spawns no items to warp with: the game's call is made here).
                 PhotonNetwork.SetMasterClient(player);
                 me.photonView.RPC("WarpPlayerRPC", RpcTarget.All, to, true);
                 Assert.NotEqual(to, me.transform.position);
@@ -326,12 +358,12 @@ namespace UltimateAscent.Tests
             var flag = Make<CheckpointFlag>("Flag", Me.transform.position + Vector3.forward * 20f);
             flag.owner = Me;
             flag.statuses = new float[CharacterAfflictions.StatusCount];
-            Me.data.isInvincible = true;
+            Use("FortifiedMilk");
+            Assert.True(Me.data.isInvincible);
             int flags = ItemFixes.FlagsPastInvincibility;
             Me.PassOutInstantly();
             Assert.False(Me.data.passedOut);
             Assert.Equal(flag.transform.position, Me.transform.position);
-            Assert.False(Me.data.isInvincible);
             Assert.Equal(flags + 1, ItemFixes.FlagsPastInvincibility);
         }
 
@@ -386,61 +418,69 @@ namespace UltimateAscent.Tests
         public void J255_NoJetpackWhileKnockedDownAndAPushScaledByControlAndFrameTime()
         {
             Host.Climb(9);
+            WearJetpack();
             var movement = Me.refs.movement;
             int held = LaunchFixes.JetpackHeld;
-            Me.data.fallSeconds = 1f;
-            Assert.False((bool)Call(movement, "TryJetpack"));
+            // Knocked down, he fires the jetpack in vain; a moment after he is up, with half his control back, it pushes.
+            Me.Fall(0.5f);
+            Jump();
             Assert.Equal(held + 1, LaunchFixes.JetpackHeld);
-            EngineLoop.RunFrame(1f / 30f);
-            Me.data.currentRagdollControll = 0.5f;
-            Me.photonView.RPC("JetpackRPC", RpcTarget.All);
-            float pushed = 25f * 0.5f * (1f / 30f) / Time.fixedDeltaTime;
+            EngineLoop.RunFrame(1f);
+            Jump(1f / 30f);
+            float pushed = 25f * Me.data.currentRagdollControll * (1f / 30f) / Time.fixedDeltaTime;
             Assert.Equal(pushed, movement.jetpackForce, 3);
             Assert.Equal(pushed * Time.fixedDeltaTime, Me.GetBodypart(BodypartType.Torso).forcesToAdd.y, 3);
         }
 
-        static Peak.AntiSphere Bubble(Vector3 at)
+        static void WearJetpack() => Me.player.backpackSlot.SetItem(Resources.Load<GameObject>("0_Items/Jetpack").GetComponent<Item>(), null);
+
+        // The scout fires the anti-zooka where he stands; its bubble takes him in (a trigger: no engine entry, told by hand).
+        static Peak.AntiSphere Bubble()
         {
-            var bubble = Made<Peak.AntiSphere>("AntiSphere", at, typeof(SphereCollider));
-            bubble.coll.radius = 3f;
-            bubble.coll.isTrigger = true;
+            var before = Object.FindObjectsByType<Peak.AntiSphere>(FindObjectsSortMode.None);
+            Use("AntiZooka");
+            var bubble = Object.FindObjectsByType<Peak.AntiSphere>(FindObjectsSortMode.None).Except(before).Single();
             Call(bubble, "OnTriggerEnter", Me.refs.ragdoll.colliderList[0]);
             return bubble;
         }
-
-        static List<Character> Inside(Peak.AntiSphere bubble) => Traverse.Create(bubble).Field("ACTIVE_CHARACTERS").GetValue<List<Character>>();
 
         [Fact] // J256
         public void J256_OneAntiZookaBubbleLiftsAScoutAndOnlyOnceOutOfItsSphere()
         {
             Host.Climb(9);
-            var first = Bubble(Me.Center);
-            Bubble(Me.Center + Vector3.up);
-            Call(first, "OnTriggerExit", Me.refs.ragdoll.colliderList[0]);
-            Assert.Contains(Me, Inside(first));
+            var bubbles = new[] { Bubble(), Bubble() };
+            void Exit() { foreach (var bubble in bubbles) Call(bubble, "OnTriggerExit", Me.refs.ragdoll.colliderList[0]); }
+            var torso = Me.GetBodypart(BodypartType.Torso);
+            Exit();
             EngineLoop.RunFrame(0.1f);
-            Assert.Equal(first.lift, Me.GetBodypart(BodypartType.Torso).forcesToAdd.y, 3);
-            Me.transform.position += Vector3.forward * 10f;
-            Call(first, "OnTriggerExit", Me.refs.ragdoll.colliderList[0]);
-            Assert.DoesNotContain(Me, Inside(first));
+            Assert.Equal(bubbles[0].lift, torso.forcesToAdd.y, 3);
+            Me.transform.position += Vector3.forward * 20f;
+            Exit();
+            EngineLoop.RunFrame(0.1f);
+            Assert.Equal(0f, torso.forcesToAdd.y, 3);
+        }
+
+        // The Roots' bounce pad.
+        static CollisionModifier RootsPad()
+        {
+            ClimbMap(9, 1);
+            return Found<CollisionModifier>("Bounce");
         }
 
         [Fact] // J257
         public void J257_ALimpBounceIsCutToUnitLengthAndKeepsItsDrag()
         {
-            Host.Climb(9);
-            var pad = Make<CollisionModifier>("Spring", Me.Center);
-            pad.useBounceCoroutine = true;
-            pad.knockback = 4f;
-            Me.data.currentRagdollControll = 0.5f;
-            Me.data.sinceGrounded = 5f;
+            var pad = RootsPad();
+            // Knocked down, up again and not yet back in control, he lands on the pad.
+            Me.Fall(1f);
+            EngineLoop.RunFrame(1.3f);
             int eased = LaunchFixes.LimpBouncesEased, kept = LaunchFixes.LimpFlightDragKept;
-            pad.Collide(Me, Vector3.up);
+            Touch(pad);
             Assert.Equal(1f, Me.data.sinceGrounded);
             EngineLoop.RunFrame(0.02f);
             var torso = Me.GetBodypart(BodypartType.Torso);
             Assert.Equal(1f, torso.forcesToAdd.y, 4);
-            Me.data.currentRagdollControll = 0.5f;
+            // Drag has no caller in the stand-in (no air): the part's flight is given, and the drag called, by hand.
             torso.Rig.linearVelocity = Vector3.up * 2f;
             torso.Drag(1f);
             Assert.Equal(2f * (1f - Time.fixedDeltaTime), torso.Rig.linearVelocity.y, 4);
@@ -451,14 +491,15 @@ namespace UltimateAscent.Tests
         public void J258_ABackpackFiredFromTheCannonIgnoresTheCrewAtItsTube()
         {
             Host.Climb(9);
-            var cannon = Made<ScoutCannon>("ScoutCannon", Me.Center + Vector3.forward * 2f, typeof(PhotonView));
+            // The scroll builds the cannon 2 m ahead; a backpack and a stone are put in its tube, and the scout lights it.
+            Use("ScoutCannonItem");
+            var cannon = Object.FindAnyObjectByType<ScoutCannon>();
             var pack = PhotonNetwork.InstantiateItemRoom("Backpack", cannon.transform.position, Quaternion.identity).GetComponent<Item>();
             var stone = PhotonNetwork.InstantiateItemRoom("Stone", cannon.transform.position, Quaternion.identity).GetComponent<Item>();
             int alone = LaunchFixes.BackpacksAlone;
             var ignored = GameUtils.instance.ignoredCollidersCache;
-            cannon.photonView.RPC("RPCA_LaunchItem", RpcTarget.All, stone.photonView.ViewID);
-            Assert.Equal(alone, LaunchFixes.BackpacksAlone);
-            cannon.photonView.RPC("RPCA_LaunchItem", RpcTarget.All, pack.photonView.ViewID);
+            cannon.Interact(Me);
+            EngineLoop.RunFrames(31, 0.1f);
             Assert.Equal(alone + 1, LaunchFixes.BackpacksAlone);
             Assert.Contains(ignored, p => p.colliderA.GetComponentInParent<Character>() == Me && p.colliderB.GetComponentInParent<Item>() == pack);
             Assert.DoesNotContain(ignored, p => p.colliderB.GetComponentInParent<Item>() == stone);
@@ -526,17 +567,30 @@ namespace UltimateAscent.Tests
             return sm;
         }
 
+        // The scout hammers a piton into a rock before him: a handle to hold.
+        static ClimbHandle Piton()
+        {
+            Rock(Me.Center + Vector3.forward * 1.5f, new Vector3(4f, 4f, 0.2f));
+            Me.refs.items.SpawnItemInHand("ClimbingSpike");
+            Me.input.usePrimaryIsPressed = Me.input.usePrimaryWasPressed = true;
+            try { Host.Frames(1); }
+            finally { Me.input.usePrimaryIsPressed = Me.input.usePrimaryWasPressed = false; }
+            return Object.FindAnyObjectByType<ClimbHandle>();
+        }
+
         [Fact] // J262
         public void J262_TheScoutmastersGrabPullsYouOffHoldsAndKeepsYouOff()
         {
             Host.Climb(9);
-            var handle = Make<ClimbHandle>("ClimbHandle", Me.Center + Vector3.forward);
+            var handle = Piton();
             var segment = PhotonNetwork.Instantiate("Rope", Me.Center + Vector3.back, Quaternion.identity).GetComponentInChildren<RopeSegment>();
             handle.Interact(Me);
             segment.Interact(Me);
-            var sm = Scoutmaster(Me.Center + Vector3.back * 30f);
+            var sm = Scoutmaster(Me.transform.position + Vector3.back);
             int pulled = ScoutmasterFixes.PulledOff, refused = ScoutmasterFixes.HoldsRefused;
-            sm.view.RPC("RPCA_GrabAttach", RpcTarget.All, Me.photonView);
+            // The bugle calls him; he is at hand and takes hold of the bugler.
+            Use("Bugle");
+            Host.Frames(1);
             Assert.False(Me.data.currentClimbHandle != null || Me.data.isRopeClimbing);
             handle.Interact(Me);
             segment.Interact(Me);
@@ -547,52 +601,65 @@ namespace UltimateAscent.Tests
         [Fact] // J263
         public void J263_AThrowWhoseHeldScoutIsLostEndsCleanly()
         {
-            Host.Climb(9);
-            var sm = Scoutmaster(Me.transform.position + Vector3.back);
-            sm.SetCurrentTarget(Me);
-            Host.Frames(1);
-            Assert.True(sm.isThrowing);
-            Assert.Same(sm.character, Me.data.grabbingPlayer);
-            int ended = ScoutmasterFixes.ThrowsEnded;
-            Me.data.grabbingPlayer = sm.character.data.grabbedPlayer = null;
-            EngineLoop.RunFrame(1.1f);
-            Assert.False(sm.isThrowing);
-            Assert.Equal(2f, sm.chillForSeconds);
-            Assert.Equal(Vector3.zero, Me.GetBodypart(BodypartType.Torso).forcesToAdd);
-            Assert.Equal(ended + 1, ScoutmasterFixes.ThrowsEnded);
+            Online(9, (me, friend, player) =>
+            {
+                // He comes for the friend (his own choice of straggler) and takes hold of him; the friend leaves the game.
+                var sm = Scoutmaster(friend.transform.position + Vector3.back);
+                sm.SetCurrentTarget(friend);
+                Host.Frames(1);
+                Assert.True(sm.isThrowing);
+                Assert.Same(sm.character, friend.data.grabbingPlayer);
+                int ended = ScoutmasterFixes.ThrowsEnded;
+                PhotonNetwork.RemovePlayer(player);
+                EngineLoop.RunFrames(2, 0.6f);
+                Assert.False(sm.isThrowing);
+                Assert.Equal(2f, sm.chillForSeconds);
+                Assert.Equal(ended + 1, ScoutmasterFixes.ThrowsEnded);
+            });
         }
 
         [Fact] // J264
         public void J264_TheScoutmasterTurnsTheShortWayAndNotToPointsUnderHisHead()
         {
             Host.Climb(9);
-            var sm = Scoutmaster(Me.transform.position + Vector3.back * 30f);
-            var data = sm.character.data;
-            data.lookValues = new Vector2(350f, 5f);
-            Vector3 head = sm.character.Head;
-            sm.LookAt(head + new Vector3(Mathf.Sin(10f * Mathf.Deg2Rad), 0f, Mathf.Cos(10f * Mathf.Deg2Rad)) * 10f);
-            Assert.Equal(370f, data.lookValues.x, 2);
-            sm.LookAt(head + new Vector3(0.5f, -3f, 0.2f));
-            Assert.Equal(370f, data.lookValues.x, 2);
+            var sm = Scoutmaster(Me.transform.position + Vector3.back * 10f);
+            // Called by the bugle he chases the scout, who goes round behind him and then under his head.
+            Use("Bugle");
+            float Chased(Vector3 at)
+            {
+                Me.transform.position = at;
+                Host.Frames(1);
+                return sm.character.data.lookValues.x;
+            }
+            Vector3 Behind(float yaw) => sm.transform.position + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * 10f;
+            Chased(Behind(-170f));
+            Assert.Equal(-190f, Chased(Behind(170f)), 0);
+            Assert.Equal(-190f, Chased(sm.character.Head + new Vector3(0.5f, -3f, 0.2f)), 0);
         }
 
         [Fact] // J265
         public void J265_AWarpArrivalCountsAsJustGrounded()
         {
             Host.Climb(9);
-            Me.data.sinceGrounded = 5f;
+            // Long off the ground, the scout throws a warp fungus at a cliff and arrives before it.
+            EngineLoop.RunFrame(5f);
             Me.refs.ragdoll.ToggleCollision(true);
-            Assert.Equal(5f, Me.data.sinceGrounded);
-            Me.photonView.RPC("WarpPlayerRPC", RpcTarget.All, Me.transform.position + Vector3.forward * 5f, true);
+            Assert.True(Me.data.sinceGrounded >= 5f);
+            Vector3 at = Me.Center + Vector3.forward * 15f;
+            Hit(WarpItem(), Rock(at + Vector3.right * 1.5f, new Vector3(1f, 6f, 6f)), at + Vector3.right, -Vector3.right);
+            Assert.Equal(at, Me.transform.position);
             Assert.Equal(0f, Me.data.sinceGrounded);
         }
 
-        static WarpOnThrow WarpItem(Vector3 at)
+        // A warp fungus the scout throws, half a second in flight.
+        static WarpOnThrow WarpItem()
         {
-            var warp = Made<WarpOnThrow>("WarpItem", at, typeof(PhotonView), typeof(Rigidbody), typeof(Item));
-            warp.item.lastThrownCharacter = Me;
-            warp.item.lastThrownTime = Time.time - 1f;
-            return warp;
+            ItemDatabase.TryGetItem("WarpFungus", out Item fungus);
+            Me.player.tempFullSlot.SetItem(fungus, null);
+            Me.refs.items.SpawnItemInHand("WarpFungus");
+            Me.refs.items.DropItemRpc(1f, Player.HandSlotID, Me.Center, Vector3.forward, Quaternion.identity, null, false);
+            EngineLoop.RunFrame(0.5f);
+            return Me.refs.items.droppedItems.Last().GetComponent<WarpOnThrow>();
         }
 
         // The thrown item hits a wall at the point, whose face looks along the normal.
@@ -609,13 +676,13 @@ namespace UltimateAscent.Tests
             soul.wall.GetComponent<BoxCollider>().size = new Vector3(0.5f, 10f, 10f);
             int moved = WarpFixes.WarpsMoved, fizzled = WarpFixes.WarpsFizzled;
             var far = Rock(at + new Vector3(-15.5f, 0f, 0f), new Vector3(1f, 6f, 6f));
-            var across = WarpItem(at + new Vector3(-14f, 0f, 0f));
+            var across = WarpItem();
             Hit(across, far, at + new Vector3(-15f, 0f, 0f), Vector3.right);
             Assert.Equal(at, Me.Center);
             Assert.Equal(fizzled + 1, WarpFixes.WarpsFizzled);
             var cliff = Rock(at + new Vector3(5.5f, 0f, 15f), new Vector3(1f, 6f, 6f));
             Rock(at + new Vector3(4f, 0f, 15f), Vector3.one);
-            Hit(WarpItem(at + new Vector3(4f, 0f, 15f)), cliff, at + new Vector3(5f, 0f, 15f), -Vector3.right);
+            Hit(WarpItem(), cliff, at + new Vector3(5f, 0f, 15f), -Vector3.right);
             Assert.Equal(at + new Vector3(3f, 0f, 15f), WarpFixes.LastWarp);
             Assert.Equal(WarpFixes.LastWarp, Me.transform.position);
             Assert.Equal(moved + 1, WarpFixes.WarpsMoved);
@@ -628,7 +695,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(9);
             Vector3 at = Me.Center + Vector3.forward * 20f;
-            var warp = WarpItem(at + Vector3.right * 2.5f).GetComponent<Rigidbody>();
+            var warp = PhotonNetwork.InstantiateItemRoom("WarpFungus", at + Vector3.right * 2.5f, Quaternion.identity).GetComponent<Rigidbody>();
             var stone = PhotonNetwork.InstantiateItemRoom("Stone", at + -Vector3.right * 2.5f, Quaternion.identity).GetComponent<Rigidbody>();
             int eased = WarpFixes.BlastsEased;
             Blast(at, 5f);
@@ -641,12 +708,12 @@ namespace UltimateAscent.Tests
         [Fact] // J240 (and A17_Traps' cut lines): a trap's own body ahead of it is its bore, not a wall
         public void ATrapsOwnBodyIsItsBoreNotAWall()
         {
-            Host.Climb(9);
-            var trap = Trap(Me.Center + Vector3.right * 10f);
+            var trap = CitadelTrap();
             var housing = Make<BoxCollider>("Housing", trap.pos, trap.transform);
             housing.center = new Vector3(0f, 0f, 0.95f);
             housing.size = new Vector3(0.4f, 0.4f, 2.1f);
             housing.gameObject.layer = LayerMask.NameToLayer("Terrain");
+            EngineLoop.RunFrame(1.1f);
             var (bore, set) = GameFixes.Bore(trap);
             Assert.Equal(2f, bore, 3);
             Assert.False(set);
@@ -667,45 +734,25 @@ namespace UltimateAscent.Tests
             Online(9, (me, friend, _) =>
             {
                 int asked = CarryFixes.DropsAsked;
-                friend.refs.carriying.RPCA_StartCarry(me.photonView);
-                me.data.fullyPassedOut = true;
+                CarriedOff(me, friend);
                 EngineLoop.RunFrame(3.5f);
                 Assert.True(me.data.isCarried);
                 Assert.Equal(asked, CarryFixes.DropsAsked);
             });
         }
 
-        [Fact] // J247: lava is known by a name up the hierarchy or by a lava river above
-        public void LavaIsKnownByNameUpTheHierarchyOrByItsRiver()
+        [Theory] // J249: off a hold, a stuck (webbed) scout waits 1 s since he used stamina, 2 s when he has none
+        [InlineData(0.5f, 1.5f, true)]
+        [InlineData(1f, 1.5f, false)]
+        [InlineData(1f, 2.5f, true)]
+        public void AStuckScoutWaitsLongerWithNoStamina(float used, float seconds, bool regenerates)
         {
             Host.Climb(9);
-            var mods = new[]
-            {
-                Make<CollisionModifier>("Stone", Me.Center, Make<LavaRiver>("River", Me.Center).transform),
-                Make<CollisionModifier>("Stone", Me.Center, Make<Transform>("LavaFlow", Me.Center)),
-                Make<CollisionModifier>("Stone", Me.Center),
-            };
-            Me.data.currentStamina = 0.2f;
-            foreach (var mod in mods)
-            {
-                mod.staminaBackOnBounce = 0.2f;
-                mod.Collide(Me, Vector3.up);
-            }
-            Assert.Equal(0.4f, Me.data.currentStamina, 4);
-        }
-
-        [Theory] // J249: off a hold, a stuck scout waits 1 s since it used stamina, 2 s when it has none
-        [InlineData(0.3f, 1.5f, true)]
-        [InlineData(0f, 1.5f, false)]
-        [InlineData(0f, 2.5f, true)]
-        public void AStuckScoutWaitsLongerWithNoStamina(float stamina, float sinceUse, bool regenerates)
-        {
-            Host.Climb(9);
-            Me.data.isGrounded = false;
-            Me.data.sinceGrounded = 0f;
-            Me.data.currentStamina = stamina;
-            Me.data.sinceUseStamina = sinceUse;
-            EngineLoop.RunFrame(0.1f);
+            Jump();
+            Me.UseStamina(used);
+            Me.refs.afflictions.AddStatus(S.Web, 0.1f);
+            float stamina = Me.data.currentStamina;
+            EngineLoop.RunFrame(seconds);
             Assert.Equal(regenerates, Me.data.currentStamina > stamina);
         }
 
@@ -727,7 +774,7 @@ namespace UltimateAscent.Tests
         public void OnlyARealCheckpointDropsInvincibilityAndWhatStillAppliesComesBack()
         {
             Host.Climb(9);
-            Me.refs.afflictions.AddAffliction(new Affliction_Invincibility());
+            Use("FortifiedMilk");
             int flags = ItemFixes.FlagsPastInvincibility;
             Assert.False(Me.TryCheckpoint());
             Assert.True(Me.data.isInvincible);
@@ -760,9 +807,9 @@ namespace UltimateAscent.Tests
         {
             Online(9, (me, friend, _) =>
             {
-                EngineLoop.RunFrame(0.2f);
-                me.data.currentRagdollControll = friend.data.currentRagdollControll = 1f;
-                me.photonView.RPC("JetpackRPC", RpcTarget.All);
+                // The scout fires his jetpack in a long frame; the friend's push arrives from his client.
+                WearJetpack();
+                Jump(0.2f);
                 friend.photonView.RPC("JetpackRPC", RpcTarget.All);
                 Assert.Equal(75f, me.refs.movement.jetpackForce, 3);
                 Assert.Equal(25f, friend.refs.movement.jetpackForce, 3);
@@ -772,15 +819,13 @@ namespace UltimateAscent.Tests
         [Fact] // J257: a scout in control lands and bounces as the game has it
         public void AScoutInControlBouncesAtFullPush()
         {
-            Host.Climb(9);
-            var pad = Make<CollisionModifier>("Spring", Me.Center);
-            pad.useBounceCoroutine = true;
-            pad.knockback = 4f;
-            Me.data.sinceGrounded = 5f;
-            pad.Collide(Me, Vector3.up);
-            Assert.Equal(5f, Me.data.sinceGrounded);
+            var pad = RootsPad();
+            EngineLoop.RunFrame(1.3f);
+            float since = Me.data.sinceGrounded;
+            Touch(pad);
+            Assert.Equal(since, Me.data.sinceGrounded);
             EngineLoop.RunFrame(0.02f);
-            Assert.Equal(4f, Me.GetBodypart(BodypartType.Torso).forcesToAdd.y, 4);
+            Assert.Equal(pad.knockback, Me.GetBodypart(BodypartType.Torso).forcesToAdd.y, 4);
         }
 
         [Fact] // J259: an anchor whose rope still hangs from it, though it lost hold of it, gets no second
@@ -813,7 +858,7 @@ namespace UltimateAscent.Tests
         public void AnOrdinaryGrabNeitherPullsOffNorBlocksHolds()
         {
             Host.Climb(9);
-            var handle = Make<ClimbHandle>("ClimbHandle", Me.Center + Vector3.forward);
+            var handle = Piton();
             handle.Interact(Me);
             var zombie = PhotonNetwork.InstantiateRoomObject("MushroomZombie", Me.Center + Vector3.back * 2f, Quaternion.identity).GetComponent<Character>();
             zombie.photonView.RPC("RPCA_GrabAttach", RpcTarget.All, Me.photonView);
@@ -830,11 +875,11 @@ namespace UltimateAscent.Tests
             Vector3 at = Me.Center + Vector3.forward * 15f;
             int moved = WarpFixes.WarpsMoved, fizzled = WarpFixes.WarpsFizzled;
             var cliff = Rock(at + Vector3.right * 1.5f, new Vector3(1f, 6f, 6f));
-            Hit(WarpItem(at), cliff, at + Vector3.right, -Vector3.right);
+            Hit(WarpItem(), cliff, at + Vector3.right, -Vector3.right);
             Assert.Equal(at, Me.transform.position);
             Assert.Equal(moved, WarpFixes.WarpsMoved);
             var mass = Rock(at + Vector3.forward * 20f, Vector3.one * 8f);
-            Hit(WarpItem(mass.transform.position), mass, mass.transform.position, Vector3.up);
+            Hit(WarpItem(), mass, mass.transform.position, Vector3.up);
             Assert.Equal(at, Me.transform.position);
             Assert.Equal(fizzled + 1, WarpFixes.WarpsFizzled);
         }

@@ -307,6 +307,8 @@ namespace Game.Content
         {
             GameObject piton = Parts.Prefab(name);
             piton.AddComponent<PhotonView>();
+            // Hammered in, it is a handle a scout holds on to.
+            piton.AddComponent<ClimbHandle>();
             Transform spike = Parts.Child(piton.transform, "ClimbingSpike").transform;
             Parts.Look(spike, "Ring", "Piton_Ring", material, new Vector3(0.1f, 0.1f, 0.02f));
             Parts.Look(spike, "Spike", "Piton_Spike", material, new Vector3(0.03f, 0.03f, 0.3f));
@@ -335,7 +337,9 @@ namespace Game.Content
             stove.AddComponent<PhotonView>();
             Campfire fire = stove.AddComponent<Campfire>();
             (fire.nameOverride, fire.burnsFor, fire.Lit) = ("NAME_PORTABLE STOVE", 120f, true);
+            // Its safe zone is off until the lit stove wakes and refreshes it.
             fire.safeZone = Parts.Child(stove.transform, "SafeZone");
+            fire.safeZone.SetActive(false);
             Spawns(All["PortableStovetopItem"], stove);
             GameObject bubble = Parts.Prefab("AntiSphere_Projectile");
             bubble.AddComponent<SphereCollider>().isTrigger = true;

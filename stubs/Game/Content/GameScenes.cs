@@ -436,6 +436,8 @@ namespace Game.Content
                     GameObject river = Parts.Child(part, "River", new Vector3(30f, -10f, 150f));
                     river.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 200f);
                     river.AddComponent<Lava>();
+                    river.AddComponent<LavaRiver>();
+                    Burns(river);
                     // Its own animation moves it up and down.
                     river.AddComponent<Animator>();
                     // High rocks over the lava, two of them with nests.
@@ -473,6 +475,7 @@ namespace Game.Content
                         rising.risingFieldType = LavaRising.RisingFieldType.Realtime;
                         rising.lava = Parts.Look(rising.transform, "Lava", "Lava", "M_Lava", new Vector3(Width, 1f, Length), collider: false).transform;
                         rising.topTransform = Parts.Child(rising.transform, "Top", Vector3.up * 90f).transform;
+                        Burns(rising.lava.gameObject);
                         // And the volcano's own rising field, which rises over its travel time once its wait is over.
                         LavaRising volcano = Parts.Child(part, "VolcanoLava", new Vector3(0f, -10f, 150f)).AddComponent<LavaRising>();
                         volcano.requiredSegment = Segment.TheKiln;
@@ -575,7 +578,9 @@ namespace Game.Content
             spin.rb = roller.AddComponent<Rigidbody>();
             spin.rb.isKinematic = true;
             spin.roller = new[] { Parts.Child(roller.transform, "Roller").transform };
-            SwingingAxe ball = Parts.Child(part, "SpikeBall", new Vector3(10f, 8f, 180f)).AddComponent<SwingingAxe>();
+            // The spike ball, a body moved by its swing, swings across the arrow trap's line.
+            SwingingAxe ball = Parts.Child(part, "SpikeBall", new Vector3(0f, 7.5f, 100f)).AddComponent<SwingingAxe>();
+            ball.gameObject.AddComponent<Rigidbody>().isKinematic = true;
             ball.spikeHead = Parts.Child(ball.transform, "SpikeHead", Vector3.down * 6f).transform;
             ball.spikeHead.gameObject.AddComponent<SphereCollider>();
             GameObject plate = Parts.Child(part, "SpikeTrap", new Vector3(-10f, 0f, 70f));
@@ -583,6 +588,13 @@ namespace Game.Content
             plate.AddComponent<SpikeTrap>();
             Rockface(part, "Wall", new Vector3(20f, 10f, 100f), new Vector3(12f, 20f, 1f));
             Rockface(part, "Ladder", new Vector3(23f, 10f, 99.4f), new Vector3(1f, 20f, 0.2f)).AddComponent<ClimbModifierSurface>().staminaUsageMultiplier = 0.3f;
+        }
+
+        // A lava surface: a scout touching it is burnt and bounced off, with stamina back as from any bounce.
+        static void Burns(GameObject lava)
+        {
+            CollisionModifier surface = lava.AddComponent<CollisionModifier>();
+            (surface.statusType, surface.damage, surface.staminaBackOnBounce) = (CharacterAfflictions.STATUSTYPE.Hot, 0.1f, 0.1f);
         }
 
         static void Saw(Transform part, string name, Vector3 at, float injury, float cooldown, float timeout)
