@@ -248,7 +248,7 @@ public class Character : MonoBehaviourPun
     {
         if (data.dead) return;
         if (IsLocal && TryCheckpoint()) return;
-        data.passedOut = data.fullyPassedOut = true;
+        data.passedOut = true;
         // Falling asleep puts the body back in its animated pose.
         if (refs.ragdoll != null) foreach (Bodypart part in refs.ragdoll.partList) part.SnapToAnim();
     }
