@@ -195,6 +195,12 @@ public class SpikeTrap : MonoBehaviourPun
     {
         sprung = true;
     }
+
+    // A scout stepping on the plate springs it for everyone.
+    private void OnTriggerEnter(Collider other)
+    {
+        if (other.GetComponentInParent<Character>() != null) photonView.RPC("SpikeTrapRPC", RpcTarget.All);
+    }
 }
 
 // A saw moving to and fro along a path.

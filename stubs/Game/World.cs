@@ -14,6 +14,10 @@ public class Campfire : MonoBehaviourPun
     public float burnsFor = 180f;
     public bool Lit;
     public GameObject safeZone;
+    // What a scout holds within cookingRange of the burning fire cooks a level every cookingTime seconds; held on, it burns.
+    public float cookingRange = 3f;
+    public float cookingTime = 5f;
+    private readonly Dictionary<ItemCooking, float> cookedFor = new Dictionary<ItemCooking, float>();
 
     // Waking and going out leave the safe zone as it was; only lighting refreshes it.
     private void Awake()
@@ -32,11 +36,32 @@ public class Campfire : MonoBehaviourPun
         {
             return;
         }
+        CookHeldItems();
         burnsFor -= Time.deltaTime;
         if (burnsFor <= 0f)
         {
             Extinguish_Rpc();
         }
+    }
+
+    // Each scout's machine cooks what he holds.
+    private void CookHeldItems()
+    {
+        foreach (Character scout in Character.AllCharacters)
+        {
+            ItemCooking held = scout.IsLocal && scout.data.currentItem != null ? scout.data.currentItem.cooking : null;
+            if (held == null || Vector3.Distance(scout.Center, transform.position) > cookingRange) continue;
+            cookedFor.TryGetValue(held, out float seconds);
+            seconds += Time.deltaTime;
+            cookedFor[held] = seconds >= cookingTime ? 0f : seconds;
+            if (seconds >= cookingTime) held.FinishCooking();
+        }
+    }
+
+    // A scout's interaction lights the fire for everyone.
+    public void Interact_CastFinished(Character interactor)
+    {
+        if (!Lit) photonView.RPC("Light_Rpc", RpcTarget.All);
     }
 
     [PunRPC]

@@ -16,13 +16,6 @@ namespace UltimateAscent.Tests
         static Character Me => Character.localCharacter;
         static float Status(S s) => Me.refs.afflictions.GetCurrentStatus(s);
 
-        static T Make<T>(string name, Vector3 at) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.position = at;
-            return go.AddComponent<T>();
-        }
-
         static object Call(object target, string method, params object[] args) => AccessTools.Method(target.GetType(), method).Invoke(target, args);
 
         static GameObject Spawn(string item) => PhotonNetwork.Instantiate("0_Items/" + item, Me.Center + Vector3.forward, Quaternion.identity);
@@ -52,14 +45,6 @@ namespace UltimateAscent.Tests
 
         static T Found<T>(string name) where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
-        static GameObject Child(Transform parent, string name, Vector3 local = default)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            go.transform.localPosition = local;
-            return go;
-        }
-
         static Collider MyCollider => Me.GetComponentInChildren<Collider>();
 
         // A climb on a map picked on the pass as a player would: map 0 is Shore, Tropics, Alpine, Caldera.
@@ -70,13 +55,10 @@ namespace UltimateAscent.Tests
             finally { MapPicker.Picked = MapPicker.Today; }
         }
 
-        // The scouts are on that segment (its spawners left alone: their spawning is not what these jobs look at).
-        static void Reach(int segment) => MapHandler.Instance.currentSegment = segment;
-
         static void ClimbCaldera(int ascent)
         {
             ClimbMap(ascent, 0);
-            Reach(3);
+            StandInGame.EnterSegment(3);
             Me.transform.position = new Vector3(0f, 300.5f, 1100f);
         }
 
@@ -115,9 +97,10 @@ namespace UltimateAscent.Tests
         [Fact] // issue 5: a target destroyed before the reset is skipped, the rest still put back
         public void DestroyedTargetIsSkippedAndTheOthersRestored()
         {
-            Host.Climb(17);
-            var lost = Make<MovingSawBlade>("Lost", Me.Center);
-            var kept = Make<MovingSawBlade>("Kept", Me.Center);
+            Enter(1, 4);
+            var lost = Found<MovingSawBlade>("MovingSawBlade");
+            var kept = Found<MovingSawBlade>("TowerSaw");
+            kept.transform.SetParent(null);
             Object.DontDestroyOnLoad(kept.gameObject);
             try
             {
@@ -179,7 +162,7 @@ namespace UltimateAscent.Tests
         public void TheFruitBringsTheDarkness()
         {
             Host.Climb(17);
-            var sound = Make<AudioSource>("Sound", Me.Center);
+            var sound = Found<AudioSource>("WaterfallSplash");
             var screen = Object.FindAnyObjectByType<Scoutmaster>();
             Hold("Berrynana Yellow").StartUsePrimary();
             UnityEngine.EngineLoop.RunFrames(25, 0.2f);
@@ -212,7 +195,8 @@ namespace UltimateAscent.Tests
         public void PoisonDoesNotHealWhileBlocked()
         {
             Host.Climb(17);
-            Me.refs.afflictions.AddStatus(S.Poison, 0.2f);
+            Hold("Kingberry Green").StartUsePrimary();
+            Host.Frames(5);
             float poison = Status(S.Poison);
             try
             {
@@ -236,8 +220,7 @@ namespace UltimateAscent.Tests
             try
             {
                 A17_BeeAmbush.Chance = 1f;
-                ClimbMap(17, 0);
-                Reach(1);
+                Enter(0, 1);
                 Me.transform.position = new Vector3(0f, 100.5f, 450f);
                 Assert.True(A17_BeeAmbush.MomentOf(Me, out float moment));
                 DayNightManager.instance.timeOfDay = moment + 0.001f;
@@ -246,7 +229,7 @@ namespace UltimateAscent.Tests
                 Assert.Same(Me, swarm.currentAggroCharacter);
                 Assert.InRange(Vector3.Distance(swarm.transform.position, Me.Center), 3.1f, 3.7f);
                 Assert.True(swarm.angryFor > 45f);
-                Reach(2);
+                StandInGame.EnterSegment(2);
                 Host.Frames(2);
                 Assert.True(swarm.dispersing);
             }
@@ -277,12 +260,12 @@ namespace UltimateAscent.Tests
             Assert.Equal(0f, Status(S.Hot));
         }
 
-        [Fact] // J97
+        [Fact] // J97: the ghost sent at the scout in the Gloom's safe spot is pushed off it, burning, and keeps its health
         public void GloomGhostsComeEveryThirtySecondsLiveLongerAndDoNotBurn()
         {
             Enter(1, 3);
             var spawner = Object.FindAnyObjectByType<GhostBallSpawner>();
-            Me.transform.position = spawner.transform.position + new Vector3(0f, -10f, -120f);
+            Me.transform.position = Object.FindAnyObjectByType<GloomSafeZone>().transform.position;
             Peak.GhostBall made = null;
             for (int s = 0; s < 31 && made == null; s++)
             {
@@ -292,54 +275,52 @@ namespace UltimateAscent.Tests
             Assert.NotNull(made);
             Assert.Equal(new Vector2(30f, 30f), spawner.timeBetweenSpawns);
             Assert.Equal(30f, spawner.currentSpawnTime);
-            made.burnTick = 1f;
             Host.Frames(10);
+            Assert.True(made.burnTick > 0f && made.rig.linearVelocity.z < 0f);
             Assert.Equal(50f, made.lifetime);
             Assert.Equal(1.5f, made.timeBeforeExplosion);
             Assert.Equal(1f, made.burnHealth);
         }
 
-        [Fact] // J98
-        public void HotCampfiresWreckHeldFood()
+        // A climb at 17, the scout two metres from the beach's campfire, which he lights if asked.
+        static void ByTheFire(bool light = true)
         {
             Host.Climb(17);
             Campfire fire = MapHandler.GetCampfireRoot(0).GetComponentInChildren<Campfire>();
-            fire.Light_Rpc();
-            Me.transform.position = fire.transform.position + Vector3.right * 3f;
-            ItemCooking food = Hold("Apple Berry Red").GetComponent<ItemCooking>();
-            food.FinishCooking();
-            Assert.True(food.wreckWhenCooked);
-            Assert.Equal(0f, food.GetComponent<Action_RestoreHunger>().restorationAmount);
+            if (light) fire.Interact_CastFinished(Me);
+            Me.transform.position = fire.transform.position + Vector3.right * 2f;
         }
 
-        [Theory] // J98: a fire out, far, or the setting off leaves the food
-        [InlineData(true, 3f, true)]
-        [InlineData(false, 6.5f, true)]
-        [InlineData(false, 3f, false)]
-        public void FoodNotWreckedUnlessHeldNearALitFireWithTheSettingOn(bool unlit, float away, bool setting)
+        // Seconds of play in frames of half a second.
+        static void Seconds(float seconds) => UnityEngine.EngineLoop.RunFrames(Mathf.CeilToInt(seconds * 2f), 0.5f);
+
+        [Theory] // J98; a fire out cooks nothing, and with the setting off the food cooks unwrecked
+        [InlineData(true, true)]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void HotCampfiresWreckTheFoodHeldOverThem(bool lit, bool setting)
         {
             bool was = Plugin.HotCampfires.Value;
             try
             {
                 Plugin.HotCampfires.Value = setting;
-                Host.Climb(17);
-                Campfire fire = MapHandler.GetCampfireRoot(0).GetComponentInChildren<Campfire>();
-                if (!unlit) fire.Light_Rpc();
-                Me.transform.position = fire.transform.position + Vector3.right * away;
+                ByTheFire(lit);
                 ItemCooking food = Hold("Apple Berry Red").GetComponent<ItemCooking>();
-                food.FinishCooking();
-                Assert.False(food.wreckWhenCooked);
+                Seconds(6f);
+                Assert.Equal(lit ? 1 : 0, food.timesCookedLocal);
+                Assert.Equal(lit && setting, food.wreckWhenCooked);
+                Assert.Equal(lit && setting ? 0f : 0.1f, food.GetComponent<Action_RestoreHunger>().restorationAmount);
             }
             finally { Plugin.HotCampfires.Value = was; }
         }
 
-        [Fact] // J99
+        [Fact] // J99: the dynamite held over the fire blows up by the food lying there
         public void BlastsWreckTheFoodTheyCook()
         {
-            Host.Climb(17);
+            ByTheFire();
             ItemCooking food = Spawn("Apple Berry Red").GetComponent<ItemCooking>();
-            Make<AOE>("Blast", food.transform.position + Vector3.up);
-            Host.Frames(2);
+            Hold("Dynamite");
+            Seconds(6f);
             Assert.True(food.wreckWhenCooked);
             Assert.Equal(1, food.timesCookedLocal);
             Assert.Equal(0f, food.GetComponent<Action_RestoreHunger>().restorationAmount);
@@ -368,7 +349,7 @@ namespace UltimateAscent.Tests
             float t = RunManager.Instance.TimeSinceRunStarted;
             Assert.Equal(t * 1.5f * roller.spinnerSpeed % 360f, roller.transform.eulerAngles.y, 0.5f);
             float before = Status(S.Injury);
-            Call(roller, "OnCollisionEnter", new Collision(MyCollider, Vector3.zero));
+            UnityEngine.EngineLoop.SendCollision(roller.gameObject, new Collision(MyCollider, Vector3.zero));
             Assert.Equal(0.1f, roller.injury);
             Assert.Equal(0.1f, Status(S.Injury) - before, 3);
         }
@@ -381,7 +362,7 @@ namespace UltimateAscent.Tests
             Host.Frames(2);
             Assert.Equal(Mathf.Sin(Time.time * 1.5f) * 60f, Mathf.DeltaAngle(0f, axe.transform.localEulerAngles.z), 1);
             Assert.Equal(1f, axe.swingSpeed);
-            Call(axe, "OnCollisionEnter", new Collision(MyCollider, Vector3.zero));
+            UnityEngine.EngineLoop.SendCollision(axe.gameObject, new Collision(MyCollider, Vector3.zero));
             Assert.Equal(0.6f, axe.maxInjury);
             Assert.Equal(0.6f, Status(S.Injury), 3);
         }
@@ -415,8 +396,7 @@ namespace UltimateAscent.Tests
             Enter(1, 4);
             var plate = Found<SpikeTrap>("SpikeTrap");
             var orb = Object.FindAnyObjectByType<OrbThatMakesYouSleepy>();
-            plate.photonView.RPC("SpikeTrapRPC", RpcTarget.All);
-            plate.photonView.RPC("SpikeTrapRPC", RpcTarget.All);
+            for (int i = 0; i < 2; i++) Call(plate, "OnTriggerEnter", MyCollider);
             Host.Frames(1);
             Assert.Equal(2f, plate.spikeWaitTime, 4);
             Assert.Equal(1f / 1.5f, plate.readyTweenTime, 4);
@@ -427,13 +407,13 @@ namespace UltimateAscent.Tests
         public void BurnedItemsStayHotForTenSeconds()
         {
             int mark = Host.Mark();
-            Host.Climb(17);
+            ByTheFire();
             ItemCooking food = Hold("Apple Berry Red").GetComponent<ItemCooking>();
-            for (int i = 0; i < 3; i++) food.FinishCooking();
+            Seconds(15f);
             Assert.True(BurnedItems.IsBurned(food.item));
-            Host.Frames(32);
             float hot = Status(S.Hot);
-            Assert.InRange(hot, 0.03f, 0.04f);
+            Host.Frames(32);
+            Assert.InRange(Status(S.Hot) - hot, 0.03f, 0.04f);
             Assert.Contains(Host.LogSince(mark), l => l.Contains("burn like campfire flames: 0.05 heat per second"));
             Host.Frames(600);
             float late = Status(S.Hot);
@@ -613,7 +593,7 @@ namespace UltimateAscent.Tests
             var scoutmaster = Object.FindAnyObjectByType<Scoutmaster>();
             scoutmaster.transform.position = at + new Vector3(0f, 0f, -3f);
             int vines = A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine];
-            scoutmaster.SetCurrentTarget(Me, 60f);
+            Hold("Bugle").StartUsePrimary();
             UnityEngine.EngineLoop.RunFrames(60, 0.1f);
             Assert.Equal(vines, A17_ScoutmasterRoutes.Taken[(int)A17_ScoutmasterRoutes.Way.Vine]);
             for (int i = 0; i < 30 && !scoutmaster.character.data.isVineClimbing; i++) UnityEngine.EngineLoop.RunFrame(0.1f);

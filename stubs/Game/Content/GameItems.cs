@@ -119,6 +119,7 @@ namespace Game.Content
             Creatures();
             TunedItems();
             LeaveBehind();
+            Blasting();
         }
 
         // ---- the plain parts of every item ----
@@ -347,6 +348,19 @@ namespace Game.Content
             cloud.AddComponent<Peak.StatusFieldBase>().radius = 3f;
             cloud.AddComponent<RemoveAfterSeconds>().seconds = 15f;
             Make<Item>("HealingPuffShroom", "Remedy Fungus", SpawnPool.None, Rarity.Uncommon).gameObject.AddComponent<ShelfShroom>().instantiateOnBreak = puff;
+        }
+
+        // The dynamite: cooked, it blows up, its blast pushing and cooking what is near.
+        static void Blasting()
+        {
+            GameObject blast = Parts.Prefab("VFX_Explosion");
+            blast.AddComponent<AOE>();
+            blast.AddComponent<RemoveAfterSeconds>().seconds = 3f;
+            Item dynamite = Make<Item>("Dynamite", "Dynamite", SpawnPool.None, Rarity.Rare);
+            dynamite.gameObject.AddComponent<Dynamite>().explosionPrefab = blast;
+            ItemCooking cooking = dynamite.gameObject.AddComponent<ItemCooking>();
+            (cooking.item, cooking.explosionPrefab) = (dynamite, blast);
+            cooking.additionalCookingBehaviors = new AdditionalCookingBehavior[] { new CookingBehavior_Explode() };
         }
 
         // Used, the item sets the thing down where it is.

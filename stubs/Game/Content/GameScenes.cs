@@ -537,7 +537,7 @@ namespace Game.Content
             }
         }
 
-        // The Gloom's ghosts, its ravens' perch, a worm come out early, and the Caldera's fire rising from under the swamp with its own fog.
+        // The Gloom's ghosts, a spot safe from it, its ravens' perch, a worm come out early, and the Caldera's fire rising from under the swamp with its own fog.
         static void Gloom(Transform part)
         {
             // Ghosts come for the scouts below the fog's top and short of the far end.
@@ -547,6 +547,8 @@ namespace Game.Content
             spawner.maxHeightTransform = ghosts.transform;
             spawner.spawnMaxDepthTransform = Parts.Child(ghosts.transform, "MaxDepth", Vector3.forward * 130f).transform;
             spawner.ghostPrefab = GamePrefabs.Ghost;
+            // A lit spot in the fog that keeps the Gloom off those in it.
+            Parts.Child(part, "GloomSafeZone", new Vector3(-30f, 0f, 120f)).AddComponent<GloomSafeZone>();
             Parts.Child(part, "RavenPerch", new Vector3(20f, 8f, 70f)).AddComponent<Peak.Island.RavenPerch>().voiceThiefPrefab = GamePrefabs.Raven;
             Parts.Child(part, "EarlyWormSpawner", new Vector3(10f, 0f, 60f)).AddComponent<SingleItemSpawner>().prefab = GameItems.All["EarlyWorm"].gameObject;
             LavaRising fire = Parts.Child(part, "CalderaFire", new Vector3(0f, -30f, 150f)).AddComponent<LavaRising>();
@@ -581,6 +583,8 @@ namespace Game.Content
             GameObject plate = Parts.Child(part, "SpikeTrap", new Vector3(-10f, 0f, 70f));
             plate.AddComponent<PhotonView>();
             plate.AddComponent<SpikeTrap>();
+            BoxCollider step = plate.AddComponent<BoxCollider>();
+            (step.isTrigger, step.size) = (true, new Vector3(2f, 0.2f, 2f));
             Rockface(part, "Wall", new Vector3(20f, 10f, 100f), new Vector3(12f, 20f, 1f));
             Rockface(part, "Ladder", new Vector3(23f, 10f, 99.4f), new Vector3(1f, 20f, 0.2f)).AddComponent<ClimbModifierSurface>().staminaUsageMultiplier = 0.3f;
         }
