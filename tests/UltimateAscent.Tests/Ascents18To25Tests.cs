@@ -19,13 +19,14 @@ namespace UltimateAscent.Tests
         static CharacterAfflictions Aff => Me.refs.afflictions;
         static float Status(CharacterAfflictions.STATUSTYPE type) => Aff.GetCurrentStatus(type);
 
-        // The host's level load at the kiosk, on the map given (Level_0 STAV, 1 SRAS, 2 STMV, 3 SRMS).
+        // A climb started at the kiosk on the map picked on the pass (Level_0 STAV, 1 SRAS, 2 STMV, 3 SRMS); a client
+        // loads the level the host's kiosk names.
         static void ClimbMap(int ascent, int map, int frames = 3)
         {
             Host.Start();
-            StandInGame.Boot();
-            Host.Frames();
-            Object.FindAnyObjectByType<AirportCheckInKiosk>().photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "Level_" + map, ascent, RunSettings.Serialize());
+            try { MapPicker.Picked = map; Host.Climb(ascent, 0); }
+            finally { MapPicker.Picked = MapPicker.Today; }
+            if (!PhotonNetwork.IsMasterClient) Object.FindAnyObjectByType<AirportCheckInKiosk>().photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "Level_" + map, ascent, RunSettings.Serialize());
             Host.Frames(frames);
         }
 
@@ -395,21 +396,34 @@ namespace UltimateAscent.Tests
             Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Hot) + Status(CharacterAfflictions.STATUSTYPE.Cold));
         }
 
-        [Fact] // J122
+        [Fact] // J122: on a rock of the Caldera, in the rain the climber slides and a grab up is pulled to his hold; dry, he holds
         public void WetRockPullsTheClimberDown()
         {
             ClimbMap(25, 0);
-            Fast(32f);
-            Clear();
-            (Me.data.climbNormal, Me.data.climbPos, Me.input.movementInput) = (Vector3.back, Me.Center, Vector2.zero);
-            Zone("RainStorm").ApplyStatus(Me);
-            Assert.True(Me.refs.climbing.GetRequestedPostition().y < Me.data.climbPos.y);
-            Vector3 hold = Me.data.climbPos;
-            Me.data.hasClimbedSinceGrounded = true;
-            Me.refs.climbing.StartClimbRpc(hold + Vector3.up * 0.5f, Vector3.back);
-            Assert.Equal(hold.y, Me.data.climbPos.y, 4);
+            WindChillZone rain = Zone("RainStorm");
+            Bounds rock = MapHandler.Instance.segments[3].segmentParent.GetComponentsInChildren<Collider>().First(c => c.name == "Rock").bounds;
+            Vector3 foot = new Vector3(rock.center.x, rock.min.y + 5f, rock.min.z - 1.2f);
+            Place(3, foot);
+            Me.refs.items.SpawnItemInHand("BingBong");
+            float Grab()
+            {
+                Me.refs.climbing.StopClimbing();
+                Me.transform.position = foot;
+                Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
+                return Me.data.climbPos.y;
+            }
+            Until(() => rain.windActive && rain.untilSwitch > 5f);
+            float hold = Grab();
             Host.Frames(2);
-            Assert.Equal(Me.data.climbPos.y, Me.refs.climbing.GetRequestedPostition().y, 5);
+            Assert.True(Me.data.climbPos.y < hold);
+            hold = Me.data.climbPos.y;
+            Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
+            Assert.Equal(hold, Me.data.climbPos.y, 4);
+            Until(() => !rain.windActive);
+            Host.Frames();
+            hold = Grab();
+            Host.Frames(2);
+            Assert.Equal(hold, Me.data.climbPos.y, 5);
         }
 
         [Fact] // J123
@@ -649,7 +663,7 @@ namespace UltimateAscent.Tests
             Seconds(5f, 0.25f);
             Assert.True(Status(CharacterAfflictions.STATUSTYPE.Crab) > 0f && A20_BingBong.Redness > 0f);
             Assert.Contains(Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None), c => c.name == "UltimateAscent Bing Bong Red" && c.gameObject.activeSelf);
-            Me.data.currentItem = PhotonNetwork.Instantiate("0_Items/Balloon", Me.Center, Quaternion.identity).GetComponent<Item>();
+            Me.refs.items.SpawnItemInHand("BingBong");
             Host.Frames();
             Assert.Equal(0f, A20_BingBong.neglectedFor);
         }
@@ -781,10 +795,10 @@ namespace UltimateAscent.Tests
             Set(CharacterAfflictions.STATUSTYPE.Poison, 0.6f);
             Set(CharacterAfflictions.STATUSTYPE.Hunger, 0.5f);
             (int nauseas, int heard) = (A22_Episodes.Nauseas, A22_Episodes.StomachsHeard);
-            Action_RestoreHunger bite = PhotonNetwork.Instantiate("0_Items/Apple Berry Red", Me.Center, Quaternion.identity).GetComponent<Action_RestoreHunger>();
-            bite.character = Me;
-            bite.RunAction();
-            Assert.Equal(0.5f, Status(CharacterAfflictions.STATUSTYPE.Hunger));
+            Me.refs.items.SpawnItemInHand("Apple Berry Red");
+            Me.data.currentItem.StartUsePrimary();
+            Host.Frames();
+            Assert.Equal(0.5f, Status(CharacterAfflictions.STATUSTYPE.Hunger), 3);
             Assert.Equal((nauseas + 1, heard + 1), (A22_Episodes.Nauseas, A22_Episodes.StomachsHeard));
             Assert.True(A22_Episodes.Nauseous && A22_Episodes.BentOver(Me));
             Me.input.movementInput = Vector2.one;
