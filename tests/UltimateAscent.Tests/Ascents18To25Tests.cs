@@ -396,13 +396,19 @@ namespace UltimateAscent.Tests
             Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Hot) + Status(CharacterAfflictions.STATUSTYPE.Cold));
         }
 
+        // Before the face of the Caldera segment's first rock, five metres up it.
+        static Vector3 BeforeARock()
+        {
+            Bounds rock = MapHandler.Instance.segments[3].segmentParent.GetComponentsInChildren<Collider>().First(c => c.name == "Rock").bounds;
+            return new Vector3(rock.center.x, rock.min.y + 5f, rock.min.z - 1.2f);
+        }
+
         [Fact] // J122: on a rock of the Caldera, in the rain the climber slides and a grab up is pulled to his hold; dry, he holds
         public void WetRockPullsTheClimberDown()
         {
             ClimbMap(25, 0);
             WindChillZone rain = Zone("RainStorm");
-            Bounds rock = MapHandler.Instance.segments[3].segmentParent.GetComponentsInChildren<Collider>().First(c => c.name == "Rock").bounds;
-            Vector3 foot = new Vector3(rock.center.x, rock.min.y + 5f, rock.min.z - 1.2f);
+            Vector3 foot = BeforeARock();
             Place(3, foot);
             Me.refs.items.SpawnItemInHand("BingBong");
             float Grab()
@@ -806,18 +812,31 @@ namespace UltimateAscent.Tests
             Assert.Equal(Vector2.zero, Me.input.movementInput);
         }
 
-        [Fact] // J143
+        [Fact] // J143: with half the Cold bar he walks on the beach and climbs a Caldera rock 17.5% slower
         public void ColdSlowsClimbingAndWalking()
         {
             ClimbMap(22, 0);
-            Clear();
-            (Me.data.climbNormal, Me.data.climbPos, Me.input.movementInput) = (Vector3.back, Me.Center, new Vector2(0f, 1f));
-            MethodInfo force = typeof(CharacterMovement).GetMethod("GetMovementForce", BindingFlags.Instance | BindingFlags.NonPublic);
-            float climb = (Me.refs.climbing.GetRequestedPostition() - Me.data.climbPos).magnitude;
-            float walk = (float)force.Invoke(Me.refs.movement, null);
-            Set(CharacterAfflictions.STATUSTYPE.Cold, 1f);
-            Assert.Equal(0.65f, (Me.refs.climbing.GetRequestedPostition() - Me.data.climbPos).magnitude / climb, 3);
-            Assert.Equal(0.65f, (float)force.Invoke(Me.refs.movement, null) / walk, 3);
+            Rigidbody hip = Me.GetBodypart(BodypartType.Hip).rig;
+            Me.input.movementInput = new Vector2(0f, 1f);
+            // Warm and then cold, what a physics step (after a first one) adds to his walk's speed or his hands' height.
+            float Slowed(Func<float> of)
+            {
+                float[] steps = new float[2];
+                for (int i = 0; i < 2; i++)
+                {
+                    Clear();
+                    if (i == 1) Set(CharacterAfflictions.STATUSTYPE.Cold, 0.5f);
+                    EngineLoop.RunFrame(Time.fixedDeltaTime);
+                    float from = of();
+                    EngineLoop.RunFrame(Time.fixedDeltaTime);
+                    steps[i] = of() - from;
+                }
+                return steps[1] / steps[0];
+            }
+            Assert.Equal(0.825f, Slowed(() => hip.linearVelocity.magnitude), 3);
+            Place(3, BeforeARock());
+            Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
+            Assert.Equal(0.825f, Slowed(() => Me.data.climbPos.y), 3);
             Assert.Equal(1f, Me.refs.climbing.climbSpeedMod);
         }
 
