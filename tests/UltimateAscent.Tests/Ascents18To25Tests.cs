@@ -432,24 +432,30 @@ namespace UltimateAscent.Tests
             Assert.Equal(hold, Me.data.climbPos.y, 5);
         }
 
-        [Fact] // J123
+        [Fact] // J123: come out of the beach onto the Tropics' vine as a rain ends, wet he slides down it and spends twice the stamina he does dry
         public void WetVinesSlideAndCostDoubleStaminaInTheTropics()
         {
             ClimbMap(18, 0);
             JungleVine jungle = Object.FindAnyObjectByType<JungleVine>();
+            WindChillZone rain = Zone("RainStorm");
+            Until(() => rain.windActive && rain.untilSwitch < 3f);
+            // Fortified milk keeps the rain's cold, which would shrink his stamina too, off him.
+            Me.refs.items.SpawnItemInHand("FortifiedMilk");
+            Me.data.currentItem.StartUsePrimary();
             Place(1, jungle.Center());
             jungle.Interact(Me);
-            (Me.data.vinePercent, Me.data.currentStamina) = (0.5f, 1f);
-            Zone("RainStorm").ApplyStatus(Me);
-            Me.refs.vineClimbing.FixedUpdate();
-            Assert.True(Me.data.vinePercent < 0.5f);
-            float before = Me.data.currentStamina;
-            Me.refs.vineClimbing.Update();
-            float wet = before - Me.data.currentStamina;
-            Host.Frames(2);
-            before = Me.data.currentStamina;
-            Me.refs.vineClimbing.Update();
-            Assert.Equal(2f, wet / (before - Me.data.currentStamina), 3);
+            float held = Me.data.vinePercent;
+            // The stamina a physics step on the vine costs.
+            float Step()
+            {
+                float before = Me.data.currentStamina;
+                EngineLoop.RunFrame(Time.fixedDeltaTime);
+                return before - Me.data.currentStamina;
+            }
+            float wet = Step();
+            Assert.True(Me.data.vinePercent < held);
+            Until(() => !rain.windActive);
+            Assert.Equal(2f, wet / Step(), 3);
         }
 
         [Fact] // J124
