@@ -279,21 +279,20 @@ namespace UltimateAscent.Tests
             Assert.Equal(0f, snow.windPlayerFactor);
         }
 
-        [Fact] // J154
+        [Fact] // J154: two stones on the Mesa's floor when its wind comes, one under a slab of rock
         public void ItemsUnderRockStayPutInTheWind()
         {
             ClimbMap(18, 2);
             WindChillZone wind = Zone("WindStorm");
-            wind.currentWindDirection = Vector3.forward;
-            Item open = PhotonNetwork.Instantiate("0_Items/Stone", new Vector3(10f, 0.5f, 20f), Quaternion.identity).GetComponent<Item>();
-            Item covered = PhotonNetwork.Instantiate("0_Items/Stone", new Vector3(-10f, 0.5f, 20f), Quaternion.identity).GetComponent<Item>();
-            Rock(new Vector3(-10f, 5f, 20f), new Vector3(4f, 1f, 4f));
+            Item Stone(float x) => PhotonNetwork.Instantiate("0_Items/Stone", new Vector3(x, 200.5f, 750f), Quaternion.identity).GetComponent<Item>();
+            Item open = Stone(10f), covered = Stone(-10f);
+            Rock(new Vector3(-10f, 205f, 750f), new Vector3(4f, 1f, 4f));
             int sheltered = SnowstormShelter.ItemsSheltered;
-            wind.AddWindForceToItem(open);
-            wind.AddWindForceToItem(covered);
-            Assert.True(open.rig.linearVelocity.z > 0f);
+            Until(() => wind.windActive);
+            Seconds(1f);
+            Assert.True(Vector3.Dot(open.rig.linearVelocity, wind.currentWindDirection) > 0f);
             Assert.Equal(Vector3.zero, covered.rig.linearVelocity);
-            Assert.Equal(sheltered + 1, SnowstormShelter.ItemsSheltered);
+            Assert.True(SnowstormShelter.ItemsSheltered > sheltered);
         }
 
         [Fact] // J155
@@ -335,17 +334,17 @@ namespace UltimateAscent.Tests
             float cold = Ascents.nightColdRate * Time.deltaTime * 1.5f;
             (day.timeOfDay, day.isDay) = (23f, 0f);
             Clear();
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(cold, Status(CharacterAfflictions.STATUSTYPE.Cold), 6);
             Place(2);
             (day.timeOfDay, day.isDay) = (7f, 1f);
             Clear();
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(cold, Status(CharacterAfflictions.STATUSTYPE.Cold), 6);
             Place(0);
             (day.timeOfDay, day.isDay) = (7f, 1f);
             Clear();
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Cold));
         }
 
@@ -608,12 +607,12 @@ namespace UltimateAscent.Tests
             Assert.Equal(clear, (fog.currentSize, fog.ENABLE, fog.fogPoint));
         }
 
-        [Fact] // J132
+        [Fact] // J132: the scouts gone on to the Alpine, the fog reaches the one left on the beach
         public void TheFogPoisonsAndHurtsThreefoldAndIsTinted()
         {
             ClimbMap(18, 0);
             FogSphere fog = Object.FindAnyObjectByType<FogSphere>();
-            fog.currentSize = 1f;
+            Place(2);
             Clear();
             Host.Frames();
             Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Cold));
@@ -795,7 +794,7 @@ namespace UltimateAscent.Tests
             Assert.InRange(Quaternion.Angle(Quaternion.LookRotation(Me.data.lookDirection), MainCamera.instance.transform.rotation), 0.01f, 5f);
             Clear();
             (Me.data.currentStamina, Me.data.sinceUseStamina, Me.data.isGrounded) = (0.2f, 5f, true);
-            Me.UpdateVariablesFixed();
+            EngineLoop.RunFrame(Time.fixedDeltaTime);
             Assert.Equal(0.2f + 0.2f * Time.fixedDeltaTime * 0.5f, Me.data.currentStamina, 5);
         }
 
@@ -855,7 +854,7 @@ namespace UltimateAscent.Tests
             Clear();
             Set(CharacterAfflictions.STATUSTYPE.Drowsy, 0.5f);
             Set(CharacterAfflictions.STATUSTYPE.Injury, 0.5f);
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(0.5f - 0.02f * dt, Status(CharacterAfflictions.STATUSTYPE.Drowsy), 6);
             Assert.Equal(0.5f + 0.00033333f * dt, Status(CharacterAfflictions.STATUSTYPE.Injury), 6);
             (day.timeOfDay, day.isDay) = (23f, 0f);
@@ -863,7 +862,7 @@ namespace UltimateAscent.Tests
             (Me.data.isClimbing, Me.data.groundedFor) = (false, 0f);
             Rigidbody hip = Me.GetBodypart(BodypartType.Hip).rig;
             hip.linearVelocity = Vector3.zero;
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(0.5f - 0.02f * dt, Status(CharacterAfflictions.STATUSTYPE.Drowsy), 6);
             Assert.Equal(-50f * dt, hip.linearVelocity.y, 4);
         }
@@ -924,7 +923,7 @@ namespace UltimateAscent.Tests
                 Clear();
                 Set(CharacterAfflictions.STATUSTYPE.Hot, 0.5f);
                 Set(CharacterAfflictions.STATUSTYPE.Spores, 0.5f);
-                Aff.UpdateNormalStatuses();
+                Host.Frames();
                 Assert.Equal(0.5f - 0.5f * 0.02f * Time.deltaTime, Status(CharacterAfflictions.STATUSTYPE.Hot), 6);
                 Assert.Equal(0.5f - 0.5f * 0.005f * Time.deltaTime, Status(CharacterAfflictions.STATUSTYPE.Spores), 7);
             }

@@ -685,6 +685,8 @@ namespace Game.Content
             WindChillZone wind = zone.AddComponent<WindChillZone>();
             wind.windZoneBounds = new Bounds(part.position + new Vector3(0f, 20f, Length / 2f), new Vector3(Width, 60f, Length));
             wind.statusType = status;
+            // The wind storm blows loose items along.
+            wind.windMovesItems = name == "WindStorm";
         }
 
         // ---- what the plug-in finds in the level by name or type ----
