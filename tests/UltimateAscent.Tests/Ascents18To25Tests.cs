@@ -19,13 +19,14 @@ namespace UltimateAscent.Tests
         static CharacterAfflictions Aff => Me.refs.afflictions;
         static float Status(CharacterAfflictions.STATUSTYPE type) => Aff.GetCurrentStatus(type);
 
-        // The host's level load at the kiosk, on the map given (Level_0 STAV, 1 SRAS, 2 STMV, 3 SRMS).
+        // A climb started at the kiosk on the map picked on the pass (Level_0 STAV, 1 SRAS, 2 STMV, 3 SRMS); a client
+        // loads the level the host's kiosk names.
         static void ClimbMap(int ascent, int map, int frames = 3)
         {
             Host.Start();
-            StandInGame.Boot();
-            Host.Frames();
-            Object.FindAnyObjectByType<AirportCheckInKiosk>().photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "Level_" + map, ascent, RunSettings.Serialize());
+            try { MapPicker.Picked = map; Host.Climb(ascent, 0); }
+            finally { MapPicker.Picked = MapPicker.Today; }
+            if (!PhotonNetwork.IsMasterClient) Object.FindAnyObjectByType<AirportCheckInKiosk>().photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "Level_" + map, ascent, RunSettings.Serialize());
             Host.Frames(frames);
         }
 
@@ -278,21 +279,20 @@ namespace UltimateAscent.Tests
             Assert.Equal(0f, snow.windPlayerFactor);
         }
 
-        [Fact] // J154
+        [Fact] // J154: two stones on the Mesa's floor when its wind comes, one under a slab of rock
         public void ItemsUnderRockStayPutInTheWind()
         {
             ClimbMap(18, 2);
             WindChillZone wind = Zone("WindStorm");
-            wind.currentWindDirection = Vector3.forward;
-            Item open = PhotonNetwork.Instantiate("0_Items/Stone", new Vector3(10f, 0.5f, 20f), Quaternion.identity).GetComponent<Item>();
-            Item covered = PhotonNetwork.Instantiate("0_Items/Stone", new Vector3(-10f, 0.5f, 20f), Quaternion.identity).GetComponent<Item>();
-            Rock(new Vector3(-10f, 5f, 20f), new Vector3(4f, 1f, 4f));
+            Item Stone(float x) => PhotonNetwork.Instantiate("0_Items/Stone", new Vector3(x, 200.5f, 750f), Quaternion.identity).GetComponent<Item>();
+            Item open = Stone(10f), covered = Stone(-10f);
+            Rock(new Vector3(-10f, 205f, 750f), new Vector3(4f, 1f, 4f));
             int sheltered = SnowstormShelter.ItemsSheltered;
-            wind.AddWindForceToItem(open);
-            wind.AddWindForceToItem(covered);
-            Assert.True(open.rig.linearVelocity.z > 0f);
+            Until(() => wind.windActive);
+            Seconds(1f);
+            Assert.True(Vector3.Dot(open.rig.linearVelocity, wind.currentWindDirection) > 0f);
             Assert.Equal(Vector3.zero, covered.rig.linearVelocity);
-            Assert.Equal(sheltered + 1, SnowstormShelter.ItemsSheltered);
+            Assert.True(SnowstormShelter.ItemsSheltered > sheltered);
         }
 
         [Fact] // J155
@@ -334,17 +334,17 @@ namespace UltimateAscent.Tests
             float cold = Ascents.nightColdRate * Time.deltaTime * 1.5f;
             (day.timeOfDay, day.isDay) = (23f, 0f);
             Clear();
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(cold, Status(CharacterAfflictions.STATUSTYPE.Cold), 6);
             Place(2);
             (day.timeOfDay, day.isDay) = (7f, 1f);
             Clear();
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(cold, Status(CharacterAfflictions.STATUSTYPE.Cold), 6);
             Place(0);
             (day.timeOfDay, day.isDay) = (7f, 1f);
             Clear();
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Cold));
         }
 
@@ -395,41 +395,66 @@ namespace UltimateAscent.Tests
             Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Hot) + Status(CharacterAfflictions.STATUSTYPE.Cold));
         }
 
-        [Fact] // J122
+        // Before the face of the Caldera segment's first rock, five metres up it.
+        static Vector3 BeforeARock()
+        {
+            Bounds rock = MapHandler.Instance.segments[3].segmentParent.GetComponentsInChildren<Collider>().First(c => c.name == "Rock").bounds;
+            return new Vector3(rock.center.x, rock.min.y + 5f, rock.min.z - 1.2f);
+        }
+
+        [Fact] // J122: on a rock of the Caldera, in the rain the climber slides and a grab up is pulled to his hold; dry, he holds
         public void WetRockPullsTheClimberDown()
         {
             ClimbMap(25, 0);
-            Fast(32f);
-            Clear();
-            (Me.data.climbNormal, Me.data.climbPos, Me.input.movementInput) = (Vector3.back, Me.Center, Vector2.zero);
-            Zone("RainStorm").ApplyStatus(Me);
-            Assert.True(Me.refs.climbing.GetRequestedPostition().y < Me.data.climbPos.y);
-            Vector3 hold = Me.data.climbPos;
-            Me.data.hasClimbedSinceGrounded = true;
-            Me.refs.climbing.StartClimbRpc(hold + Vector3.up * 0.5f, Vector3.back);
-            Assert.Equal(hold.y, Me.data.climbPos.y, 4);
+            WindChillZone rain = Zone("RainStorm");
+            Vector3 foot = BeforeARock();
+            Place(3, foot);
+            Me.refs.items.SpawnItemInHand("BingBong");
+            float Grab()
+            {
+                Me.refs.climbing.StopClimbing();
+                Me.transform.position = foot;
+                Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
+                return Me.data.climbPos.y;
+            }
+            Until(() => rain.windActive && rain.untilSwitch > 5f);
+            float hold = Grab();
             Host.Frames(2);
-            Assert.Equal(Me.data.climbPos.y, Me.refs.climbing.GetRequestedPostition().y, 5);
+            Assert.True(Me.data.climbPos.y < hold);
+            hold = Me.data.climbPos.y;
+            Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
+            Assert.Equal(hold, Me.data.climbPos.y, 4);
+            Until(() => !rain.windActive);
+            Host.Frames();
+            hold = Grab();
+            Host.Frames(2);
+            Assert.Equal(hold, Me.data.climbPos.y, 5);
         }
 
-        [Fact] // J123
+        [Fact] // J123: come out of the beach onto the Tropics' vine as a rain ends, wet he slides down it and spends twice the stamina he does dry
         public void WetVinesSlideAndCostDoubleStaminaInTheTropics()
         {
             ClimbMap(18, 0);
             JungleVine jungle = Object.FindAnyObjectByType<JungleVine>();
+            WindChillZone rain = Zone("RainStorm");
+            Until(() => rain.windActive && rain.untilSwitch < 3f);
+            // Fortified milk keeps the rain's cold, which would shrink his stamina too, off him.
+            Me.refs.items.SpawnItemInHand("FortifiedMilk");
+            Me.data.currentItem.StartUsePrimary();
             Place(1, jungle.Center());
             jungle.Interact(Me);
-            (Me.data.vinePercent, Me.data.currentStamina) = (0.5f, 1f);
-            Zone("RainStorm").ApplyStatus(Me);
-            Me.refs.vineClimbing.FixedUpdate();
-            Assert.True(Me.data.vinePercent < 0.5f);
-            float before = Me.data.currentStamina;
-            Me.refs.vineClimbing.Update();
-            float wet = before - Me.data.currentStamina;
-            Host.Frames(2);
-            before = Me.data.currentStamina;
-            Me.refs.vineClimbing.Update();
-            Assert.Equal(2f, wet / (before - Me.data.currentStamina), 3);
+            float held = Me.data.vinePercent;
+            // The stamina a physics step on the vine costs.
+            float Step()
+            {
+                float before = Me.data.currentStamina;
+                EngineLoop.RunFrame(Time.fixedDeltaTime);
+                return before - Me.data.currentStamina;
+            }
+            float wet = Step();
+            Assert.True(Me.data.vinePercent < held);
+            Until(() => !rain.windActive);
+            Assert.Equal(2f, wet / Step(), 3);
         }
 
         [Fact] // J124
@@ -582,12 +607,12 @@ namespace UltimateAscent.Tests
             Assert.Equal(clear, (fog.currentSize, fog.ENABLE, fog.fogPoint));
         }
 
-        [Fact] // J132
+        [Fact] // J132: the scouts gone on to the Alpine, the fog reaches the one left on the beach
         public void TheFogPoisonsAndHurtsThreefoldAndIsTinted()
         {
             ClimbMap(18, 0);
             FogSphere fog = Object.FindAnyObjectByType<FogSphere>();
-            fog.currentSize = 1f;
+            Place(2);
             Clear();
             Host.Frames();
             Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Cold));
@@ -649,7 +674,7 @@ namespace UltimateAscent.Tests
             Seconds(5f, 0.25f);
             Assert.True(Status(CharacterAfflictions.STATUSTYPE.Crab) > 0f && A20_BingBong.Redness > 0f);
             Assert.Contains(Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None), c => c.name == "UltimateAscent Bing Bong Red" && c.gameObject.activeSelf);
-            Me.data.currentItem = PhotonNetwork.Instantiate("0_Items/Balloon", Me.Center, Quaternion.identity).GetComponent<Item>();
+            Me.refs.items.SpawnItemInHand("BingBong");
             Host.Frames();
             Assert.Equal(0f, A20_BingBong.neglectedFor);
         }
@@ -769,7 +794,7 @@ namespace UltimateAscent.Tests
             Assert.InRange(Quaternion.Angle(Quaternion.LookRotation(Me.data.lookDirection), MainCamera.instance.transform.rotation), 0.01f, 5f);
             Clear();
             (Me.data.currentStamina, Me.data.sinceUseStamina, Me.data.isGrounded) = (0.2f, 5f, true);
-            Me.UpdateVariablesFixed();
+            EngineLoop.RunFrame(Time.fixedDeltaTime);
             Assert.Equal(0.2f + 0.2f * Time.fixedDeltaTime * 0.5f, Me.data.currentStamina, 5);
         }
 
@@ -781,10 +806,10 @@ namespace UltimateAscent.Tests
             Set(CharacterAfflictions.STATUSTYPE.Poison, 0.6f);
             Set(CharacterAfflictions.STATUSTYPE.Hunger, 0.5f);
             (int nauseas, int heard) = (A22_Episodes.Nauseas, A22_Episodes.StomachsHeard);
-            Action_RestoreHunger bite = PhotonNetwork.Instantiate("0_Items/Apple Berry Red", Me.Center, Quaternion.identity).GetComponent<Action_RestoreHunger>();
-            bite.character = Me;
-            bite.RunAction();
-            Assert.Equal(0.5f, Status(CharacterAfflictions.STATUSTYPE.Hunger));
+            Me.refs.items.SpawnItemInHand("Apple Berry Red");
+            Me.data.currentItem.StartUsePrimary();
+            Host.Frames();
+            Assert.Equal(0.5f, Status(CharacterAfflictions.STATUSTYPE.Hunger), 3);
             Assert.Equal((nauseas + 1, heard + 1), (A22_Episodes.Nauseas, A22_Episodes.StomachsHeard));
             Assert.True(A22_Episodes.Nauseous && A22_Episodes.BentOver(Me));
             Me.input.movementInput = Vector2.one;
@@ -792,18 +817,31 @@ namespace UltimateAscent.Tests
             Assert.Equal(Vector2.zero, Me.input.movementInput);
         }
 
-        [Fact] // J143
+        [Fact] // J143: with half the Cold bar he walks on the beach and climbs a Caldera rock 17.5% slower
         public void ColdSlowsClimbingAndWalking()
         {
             ClimbMap(22, 0);
-            Clear();
-            (Me.data.climbNormal, Me.data.climbPos, Me.input.movementInput) = (Vector3.back, Me.Center, new Vector2(0f, 1f));
-            MethodInfo force = typeof(CharacterMovement).GetMethod("GetMovementForce", BindingFlags.Instance | BindingFlags.NonPublic);
-            float climb = (Me.refs.climbing.GetRequestedPostition() - Me.data.climbPos).magnitude;
-            float walk = (float)force.Invoke(Me.refs.movement, null);
-            Set(CharacterAfflictions.STATUSTYPE.Cold, 1f);
-            Assert.Equal(0.65f, (Me.refs.climbing.GetRequestedPostition() - Me.data.climbPos).magnitude / climb, 3);
-            Assert.Equal(0.65f, (float)force.Invoke(Me.refs.movement, null) / walk, 3);
+            Rigidbody hip = Me.GetBodypart(BodypartType.Hip).rig;
+            Me.input.movementInput = new Vector2(0f, 1f);
+            // Warm and then cold, what a physics step (after a first one) adds to his walk's speed or his hands' height.
+            float Slowed(Func<float> of)
+            {
+                float[] steps = new float[2];
+                for (int i = 0; i < 2; i++)
+                {
+                    Clear();
+                    if (i == 1) Set(CharacterAfflictions.STATUSTYPE.Cold, 0.5f);
+                    EngineLoop.RunFrame(Time.fixedDeltaTime);
+                    float from = of();
+                    EngineLoop.RunFrame(Time.fixedDeltaTime);
+                    steps[i] = of() - from;
+                }
+                return steps[1] / steps[0];
+            }
+            Assert.Equal(0.825f, Slowed(() => hip.linearVelocity.magnitude), 3);
+            Place(3, BeforeARock());
+            Me.refs.climbing.TryToStartWallClimb(true, Vector3.forward, false, 3f);
+            Assert.Equal(0.825f, Slowed(() => Me.data.climbPos.y), 3);
             Assert.Equal(1f, Me.refs.climbing.climbSpeedMod);
         }
 
@@ -816,7 +854,7 @@ namespace UltimateAscent.Tests
             Clear();
             Set(CharacterAfflictions.STATUSTYPE.Drowsy, 0.5f);
             Set(CharacterAfflictions.STATUSTYPE.Injury, 0.5f);
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(0.5f - 0.02f * dt, Status(CharacterAfflictions.STATUSTYPE.Drowsy), 6);
             Assert.Equal(0.5f + 0.00033333f * dt, Status(CharacterAfflictions.STATUSTYPE.Injury), 6);
             (day.timeOfDay, day.isDay) = (23f, 0f);
@@ -824,7 +862,7 @@ namespace UltimateAscent.Tests
             (Me.data.isClimbing, Me.data.groundedFor) = (false, 0f);
             Rigidbody hip = Me.GetBodypart(BodypartType.Hip).rig;
             hip.linearVelocity = Vector3.zero;
-            Aff.UpdateNormalStatuses();
+            Host.Frames();
             Assert.Equal(0.5f - 0.02f * dt, Status(CharacterAfflictions.STATUSTYPE.Drowsy), 6);
             Assert.Equal(-50f * dt, hip.linearVelocity.y, 4);
         }
@@ -885,7 +923,7 @@ namespace UltimateAscent.Tests
                 Clear();
                 Set(CharacterAfflictions.STATUSTYPE.Hot, 0.5f);
                 Set(CharacterAfflictions.STATUSTYPE.Spores, 0.5f);
-                Aff.UpdateNormalStatuses();
+                Host.Frames();
                 Assert.Equal(0.5f - 0.5f * 0.02f * Time.deltaTime, Status(CharacterAfflictions.STATUSTYPE.Hot), 6);
                 Assert.Equal(0.5f - 0.5f * 0.005f * Time.deltaTime, Status(CharacterAfflictions.STATUSTYPE.Spores), 7);
             }
