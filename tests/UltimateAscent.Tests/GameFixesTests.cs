@@ -337,15 +337,14 @@ namespace UltimateAscent.Tests
         public void J252_DynamiteBlowsOnlyOnce()
         {
             Host.Climb(9);
-            var blast = new GameObject("DynamiteBlast");
-            blast.SetActive(false);
-            var dynamite = Made<Dynamite>("Dynamite", Me.Center + Vector3.forward * 3f, typeof(PhotonView), typeof(Item), typeof(ItemCooking));
-            dynamite.explosionPrefab = dynamite.GetComponent<ItemCooking>().explosionPrefab = blast;
-            int repeats = ItemFixes.RepeatBlasts;
+            var dynamite = PhotonNetwork.Instantiate("0_Items/Dynamite", Me.Center + Vector3.forward * 3f, Quaternion.identity).GetComponent<Dynamite>();
+            GameObject blast = dynamite.explosionPrefab;
+            int Blasts() => Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == blast.name + "(Clone)");
+            int repeats = ItemFixes.RepeatBlasts, blasts = Blasts();
             dynamite.photonView.RPC("RPC_Explode", RpcTarget.All);
             dynamite.GetComponent<ItemCooking>().CookingExplodeImpl();
             dynamite.RPC_Explode();
-            Assert.Equal(1, Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == "DynamiteBlast(Clone)"));
+            Assert.Equal(blasts + 1, Blasts());
             Assert.Same(blast, dynamite.GetComponent<ItemCooking>().explosionPrefab);
             Assert.False(dynamite.gameObject.activeSelf);
             Assert.Equal(repeats + 2, ItemFixes.RepeatBlasts);
