@@ -121,6 +121,8 @@ public class CharacterInput : MonoBehaviour
     public bool jumpWasPressed;
     public bool usePrimaryIsPressed;
     public bool usePrimaryWasPressed;
+    public bool interactIsPressed;
+    public bool interactWasPressed;
 
     // What the player presses this frame; the stand-in has no device, so a run sets the fields.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -129,6 +131,7 @@ public class CharacterInput : MonoBehaviour
         jumpWasPressed &= jumpIsPressed;
         sprintWasPressed &= sprintIsPressed;
         usePrimaryWasPressed &= usePrimaryIsPressed;
+        interactWasPressed &= interactIsPressed;
     }
 
     private void Update()

@@ -178,6 +178,12 @@ public class Item : MonoBehaviourPun, IInteractible
         }
     }
 
+    // Picked up from the ground: into the picker's slot for it, and gone from the world.
+    public void Interact(Character interactor)
+    {
+        if (itemState == ItemState.Ground && interactor.player.AddItem(itemID, data, out ItemSlot _)) PhotonNetwork.Destroy(gameObject);
+    }
+
     public void StartUseSecondary()
     {
         if (CanUseSecondary()) isUsingSecondary = true;

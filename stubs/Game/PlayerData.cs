@@ -23,6 +23,16 @@ public class Player : MonoBehaviour
         return null;
     }
 
+    // An item taken: a backpack onto the back, anything else into the first empty pocket.
+    public bool AddItem(ushort itemID, ItemInstanceData instanceData, out ItemSlot slot)
+    {
+        ItemDatabase.TryGetItem(itemID, out Item prefab);
+        slot = prefab is Backpack ? backpackSlot : System.Array.Find(itemSlots, s => s.IsEmpty());
+        if (prefab == null || slot == null || !slot.IsEmpty()) return false;
+        slot.SetItem(prefab, instanceData);
+        return true;
+    }
+
     public void EmptySlot(Optionable<byte> slot, bool sync)
     {
         if (!slot.IsSome) return;

@@ -384,7 +384,7 @@ public class SingleItemSpawner : MonoBehaviour, ISpawner
 }
 
 // A suitcase that opens into items.
-public class Luggage : Spawner
+public class Luggage : Spawner, IInteractibleConstant
 {
     public enum LuggageState
     {
@@ -397,6 +397,8 @@ public class Luggage : Spawner
 
     public LuggageState state;
     public GameObject activateOnOpen;
+    // How long interact is held to open it.
+    public float openTime = 1f;
 
     private void Awake()
     {
@@ -406,6 +408,15 @@ public class Luggage : Spawner
     private void OnDestroy()
     {
         ALL_LUGGAGE.Remove(this);
+    }
+
+    public void Interact(Character interactor)
+    {
+    }
+
+    public float GetInteractTime(Character interactor)
+    {
+        return openTime;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -26,7 +26,20 @@ namespace UltimateAscent.Tests
             return Me.data.currentItem;
         }
 
-        static void Wear(string name) => Me.player.backpackSlot.SetItem(Prefab(name), null);
+        // The scout looks at the item lying before him and presses interact: he picks it up (a pack onto his back).
+        static void PickUp(Item item)
+        {
+            Me.data.lookDirection = (item.Center() - Me.Center).normalized;
+            Me.input.interactWasPressed = Me.input.interactIsPressed = true;
+            Host.Frames(1);
+            Me.input.interactWasPressed = Me.input.interactIsPressed = false;
+        }
+
+        static void Wear(string name)
+        {
+            PickUp(Spawn(name, Me.Center + Vector3.forward * 2f));
+            Host.Frames(1);
+        }
 
         // The run settings as the host sends them with the island load.
         static void Settings(bool custom, params (string key, int value)[] values)
@@ -218,11 +231,25 @@ namespace UltimateAscent.Tests
             Assert.Same(Prefab("Parachute").transform.Find("PChute").GetComponent<MeshFilter>().sharedMesh, pack.groundMesh.GetComponent<MeshFilter>().sharedMesh);
         }
 
-        static void Airborne(bool jumped)
+        // The scout stands on the beach (the engine reports the ground), then jumps, or steps off (the ground no longer reported).
+        static void Leave(bool jump)
         {
-            Me.data.isGrounded = false;
-            Me.data.sinceGrounded = 0f;
-            Me.data.sinceJump = jumped ? 0f : 10f;
+            Collider ground = MapHandler.Instance.segments[0].segmentParent.transform.Find("Terrain").GetComponent<Collider>();
+            EngineLoop.SendCollision(Me.GetBodypart(BodypartType.Hip).gameObject, new Collision(ground, Vector3.zero));
+            Host.Frames(20);
+            if (!jump) { Me.data.isGrounded = false; return; }
+            Me.input.jumpWasPressed = Me.input.jumpIsPressed = true;
+            Host.Frames(1);
+            Me.input.jumpWasPressed = Me.input.jumpIsPressed = false;
+        }
+
+        // A jump and a drop of 21 m, which opens the pack at once.
+        static void JumpAndDrop()
+        {
+            Leave(true);
+            Host.Frames(2);
+            Me.transform.position += Vector3.down * 21f;
+            Host.Frames(2);
         }
 
         [Theory] // J161
@@ -232,7 +259,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(9);
             Wear(AutoParachute.PrefabName);
-            Airborne(jumped);
+            Leave(jumped);
             EngineLoop.RunFrames((int)(before / 0.02f), 0.02f);
             Assert.True(Me.data.hasParachute);
             Assert.False(Me.refs.balloons._isParachuteOpen);
@@ -240,20 +267,16 @@ namespace UltimateAscent.Tests
             Assert.True(Me.refs.balloons._isParachuteOpen);
         }
 
-        [Fact] // J161: a long drop opens it at once, a carried game parachute keeps it shut
-        public void ADropOfTwentyOpensItUnlessAGameParachuteIsCarried()
+        [Theory] // J161: a long drop opens it at once, a carried game parachute keeps it shut
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ADropOfTwentyOpensItUnlessAGameParachuteIsCarried(bool carried)
         {
             Host.Climb(9);
             Wear(AutoParachute.PrefabName);
-            Me.player.itemSlots[0].SetItem(Prefab("Parachute"), null);
-            Airborne(true);
-            Host.Frames(2);
-            Me.transform.position += Vector3.down * 21f;
-            Host.Frames(2);
-            Assert.False(Me.refs.balloons._isParachuteOpen);
-            Me.player.itemSlots[0].EmptyOut();
-            Host.Frames(2);
-            Assert.True(Me.refs.balloons._isParachuteOpen);
+            if (carried) PickUp(Spawn("Parachute", Me.Center + Vector3.forward * 2f));
+            JumpAndDrop();
+            Assert.Equal(!carried, Me.refs.balloons._isParachuteOpen);
         }
 
         [Theory] // J162
@@ -265,14 +288,14 @@ namespace UltimateAscent.Tests
             Wear(AutoParachute.PrefabName);
             ItemInstanceData data = Me.player.backpackSlot.data;
             int mark = Host.Mark();
-            WithSetting(Plugin.VerboseLogging, true, () => Me.refs.balloons.SetParachute(true));
+            WithSetting(Plugin.VerboseLogging, true, JumpAndDrop);
             Assert.Contains(Host.LogSince(mark), l => l.EndsWith($"Auto-Parachute opened: {left} of 8 charges left."));
             Assert.Equal(left, AutoParachute.ChargesLeft(data));
             Assert.True(data.TryGetDataEntry(DataEntryKey.Fuel, out FloatItemData fuel));
             Assert.Equal(left / 8f, fuel.Value);
-            Me.refs.balloons.SetParachute(true);
+            Host.Frames(5);
             Assert.Equal(left, AutoParachute.ChargesLeft(data));
-            for (int i = 0; i < 8; i++) { Me.refs.balloons.SetParachute(false); Me.refs.balloons.SetParachute(true); }
+            for (int i = 0; i < 8; i++) JumpAndDrop();
             Assert.True(Me.player.backpackSlot.IsEmpty());
             Host.Frames(1);
             Assert.False(Me.data.hasParachute);
@@ -308,7 +331,7 @@ namespace UltimateAscent.Tests
                 Host.Frames(1);
                 Assert.Same(mine, handler.activeBackpackVisuals);
                 Assert.True(mine.view.activeSelf);
-                Me.refs.items.currentSelectedSlot = Zorro.Core.Optionable<byte>.Some(Player.BackpackSlotID);
+                Me.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(Player.BackpackSlotID));
                 Host.Frames(1);
                 Assert.False(mine.view.activeSelf);
             }
