@@ -449,14 +449,18 @@ public class ClimbingSpikeComponent : MonoBehaviour
     public GameObject hammeredVersionPrefab;
 }
 
-// A lit lantern burns its fuel.
+// A lit lantern burns its fuel. A use of the one held lights it while it has fuel, the next puts it out.
 public class Lantern : MonoBehaviour
 {
     public bool lit;
     public float fuel = 60f;
+    private bool wasUsed;
 
     private void Update()
     {
+        bool used = GetComponent<Item>().isUsingPrimary;
+        if (used && !wasUsed) lit = !lit && fuel > 0f;
+        wasUsed = used;
         if (!lit) return;
         fuel = Mathf.Max(0f, fuel - Time.deltaTime);
         if (fuel <= 0f) lit = false;

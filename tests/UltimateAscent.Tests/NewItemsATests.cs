@@ -29,7 +29,7 @@ namespace UltimateAscent.Tests
         // The scout looks at the item lying before him and presses interact: he picks it up (a pack onto his back).
         static void PickUp(Item item)
         {
-            Me.data.lookDirection = (item.Center() - Me.Center).normalized;
+            Me.data.lookDirection = (item.GetComponentInChildren<Collider>().bounds.center - Me.Center).normalized;
             Me.input.interactWasPressed = Me.input.interactIsPressed = true;
             Host.Frames(1);
             Me.input.interactWasPressed = Me.input.interactIsPressed = false;
@@ -231,16 +231,24 @@ namespace UltimateAscent.Tests
             Assert.Same(Prefab("Parachute").transform.Find("PChute").GetComponent<MeshFilter>().sharedMesh, pack.groundMesh.GetComponent<MeshFilter>().sharedMesh);
         }
 
-        // The scout stands on the beach (the engine reports the ground), then jumps, or steps off (the ground no longer reported).
-        static void Leave(bool jump)
+        // The engine reports the scout on the beach's ground; the player presses jump.
+        static void Land() => EngineLoop.SendCollision(Me.GetBodypart(BodypartType.Hip).gameObject,
+            new Collision(MapHandler.Instance.segments[0].segmentParent.transform.Find("Terrain").GetComponent<Collider>(), Vector3.zero));
+
+        static void PressJump()
         {
-            Collider ground = MapHandler.Instance.segments[0].segmentParent.transform.Find("Terrain").GetComponent<Collider>();
-            EngineLoop.SendCollision(Me.GetBodypart(BodypartType.Hip).gameObject, new Collision(ground, Vector3.zero));
-            Host.Frames(20);
-            if (!jump) { Me.data.isGrounded = false; return; }
             Me.input.jumpWasPressed = Me.input.jumpIsPressed = true;
             Host.Frames(1);
             Me.input.jumpWasPressed = Me.input.jumpIsPressed = false;
+        }
+
+        // The scout stands a moment, then jumps, or steps off (the ground no longer reported).
+        static void Leave(bool jump)
+        {
+            Land();
+            Host.Frames(20);
+            if (jump) PressJump();
+            else Me.data.isGrounded = false;
         }
 
         // A jump and a drop of 21 m, which opens the pack at once.
@@ -390,21 +398,16 @@ namespace UltimateAscent.Tests
             Assert.Equal(speed + 0.5f, Me.refs.movement.movementModifier, 4);
         }
 
+        // What the beach's small suitcase would hold, drawn that many times.
+        static System.Collections.Generic.List<GameObject> Suitcase(int draws) => Luggage.ALL_LUGGAGE.First(l => l.name == "LuggageSmall").GetObjectsToSpawn(draws, true);
+
         [Fact] // J168
         public void SomeLollipopSpawnsBecomeCherryOnes()
         {
             Host.Climb(9);
-            var spawner = new GameObject("LollipopSpawner").AddComponent<Spawner>();
-            try
-            {
-                spawner.spawnMode = Spawner.SpawnMode.SingleItem;
-                spawner.prefab = Prefab("Lollipop").gameObject;
-                UnityEngine.Random.InitState(168);
-                var made = spawner.GetObjectsToSpawn(40, true);
-                Assert.Contains(made, o => o == CherryLollipop.Template.gameObject);
-                Assert.Contains(made, o => o == spawner.prefab);
-            }
-            finally { Object.Destroy(spawner.gameObject); }
+            var made = Suitcase(400);
+            Assert.Contains(made, o => o == CherryLollipop.Template.gameObject);
+            Assert.Contains(made, o => o == Prefab("Lollipop").gameObject);
         }
 
         [Theory] // J168: in a custom run the cherry's share follows the two switches
@@ -414,17 +417,14 @@ namespace UltimateAscent.Tests
         public void ACustomRunsSwitchesDecideTheCherrysShare(int lollipop, int cherry, bool cherries, bool lollipops)
         {
             Settings(true, ("Item_Lollipop", lollipop), ("Item_" + CherryLollipop.PrefabName, cherry));
-            var spawner = new GameObject("LollipopSpawner").AddComponent<Spawner>();
             try
             {
                 Host.Climb(0);
-                spawner.spawnMode = Spawner.SpawnMode.SingleItem;
-                spawner.prefab = Prefab("Lollipop").gameObject;
-                var made = spawner.GetObjectsToSpawn(40, true);
+                var made = Suitcase(400);
                 Assert.Equal(cherries, made.Contains(CherryLollipop.Template.gameObject));
-                Assert.Equal(lollipops, made.Contains(spawner.prefab));
+                Assert.Equal(lollipops, made.Contains(Prefab("Lollipop").gameObject));
             }
-            finally { Object.Destroy(spawner.gameObject); Settings(false, ("Item_Lollipop", 1), ("Item_" + CherryLollipop.PrefabName, 1)); }
+            finally { Settings(false, ("Item_Lollipop", 1), ("Item_" + CherryLollipop.PrefabName, 1)); }
         }
 
         [Fact] // J169
@@ -599,9 +599,10 @@ namespace UltimateAscent.Tests
                 Host.Climb(9);
                 Assert.Equal(before + 1, SixSlotBackpack.SpawnedAtStart);
                 Item pack = Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Single(i => i.gameObject.name == SixSlotBackpack.PrefabName);
-                Me.player.backpackSlot.SetItem(SixSlotBackpack.Template, null);
-                Assert.Equal(SixSlotBackpack.PrefabName, Me.player.backpackSlot.GetPrefabName());
                 Assert.Equal(6, new BackpackReference(BackpackReference.BackpackType.World, pack.photonView).GetData().itemSlots.Length);
+                Me.transform.position = pack.transform.position - Vector3.forward * 2f;
+                PickUp(pack);
+                Assert.Equal(SixSlotBackpack.PrefabName, Me.player.backpackSlot.GetPrefabName());
             }));
         }
 
@@ -610,12 +611,11 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(9);
             Item pack = Spawn(SixSlotBackpack.PrefabName, Me.Center + Me.data.lookDirection * 1.5f);
-            Item book = Hold("Lollipop");
-            var clone = book.gameObject.AddComponent<Peak.Action_CloneSelectedItem>();
-            clone.character = Me;
-            clone.RunAction();
+            Item gem = Hold("Gem_Generosity");
+            gem.StartUsePrimary();
+            Host.Frames(2);
             Assert.Equal(1f, Me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Petrify), 3);
-            Assert.Equal(20, clone.petrify);
+            Assert.Equal(20, gem.GetComponent<Peak.Action_CloneSelectedItem>().petrify);
         }
 
         [Fact] // J179
@@ -626,7 +626,7 @@ namespace UltimateAscent.Tests
             Host.Frames(1);
             Assert.EndsWith("(six slots)", ((Backpack)pack).groundMesh.GetComponent<MeshFilter>().sharedMesh.name);
             Assert.Equal("SixSlotBackpack_icon", Prefab("Backpack").UIData.icon.name);
-            Wear("Backpack");
+            PickUp(pack);
             Host.Frames(1);
             Assert.Contains(Me.GetComponent<CharacterBackpackHandler>().backpackVisuals.GetComponentsInChildren<MeshFilter>(true), f => f.sharedMesh.name == "Cube (six slots)");
             WithSetting(Plugin.SixSlotBackpack, false, () =>
@@ -807,47 +807,39 @@ namespace UltimateAscent.Tests
         public void AHeldBackScoutMayJumpFreeAtNoStaminaCost()
         {
             Host.Climb(9);
-            Me.data.isGrounded = true;
-            Me.data.sinceJump = 1f;
+            Land();
+            Host.Frames(20);
             Me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Web, 0.3f);
-            try
-            {
-                int jumps = Struggling.Jumps;
-                Me.input.jumpWasPressed = Me.input.jumpIsPressed = true;
-                Host.Frames(1);
-                Assert.Equal(jumps + 1, Struggling.Jumps);
-                Assert.True(Me.data.sinceJump < 0.1f);
-                float stamina = Me.data.currentStamina;
-                Assert.True(Me.UseStamina(0.5f));
-                Assert.Equal(stamina, Me.data.currentStamina);
-            }
-            finally { Me.input.jumpWasPressed = Me.input.jumpIsPressed = false; }
+            int jumps = Struggling.Jumps;
+            PressJump();
+            Assert.Equal(jumps + 1, Struggling.Jumps);
+            Assert.True(Me.data.sinceJump < 0.1f);
+            float stamina = Me.data.currentStamina;
+            Assert.True(Me.UseStamina(0.5f));
+            Assert.Equal(stamina, Me.data.currentStamina);
         }
 
         [Fact] // J188: a press that comes too early is kept half a second
         public void ATooEarlyPressIsKeptForHalfASecond()
         {
             Host.Climb(9);
-            Me.data.isGrounded = true;
+            Land();
+            Host.Frames(20);
             Me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Web, 0.3f);
-            try
-            {
-                int jumps = Struggling.Jumps;
-                Me.data.sinceJump = 0f;
-                Me.input.jumpWasPressed = Me.input.jumpIsPressed = true;
-                Host.Frames(1);
-                Me.input.jumpWasPressed = Me.input.jumpIsPressed = false;
-                Assert.Equal(jumps, Struggling.Jumps);
-                EngineLoop.RunFrames(20, 0.02f);
-                Assert.Equal(jumps + 1, Struggling.Jumps);
-                Me.data.sinceJump = -1f;
-                Me.input.jumpWasPressed = Me.input.jumpIsPressed = true;
-                Host.Frames(1);
-                Me.input.jumpWasPressed = Me.input.jumpIsPressed = false;
-                EngineLoop.RunFrames(30, 0.02f);
-                Assert.Equal(jumps + 1, Struggling.Jumps);
-            }
-            finally { Me.input.jumpWasPressed = Me.input.jumpIsPressed = false; }
+            int jumps = Struggling.Jumps;
+            PressJump();
+            Land();
+            PressJump();
+            Assert.Equal(jumps + 1, Struggling.Jumps);
+            EngineLoop.RunFrames(20, 0.02f);
+            Assert.Equal(jumps + 2, Struggling.Jumps);
+            // Pressed in the air, it is forgotten before the landing.
+            EngineLoop.RunFrames(20, 0.02f);
+            PressJump();
+            EngineLoop.RunFrames(30, 0.02f);
+            Land();
+            EngineLoop.RunFrames(5, 0.02f);
+            Assert.Equal(jumps + 2, Struggling.Jumps);
         }
     }
 }

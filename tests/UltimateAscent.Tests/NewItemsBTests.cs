@@ -29,14 +29,18 @@ namespace UltimateAscent.Tests
             return Character.localCharacter.data.currentItem;
         }
 
-        // The item used by the local scout: its enabled actions of that kind run, as the game runs them.
-        static void Use<T>(Item item) where T : ItemAction
+        // The held item used by the local scout: its actions run as the use's cast finishes.
+        static void Use(Item item)
         {
-            foreach (T action in item.GetComponents<T>().Where(a => a.enabled).ToArray())
-            {
-                action.character = Character.localCharacter;
-                action.RunAction();
-            }
+            item.StartUsePrimary();
+            Host.Frames(2);
+        }
+
+        // The engine reports the scout on the ground a while.
+        static void Stand(Character scout)
+        {
+            EngineLoop.SendCollision(scout.GetBodypart(BodypartType.Hip).gameObject, new Collision(Segment(0).Find("Terrain").GetComponent<Collider>(), Vector3.zero));
+            EngineLoop.RunFrames(10, 0.2f);
         }
 
         static Item Prefab(string name) => ItemDatabase.TryGetItem(name, out Item item) ? item : null;
@@ -62,7 +66,7 @@ namespace UltimateAscent.Tests
             Lantern lamp = torch.GetComponent<Lantern>();
             torch.StartUseSecondary();
             Assert.False(torch.isUsingSecondary);
-            lamp.lit = true;
+            Use(torch);
             float fuel = lamp.fuel;
             int burns = TorchItem.Burns;
             torch.StartUseSecondary();
@@ -74,17 +78,19 @@ namespace UltimateAscent.Tests
             [Fact] // J190
         public void LitTorchPushesAGhostAway()
         {
-            Host.Climb(9);
+            ClimbOn(1, 9);
             Character me = Character.localCharacter;
-            Hold("Torch").GetComponent<Lantern>().lit = true;
-            var body = new GameObject("Ghost");
-            body.transform.position = me.Center + Vector3.forward * 3f;
-            var ghost = body.AddComponent<Peak.GhostBall>();
-            ghost.rig = body.AddComponent<Rigidbody>();
-            ghost.target = me;
-            Host.Frames(2);
+            Game.Content.StandInGame.EnterSegment(3);
+            GhostBallSpawner ghosts = Segment(3).GetComponentInChildren<GhostBallSpawner>();
+            EngineLoop.RunFrame(ghosts.currentSpawnTime - 0.5f);
+            me.transform.position = ghosts.transform.position + new Vector3(0f, -9.9f, -50f);
+            Host.Frames(60);
+            Peak.GhostBall ghost = Object.FindAnyObjectByType<Peak.GhostBall>();
+            Assert.Same(me, ghost.target);
+            Use(Hold("Torch"));
+            for (int i = 0; i < 300 && ghost.burnTick <= 0f; i++) EngineLoop.RunFrame(0.05f);
             Assert.True(ghost.burnTick > 0f);
-            Assert.True(ghost.rig.linearVelocity.z > 0f);
+            Assert.True(ghost.rig.linearVelocity.z < 0f);
         }
 
         [Fact] // J191
@@ -122,7 +128,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(ascent);
             CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
-            Use<Action_ApplyAffliction>(Hold(ToxicDrink.PrefabName));
+            Use(Hold(ToxicDrink.PrefabName));
             var boost = afflictions.afflictionList.OfType<Peak.Afflictions.Affliction_FasterBoi>().Single();
             Assert.Equal((move, climb, seconds), (boost.moveSpeedMod, boost.climbSpeedMod, boost.totalTime));
             Assert.Equal(1, ToxicDrink.DosesPending);
@@ -139,8 +145,8 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(9);
             CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
-            Use<Action_ApplyAffliction>(Hold("Energy Drink"));
-            Use<Action_ApplyAffliction>(Hold(ToxicDrink.PrefabName));
+            Use(Hold("Energy Drink"));
+            Use(Hold(ToxicDrink.PrefabName));
             var boost = afflictions.afflictionList.OfType<Peak.Afflictions.Affliction_FasterBoi>().Single();
             Assert.Equal((3f, 10f), (boost.moveSpeedMod, boost.totalTime));
             Assert.Equal(1, ToxicDrink.DosesPending);
@@ -155,10 +161,8 @@ namespace UltimateAscent.Tests
             Item wafers = Prefab(VanillaWafers.VanillaPrefab);
             Assert.Equal(0.05f, wafers.GetComponent<Action_RestoreHunger>().restorationAmount);
             Assert.Equal(0.2f, wafers.GetComponent<Action_GiveExtraStamina>().amount);
-            var box = new GameObject("Box").AddComponent<Spawner>();
-            box.spawnMode = Spawner.SpawnMode.SingleItem;
-            box.prefab = Prefab(VanillaWafers.CookiesPrefab).gameObject;
-            Assert.InRange(box.GetObjectsToSpawn(400, true).Count(o => o == wafers.gameObject), 150, 250);
+            var cookies = Luggage.ALL_LUGGAGE.First(l => l.name == "LuggageSmall").GetObjectsToSpawn(2000, true).Where(o => o.name.StartsWith(VanillaWafers.CookiesPrefab)).ToList();
+            Assert.InRange(cookies.Count(o => o == wafers.gameObject) / (float)cookies.Count, 0.4f, 0.6f);
         }
 
         [Fact] // J196
@@ -169,7 +173,7 @@ namespace UltimateAscent.Tests
             Host.Frames(1);
             var uses = compass.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
             Assert.Equal((true, 1), (uses.HasData, uses.Value));
-            Use<Action_ReduceUses>(compass);
+            Use(compass);
             Assert.Equal(1, uses.Value);
             Assert.Contains(WarpCompass.Template.gameObject, LootData.GetRandomItems(SpawnPool.Overworld, 20));
         }
@@ -182,13 +186,12 @@ namespace UltimateAscent.Tests
             Item compass = Hold(WarpCompass.PrefabName);
             Host.Frames(1);
             int kept = WarpCompass.Kept, warps = WarpCompass.Warps;
-            Use<Action_WarpToRandomPlayer>(compass);
+            Use(compass);
             Assert.Equal(kept + 1, WarpCompass.Kept);
             Assert.Equal(WarpCompass.NoOne.English, GUIManager.instance.gloomRises.transform.parent.Find("UltimateAscent Notice").GetComponent<TMPro.TextMeshProUGUI>().text);
             Character mate = Mate(me.transform.position + Vector3.forward * 15f);
-            mate.data.isGrounded = true;
-            mate.data.groundedFor = 2f;
-            Use<Action_WarpToRandomPlayer>(compass);
+            Stand(mate);
+            Use(compass);
             Assert.Equal(warps + 1, WarpCompass.Warps);
             Assert.InRange(HelperFunctions.FlatDistance(me.Center, mate.Center), 1f, 3.5f);
             Assert.Equal(0, compass.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
@@ -200,7 +203,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(ascent);
             Assert.True(ItemDatabase.TryGetItem(WildFoods.WonderberryId, out Item berry));
-            Use<Action_ApplyAffliction>(Hold(berry.name));
+            Use(Hold(berry.name));
             Assert.Equal(rush, Character.localCharacter.refs.afflictions.afflictionList.OfType<Peak.Afflictions.Affliction_InfiniteStamina>().Single().totalTime);
             Assert.Equal(WildFoods.WonderberryRush, berry.GetComponent<Action_ApplyAffliction>().affliction.totalTime);
             Assert.Equal(WildFoods.WeirdShroomHunger, Prefab(WildFoods.WeirdShroomPrefab).GetComponent<Action_RestoreHunger>().restorationAmount);
@@ -501,7 +504,7 @@ namespace UltimateAscent.Tests
             try
             {
                 int mark = Host.Mark();
-                Character.localCharacter.refs.items.photonView.RPC("EquipSlotRpc", Photon.Pun.RpcTarget.All, -1, -1);
+                Character.localCharacter.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.None);
                 Assert.DoesNotContain(Host.LogSince(mark), l => l.Contains("[hold]"));
                 Host.Frames(1);
                 string line = Host.LogSince(mark).Single(l => l.Contains("[hold]"));
@@ -533,7 +536,7 @@ namespace UltimateAscent.Tests
             Host.Climb(9);
             Item drink = Hold(ToxicDrink.PrefabName);
             drink.GetComponent<ItemCooking>().FinishCooking();
-            Use<Action_ApplyAffliction>(drink);
+            Use(drink);
             Assert.Single(Character.localCharacter.refs.afflictions.afflictionList.OfType<Peak.Afflictions.Affliction_FasterBoi>());
             Assert.Equal(0, ToxicDrink.DosesPending);
         }
@@ -543,11 +546,10 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(9);
             Character mate = Mate(Character.localCharacter.transform.position + Vector3.forward * 15f);
-            mate.data.isGrounded = true;
-            mate.data.groundedFor = 0.5f;
             Item compass = Hold(WarpCompass.PrefabName);
             Host.Frames(1);
-            Use<Action_WarpToRandomPlayer>(compass);
+            EngineLoop.SendCollision(mate.GetBodypart(BodypartType.Hip).gameObject, new Collision(Segment(0).Find("Terrain").GetComponent<Collider>(), Vector3.zero));
+            Use(compass);
             Assert.Equal(1, compass.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
             Assert.Equal(WarpCompass.NotOnGround.English, GUIManager.instance.gloomRises.transform.parent.Find("UltimateAscent Notice").GetComponent<TMPro.TextMeshProUGUI>().text);
         }
