@@ -188,6 +188,14 @@ namespace UltimateAscent.Tests
             Assert.True(crab.transform.position.y > crab.startPos.y - 0.5f);
         }
 
+        // The scout stands beside the crab until it pinches (or a while, if it does not).
+        static void Pinched(BeachCrab crab)
+        {
+            Stand(crab.transform.position + Vector3.right * 1.5f);
+            int pinches = Crabs.PinchSounds;
+            for (int i = 0; i < 40 && Crabs.PinchSounds == pinches; i++) Frames(1, 0.1f);
+        }
+
         [Theory] // J222, issue 6: Strength 0.5 below ascent 17 and in custom runs, 1 from 17
         [InlineData(9, false, 0.05f)]
         [InlineData(17, false, 0.1f)]
@@ -199,7 +207,7 @@ namespace UltimateAscent.Tests
             BeachCrab crab = Crab();
             Hold("FortifiedMilk");
             int pinches = Crabs.PinchesTaken, out_ = Crabs.ItemsKnockedOut;
-            crab.InflictAttack(Me);
+            Pinched(crab);
             Frames(2, 0.1f);
             Assert.Equal((pinches + 1, out_ + 1), (Crabs.PinchesTaken, Crabs.ItemsKnockedOut));
             Assert.Equal(injury, Status(S.Injury), 3);
@@ -211,10 +219,10 @@ namespace UltimateAscent.Tests
         {
             Climb(9);
             BeachCrab crab = Crab();
-            Me.Fall(1f);
+            Me.Fall(3f);
             int pinches = Crabs.PinchesTaken, sounds = Crabs.PinchSounds;
-            crab.InflictAttack(Me);
-            Frames(3, 0.1f);
+            Stand(crab.transform.position + Vector3.right * 1.5f);
+            Frames(25, 0.1f);
             Assert.Equal((pinches, sounds), (Crabs.PinchesTaken, Crabs.PinchSounds));
             Assert.Equal(0f, Status(S.Injury));
         }
@@ -279,7 +287,7 @@ namespace UltimateAscent.Tests
             int snaps = Crabs.PinchSounds;
             SFX_Instance[] hits = ZombieDagger.HitSfx();
             Frames(1, 0.5f);
-            crab.InflictAttack(Me);
+            Pinched(crab);
             float at = Time.time;
             Assert.Equal(snaps + 1, Crabs.PinchSounds);
             Assert.NotNull(CrabLook.LastSnap);
@@ -452,10 +460,8 @@ namespace UltimateAscent.Tests
         {
             Climb(9);
             Snakes.Bitten(Me, Snakes.Kind.Tree);
-            Item item = Hold(name);
-            ItemAction use = item.GetComponents<ItemAction>().First(a => a is Action_ModifyStatus || a is Action_ClearAllStatus);
-            use.character = Me;
-            use.RunAction();
+            Hold(name).StartUsePrimary();
+            Frames(2, 0.1f);
             Assert.Equal(cures, SnakeParalysis.Left(Me) == 0f);
             if (cures) Assert.Equal(name, SnakeParalysis.LastCure);
         }
@@ -465,9 +471,11 @@ namespace UltimateAscent.Tests
         {
             Climb(9);
             Snakes.Bitten(Me, Snakes.Kind.Tree);
-            var puff = new GameObject("HealingPuffShroomSpawn");
-            puff.transform.position = Me.Center + Vector3.forward;
-            puff.AddComponent<AOE>().Explode();
+            // A Remedy Fungus lands beside the scout and bursts.
+            Item fungus = PhotonNetwork.InstantiateItemRoom("HealingPuffShroom", Me.transform.position + Vector3.forward, Quaternion.identity, true).GetComponent<Item>();
+            Collider ground = MapHandler.Instance.segments[0].segmentParent.transform.Find("Terrain").GetComponent<Collider>();
+            EngineLoop.SendCollision(fungus.gameObject, new Collision(ground, Vector3.down * 5f));
+            Frames(2, 0.1f);
             Assert.Equal(0f, SnakeParalysis.Left(Me));
             Assert.Equal("Remedy Fungus cloud", SnakeParalysis.LastCure);
         }
@@ -477,10 +485,13 @@ namespace UltimateAscent.Tests
         {
             Climb(9);
             Snakes.Bitten(Me, Snakes.Kind.Tree);
-            var dart = new GameObject("HealingDart");
-            Action_RaycastDart shot = dart.AddComponent<Action_RaycastDart>();
-            shot.item = dart.AddComponent<Item>();
-            shot.RPC_DartImpact(Me.photonView.ViewID, Me.Center + Vector3.forward * 5f, Me.Center);
+            // A mate three metres off shoots the scout with the healing blowgun.
+            Character me = Me, mate = CharacterSpawner.CreateScout("Mate", me.transform.position + Vector3.forward * 3f);
+            Character.localCharacter = Character.observedCharacter = me;
+            mate.data.lookDirection = (me.Center - mate.Center).normalized;
+            mate.refs.items.SpawnItemInHand("HealingDart");
+            mate.data.currentItem.StartUsePrimary();
+            Frames(2, 0.1f);
             Assert.Equal(0f, SnakeParalysis.Left(Me));
             Assert.Equal("HealingDart", SnakeParalysis.LastCure);
         }
@@ -609,12 +620,16 @@ namespace UltimateAscent.Tests
             Assert.Equal(ascent >= 17, ZombieTargets.Shares > shares);
         }
 
+        // The scout walks up to the beach's clown chest and holds interact on it until it opens.
         static void ClownChest()
         {
-            Luggage luggage = Luggage.ALL_LUGGAGE.First(l => l.name == "LuggageBig");
-            luggage.gameObject.tag = "ClownLuggage";
+            Luggage chest = Luggage.ALL_LUGGAGE.First(l => l.CompareTag("ClownLuggage"));
             A21_PainfulLuggage.NextTrick = 4;
-            luggage.Interact_CastFinished(Me);
+            Stand(chest.transform.position - Vector3.forward * 2f);
+            Me.data.lookDirection = (chest.GetComponentInChildren<Collider>().bounds.center - Me.Center).normalized;
+            Me.input.interactWasPressed = Me.input.interactIsPressed = true;
+            for (int i = 0; i < 20 && chest.state != Luggage.LuggageState.Opened; i++) Frames(1, 0.1f);
+            Me.input.interactWasPressed = Me.input.interactIsPressed = false;
         }
 
         [Fact] // J239

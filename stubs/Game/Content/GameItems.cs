@@ -119,6 +119,8 @@ namespace Game.Content
             Creatures();
             TunedItems();
             LeaveBehind();
+            // The healing blowgun: its dart goes to the scout looked at.
+            Use<Action_RaycastDart>(Make<Item>("HealingDart", "Blowgun", SpawnPool.None, Rarity.Rare));
         }
 
         // ---- the plain parts of every item ----
@@ -328,7 +330,7 @@ namespace Game.Content
         }
 
         // Items that leave something in the world: the stove set down, the anti-zooka's bubble, the remedy
-        // fungus's healing puff where it bursts; and the Gloom's worm come out early, which cures drowsiness.
+        // fungus's healing puff where it bursts (it heals half an injury over its life); and the Gloom's worm come out early, which cures drowsiness.
         static void LeaveBehind()
         {
             GameObject stove = Parts.Prefab("PortableStovetop");
@@ -345,6 +347,8 @@ namespace Game.Content
             GameObject puff = Parts.Prefab("HealingPuffShroomSpawn");
             GameObject cloud = Parts.Effect(puff.transform, "Cloud").gameObject;
             cloud.AddComponent<Peak.StatusFieldBase>().radius = 3f;
+            StatusField heal = cloud.AddComponent<StatusField>();
+            (heal.statusType, heal.statusAmountPerSecond, heal.radius) = (STATUS.Injury, -0.5f / 15f, 3f);
             cloud.AddComponent<RemoveAfterSeconds>().seconds = 15f;
             Make<Item>("HealingPuffShroom", "Remedy Fungus", SpawnPool.None, Rarity.Uncommon).gameObject.AddComponent<ShelfShroom>().instantiateOnBreak = puff;
         }

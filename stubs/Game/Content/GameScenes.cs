@@ -1,7 +1,7 @@
 // Stand-in for the game's scenes: "Airport" (the HUD, the boarding pass and its kiosk, the passport,
 // a rope on its anchor, the game's services and the scout) and the level scenes MapBaker names ("Level_0".., one per map,
 // its biomes from MapBaker.BiomeIDs): a mountain of six segments with ground, campfires, spawners,
-// luggage, weather zones and hazards, what the plug-in finds there (Lookers, mimics, revive statues, a fly trap, the
+// luggage, weather zones and hazards, what the plug-in finds there (Lookers, mimics, revive statues, a clown chest, a fly trap, the
 // summit's hill), the sky's clock, the fog and its origins, the end screen, the local scout on the beach and the Scoutmaster.
 using System.Collections.Generic;
 using Photon.Pun;
@@ -694,7 +694,7 @@ namespace Game.Content
             return origins;
         }
 
-        // A revive statue and a mimic in each middle segment; the Roots' Lookers, the Tropics' fly trap, the
+        // A revive statue and a mimic in each middle segment, the beach's clown chest; the Roots' Lookers, the Tropics' fly trap, the
         // Citadel's chests and the summit's hill.
         static void Landmarks(Transform part, int segment, Biome.BiomeType biome)
         {
@@ -702,6 +702,12 @@ namespace Game.Content
             {
                 Statue(part, new Vector3(25f, 0f, 180f));
                 Mimic(part, new Vector3(-25f, 0f, 240f));
+            }
+            // The beach's clown chest, in its far corner.
+            if (segment == 0)
+            {
+                Luggage(part, "LuggageClown", new Vector3(-50f, 0f, 280f), SpawnPool.Luggage_01, 1);
+                part.Find("LuggageClown").gameObject.tag = "ClownLuggage";
             }
             switch (biome)
             {

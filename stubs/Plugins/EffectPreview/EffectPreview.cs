@@ -1,5 +1,5 @@
 // Stand-in for the Effect Preview plug-in (cards showing what an item would do): only what src/Compat/EffectPreview.cs reaches by name.
-// The calculators read the item's own actions; Plugin.Register() installs it.
+// The calculators read the item's own actions (and the cloud a broken shroom leaves); Plugin.Register() installs it.
 
 using System;
 using System.Collections.Generic;
@@ -98,6 +98,17 @@ namespace EffectPreview.Preview
                 if (status.changeAmount < 0f)
                 {
                     preview.StatusRemovalCaps[status.statusType] = -status.changeAmount;
+                }
+            }
+            // What the cloud a broken shroom leaves takes off over its life.
+            ShelfShroom shroom = item.GetComponent<ShelfShroom>();
+            GameObject cloud = shroom != null ? shroom.instantiateOnBreak : null;
+            RemoveAfterSeconds life = cloud != null ? cloud.GetComponentInChildren<RemoveAfterSeconds>(true) : null;
+            foreach (StatusField field in life != null ? cloud.GetComponentsInChildren<StatusField>(true) : new StatusField[0])
+            {
+                if (field.statusAmountPerSecond < 0f)
+                {
+                    preview.StatusRemovalCaps[field.statusType] = -field.statusAmountPerSecond * life.seconds;
                 }
             }
         }
