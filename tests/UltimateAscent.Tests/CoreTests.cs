@@ -39,14 +39,12 @@ namespace UltimateAscent.Tests
             return new Undo(() => { PhotonNetwork.LeaveRoom(); PhotonNetwork.StartRoom(); });
         }
 
-        // The host's call that every client gets: load that level at that ascent.
-        private static void Load(string scene, int ascent)
+        // A climb at that ascent on the map picked on the boarding pass.
+        private static void Load(int map, int ascent)
         {
             Host.Start();
-            StandInGame.Boot();
-            EngineLoop.RunFrame();
-            Object.FindAnyObjectByType<AirportCheckInKiosk>().photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, scene, ascent, RunSettings.Serialize());
-            Host.Frames(3);
+            try { MapPicker.Picked = map; Host.Climb(ascent); }
+            finally { MapPicker.Picked = MapPicker.Today; }
         }
 
         private static T Static<T>(Type type, string name)
@@ -512,7 +510,7 @@ namespace UltimateAscent.Tests
         [Fact] // J281
         public void J281_TheWindBlowsSpruceNeedlesIntoExposedScoutsAndItems()
         {
-            Load("Level_1", 25);
+            Load(1, 25);
             StandInGame.EnterSegment(1);
             WindChillZone wind = Object.FindObjectsByType<WindChillZone>(FindObjectsSortMode.None).Single(z => z.windMovesItems);
             float fixedStep = Time.fixedDeltaTime;

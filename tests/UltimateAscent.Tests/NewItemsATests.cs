@@ -33,13 +33,10 @@ namespace UltimateAscent.Tests
             Me.input.interactWasPressed = Me.input.interactIsPressed = true;
             Host.Frames(1);
             Me.input.interactWasPressed = Me.input.interactIsPressed = false;
-        }
-
-        static void Wear(string name)
-        {
-            PickUp(Spawn(name, Me.Center + Vector3.forward * 2f));
             Host.Frames(1);
         }
+
+        static void Wear(string name) => PickUp(Spawn(name, Me.Center + Vector3.forward * 2f));
 
         // The run settings as the host sends them with the island load.
         static void Settings(bool custom, params (string key, int value)[] values)

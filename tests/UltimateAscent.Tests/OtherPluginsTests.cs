@@ -54,14 +54,19 @@ namespace UltimateAscent.Tests
             FinalAscentSegments.CurrentStage = null;
         }
 
-        static Luggage Bag(string name)
+        // The level's small suitcases, from the beach up.
+        static Luggage Bag(int segment = 0) => Luggage.ALL_LUGGAGE.Where(l => l.name == "LuggageSmall").ElementAt(segment);
+
+        // The scout walks up to the suitcase and holds interact on it until it opens.
+        static void Open(Luggage bag)
         {
-            var go = new GameObject(name);
-            go.transform.position = Me.Center + Vector3.forward;
-            go.AddComponent<PhotonView>();
-            var bag = go.AddComponent<Luggage>();
-            bag.spawnOnStart = false;
-            return bag;
+            Me.transform.position = bag.transform.position - Vector3.forward * 2f;
+            Me.data.lookDirection = (bag.GetComponentInChildren<Collider>().bounds.center - Me.Center).normalized;
+            Me.input.interactWasPressed = Me.input.interactIsPressed = true;
+            for (int i = 0; i < 20 && bag.state != Luggage.LuggageState.Opened; i++) EngineLoop.RunFrame(0.1f);
+            Me.input.interactWasPressed = Me.input.interactIsPressed = false;
+            EngineLoop.RunFrame(0.1f);
+            Assert.Equal(Luggage.LuggageState.Opened, bag.state);
         }
 
         // Frames of a second each (one physics step each), for the once-a-second steps.
@@ -151,14 +156,14 @@ namespace UltimateAscent.Tests
         public void LuggageTfaSpawnedHurtsNoOneOnAscent21()
         {
             Host.Climb(21);
-            Luggage tagged = Bag("LuggageSmall");
+            // TFA's tag on a suitcase it spawned, and its mandrake line on another.
+            Luggage tagged = Bag(0), lined = Bag(1);
             tagged.photonView.InstantiationData = new object[] { "FA_luggage" };
-            Luggage lined = Bag("LuggageSmall");
             lined.gameObject.AddComponent<FinalAscentMandrakeLine>();
             Clear();
-            tagged.Interact_CastFinished(Me);
+            Open(tagged);
             Assert.Equal(0f, Status(S.Injury));
-            lined.Interact_CastFinished(Me);
+            Open(lined);
             Assert.Equal(0.06f, Status(S.Injury), 4);
         }
 
@@ -312,14 +317,14 @@ namespace UltimateAscent.Tests
         public void CookingCardShowsTheNextLevelKeepsPoisonAndStopsWithHotCampfires()
         {
             Host.Climb(15);
-            Item egg = Spawn("Egg");
-            var poison = egg.gameObject.AddComponent<Action_InflictPoison>();
-            (poison.poisonPerSecond, poison.inflictionTime) = (0.01f, 10f);
-            ItemPreview card = CookingPreviewCalculator.Compute(egg, Me);
-            Assert.Equal(0.175f, card.Statuses[S.Poison], 4);
-            Assert.Equal(0.01f, poison.poisonPerSecond);
+            Item button = Spawn("Mushroom Button");
+            var poison = button.GetComponent<Action_InflictPoison>();
+            float raw = poison.poisonPerSecond;
+            ItemPreview card = CookingPreviewCalculator.Compute(button, Me);
+            Assert.Equal(1.5f, card.Statuses[S.Poison], 4);
+            Assert.Equal(raw, poison.poisonPerSecond);
             Host.Climb(17);
-            egg = Spawn("Egg");
+            Item egg = Spawn("Egg");
             Assert.False(CookingPreviewCalculator.CanPreviewNextStage(egg));
             Plugin.HotCampfires.Value = false;
             try { Assert.True(CookingPreviewCalculator.CanPreviewNextStage(egg)); }
@@ -330,10 +335,8 @@ namespace UltimateAscent.Tests
         public void SmallerCardsShowAscentNumbers()
         {
             Host.Climb(21);
-            Item kit = Spawn("FirstAidKit");
-            kit.gameObject.AddComponent<ShelfShroom>().instantiateOnBreak = new GameObject("HealingPuffShroomSpawn");
             var cloud = new ItemPreview();
-            TimedUsagePreviewCalculator.Compute(kit, cloud);
+            TimedUsagePreviewCalculator.Compute(Spawn("HealingPuffShroom"), cloud);
             Assert.Equal(0.5f * 8f / 15f, cloud.StatusRemovalCaps[S.Injury], 4);
             Item jetpack = Spawn("Jetpack");
             JetpackFuelPreviewCalculator.FuelByItem[jetpack.gameObject.name] = 40;
@@ -347,15 +350,14 @@ namespace UltimateAscent.Tests
             Interaction.instance.bestCharacter = null;
             ItemPreview eaten = CannibalismPreviewCalculator.Compute(Me);
             Assert.Equal((0.15f, 0.5f), (eaten.Statuses[S.Curse], eaten.Statuses[S.Poison]));
-            Assert.Equal(0.06f, LuggagePreviewCalculator.Compute(Bag("LuggageSmall")).Statuses[S.Injury], 4);
+            Assert.Equal(0.06f, LuggagePreviewCalculator.Compute(Bag()).Statuses[S.Injury], 4);
         }
 
         [Fact] // J274
         public void CloneCardShowsMysticalPetrifyForTheModsMysticalItems()
         {
             Host.Climb(9);
-            var clone = new GameObject("Cloner").AddComponent<Action_CloneSelectedItem>();
-            (clone.petrify, clone.petrifyMystical) = (20, 50);
+            var clone = Held("Gem_Generosity").GetComponent<Action_CloneSelectedItem>();
             Item compass = Spawn("Warp Compass");
             Assert.Equal(0.5f, DynamicPetrifyPreview.ComputeClone(clone), 4);
             UnityEngine.Object.DestroyImmediate(compass.gameObject);
@@ -380,9 +382,7 @@ namespace UltimateAscent.Tests
         public void ItemStatsGetsAStandInForAMissingDrowsiness()
         {
             Host.Climb(9);
-            Item egg = Held("Egg");
-            var rush = new Affliction_InfiniteStamina(5f);
-            egg.gameObject.AddComponent<Action_ApplyAffliction>().affliction = rush;
+            var rush = (Affliction_InfiniteStamina)Held(WildFoods.WonderberryPrefab).GetComponent<Action_ApplyAffliction>().affliction;
             int failures = Stats.Failures + Stats.Caught;
             GUIManager.instance.temporaryItem.SetItem(null);
             Assert.Equal("0", Number("DrowsyStat").text);
