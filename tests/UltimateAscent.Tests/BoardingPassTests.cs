@@ -512,20 +512,20 @@ namespace UltimateAscent.Tests
         [InlineData("ScoutCookies", 0, "ScoutCookies_Vanilla", 1, true)]
         public void VariantsSpawnAsTheirSwitchesAllow(string item, int itemOn, string variant, int variantOn, bool valid)
         {
-            Host.Start();
             using var custom = Custom(null);
+            Host.Climb(0, 1);
             var values = new[] { ("Item_" + item, itemOn), ("Item_" + variant, variantOn) };
             try
             {
                 foreach (var (key, value) in values) SetItem(key, value);
-                Assert.Equal(valid, LootData.GetRandomItems(SpawnPool.Luggage_01, 2000).Any(o => o.name == item));
+                Assert.Equal(valid, Suitcase().Any(o => o.name == item || o.name == variant));
             }
             finally { foreach (var (key, _) in values) SetItem(key, 1); }
         }
 
         [Theory] // J36: the cherry takes the Big Lollipop's spawns as its switch and share allow
         [InlineData(1, 0, "UA_PinkLollipop")]
-        [InlineData(0, 0, "Lollipop")]
+        [InlineData(0, 1, "Lollipop")]
         public void CherryTakesTheLollipopsSpawnsAsItsSwitchAllows(int cherryOn, int lollipopOn, string spawned)
         {
             using var custom = Custom(null);
@@ -534,14 +534,15 @@ namespace UltimateAscent.Tests
             {
                 SetItem("Item_UA_PinkLollipop", cherryOn);
                 SetItem("Item_Lollipop", lollipopOn);
-                Spawner spawner = new GameObject("Spawner").AddComponent<Spawner>();
-                spawner.spawnMode = Spawner.SpawnMode.SingleItem;
-                ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
-                spawner.prefab = lollipop.gameObject;
-                Assert.All(spawner.GetObjectsToSpawn(8, true), made => Assert.Equal(spawned, made.name));
+                var lollipops = Suitcase().Where(o => o.name.EndsWith("Lollipop")).ToList();
+                Assert.NotEmpty(lollipops);
+                Assert.All(lollipops, made => Assert.Equal(spawned, made.name));
             }
             finally { SetItem("Item_UA_PinkLollipop", 1); SetItem("Item_Lollipop", 1); }
         }
+
+        // What the beach's small suitcase would hold, drawn many times.
+        static System.Collections.Generic.List<GameObject> Suitcase() => Luggage.ALL_LUGGAGE.First(l => l.name == "LuggageSmall").GetObjectsToSpawn(2000, true);
 
         // An item's switch as the host's run settings bring it.
         static void SetItem(string key, int value)

@@ -523,7 +523,9 @@ namespace UltimateAscent.Tests
         public void ModItemsDoNotSpawnWithNewItemsOff(string prefab, SpawnPool pool)
         {
             Host.Climb(9);
-            int Drawn() => LootData.GetRandomItems(pool, 2000).Count(o => o == Prefab(prefab).gameObject);
+            // Drawn by the level's luggage of that pool (the statues' ancient one), else from the pool itself.
+            Luggage chest = Luggage.ALL_LUGGAGE.FirstOrDefault(l => l.spawnPool == pool);
+            int Drawn() => (chest != null ? chest.GetObjectsToSpawn(2000, true) : LootData.GetRandomItems(pool, 2000)).Count(o => o == Prefab(prefab).gameObject);
             Assert.True(Drawn() > 0);
             Plugin.NewItems.Value = false;
             try { Assert.Equal(0, Drawn()); }
