@@ -684,7 +684,7 @@ namespace UltimateAscent.Tests
             Vector3 rest = stick.defaultPos;
             SFX_Instance sound = StickItem.SwingSound();
             Host.Frames(60);
-            stick.GetComponent<Action_PlayItemAnimation>().PlayAnimationRPC();
+            stick.StartUsePrimary();
             Assert.Equal(Time.time, sound.lastPlayed);
             Host.Frames(30);
             Assert.NotEqual(rest, stick.defaultPos);
