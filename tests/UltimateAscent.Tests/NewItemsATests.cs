@@ -14,6 +14,9 @@ namespace UltimateAscent.Tests
     // "6. New items", J160-J188, with issue 7 (the Climbing Chalk) and issue 6 (the NewItems switches).
     public class NewItemsATests
     {
+        // The plug-in is started before a test reads its settings.
+        public NewItemsATests() => Host.Start();
+
         static Character Me => Character.localCharacter;
 
         static Item Prefab(string name) => ItemDatabase.TryGetItem(name, out Item item) ? item : null;
