@@ -395,6 +395,9 @@ public class Bodypart : MonoBehaviour
     private void OnCollisionEnter(Collision collision)
     {
         if (character != null && character.refs.movement != null) character.refs.movement.OnCollision(collision);
+        // A surface that acts on touch (a bounce pad, hot rock) acts on the scout, along the contact's normal.
+        CollisionModifier modifier = collision.collider != null ? collision.collider.GetComponent<CollisionModifier>() : null;
+        if (modifier != null && character != null) modifier.Collide(character, collision.contactCount > 0 ? collision.GetContact(0).normal : Vector3.up);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

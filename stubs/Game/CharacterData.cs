@@ -121,6 +121,8 @@ public class CharacterInput : MonoBehaviour
     public bool jumpWasPressed;
     public bool usePrimaryIsPressed;
     public bool usePrimaryWasPressed;
+    // Held to charge a throw of the item in hand, let go to throw it.
+    public bool dropIsPressed;
 
     // What the player presses this frame; the stand-in has no device, so a run sets the fields.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -407,6 +407,8 @@ public class CharacterItems : MonoBehaviourPun
     public void SpawnItemInHand(string itemName)
     {
         GameObject made = PhotonNetwork.InstantiateItemRoom(itemName, character.Center, Quaternion.identity, true);
+        // Held without a pocket for it: in the hand's own slot.
+        if (ItemDatabase.TryGetItem(itemName, out Item prefab)) character.player.tempFullSlot.SetItem(prefab, made.GetComponent<Item>().data);
         photonView.RPC("EquipSlotRpc", RpcTarget.All, (int)Player.HandSlotID, made.GetComponent<PhotonView>().ViewID);
     }
 
@@ -414,6 +416,17 @@ public class CharacterItems : MonoBehaviourPun
     private void Update()
     {
         if (character.IsLocal && character.input.usePrimaryWasPressed && character.data.currentItem != null) character.data.currentItem.StartUsePrimary();
+        // Holding drop charges a throw over a second; letting go throws the item in hand along the look.
+        if (character.IsLocal && character.data.currentItem != null && currentSelectedSlot.IsSome)
+        {
+            if (character.input.dropIsPressed) throwChargeLevel = Mathf.Min(1f, throwChargeLevel + Time.deltaTime);
+            else if (throwChargeLevel > 0f)
+            {
+                photonView.RPC("DropItemRpc", RpcTarget.All, throwChargeLevel, currentSelectedSlot.Value, character.Center, character.data.lookDirection,
+                    Quaternion.identity, character.data.currentItem.data, true);
+                throwChargeLevel = 0f;
+            }
+        }
         if (character.IsLocal && currentClimbingSpikeComponent != null && character.input.usePrimaryWasPressed
             && Physics.Raycast(character.Center, character.data.lookDirection, out RaycastHit hit, 2f, HelperFunctions.terrainMapMask))
             HammerClimbingSpike(hit);

@@ -176,6 +176,20 @@ public class Item : MonoBehaviourPun, IInteractible
             action.character = holderCharacter;
             action.RunAction();
         }
+        OnPrimaryFinishedCast?.Invoke();
+    }
+
+    // The item's parts told that a use's cast finished (a rope cannon fires).
+    public Action OnPrimaryFinishedCast;
+
+    // Picked up: into the picker's first empty pocket and out of the world; the pockets are weighed again.
+    public void Interact(Character interactor)
+    {
+        ItemSlot pocket = Array.Find(interactor.player.itemSlots, slot => slot.IsEmpty());
+        if (pocket == null || !ItemDatabase.TryGetItem(itemID, out Item prefab)) return;
+        pocket.SetItem(prefab, data);
+        interactor.refs.afflictions.UpdateWeight();
+        PhotonNetwork.Destroy(gameObject);
     }
 
     public void StartUseSecondary()

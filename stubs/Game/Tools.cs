@@ -207,6 +207,13 @@ public class RopeShooter : MonoBehaviour
         inRange = holder != null && Physics.Raycast(holder.Center, holder.data.lookDirection, out RaycastHit _, maxLength, HelperFunctions.terrainMapMask);
     }
 
+    // It fires when its use's cast finishes.
+    private void Start()
+    {
+        if (item == null) item = GetComponent<Item>();
+        if (item != null) item.OnPrimaryFinishedCast += OnPrimaryFinishedCast;
+    }
+
     public void OnPrimaryFinishedCast()
     {
         Character holder = item != null ? item.holderCharacter : null;
@@ -426,6 +433,14 @@ public class RescueHook : MonoBehaviourPun
     public float rangeDownward = 40f;
     public Character playerHoldingItem;
     public Character targetPlayer;
+
+    // Held, it aims along its holder's look every frame.
+    private void Update()
+    {
+        Item item = GetComponent<Item>();
+        playerHoldingItem = item != null ? item.holderCharacter : null;
+        if (playerHoldingItem != null) GetHit();
+    }
 
     public RaycastHit GetHit()
     {

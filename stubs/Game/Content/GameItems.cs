@@ -28,7 +28,7 @@ namespace Game.Content
             Parts.Child(red.transform, "Colorblind").AddComponent<ColorblindVariant>();
             Food("Apple Berry Yellow", "Yellow Crispberry", Berries, 0.1f, "Apple Berry");
             Food("Clusterberry Red", "Red Clusterberry", SpawnPool.JungleVine, 0.15f);
-            Food("Clusterberry_UNUSED", "Green Clusterberry", SpawnPool.None, 0.15f);
+            Status(Food("Clusterberry_UNUSED", "Green Clusterberry", SpawnPool.None, 0.15f), STATUS.Poison, -0.5f);
             Food("Berrynana Yellow", "Yellow Berrynana", SpawnPool.JungleVine, 0.2f);
             Food("Mushroom Cluster", "Cluster Shroom", SpawnPool.None, 0.05f);
             Item glow = Food("Mushroom Glow", "Glow Shroom", SpawnPool.None, 0.05f);
@@ -99,6 +99,10 @@ namespace Game.Content
             Item glider = Make<Item>("Glider", "Glider", SpawnPool.Luggage_Mystical, Rarity.Epic);
             glider.gliderHold = true;
             glider.gameObject.AddComponent<Glider>();
+            // The rope cannon, the chain launcher and the rescue claw, each aimed along its holder's look.
+            Make<Item>("RopeShooter", "Rope Cannon", SpawnPool.None, Rarity.Rare).gameObject.AddComponent<RopeShooter>();
+            Make<Item>("ChainShooter", "Chain Launcher", SpawnPool.None, Rarity.Rare).gameObject.AddComponent<VineShooter>();
+            Make<Item>("RescueHook", "Rescue Claw", SpawnPool.None, Rarity.Rare).gameObject.AddComponent<RescueHook>();
             Item parachute = Make<Item>("Parachute", "Auto-Parachute", SpawnPool.None, Rarity.Rare);
             parachute.gameObject.tag = "Parachute";
             parachute.gameObject.AddComponent<Parachute>();
@@ -108,9 +112,18 @@ namespace Game.Content
             // Things with a story.
             Item balloon = Make<Item>("Balloon", "Balloon", SpawnPool.Luggage_01);
             balloon.itemTags = Item.ItemTags.Pocketable;
+            // Used, a balloon is tied on where it is, and lifts.
+            GameObject tied = Parts.Prefab("TiedBalloon");
+            tied.AddComponent<PhotonView>();
+            tied.AddComponent<Rigidbody>();
+            tied.AddComponent<TiedBalloon>();
+            Spawns(balloon, tied);
             Make<Item>("BalloonBunch", "Balloon Bunch", SpawnPool.Luggage_02, Rarity.Uncommon);
             Make<Item>("AncientIdol", "Ancient Idol", SpawnPool.Luggage_Ancient, Rarity.Legendary).itemTags = Item.ItemTags.Mystical;
-            Make<Item>("Cursed Skull", "Cursed Skull", SpawnPool.Luggage_Mystical, Rarity.Epic).itemTags = Item.ItemTags.Mystical;
+            Item skull = Make<Item>("Cursed Skull", "Cursed Skull", SpawnPool.Luggage_Mystical, Rarity.Epic);
+            skull.itemTags = Item.ItemTags.Mystical;
+            // Used, it clears the statuses of every scout near it.
+            Use<Action_ApplyMassAffliction>(skull).affliction = new Affliction_ClearAllStatus();
             // The dagger: used on a scout, it sacrifices them for its reward.
             Item dagger = Make<Item>("RitualDagger", "Ritual Dagger", SpawnPool.None, Rarity.Legendary);
             dagger.gameObject.AddComponent<Action_SacrificeFriend>();

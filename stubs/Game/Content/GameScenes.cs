@@ -476,7 +476,7 @@ namespace Game.Content
                         // And the volcano's own rising field, which rises over its travel time once its wait is over.
                         LavaRising volcano = Parts.Child(part, "VolcanoLava", new Vector3(0f, -10f, 150f)).AddComponent<LavaRising>();
                         volcano.requiredSegment = Segment.TheKiln;
-                        volcano.risingFieldType = LavaRising.RisingFieldType.Volcano;
+                        (volcano.risingFieldType, volcano.initialWaitTime) = (LavaRising.RisingFieldType.Volcano, 45f);
                         // A stone on the Kiln's floor that turns those who touch it to stone.
                         GameObject stone = Parts.Child(part, "PetrifyingStone", new Vector3(30f, 1f, 150f));
                         stone.AddComponent<BoxCollider>();
