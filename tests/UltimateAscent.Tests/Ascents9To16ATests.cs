@@ -57,14 +57,9 @@ namespace UltimateAscent.Tests
             return item;
         }
 
-        // The local scout runs the item's action as its user.
-        private static T Use<T>(Item item, Character user) where T : ItemAction
-        {
-            T action = item.GetComponent<T>();
-            action.character = user;
-            action.RunAction();
-            return action;
-        }
+        // The item from the database, lying at the scout, picked up into his first empty pocket.
+        private static void PickUp(Character me, string prefab)
+            => PhotonNetwork.InstantiateItemRoom(prefab, me.Center, Quaternion.identity).GetComponent<Item>().Interact(me);
 
         // The level's Scoutmaster, come to that place.
         private static Scoutmaster Scoutmaster(Vector3 at)
@@ -93,7 +88,6 @@ namespace UltimateAscent.Tests
             Host.Climb(9);
             StandInGame.EnterSegment(4);
             LavaRising lava = Object.FindObjectsByType<LavaRising>(FindObjectsSortMode.None).Single(l => l.requiredSegment == Segment.TheKiln && l.risingFieldType != LavaRising.RisingFieldType.Realtime);
-            lava.initialWaitTime = 45f;
             Host.Frames(2);
             Assert.Equal(350f, lava.travelTime, 3);
             Assert.Equal(30f, lava.initialWaitTime);
@@ -138,10 +132,10 @@ namespace UltimateAscent.Tests
             Character me = Character.localCharacter;
             Scoutmaster sm = Scoutmaster(me.transform.position + Vector3.back * 30f);
             sm.SetCurrentTarget(me);
-            sm.VerifyTarget();
+            Host.Frames(1);
             Assert.Same(me, sm.currentTarget);
             sm.transform.position = me.transform.position + Vector3.back * 36f;
-            sm.VerifyTarget();
+            Host.Frames(1);
             Assert.Null(sm.currentTarget);
         }
 
@@ -151,7 +145,7 @@ namespace UltimateAscent.Tests
             Online(11, (me, friend) =>
             {
                 float before = Status(me, S.Curse);
-                friend.RPCA_Die(friend.Center);
+                friend.DieInstantly();
                 EngineLoop.RunFrame(1f);
                 Assert.Equal(before, Status(me, S.Curse));
                 EngineLoop.RunFrame(1f);
@@ -165,7 +159,7 @@ namespace UltimateAscent.Tests
             Online(15, (me, friend) =>
             {
                 float poison = Status(me, S.Poison), curse = Status(me, S.Curse);
-                friend.data.dead = true;
+                friend.DieInstantly();
                 friend.GetComponent<CharacterInteractible>().GetEaten(me);
                 Assert.Equal(poison + 0.5f, Status(me, S.Poison), 3);
                 Assert.Equal(curse + 0.15f, Status(me, S.Curse), 4);
@@ -177,9 +171,9 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(11);
             Character me = Character.localCharacter;
-            Scoutmaster sm = Scoutmaster(me.transform.position + Vector3.back);
+            Scoutmaster(me.transform.position + Vector3.back);
             float before = Status(me, S.Curse);
-            sm.SetCurrentTarget(me);
+            Eat(me, "Bugle");
             Host.Frames(1);
             Assert.Equal(before + 0.04f, Status(me, S.Curse), 4);
         }
@@ -189,8 +183,8 @@ namespace UltimateAscent.Tests
         {
             Online(12, (me, friend) =>
             {
+                friend.PassOutInstantly();
                 friend.transform.position = me.transform.position + Vector3.forward * 2f;
-                friend.data.passedOut = true;
                 float before = Status(me, S.Drowsy);
                 me.input.usePrimaryIsPressed = true;
                 try { Host.Frames(2); }
@@ -230,7 +224,7 @@ namespace UltimateAscent.Tests
             Character me = Character.localCharacter;
             Rigidbody hip = me.GetBodypartRig(BodypartType.Hip);
             hip.linearVelocity = new Vector3(1f, -5f, 2f);
-            me.RPCA_PassOut();
+            me.PassOutInstantly();
             Assert.True(me.data.passedOut);
             Assert.Equal(new Vector3(1f, -5f, 2f), hip.linearVelocity);
         }
@@ -240,10 +234,9 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(13);
             Character me = Character.localCharacter;
-            ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
-            me.player.itemSlots[1].SetItem(lollipop, null);
+            PickUp(me, "Lollipop");
             GrabTreeFalling(me);
-            Assert.True(me.player.itemSlots[1].IsEmpty());
+            Assert.True(me.player.itemSlots[0].IsEmpty());
             Assert.Single(me.refs.items.droppedItems);
         }
 
@@ -252,9 +245,8 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(13);
             Character me = Character.localCharacter;
-            ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
-            me.player.itemSlots[0].SetItem(lollipop, null);
-            me.refs.items.DropItemFromSlotRPC(0, me.Center);
+            PickUp(me, "Lollipop");
+            GrabTreeFalling(me);
             Collider item = me.refs.items.droppedItems[0].GetComponentInChildren<Collider>();
             Collider body = me.refs.ragdoll.colliderList[0];
             Assert.True(Ignored(item, body));
@@ -296,9 +288,8 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            me.refs.items.SpawnItemInHand("Egg");
             float poison = Status(me, S.Poison);
-            Use<Action_RestoreHunger>(me.data.currentItem, me);
+            Eat(me, "Egg");
             Assert.Equal(poison + 0.05f, Status(me, S.Poison), 3);
         }
 
@@ -336,8 +327,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            me.refs.items.SpawnItemInHand("Energy Drink");
-            Use<Action_ApplyAffliction>(me.data.currentItem, me);
+            Eat(me, "Energy Drink");
             var boost = (Affliction_FasterBoi)me.refs.afflictions.afflictionList.Single(a => a is Affliction_FasterBoi);
             Assert.Equal((6f, 0f), (boost.totalTime, boost.climbDelay));
             Eat(me, "Heat Pack");
@@ -361,10 +351,12 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            ItemDatabase.TryGetItem("ShelfShroom", out Item shroom);
-            me.player.tempFullSlot.SetItem(shroom, null);
             me.refs.items.SpawnItemInHand("ShelfShroom");
-            me.refs.items.DropItemRpc(1f, Player.HandSlotID, me.Center, Vector3.forward, Quaternion.identity, null, false);
+            // Drop held a second charges the throw; let go, the shroom flies along the look.
+            me.input.dropIsPressed = true;
+            EngineLoop.RunFrame(1f);
+            me.input.dropIsPressed = false;
+            Host.Frames(1);
             Rigidbody thrown = me.refs.items.droppedItems.Last().GetComponent<Rigidbody>();
             Assert.Equal(25f / 1.5f, thrown.linearVelocity.z, 3);
             Assert.Equal(25f, me.refs.items.maxThrowForce);
@@ -431,15 +423,14 @@ namespace UltimateAscent.Tests
             CharacterItems items = me.refs.items;
             items.SpawnItemInHand("ClimbingSpike");
             GameObject hammered = items.currentClimbingSpikeComponent.hammeredVersionPrefab;
-            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
-            wall.size = new Vector3(4f, 4f, 0.2f);
-            wall.gameObject.layer = LayerMask.NameToLayer("Terrain");
-            wall.transform.position = me.Center + Vector3.forward * 1.5f;
+            // Before the jungle's middle tree, facing it.
+            me.transform.position = new Vector3(-2.5f, 100.1f, 450f);
+            me.data.lookDirection = Vector3.right;
             me.input.usePrimaryIsPressed = me.input.usePrimaryWasPressed = true;
             try { Host.Frames(1); }
             finally { me.input.usePrimaryIsPressed = me.input.usePrimaryWasPressed = false; }
             Host.Frames(1);
-            ShittyPiton piton = Object.FindObjectsByType<ShittyPiton>(FindObjectsSortMode.None).Single(p => p.transform.position.z < me.Center.z + 2f && p.transform.position.z > me.Center.z);
+            ShittyPiton piton = Object.FindObjectsByType<ShittyPiton>(FindObjectsSortMode.None).Single(p => Vector3.Distance(p.transform.position, me.Center) < 2f);
             Assert.Equal((13f, 5), (piton.totalSecondsOfHang, piton.cracksToBreak));
             Assert.Same(hammered, items.currentClimbingSpikeComponent.hammeredVersionPrefab);
         }
@@ -460,13 +451,10 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            string[] carried = { "AncientIdol", "Balloon", "BalloonBunch" };
-            for (int i = 0; i < 3; i++) me.player.itemSlots[i].SetItem(GameItemsNamed(carried[i]), null);
-            me.refs.afflictions.UpdateWeight();
+            foreach (string item in new[] { "AncientIdol", "Balloon", "BalloonBunch" }) PickUp(me, item);
             Assert.Equal(20 * 0.025f - 0.02f - 0.08f, Status(me, S.Weight), 4);
         }
 
-        private static Item GameItemsNamed(string prefab) => Resources.Load<GameObject>("0_Items/" + prefab).GetComponent<Item>();
         // ---- the rules, branches and error paths these jobs rest on ----
 
         [Fact] // J45: from the caldera's fog origin on, in the volcano, the fog is the game's
@@ -511,7 +499,7 @@ namespace UltimateAscent.Tests
             Online(11, (me, friend) =>
             {
                 float before = Status(me, S.Curse);
-                friend.RPCA_Die(friend.Center);
+                friend.DieInstantly();
                 PhotonNetwork.RemovePlayer(friendPlayer);
                 EngineLoop.RunFrames(2, 1f);
                 Assert.Equal(before, Status(me, S.Curse));
@@ -524,8 +512,8 @@ namespace UltimateAscent.Tests
             Online(11, (me, friend) =>
             {
                 float before = Status(me, S.Curse);
-                friend.FinishZombifying();
-                friend.RPCA_Die(friend.Center);
+                friend.photonView.RPC("RPCA_Zombify", RpcTarget.All);
+                friend.DieInstantly();
                 EngineLoop.RunFrames(2, 1f);
                 Assert.Equal(before + 0.12f, Status(me, S.Curse), 4);
             }, age: 11f);
@@ -537,7 +525,7 @@ namespace UltimateAscent.Tests
             Online(11, (me, friend) =>
             {
                 float before = Status(me, S.Curse);
-                friend.RPCA_Die(friend.Center);
+                friend.DieInstantly();
                 EngineLoop.RunFrames(2, 1f);
                 Assert.Equal(before, Status(me, S.Curse));
             });
@@ -548,7 +536,7 @@ namespace UltimateAscent.Tests
         {
             Online(15, (me, friend) =>
             {
-                me.data.dead = true;
+                me.DieInstantly();
                 float poison = Status(friend, S.Poison), curse = Status(friend, S.Curse);
                 me.GetComponent<CharacterInteractible>().GetEaten(friend);
                 Assert.Equal((poison, curse), (Status(friend, S.Poison), Status(friend, S.Curse)));
@@ -560,8 +548,8 @@ namespace UltimateAscent.Tests
         {
             Online(12, (me, friend) =>
             {
+                friend.PassOutInstantly();
                 friend.transform.position = me.transform.position + Vector3.back * 2f;
-                friend.data.passedOut = true;
                 float before = Status(me, S.Drowsy);
                 me.input.usePrimaryIsPressed = true;
                 try
@@ -585,15 +573,14 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(ascent);
             Character me = Character.localCharacter;
-            ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
-            me.player.itemSlots[1].SetItem(lollipop, null);
+            PickUp(me, "Lollipop");
             float before = Status(me, S.Drowsy);
             me.transform.position = new Vector3(-2.5f, 100.1f, 450f);
             me.GetBodypartRig(BodypartType.Hip).linearVelocity = Vector3.down * fallSpeed;
             me.refs.climbing.TryToStartWallClimb(true, Vector3.right, false, 2f);
             Assert.True(me.data.isClimbing);
             Assert.Equal(drowsy, Status(me, S.Drowsy) > before);
-            Assert.Equal(drops, me.player.itemSlots[1].IsEmpty());
+            Assert.Equal(drops, me.player.itemSlots[0].IsEmpty());
         }
 
         [Fact] // J57: an item still inside its dropper is ignored for 60 s at most
@@ -601,11 +588,12 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(13);
             Character me = Character.localCharacter;
-            ItemDatabase.TryGetItem("Lollipop", out Item lollipop);
-            me.player.itemSlots[0].SetItem(lollipop, null);
-            me.refs.items.DropItemFromSlotRPC(0, me.Center);
+            PickUp(me, "Lollipop");
+            GrabTreeFalling(me);
             Item dropped = me.refs.items.droppedItems[0].GetComponent<Item>();
+            // It lies stuck in the scout's middle.
             dropped.rig.isKinematic = true;
+            dropped.transform.position = me.Center;
             EngineLoop.RunFrame(30f);
             Assert.Equal(1, A13_ButterFingers.Clearing);
             EngineLoop.RunFrame(31f);
@@ -620,7 +608,8 @@ namespace UltimateAscent.Tests
             me.refs.items.SpawnItemInHand("Egg");
             me.data.currentItem.GetData<IntItemData>(DataEntryKey.CookedAmount).Value = 1;
             float poison = Status(me, S.Poison), spores = Status(me, S.Spores);
-            Use<Action_RestoreHunger>(me.data.currentItem, me);
+            me.data.currentItem.StartUsePrimary();
+            EngineLoop.RunFrame(0.02f);
             Eat(me, "Mandrake");
             Assert.Equal(poison, Status(me, S.Poison));
             Assert.Equal(spores + 0.3f, Status(me, S.Spores), 3);
@@ -642,8 +631,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            me.refs.items.SpawnItemInHand("Lollipop");
-            Use<Action_ApplyAffliction>(me.data.currentItem, me);
+            Eat(me, "Lollipop");
             var stamina = (Affliction_InfiniteStamina)me.refs.afflictions.afflictionList.Single(a => a is Affliction_InfiniteStamina);
             var drowsy = (Affliction_AdjustDrowsyOverTime)stamina.drowsyAffliction;
             Assert.Equal((12f, 0.85f / 12f), (drowsy.totalTime, drowsy.statusPerSecond));
@@ -658,7 +646,8 @@ namespace UltimateAscent.Tests
             EngineLoop.RunFrames(4, 1f);
             Assert.True(Status(me, S.Thorns) > 0f);
             new GameObject("Flag").AddComponent<CheckpointFlag>().owner = me;
-            Assert.True(me.TryCheckpoint());
+            me.PassOutInstantly();
+            Assert.False(me.data.passedOut);
             me.refs.afflictions.UpdateWeight();
             Assert.Equal(0f, Status(me, S.Thorns));
         }
@@ -669,7 +658,7 @@ namespace UltimateAscent.Tests
             Host.Climb(0);
             Character me = Character.localCharacter;
             float cold = Status(me, S.Cold);
-            me.RPCA_Fall(2.0004f);
+            me.Fall(2.0004f);
             Assert.Equal((2f, cold), (me.data.fallSeconds, Status(me, S.Cold)));
         }
 
