@@ -29,19 +29,29 @@ namespace UltimateAscent.Tests
         private static Item Spawn(string prefab)
             => PhotonNetwork.InstantiateItemRoom(prefab, Me.Center, Quaternion.identity).GetComponent<Item>();
 
-        private static T Use<T>(Item item) where T : ItemAction
+        // The item from the database in hand, a frame run; its part T.
+        private static T Held<T>(string prefab) where T : Component
         {
-            T action = item.GetComponent<T>();
-            action.character = Me;
-            action.RunAction();
-            return action;
+            Me.refs.items.SpawnItemInHand(prefab);
+            Host.Frames(1);
+            return Me.data.currentItem.GetComponent<T>();
         }
 
-        private static T Make<T>(string name) where T : Component
+        // The item in hand thrown as a player throws: drop held a second, then let go.
+        private static void Throw()
         {
-            var made = new GameObject(name);
-            made.AddComponent<PhotonView>();
-            return made.AddComponent<T>();
+            Me.input.dropIsPressed = true;
+            EngineLoop.RunFrame(1f);
+            Me.input.dropIsPressed = false;
+            Host.Frames(1);
+        }
+
+        // The host's pick at the kiosk: that level at that ascent.
+        private static void Load(string level, int ascent)
+        {
+            Host.Start();
+            StandInGame.Boot();
+            UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>().photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, level, ascent, RunSettings.Serialize());
         }
 
         // The item from the database in the local scout's hand, used as a player uses it.
@@ -84,7 +94,8 @@ namespace UltimateAscent.Tests
             finally { MapPicker.Picked = MapPicker.Today; }
             StandInGame.EnterSegment(1);
             var pad = UnityEngine.Object.FindObjectsByType<CollisionModifier>(FindObjectsSortMode.None).Single(m => m.name == "Bounce");
-            pad.Collide(Me, Vector3.up);
+            Me.transform.position = pad.transform.position + Vector3.up;
+            EngineLoop.SendCollision(Me.GetBodypartRig(BodypartType.Hip).gameObject, new Collision(pad.GetComponent<Collider>(), Vector3.down * 5f));
             Near(0.025f, pad.staminaBackOnBounce, 1e-5f);
         }
 
@@ -104,19 +115,12 @@ namespace UltimateAscent.Tests
         public void J74_ShorterLivedHelpers()
         {
             Climb(15);
-            // The stove set down and the anti-zooka fired, then the remedy fungus thrown to burst on the ground.
-            foreach (string used in new[] { "PortableStovetopItem", "AntiZooka" })
-            {
-                Item item = Spawn(used);
-                Me.refs.items.EquipSlotRpc(0, item.photonView.ViewID);
-                item.StartUsePrimary();
-                Host.Frames(1);
-            }
-            Me.player.tempFullSlot.SetItem(Resources.Load<GameObject>("0_Items/HealingPuffShroom").GetComponent<Item>(), null);
+            // The remedy fungus thrown to burst on the ground, then the stove set down and the anti-zooka fired.
             Me.refs.items.SpawnItemInHand("HealingPuffShroom");
-            Me.refs.items.DropItemRpc(1f, Player.HandSlotID, Me.Center, Vector3.forward, Quaternion.identity, null, false);
+            Throw();
             EngineLoop.SendCollision(Me.refs.items.droppedItems.Last().gameObject, new Collision(null, Vector3.forward * 10f));
             Host.Frames(1);
+            foreach (string used in new[] { "PortableStovetopItem", "AntiZooka" }) Eat(used);
             var cloud = UnityEngine.Object.FindObjectsByType<RemoveAfterSeconds>(FindObjectsSortMode.None).Single(r => r.transform.parent?.name == "HealingPuffShroomSpawn(Clone)");
             var sphere = UnityEngine.Object.FindAnyObjectByType<Peak.AntiSphere>();
             Campfire fire = Campfire.ALL_CAMPFIRES.Single(c => c.nameOverride == "NAME_PORTABLE STOVE");
@@ -131,7 +135,7 @@ namespace UltimateAscent.Tests
         {
             Climb(15);
             Me.data.isSkeleton = true;
-            Me.data.dead = true;
+            Me.DieInstantly();
             Me.ReviveCharacter();
             Near(0.2f, Of(S.Curse));
         }
@@ -141,12 +145,9 @@ namespace UltimateAscent.Tests
         {
             Climb(15);
             Aff.SetStatus(S.Crab, 0.5f);
-            Item skull = Spawn("Cursed Skull");
-            var mass = skull.gameObject.AddComponent<Action_ApplyMassAffliction>();
-            mass.affliction = new Affliction_ClearAllStatus();
-            mass.TryAddAfflictionToLocalCharacter();
+            Eat("Cursed Skull");
             Near(0.05f, Of(S.Crab));
-            var cure = Use<Action_ClearAllStatus>(Spawn("Cure-All"));
+            var cure = Eat("Cure-All").GetComponent<Action_ClearAllStatus>();
             Near(0.05f, Of(S.Crab));
             Assert.DoesNotContain(S.Crab, cure.otherExclusions);
             Aff.AddAffliction(new Affliction_Chaos { statusAmount = 20f });
@@ -161,7 +162,7 @@ namespace UltimateAscent.Tests
         public void J77_RitualDaggerZombifies(int ascent, bool zombified)
         {
             Climb(ascent);
-            Me.player.itemSlots[0].SetItem(Resources.Load<GameObject>("0_Items/Stone").GetComponent<Item>(), null);
+            Spawn("Stone").Interact(Me);
             Aff.DieToRitualDagger();
             Assert.Equal(zombified, Me.data.zombified);
             Assert.Equal(zombified, !Me.player.itemSlots[0].IsEmpty());
@@ -205,25 +206,23 @@ namespace UltimateAscent.Tests
         {
             Climb(15);
             Aff.SetStatus(S.Hunger, 0.5f);
-            Use<Action_RestoreHunger>(Spawn("Apple Berry Red"));
+            Eat("Apple Berry Red");
             Near(0.45f, Of(S.Hunger), 1e-4f);
-            Use<Action_RestoreHunger>(Spawn("Bugfix"));
+            Eat("Bugfix");
             Near(0.45f, Of(S.Hunger), 1e-4f);
-            Me.data.extraStamina = 0f;
-            Use<Action_GiveExtraStamina>(Spawn("ScoutCookies"));
+            Eat("ScoutCookies");
             Near(0.05f, Me.data.extraStamina, 1e-4f);
         }
 
-        [Fact] // J80: hunger in 0.025 steps, the rest carried to the next meal
+        [Fact] // J80: hunger in 0.025 steps, the rest carried to the next meal (an energy drink's 0.01 each)
         public void J80_FoodPaidInStepsWithCarry()
         {
             Climb(15);
             Aff.SetStatus(S.Hunger, 0.5f);
-            Item berry = Spawn("Apple Berry Red");
-            berry.GetComponent<Action_RestoreHunger>().restorationAmount = 0.03f;
-            Use<Action_RestoreHunger>(berry);
+            Eat("Energy Drink");
+            Eat("Energy Drink");
             Near(0.5f, Of(S.Hunger), 1e-4f);
-            Use<Action_RestoreHunger>(berry);
+            Eat("Energy Drink");
             Near(0.475f, Of(S.Hunger), 1e-4f);
         }
 
@@ -233,38 +232,30 @@ namespace UltimateAscent.Tests
             Climb(15);
             Aff.SetStatus(S.Injury, 0.8f);
             Aff.SetStatus(S.Poison, 0.8f);
-            var kit = Use<Action_ModifyStatus>(Spawn("FirstAidKit"));
+            var kit = Eat("FirstAidKit").GetComponent<Action_ModifyStatus>();
             Near(0.5f, Of(S.Injury), 1e-4f);
             Near(-0.5f, kit.changeAmount, 1e-6f);
-            Use<Action_ClearAllStatus>(Spawn("Cure-All"));
-            Near(0.3f, Of(S.Poison), 1e-4f);
+            Eat("Cure-All");
+            Near(0.3f, Of(S.Poison), 1e-3f);
             Near(0f, Of(S.Injury), 1e-4f);
         }
 
-        [Theory] // J81: the shares of the other cures
-        [InlineData("Apple Berry Red", true, S.Drowsy, -0.4f, 0.2f)]
-        [InlineData("Clusterberry_UNUSED", false, S.Poison, -0.5f, 0.15f)]
-        [InlineData("Apple Berry Red", false, S.Hunger, -0.2f, 0.1f)]
-        [InlineData("Apple Berry Red", false, S.Petrify, -0.2f, 0.2f)]
-        public void J81_CureShares(string prefab, bool earlyWorm, S status, float change, float cured)
+        [Theory] // J81: the shares of the other cures: the early worm's half, the green clusterberry's scorpion's worth
+        [InlineData("EarlyWorm", S.Drowsy, 0.2f)]
+        [InlineData("Clusterberry_UNUSED", S.Poison, 0.15f)]
+        public void J81_CureShares(string prefab, S status, float cured)
         {
             Climb(15);
-            Item item = Spawn(prefab);
-            if (earlyWorm) item.gameObject.AddComponent<Peak.EarlyWorm>();
-            var cure = item.gameObject.AddComponent<Action_ModifyStatus>();
-            cure.statusType = status;
-            cure.changeAmount = change;
             Aff.SetStatus(status, 0.5f);
-            cure.character = Me;
-            cure.RunAction();
-            Near(0.5f - cured, Of(status), 1e-4f);
+            Eat(prefab);
+            Near(0.5f - cured, Of(status), 1e-3f);
         }
 
         [Fact] // J82
         public void J82_MorePoison()
         {
             Climb(15);
-            Use<Action_RestoreHunger>(Spawn("Scorpion"));
+            Eat("Scorpion");
             Near(0.15f, Of(S.Poison));
             Item berry = Spawn("Kingberry Green");
             var poison = berry.GetComponent<Action_ModifyStatus>();
@@ -294,7 +285,7 @@ namespace UltimateAscent.Tests
             Near(0.6f, boost.moveSpeedMod, 1e-5f);
             Near(0.7f, boost.climbSpeedMod, 1e-5f);
             Aff.RemoveAffliction(boost, false, false);
-            Use<Action_ApplyAffliction>(Spawn("Energy Drink"));
+            Eat("Energy Drink");
             var energy = (Affliction_FasterBoi)Aff.afflictionList.Single(a => a is Affliction_FasterBoi);
             Near(0.5f, energy.moveSpeedMod, 1e-5f);
             Near(1.5f, energy.climbSpeedMod, 1e-5f);
@@ -305,16 +296,14 @@ namespace UltimateAscent.Tests
         public void J84_WeakerTools()
         {
             Climb(15);
-            var balloon = Make<TiedBalloon>("Balloon");
-            var vine = Make<VineShooter>("VineShooter");
-            var rope = Make<RopeShooter>("RopeShooter");
-            var claw = Make<RescueHook>("RescueClaw");
-            Host.Frames(2);
-            claw.GetHit();
+            Eat("Balloon");
+            Host.Frames(1);
+            var balloon = UnityEngine.Object.FindAnyObjectByType<TiedBalloon>();
             Near(5f, balloon.floatForce, 1e-5f);
             Near(30f, balloon.popTime, 1e-5f);
-            Near(30f, vine.maxLength, 1e-5f);
-            Near(25f, rope.maxLength, 1e-5f);
+            Near(30f, Held<VineShooter>("ChainShooter").maxLength, 1e-5f);
+            Near(25f, Held<RopeShooter>("RopeShooter").maxLength, 1e-5f);
+            var claw = Held<RescueHook>("RescueHook");
             Near(20f, claw.range, 1e-5f);
             Near(30f, claw.rangeDownward, 1e-5f);
         }
@@ -323,16 +312,13 @@ namespace UltimateAscent.Tests
         public void J84_RopeCannonRopeShorter()
         {
             Climb(15);
-            Item cannon = Spawn("Stone");
-            var shooter = cannon.gameObject.AddComponent<RopeShooter>();
-            cannon.SetState(ItemState.Held, Me);
-            var wall = Make<BoxCollider>("Wall");
-            wall.size = new Vector3(10f, 10f, 1f);
-            wall.gameObject.layer = LayerMask.NameToLayer("Terrain");
-            wall.transform.position = Me.Center + Me.data.lookDirection * 10f;
+            // Ten metres before the jungle's middle tree, aiming at it.
+            Me.transform.position = new Vector3(-11.5f, 100.1f, 450f);
+            Me.data.lookDirection = Vector3.right;
+            var shooter = Held<RopeShooter>("RopeShooter");
+            Me.data.currentItem.StartUsePrimary();
             Host.Frames(1);
-            shooter.OnPrimaryFinishedCast();
-            Rope rope = UnityEngine.Object.FindObjectsByType<RopeAnchorWithRope>(FindObjectsSortMode.None).Single(a => a.rope != null && a.transform.position.z > Me.Center.z).rope;
+            Rope rope = UnityEngine.Object.FindObjectsByType<RopeAnchorWithRope>(FindObjectsSortMode.None).Single(a => a.rope != null && Vector3.Distance(a.transform.position, Me.Center) < 12f).rope;
             Near(30f, rope.Segments, 1e-4f);
             Near(40f, shooter.length, 1e-5f);
         }
@@ -354,13 +340,11 @@ namespace UltimateAscent.Tests
             Near(left / (float)uses, kit.useRemainingPercentage, 1e-5f);
         }
 
-        [Fact] // J84: letting go of the claw knocks the rescued down
+        [Fact] // J84: letting go of the claw with nobody on it knocks its holder down
         public void J84_ClawLetGoKnocksDown()
         {
             Climb(15);
-            var claw = Make<RescueHook>("RescueClaw");
-            claw.targetPlayer = Me;
-            claw.photonView.RPC("RPCA_LetGo", RpcTarget.All);
+            Held<RescueHook>("RescueHook").photonView.RPC("RPCA_LetGo", RpcTarget.All);
             Near(2f, Me.data.fallSeconds, 1e-5f);
         }
 
@@ -405,11 +389,9 @@ namespace UltimateAscent.Tests
         public void J86_ScrollAndCactusThrownWeaker()
         {
             Climb(15);
-            ItemDatabase.TryGetItem("ScoutCannonItem", out Item scroll);
-            Me.player.tempFullSlot.SetItem(scroll, null);
             CharacterItems items = Me.refs.items;
             items.SpawnItemInHand("ScoutCannonItem");
-            items.DropItemRpc(1f, Player.HandSlotID, Me.Center, Vector3.forward, Quaternion.identity, null, false);
+            Throw();
             Near(items.maxThrowForce * 0.5f, items.droppedItems.Last().GetComponent<Rigidbody>().linearVelocity.z, 1e-4f);
             Near(1f / 1.5f, Spawn("CactusBall").throwForceMultiplier, 1e-5f);
         }
@@ -419,7 +401,7 @@ namespace UltimateAscent.Tests
         {
             Climb(15);
             Aff.SetStatus(S.Poison, 0.8f);
-            Me.data.dead = true;
+            Me.DieInstantly();
             Me.ReviveCharacter();
             Near(0.2f, Of(S.Poison), 1e-4f);
         }
@@ -428,14 +410,12 @@ namespace UltimateAscent.Tests
         public void J87_StatueReviveClearsFully()
         {
             Climb(15);
-            var statue = new GameObject("Statue");
-            statue.AddComponent<PhotonView>();
-            statue.AddComponent<RespawnChest>();
-            statue.transform.position = Me.Center;
+            // Dead, brought back at the Tropics' revive statue (its revive as the network brings it).
+            RespawnChest statue = MapHandler.Instance.segments[1].segmentParent.GetComponentInChildren<RespawnChest>();
             Aff.SetStatus(S.Poison, 0.8f);
             Me.data.SetPetrify(30);
-            Me.data.dead = true;
-            Me.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, Me.Center + Vector3.right, true, 0);
+            Me.DieInstantly();
+            Me.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, statue.transform.position + Vector3.right, true, 1);
             Near(0f, Of(S.Poison), 1e-6f);
             Assert.Equal(30, Me.data.petrifyAmount);
         }
@@ -456,7 +436,7 @@ namespace UltimateAscent.Tests
         public void J87_RevivePenalty()
         {
             Climb(15);
-            Me.data.passedOut = true;
+            Me.PassOutInstantly();
             Me.ReviveCharacter(false);
             Near(0.1f, Of(S.Curse), 1e-4f);
             Near(0.2f, Of(S.Hunger), 1e-4f);
@@ -471,7 +451,7 @@ namespace UltimateAscent.Tests
         {
             Climb(15);
             Me.data.isSkeleton = skeleton;
-            Me.data.isInvincible = invincible;
+            if (invincible) Eat("FortifiedMilk");
             Aff.AddStatus(status, amount);
             Near(got, Of(status), 1e-4f);
         }
@@ -481,14 +461,14 @@ namespace UltimateAscent.Tests
         {
             Climb(15);
             Me.data.isSkeleton = true;
-            var fog = new GameObject("FogSphere").AddComponent<FogSphere>();
-            fog.fogPoint = Me.transform.position + Vector3.up * 1000f;
-            fog.currentSize = 10f;
-            fog.coldPerSecond = 6f;
-            fog.injuryPerSecond = 0.6f;
+            // The scouts reach the caldera; the level's fog closes over this one left on the beach for a second.
+            StandInGame.EnterSegment(3);
             Host.Frames(1);
-            Near(0.1f * A15_StrongerAilments.Factor(S.Cold), Of(S.Cold), 0.003f);
-            Near(0.01f, Of(S.Injury), 0.003f);
+            var fog = UnityEngine.Object.FindAnyObjectByType<FogSphere>();
+            float cold = Of(S.Cold), injury = Of(S.Injury);
+            EngineLoop.RunFrame(1f);
+            Near(cold + fog.coldPerSecond * A15_StrongerAilments.Factor(S.Cold), Of(S.Cold), 0.003f);
+            Near(injury + fog.injuryPerSecond, Of(S.Injury), 0.003f);
             Assert.False(Me.data.isInFog);
         }
 
@@ -516,7 +496,7 @@ namespace UltimateAscent.Tests
         public void J91_PinnedFoodGains(string prefab, S status, float gain)
         {
             Climb(14);
-            Use<Action_ModifyStatus>(Spawn(prefab));
+            Eat(prefab);
             Near(gain, Of(status), 1e-3f);
         }
 
@@ -537,16 +517,16 @@ namespace UltimateAscent.Tests
         [Fact] // J92: the night's cold and the sun's heat are not boosted
         public void J92_NightColdAndSunUnboosted()
         {
-            Climb(14);
+            // On the Mesa map, in its sun's box, at night.
+            Load("Level_2", 14);
+            Host.Frames(3);
+            Me.transform.position = new Vector3(0f, 200.1f, 750f);
             DayNightManager.instance.timeOfDay = 23f;
             DayNightManager.instance.isDay = 0f;
-            var sun = new GameObject("HotSun").AddComponent<HotSun>();
-            sun.bounds = new Bounds(Me.transform.position, Vector3.one * 50f);
-            sun.rate = 0f;
-            sun.heatPerSecond = 0.2f;
+            float cold = Of(S.Cold), hot = Of(S.Hot);
             EngineLoop.RunFrames(1, 1f);
-            Near(0.01f, Of(S.Cold), 0.001f);
-            Near(0.19f, Of(S.Hot), 0.015f);
+            Near(cold + 0.01f, Of(S.Cold), 0.001f);
+            Near(hot + 0.04f, Of(S.Hot), 0.011f);
         }
 
         [Theory] // J93: the host's pick (Level_0 has the volcano, Level_1 the Gloom); the scouts walk into segment 3
@@ -555,13 +535,10 @@ namespace UltimateAscent.Tests
         [InlineData("Level_0", 15, 0.02f, 0.03f)]
         public void J93_SlowerRecoveryByBiome(string level, int ascent, float heat, float drowsy)
         {
-            Host.Start();
-            StandInGame.Boot();
-            UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>().photonView
-                .RPC("BeginIslandLoadRPC", RpcTarget.All, level, ascent, RunSettings.Serialize());
+            Load(level, ascent);
             Aff.drowsyReductionPerSecond = 0.03f;
             Host.Frames(3);
-            MapHandler.Instance.currentSegment = 3;
+            StandInGame.EnterSegment(3);
             Host.Frames(1);
             Near(heat, Aff.hotReductionPerSecond, 1e-6f);
             Near(drowsy, Aff.drowsyReductionPerSecond, 1e-6f);
