@@ -17,11 +17,7 @@ namespace UltimateAscent.Tests
         private static CharacterAfflictions Aff => Me.refs.afflictions;
         private static float Of(S status) => Aff.GetCurrentStatus(status);
 
-        private static void Climb(int ascent)
-        {
-            Host.Climb(ascent);
-            Array.Clear(Aff.currentStatuses);
-        }
+        private static void Climb(int ascent) => Host.Climb(ascent);
 
         private static void Near(float expected, float actual, float tolerance = 0.002f)
             => Assert.InRange(actual, expected - tolerance, expected + tolerance);
@@ -173,7 +169,6 @@ namespace UltimateAscent.Tests
         public void J78_OwnMushroomEffectAfterThreeSeconds()
         {
             Climb(15);
-            Me.data.extraStamina = 0f;
             Assert.Equal(-1, Eat("Shroomberry_Red").GetComponent<Action_RandomMushroomEffect>().lastEffect);
             Near(0.1f, Me.data.extraStamina, 1e-4f);
             EngineLoop.RunFrames(2, 1.4f);
