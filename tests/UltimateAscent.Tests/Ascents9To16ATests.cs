@@ -99,9 +99,11 @@ namespace UltimateAscent.Tests
             Host.Climb(10);
             Random.InitState(47);
             var counts = new List<int>();
-            foreach (Luggage bag in Luggage.ALL_LUGGAGE.Where(l => !l._hasTriedToSpawn && l.name != "LuggageSmall"))
+            foreach (Luggage bag in Luggage.ALL_LUGGAGE.Where(l => !l._hasTriedToSpawn && l.name != "LuggageSmall").ToList())
             {
-                int n = bag.TrySpawnItems().Count;
+                // Opened by the scout; what came out lies on its spots.
+                bag.Interact_CastFinished(Character.localCharacter);
+                int n = Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Count(i => bag.spawnSpots.Any(s => i.transform.position == s.position));
                 Assert.True(n == 1 || n == bag.spawnSpots.Count, bag.name + " " + n);
                 counts.Add(n);
             }
