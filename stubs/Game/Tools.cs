@@ -318,6 +318,17 @@ public class MagicBean : MonoBehaviour
         float longest = plantPrefab != null ? plantPrefab.maxLength : 0f;
         return Physics.Raycast(transform.position, Vector3.up, out RaycastHit hit, longest) ? hit.distance : longest;
     }
+
+    // Landed on the ground, the bean plants its vine there, its stalk as tall as it grows.
+    private void OnCollisionEnter(Collision collision)
+    {
+        Item item = GetComponent<Item>();
+        if (plantPrefab == null || item == null || item.itemState != ItemState.Ground) return;
+        BoxCollider stalk = Instantiate(plantPrefab, transform.position, Quaternion.identity).GetComponent<BoxCollider>();
+        float length = GetVineDistance();
+        (stalk.size, stalk.center) = (new Vector3(0.5f, length, 0.5f), Vector3.up * length / 2f);
+        Destroy(gameObject);
+    }
 }
 
 public class MagicBeanVine : MonoBehaviour

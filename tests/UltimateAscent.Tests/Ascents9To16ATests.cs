@@ -57,6 +57,15 @@ namespace UltimateAscent.Tests
             return item;
         }
 
+        // The item in hand thrown as a player throws: drop held a second charges the throw, then let go.
+        private static void Throw(Character me)
+        {
+            me.input.dropIsPressed = true;
+            EngineLoop.RunFrame(1f);
+            me.input.dropIsPressed = false;
+            Host.Frames(1);
+        }
+
         // The item from the database, lying at the scout, picked up into his first empty pocket.
         private static void PickUp(Character me, string prefab)
             => PhotonNetwork.InstantiateItemRoom(prefab, me.Center, Quaternion.identity).GetComponent<Item>().Interact(me);
@@ -354,24 +363,23 @@ namespace UltimateAscent.Tests
             Host.Climb(15);
             Character me = Character.localCharacter;
             me.refs.items.SpawnItemInHand("ShelfShroom");
-            // Drop held a second charges the throw; let go, the shroom flies along the look.
-            me.input.dropIsPressed = true;
-            EngineLoop.RunFrame(1f);
-            me.input.dropIsPressed = false;
-            Host.Frames(1);
+            Throw(me);
             Rigidbody thrown = me.refs.items.droppedItems.Last().GetComponent<Rigidbody>();
             Assert.Equal(25f / 1.5f, thrown.linearVelocity.z, 3);
             Assert.Equal(25f, me.refs.items.maxThrowForce);
         }
 
-        // A bean vine grown where the scout stands.
-        private static MagicBeanVine VineUnder(Character me)
+        // A magic bean thrown and landed on the beach; the scout climbs onto the top of its vine and stands there.
+        private static BoxCollider StandOnBeanVine(Character me)
         {
-            var vine = new GameObject("MagicBeanVine");
-            vine.transform.position = me.transform.position;
-            vine.AddComponent<BoxCollider>().size = Vector3.one;
-            me.data.isGrounded = true;
-            return vine.AddComponent<MagicBeanVine>();
+            me.refs.items.SpawnItemInHand("MagicBean");
+            Throw(me);
+            Physics.Raycast(me.Center, Vector3.down, out RaycastHit ground, 5f, HelperFunctions.terrainMapMask);
+            EngineLoop.SendCollision(me.refs.items.droppedItems.Last().gameObject, new Collision(ground.collider, Vector3.down));
+            BoxCollider vine = Object.FindAnyObjectByType<MagicBeanVine>().GetComponent<BoxCollider>();
+            me.transform.position = vine.bounds.center + Vector3.up * vine.bounds.extents.y;
+            EngineLoop.SendCollision(me.GetBodypartRig(BodypartType.Hip).gameObject, new Collision(vine, Vector3.down));
+            return vine;
         }
 
         [Fact] // J64
@@ -379,13 +387,9 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            MagicBeanVine vine = VineUnder(me);
+            Assert.Equal(30f, StandOnBeanVine(me).size.y);
             EngineLoop.RunFrames(4, 1f);
             Assert.Equal(0.025f, Status(me, S.Thorns), 4);
-            MagicBean bean = new GameObject("MagicBean").AddComponent<MagicBean>();
-            bean.transform.position = Vector3.up * 500f;
-            bean.plantPrefab = vine;
-            Assert.Equal(30f, bean.GetVineDistance());
         }
 
         [Fact] // J65
@@ -644,7 +648,7 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
-            VineUnder(me);
+            StandOnBeanVine(me);
             EngineLoop.RunFrames(4, 1f);
             Assert.True(Status(me, S.Thorns) > 0f);
             new GameObject("Flag").AddComponent<CheckpointFlag>().owner = me;

@@ -292,7 +292,7 @@ namespace UltimateAscent.Tests
         {
             Climb(15);
             Eat("Balloon");
-            Host.Frames(1);
+            Host.Frames(2);
             var balloon = UnityEngine.Object.FindAnyObjectByType<TiedBalloon>();
             Near(5f, balloon.floatForce, 1e-5f);
             Near(30f, balloon.popTime, 1e-5f);

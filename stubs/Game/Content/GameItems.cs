@@ -421,6 +421,11 @@ namespace Game.Content
             snowball.gameObject.AddComponent<Snowball>();
             snowball.gameObject.AddComponent<Bonkable>();
             Make<Item>("CactusBall", "Cactus Ball", SpawnPool.None).gameObject.AddComponent<CactusBall>();
+            // The magic bean, which plants a vine to climb where it lands.
+            GameObject vine = Parts.Prefab("MagicBeanVine");
+            vine.layer = LayerMask.NameToLayer("Terrain");
+            vine.AddComponent<BoxCollider>();
+            Make<Item>("MagicBean", "Magic Bean", SpawnPool.None, Rarity.Rare).gameObject.AddComponent<MagicBean>().plantPrefab = vine.AddComponent<MagicBeanVine>();
 
             // Tools: the bugle, the rope spool (a use pays all its rope out) and the cannon's scroll, which builds the cannon.
             Use<Action_CallScoutmaster>(Make<Item>("Bugle", "Bugle", SpawnPool.None));
