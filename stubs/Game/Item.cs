@@ -176,12 +176,19 @@ public class Item : MonoBehaviourPun, IInteractible
             action.character = holderCharacter;
             action.RunAction();
         }
+        OnPrimaryFinishedCast?.Invoke();
     }
 
-    // Picked up from the ground: into the picker's slot for it, and gone from the world.
+    // The item's parts told that a use's cast finished (a rope cannon fires).
+    public Action OnPrimaryFinishedCast;
+
+    // Picked up from the ground: into the picker's slot for it (a pack onto the back, else the first empty
+    // pocket), gone from the world, and the pockets weighed again.
     public void Interact(Character interactor)
     {
-        if (itemState == ItemState.Ground && interactor.player.AddItem(itemID, data, out ItemSlot _)) PhotonNetwork.Destroy(gameObject);
+        if (itemState != ItemState.Ground || !interactor.player.AddItem(itemID, data, out ItemSlot _)) return;
+        interactor.refs.afflictions.UpdateWeight();
+        PhotonNetwork.Destroy(gameObject);
     }
 
     public void StartUseSecondary()

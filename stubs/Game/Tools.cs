@@ -207,6 +207,13 @@ public class RopeShooter : MonoBehaviour
         inRange = holder != null && Physics.Raycast(holder.Center, holder.data.lookDirection, out RaycastHit _, maxLength, HelperFunctions.terrainMapMask);
     }
 
+    // It fires when its use's cast finishes.
+    private void Start()
+    {
+        if (item == null) item = GetComponent<Item>();
+        if (item != null) item.OnPrimaryFinishedCast += OnPrimaryFinishedCast;
+    }
+
     public void OnPrimaryFinishedCast()
     {
         Character holder = item != null ? item.holderCharacter : null;
@@ -310,6 +317,17 @@ public class MagicBean : MonoBehaviour
     {
         float longest = plantPrefab != null ? plantPrefab.maxLength : 0f;
         return Physics.Raycast(transform.position, Vector3.up, out RaycastHit hit, longest) ? hit.distance : longest;
+    }
+
+    // Landed on the ground, the bean plants its vine there, its stalk as tall as it grows.
+    private void OnCollisionEnter(Collision collision)
+    {
+        Item item = GetComponent<Item>();
+        if (plantPrefab == null || item == null || item.itemState != ItemState.Ground) return;
+        BoxCollider stalk = Instantiate(plantPrefab, transform.position, Quaternion.identity).GetComponent<BoxCollider>();
+        float length = GetVineDistance();
+        (stalk.size, stalk.center) = (new Vector3(0.5f, length, 0.5f), Vector3.up * length / 2f);
+        Destroy(gameObject);
     }
 }
 
@@ -426,6 +444,14 @@ public class RescueHook : MonoBehaviourPun
     public float rangeDownward = 40f;
     public Character playerHoldingItem;
     public Character targetPlayer;
+
+    // Held, it aims along its holder's look every frame.
+    private void Update()
+    {
+        Item item = GetComponent<Item>();
+        playerHoldingItem = item != null ? item.holderCharacter : null;
+        if (playerHoldingItem != null) GetHit();
+    }
 
     public RaycastHit GetHit()
     {
