@@ -200,6 +200,8 @@ public class Mob : MonoBehaviourPun
 
     public virtual void Update()
     {
+        // Carried as an item, it is still.
+        if (_mobItem != null && _mobItem.itemState != ItemState.Ground) return;
         Targeting();
         if (targetChar != null)
         {

@@ -250,23 +250,21 @@ namespace UltimateAscent.Tests
             Assert.Equal(flashes + 1, Crabs.Flashes);
         }
 
-        [Fact] // J224
+        [Fact] // J224: held by the lit campfire at ascent 17, which wrecks other food
         public void ACookedCrabIsAnUnwreckedLeg()
         {
-            Climb(9);
-            BeachCrab crab = Crab();
-            Item item = crab.GetComponent<Item>();
-            ItemCooking cooking = item.GetComponent<ItemCooking>();
-            cooking.wreckWhenCooked = true;
-            cooking.FinishCooking();
-            Frames(1, 0.1f);
-            Assert.False(cooking.wreckWhenCooked);
+            Climb(17);
+            Campfire fire = MapHandler.GetCampfireRoot(0).GetComponentInChildren<Campfire>();
+            fire.Interact_CastFinished(Me);
+            Stand(fire.transform.position + Vector3.right * 2f);
+            Item item = Hold(Crabs.PrefabName);
+            Frames(11, 0.5f);
+            Assert.Equal(1, item.cooking.timesCookedLocal);
+            Assert.False(item.cooking.wreckWhenCooked);
             Assert.Equal(Crabs.RawHunger, item.GetComponent<Action_RestoreHunger>().restorationAmount);
-            Assert.True(crab.GetComponent<CrabLook>().ShowsLeg);
+            Assert.True(item.GetComponent<CrabLook>().ShowsLeg);
             Assert.Equal("CRAB LEG", item.GetItemName(item.data));
-            var slot = new ItemSlot(0);
-            slot.SetItem(Crabs.Template, item.data);
-            GUIManager.instance.temporaryItem.SetItem(slot);
+            GUIManager.instance.temporaryItem.SetItem(Me.player.tempFullSlot);
             Assert.Same(Crabs.LegIcon, GUIManager.instance.temporaryItem.icon.texture);
         }
 
