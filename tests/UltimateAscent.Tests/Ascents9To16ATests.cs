@@ -611,8 +611,11 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(15);
             Character me = Character.localCharacter;
+            Campfire fire = MapHandler.GetCampfireRoot(0).GetComponentInChildren<Campfire>();
+            fire.Interact_CastFinished(me);
+            me.transform.position = fire.transform.position + Vector3.right * 2f;
             me.refs.items.SpawnItemInHand("Egg");
-            me.data.currentItem.GetData<IntItemData>(DataEntryKey.CookedAmount).Value = 1;
+            EngineLoop.RunFrames(11, 0.5f);
             float poison = Status(me, S.Poison), spores = Status(me, S.Spores);
             me.data.currentItem.StartUsePrimary();
             EngineLoop.RunFrame(0.02f);

@@ -252,12 +252,14 @@ namespace UltimateAscent.Tests
             Climb(15);
             Eat("Scorpion");
             Near(0.15f, Of(S.Poison));
-            Item berry = Spawn("Kingberry Green");
-            var poison = berry.GetComponent<Action_ModifyStatus>();
-            var food = berry.GetComponent<Action_RestoreHunger>();
-            berry.cooking.additionalCookingBehaviors = new AdditionalCookingBehavior[]
+            Campfire fire = MapHandler.GetCampfireRoot(0).GetComponentInChildren<Campfire>();
+            fire.Interact_CastFinished(Me);
+            Me.transform.position = fire.transform.position + Vector3.right * 2f;
+            var poison = Held<Action_ModifyStatus>("Kingberry Green");
+            var food = poison.GetComponent<Action_RestoreHunger>();
+            poison.item.cooking.additionalCookingBehaviors = new AdditionalCookingBehavior[]
                 { new CookingBehavior_DisableScripts { scriptsToDisable = new MonoBehaviour[] { poison, food } } };
-            berry.cooking.FinishCooking();
+            EngineLoop.RunFrames(11, 0.5f);
             Assert.True(poison.enabled);
             Assert.False(food.enabled);
         }

@@ -513,10 +513,13 @@ namespace UltimateAscent.Tests
         public void ACookedCanopyKeepsItsTintUnderTheCookColour()
         {
             Host.Climb(9);
-            Item parasol = Spawn(A14_Items.RootsParasolPrefab, Me.Center + Vector3.forward);
+            Campfire fire = MapHandler.GetCampfireRoot(0).GetComponentInChildren<Campfire>();
+            fire.Interact_CastFinished(Me);
+            Me.transform.position = fire.transform.position + Vector3.right * 2f;
+            Item parasol = Hold(A14_Items.RootsParasolPrefab);
             Renderer canopy = parasol.GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == "Canopy");
             Material shared = canopy.sharedMaterial;
-            parasol.GetComponent<ItemCooking>().CookVisually(2);
+            EngineLoop.RunFrames(21, 0.5f);
             Assert.Equal(new Color(0.485f, 0.507f, 0.543f, 1f) * ItemCooking.GetCookColor(2), canopy.materials[0].GetColor("_Tint"));
             Assert.Equal(new Color(0.485f, 0.507f, 0.543f, 1f), shared.GetColor("_Tint"));
         }

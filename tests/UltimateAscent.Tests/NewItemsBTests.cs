@@ -536,10 +536,14 @@ namespace UltimateAscent.Tests
         public void CookedToxicDrinkQueuesNoPoison()
         {
             Host.Climb(9);
+            Character me = Character.localCharacter;
+            Campfire fire = MapHandler.GetCampfireRoot(0).GetComponentInChildren<Campfire>();
+            fire.Interact_CastFinished(me);
+            me.transform.position = fire.transform.position + Vector3.right * 2f;
             Item drink = Hold(ToxicDrink.PrefabName);
-            drink.GetComponent<ItemCooking>().FinishCooking();
+            EngineLoop.RunFrames(11, 0.5f);
             Use(drink);
-            Assert.Single(Character.localCharacter.refs.afflictions.afflictionList.OfType<Peak.Afflictions.Affliction_FasterBoi>());
+            Assert.Single(me.refs.afflictions.afflictionList.OfType<Peak.Afflictions.Affliction_FasterBoi>());
             Assert.Equal(0, ToxicDrink.DosesPending);
         }
 
