@@ -13,6 +13,9 @@ namespace UltimateAscent.Tests
     // The jobs of "4. Ascent 17" (J94-J118), Core.Overrides through a rule's path, and A17_Hazards.
     public class Ascent17Tests
     {
+        // The plug-in is started before a test reads its settings.
+        public Ascent17Tests() => Host.Start();
+
         static Character Me => Character.localCharacter;
         static float Status(S s) => Me.refs.afflictions.GetCurrentStatus(s);
 

@@ -967,6 +967,8 @@ namespace UltimateAscent.Tests
         public void StatusEffectsAreSpacedOut()
         {
             ClimbMap(9, 0);
+            // A second of play first, as a run has had since the game started.
+            Seconds(1f, 0.25f);
             GUIManager gui = GUIManager.instance;
             gui.statusFX.Clear();
             Times(2, () => gui.AddStatusFX(CharacterAfflictions.STATUSTYPE.Poison, 0.1f));

@@ -19,6 +19,9 @@ namespace UltimateAscent.Tests
     // Heading 2 of shared/JOBS.md: the boarding pass, the Custom Run screen and the cosmetics.
     public class BoardingPassTests
     {
+        // The plug-in is started before a test reads its settings.
+        public BoardingPassTests() => Host.Start();
+
         sealed class Undo(Action undo) : IDisposable { public void Dispose() => undo(); }
 
         static Undo Set<T>(ConfigEntry<T> entry, T value)
