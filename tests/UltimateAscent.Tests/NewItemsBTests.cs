@@ -96,9 +96,9 @@ namespace UltimateAscent.Tests
         [Fact] // J191
         public void TorchSpawnsWhereTheLanternDoesOnlyWithNewItems()
         {
+            Host.Climb(0);
             Item torch = TorchItem.Template;
             int Torches() => LootData.GetRandomItems(SpawnPool.Medic, 2000).Count(o => o == torch.gameObject);
-            Host.Climb(0);
             Assert.Equal(0, Torches());
             Host.Climb(9);
             Assert.True(Torches() > 0);
@@ -111,6 +111,8 @@ namespace UltimateAscent.Tests
         public void ToxicDrinkIsACooledHigherPitchedCopyOfTheEnergyDrink()
         {
             Host.Start();
+            // The new items are registered in the airport's first frame.
+            Host.Frames();
             Assert.True(ItemDatabase.TryGetItem(ToxicDrink.ItemId, out Item drink));
             Item energy = Prefab("Energy Drink");
             Assert.Equal("UA_ToxicDrink", drink.name);
