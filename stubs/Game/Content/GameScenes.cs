@@ -809,11 +809,7 @@ namespace Game.Content
         {
             Transform hill = Parts.Child(part, "Peak", at).transform;
             foreach ((string name, float y, Vector3 size) in new[] { ("Rock_Hill", 10f, new Vector3(60f, 20f, 60f)), ("Rock_Top", 25f, new Vector3(14f, 10f, 14f)) })
-            {
-                GameObject rock = Parts.Child(hill, name, Vector3.up * y);
-                rock.layer = LayerMask.NameToLayer("Terrain");
-                rock.AddComponent<BoxCollider>().size = size;
-            }
+                Rockface(hill, name, Vector3.up * y, size);
             Parts.Child(hill, "EndgameFlareSpawner", Vector3.up * 30f).AddComponent<Peak.EndgameFlareSpawner>();
             Parts.Child(hill, "PeakSequence", Vector3.up * 30f).AddComponent<PeakSequence>();
             Parts.Child(hill, "ScoutStatue", new Vector3(15f, 20f, 15f)).AddComponent<Peak.ScoutStatue>();
