@@ -242,7 +242,7 @@ namespace Game.Content
             };
             ParticleSystem burst = Parts.Effect(null, "VFX_EnergyDrinkBurst");
             burst.gameObject.AddComponent<RemoveAfterSeconds>().seconds = 2f;
-            Use<Action_Spawn>(drink).objectToSpawn = burst.gameObject;
+            Spawns(drink, burst.gameObject);
             root.AddComponent<ItemUseFeedback>().sfxUsed = Parts.Sound("SFXI Drink Energy");
         }
 
@@ -290,7 +290,7 @@ namespace Game.Content
             emission.SetBurst(0, new ParticleSystem.Burst { time = 0f, count = 30f });
             Parts.Effect(cloud.transform, "Sparkle");
             cloud.AddComponent<RemoveAfterSeconds>().seconds = 3f;
-            Use<Action_Spawn>(chalk).objectToSpawn = cloud;
+            Spawns(chalk, cloud);
         }
 
         // The roots' parasol: its canopy a model of its own, it browns when cooked, and it spawns where the parasol does.
