@@ -346,7 +346,7 @@ namespace Game.Content
         }
 
         // Items that leave something in the world: the stove set down, the anti-zooka's bubble, the remedy
-        // fungus's healing puff where it bursts (it heals half an injury over its life); and the Gloom's worm come out early, which cures drowsiness.
+        // fungus's healing puff where it bursts (it heals half an injury over its life).
         static void LeaveBehind()
         {
             GameObject stove = Parts.Prefab("PortableStovetop");
@@ -419,7 +419,7 @@ namespace Game.Content
             GamePrefabs.TickOnYou.bugItem = tick;
         }
 
-        // ---- the items whose values the plug-in tunes, each used on its cast's finish ----
+        // ---- the items whose values the plug-in tunes ----
 
         static void TunedItems()
         {

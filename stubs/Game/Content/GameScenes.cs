@@ -350,7 +350,7 @@ namespace Game.Content
             fire.AddComponent<PhotonView>();
             Campfire campfire = fire.AddComponent<Campfire>();
             campfire.safeZone = Parts.Child(fire.transform, "SafeZone");
-            // Its flames, which burn whoever stands in them while it burns.
+            // Its flames, which burn whoever stands in them while its safe zone is on.
             StatusEmitter flames = Parts.Child(campfire.safeZone.transform, "Flames").AddComponent<StatusEmitter>();
             flames.statusType = CharacterAfflictions.STATUSTYPE.Hot;
             flames.radius = 1f;
