@@ -377,11 +377,12 @@ namespace UltimateAscent.Tests
             (float moved, float used) Climb(string face)
             {
                 ClimbOn(Found<Collider>(face));
-                Me.data.currentStamina = 1f;
                 Me.input.movementInput = new Vector2(0f, 1f);
                 Vector3 from = Me.data.climbPos;
+                // What he has to spend: the bar is cut to its room under his statuses as soon as they change.
+                float stamina = Mathf.Min(Me.data.currentStamina, Me.GetMaxStamina());
                 Host.Frames(6);
-                float moved = Vector3.Distance(from, Me.data.climbPos), used = 1f - Me.data.currentStamina;
+                float moved = Vector3.Distance(from, Me.data.climbPos), used = stamina - Me.data.currentStamina;
                 Me.refs.climbing.StopClimbing();
                 return (moved, used);
             }

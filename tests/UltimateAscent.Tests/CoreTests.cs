@@ -522,8 +522,10 @@ namespace UltimateAscent.Tests
                     EngineLoop.RunFrame(!wind.windActive ? (wind.untilSwitch > 1f ? Mathf.Min(wind.untilSwitch - 0.5f, 10f) : 3f) : wind.untilSwitch > 4f ? 1f : wind.untilSwitch + 0.5f);
                 Assert.True(wind.windActive && wind.untilSwitch > 4f);
                 Vector3 downwind = Vector3.ProjectOnPlane(wind.currentWindDirection, Vector3.up).normalized;
+                // A branch with a clear way downwind to a spot under the open sky (not under a tree's bough).
                 Item branch = GroundItems.Placed["Jungle_Segment"].Where(SpruceBranch.IsBranch)
-                    .First(b => Physics.RaycastAll(b.Center(), downwind, 4f).All(h => h.collider.GetComponentInParent<Item>() == b));
+                    .First(b => Physics.RaycastAll(b.Center(), downwind, 4f).All(h => h.collider.GetComponentInParent<Item>() == b)
+                                && !Physics.Raycast(b.Center() + downwind * 3f, Vector3.up));
                 Character scout = Character.localCharacter;
                 scout.transform.position = branch.transform.position + downwind * 3f + Vector3.down * 0.5f;
                 var roof = new GameObject("Overhang") { layer = LayerMask.NameToLayer("Terrain") };
