@@ -11,9 +11,6 @@ namespace UltimateAscent.Tests
     // "6. New items", J189-J217.
     public class NewItemsBTests
     {
-        private readonly Xunit.Abstractions.ITestOutputHelper o;
-        public NewItemsBTests(Xunit.Abstractions.ITestOutputHelper o) { this.o = o; }
-
         // A second scout beside the local one; offline every scout is this machine's, so the local one is kept.
         static Character Mate(Vector3 at)
         {
