@@ -162,6 +162,5 @@ public class AirportCheckInKiosk : MonoBehaviourPun
         Ascents.currentAscent = ascent;
         RunSettings.Deserialize(serializedRunSettings);
         UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
-        new GameObject("RunManager").AddComponent<RunManager>();
     }
 }

@@ -248,7 +248,7 @@ public class Character : MonoBehaviourPun
     {
         if (data.dead) return;
         if (IsLocal && TryCheckpoint()) return;
-        data.passedOut = true;
+        data.passedOut = data.fullyPassedOut = true;
         // Falling asleep puts the body back in its animated pose.
         if (refs.ragdoll != null) foreach (Bodypart part in refs.ragdoll.partList) part.SnapToAnim();
     }
@@ -270,6 +270,14 @@ public class Character : MonoBehaviourPun
         data.passedOut = false;
         data.fullyPassedOut = false;
         if (refs.items != null) refs.items.DropAllItems(true);
+    }
+
+    // A kick's hit lands at the point: the observed scout's view shakes, less the farther off it is.
+    [PunRPC]
+    public void RPCA_KickImpact(Vector3 point)
+    {
+        if (GamefeelHandler.instance != null && observedCharacter != null)
+            GamefeelHandler.instance.AddPerlinShake(Mathf.Max(0f, 10f - Vector3.Distance(observedCharacter.Center, point)) / 5f, 0.3f, 15f);
     }
 
     [PunRPC]

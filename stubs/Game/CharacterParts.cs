@@ -342,7 +342,11 @@ public class CharacterItems : MonoBehaviourPun
         {
             ItemSlot itemSlot = character.player.GetItemSlot(slot.Value);
             if (itemSlot != null && !itemSlot.IsEmpty())
+            {
                 held = PhotonNetwork.InstantiateItemRoom(itemSlot.prefab.gameObject.name, character.Center, Quaternion.identity, true).GetComponent<Item>();
+                // The item taken out carries its pocket's data.
+                held.data = itemSlot.data;
+            }
         }
         photonView.RPC("EquipSlotRpc", RpcTarget.All, slot.IsSome ? slot.Value : -1, held != null ? held.GetComponent<PhotonView>().ViewID : -1);
     }
@@ -777,7 +781,7 @@ public class CharacterSpawner : MonoBehaviourPun
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private Character SpawnMyPlayerCharacter(SpawnFlavor spawnFlavor, bool initializeNewScout)
+    internal Character SpawnMyPlayerCharacter(SpawnFlavor spawnFlavor, bool initializeNewScout)
     {
         Character scout = CreateScout("Character [" + PhotonNetwork.LocalPlayer.NickName + "]", spawnPoint);
         if (initializeNewScout) scout.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, Ascents.startingCurse);

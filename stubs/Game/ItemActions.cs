@@ -333,8 +333,8 @@ namespace Peak
         {
             if (character == null || Interaction.instance == null) return;
             Interaction.instance.DoInteractableRaycasts(out IInteractible target, range, false);
-            if (!(target is Item selected)) return;
-            PhotonNetwork.InstantiateItemRoom(selected.gameObject.name, selected.transform.position + Vector3.up * 0.5f, selected.transform.rotation, true);
+            if (!(target is Item selected) || !ItemDatabase.TryGetItem(selected.itemID, out Item prefab)) return;
+            PhotonNetwork.InstantiateItemRoom(prefab.gameObject.name, selected.transform.position + Vector3.up * 0.5f, selected.transform.rotation, true);
             int cost = (selected.itemTags & Item.ItemTags.Mystical) != 0 ? petrifyMystical : petrify;
             character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Petrify, cost / 100f);
         }

@@ -109,44 +109,56 @@ public class LootData : MonoBehaviour
         }
     }
 
-    public static GameObject GetRandomItem(SpawnPool spawnPool)
-    {
-        List<GameObject> picked = GetRandomItems(spawnPool, 1);
-        return picked.Count > 0 ? picked[0] : null;
-    }
+    // Items a draw without repeats has already taken, left out of the pool's table.
+    private static readonly HashSet<ushort> drawn = new HashSet<ushort>();
 
-    // Draws items from the pool's table by weight, among those that may spawn in this run.
+    // One item drawn from the pool's table by weight, among those that may spawn in this run.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static List<GameObject> GetRandomItems(SpawnPool spawnPool, int count, bool canRepeat = true)
+    public static GameObject GetRandomItem(SpawnPool spawnPool)
     {
         if (AllSpawnWeightData == null)
         {
             PopulateLootData();
         }
-        List<GameObject> result = new List<GameObject>();
         if (!AllSpawnWeightData.TryGetValue(spawnPool, out Dictionary<ushort, int> stock))
         {
-            return result;
+            return null;
         }
         Dictionary<ushort, int> table = new Dictionary<ushort, int>();
         foreach (KeyValuePair<ushort, int> entry in stock)
         {
-            if (ItemDatabase.TryGetItem(entry.Key, out Item valid) && valid != null && valid.IsValidToSpawn())
+            if (!drawn.Contains(entry.Key) && ItemDatabase.TryGetItem(entry.Key, out Item valid) && valid != null && valid.IsValidToSpawn())
             {
                 table[entry.Key] = entry.Value;
             }
         }
-        for (int i = 0; i < count && table.Count > 0; i++)
+        return table.Count > 0 && ItemDatabase.TryGetItem(Draw(table), out Item item) && item != null ? item.gameObject : null;
+    }
+
+    // Each item is one draw of the pool; without repeats, an item drawn is not drawn again.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static List<GameObject> GetRandomItems(SpawnPool spawnPool, int count, bool canRepeat = true)
+    {
+        List<GameObject> result = new List<GameObject>();
+        try
         {
-            ushort id = Draw(table);
-            if (!canRepeat)
+            for (int i = 0; i < count; i++)
             {
-                table.Remove(id);
+                GameObject picked = GetRandomItem(spawnPool);
+                if (picked == null)
+                {
+                    break;
+                }
+                result.Add(picked);
+                if (!canRepeat)
+                {
+                    drawn.Add(picked.GetComponent<Item>().itemID);
+                }
             }
-            if (ItemDatabase.TryGetItem(id, out Item item) && item != null)
-            {
-                result.Add(item.gameObject);
-            }
+        }
+        finally
+        {
+            drawn.Clear();
         }
         return result;
     }

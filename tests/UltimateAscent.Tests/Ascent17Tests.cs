@@ -442,8 +442,9 @@ namespace UltimateAscent.Tests
         {
             Looker looker = FaceALooker();
             Assert.True(looker.transform.parent.GetComponentsInChildren<Looker>().Length > 1);
+            float curse = Status(S.Curse);
             Host.Frames(60);
-            Assert.InRange(Status(S.Curse), 0.024f, 0.026f);
+            Assert.InRange(Status(S.Curse) - curse, 0.024f, 0.026f);
             Assert.True(Me.refs.afflictions.HasAfflictionType(Affliction.AfflictionType.InfiniteStamina, out _));
         }
 

@@ -643,9 +643,9 @@ namespace UltimateAscent.Tests
         public void CursesAreHarsherFromAscent19()
         {
             ClimbMap(19, 0);
-            Assert.Equal((0.2f, 0.15f), (Ascents.startingCurse, Ascents.revivalCurse));
+            Assert.Equal((0.2f, 0.15f), (Status(CharacterAfflictions.STATUSTYPE.Curse), Ascents.revivalCurse));
             ClimbMap(18, 0);
-            Assert.Equal((0.05f, 0.05f), (Ascents.startingCurse, Ascents.revivalCurse));
+            Assert.Equal((0.05f, 0.05f), (Status(CharacterAfflictions.STATUSTYPE.Curse), Ascents.revivalCurse));
         }
 
         [Fact] // J135
@@ -737,11 +737,11 @@ namespace UltimateAscent.Tests
             Assert.Equal(0.45f, Status(CharacterAfflictions.STATUSTYPE.Drowsy), 3);
         }
 
-        // The episodes of ascent 22 come by chance: frames of a second until one has.
+        // The episodes of ascent 22 come by chance: frames of a second until one has (the other statuses kept off, so the scout stays awake).
         static void Episode(CharacterAfflictions.STATUSTYPE ailment, Func<bool> started)
         {
             UnityEngine.Random.InitState(22);
-            Until(() => { Set(ailment, 0.8f); Me.data.passedOutOnTheBeach = 0f; return started(); });
+            Until(() => { Clear(); Set(ailment, 0.8f); Me.data.passedOutOnTheBeach = 0f; return started(); });
         }
 
         [Fact] // J139

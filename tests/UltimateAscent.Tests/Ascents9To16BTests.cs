@@ -131,9 +131,10 @@ namespace UltimateAscent.Tests
         {
             Climb(15);
             Me.data.isSkeleton = true;
+            float start = Of(S.Curse);
             Me.DieInstantly();
             Me.ReviveCharacter();
-            Near(0.2f, Of(S.Curse));
+            Near(start + 0.2f, Of(S.Curse));
         }
 
         [Fact] // J76
@@ -433,9 +434,10 @@ namespace UltimateAscent.Tests
         public void J87_RevivePenalty()
         {
             Climb(15);
+            float start = Of(S.Curse);
             Me.PassOutInstantly();
             Me.ReviveCharacter(false);
-            Near(0.1f, Of(S.Curse), 1e-4f);
+            Near(start + 0.1f, Of(S.Curse), 1e-4f);
             Near(0.2f, Of(S.Hunger), 1e-4f);
         }
 
@@ -449,8 +451,9 @@ namespace UltimateAscent.Tests
             Climb(15);
             Me.data.isSkeleton = skeleton;
             if (invincible) Eat("FortifiedMilk");
+            float before = Of(status);
             Aff.AddStatus(status, amount);
-            Near(got, Of(status), 1e-4f);
+            Near(got, Of(status) - before, 1e-4f);
         }
 
         [Fact] // J89

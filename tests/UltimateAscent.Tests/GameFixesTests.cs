@@ -734,7 +734,6 @@ namespace UltimateAscent.Tests
             {
                 int asked = CarryFixes.DropsAsked;
                 CarriedOff(me, friend);
-                me.data.fullyPassedOut = true; // the stand-in's pass-out never goes "fully"
                 EngineLoop.RunFrame(3.5f);
                 Assert.True(me.data.isCarried);
                 Assert.Equal(asked, CarryFixes.DropsAsked);

@@ -257,14 +257,18 @@ namespace UltimateAscent.Tests
             Campfire fire = MapHandler.GetCampfireRoot(0).GetComponentInChildren<Campfire>();
             fire.Interact_CastFinished(Me);
             Stand(fire.transform.position + Vector3.right * 2f);
-            Item item = Hold(Crabs.PrefabName);
+            // Picked up into a pocket, then taken out of it.
+            PhotonNetwork.InstantiateItemRoom(Crabs.PrefabName, Me.Center, Quaternion.identity).GetComponent<Item>().Interact(Me);
+            ItemSlot pocket = Me.player.itemSlots.First(s => !s.IsEmpty());
+            Me.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(pocket.itemSlotID));
+            Item item = Me.data.currentItem;
             Frames(11, 0.5f);
             Assert.Equal(1, item.cooking.timesCookedLocal);
             Assert.False(item.cooking.wreckWhenCooked);
             Assert.Equal(Crabs.RawHunger, item.GetComponent<Action_RestoreHunger>().restorationAmount);
             Assert.True(item.GetComponent<CrabLook>().ShowsLeg);
             Assert.Equal("CRAB LEG", item.GetItemName(item.data));
-            GUIManager.instance.temporaryItem.SetItem(Me.player.tempFullSlot);
+            GUIManager.instance.temporaryItem.SetItem(pocket);
             Assert.Same(Crabs.LegIcon, GUIManager.instance.temporaryItem.icon.texture);
         }
 

@@ -617,6 +617,7 @@ namespace UltimateAscent.Tests
             Item gem = Hold("Gem_Generosity");
             gem.StartUsePrimary();
             Host.Frames(2);
+            Assert.Equal(2, Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Count(i => i.itemID == pack.itemID));
             Assert.Equal(1f, Me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Petrify), 3);
             Assert.Equal(20, gem.GetComponent<Peak.Action_CloneSelectedItem>().petrify);
         }

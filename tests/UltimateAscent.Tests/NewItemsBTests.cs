@@ -213,8 +213,10 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(9);
             SpawnList patch = Object.FindObjectsByType<SpawnList>(FindObjectsSortMode.None).First();
-            int Wild() => Enumerable.Range(0, 3000).Count(_ => LootData.GetRandomItem(SpawnPool.BerryBushBeach).name == WildFoods.WonderberryPrefab)
-                + Enumerable.Range(0, 300).Count(_ => LootData.GetRandomItem(SpawnPool.JungleVine).name == WildFoods.GreenClusterberryPrefab)
+            Spawner bush = Object.FindObjectsByType<BerryBush>(FindObjectsSortMode.None).First(b => b.spawnPool == SpawnPool.BerryBushBeach);
+            Spawner vine = Object.FindObjectsByType<BerryVine>(FindObjectsSortMode.None).First(v => v.spawnPool == SpawnPool.JungleVine);
+            int Wild() => bush.GetObjectsToSpawn(3000, true).Count(o => o.name == WildFoods.WonderberryPrefab)
+                + vine.GetObjectsToSpawn(300, true).Count(o => o.name == WildFoods.GreenClusterberryPrefab)
                 + patch.GetSpawns(300).Count(o => o.name == WildFoods.WeirdShroomPrefab);
             Assert.InRange(Wild(), 1 + 70 + 130, 12 + 130 + 200);
             Plugin.NewItems.Value = false;
@@ -453,14 +455,10 @@ namespace UltimateAscent.Tests
         [Fact] // J214
         public void StartingCurseIsMadeUp()
         {
-            Host.Climb(9);
             int mark = Host.Mark();
-            var spawn = typeof(CharacterSpawner).GetMethod("SpawnMyPlayerCharacter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            var scout = (Character)spawn.Invoke(Object.FindAnyObjectByType<CharacterSpawner>(), new object[] { SpawnFlavor.Start, true });
-            scout.refs.afflictions.SetStatus(STATUS.Curse, 0f);
-            Host.Frames(2);
-            Assert.Equal(Ascents.startingCurse, scout.refs.afflictions.GetCurrentStatus(STATUS.Curse), 3);
-            Assert.Contains(Host.LogSince(mark), l => l.EndsWith("Starting curse made up (Start): had 0, now 5."));
+            Host.Climb(19);
+            Assert.Equal(0.2f, Character.localCharacter.refs.afflictions.GetCurrentStatus(STATUS.Curse), 3);
+            Assert.Contains(Host.LogSince(mark), l => l.EndsWith("Starting curse made up (Start): had 5, now 20."));
         }
 
         [Fact] // J215

@@ -318,14 +318,17 @@ namespace Game.Content
             MapHandler handler = map.AddComponent<MapHandler>();
             handler.segments = segments;
             map.AddComponent<LevelStart>();
+            Root("RunManager").AddComponent<RunManager>();
             // Where players who join late are made.
             GameObject spawner = Root("CharacterSpawner");
             spawner.AddComponent<PhotonView>();
-            spawner.AddComponent<CharacterSpawner>().spawnPoint = new Vector3(0f, 0.1f, 5f);
+            CharacterSpawner characters = spawner.AddComponent<CharacterSpawner>();
+            characters.spawnPoint = new Vector3(0f, 0.1f, 5f);
             GameHandler.PlayersHaveLeftShore = false;
             MapHandler.LastSeenCampfireIsSafe = false;
             WakeUp();
-            Scout(new Vector3(0f, 0.1f, 5f));
+            // The local scout is made new by the level's spawner, at its spawn point.
+            characters.SpawnMyPlayerCharacter(SpawnFlavor.Start, true);
         }
 
         static Biome.BiomeType BiomeOf(int segment, string code)
