@@ -379,8 +379,8 @@ namespace UltimateAscent.Tests
                 ClimbOn(Found<Collider>(face));
                 Me.input.movementInput = new Vector2(0f, 1f);
                 Vector3 from = Me.data.climbPos;
-                // What he has to spend: the bar is cut to its room under his statuses as soon as they change.
-                float stamina = Mathf.Min(Me.data.currentStamina, Me.GetMaxStamina());
+                // He climbs at half his bar, so a status that grows meanwhile cuts nothing off its top.
+                float stamina = Me.data.currentStamina = Me.GetMaxStamina() / 2f;
                 Host.Frames(6);
                 float moved = Vector3.Distance(from, Me.data.climbPos), used = stamina - Me.data.currentStamina;
                 Me.refs.climbing.StopClimbing();
