@@ -107,7 +107,8 @@ namespace UltimateAscent.Core
                 return false;
             }
             // Only the game's own pool keeps prefabs by name.
-            if (PhotonNetwork.PrefabPool is not DefaultPool pool)
+            DefaultPool pool = GamePool();
+            if (pool == null)
             {
                 Plugin.Log.LogError($"The network's prefab pool is not the game's own ({PhotonNetwork.PrefabPool?.GetType().Name}); {template.gameObject.name} is not added.");
                 return false;

@@ -340,6 +340,34 @@ namespace UltimateAscent.Tests
             Assert.DoesNotContain(BepInEx.Logging.Logger.Lines, l => l.Contains("could not add its items"));
         }
 
+        // Another plug-in's pool wrapped around the game's, which it shows as DefaultPool.
+        private sealed class WrappingPool(DefaultPool inner) : IPunPrefabPool
+        {
+            public DefaultPool DefaultPool => inner;
+            public GameObject Instantiate(string prefabId, Vector3 position, Quaternion rotation) => inner.Instantiate(prefabId, position, rotation);
+            public void Destroy(GameObject gameObject) => inner.Destroy(gameObject);
+        }
+
+        [Fact] // J12
+        public void J12_AnItemIsRegisteredThroughAPoolThatWrapsTheGames()
+        {
+            Host.Climb(9);
+            DefaultPool game = ModItems.GamePool();
+            Item stone = SingletonAsset<ItemDatabase>.Instance.itemLookup.Values.First(i => i.gameObject.name == "UA_Stone");
+            game.ResourceCache.Remove("0_Items/UA_Stone");
+            PhotonNetwork.PrefabPool = new WrappingPool(game);
+            try
+            {
+                Assert.True(ModItems.Register(stone, stone.itemID));
+                Assert.Same(stone.gameObject, game.ResourceCache["0_Items/UA_Stone"]);
+            }
+            finally
+            {
+                PhotonNetwork.PrefabPool = game;
+                game.ResourceCache["0_Items/UA_Stone"] = stone.gameObject;
+            }
+        }
+
         [Fact] // J12
         public void J12_AnIdAlreadyTakenIsNotGivenTwice()
         {
