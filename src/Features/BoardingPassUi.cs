@@ -239,7 +239,7 @@ namespace UltimateAscent.Features
                 // line, however many lines it wraps to.
                 notice.fontSize = pass.ascentDesc.fontSize * 0.7f;
                 notice.color = new Color32(0xFF, 0x9A, 0x7A, 0xFF);
-                notice.alignment = TextAlignmentOptions.Left | TextAlignmentOptions.Bottom;
+                notice.alignment = TextAlignmentOptions.BottomLeft;
                 notice.enableWordWrapping = true;
                 notice.overflowMode = TextOverflowModes.Overflow;
                 // Keeps the notice from catching clicks meant for the controls under it.
