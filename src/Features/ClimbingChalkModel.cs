@@ -56,7 +56,7 @@ namespace UltimateAscent.Features
 
                 // The 2x2 size is only a placeholder, because LoadImage resizes the texture to the
                 // image's own dimensions.
-                Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, mipChain: true, linear: true) { name = "ClimbingChalk_palette" };
+                Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, mipChain: true, linear: false) { name = "ClimbingChalk_palette" };
                 tex.wrapMode = TextureWrapMode.Clamp;
                 tex.filterMode = FilterMode.Bilinear;
                 if (!tex.LoadImage(Resource(PaletteResource), markNonReadable: true))
