@@ -295,8 +295,8 @@ static class StickItem
         var (at, start, startDegrees) = Swing[next - 1];
         var (end, stop, stopDegrees) = Swing[next];
         float eased = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((time - at) / Mathf.Max(end - at, 0.0001f)));
-        // The first and last poses take the given rest hold instead of their zero entries.
-        hold = Vector3.Lerp(next - 1 == 0 ? restHold : start, next == n ? restHold : stop, eased);
+        // Each pose's offset is added to the given rest hold; the first and last are zero, so they sit at the rest.
+        hold = restHold + Vector3.Lerp(start, stop, eased);
 
         float radians = Mathf.Lerp(startDegrees, stopDegrees, eased) * Mathf.Deg2Rad;
         var planted = new Vector3(restFacing.x, 0f, restFacing.z);

@@ -695,6 +695,8 @@ namespace UltimateAscent.Tests
             Assert.Equal(Time.time, sound.lastPlayed);
             Host.Frames(30);
             Assert.NotEqual(rest, stick.defaultPos);
+            // At the strike the hand stands at the chop pose's offset from its rest.
+            Assert.True(stick.defaultPos - rest == StickItem.Swing[StickItem.ChopStep].hold);
             Host.Frames(32);
             Assert.Equal(rest, stick.defaultPos);
         }
