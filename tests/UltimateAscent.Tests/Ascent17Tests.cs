@@ -72,7 +72,7 @@ namespace UltimateAscent.Tests
             return CalderaPathEruptions.Spawned - before;
         }
 
-        // ---- Core.Overrides through A17's saws (issue 5) ----
+        // ---- Core.Overrides through A17's saws ----
 
         [Fact] // J107
         public void CitadelSawHitsHarderAndRunsFasterWithoutCompounding()
@@ -97,7 +97,7 @@ namespace UltimateAscent.Tests
             Assert.Equal(0.15f, saw.initialInjury, 4);
         }
 
-        [Fact] // issue 5: a target destroyed before the reset is skipped, the rest still put back
+        [Fact] // a target destroyed before the reset is skipped, the rest still put back
         public void DestroyedTargetIsSkippedAndTheOthersRestored()
         {
             Enter(1, 4);
@@ -118,7 +118,7 @@ namespace UltimateAscent.Tests
             finally { Object.DestroyImmediate(kept.gameObject); }
         }
 
-        // ---- A17_Hazards (issue 8) ----
+        // ---- A17_Hazards ----
 
         [Fact] // J116
         public void ClimberOnTheCaldera_sLastStretchSeesEruptions()

@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace UltimateAscent.Tests
 {
-    // The jobs of "5. Ascents 18-25 and weather" (J119-J159), and the weather of issue 11.
+    // The jobs of "5. Ascents 18-25 and weather" (J119-J159), and the weather of ascent 25.
     public class Ascents18To25Tests
     {
         static Character Me => Character.localCharacter;
@@ -83,7 +83,7 @@ namespace UltimateAscent.Tests
             Assert.True(done());
         }
 
-        // ---- ascent 25: the weather (issue 11) ----
+        // ---- ascent 25: the weather ----
 
         [Theory] // J148
         [InlineData(0, "WindStorm")]
@@ -133,7 +133,7 @@ namespace UltimateAscent.Tests
             finally { failed.SetValue(null, false); }
         }
 
-        [Fact] // J151, issue 11: nothing blows in the first 30 s of a run
+        [Fact] // J151: nothing blows in the first 30 s of a run
         public void WeatherGraceKeepsEveryStormCalmForThirtySeconds()
         {
             int mark = Host.Mark();
@@ -167,7 +167,7 @@ namespace UltimateAscent.Tests
             return seen;
         }
 
-        [Fact] // J149, issue 11: each storm comes and goes in phases, the same on host and client
+        [Fact] // J149: each storm comes and goes in phases, the same on host and client
         public void StormsComeAndGoInTheSamePhasesOnHostAndClient()
         {
             ClimbMap(25, 0);
@@ -193,7 +193,7 @@ namespace UltimateAscent.Tests
             }
         }
 
-        [Fact] // issue 11: a scene change resets the phases
+        [Fact] // a scene change resets the phases
         public void SceneChangeResetsThePhases()
         {
             ClimbMap(25, 0);
@@ -260,7 +260,7 @@ namespace UltimateAscent.Tests
             Assert.True(tornado == null);
         }
 
-        [Theory] // J153; issue 30: the game's own storm below 18 too
+        [Theory] // J153: the game's own storm below 18 too
         [InlineData(18)]
         [InlineData(17)]
         public void RockUpwindSheltersFromTheSnowstorm(int ascent)

@@ -271,7 +271,7 @@ namespace UltimateAscent.Tests
             return new Undo(() => { Directory.Delete(root, true); Forget(typeof(BuilderMaps), "found"); });
         }
 
-        [Fact] // J23, J20, J21; issue 12
+        [Fact] // J23, J20, J21
         public void BuilderMapIsOfferedAndStartsThroughTrueFinalAscent()
         {
             using var save = Save("map.pick", "", "map.day", "");
@@ -287,7 +287,7 @@ namespace UltimateAscent.Tests
             Assert.Contains("[Info   :Ultimate Ascent] Map picker: loading Builder: MAP 7 (7_cliffs.map) as TFA's FINAL ASCENT on ascent 5.", Host.LogSince(mark));
         }
 
-        [Fact] // J23; issue 12: without True Final Ascent
+        [Fact] // J23: without True Final Ascent
         public void BuilderMapsNeedTrueFinalAscent()
         {
             var tfa = BepInEx.Bootstrap.Chainloader.PluginInfos[Tfa.Guid];

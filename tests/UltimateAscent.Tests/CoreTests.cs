@@ -438,7 +438,7 @@ namespace UltimateAscent.Tests
             Assert.Equal(new object[] { 1, 2, 4 }, got);
         }
 
-        [Fact] // issue 13
+        [Fact]
         public void EveryResourceTheCodeLoadsIsEmbeddedAndReads()
         {
             Host.Start();

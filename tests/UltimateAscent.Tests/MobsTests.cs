@@ -13,7 +13,7 @@ using S = CharacterAfflictions.STATUSTYPE;
 
 namespace UltimateAscent.Tests
 {
-    // The jobs of "7. Mobs" (J218-J239), NewMobs's switches and placement (issue 6) and the snake (issue 10).
+    // The jobs of "7. Mobs" (J218-J239), NewMobs's switches and placement and the snake.
     public class MobsTests : IDisposable
     {
         // No venom, paralysis or forced roll outlives a test.
@@ -101,7 +101,7 @@ namespace UltimateAscent.Tests
             Assert.Contains(crab.GetComponent<BeachCrab>(), crab.GetComponent<PhotonView>().ObservedComponents);
         }
 
-        [Fact] // J219, issue 6: placement keeps the crabs 5 m apart
+        [Fact] // J219: placement keeps the crabs 5 m apart
         public void CrabsSpawnOnTheShoreFiveMetresApart()
         {
             int mark = Host.Mark(), spawned = Crabs.Spawned;
@@ -114,7 +114,7 @@ namespace UltimateAscent.Tests
             Apart(5f, AllCrabs.Select(c => c.startPos));
         }
 
-        [Theory] // issue 6: New Mobs in a regular run, the crabs' own threat switch in a custom run
+        [Theory] // New Mobs in a regular run, the crabs' own threat switch in a custom run
         [InlineData(false, true, 0, true)]
         [InlineData(false, false, 1, false)]
         [InlineData(true, false, 1, true)]
@@ -129,7 +129,7 @@ namespace UltimateAscent.Tests
             Assert.Equal(crabs, AllCrabs.Length > 0);
         }
 
-        [Fact] // issue 6: snakes and goats follow their own threat switches in a custom run
+        [Fact] // snakes and goats follow their own threat switches in a custom run
         public void SnakesAndGoatsFollowTheirOwnThreatSwitches()
         {
             Host.Start();
@@ -196,7 +196,7 @@ namespace UltimateAscent.Tests
             for (int i = 0; i < 40 && Crabs.PinchSounds == pinches; i++) Frames(1, 0.1f);
         }
 
-        [Theory] // J222, issue 6: Strength 0.5 below ascent 17 and in custom runs, 1 from 17
+        [Theory] // J222: Strength 0.5 below ascent 17 and in custom runs, 1 from 17
         [InlineData(9, false, 0.05f)]
         [InlineData(17, false, 0.1f)]
         [InlineData(17, true, 0.05f)]
@@ -308,7 +308,7 @@ namespace UltimateAscent.Tests
 
         static string State(object mob) => Field(mob, "state").ToString();
 
-        [Fact] // J226, issue 10: snakes spawn in the Tropics; issue 6: 4 m apart
+        [Fact] // J226: snakes spawn in the Tropics, 4 m apart
         public void SnakesLiveInTheTropicsTreesAndGrass()
         {
             Climb(9, 0);
@@ -334,7 +334,7 @@ namespace UltimateAscent.Tests
             Assert.True(snake.GetComponent<Rigidbody>().isKinematic);
         }
 
-        [Fact] // J228, issue 10: a ground snake chases a scout who comes near, bites, and poisons over ten seconds
+        [Fact] // J228: a ground snake chases a scout who comes near, bites, and poisons over ten seconds
         public void AGroundSnakeChasesBitesAndPoisons()
         {
             Climb(9, 0);
@@ -356,7 +356,7 @@ namespace UltimateAscent.Tests
             Assert.True(Status(S.Poison) > 0.1f);
         }
 
-        [Fact] // J228, J230, issue 10: a tree snake wakes, hisses, rears and bites: injury and paralysis
+        [Fact] // J228, J230: a tree snake wakes, hisses, rears and bites: injury and paralysis
         public void ATreeSnakeWakesAndBitesAndParalyses()
         {
             Climb(9, 0);
@@ -418,7 +418,7 @@ namespace UltimateAscent.Tests
             Assert.Equal(breaks + 1, StoneItem.Breaks);
         }
 
-        [Fact] // issue 10: a scene change ends the venom and the paralysis
+        [Fact] // a scene change ends the venom and the paralysis
         public void ASceneChangeEndsTheVenom()
         {
             Climb(9);
@@ -530,7 +530,7 @@ namespace UltimateAscent.Tests
             Assert.True(goat.GetComponent<Rigidbody>().isKinematic);
         }
 
-        [Fact] // J234, issue 6: the groups 25 m apart
+        [Fact] // J234: the groups 25 m apart
         public void GoatsLiveInTheAlpsAloneOrInPairs()
         {
             Climb(9, 0);
@@ -661,9 +661,9 @@ namespace UltimateAscent.Tests
             Assert.Equal(12f, Me.data.fallSeconds, 1);
         }
 
-        // ---- issue 6: placement ----
+        // ---- placement ----
 
-        [Fact] // issue 6: half on the climb, the rest on the way to it, what the way has no room for back on the climb
+        [Fact] // half on the climb, the rest on the way to it, what the way has no room for back on the climb
         public void PlacementSplitsTheClimbFromTheWayAndKeepsApart()
         {
             var found = new List<(Vector3 At, float Share)>();

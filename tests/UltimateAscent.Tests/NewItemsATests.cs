@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace UltimateAscent.Tests
 {
-    // "6. New items", J160-J188, with issue 7 (the Climbing Chalk) and issue 6 (the NewItems switches).
+    // "6. New items", J160-J188, with the Climbing Chalk and the NewItems switches.
     public class NewItemsATests
     {
         // The plug-in is started before a test reads its settings.
@@ -59,9 +59,9 @@ namespace UltimateAscent.Tests
             try { body(); } finally { entry.Value = was; }
         }
 
-        // ---- issue 6: the switches ----
+        // ---- the switches ----
 
-        [Theory] // issue 6: RegularRun
+        [Theory] // RegularRun
         [InlineData(8, true, false)]
         [InlineData(9, true, true)]
         [InlineData(9, false, false)]
@@ -74,7 +74,7 @@ namespace UltimateAscent.Tests
             });
         }
 
-        [Theory] // issue 6: Available in a custom run follows the run's own item switch
+        [Theory] // Available in a custom run follows the run's own item switch
         [InlineData(1)]
         [InlineData(0)]
         public void CustomRunItemsFollowTheirOwnSwitch(int chalkSwitch)
@@ -89,7 +89,7 @@ namespace UltimateAscent.Tests
             finally { Settings(false, ("Item_ClimbingChalk", 1)); }
         }
 
-        [Theory] // issue 6: WildOn in a custom run follows the host's New Items
+        [Theory] // WildOn in a custom run follows the host's New Items
         [InlineData(true)]
         [InlineData(false)]
         public void WildItemsInACustomRunFollowTheHostsNewItems(bool newItems)
@@ -106,7 +106,7 @@ namespace UltimateAscent.Tests
             finally { Settings(false); }
         }
 
-        // ---- issue 7: the Climbing Chalk ----
+        // ---- the Climbing Chalk ----
 
         static void Chalk()
         {
@@ -115,7 +115,7 @@ namespace UltimateAscent.Tests
             Host.Frames(2);
         }
 
-        [Fact] // issue 7
+        [Fact]
         public void ChalkIsFoundAndListed()
         {
             Host.Climb(9);
@@ -126,7 +126,7 @@ namespace UltimateAscent.Tests
             Assert.False(ClimbingChalkItem.IsChalk(Prefab("Lollipop")));
         }
 
-        [Fact] // issue 7
+        [Fact]
         public void UsingTheChalkChalksTheHandsAndShowsTheIconUntilItRunsOut()
         {
             Host.Climb(9);
@@ -146,7 +146,7 @@ namespace UltimateAscent.Tests
             Assert.False(ClimbingChalkItem.StatusIconShowing);
         }
 
-        [Fact] // issue 7: a use on another client chalks that climber here too; a malformed message is dropped
+        [Fact] // a use on another client chalks that climber here too; a malformed message is dropped
         public void AnotherClientsChalkMessageChalksTheClimberHere()
         {
             Host.Climb(9);
@@ -162,7 +162,7 @@ namespace UltimateAscent.Tests
             Assert.False(ClimbingChalkItem.Chalked(Me));
         }
 
-        [Fact] // issue 7
+        [Fact]
         public void ASceneChangeClearsTheChalk()
         {
             Host.Climb(9);
@@ -172,7 +172,7 @@ namespace UltimateAscent.Tests
             Assert.False(ClimbingChalkItem.Chalked(Me));
         }
 
-        [Fact] // issue 7: the placeholders are read in CoreTests' resource test
+        [Fact] // the placeholders are read in CoreTests' resource test
         public void ReadWavRefusesAFileThatIsNoRiff()
         {
             Assert.Throws<InvalidDataException>(() => ClimbingChalkItem.ReadWav(ClimbingChalkModel.Resource("UltimateAscent.Crab_icon.png"), "png"));
@@ -190,7 +190,7 @@ namespace UltimateAscent.Tests
             return stream.ToArray();
         }
 
-        [Theory] // issue 7: ReadWav refuses what it can't read
+        [Theory] // ReadWav refuses what it can't read
         [InlineData(3, 32, true, 8)]
         [InlineData(1, 16, false, 8)]
         [InlineData(1, 12, true, 8)]
@@ -200,7 +200,7 @@ namespace UltimateAscent.Tests
             Assert.Throws<InvalidDataException>(() => ClimbingChalkItem.ReadWav(Wav(format, bits, fmtFirst, samples), "bad"));
         }
 
-        [Theory] // issue 7: ReadWav's formats
+        [Theory] // ReadWav's formats
         [InlineData(16, new byte[] { 0x00, 0x40, 0x00, 0x80 }, 0.5f, -1f)]
         [InlineData(8, new byte[] { 192, 0 }, 0.5f, -1f)]
         public void ReadWavScalesSamplesOfEachWidth(short bits, byte[] samples, float first, float second)
