@@ -3,7 +3,6 @@ namespace UltimateAscent.Core;
 using Zorro.Core;
 using HarmonyLib;
 using UnityEngine;
-using I = Plugin;
 
 /// <summary>
 /// How far the player has won, kept in TWO places. Vanilla's own counter (the steam
@@ -26,12 +25,12 @@ static class Progress
 			int low = VanillaStat;
 			// Max then Clamp makes a saved value below 9 read as 9 and one above 26 read as 26.
 			// With vanilla at 9 and a saved 14, this returns 14.
-			return low < 9 ? low : Mathf.Clamp(Mathf.Max(9, I.ExtendedProgress.Value), 9, 26);
+			return low < 9 ? low : Mathf.Clamp(Mathf.Max(9, Plugin.ExtendedProgress.Value), 9, 26);
 		}
 	}
 
-	/// <summary>The highest a player gets to choose. <see cref="I.UnlockAll"/> gives them every ascent.</summary>
-	internal static int MaxSelectable => I.UnlockAll.Value ? 25 : Mathf.Clamp(Earned, 0, 25);
+	/// <summary>The highest a player gets to choose. <see cref="Plugin.UnlockAll"/> gives them every ascent.</summary>
+	internal static int MaxSelectable => Plugin.UnlockAll.Value ? 25 : Mathf.Clamp(Earned, 0, 25);
 
 	/// <summary>
 	/// Every time an ascent from 9 up is won. Vanilla numbers them 0 to 25, so
@@ -54,11 +53,11 @@ static class Progress
 			{
 				// Never backwards, and never past 26: after that there is nothing left
 				// to unlock, only ascents to be chosen out of ones already open.
-				I.ExtendedProgress.Value = Mathf.Min(current + 1, 26);
-				I.Instance.Config.Save();
+				Plugin.ExtendedProgress.Value = Mathf.Min(current + 1, 26);
+				Plugin.Instance.Config.Save();
 				// The log caps at 25, the top ascent, while the saved value may be 26: beating 25
 				// stores 26.
-				I.Log.LogInfo($"Ascent {current} beaten; ascent {Mathf.Min(current + 1, 25)} is unlocked.");
+				Plugin.Log.LogInfo($"Ascent {current} beaten; ascent {Mathf.Min(current + 1, 25)} is unlocked.");
 			}
 
 			// Only the vanilla ascents are tested for achievements.

@@ -343,8 +343,7 @@ namespace UltimateAscent.Features
                 // At 0.75 seconds both ramp and SmoothStep give 0.5.
                 float intensity = Mathf.Clamp01(since / A22_Episodes.DizzyFade);
                 float clearing = Mathf.Clamp01((A22_Episodes.DizzySeconds - since) / A22_Episodes.DizzyFade);
-                float roll = Mathf.SmoothStep(0f, 1f, Mathf.Min(intensity, clearing));
-                return roll;
+                return Mathf.SmoothStep(0f, 1f, Mathf.Min(intensity, clearing));
             }
         }
 
