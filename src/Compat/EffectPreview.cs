@@ -92,17 +92,17 @@ internal static class EffectPreview
     static void RuleExtras(Item item, object preview)
     {
         // Only items with at least one enabled hunger-restoring action get these extras.
-        bool raw = false;
-        foreach (Action_RestoreHunger _ in item.GetComponentsInChildren<Action_RestoreHunger>())
-            raw |= _.enabled;
-        if (!raw) return;
+        bool edible = false;
+        foreach (Action_RestoreHunger restore in item.GetComponentsInChildren<Action_RestoreHunger>())
+            edible |= restore.enabled;
+        if (!edible) return;
         // True only at cooked level 0 outside a cooking preview. Level 0 inside a cooking preview
         // counts as 1, so the next-stage card drops the egg, tick and mandrake status.
-        bool cooked = BurnedItems.CookedLevel(item) + (cookingDepth > 0 ? 1 : 0) == 0;
+        bool uncooked = BurnedItems.CookedLevel(item) + (cookingDepth > 0 ? 1 : 0) == 0;
         string name = A14_Items.NameOf(item);
-        if (cooked && (name == "Egg" || A14_WorseItems.Ticks.IsTick(item)))
+        if (uncooked && (name == "Egg" || A14_WorseItems.Ticks.IsTick(item)))
             Add(preview, CharacterAfflictions.STATUSTYPE.Poison, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Poison, 0.05f));
-        else if (cooked && name == "Mandrake")
+        else if (uncooked && name == "Mandrake")
             Add(preview, CharacterAfflictions.STATUSTYPE.Spores, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Spores, 0.3f));
         // Scorpion poison is added at any cooked level.
         if (item.GetComponent<Scorpion>() != null)
@@ -117,7 +117,7 @@ internal static class EffectPreview
         CharacterAfflictions.STATUSTYPE.Cold, CharacterAfflictions.STATUSTYPE.Poison,
         CharacterAfflictions.STATUSTYPE.Drowsy, CharacterAfflictions.STATUSTYPE.Hot,
         CharacterAfflictions.STATUSTYPE.Spores, CharacterAfflictions.STATUSTYPE.Web,
-        (CharacterAfflictions.STATUSTYPE)14,
+        CharacterAfflictions.STATUSTYPE.Petrify,
     ];
 
     // A cured-all affliction is skipped outright; the card records which here so the
@@ -256,14 +256,14 @@ internal static class EffectPreview
             ShelfShroom shroom = item.GetComponentInChildren<ShelfShroom>(true);
             // Only shelf shrooms whose spawned object's name starts with that prefix are matched,
             // compared ordinally.
-            if (shroom == null || shroom.instantiateOnBreak == null || !shroom.instantiateOnBreak.name.StartsWith("HealingPuffShroomSpawn", StringComparison.Ordinal)) return;
+            if (shroom == null || shroom.instantiateOnBreak == null || !shroom.instantiateOnBreak.name.StartsWith(A14_Items.RemedyCloudParent, StringComparison.Ordinal)) return;
             // Caps are scaled in place. The keys are copied first so the dictionary is not written
             // while its keys are enumerated. A missing or empty dictionary is left as is.
             if (removalCaps.GetValue(preview) is Dictionary<CharacterAfflictions.STATUSTYPE, float> caps && caps.Count > 0)
             {
                 // The factor is never above 1, so a cap can only shrink.
-                float third = Mathf.Min(1f, 0.53333336f);
-                foreach (var status in new List<CharacterAfflictions.STATUSTYPE>(caps.Keys)) caps[status] *= third;
+                float share = Mathf.Min(1f, A14_Items.RemedyCloudSeconds / GameRemedyCloudSeconds);
+                foreach (var status in new List<CharacterAfflictions.STATUSTYPE>(caps.Keys)) caps[status] *= share;
             }
         }
     }

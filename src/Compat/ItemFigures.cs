@@ -100,7 +100,7 @@ internal static class ItemFigures
         if (!rules) return;
 
         bool worse = Rules.Enabled(15);
-        bool stronger = Rules.Enabled(14);
+        bool stronger = Rules.Enabled(Flag.Overheat);
         string name = A14_Items.NameOf(item);
         A14_Gems.Prepare(item);
         // Actions on inactive children are included.
@@ -127,16 +127,15 @@ internal static class ItemFigures
                         Set(poison.poisonPerSecond, ToxicDrink.PoisonNow / 5f, v => poison.poisonPerSecond = v);
                         break;
                     }
-                    Action_InflictPoison raw = poison;
                     // A zero or negative infliction time is skipped, since the total is divided by
                     // it below.
-                    if (!stronger || raw.inflictionTime <= 0f) break;
+                    if (!stronger || poison.inflictionTime <= 0f) break;
                     float total = A15_FoodPoison.TryTotal(item, out float answered)
                         ? answered
-                        : raw.poisonPerSecond * raw.inflictionTime * A15_StrongerAilments.Factor(CharacterAfflictions.STATUSTYPE.Poison);
+                        : poison.poisonPerSecond * poison.inflictionTime * A15_StrongerAilments.Factor(CharacterAfflictions.STATUSTYPE.Poison);
                     // The rate is rewritten so rate times time equals the total. For example, 0.02
                     // per second over 10 s with a factor of 1.5 gives 0.03 per second.
-                    Set(raw.poisonPerSecond, total / raw.inflictionTime, v => raw.poisonPerSecond = v);
+                    Set(poison.poisonPerSecond, total / poison.inflictionTime, v => poison.poisonPerSecond = v);
                     break;
                 case Action_ApplyAffliction given:
                     Affliction(given.affliction, name, worse, stronger, item);

@@ -352,13 +352,13 @@ internal static class Tfa
             }
 
             // Skip 1 leaves out this getter; false skips file and line info.
-            var method = new System.Diagnostics.StackTrace(1, false).GetFrames();
-            if (method == null)
+            var frames = new System.Diagnostics.StackTrace(1, false).GetFrames();
+            if (frames == null)
             {
                 return false;
             }
 
-            foreach (var frame in method)
+            foreach (var frame in frames)
             {
                 // A frame may have no method or no declaring type, so both are null-checked.
                 var declared = frame.GetMethod()?.DeclaringType;

@@ -57,7 +57,7 @@ sealed class Runtime : MonoBehaviourPunCallbacks, IOnEventCallback
 
     public override void OnJoinedRoom()
     {
-        Net.SetLocalPlayer("UA.v", "1.6.8");
+        Net.SetLocalPlayer(BoardingPassUi.VersionKey, Plugin.Version);
         // Publishes on joining even before the plugin is ready, since Update only starts
         // publishing once it is.
         HostOptions.Publish();

@@ -123,7 +123,7 @@ namespace UltimateAscent.Features
                 return;
             nextRefresh = Time.unscaledTime + 0.5f;
             // The version is announced on every tick, whether or not the pass is open.
-            Net.SetLocalPlayer(VersionKey, "1.6.8");
+            Net.SetLocalPlayer(VersionKey, Plugin.Version);
 
             BoardingPass pass = GUIManager.instance.boardingPass;
             if (pass == null || !pass.isOpen)
@@ -154,7 +154,7 @@ namespace UltimateAscent.Features
             foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList)
             {
                 // Every other player whose announced version differs, or who announced none
-                if (!player.IsLocal && !((player.CustomProperties[VersionKey] as string) == "1.6.8"))
+                if (!player.IsLocal && !((player.CustomProperties[VersionKey] as string) == Plugin.Version))
                 {
                     missing ??= new List<string>();
                     // A player without a name shows as "#" and the actor number, such as "#3".
@@ -252,7 +252,7 @@ namespace UltimateAscent.Features
         }
 
         static string NoticeText(string missing)
-            => "Everyone needs Ultimate Ascent " + "1.6.8" + " for this ascent. Missing: " + missing;
+            => "Everyone needs Ultimate Ascent " + Plugin.Version + " for this ascent. Missing: " + missing;
 
         // The visible notice, or null when there is nothing for a player to read
         internal static TMP_Text NoticeShown

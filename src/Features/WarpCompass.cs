@@ -323,7 +323,7 @@ internal static class WarpCompass
             foreach (var mate in roster)
             {
                 if (WarpCompass.TryFindLanding(mate, user.Center, out var landing)
-                    && !WarpFixes.ThroughSoulWall(user.Center, landing))
+                    && !WarpFixes.ThroughVoidWall(user.Center, landing))
                 {
                     // Sent to all clients so every one of them moves the user.
                     user.photonView.RPC(nameof(Character.WarpPlayerRPC), RpcTarget.All, landing, true);

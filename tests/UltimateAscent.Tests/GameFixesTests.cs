@@ -670,9 +670,9 @@ namespace UltimateAscent.Tests
         {
             Host.Climb(9);
             Vector3 at = Me.Center;
-            var soul = Make<VoidInvisWall>("VoidInvisWall", at + -Vector3.right * 10f);
-            soul.wall = Make<BoxCollider>("Wall", soul.transform.position, soul.transform).gameObject;
-            soul.wall.GetComponent<BoxCollider>().size = new Vector3(0.5f, 10f, 10f);
+            var voidWall = Make<VoidInvisWall>("VoidInvisWall", at + -Vector3.right * 10f);
+            voidWall.wall = Make<BoxCollider>("Wall", voidWall.transform.position, voidWall.transform).gameObject;
+            voidWall.wall.GetComponent<BoxCollider>().size = new Vector3(0.5f, 10f, 10f);
             int moved = WarpFixes.WarpsMoved, fizzled = WarpFixes.WarpsFizzled;
             var far = Rock(at + new Vector3(-15.5f, 0f, 0f), new Vector3(1f, 6f, 6f));
             var across = WarpItem();

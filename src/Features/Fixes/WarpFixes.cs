@@ -71,11 +71,11 @@ namespace UltimateAscent.Features.Fixes
 
             // Opposite normals cancel. A sum shorter than 0.01 (squared 0.0001) is dropped as
             // having no direction.
-            Vector3 up = normals.Aggregate(Vector3.zero, (sum, n) => sum + n);
+            Vector3 away = normals.Aggregate(Vector3.zero, (sum, n) => sum + n);
             List<Vector3> toward = new List<Vector3>();
-            if (up.sqrMagnitude > 0.0001f)
+            if (away.sqrMagnitude > 0.0001f)
             {
-                toward.Add(up.normalized);
+                toward.Add(away.normalized);
             }
             // A normal that matches the sum is tried twice. That costs a check but changes
             // nothing.
@@ -85,13 +85,13 @@ namespace UltimateAscent.Features.Fixes
 
             // The 0.001 slack keeps the 1.5 step in reach when adding 0.25 six times drifts in
             // floating point.
-            for (float set = RoomStep; set <= RoomReach + 0.001f; set += RoomStep)
+            for (float distance = RoomStep; distance <= RoomReach + 0.001f; distance += RoomStep)
             {
                 // Every direction is tried at one distance before going farther, so the nearest
                 // free spot wins.
                 foreach (Vector3 to in toward)
                 {
-                    Vector3 at = spot + to * set;
+                    Vector3 at = spot + to * distance;
                     if (Room(at))
                     {
                         // Spot changes only on success. On failure the caller's value is left as
@@ -106,7 +106,7 @@ namespace UltimateAscent.Features.Fixes
 
         // Whether the way between two points crosses an active void wall,
         // looked for from both ends.
-        internal static bool ThroughSoulWall(UnityEngine.Vector3 from, UnityEngine.Vector3 to)
+        internal static bool ThroughVoidWall(UnityEngine.Vector3 from, UnityEngine.Vector3 to)
         {
             // Walls destroyed between scans show up as null and are skipped below.
             if (Time.time - wallsFound > 2f)
@@ -124,10 +124,10 @@ namespace UltimateAscent.Features.Fixes
                 return false;
             }
 
-            foreach (VoidInvisWall soul in walls)
+            foreach (VoidInvisWall voidWall in walls)
             {
-                if (soul == null || soul.wall == null || !soul.wall.activeInHierarchy) continue;
-                foreach (Collider c in soul.wall.GetComponentsInChildren<Collider>())
+                if (voidWall == null || voidWall.wall == null || !voidWall.wall.activeInHierarchy) continue;
+                foreach (Collider c in voidWall.wall.GetComponentsInChildren<Collider>())
                 {
                     if (!c.enabled) continue;
                     // A ray starting inside a collider does not hit it. Casting back from the
@@ -170,10 +170,10 @@ namespace UltimateAscent.Features.Fixes
                 // Layer bit test: a layer of 8 needs bit 256 set in the terrain mask.
                 if ((HelperFunctions.terrainMapMask & (1 << collision.gameObject.layer)) == 0 || collision.relativeVelocity.magnitude <= __instance.minVelocity) return true;
 
-                float heldBack = Time.time - item.lastThrownTime;
+                float sinceThrown = Time.time - item.lastThrownTime;
                 // The time since the throw must lie strictly between minTime and maxTime, and
                 // there must be at least one contact.
-                if (!(heldBack > __instance.minTime && heldBack < __instance.maxTime && collision.contactCount != 0)) return true;
+                if (!(sinceThrown > __instance.minTime && sinceThrown < __instance.maxTime && collision.contactCount != 0)) return true;
 
                 Character player = item.lastThrownCharacter;
                 ContactPoint first = collision.GetContact(0);
@@ -185,7 +185,7 @@ namespace UltimateAscent.Features.Fixes
 
                 // The void wall is checked from the thrower to the first guess. When it is
                 // crossed, FindRoom never runs.
-                if (ThroughSoulWall(player.Center, standingSpot) || !FindRoom(ref standingSpot, normals))
+                if (ThroughVoidWall(player.Center, standingSpot) || !FindRoom(ref standingSpot, normals))
                 {
                     WarpsFizzled++;
                     // Marked as warped, so later contacts do nothing here. The item is not

@@ -46,12 +46,12 @@ internal static class WeatherGrace
             // With the rule off, the weather is never held back.
             if (!Rules.Enabled(25))
                 return false;
-            string room = Net.RunKey;
+            string runKey = Net.RunKey;
             if (!Rules.IsHost)
                 Receive();
             // No start time yet, no run key, or a start time from another run all keep the weather
             // calm.
-            if (!known || room == null || run != room)
+            if (!known || runKey == null || run != runKey)
                 return true;
 
             // For example, a start time at clock 100 blocks until the clock passes 130.
@@ -65,12 +65,12 @@ internal static class WeatherGrace
     {
         if (!Rules.Enabled(25) || !Rules.IsHost)
             return;
-        string scene = Net.RunKey;
+        string runKey = Net.RunKey;
         // The grace is already running for this room, or not yet.
-        if (scene == null || known && run == scene || !ScoutsAreAwake())
+        if (runKey == null || known && run == runKey || !ScoutsAreAwake())
             return;
 
-        run = scene;
+        run = runKey;
         start = Net.Clock;
         known = true;
         // Local state is set first, so the host never needs to read the room back.
