@@ -87,14 +87,14 @@ namespace UltimateAscent.Core
 
             var ascents = data.ascents;
             // Slot 10 must exist. Its sash sprite is used for every added level.
-            const int game = 10;
-            if (ascents.Count <= game)
+            const int sashSlot = 10;
+            if (ascents.Count <= sashSlot)
             {
                 Plugin.Log.LogError($"The game's ascent list is shorter than expected ({ascents.Count} entries); extra ascents were not added.");
                 return false;
             }
 
-            AscentData.AscentInstanceData sprite = ascents[game];
+            AscentData.AscentInstanceData sashSource = ascents[sashSlot];
             for (int level = 9; level <= 25; level++)
             {
                 // Level L sits at index L + 2: level 9 at 11, level 25 at 27, so a full list has
@@ -119,7 +119,7 @@ namespace UltimateAscent.Core
                     titleReward = string.Empty,
                     description = entry.Description,
                     color = entry.Color,
-                    sashSprite = sprite.sashSprite,
+                    sashSprite = sashSource.sashSprite,
                 };
                 // Appended at the end, so each later level's index falls past the current count
                 // and is added too.

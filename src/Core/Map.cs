@@ -64,7 +64,7 @@ namespace UltimateAscent.Core
         {
             if (!Ready) return Place.Unknown;
 
-            // The Finale Pack's own places come first.
+            // True Final Ascent's own places come first.
             if (Compat.Tfa.TryGetFinalAscentPlace(out Place finale)) return finale;
 
             var map = Singleton<MapHandler>.Instance;
@@ -154,7 +154,7 @@ namespace UltimateAscent.Core
             var stage = Compat.Tfa.StageOf(part);
             if (stage != null)
             {
-                // A Finale Pack stage names its own border, exit and campfire.
+                // A True Final Ascent stage names its own border, exit and campfire.
                 beforeThis = stage.Before;
                 thisOne = stage.Exit != null ? stage.Exit : stage.Campfire;
                 first = stage.First;
@@ -168,7 +168,7 @@ namespace UltimateAscent.Core
                 first = segment == 0;
             }
 
-            // A Finale Pack stage with neither exit nor campfire ends at the peak handler. A plain
+            // A True Final Ascent stage with neither exit nor campfire ends at the peak handler. A plain
             // segment without a campfire has no way through.
             if (thisOne != null) end = thisOne.transform.position;
             else if (stage != null && Singleton<PeakHandler>.Instance != null) end = Singleton<PeakHandler>.Instance.transform.position;
@@ -255,7 +255,7 @@ namespace UltimateAscent.Core
         internal static bool IsFogWall(Collider collider)
         {
             if (collider == null) return false;
-            // The Finale Pack's walls are asked first.
+            // True Final Ascent's walls are asked first.
             if (Compat.Tfa.BuilderWall(collider)) return true;
             var map = MapHandler.Exists ? Singleton<MapHandler>.Instance : null;
             // fogWallsFound starts at negative infinity, so the first call always gathers, even
