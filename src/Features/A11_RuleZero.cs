@@ -407,7 +407,7 @@ internal static class A11_RuleZero
                 const CharacterAfflictions.STATUSTYPE poison = CharacterAfflictions.STATUSTYPE.Poison;
                 ExactStatus.Add(eater.refs.afflictions, poison,
                                 A15_StrongerAilments.FromAscent15(poison, CannibalPoison), "cannibalism");
-                eater.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, 0.15f);
+                eater.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, CannibalCurse - GameCannibalCurse);
             }
         }
     }

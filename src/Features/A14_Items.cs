@@ -227,8 +227,8 @@ internal static class A14_Items {
             Item held = character.data.currentItem;
             // A parasol that is open, a glider hold, or a custom run with parasol restrictions at
             // 0 each block the leak entirely.
-            bool magicWard = (held != null && (held.TryGetComponent(out Parasol parasol) && parasol.isOpen || held.gliderHold)) || RunSettings.IsCustomRun && RunSettings.GetValue(RunSettings.SETTINGTYPE.ParasolRestrictions) == 0;
-            if (!magicWard)
+            bool shaded = (held != null && (held.TryGetComponent(out Parasol parasol) && parasol.isOpen || held.gliderHold)) || RunSettings.IsCustomRun && RunSettings.GetValue(RunSettings.SETTINGTYPE.ParasolRestrictions) == 0;
+            if (!shaded)
                 __instance.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, amount * SunscreenLeak);
 
             // With sunscreen on, the original never runs, so only the leaked share applies: 0.04
@@ -271,7 +271,7 @@ internal static class A14_Items {
                 }
                 // Spreads 0.85 drowsiness over 12 s, about 0.071 per second. A drowsiness that
                 // falls or stays flat is left alone.
-                if (__instance.affliction is Affliction_InfiniteStamina has && has.drowsyAffliction is Affliction_AdjustDrowsyOverTime drowsy && drowsy.statusPerSecond > 0f) { // only a drowsiness that builds up
+                if (__instance.affliction is Affliction_InfiniteStamina sugarRush && sugarRush.drowsyAffliction is Affliction_AdjustDrowsyOverTime drowsy && drowsy.statusPerSecond > 0f) { // only a drowsiness that builds up
                     Overrides.Set(drowsy, "totalTime", LollipopDrowsySeconds);
                     Overrides.Set(drowsy, "statusPerSecond", LollipopDrowsiness / LollipopDrowsySeconds);
                 }
@@ -381,12 +381,12 @@ internal static class A14_Items {
     private const int PitonCracks = 5;
 
     internal static void BuildPlacedPiton() {
-        GameObject rustedSpike = ItemDatabase.TryGetItem("ClimbingSpike", out Item spike) && spike != null && spike.TryGetComponent(out ClimbingSpikeComponent axe) ? axe.hammeredVersionPrefab : null;
+        GameObject hammeredPiton = ItemDatabase.TryGetItem("ClimbingSpike", out Item spike) && spike != null && spike.TryGetComponent(out ClimbingSpikeComponent axe) ? axe.hammeredVersionPrefab : null;
         GameObject source = Resources.Load<GameObject>(CrackingPitonPrefab);
         DefaultPool pool = ModItems.GamePool();
         // If any part is missing, crackingPiton stays null and CrackingPitons leaves hammering to
         // the game.
-        if (rustedSpike == null || source == null || pool == null) {
+        if (hammeredPiton == null || source == null || pool == null) {
             Plugin.Log.LogWarning("Ascent 15: the piton or the Alps' cracking piton was not found; placed pitons stay the game's.");
             return;
         }
@@ -394,7 +394,7 @@ internal static class A14_Items {
         GameObject piton = ModItems.Keep(source, PlacedPitonName);
         //the hammered piton's materials on the cracking one
         foreach (string part in new[] { "ClimbingSpike/Ring", "ClimbingSpike/Spike" }) {
-            Transform left = rustedSpike.transform.Find(part), right = piton.transform.Find(part);
+            Transform left = hammeredPiton.transform.Find(part), right = piton.transform.Find(part);
             if (left != null && right != null && left.TryGetComponent(out Renderer a) && right.TryGetComponent(out Renderer b))
                 b.sharedMaterials = a.sharedMaterials;
         }
@@ -413,14 +413,14 @@ internal static class A14_Items {
         [UsedImplicitly]
         private static void Prefix(CharacterItems __instance, RaycastHit hit, out GameObject __state) {
             __state = null;
-            ClimbingSpikeComponent axe = __instance.currentClimbingSpikeComponent;
-            if (!On || axe == null) return;
+            ClimbingSpikeComponent spike = __instance.currentClimbingSpikeComponent;
+            if (!On || spike == null) return;
 
             if (crackingPiton == null) return; //not built
-            __state = axe.hammeredVersionPrefab;
+            __state = spike.hammeredVersionPrefab;
             // The swap lasts only for this hammer call. The Finalizer puts the recorded prefab
             // back.
-            axe.hammeredVersionPrefab = crackingPiton;
+            spike.hammeredVersionPrefab = crackingPiton;
 
             // Records older than 10 s are dropped here, so the list grows only while pitons are
             // hammered in quickly.
@@ -825,8 +825,8 @@ internal static class A14_Items {
             // before the comparison.
             for (int i = 1; i + 1 < code.Count; i++) {
                 OpCode fed = code[i - 1].opcode;
-                bool value = fed == OpCodes.Ldloc || fed == OpCodes.Ldloc_S || fed == OpCodes.Ldloc_0 || fed == OpCodes.Ldloc_1 || fed == OpCodes.Ldloc_2 || fed == OpCodes.Ldloc_3;
-                if (code[i].opcode == OpCodes.Ldc_I4_5 && value && code[i + 1].opcode.FlowControl == FlowControl.Cond_Branch) {
+                bool loadsLocal = fed == OpCodes.Ldloc || fed == OpCodes.Ldloc_S || fed == OpCodes.Ldloc_0 || fed == OpCodes.Ldloc_1 || fed == OpCodes.Ldloc_2 || fed == OpCodes.Ldloc_3;
+                if (code[i].opcode == OpCodes.Ldc_I4_5 && loadsLocal && code[i + 1].opcode.FlowControl == FlowControl.Cond_Branch) {
                     // HalvedLikeCurse returns the curse for the crab and leaves every other status
                     // unchanged.
                     code.Insert(i, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(A14_Items), nameof(HalvedLikeCurse))));

@@ -5,7 +5,6 @@ using Photon.Realtime;
 using Peak.Afflictions;
 using UnityEngine;
 using HarmonyLib;
-using Attr = HarmonyLib.HarmonyPatch;
 
 namespace UltimateAscent.Features
 {
@@ -35,7 +34,7 @@ namespace UltimateAscent.Features
             return CureAllCap;
         }
 
-        [Attr(typeof(Action_RestoreHunger), "RunAction")]
+        [HarmonyPatch(typeof(Action_RestoreHunger), "RunAction")]
         static class LessFood
         {
             static bool Prefix(Action_RestoreHunger __instance, bool __runOriginal)
@@ -107,7 +106,7 @@ namespace UltimateAscent.Features
             }
         }
 
-        [Attr(typeof(Action_ModifyStatus), "RunAction")]
+        [HarmonyPatch(typeof(Action_ModifyStatus), "RunAction")]
         static class NoHungerFromTicks
         {
             /// <summary>
@@ -124,7 +123,7 @@ namespace UltimateAscent.Features
             }
         }
 
-        [Attr(typeof(Action_GiveExtraStamina), "RunAction")]
+        [HarmonyPatch(typeof(Action_GiveExtraStamina), "RunAction")]
         static class LessExtraStamina
         {
             static bool Prefix(Action_GiveExtraStamina __instance)
@@ -138,7 +137,7 @@ namespace UltimateAscent.Features
 
         // Cures through Action_ModifyStatus are scaled by CureScale for the call
         // and restored afterwards.
-        [Attr(typeof(Action_ModifyStatus), "RunAction")]
+        [HarmonyPatch(typeof(Action_ModifyStatus), "RunAction")]
         static class WeakerMedicine
         {
             static void Prefix(Action_ModifyStatus __instance, out float? __state)
@@ -168,18 +167,18 @@ namespace UltimateAscent.Features
             // keep the full amount.
             if (!On || action == null || action.changeAmount >= 0f || action.statusType == CharacterAfflictions.STATUSTYPE.Petrify) return 1f;
             // the early worm's drowsiness cure has a share of its own
-            bool overTime = action.statusType == CharacterAfflictions.STATUSTYPE.Drowsy && action.item != null && action.item.GetComponent<Peak.EarlyWorm>() != null;
+            bool earlyWorm = action.statusType == CharacterAfflictions.STATUSTYPE.Drowsy && action.item != null && action.item.GetComponent<Peak.EarlyWorm>() != null;
             // in the sleep fog it cures in full
-            if (overTime && Compat.Tfa.Weather == "sleepfog") return 1f;
+            if (earlyWorm && Compat.Tfa.Weather == "sleepfog") return 1f;
             // a green clusterberry cures no more poison than a scorpion gives
             if (action.statusType == CharacterAfflictions.STATUSTYPE.Poison && WildFoods.IsGreenClusterberry(action.item)) return Mathf.Min(1f, ScorpionPoison / -action.changeAmount);
             if (action.statusType == CharacterAfflictions.STATUSTYPE.Hunger) return FoodShare;
             // Example: a cure of −0.5 becomes −0.3 at CureShare, or −0.25 for the early worm.
-            return overTime ? EarlyWormShare : CureShare;
+            return earlyWorm ? EarlyWormShare : CureShare;
         }
 
         // A cure-all removes only part of each status.
-        [Attr(typeof(Action_ClearAllStatus), "RunAction")]
+        [HarmonyPatch(typeof(Action_ClearAllStatus), "RunAction")]
         static class PartialCureAll
         {
             static bool Prefix(Action_ClearAllStatus __instance)
@@ -205,7 +204,7 @@ namespace UltimateAscent.Features
         // Poison a scorpion gives its eater.
         internal const float ScorpionPoison = 0.15f;
 
-        [Attr(typeof(Action_RestoreHunger), "RunAction")]
+        [HarmonyPatch(typeof(Action_RestoreHunger), "RunAction")]
         static class PoisonousScorpion
         {
             /// <summary>
@@ -222,7 +221,7 @@ namespace UltimateAscent.Features
         }
 
         // Cooking does not disable the scripts that poison.
-        [Attr(typeof(CookingBehavior_DisableScripts), "TriggerBehaviour")]
+        [HarmonyPatch(typeof(CookingBehavior_DisableScripts), "TriggerBehaviour")]
         static class CookingKeepsPoison
         {
             static void Postfix(CookingBehavior_DisableScripts __instance)
@@ -242,7 +241,7 @@ namespace UltimateAscent.Features
         }
 
         // Drowsiness over time is added exactly, widened as in Ascent 15.
-        [Attr(typeof(Affliction_AdjustDrowsyOverTime), "UpdateEffect")]
+        [HarmonyPatch(typeof(Affliction_AdjustDrowsyOverTime), "UpdateEffect")]
         static class SleepierLollipop
         {
             static bool Prefix(Affliction_AdjustDrowsyOverTime __instance)
@@ -262,21 +261,21 @@ namespace UltimateAscent.Features
         }
 
         // Speed boosts walk and climb slower
-        [Attr(typeof(Affliction_FasterBoi), "OnApplied")]
+        [HarmonyPatch(typeof(Affliction_FasterBoi), "OnApplied")]
         static class SlowerEnergyDrink
         {
             static void Prefix(Affliction_FasterBoi __instance)
             {
                 if (!On || ToxicDrink.IsBoost(__instance)) return;
-                bool hungover = A14_Items.InEnergyDrink;
-                bool sugarier = A14_Items.InCherryLollipop;
+                bool energyDrink = A14_Items.InEnergyDrink;
+                bool cherryLollipop = A14_Items.InCherryLollipop;
                 float walk = Core.Overrides.Original(__instance, "walk", __instance.moveSpeedMod);
                 float climb = Core.Overrides.Original(__instance, "climb", __instance.climbSpeedMod);
                 // The energy drink keeps its walk speed, the cherry lollipop walks at 0.3, and
                 // other boosts are capped at 0.6. Climb is capped at 0.7 except for the energy
                 // drink.
-                Core.Overrides.Set(__instance, "moveSpeedMod", hungover ? walk : sugarier ? 0.3f : Mathf.Min(walk, CureShare));
-                Core.Overrides.Set(__instance, "climbSpeedMod", hungover ? climb : Mathf.Min(climb, 0.7f));
+                Core.Overrides.Set(__instance, "moveSpeedMod", energyDrink ? walk : cherryLollipop ? 0.3f : Mathf.Min(walk, 0.6f));
+                Core.Overrides.Set(__instance, "climbSpeedMod", energyDrink ? climb : Mathf.Min(climb, 0.7f));
                 // the energy drink leaves drowsiness when it wears off
                 if (A14_Items.InEnergyDrink && Core.Rules.Enabled(14))
                     Core.Overrides.Set(__instance, "drowsyOnEnd", A15_StrongerAilments.Raw(CharacterAfflictions.STATUSTYPE.Drowsy, 0.5f));
@@ -287,7 +286,7 @@ namespace UltimateAscent.Features
 
         internal const float BalloonSeconds = 30f;
 
-        [Attr(typeof(TiedBalloon), "FixedUpdate")]
+        [HarmonyPatch(typeof(TiedBalloon), "FixedUpdate")]
         static class WeakerBalloon
         {
             static void Prefix(TiedBalloon __instance)
@@ -303,7 +302,7 @@ namespace UltimateAscent.Features
             }
         }
 
-        [Attr(typeof(VineShooter), "Update")]
+        [HarmonyPatch(typeof(VineShooter), "Update")]
         static class ShorterChain
         {
             static void Prefix(VineShooter __instance)
@@ -315,7 +314,7 @@ namespace UltimateAscent.Features
         // Rope cannon reach
         internal const float RopeCannonReach = 25f;
 
-        [Attr(typeof(RopeShooter), "Update")]
+        [HarmonyPatch(typeof(RopeShooter), "Update")]
         static class ShorterRopeCannonReach
         {
             static void Prefix(RopeShooter __instance)
@@ -330,7 +329,7 @@ namespace UltimateAscent.Features
         internal const float RescueClawReach = 20f;
         internal const float RescueClawReachDown = 30f;
 
-        [Attr(typeof(RescueHook), "GetHit")]
+        [HarmonyPatch(typeof(RescueHook), "GetHit")]
         static class ShorterRescueClaw
         {
             static void Prefix(RescueHook __instance)
@@ -343,7 +342,7 @@ namespace UltimateAscent.Features
             }
         }
 
-        [Attr(typeof(RopeShooter), "OnPrimaryFinishedCast")]
+        [HarmonyPatch(typeof(RopeShooter), "OnPrimaryFinishedCast")]
         static class ShorterRope
         {
             static void Prefix(RopeShooter __instance, out float? __state)
@@ -364,7 +363,7 @@ namespace UltimateAscent.Features
         // Items with uses spend two per use while two are left.
         // Base logic: Action_ReduceUses.ReduceUsesRPC subtracts once and destroys the
         // item at 0 (when consumeOnFullyUsed).
-        [Attr(typeof(Action_ReduceUses), "ReduceUsesRPC")]
+        [HarmonyPatch(typeof(Action_ReduceUses), "ReduceUsesRPC")]
         static class DoubleUseCost
         {
             static bool Prefix(Action_ReduceUses __instance)
@@ -393,7 +392,7 @@ namespace UltimateAscent.Features
             }
         }
 
-        [Attr(typeof(Glider), "FixedUpdate")]
+        [HarmonyPatch(typeof(Glider), "FixedUpdate")]
         static class HungryGlider
         {
             static void Prefix(Glider __instance, out float? __state)
@@ -414,7 +413,7 @@ namespace UltimateAscent.Features
         // Seconds of flight an open parasol lasts
         internal const float ParasolSeconds = 20f;
 
-        [Attr(typeof(Parasol), "FixedUpdate")]
+        [HarmonyPatch(typeof(Parasol), "FixedUpdate")]
         static class WearingParasol
         {
             static void Postfix(Parasol __instance)
@@ -441,7 +440,7 @@ namespace UltimateAscent.Features
         }
 
         // Letting go of the rescue claw knocks the rescued character down for 2 s.
-        [Attr(typeof(RescueHook), "RPCA_LetGo")]
+        [HarmonyPatch(typeof(RescueHook), "RPCA_LetGo")]
         static class RoughRescueHook
         {
             static void Prefix(RescueHook __instance)
@@ -473,7 +472,7 @@ namespace UltimateAscent.Features
         static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ScoutCannon, CannonShot> shots =
             new System.Runtime.CompilerServices.ConditionalWeakTable<ScoutCannon, CannonShot>();
 
-        [Attr(typeof(ScoutCannon), "RPCA_Light")]
+        [HarmonyPatch(typeof(ScoutCannon), "RPCA_Light")]
         static class CannonLit
         {
             static void Prefix(ScoutCannon __instance)
@@ -488,7 +487,7 @@ namespace UltimateAscent.Features
         }
 
         // A launched character heats up, once per shot.
-        [Attr(typeof(ScoutCannon), "RPCA_LaunchTarget")]
+        [HarmonyPatch(typeof(ScoutCannon), "RPCA_LaunchTarget")]
         static class HotCannon
         {
             static void Postfix(ScoutCannon __instance, int targetID)
@@ -506,7 +505,7 @@ namespace UltimateAscent.Features
         // Share of the throw force left for a cannon scroll
         internal const float CannonThrowShare = 0.5f;
 
-        [Attr(typeof(CharacterItems), "DropItemRpc")]
+        [HarmonyPatch(typeof(CharacterItems), "DropItemRpc")]
         static class HalfCannonThrow
         {
             static void Prefix(CharacterItems __instance, out Vector2? __state)
@@ -536,7 +535,7 @@ namespace UltimateAscent.Features
         // Cactus balls are thrown weaker; gliders drain stamina by the same factor
         internal const float CactusThrowWeaker = 1.5f;
 
-        [Attr(typeof(StickyItemComponent), "Awake")]
+        [HarmonyPatch(typeof(StickyItemComponent), "Awake")]
         static class WeakerCactusThrow
         {
             static void Postfix(StickyItemComponent __instance)
@@ -548,7 +547,7 @@ namespace UltimateAscent.Features
 
         // An item fired after a character in the same shot knocks the local
         // character out, once per shot.
-        [Attr(typeof(ScoutCannon), "RPCA_LaunchItem")]
+        [HarmonyPatch(typeof(ScoutCannon), "RPCA_LaunchItem")]
         static class CannonGlitch
         {
             static void Postfix(ScoutCannon __instance, int targetID)
@@ -575,7 +574,7 @@ namespace UltimateAscent.Features
         // Clearing all statuses leaves a share of each curable one behind
         // (a tenth with the cursed skull, a quarter otherwise), except at a
         // checkpoint or a statue revive.
-        [Attr(typeof(CharacterAfflictions), "ClearAllStatus")]
+        [HarmonyPatch(typeof(CharacterAfflictions), "ClearAllStatus")]
         static class ClearLeavesResidue
         {
             internal static void Prefix(CharacterAfflictions __instance, bool excludeCurse, bool excludePetrify, out float[] __state)
@@ -585,7 +584,7 @@ namespace UltimateAscent.Features
                 // Characters this client does not own, and clears caused by Tfa, are cleared
                 // fully.
                 if (!On || CheckpointScope.Depth > 0 || StatueRevive.Depth > 0 || !Core.Rules.Owns(__instance.character) || Compat.Tfa.Causing) return;
-                float share = A14_Items.InCursedSkull ? 0.1f : 0.25f;
+                float share = A14_Items.InCursedSkull ? A14_Items.CursedSkullResidue : 0.25f;
                 // Covers statuses 0 to Web only, so later statuses are cleared fully. Example: 0.8
                 // poison leaves 0.2, or 0.08 with the cursed skull.
                 __state = new float[(int)CharacterAfflictions.STATUSTYPE.Web + 1];
@@ -612,7 +611,7 @@ namespace UltimateAscent.Features
         const float StatueReach = 20f;
 
         // A revive at a statue keeps the character's petrification.
-        [Attr(typeof(Character), "RPCA_ReviveAtPosition")]
+        [HarmonyPatch(typeof(Character), "RPCA_ReviveAtPosition")]
         internal static class StatueRevive
         {
             [ThreadStatic] internal static int Depth;
@@ -646,7 +645,7 @@ namespace UltimateAscent.Features
 
         // A checkpoint keeps what the player had: no residue is cleared into it,
         // and its petrification is kept.
-        [Attr(typeof(Character), "TryCheckpoint")]
+        [HarmonyPatch(typeof(Character), "TryCheckpoint")]
         internal static class CheckpointScope
         {
             [ThreadStatic] internal static int Depth;
@@ -683,7 +682,7 @@ namespace UltimateAscent.Features
 
         // Revival penalties: a revive from death or passing out adds curse (before
         // Ascent 19) and hunger.
-        [Attr(typeof(Character), "ReviveCharacter")]
+        [HarmonyPatch(typeof(Character), "ReviveCharacter")]
         static class RevivalPenalty
         {
             /// <summary>
@@ -709,7 +708,7 @@ namespace UltimateAscent.Features
         // Skeletons take statuses they would not feel at a quarter, and outside
         // the fog injury 99 times over. Invincible characters take a quarter of
         // each status other than curse, through their invincibility.
-        [Attr(typeof(CharacterAfflictions), "AddStatus")]
+        [HarmonyPatch(typeof(CharacterAfflictions), "AddStatus")]
         internal static class FragileSkeletonsAndInvincibility
         {
             [ThreadStatic] private static int skeletonScope;
@@ -723,10 +722,10 @@ namespace UltimateAscent.Features
                 // owns, are changed. Cures, replicated statuses and later statuses pass through as
                 // they are.
                 if (!On || StatusReplication.Active || !Core.Rules.Owns(__instance.character) || (int)statusType > (int)CharacterAfflictions.STATUSTYPE.Web || amount <= 0f) return;
-                var skeletonOwner = __instance.character;
-                bool trebled = !ignoreInvincibility && skeletonOwner.data.isInvincible && !(statusType == CharacterAfflictions.STATUSTYPE.Curse);
-                if ((!skeletonOwner.data.isSkeleton && !trebled) || Compat.Tfa.Causing) return;
-                if (skeletonOwner.data.isSkeleton)
+                var character = __instance.character;
+                bool throughInvincibility = !ignoreInvincibility && character.data.isInvincible && !(statusType == CharacterAfflictions.STATUSTYPE.Curse);
+                if ((!character.data.isSkeleton && !throughInvincibility) || Compat.Tfa.Causing) return;
+                if (character.data.isSkeleton)
                 {
                     // This test runs before skeletonScope is raised, so it gets the game's own
                     // answer. Once the scope is up, SkeletonFeelsEverything makes the original
@@ -734,7 +733,7 @@ namespace UltimateAscent.Features
                     if (!__instance.StatusAffectsSkeleton(statusType)) amount *= 0.25f;
                     // Outside the fog a skeleton's injury is multiplied 99 times: 0.01 becomes
                     // 0.99.
-                    if (statusType == CharacterAfflictions.STATUSTYPE.Injury && !skeletonOwner.data.isInFog) amount *= 99f;
+                    if (statusType == CharacterAfflictions.STATUSTYPE.Injury && !character.data.isInFog) amount *= 99f;
                     // Lowered again in the finalizer, even when AddStatus throws, so the override
                     // of StatusAffectsSkeleton never outlasts this call.
                     skeletonScope++;
@@ -742,7 +741,7 @@ namespace UltimateAscent.Features
                 }
                 // A skeleton that is also invincible takes both cuts, so a status it would not
                 // feel ends at a sixteenth.
-                if (trebled)
+                if (throughInvincibility)
                 {
                     amount *= 0.25f;
                     ignoreInvincibility = true;
@@ -756,7 +755,7 @@ namespace UltimateAscent.Features
             }
         }
 
-        [Attr(typeof(CharacterAfflictions), "StatusAffectsSkeleton")]
+        [HarmonyPatch(typeof(CharacterAfflictions), "StatusAffectsSkeleton")]
         static class SkeletonFeelsEverything
         {
             static void Postfix(CharacterAfflictions.STATUSTYPE type, ref bool __result)

@@ -79,7 +79,7 @@ internal static class A17_BeeAmbush {
     private sealed class Chase { internal float until; }
 
     internal static bool IsAmbush(BeeSwarm swarm) {
-        object[] parts = swarm.photonView != null ? (object[])swarm.photonView.InstantiationData : null;
+        object[] parts = swarm.photonView != null ? swarm.photonView.InstantiationData : null;
         return parts is { Length: > 0 }
             && (parts[0] as string == Marker || parts[0] as string == "UltimateAscent.bees.waiting");
     }
@@ -168,7 +168,7 @@ internal static class A17_BeeAmbush {
     // only taken for a wrap past midnight when it is a long one.
     private static bool Passed(float from, float to, float moment) =>
         from <= to ? from < moment && moment <= to
-                   : from - to >= MinChaseSeconds && (moment > from || moment <= to);
+                   : from - to >= 12f && (moment > from || moment <= to);
 
     internal static void Tick() {
         if (!Core.Rules.Enabled(17)
@@ -217,7 +217,7 @@ internal static class A17_BeeAmbush {
 
         Checks(clock, out float dayBegins, out float nightBegins);
         // Passed takes in moments in (then, now]. A step back counts as a wrap past midnight only
-        // when it drops at least MinChaseSeconds, here 12 hours of clock. So 23.9 to 0.1 takes in
+        // when it drops at least 12 hours of clock. So 23.9 to 0.1 takes in
         // 23.95 and 0.05, while 10.0 to 9.5 takes in nothing.
         if ((Passed(then, now, dayBegins) || Passed(then, now, nightBegins))
             && Time.time - lastCheckAt >= ApartSeconds) {
@@ -355,9 +355,9 @@ internal static class A17_BeeAmbush {
    // The moment comes: a bee swarm near the scout, angry at once and aimed at him.
    private static bool Spawn(Character target) {
         // The marker in the instantiation data is what IsAmbush reads on every client.
-        GameObject nest = Photon.Pun.PhotonNetwork.Instantiate(PrefabName(), SpawnPoint(target),
+        GameObject swarmObject = Photon.Pun.PhotonNetwork.Instantiate(PrefabName(), SpawnPoint(target),
             Quaternion.identity, 0, [Marker]);
-        BeeSwarm swarm = nest != null ? nest.GetComponent<BeeSwarm>() : null;
+        BeeSwarm swarm = swarmObject != null ? swarmObject.GetComponent<BeeSwarm>() : null;
         if (swarm == null) return false;
         // No hive to go back to.
         swarm.beehiveID = -1;

@@ -34,7 +34,7 @@ static class A17_GloomGhost {
     }
 
     [HarmonyLib.HarmonyPatch(typeof(GhostBallSpawner), nameof(GhostBallSpawner.UpdateSpawning))]
-    static class EveryFiftySeconds {
+    static class EveryThirtySeconds {
         static void Prefix(GhostBallSpawner __instance) {
             if (!On) return;
             // Set on every update, since the value lives on each spawner; equal bounds fix the

@@ -10,7 +10,7 @@ namespace UltimateAscent.Features;
 static class A17_HotCampfires
 {
     const float CampfireReach = 6f;
-    internal static bool On => Rules.Enabled(17) && HostOptions.HotCampfiresOn;
+    internal static bool On => Rules.Enabled(Rules.Id.BurnedItems) && HostOptions.HotCampfiresOn;
 
     /// <summary>
     /// Runs before the original so the flag is set by the time it is read. An item already marked

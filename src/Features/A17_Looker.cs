@@ -46,7 +46,7 @@ static class A17_Looker
         eyeCards.Clear();
     }
 
-    static bool Watched(Looker looker, Transform eye)
+    static bool Watched(Looker looker, Transform view)
     {
         Character you = Character.localCharacter;
         // Only the local player's gaze counts, and only while alive, fully conscious and facing a
@@ -59,14 +59,14 @@ static class A17_Looker
         }
         // The eyes must be ahead of the camera, under 40 units away and within 0.5 units of its
         // view ray. For example, eyes 10 ahead and 0.3 off the ray count.
-        Vector3 toEyes = eyes - eye.position;
-        float along = Vector3.Dot(eye.forward, toEyes);
-        if (along <= 0f || toEyes.magnitude >= LookRange || (toEyes - eye.forward * along).magnitude > EyeReach)
+        Vector3 toEyes = eyes - view.position;
+        float along = Vector3.Dot(view.forward, toEyes);
+        if (along <= 0f || toEyes.magnitude >= LookRange || (toEyes - view.forward * along).magnitude > EyeReach)
         {
             return false;
         }
         // Hitting nothing on the terrain layer means the eyes are in plain view.
-        return HelperFunctions.LineCheck(eye.position, eyes, HelperFunctions.LayerType.TerrainMap, 0f, QueryTriggerInteraction.Ignore).transform == null;
+        return HelperFunctions.LineCheck(view.position, eyes, HelperFunctions.LayerType.TerrainMap, 0f, QueryTriggerInteraction.Ignore).transform == null;
     }
 
     // The centre of the Looker's Eye Card glow planes, where its eyes are painted; false when it
@@ -211,9 +211,9 @@ static class A17_Looker
                 __instance.hasChecked = true;
             }
 
-            Transform eyes = MainCamera.instance.transform;
+            Transform view = MainCamera.instance.transform;
             // Each client turns the Looker toward its own camera.
-            __instance.pivot.LookAt(eyes.position);
+            __instance.pivot.LookAt(view.position);
 
             if (__instance.neverReturn)
             {
@@ -227,8 +227,8 @@ static class A17_Looker
             }
 
             __instance.untilSwitch -= Time.deltaTime;
-            float dist = Vector3.Distance(eyes.position, __instance.pivot.position);
-            if (Watched(__instance, eyes))
+            float dist = Vector3.Distance(view.position, __instance.pivot.position);
+            if (Watched(__instance, view))
             {
                 // Together with the normal countdown, a watched Looker's timer runs six times as
                 // fast.

@@ -291,7 +291,7 @@ namespace UltimateAscent.Features
                             $"no nearer to it for {StuckSeconds:0} s, {distance:0.0} m off");
                     }
 
-                    bool above = HelperFunctions.FlatDistance(him.Center, route.Start) < ReachForWall;
+                    bool above = HelperFunctions.FlatDistance(him.Center, route.Start) < 2.6f;
 
                     if (route.Way == Way.HighGround)
                     {
@@ -357,14 +357,13 @@ namespace UltimateAscent.Features
                     // the first second of a leg never counts as stopped, while the grab settles
                     bool stopped = now - route.LegBegan > 1f && now - route.MovedAt > StallSeconds;
 
-                    if (stopped && Vector3.Distance(him.Center, route.End) > 2.5f)
+                    if (stopped && Vector3.Distance(him.Center, route.End) > EndNear)
                     {
                         LetGo(him);
                         return GiveUp(scoutmaster, pursuit,
                             $"stuck on it {Vector3.Distance(him.Center, route.End):0.0} m from its end");
                     }
 
-                    bool spent = stopped;
                     if (him.data.isRopeClimbing)
                     {
                         // along is 0..1, where up is down on a rope's own spline
@@ -372,7 +371,7 @@ namespace UltimateAscent.Features
                         // a stall only gets this far within 2.5 m of the end, since a stall
                         // further off has already been given up on. Here it counts as being at the
                         // end, as does being within 0.02 of its percent
-                        if (spent || Mathf.Abs(toGo) < 0.02f)
+                        if (stopped || Mathf.Abs(toGo) < 0.02f)
                         {
                             Note($"is at the rope's end at {him.Center:F1}");
                             OffTheTop(him, target, route);
@@ -386,7 +385,7 @@ namespace UltimateAscent.Features
                     else if (him.data.isVineClimbing)
                     {
                         float toGo = route.EndPercent - him.data.vinePercent;
-                        if (spent || Mathf.Abs(toGo) < 0.02f)
+                        if (stopped || Mathf.Abs(toGo) < 0.02f)
                         {
                             Note($"is at the vine's end at {him.Center:F1}");
                             OffTheTop(him, target, route);
@@ -532,10 +531,10 @@ namespace UltimateAscent.Features
                     float from = Vector3.Distance(him.Center, p);
 
                     // the nearest point to him that hangs over the ground and within his reach
-                    float between = OverGround(p, ends);
+                    float overGround = OverGround(p, ends);
                     // the low end is the nearest point within 80 m that hangs between 0.6 and 2.4
                     // m over the ground: off the ground, but still in his reach
-                    if (from < WayFar && from < lowBy && between > HangsOver && between < ReachUp)
+                    if (from < WayFar && from < lowBy && overGround > HangsOver && overGround < ReachUp)
                     {
                         low = i;
                         lowBy = from;
@@ -635,7 +634,7 @@ namespace UltimateAscent.Features
                     Vector3.down, out var hit, 18f, HelperFunctions.terrainMapMask)) { continue; }
                     // a normal with y under 0.6 is ground steeper than about 53° and is no place
                     // to stand
-                    if (hit.normal.y < HangsOver) { continue; }
+                    if (hit.normal.y < 0.6f) { continue; }
 
                     float above = hit.point.y - search.feet.y;
                     // only ground from 1 to 12 m above their feet counts

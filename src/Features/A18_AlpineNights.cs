@@ -25,11 +25,11 @@ namespace UltimateAscent.Features
 
         internal static bool InDarkQuarter(float time, float dayStart, float dayEnd)
         {
-            var long_ = (dayEnd - dayStart) / 4f;
+            var quarter = (dayEnd - dayStart) / 4f;
             // A day of zero or negative length has no dark quarters.
-            if (long_ <= 0f) return false;
+            if (quarter <= 0f) return false;
             time = Mathf.Repeat(time, 24f);
-            return (time >= dayStart && time < dayStart + long_) || (time >= dayEnd - long_ && time < dayEnd);
+            return (time >= dayStart && time < dayStart + quarter) || (time >= dayEnd - quarter && time < dayEnd);
         }
 
         // The hour the sky is drawn at: the middle half of the day stretched over the whole day, the rest of
@@ -39,15 +39,15 @@ namespace UltimateAscent.Features
             var day = dayEnd - dayStart;
             var night = 24f - day;
             if (day <= 0f || night <= 0f) return time;
-            var long_ = day / 4f;
-            var start = dayStart + long_;
-            var end = dayEnd - long_;
+            var quarter = day / 4f;
+            var start = dayStart + quarter;
+            var end = dayEnd - quarter;
             time = Mathf.Repeat(time, 24f);
             if (time >= start && time < end) return dayStart + (time - start) * day / (end - start);
             var rest = Mathf.Repeat(time - end, 24f);
             // Day 6 to 18: hours 9 to 15 draw as 6 to 18; 15 draws as 18, 18 as 20, and 9 wraps to
             // 6, so the sky never jumps.
-            return Mathf.Repeat(dayEnd + rest * night / (night + 2f * long_), 24f);
+            return Mathf.Repeat(dayEnd + rest * night / (night + 2f * quarter), 24f);
         }
 
         // UpdateCycle draws the sky at the shifted hour; the real hour is put back afterwards, so the run's

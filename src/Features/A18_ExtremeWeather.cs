@@ -126,7 +126,7 @@ internal static class A18_ExtremeWeather
             if (Compat.Tfa.RestSpares(character)) { __instance.windPlayerFactor = 0f; return false; }
             var place = Core.Map.CurrentPlace;
             bool alpineOrMesa = place == Core.Place.Alpine || place == Core.Place.Mesa;
-            bool caldera = place == Core.Place.Caldera || place == Core.Place.Gloom;
+            bool calderaOrGloom = place == Core.Place.Caldera || place == Core.Place.Gloom;
             string name = __instance.name;
 
             // The frame is recorded before the Ascent 25 branch below can return, so the sun is
@@ -191,7 +191,7 @@ internal static class A18_ExtremeWeather
                         character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, delta * 1.2f,
                             fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
                     }
-                    else if (!caldera)
+                    else if (!calderaOrGloom)
                     {
                         if (!character.data.wearingSunscreen)
                         {
@@ -201,7 +201,7 @@ internal static class A18_ExtremeWeather
                         else if (A14_Items.SunscreenLeaks)
                         {
                             // Leaking sunscreen lets a quarter of the heat through.
-                            character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, delta * 0.25f,
+                            character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, delta * A14_Items.SunscreenLeak,
                                 fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: false, ignoreSkeleton: false);
                         }
                     }
@@ -445,7 +445,7 @@ internal static class A18_ExtremeWeather
             if (character.data.wearingSunscreen)
             {
                 if (!A14_Items.SunscreenLeaks) return false;
-                amount *= 0.25f;
+                amount *= A14_Items.SunscreenLeak;
             }
             ExactStatus.Add(character.refs.afflictions, CharacterAfflictions.STATUSTYPE.Hot, amount, "mesa sun");
             return false;

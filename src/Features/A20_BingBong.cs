@@ -327,7 +327,7 @@ internal static class A20_BingBong
                 float r = Mathf.Sqrt(x * x + z * z) / Mathf.Sqrt(2f); // 0 at the middle, 1 at a corner
                 // Transparent out to r = 0.2 and fully opaque from r = 0.7; at r = 0.45 the ramp
                 // is 0.5 and the alpha is 128.
-                float alpha = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(EdgesFaint, 0.7f, r));
+                float alpha = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.2f, 0.7f, r));
                 pixels[row * 256 + col] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(alpha * 255f));
             }
         }
@@ -428,7 +428,7 @@ internal static class A20_BingBong
         // the voice's source: the once-only ones count once.
         ItemCooking? match = pocketable!.GetComponent<ItemCooking>();
         AdditionalCookingBehavior[] burns = match != null ? match.additionalCookingBehaviors : new AdditionalCookingBehavior[0];
-        var said = new bool[burns.Length];
+        var counted = new bool[burns.Length];
         // Cook levels 1 to 3 are run through as the item's behaviours would meet them.
         for (int burn = 1; burn <= 3; burn++)
         {
@@ -436,10 +436,10 @@ internal static class A20_BingBong
             {
                 AdditionalCookingBehavior? option = burns[i];
                 if (option == null || burn < option.cookedAmountToTrigger
-                    || (option.onlyOnce && said[i])) continue;
+                    || (option.onlyOnce && counted[i])) continue;
                 // Marked even when the behaviour does not touch the voice, so a once-only one
                 // never counts twice.
-                said[i] = true;
+                counted[i] = true;
                 if (option is CookingBehavior_MessUpAudio mute
                     && mute.source == source.source && burn <= mute.max)
                 {

@@ -82,7 +82,7 @@ internal static class A21_PainfulLuggage
     internal static int PickTrick()
     {
         // A named trick is used for one chest only, then it is cleared.
-        if (NextTrick is int named) { int picked = named; NextTrick = null; return picked; }
+        if (NextTrick is int named) { NextTrick = null; return named; }
         // Thirteen values halved: each of the first six tricks is twice as
         // likely as blindness.
         return Random.Range(0, 13) / 2;
@@ -106,9 +106,9 @@ internal static class A21_PainfulLuggage
             case 5: afflictions.AddPetrify(TrickPetrify); break;                                     // petrification
             default:
                 // Blindness is an affliction of its own, not a status value.
-                Affliction_Blind gift = new Affliction_Blind();
-                gift.totalTime = TrickBlindSeconds;
-                afflictions.AddAffliction(gift);
+                Affliction_Blind blind = new Affliction_Blind();
+                blind.totalTime = TrickBlindSeconds;
+                afflictions.AddAffliction(blind);
                 break;
         }
         Plugin.Debug($"Ascent 21: the clown chest's trick was #{trick}.");

@@ -282,8 +282,8 @@ namespace UltimateAscent.Features
                 // settle: drag the whole body toward the same motion, so the shiver cannot
                 // turn the holder into a jittering pile
                 Vector3 motion = Moving(body);
-                foreach (Rigidbody body2 in body)
-                    if (!body2.isKinematic) body2.AddForce(-motion, ForceMode.Acceleration);
+                foreach (Rigidbody rig in body)
+                    if (!rig.isKinematic) rig.AddForce(-motion, ForceMode.Acceleration);
 
                 if (Time.time < nextJolt) continue;
                 nextJolt = Time.time + ShiverEvery;
@@ -584,11 +584,9 @@ namespace UltimateAscent.Features
                 float lean;
                 switch (__instance.partType)
                 {
-                    // The Mid lean reuses FullBarEvery (30 degrees) and the head lean reuses
-                    // NumbSeconds (20 degrees), so changing either constant also changes the bend.
-                    case BodypartType.Mid: lean = A22_Episodes.FullBarEvery; break;
+                    case BodypartType.Mid: lean = 30f; break;
                     case BodypartType.Torso: lean = 25f; break;
-                    case BodypartType.Head: lean = A22_Episodes.NumbSeconds; break;
+                    case BodypartType.Head: lean = 20f; break;
                     case BodypartType.Arm_L:
                     case BodypartType.Arm_R: lean = -35f; break;
                     default: return;   // the rest go where the game puts them

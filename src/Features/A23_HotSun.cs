@@ -117,23 +117,23 @@ namespace UltimateAscent.Features
             // True when the held item takes the light: the line hits it, it is held as a glider,
             // or it is an open parasol.
             var inTheShade = held != null && (inTheSun || held.gliderHold || (usingParasol && parasol.isOpen));
-            Item shaded = null;
+            Item roasting = null;
             if (inTheShade)
             {
                 // An open parasol lasts 1.5 times as long (30 s), and Mesa halves either time (10
                 // s or 15 s).
                 float burnSeconds = usingParasol ? BurnSeconds * ParasolSlowdown : BurnSeconds;
                 Roast(held, Map.InMesa ? burnSeconds / MesaSpeedup : burnSeconds);
-                shaded = held;
+                roasting = held;
             }
             // The climber gets no heat while the held item takes the light, in Mesa, or when heat
             // is zero.
             if (heat <= 0f || inTheShade || Map.InMesa || (local.data.wearingSunscreen && !A14_Items.SunscreenLeaks) || (RunSettings.IsCustomRun && RunSettings.GetValue(RunSettings.SETTINGTYPE.NoSunscreen, false) == 0))
-                return shaded;
+                return roasting;
             // Leaking sunscreen scales heat down, for example 0.02 × 0.25 = 0.005 per second.
-            float difference = local.data.wearingSunscreen ? SmokeFrom : 1f;
+            float difference = local.data.wearingSunscreen ? A14_Items.SunscreenLeak : 1f;
             A15_StrongerAilments.AddUnboosted(local.refs.afflictions, CharacterAfflictions.STATUSTYPE.Hot, heat * difference * Time.deltaTime);
-            return shaded;
+            return roasting;
         }
 
         private static void Roast(Item item, float burnSeconds)
@@ -353,8 +353,7 @@ namespace UltimateAscent.Features
             main.startSizeMultiplier *= 1.6f;
             main.startLifetimeMultiplier *= 1.3f;
             main.maxParticles = Mathf.Max(main.maxParticles, 2000);
-            var startColour = new ParticleSystem.MinMaxGradient(new Color(0.32f, 0.3f, 0.3f, 1f), new Color(0.48f, 0.47f, 0.47f, 1f));
-            main.startColor = startColour;
+            main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.32f, 0.3f, 0.3f, 1f), new Color(0.48f, 0.47f, 0.47f, 1f));
 
             var emission = smoke.emission;
             emission.rateOverTimeMultiplier *= 3f;

@@ -77,35 +77,35 @@ namespace UltimateAscent.Features
             {
                 return null;
             }
-            Dictionary<ushort, int> climber = LootData.AllSpawnWeightData.TryGetValue(SpawnPool.Luggage_01, out Dictionary<ushort, int> c) ? c : null;
-            Dictionary<ushort, int> tundra = LootData.AllSpawnWeightData.TryGetValue(SpawnPool.Luggage_02, out Dictionary<ushort, int> t) ? t : null;
-            Dictionary<ushort, int> cursed = LootData.AllSpawnWeightData.TryGetValue(SpawnPool.Luggage_03, out Dictionary<ushort, int> u) ? u : null;
+            Dictionary<ushort, int> suitcase = LootData.AllSpawnWeightData.TryGetValue(SpawnPool.Luggage_01, out Dictionary<ushort, int> c) ? c : null;
+            Dictionary<ushort, int> explorers = LootData.AllSpawnWeightData.TryGetValue(SpawnPool.Luggage_02, out Dictionary<ushort, int> t) ? t : null;
+            Dictionary<ushort, int> ancient = LootData.AllSpawnWeightData.TryGetValue(SpawnPool.Luggage_03, out Dictionary<ushort, int> u) ? u : null;
             // The key also holds each stock table's weights and spawnability, so a change to
             // either rebuilds the tables and re-runs the solver.
             string key = SceneManager.GetActiveScene().handle + "|" + Rules.Enabled(Cast.Mutators)
-                         + "|" + Signature(climber) + "|" + Signature(tundra) + "|" + Signature(cursed);
+                         + "|" + Signature(suitcase) + "|" + Signature(explorers) + "|" + Signature(ancient);
             if (key == cachedKey && cachedTables != null)
             {
                 return cachedTables;
             }
             cachedKey = key;
             cachedTables = new Dictionary<SpawnPool, Dictionary<ushort, int>>();
-            if (tundra != null)
+            if (explorers != null)
             {
                 // The Luggage_02 stock table is the base copied here; the Luggage_01 table only
                 // decides whether the torch is added.
-                cachedTables[SpawnPool.Luggage_02] = ExplorersTable(tundra, climber);
+                cachedTables[SpawnPool.Luggage_02] = ExplorersTable(explorers, suitcase);
             }
-            if (cursed != null)
+            if (ancient != null)
             {
-                cachedTables[SpawnPool.Luggage_03] = AncientTable(cursed);
+                cachedTables[SpawnPool.Luggage_03] = AncientTable(ancient);
             }
             // Order matters: the Luggage_01 solve reads the Luggage_02 and Luggage_03 tables from
             // cachedTables to count what those suitcases already bring, so they must be built
             // first.
-            if (climber != null)
+            if (suitcase != null)
             {
-                cachedTables[SpawnPool.Luggage_01] = SuitcaseTable(climber, cachedTables);
+                cachedTables[SpawnPool.Luggage_01] = SuitcaseTable(suitcase, cachedTables);
             }
             return cachedTables;
         }
@@ -168,9 +168,9 @@ namespace UltimateAscent.Features
         internal static readonly Dictionary<string, float> Expected = new Dictionary<string, float>();
         internal static readonly Dictionary<string, int> Weights = new Dictionary<string, int>();
 
-        private static Dictionary<ushort, int> ExplorersTable(Dictionary<ushort, int> climber, Dictionary<ushort, int> tundra)
+        private static Dictionary<ushort, int> ExplorersTable(Dictionary<ushort, int> explorers, Dictionary<ushort, int> suitcase)
         {
-            var table = new Dictionary<ushort, int>(climber);
+            var table = new Dictionary<ushort, int>(explorers);
             foreach (string prefab in InExplorers)
             {
                 if (TryId(prefab, out ushort id) && !table.ContainsKey(id))
@@ -180,7 +180,7 @@ namespace UltimateAscent.Features
             }
             // Fixed weight of 10, and only when the second table already carries the torch.
             Item torch = TorchItem.Template;
-            if (torch != null && tundra != null && tundra.ContainsKey(torch.itemID) && !table.ContainsKey(torch.itemID))
+            if (torch != null && suitcase != null && suitcase.ContainsKey(torch.itemID) && !table.ContainsKey(torch.itemID))
             {
                 table[torch.itemID] = 10;
             }
@@ -189,9 +189,9 @@ namespace UltimateAscent.Features
 
         // Doubles the share of the Faerie Lantern and the Cure-All against the rest of the
         // spawnable pool.
-        private static Dictionary<ushort, int> AncientTable(Dictionary<ushort, int> cursed)
+        private static Dictionary<ushort, int> AncientTable(Dictionary<ushort, int> ancient)
         {
-            var table = new Dictionary<ushort, int>(cursed);
+            var table = new Dictionary<ushort, int>(ancient);
             var doubled = new List<ushort>();
             foreach (string prefab in new[] { FaerieLanternPrefab, CureAllPrefab })
             {
@@ -340,15 +340,15 @@ namespace UltimateAscent.Features
             }
         }
 
-        private static Dictionary<ushort, int> SuitcaseTable(Dictionary<ushort, int> tundra, Dictionary<SpawnPool, Dictionary<ushort, int>> alpine)
+        private static Dictionary<ushort, int> SuitcaseTable(Dictionary<ushort, int> suitcase, Dictionary<SpawnPool, Dictionary<ushort, int>> alpine)
         {
             // Every weight is scaled so the tuned ones round finely; the solve itself works in
             // stock units.
-            var table = tundra.ToDictionary(e => e.Key, e => e.Value * Scale);
+            var table = suitcase.ToDictionary(e => e.Key, e => e.Value * Scale);
             var wanted = new List<(ushort id, string name, float target)>();
             foreach ((string prefab, float target) in Targets)
             {
-                if (TryId(prefab, out ushort id) && tundra.ContainsKey(id) && Valid(id))
+                if (TryId(prefab, out ushort id) && suitcase.ContainsKey(id) && Valid(id))
                 {
                     wanted.Add((id, prefab, target));
                 }
@@ -381,13 +381,13 @@ namespace UltimateAscent.Features
                     fixedCounts[j] += Count(kind, odds, wanted[j].id);
                 }
             }
-            float[] multiplier = wanted.Select(w => (float)tundra[w.id]).ToArray();
+            float[] multiplier = wanted.Select(w => (float)suitcase[w.id]).ToArray();
             var variable = new float[wanted.Count];
             for (int round = 0; round < SolveRounds; round++)
             {
                 // All wanted weights are updated from one evaluation. Changing one weight shifts
                 // the others' shares, so this takes several rounds.
-                var odds = new Odds(tundra, wanted.Select(w => w.id).ToArray(), multiplier);
+                var odds = new Odds(suitcase, wanted.Select(w => w.id).ToArray(), multiplier);
                 float change = 0f;
                 for (int i = 0; i < wanted.Count; i++)
                 {

@@ -267,7 +267,7 @@ internal static class AutoParachute
 
             // A game parachute that is carried takes precedence.
             if (CarriesGameParachute(__instance)) return;
-            if (ChargesLeft(((ItemSlot)__instance.player.backpackSlot).data) <= 0) return;
+            if (ChargesLeft(__instance.player.backpackSlot.data) <= 0) return;
 
             // Unless a bounce is fresh, it opens once long enough has passed since the jump or the step off;
             // a long enough drop opens it regardless.
@@ -347,13 +347,13 @@ internal static class AutoParachute
             model.backpackType = Type;
             model.slotCount = 0;
 
-            foreach (MeshFilter renderer in model.view.GetComponentsInChildren<MeshFilter>(true))
+            foreach (MeshFilter filter in model.view.GetComponentsInChildren<MeshFilter>(true))
             {
-                renderer.sharedMesh = packMesh;
+                filter.sharedMesh = packMesh;
                 // Multiplied, so each child ends at 0.8 of the jetpack's scale.
-                renderer.transform.localScale *= BackScale;
-                if (renderer.TryGetComponent(out MeshRenderer mr)) mr.sharedMaterials = packMaterials;
-                if (renderer.TryGetComponent(out MeshCollider mc)) mc.sharedMesh = packMesh;
+                filter.transform.localScale *= BackScale;
+                if (filter.TryGetComponent(out MeshRenderer mr)) mr.sharedMaterials = packMaterials;
+                if (filter.TryGetComponent(out MeshCollider mc)) mc.sharedMesh = packMesh;
             }
 
             model.InitRenderers();
