@@ -82,12 +82,12 @@ internal sealed class BeachCrab : Mob
         // An arrival only counts for the waypoint that was reached. A new patrolPos makes this
         // false until the crab is within 0.4 of it on the flat.
         bool arrived = hasReached && patrolPos == reached;
-        if (patrolling && !arrived && Goats.Flat(transform.position, patrolPos) < 0.4f)
+        if (patrolling && !arrived && Goats.Flat(transform.position, patrolPos) < Crabs.ArriveDistance)
         {
             reached = patrolPos;
             hasReached = arrived = true;
             // Each stop lasts 0.4 to 1.6 seconds.
-            restUntil = Time.time + Random.Range(0.4f, 1.6f);
+            restUntil = Time.time + Random.Range(Crabs.MinRest, Crabs.MaxRest);
         }
 
         bool resting = patrolling && arrived;
@@ -105,7 +105,7 @@ internal sealed class BeachCrab : Mob
 
         // The last meter of a straight move is animation catching up with transform.position, and
         // on a slope the creep reads as the crab skating.
-        movementSpeed = Still || Resting ? 0f : 1f;
+        movementSpeed = Still || Resting ? 0f : Crabs.Speed;
 
         // This runs last, so base sees this frame's movementSpeed and patrol timer.
         base.Update();
@@ -155,7 +155,7 @@ internal sealed class BeachCrab : Mob
             // After a while it looks elsewhere for a change. The old rule - only off the beach -
             // kept it on one beachcomber who never moved, walking them around the same stretch
             // indefinitely while the rest of the party got nothing.
-            if (Time.time - chaseSince < 6f || Near(current))
+            if (Time.time - chaseSince < Crabs.MinChaseSeconds || Near(current))
             {
                 return;
             }
@@ -194,7 +194,7 @@ internal sealed class BeachCrab : Mob
         // This point is 0.9 below Center and stands for their feet. They count if it is within 2
         // on the flat and 1.5 vertically. A Center 2.0 above the crab gives 1.1, which counts.
         Vector3 c = scout.Center + Vector3.down * 0.9f;
-        return Goats.Flat(c, transform.position) <= 2f
+        return Goats.Flat(c, transform.position) <= Crabs.NoticeDistance
             && Mathf.Abs(c.y - transform.position.y) <= 1.5f;
     }
 

@@ -206,10 +206,10 @@ namespace UltimateAscent.Features
                     return;
                 // The notice goes into the panel that holds the ascent's text, along
                 // its bottom edge
-                Transform create = pass.ascentDesc != null && pass.ascentDesc.transform.parent != null
+                Transform panel = pass.ascentDesc != null && pass.ascentDesc.transform.parent != null
                     ? pass.ascentDesc.transform.parent.parent : null;
-                RectTransform create_parent = create != null ? create.parent as RectTransform : null;
-                if (create_parent == null)
+                RectTransform panelParent = panel != null ? panel.parent as RectTransform : null;
+                if (panelParent == null)
                 {
                     // No known place for it, so it goes into the ascent's own text
                     Plugin.Log.LogWarning("Boarding pass: no place for the version notice; it is put in the ascent's text.");
@@ -220,7 +220,7 @@ namespace UltimateAscent.Features
                 }
                 GameObject gameObject = new GameObject("UltimateAscent Version Notice", typeof(RectTransform));
                 RectTransform rect = (RectTransform)gameObject.transform;
-                rect.SetParent(create_parent, false);
+                rect.SetParent(panelParent, false);
                 // Anchored to the parent's top left with a bottom-left pivot: the notice's bottom
                 // line sits NoticeGap above the parent's top edge and NoticeIndent in from its
                 // left.
@@ -228,7 +228,7 @@ namespace UltimateAscent.Features
                 rect.pivot = Vector2.zero;
                 rect.anchoredPosition = new Vector2(NoticeIndent, NoticeGap);
                 // Indented on both sides; a parent 600 wide gives 504.
-                rect.sizeDelta = new Vector2(create_parent.rect.width - NoticeIndent * 2f, 0f);
+                rect.sizeDelta = new Vector2(panelParent.rect.width - NoticeIndent * 2f, 0f);
 
                 notice = gameObject.AddComponent<TextMeshProUGUI>();
                 notice.font = pass.ascentDesc.font;

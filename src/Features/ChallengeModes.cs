@@ -86,7 +86,7 @@ namespace UltimateAscent.Features
         }
 
         // Ascent 23 and above, except 1337.
-        internal static bool SunByAscent(int ascent) => ascent >= 23 && ascent != 1337;
+        internal static bool SunByAscent(int ascent) => ascent >= 23 && ascent != BoardingPassUi.FinalAscentIndex;
 
         // Hot mode roasts during a run; when the rules go by Ascent, only
         // below Ascent 23.

@@ -94,18 +94,18 @@ internal static class ChallengeModesUi
                 .FirstOrDefault(t => t.toggle != null);
         var passCard = Card(pass);
         var button = pass.incrementAscentButton != null ? pass.incrementAscentButton.image : null;
-        var scoutRect = option != null ? option.toggle.graphic as Image : null;
+        var tick = option != null ? option.toggle.graphic as Image : null;
         var title = HeaderTitle(pass, passCard);
         // All four are required; on failure boxes stays null, so the next UpdateAscent tries
         // again.
-        if(passCard == null || button == null || scoutRect == null || title == null)
+        if(passCard == null || button == null || tick == null || title == null)
         {
             Plugin.Log.LogWarning($"Challenge modes: the boarding pass has no place for their boxes "
-                + $"(card {passCard != null}, button {button != null}, tick {scoutRect != null}, "
+                + $"(card {passCard != null}, button {button != null}, tick {tick != null}, "
                 + $"title {title != null}).");
             return null;
         }
-        // Reached only when scoutRect was found, so option is not null here.
+        // Reached only when tick was found, so option is not null here.
         clickSound = option.sfxClick;
         hoverSound = option.sfxHover;
 
@@ -128,10 +128,10 @@ internal static class ChallengeModesUi
         // The two rows split the column's height evenly.
         column.childForceExpandHeight = true;
 
-        blind = Box(group.transform, button, scoutRect, title, pass.ascentTitle.color,
+        blind = Box(group.transform, button, tick, title, pass.ascentTitle.color,
             Russian ? "СЛЕПОЙ РЕЖИМ" : "BLIND MODE", on => ChallengeModes.Blind = on,
             out blindLabel, out blindBox);
-        hot = Box(group.transform, button, scoutRect, title, pass.ascentTitle.color,
+        hot = Box(group.transform, button, tick, title, pass.ascentTitle.color,
             Russian ? "ЖАРКИЙ РЕЖИМ" : "HOT MODE", on => ChallengeModes.Hot = on,
             out hotLabel, out hotBox);
         return group;

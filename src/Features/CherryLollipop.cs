@@ -60,10 +60,10 @@ internal static class CherryLollipop
             return;
         }
         // The pink candy texture.
-        var bakedView = ModItems.LoadTexture(TextureResource, "PinkLollipop", TextureWrapMode.Repeat);
+        var texture = ModItems.LoadTexture(TextureResource, "PinkLollipop", TextureWrapMode.Repeat);
         // Without the texture there is no item, and template stays null, so the swap and the
         // timing patch do nothing.
-        if(bakedView == null) return;
+        if(texture == null) return;
 
         var item = ModItems.Copy(original, PrefabName);
         item.UIData.itemName = ItemName;
@@ -76,7 +76,7 @@ internal static class CherryLollipop
             if(m == null || !m.name.StartsWith(LollipopMaterial, StringComparison.Ordinal)) continue;
             // A new material, so the game's own lollipop keeps its look.
             var pink = new Material(m) { name = "M_CherryLollipop" };
-            pink.SetTexture("_BaseTexture", bakedView);
+            pink.SetTexture("_BaseTexture", texture);
             renderer.sharedMaterial = pink;
             dyed++;
         }

@@ -62,7 +62,7 @@ namespace UltimateAscent.Features {
         internal static string Requirement(string unlock) {
             bool russian = LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.Russian;
             // Any name other than the three checked falls through to the astronaut requirement.
-            string off = unlock == VrHeadset ? russian
+            string requirement = unlock == VrHeadset ? russian
                     ? "Доберитесь до вершины, не выключая Слепой режим весь подъём."
                     : "Reach the peak with Blind Mode on for the whole climb."
                 : unlock == CosmeticUnlocks.PainSash ? russian
@@ -79,7 +79,7 @@ namespace UltimateAscent.Features {
                         + BurntSkinFrom + "+)."
                     : "Reach the peak in the Astronaut suit and helmet with Hot Mode on"
                         + " (or on ascent " + BurntSkinFrom + "+).";
-            return "<color=#4A8FE7>ULTIMATE ASCENT:</color> " + off;
+            return "<color=#4A8FE7>ULTIMATE ASCENT:</color> " + requirement;
         }
 
         // The local climb so far.
@@ -194,11 +194,11 @@ namespace UltimateAscent.Features {
             }
             // The list is copied and emptied before anything is shown, so a second run of the
             // badge routine shows nothing again.
-            var day = new List<string>(NewThisClimb);
+            var toShow = new List<string>(NewThisClimb);
             NewThisClimb.Clear();
             // Each option gets an icon among the badges, then the game's own cosmetic unlock
             // presentation with that option as its subject.
-            foreach (string unlock in day) {
+            foreach (string unlock in toShow) {
                 // One unlock can stand for several options, and each gets its own icon and window.
                 foreach (CustomizationOption option in ModCosmetics.OptionsOf(unlock)) {
                     ShowIcon(screen, option);

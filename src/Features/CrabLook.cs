@@ -62,7 +62,7 @@ internal sealed class CrabLook : MonoBehaviour
             // 0.2 is the loudest the scuttle is ever faded to in LateUpdate, so a volume of 0.1
             // reads as 0.5.
             return scuttleSource != null && scuttleSource.isPlaying
-                ? scuttleSource.volume / 0.2f
+                ? scuttleSource.volume / Crabs.ScuttleVolume
                 : 0f;
         }
     }
@@ -132,7 +132,7 @@ internal sealed class CrabLook : MonoBehaviour
         for (int arm = 0; arm < 2; arm++)
         {
             float sign = arm == 0 ? 1f : -1f;
-            float size = arm == 0 ? 1.4f : 1.15f;
+            float size = arm == 0 ? CrabBody.BigClaw : CrabBody.SmallClaw;
             arms[arm] = Part("Arm " + arm, crabBody.transform, CrabBody.Shoulder(sign), Quaternion.identity,
                 CrabBody.ClawArm(sign, size), skins);
             hands[arm] = Part("Claw " + arm, arms[arm], CrabBody.Wrist(sign, size), Quaternion.identity,
@@ -144,13 +144,13 @@ internal sealed class CrabLook : MonoBehaviour
         clawTip.SetParent(hands[0], false);
         // Sign 1 and size 1.4 are the near claw's own values. They have to stay in step with arm 0
         // or the tip sits off the claw.
-        clawTip.localPosition = CrabBody.ClawTip(1f, 1.4f);
+        clawTip.localPosition = CrabBody.ClawTip(1f, CrabBody.BigClaw);
 
         // Off until the body has been cooked: the same single leg serves every cook level, tinted
         // to match.
         leg = Part("Leg", crabRoot, Vector3.zero, Quaternion.Euler(0f, 90f, 0f),
             CrabBody.LegMesh, skins).gameObject;
-        leg.transform.localScale = Vector3.one * 1.5f;
+        leg.transform.localScale = Vector3.one * CrabBody.LegScale;
         leg.SetActive(false);
 
         // One entry per particle system the container's own effect already carries.
@@ -187,9 +187,9 @@ internal sealed class CrabLook : MonoBehaviour
         // Random first delays keep a group of crabs from clicking and flexing in unison.
         nextIdleClaw = Time.time + Random.Range(1f, 5f);
         nextClick = Time.time + Random.Range(2f, 8f);
-        scuttleSource = Source(Crabs.ScuttleClip, 12f, true);
+        scuttleSource = Source(Crabs.ScuttleClip, Crabs.ScuttleReach, true);
         // The voice has no clip of its own; Click plays each one as a one-shot.
-        voice = Source(null, 16f, false);
+        voice = Source(null, Crabs.ClickReach, false);
     }
 
     /// <summary>
@@ -254,7 +254,7 @@ internal sealed class CrabLook : MonoBehaviour
     private static IEnumerator HitAfterSnap(Character scout, SFX_Instance hit)
     {
         // The hit comes 0.15 s after the snap. It is skipped if the character is gone by then.
-        yield return new WaitForSeconds(0.15f);
+        yield return new WaitForSeconds(Crabs.DamageAfterSnap);
         if (scout == null)
         {
             yield break;
@@ -290,9 +290,9 @@ internal sealed class CrabLook : MonoBehaviour
         // Somewhere of its own, at the claw.
         GameObject at = new GameObject("UltimateAscent Crab Snap");
         at.transform.position = clawTip != null ? clawTip.position : transform.position;
-        AudioSource source = Configure(at.AddComponent<AudioSource>(), 22f);
+        AudioSource source = Configure(at.AddComponent<AudioSource>(), Crabs.PinchReach);
         source.pitch = Random.Range(0.95f, 1.08f);
-        source.PlayOneShot(clip, 1f);
+        source.PlayOneShot(clip, Crabs.PinchVolume);
         // The object outlives the clip at its pitch. A 1 s clip at pitch 1.08 is removed after
         // about 0.93 + 0.2 s.
         Destroy(at, clip.length / source.pitch + 0.2f);
@@ -353,7 +353,7 @@ internal sealed class CrabLook : MonoBehaviour
         bool striking = brain.Striking;
         // This is the fraction of the wind-up done, from 0 to 1. attackTime is floored at 0.01 so
         // it never divides by zero.
-        float open = striking
+        float windUp = striking
             ? Mathf.Clamp01(brain.inRangeForAttackTime / Mathf.Max(brain.attackTime, 0.01f))
             : 0f;
 
@@ -436,36 +436,36 @@ internal sealed class CrabLook : MonoBehaviour
 
         for (int arm = 0; arm < 2; arm++)
         {
-            float lift, open2;
+            float lift, clawOpen;
             if (carried)
             {
                 // Both claws flail while it is carried, each bracing against its own side.
                 lift = 25f + 10f * Mathf.Sin(time * 7f + arm);
-                open2 = Mathf.Max(0f, Mathf.Sin(time * 9f + arm * 2f)) * 40f;
+                clawOpen = Mathf.Max(0f, Mathf.Sin(time * 9f + arm * 2f)) * 40f;
             }
             else if (target != null)
             {
                 // Arms stay raised while chasing; claws snap wider as the crab commits to a swing.
                 lift = 22f;
-                open2 = 28f;
+                clawOpen = 28f;
                 if (arm == 0 && striking)
                 {
                     // The near claw is fully raised and opened once 80% of the wind-up has passed.
-                    lift = Mathf.Lerp(22f, 45f, Mathf.Clamp01(open / 0.8f));
-                    open2 = Mathf.Lerp(28f, 45f, Mathf.Clamp01(open / 0.8f));
+                    lift = Mathf.Lerp(22f, 45f, Mathf.Clamp01(windUp / 0.8f));
+                    clawOpen = Mathf.Lerp(28f, 45f, Mathf.Clamp01(windUp / 0.8f));
                 }
             }
             else
             {
                 lift = 6f;
-                open2 = openIdle * (0.5f + 0.5f * Mathf.Sin(time * 1.7f + arm));
+                clawOpen = openIdle * (0.5f + 0.5f * Mathf.Sin(time * 1.7f + arm));
             }
 
             // Spring back from a connecting snap, near claw only: the claw knocks back up, then settles.
             float recoil = 0f;
             if (pinched < 0.35f && arm == 0)
             {
-                open2 = 0f;
+                clawOpen = 0f;
                 // The recoil is a half sine over 0.35 s, peaking at 25° at 0.175 s. The lift drops
                 // to zero within the first 0.12 s.
                 recoil = Mathf.Sin(Mathf.Clamp01(pinched / 0.35f) * Mathf.PI) * 25f;
@@ -475,11 +475,11 @@ internal sealed class CrabLook : MonoBehaviour
             arms[arm].localRotation = armRest[arm] * Quaternion.Euler(-lift - recoil * 0.3f, 0f, 0f);
             hands[arm].localRotation = handRest[arm] * Quaternion.Euler(-recoil * 0.5f, 0f, 0f);
             // Fingers have no stored rest pose, so this rotation is absolute.
-            fingers[arm].localRotation = Quaternion.Euler(-open2, 0f, 0f);
+            fingers[arm].localRotation = Quaternion.Euler(-clawOpen, 0f, 0f);
             if (arm == 0)
             {
                 // ClawOpen reports the near claw only.
-                ClawOpen = open2;
+                ClawOpen = clawOpen;
             }
         }
         // The sparks sit where the near claw ended up, rather than on a fixed spot the crab might
@@ -498,7 +498,7 @@ internal sealed class CrabLook : MonoBehaviour
         {
             // The scuttle is loudest, at 0.2, from 1.2 m/s upward. At 4 per second, a fade from
             // silent to full takes 0.05 s.
-            float wanted = (asleep || carried) ? 0f : 0.2f * Mathf.Clamp01(speed / 1.2f);
+            float wanted = (asleep || carried) ? 0f : Crabs.ScuttleVolume * Mathf.Clamp01(speed / 1.2f);
             scuttleSource.volume = Mathf.MoveTowards(scuttleSource.volume, wanted, dt * 4f);
             // Pitch runs from 0.9 when still to 1.2 at 3 m/s.
             scuttleSource.pitch = 0.9f + 0.3f * Mathf.Clamp01(speed / 3f);
@@ -532,7 +532,7 @@ internal sealed class CrabLook : MonoBehaviour
             // island.
             if (SomeoneWithin(12f))
             {
-                Click(0.4f);
+                Click(Crabs.ClickVolume);
             }
             nextClick = time + Random.Range(5f, 12f);
         }

@@ -114,7 +114,7 @@ namespace UltimateAscent.Features
         internal static void Build()
         {
             // The first item in the database that has a Scorpion component is used.
-            var scorpion = ((ItemDatabase)SingletonAsset<ItemDatabase>.Instance).Objects
+            var scorpion = SingletonAsset<ItemDatabase>.Instance.Objects
                 .FirstOrDefault(i => i != null && i.GetComponent<Scorpion>() != null);
             if (scorpion == null) { Plugin.Log.LogWarning("Crabs: the game's scorpion item was not found; no crabs."); return; }
 
@@ -310,7 +310,7 @@ namespace UltimateAscent.Features
             foreach (Vector3 at in Places(segment))
             {
                 GameObject go = PhotonNetwork.InstantiateItemRoom(PrefabName,
-                    at + Vector3.up * PinchInjury, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), true);
+                    at + Vector3.up * 0.1f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), true);
                 if (go != null && go.GetComponent<PhotonView>() is PhotonView view) spawned.Add(view);
             }
             Spawned += spawned.Count;

@@ -166,7 +166,7 @@ namespace UltimateAscent.Features
 			// stays down while in the stream.
 			if (crossing || scout.data.fallSeconds <= 0f)
 			{
-				scout.Fall(NewHitAfter, 0f);
+				scout.Fall(KnockDownSeconds, 0f);
 				Hits++;
 			}
 			state.lastInWater = now;
@@ -278,11 +278,11 @@ namespace UltimateAscent.Features
 				}
 				if (GamefeelHandler.instance != null)
 				{
-					GamefeelHandler.instance.AddPerlinShake(FairWaterfalls.PushGain, 0.8f, 20f);
+					GamefeelHandler.instance.AddPerlinShake(30f, 0.8f, 20f);
 				}
 
-				Vector3 await = scout.Center - transform.position;
-				Vector3 direction = await.normalized;
+				Vector3 fromPusher = scout.Center - transform.position;
+				Vector3 direction = fromPusher.normalized;
 				// y is dropped after normalising, so a scout above or below is thrown more weakly.
 				// (0.6, 0.8, 0) becomes 0.6 * 250 = 150 sideways.
 				direction.y = 0f;

@@ -184,7 +184,7 @@ namespace UltimateAscent.Features
 			/// <summary>
 			/// Index of the kept status; status arrays of 12 or fewer entries are left alone.
 			/// </summary>
-			private const int Burndowns = 12;
+			private const int Thorns = 12;
 
 			private sealed class BeforeTheFire
 			{
@@ -198,10 +198,10 @@ namespace UltimateAscent.Features
 			{
 				__state = null;
 				if (applyCampfireEffect && ReconnectHandler.TryGetReconnectData(playerId, out var data, out _)
-					&& data.currentStatuses != null && data.currentStatuses.Length > Burndowns)
+					&& data.currentStatuses != null && data.currentStatuses.Length > Thorns)
 				{
 					// Taken before the original applies the campfire effect.
-					__state = new BeforeTheFire { statuses = data.currentStatuses, arrows = data.currentStatuses[Burndowns], petrify = data.petrify, extraStamina = data.extraStamina };
+					__state = new BeforeTheFire { statuses = data.currentStatuses, arrows = data.currentStatuses[Thorns], petrify = data.petrify, extraStamina = data.extraStamina };
 				}
 			}
 
@@ -212,15 +212,15 @@ namespace UltimateAscent.Features
 					return;
 				}
 				// Writes back into the array captured before the call.
-				__state.statuses[Burndowns] = __state.arrows;
+				__state.statuses[Thorns] = __state.arrows;
 				ReconnectData data = runData.GetReconnectData();
-				if (data.currentStatuses == null || data.currentStatuses.Length <= Burndowns)
+				if (data.currentStatuses == null || data.currentStatuses.Length <= Thorns)
 				{
 					return;
 				}
 				// Petrify loses 20 points, or 10 under rule 17.
 				float statusCost = Rules.Enabled(17) ? 0.1f : 0.2f;
-				data.currentStatuses[Burndowns] = __state.arrows;
+				data.currentStatuses[Thorns] = __state.arrows;
 				// For example, petrify 35 becomes 15, or 25 under rule 17; 10 becomes 0, never
 				// below.
 				data.petrify = Mathf.Max(0, __state.petrify - Mathf.RoundToInt(statusCost * 100f));

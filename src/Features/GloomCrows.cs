@@ -145,9 +145,9 @@ namespace UltimateAscent.Features
         static GameObject Model()
         {
             if (model != null) return model;
-            var perch = Object.FindObjectsByType<RavenPerch>(FindObjectsInactive.Include, FindObjectsSortMode.None)
-                .Select(item => item.voiceThiefPrefab).FirstOrDefault(item => item != null);
-            var source = perch != null ? perch.transform.Find("View") : null;
+            var thief = Object.FindObjectsByType<RavenPerch>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Select(perch => perch.voiceThiefPrefab).FirstOrDefault(item => item != null);
+            var source = thief != null ? thief.transform.Find("View") : null;
             if (source == null) return null;
             var holder = new GameObject("UltimateAscent Raven Template");
             holder.SetActive(false);

@@ -43,7 +43,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
     /// HoldNormal standing up to 85°, RestNormal resting only to 45°, and LandNormal leaps only
     /// onto 60° or less.
     /// </summary>
-    private static float WalkNormal => Mathf.Cos(80f * Mathf.Deg2Rad);
+    private static float WalkNormal => Mathf.Cos(Goats.MaxSlope * Mathf.Deg2Rad);
     private static float HoldNormal => Mathf.Cos(85f * Mathf.Deg2Rad);
     /// <summary>
     /// Phase offsets of legs 0 to 3; legs 0 and 1 are the front pair. When walking, the front legs
@@ -51,8 +51,8 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
     /// </summary>
     private static readonly float[] WalkTimes = { 0.25f, 0.75f, 0.5f, 0f };
     private static readonly float[] GallopTimes = { 0.4f, 0.5f, 0.9f, 0.0f };
-    private static float RestNormal => Mathf.Cos(45f * Mathf.Deg2Rad);
-    private static float LandNormal => Mathf.Cos(60f * Mathf.Deg2Rad);
+    private static float RestNormal => Mathf.Cos(Goats.RestSlope * Mathf.Deg2Rad);
+    private static float LandNormal => Mathf.Cos(Goats.LandSlope * Mathf.Deg2Rad);
 
     private float nextMapCheck;
 
@@ -160,7 +160,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
     {
         // Instantiation data holds home, the pair key and the follower flag, in that order. Any
         // entry that is missing or of the wrong type falls back to the spawn position, 0 or false.
-        object[] data = photonView == null ? null : (object[])photonView.InstantiationData;
+        object[] data = photonView == null ? null : photonView.InstantiationData;
         home = data != null && data.Length > 0 && data[0] is Vector3 v ? v : transform.position;
         pair = data != null && data.Length > 1 && data[1] is int p ? p : 0;
         follower = data != null && data.Length > 2 && data[2] is bool f && f;
@@ -175,10 +175,10 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         nextBleat = Time.time + UnityEngine.Random.Range(5f, 70f);
         Begin(State.Grazing, UnityEngine.Random.Range(3f, 12f));
         BuildBody();
-        voice = Source(null, 40f, false);
-        walkLoop = Source(Goats.HoovesClip, 20f, true);
-        gallopLoop = Source(Goats.GallopClip, 30f, true);
-        thud = Source(null, 30f, false);
+        voice = Source(null, Goats.BleatReach, false);
+        walkLoop = Source(Goats.HoovesClip, Goats.HoovesReach, true);
+        gallopLoop = Source(Goats.GallopClip, Goats.GallopReach, true);
+        thud = Source(null, Goats.ThudReach, false);
         Goats.All.Add(this);
     }
 
@@ -192,14 +192,14 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         Material[] skins = GoatBody.Materials;
         body = Part("Body", transform, GoatBody.BodyPivot, Quaternion.identity, GoatBody.BodyMesh, skins);
         tail = Part("Tail", body, GoatBody.TailPivot, GoatBody.TailRest, GoatBody.TailMesh, skins);
-        neck = Part("Neck", body, GoatBody.NeckPivot, Quaternion.AngleAxis(-55f, Vector3.right), GoatBody.NeckMesh, skins);
-        head = Part("Head", neck, new Vector3(0f, 0f, 0.36f), Quaternion.AngleAxis(95f, Vector3.right), GoatBody.HeadMesh, skins);
+        neck = Part("Neck", body, GoatBody.NeckPivot, Quaternion.AngleAxis(GoatBody.NeckRest, Vector3.right), GoatBody.NeckMesh, skins);
+        head = Part("Head", neck, new Vector3(0f, 0f, GoatBody.NeckLength), Quaternion.AngleAxis(GoatBody.HeadRest, Vector3.right), GoatBody.HeadMesh, skins);
         for (int i = 0; i < 4; i++)
         {
             uppers[i] = Part($"Leg {i}", body, GoatBody.Hips[i], Quaternion.identity, GoatBody.Upper(i), skins);
             lowers[i] = Part($"Shin {i}", uppers[i], i < 2 ? GoatBody.FrontKnee : GoatBody.BackKnee,
                 Quaternion.identity, GoatBody.Lower(i), skins);
-            pasterns[i] = Part($"Hoof {i}", lowers[i], new Vector3(0f, -(i < 2 ? 0.28f : 0.34f), 0f),
+            pasterns[i] = Part($"Hoof {i}", lowers[i], new Vector3(0f, -(i < 2 ? GoatBody.FrontShin : GoatBody.BackShin), 0f),
                 Quaternion.identity, GoatBody.HoofMesh, skins);
         }
 
@@ -318,8 +318,8 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
 
         if (now >= nextBleat)
         {
-            nextBleat = now + UnityEngine.Random.Range(25f, 70f);
-            if (Calm && SomeoneWithin(60f)) Bleat(UnityEngine.Random.Range(0.94f, 1.06f));
+            nextBleat = now + UnityEngine.Random.Range(Goats.BleatEveryMin, Goats.BleatEveryMax);
+            if (Calm && SomeoneWithin(Goats.BleatHeardFrom)) Bleat(UnityEngine.Random.Range(0.94f, 1.06f));
         }
 
         if (Calm && !Unaware && now >= nextDecision) Decide(now);
@@ -363,7 +363,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         if (voice == null || clip == null) return;
         voice.clip = clip;
         voice.pitch = pitch;
-        voice.volume = 0.7f;
+        voice.volume = Goats.BleatVolume;
         voice.Play();
         Bleats++;
         Goats.BleatsHeard++;
@@ -375,20 +375,20 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         Character scout = Noticed();
         if (scout == null) return;
         // The 20 s pause starts only once a scout is noticed. Until then a check runs every frame.
-        nextDecision = now + 20f;
+        nextDecision = now + Goats.DecideEvery;
         // NextRoll forces one roll and is cleared straight after. The goat charges on a roll under
         // 0.25.
         float roll = Goats.NextRoll ?? UnityEngine.Random.value;
         Goats.NextRoll = null;
-        bool charges = roll < 0.25f;
+        bool charges = roll < Goats.ChargeChance;
         Goats.DecidedAt.Add(now);
         Plugin.Debug($"Goat at {feet:F0}: a scout {Vector3.Distance(scout.Center, feet):0} m away; {(charges ? "it charges" : "it goes on grazing")}.");
         if (charges)
         {
             target = scout;
-            Begin(State.WindingUp, 1f);
+            Begin(State.WindingUp, Goats.WindUpSeconds);
             Goats.ChargeBleats++;
-            nextBleat = now + UnityEngine.Random.Range(25f, 70f);
+            nextBleat = now + UnityEngine.Random.Range(Goats.BleatEveryMin, Goats.BleatEveryMax);
             Bleat(UnityEngine.Random.Range(1.06f, 1.14f));
         }
     }
@@ -398,7 +398,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         Character nearest = null;
         // Only scouts within 20 m of the eye count, and the limit shrinks to the nearest found so
         // far.
-        float closest = 20f;
+        float closest = Goats.NoticeDistance;
         Vector3 eye = feet + Vector3.up * EyeHeight;
         foreach (Character scout in Character.AllCharacters)
         {
@@ -439,12 +439,12 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         if (groundUp.y < RestNormal)
         {
             if (PickRoam(out Vector3 away)) { StartRoam(away); return; }
-            Begin(State.Standing, UnityEngine.Random.Range(1f, 2.5f));
+            Begin(State.Standing, UnityEngine.Random.Range(Goats.LookMin, Goats.LookMax));
             return;
         }
         if (state == State.Grazing)
         {
-            Begin(State.Standing, UnityEngine.Random.Range(1f, 2.5f));
+            Begin(State.Standing, UnityEngine.Random.Range(Goats.LookMin, Goats.LookMax));
             return;
         }
         if (follower && partner != null && Goats.Flat(feet, partner.feet) > 6f && PickNear(partner.feet, 1.5f, 4f, out Vector3 near))
@@ -452,12 +452,12 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
             StartRoam(near);
             return;
         }
-        if (UnityEngine.Random.value < 0.9f && PickRoam(out Vector3 to))
+        if (UnityEngine.Random.value < Goats.SetOffChance && PickRoam(out Vector3 to))
         {
             StartRoam(to);
             return;
         }
-        Begin(State.Grazing, UnityEngine.Random.Range(2f, 5f));
+        Begin(State.Grazing, UnityEngine.Random.Range(Goats.GrazeMin, Goats.GrazeMax));
     }
 
     private void StartRoam(Vector3 to)
@@ -480,14 +480,14 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         {
             // With HeadingKept the spread widens from ±40° on the first try to ±180° on the
             // twelfth.
-            float spread = Goats.HeadingKept ? Mathf.Lerp(40f, 180f, attempt / 11f) : 180f;
-            Vector3 probe = feet + Quaternion.Euler(0f, heading + UnityEngine.Random.Range(-spread, spread), 0f) * Vector3.forward * UnityEngine.Random.Range(4f, 15f);
+            float spread = Goats.HeadingKept ? Mathf.Lerp(Goats.HeadingSpread, 180f, attempt / 11f) : 180f;
+            Vector3 probe = feet + Quaternion.Euler(0f, heading + UnityEngine.Random.Range(-spread, spread), 0f) * Vector3.forward * UnityEngine.Random.Range(Goats.RoamStepMin, Goats.RoamStepMax);
             Vector3 homeward = home - feet;
             homeward.y = 0f;
             // A probe over 150 m from home is swapped for one towards home, within ±45°.
-            if (Goats.Flat(probe, home) > 150f && homeward.sqrMagnitude > 0.01f)
-                probe = feet + Quaternion.Euler(0f, UnityEngine.Random.Range(-45f, 45f), 0f) * homeward.normalized * UnityEngine.Random.Range(4f, 15f);
-            if (RestingAt(probe, 12f, 30f, out to) && !ScoutNear(to, 2.5f)) return true;
+            if (Goats.Flat(probe, home) > Goats.RoamRange && homeward.sqrMagnitude > 0.01f)
+                probe = feet + Quaternion.Euler(0f, UnityEngine.Random.Range(-45f, 45f), 0f) * homeward.normalized * UnityEngine.Random.Range(Goats.RoamStepMin, Goats.RoamStepMax);
+            if (RestingAt(probe, Goats.RoamUp, Goats.RoamDown, out to) && !ScoutNear(to, 2.5f)) return true;
         }
         to = feet;
         return false;
@@ -555,12 +555,12 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
             backingUp = false;
             // Half the time another roam follows, but not after backing up and not on ground
             // steeper than 45°.
-            if (!wasBackingUp && groundUp.y >= RestNormal && UnityEngine.Random.value < 0.5f && PickRoam(out Vector3 next))
+            if (!wasBackingUp && groundUp.y >= RestNormal && UnityEngine.Random.value < Goats.WalkOnChance && PickRoam(out Vector3 next))
             {
                 StartRoam(next);
                 return;
             }
-            Begin(State.Grazing, UnityEngine.Random.Range(2f, 5f));
+            Begin(State.Grazing, UnityEngine.Random.Range(Goats.GrazeMin, Goats.GrazeMax));
             return;
         }
         // The goat must close in by 0.3 m at least every 3 s, or the roam is dropped.
@@ -578,10 +578,10 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         if (ScoutNear(feet + Forward * 0.9f, 0.9f))
         {
             LastStop = "a scout in the way";
-            Begin(State.Standing, UnityEngine.Random.Range(1f, 2.5f));
+            Begin(State.Standing, UnityEngine.Random.Range(Goats.LookMin, Goats.LookMax));
             return;
         }
-        if (Walk(roamTo, 1.3f, RoamTurn, false)) return;
+        if (Walk(roamTo, Goats.WalkSpeed, RoamTurn, false)) return;
         if (FindLeap(roamTo, out Vector3 landing))
         {
             StartLeap(landing, State.Roaming);
@@ -604,7 +604,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         }
         backingUp = false;
         heading += (UnityEngine.Random.value < 0.5f ? -1f : 1f) * UnityEngine.Random.Range(60f, 120f);
-        Begin(State.Standing, UnityEngine.Random.Range(1f, 2.5f));
+        Begin(State.Standing, UnityEngine.Random.Range(Goats.LookMin, Goats.LookMax));
     }
 
     internal int BackedUp { get; private set; }
@@ -780,7 +780,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
 
         List<Vector3> candidates = new();
         // 7 angles by 9 distances make 63 spots. The goal itself is added only within 8 m flat.
-        if (flat.magnitude <= 8f) candidates.Add(goal);
+        if (flat.magnitude <= Goats.MaxLeapAcross) candidates.Add(goal);
         foreach (float angle in LeapAngles)
             foreach (float distance in LeapDistances)
                 candidates.Add(feet + Quaternion.Euler(0f, angle, 0f) * dir * distance);
@@ -789,7 +789,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         {
             // Rays start 4 m above the feet (3.5 reach plus 0.5) and run 10 m, so they reach 6 m
             // below, matching the rise limits. Up to 4 stacked surfaces are taken under each spot.
-            List<RaycastHit> grounds = Surfaces(new Vector3(spot.x, feet.y + 3.5f + 0.5f, spot.z), 10f, 4);
+            List<RaycastHit> grounds = Surfaces(new Vector3(spot.x, feet.y + Goats.MaxLeapUp + 0.5f, spot.z), 10f, 4);
             if (grounds.Count == 0)
             {
                 tried++;
@@ -800,7 +800,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
                 tried++;
                 float rise = ground.point.y - feet.y;
                 float across = Goats.Flat(feet, ground.point);
-                if (rise > 3.5f || rise < -6f || across < 0.3f) outOfReach++;
+                if (rise > Goats.MaxLeapUp || rise < -Goats.MaxLeapDown || across < 0.3f) outOfReach++;
                 else if (ground.normal.y < LandNormal) tooSteep++;
                 else if (LeavesAlps(ground.collider, ground.point)) otherBiome++;
                 else if (!RoomAt(ground.point)) noRoom++;
@@ -885,8 +885,8 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         // 11 is LeapGravity / 2. The goat rises at LeapGravity * rising, so it tops out at peak
         // exactly when t reaches rising, then falls to to.y at t = seconds.
         float height = t < rising
-            ? from.y + LeapGravity * rising * t - 11f * t * t
-            : peak - 11f * (t - rising) * (t - rising);
+            ? from.y + LeapGravity * rising * t - LeapGravity / 2f * t * t
+            : peak - LeapGravity / 2f * (t - rising) * (t - rising);
         return new Vector3(across.x, height, across.z);
     }
 
@@ -942,7 +942,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
             feet = leapTo;
             groundUp = Vector3.up;
             NoteFooting();
-            Begin(afterLeap, afterLeap == State.Roaming ? 25f : UnityEngine.Random.Range(1f, 2.5f));
+            Begin(afterLeap, afterLeap == State.Roaming ? 25f : UnityEngine.Random.Range(Goats.LookMin, Goats.LookMax));
             if (afterLeap == State.Roaming)
             {
                 bestLeft = Distance3(feet, roamTo);
@@ -1009,7 +1009,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
             chargeRun = 0f;
             committed = false;
             Goats.Charges++;
-            Begin(State.Charging, 4f);
+            Begin(State.Charging, Goats.MaxChargeSeconds);
         }
     }
 
@@ -1036,14 +1036,14 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
             Miss("ran past");
             return;
         }
-        if (now >= stateUntil || chargeRun >= 30f)
+        if (now >= stateUntil || chargeRun >= Goats.MaxChargeRun)
         {
             Miss("out of breath");
             return;
         }
         // The charge starts at 2.1 m/s and reaches 7 m/s after about 0.25 s.
-        float speed = 7f * Mathf.Clamp01(0.3f + (now - chargeStart) / 0.35f);
-        if (!committed && toTarget.magnitude <= 5f)
+        float speed = Goats.ChargeSpeed * Mathf.Clamp01(0.3f + (now - chargeStart) / 0.35f);
+        if (!committed && toTarget.magnitude <= Goats.CommitDistance)
         {
             committed = true;
             chargeLine = feet + Forward * 100f;
@@ -1061,7 +1061,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
     {
         Vector3 nose = Nose;
         // A hit is within 0.85 m of the scout's centre or 0.4 m of any ragdoll part.
-        if (Vector3.Distance(nose, scout.Center) <= 0.85f) return true;
+        if (Vector3.Distance(nose, scout.Center) <= Goats.RamReach) return true;
         foreach (Bodypart part in scout.refs.ragdoll.partList)
             if (part != null && Vector3.Distance(part.transform.position, nose) <= 0.4f)
                 return true;
@@ -1099,7 +1099,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
     internal IEnumerable<Vector3> Soles()
     {
         for (int i = 0; i < 4; i++)
-            if (pasterns[i] != null) yield return pasterns[i].TransformPoint(new Vector3(0f, -0.09f, 0f));
+            if (pasterns[i] != null) yield return pasterns[i].TransformPoint(new Vector3(0f, -GoatBody.HoofHeight, 0f));
     }
 
     internal float KneeBend { get; private set; }
@@ -1150,7 +1150,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         PhotonView view = PhotonView.Find(targetView);
         Character hit = view != null ? view.GetComponent<Character>() : null;
         rammedAt = Time.time;
-        if (thud != null && Goats.RamClip != null) { thud.PlayOneShot(Goats.RamClip, 1f); Goats.RamSounds++; }
+        if (thud != null && Goats.RamClip != null) { thud.PlayOneShot(Goats.RamClip, Goats.RamVolume); Goats.RamSounds++; }
         // Every copy plays the thud, but only the machine that owns the rammed character applies
         // the hit.
         if (hit != null && hit.IsLocal) Goats.Rammed(hit, away);
@@ -1178,7 +1178,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
 
     internal void GrazeNow(float seconds) => Begin(State.Grazing, seconds);
 
-    internal void ChargeAt(Character scout) { target = scout; Begin(State.WindingUp, 1f); }
+    internal void ChargeAt(Character scout) { target = scout; Begin(State.WindingUp, Goats.WindUpSeconds); }
 
     private void Pose()
     {
@@ -1195,7 +1195,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         // 7 m/s is the top charge speed. A move per frame above 1.5 times that plus 2 cm, but
         // under 1 m, is taken as a correction: the offset soaks it up so the body glides instead
         // of jumping, and pace is left alone. Moves of 1 m or more snap, with no speed counted.
-        bool moved = travelled > 7f * dt * 1.5f + 0.02f && travelled < 1f;
+        bool moved = travelled > Goats.ChargeSpeed * dt * 1.5f + 0.02f && travelled < 1f;
         if (moved) { shownShift -= walked; nextTilt = 0f; }
 
         float speed = moved ? pace : dt > 0f && travelled < 1f ? travelled / dt : 0f;
@@ -1374,8 +1374,8 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
     private void PoseHead(float lift)
     {
         neck.localRotation = Quaternion.AngleAxis(neckYaw, Vector3.up)
-                           * Quaternion.AngleAxis(-55f + neckPitch - lift, Vector3.right);
-        head.localRotation = Quaternion.AngleAxis(95f + headPitch + lift * 0.6f, Vector3.right);
+                           * Quaternion.AngleAxis(GoatBody.NeckRest + neckPitch - lift, Vector3.right);
+        head.localRotation = Quaternion.AngleAxis(GoatBody.HeadRest + headPitch + lift * 0.6f, Vector3.right);
     }
 
     // The least extra lift that keeps the head clear, or the most allowed.
@@ -1408,7 +1408,7 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
             float lift = Mathf.Sin(t * Mathf.PI);
             swing = Mathf.Lerp(-reach, reach, t);
             knee = fold * 0.1f * lift;
-            fetlock = -fold * Landing * lift;
+            fetlock = -fold * 0.15f * lift;
         }
         else
         {
@@ -1420,17 +1420,17 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         }
     }
 
-    private void Hooves(bool galloping, bool flying, bool inLeap, float sinceLeap)
+    private void Hooves(bool galloping, bool inLeap, bool flying, float sinceLeap)
     {
-        bool walking = pace > Landing && !flying;
-        Fade(walkLoop, walking && !galloping ? 0.8f * Mathf.Clamp01(pace / 0.9f) : 0f, 4f, Mathf.Clamp(0.8f + 0.2f * pace / 1.3f, 0.85f, 1.35f));
-        Fade(gallopLoop, walking && galloping ? 0.9f * Mathf.Clamp01(pace / 3f) : 0f, 6f, Mathf.Clamp(0.85f + 0.15f * pace / 7f, 0.9f, 1.1f));
+        bool walking = pace > 0.15f && !inLeap;
+        Fade(walkLoop, walking && !galloping ? Goats.HoovesVolume * Mathf.Clamp01(pace / 0.9f) : 0f, 4f, Mathf.Clamp(0.8f + 0.2f * pace / 1.3f, 0.85f, 1.35f));
+        Fade(gallopLoop, walking && galloping ? Goats.GallopVolume * Mathf.Clamp01(pace / 3f) : 0f, 6f, Mathf.Clamp(0.85f + 0.15f * pace / 7f, 0.9f, 1.1f));
 
         // One thud when it sets down.
-        if (inLeap && sinceLeap >= Crouch + leapSeconds && landedAt < leapStart)
+        if (flying && sinceLeap >= Crouch + leapSeconds && landedAt < leapStart)
         {
             landedAt = Time.time;
-            if (thud != null && Goats.LandClip != null) { thud.PlayOneShot(Goats.LandClip, 0.7f); Goats.Landings++; }
+            if (thud != null && Goats.LandClip != null) { thud.PlayOneShot(Goats.LandClip, Goats.LandVolume); Goats.Landings++; }
         }
     }
 

@@ -201,7 +201,7 @@ internal static class GoatBody
     {
         var material = new Material(Snakes.Skin()) { name = name };
         // Without a texture the tint alone gives the colour.
-        material.SetTexture("_BaseTexture", texture != null ? texture : (Texture)Texture2D.whiteTexture);
+        material.SetTexture("_BaseTexture", texture != null ? texture : Texture2D.whiteTexture);
         material.SetColor("_Tint", tint);
         material.SetColor("_BaseColor", tint);
         material.SetFloat("_BaseSmooth", smooth);
@@ -268,7 +268,7 @@ internal static class GoatBody
         texture.filterMode = FilterMode.Trilinear;
         var g = new Color(0.64f, 0.63f, 0.62f);
         var b = new Color(0.47f, 0.46f, 0.46f);
-        var tip = new Color(NeckLength, 0.35f, NeckLength);
+        var tip = new Color(0.36f, 0.35f, 0.36f);
         for (var row = 0; row < 64; row++)
         {
             var along = (row + 0.5f) / 64f;

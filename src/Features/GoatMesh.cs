@@ -84,10 +84,10 @@ namespace UltimateAscent.Features
                 for (int s = 0; s < sides; s++)
                 {
                     float angle = 2f * Mathf.PI * s / sides;
-                    float c = Mathf.Sin(angle), n = Mathf.Cos(angle);
+                    float sin = Mathf.Sin(angle), cos = Mathf.Cos(angle);
                     sides_[r, s] = ring[r].at
-                        + across[r] * (ring[r].width * Mathf.Sign(c) * Mathf.Pow(Mathf.Abs(c), exponent))
-                        + down[r] * (ring[r].height * Mathf.Sign(n) * Mathf.Pow(Mathf.Abs(n), exponent));
+                        + across[r] * (ring[r].width * Mathf.Sign(sin) * Mathf.Pow(Mathf.Abs(sin), exponent))
+                        + down[r] * (ring[r].height * Mathf.Sign(cos) * Mathf.Pow(Mathf.Abs(cos), exponent));
                 }
             }
 
@@ -210,13 +210,13 @@ namespace UltimateAscent.Features
             int first = points.Count;
             for (int i = 0; i <= bands; i++)
             {
-                float rings = Mathf.PI * i / bands;
+                float polar = Mathf.PI * i / bands;
                 for (int s = 0; s <= sides; s++)
                 {
                     float around = 2f * Mathf.PI * s / sides;
-                    Vector3 unit = new Vector3(Mathf.Sin(rings) * Mathf.Cos(around),
-                                               Mathf.Cos(rings),
-                                               Mathf.Sin(rings) * Mathf.Sin(around));
+                    Vector3 unit = new Vector3(Mathf.Sin(polar) * Mathf.Cos(around),
+                                               Mathf.Cos(polar),
+                                               Mathf.Sin(polar) * Mathf.Sin(around));
                     // Dividing by the radii gives the ellipsoid's true surface normal; scaling the
                     // unit sphere's normal instead would tilt it wherever the radii differ.
                     Vector3 normal = new Vector3(unit.x / radii.x, unit.y / radii.y, unit.z / radii.z).normalized;

@@ -223,9 +223,9 @@ namespace UltimateAscent.Features
             along /= length;
             Vector3 across = Vector3.Cross(Vector3.up, along);
             float top = Mathf.Max(from.y, to.y) + 250f;
-            // The ray starts 250 above the higher campfire and reaches RoamRange below the lower
+            // The ray starts 250 above the higher campfire and reaches 150 below the lower
             // one. With fires at y 100 and 160, it starts at 410 and travels 460, down to y -50.
-            float depth = top - Mathf.Min(from.y, to.y) + RoamRange;
+            float depth = top - Mathf.Min(from.y, to.y) + 150f;
             WaterZone[] waters = UnityEngine.Object.FindObjectsByType<WaterZone>(FindObjectsSortMode.None);
             var found = new List<(Vector3, float)>();
             SpotsTried = SpotTries;

@@ -124,7 +124,7 @@ internal static class GroundItems
         // The ray starts 6 above the anchor and reaches 7.5 down, so it finds ground no lower than
         // 1.5 below the anchor.
         if (!Physics.Raycast(new Vector3(anchor.x + around.x, anchor.y + Scatter, anchor.z + around.y),
-            Vector3.down, out ground, Scatter + 1.5f, HelperFunctions.terrainMapMask))
+            Vector3.down, out ground, Scatter + SameLevel, HelperFunctions.terrainMapMask))
             return false;
 
         var spot = ground.point;
