@@ -155,8 +155,7 @@ namespace UltimateAscent.Features
                         stoneLayers = stones.Aggregate(0, (mask, c) => mask | (1 << c.gameObject.layer));
                     }
                 }
-                IReadOnlyList<Collider> found = stones;
-                return found ?? Array.Empty<Collider>();
+                return stones ?? Array.Empty<Collider>();
             }
         }
         internal static bool NearStone(Character character, float reach = StoneShelter)
@@ -174,12 +173,12 @@ namespace UltimateAscent.Features
                 : core - (head - core);
             // A cheap bounds test comes first. Any stone the capsule could touch lies within reach
             // plus the longer half of the body from the centre.
-            var magic = reach + Mathf.Max(Vector3.Distance(core, head), Vector3.Distance(core, hand));
+            var screenRadius = reach + Mathf.Max(Vector3.Distance(core, head), Vector3.Distance(core, hand));
             bool near = false;
             foreach (var candidate in all)
             {
                 if (candidate != null && candidate.enabled && candidate.gameObject.activeInHierarchy
-                    && candidate.bounds.SqrDistance(core) <= magic * magic) { near = true; break; }
+                    && candidate.bounds.SqrDistance(core) <= screenRadius * screenRadius) { near = true; break; }
             }
             if (!near) return false;
             int found = Physics.OverlapCapsuleNonAlloc(hand, head, reach, nearby, stoneLayers, QueryTriggerInteraction.Ignore);
@@ -250,12 +249,12 @@ namespace UltimateAscent.Features
             if (camera != null)
             {
                 smoke.transform.position = camera.position;
-                // Flakes spawn StoneShelter units above the camera so they fall into view.
-                flakes.transform.position = camera.position + Vector3.up * StoneShelter;
+                // Flakes spawn 3 units above the camera so they fall into view.
+                flakes.transform.position = camera.position + Vector3.up * 3f;
             }
             float level = Sheltered ? 0f : Drawn;
             var emission = smoke.emission; emission.rateOverTimeMultiplier = SmokeRate * level;
-            var more = flakes.emission; more.rateOverTimeMultiplier = FlakeRate * level;
+            var flakeEmission = flakes.emission; flakeEmission.rateOverTimeMultiplier = FlakeRate * level;
             // Emission is already zero while sheltered. Live particles are faded so the cloud does
             // not hang around the shelter.
             if (Sheltered) { Fade(smoke); Fade(flakes); }
@@ -269,7 +268,7 @@ namespace UltimateAscent.Features
             int n = system.GetParticles(fading);
             // Alpha falls by e^-5 per second. At 60 fps each frame keeps about 0.92. Byte
             // truncation brings it to 0, and the particle is then killed.
-            float keep = Mathf.Exp(-Time.deltaTime / FlakeSizeMax);
+            float keep = Mathf.Exp(-Time.deltaTime / 0.2f);
             for (int i = 0; i < n; i++)
             {
                 var colour = fading[i].startColor;
@@ -285,9 +284,9 @@ namespace UltimateAscent.Features
             // Without a template nothing is built, and it is tried again on every tick that draws.
             if (template == null) return false;
             smoke = Particles(template, "UltimateAscent Kiln Smoke", new Vector3(18f, 9f, 18f),
-                700, 6f, 9f, 3f, 7f, FlakeSizeMax, 0.8f, SmokeDark, SmokeLight, -0.01f);
+                700, 6f, 9f, 3f, 7f, 0.2f, 0.8f, SmokeDark, SmokeLight, -0.01f);
             flakes = Particles(template, "UltimateAscent Kiln Ash", new Vector3(16f, 8f, 16f),
-                2400, 5f, 8f, FlakeSizeMin, FlakeSizeMax, 0.1f, 0.5f, FlakeDark, FlakeLight, Heat);
+                2400, 5f, 8f, FlakeSizeMin, FlakeSizeMax, 0.1f, 0.5f, FlakeDark, FlakeLight, 0.03f);
             return true;
         }
         internal static ParticleSystem Particles(ParticleSystem template, string name, Vector3 box,
@@ -334,7 +333,7 @@ namespace UltimateAscent.Features
             var solid = new Gradient();
             solid.SetKeys(
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
-                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, FlakeSizeMax), new GradientAlphaKey(1f, 0.7f), new GradientAlphaKey(0f, 1f) });
+                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.2f), new GradientAlphaKey(1f, 0.7f), new GradientAlphaKey(0f, 1f) });
             over.color = new ParticleSystem.MinMaxGradient(solid);
             return made;
         }

@@ -52,7 +52,7 @@ namespace UltimateAscent.Features
         {
             // Looked up lazily and retried on each call until the prefab exists.
             if (prefabUIData == null && ItemDatabase.TryGetItem("Parasol_Roots Variant", out var prefab) &&
-                (UnityEngine.Object)prefab != (UnityEngine.Object)null)
+                prefab != null)
             {
                 prefabUIData = prefab.UIData;
             }
@@ -65,7 +65,7 @@ namespace UltimateAscent.Features
         internal static Texture2D Icon()
         {
             // A failed load is remembered, so later calls return null without retrying.
-            if (icon != (UnityEngine.Object)null || iconFailed)
+            if (icon != null || iconFailed)
             {
                 return icon;
             }

@@ -231,7 +231,7 @@ namespace UltimateAscent.Features
             // The custom-run position is bottom-left, otherwise bottom-right, matching where Make
             // first places it.
             rt.pivot = rt.anchorMin = rt.anchorMax = new Vector2(custom ? 0f : 1f, 0f);
-            rt.anchoredPosition = new Vector2(custom ? ChevronLift : -12f, 8f);
+            rt.anchoredPosition = new Vector2(custom ? 12f : -12f, 8f);
         }
 
         // Every name, so the pill does not change width as the arrows step through the maps.

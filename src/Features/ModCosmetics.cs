@@ -134,7 +134,7 @@ namespace UltimateAscent.Features
             // Extends the option arrays once per Customization singleton. A new singleton is
             // extended again, reusing the options already made.
             Customization customization = Singleton<Customization>.Instance;
-            if (failed || customization == null || (UnityEngine.Object)customization == (UnityEngine.Object)extended
+            if (failed || customization == null || customization == extended
                 || customization.hats == null || customization.fits == null)
                 return;
             // This is set before the try, so a failure is not retried for this singleton, and

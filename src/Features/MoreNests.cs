@@ -149,7 +149,7 @@ internal static partial class MoreNests {
         Report report = new Report {
             biome = kind.biome, before = own.Count, apart = kind.apart,
             wanted = kind == Gloom
-                ? own.Count + UnityEngine.Random.Range(GloomLeast, 18)
+                ? own.Count + UnityEngine.Random.Range(GloomLeast, GloomMost + 1)
                 : Mathf.RoundToInt(own.Count * UnityEngine.Random.Range(LeastTimes, MostTimes)),
         };
         Reports.Add(report);
@@ -269,7 +269,7 @@ internal static partial class MoreNests {
                 Vector3 at = cell.point;
                 if (condors.Any(c => Flat(c, at) < CondorNestClearance)) continue; // clear of a condor's nest
                 if (fires.Any(f => Flat(f, at) < CampfireClearance)) continue; // clear of campfires
-                if (Physics.Raycast(at + Vector3.up, Vector3.up, CondorNestClearance,
+                if (Physics.Raycast(at + Vector3.up, Vector3.up, 30f,
                         HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore)) continue; // open above
                 // Needs open room from about 0.4 m to 1.8 m above the spot.
                 if (Physics.CheckSphere(at + Vector3.up * 1.1f, 0.7f,
@@ -363,16 +363,16 @@ internal static partial class MoreNests {
         foreach (SpawnedItemTracker tracker in made.GetComponentsInChildren<SpawnedItemTracker>(true))
             UnityEngine.Object.DestroyImmediate(tracker); // the copy keeps none of the template's trackers
         if (made.GetComponentInChildren<MeshRenderer>(true) == null) { // no own mesh: copy the nearest nest mesh
-            MeshRenderer rock = template.transform.parent == null ? null : template.transform.parent
+            MeshRenderer nestMesh = template.transform.parent == null ? null : template.transform.parent
                 .GetComponentsInChildren<MeshRenderer>(true)
                 .Where(r => r.name.Contains("Nest"))
                 .OrderBy(r => (r.transform.position - template.transform.position).sqrMagnitude).FirstOrDefault();
-            if (rock != null) {
-                GameObject visual = UnityEngine.Object.Instantiate(rock.gameObject, made.transform);
+            if (nestMesh != null) {
+                GameObject visual = UnityEngine.Object.Instantiate(nestMesh.gameObject, made.transform);
                 // The mesh keeps the same place and turn relative to the copy as it had to the
                 // template.
-                visual.transform.localPosition = template.transform.InverseTransformPoint(rock.transform.position);
-                visual.transform.localRotation = Quaternion.Inverse(template.transform.rotation) * rock.transform.rotation;
+                visual.transform.localPosition = template.transform.InverseTransformPoint(nestMesh.transform.position);
+                visual.transform.localRotation = Quaternion.Inverse(template.transform.rotation) * nestMesh.transform.rotation;
             }
         }
         BerryBush nest = made.GetComponent<BerryBush>();
@@ -388,13 +388,13 @@ internal static partial class MoreNests {
 
     /// <summary>A holder of its own per segment, so one segment's nests are never in another segment's holder.</summary>
     private static Transform Holder(BerryBush template) {
-        Transform rock = template.transform;
-        while (rock.parent != null && !rock.name.EndsWith("_Segment")) rock = rock.parent;
-        if (!rock.name.EndsWith("_Segment")) rock = template.transform.parent;
-        Transform holder = rock.Find(HolderName);
+        Transform segment = template.transform;
+        while (segment.parent != null && !segment.name.EndsWith("_Segment")) segment = segment.parent;
+        if (!segment.name.EndsWith("_Segment")) segment = template.transform.parent;
+        Transform holder = segment.Find(HolderName);
         if (holder == null) {
             holder = new GameObject(HolderName).transform;
-            holder.SetParent(rock, false);
+            holder.SetParent(segment, false);
         }
         return holder;
     }

@@ -185,7 +185,7 @@ namespace UltimateAscent.Features
         // A dormant quad to wear this step, or the oldest one to give up if none would.
         private static Print Take(Character scout)
         {
-            Print free = null, all = null, mine = null;
+            Print free = null, oldest = null, mine = null;
             int shown = 0, worn = 0;
             // Destroyed bodies, such as after a scene change, compare equal to null in Unity and
             // are dropped first.
@@ -198,7 +198,7 @@ namespace UltimateAscent.Features
                     continue;
                 }
                 shown++;
-                if (all == null || print.Born < all.Born) all = print;
+                if (oldest == null || print.Born < oldest.Born) oldest = print;
                 if (print.Scout == scout)
                 {
                     worn++;
@@ -210,7 +210,7 @@ namespace UltimateAscent.Features
             // showing, even one of another scout's, and Step overwrites it.
             if (worn >= PrintsPerScout) return mine;
             if (free != null) return free;
-            if (shown >= PrintsInAll) return all;
+            if (shown >= PrintsInAll) return oldest;
 
             Material found = PrintMaterial();
             if (found == null) return null;

@@ -120,7 +120,7 @@ namespace UltimateAscent.Features
             // The search box is the union of every hill collider. At a 2.5 m grid, a 100 m by 100
             // m box takes 41 by 41, or 1681, rays.
             Bounds bounds = hill[0].bounds;
-            foreach (Collider hold in hill) bounds.Encapsulate(hold.bounds);
+            foreach (Collider rock in hill) bounds.Encapsulate(rock.bounds);
 
             int hit = 0, onHill = 0;
             for (float x = bounds.min.x; x <= bounds.max.x; x += Grid)
@@ -153,7 +153,7 @@ namespace UltimateAscent.Features
             if (summit == null) { counts = "no summit"; return raised; }
 
             Vector3 center = summit.position;
-            Peak.ScoutStatue statue = GemStatue(center);
+            Peak.ScoutStatue statue = SummitStatue(center);
 
             /* The colliders are built where their transforms are now. */
             Physics.SyncTransforms();
@@ -188,7 +188,7 @@ namespace UltimateAscent.Features
                     }
             }
 
-            Look(center, TopReach, center.y + AwayFromSummit, center.y - TopDepth, center.y + 10f);
+            Look(center, TopReach, center.y + 20f, center.y - TopDepth, center.y + 10f);
             // Spots before this index came from the top look and the rest from the statue look;
             // the loop below splits them by this index.
             int flat = found.Count;
@@ -212,7 +212,7 @@ namespace UltimateAscent.Features
                 List<Vector3> lawn = i < flat ? raised : byStatue;
                 // Four neighbours are needed, and a spot within 0.1 m of one already kept is
                 // dropped.
-                if (near >= 4 && !lawn.Any(p => (p - spot).sqrMagnitude < 0.01f)) lawn.Add(spot);
+                if (near >= RoomAround && !lawn.Any(p => (p - spot).sqrMagnitude < 0.01f)) lawn.Add(spot);
             }
 
             /* The top's spots highest first, the statue lawn's nearest the statue first. */
@@ -235,13 +235,13 @@ namespace UltimateAscent.Features
             if (summit == null) { counts = "no summit"; return new List<Vector3>(); }
 
             Vector3 center = summit.position;
-            Peak.ScoutStatue statue = GemStatue(center);
+            Peak.ScoutStatue statue = SummitStatue(center);
 
             // A ledge is more than 30 m out from the summit or more than 30 m below it, and more
             // than 20 m from the statue. That is wider than the 15 m the statue look searches.
             List<Vector3> flat = ground.Where(h => Vector3.Angle(h.normal, Vector3.up) < 30f).Select(h => h.point)
                 .Where(p => new Vector2(p.x - center.x, p.z - center.z).magnitude > TopReach || p.y < center.y - TopDepth)
-                .Where(p => statue == null || Vector3.Distance(p, statue.transform.position) > AwayFromSummit).ToList();
+                .Where(p => statue == null || Vector3.Distance(p, statue.transform.position) > 20f).ToList();
             // Both checks cast extra rays, so they run only on spots that already passed the
             // cheaper filters.
             List<Vector3> free = flat.Where(p => Snakes.RoomForScout(p) && RoomRound(p)).ToList();
@@ -266,11 +266,11 @@ namespace UltimateAscent.Features
                         && Vector3.Angle(h.normal, Vector3.up) < 30f && Mathf.Abs(h.point.y - spot.y) < 0.6f) stood++;
                 }
             // At least four of the eight neighbours must be level.
-            return stood >= 4;
+            return stood >= RoomAround;
         }
 
         /* The statue nearest the summit, if it is within 200 m of it. */
-        private static Peak.ScoutStatue GemStatue(Vector3 summit)
+        private static Peak.ScoutStatue SummitStatue(Vector3 summit)
         {
             Peak.ScoutStatue statue = Object.FindObjectsByType<Peak.ScoutStatue>(FindObjectsSortMode.None)
                 .Where(st => st != null).OrderBy(st => Vector3.Distance(st.transform.position, summit)).FirstOrDefault();

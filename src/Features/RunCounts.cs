@@ -155,11 +155,11 @@ namespace UltimateAscent.Features
             var startedCount = Text(panel, "From (1)");
             var wonHeading = Text(panel, "To");
             var wonCount = Text(panel, "To (1)");
-            var headingOf = Text(panel, "Gate");
+            var gateHeading = Text(panel, "Gate");
             // If the game built any of these children differently, the pass is left exactly as the
             // game set it.
             if (level == null || startedHeading == null || startedCount == null ||
-                wonHeading == null || wonCount == null || headingOf == null)
+                wonHeading == null || wonCount == null || gateHeading == null)
                 return;
 
             int ascent = pass.ascentIndex;
@@ -178,7 +178,7 @@ namespace UltimateAscent.Features
             wonCount.text = counted ? Won(ascent).ToString() : "-";
 
             SetOut(pass, (RectTransform)panel,
-                (headingOf, level), (startedHeading, startedCount), (wonHeading, wonCount));
+                (gateHeading, level), (startedHeading, startedCount), (wonHeading, wonCount));
         }
 
         /// <summary>The text of a child of the Ascent roundel, or null where the game has built no such child.</summary>
@@ -249,11 +249,10 @@ namespace UltimateAscent.Features
                 {
                     var box = part.rectTransform;
                     var at = box.anchoredPosition;
-                    float asked = left;
                     // Moves the box by the gap between the wanted left and the letters' left edge.
                     // Text alignment and pivot then do not matter.
                     box.anchoredPosition =
-                        at + new Vector2(asked - Letters(part, panel).xMin, 0f);
+                        at + new Vector2(left - Letters(part, panel).xMin, 0f);
                 }
                 left += widest + ColumnGap;
             }

@@ -178,7 +178,7 @@ internal static class SixSlotBackpack
     [HarmonyPatch(typeof(Backpack), nameof(Backpack.RPCAddItemToBackpack))]
     private static class SixWhenStashed
     {
-        private static void Prefix(Backpack __instance) => Ensure((Item)__instance);
+        private static void Prefix(Backpack __instance) => Ensure(__instance);
     }
 
     [HarmonyPatch(typeof(CharacterBackpackHandler), nameof(CharacterBackpackHandler.RPCAddItemToCharacterBackpack))]
@@ -497,7 +497,7 @@ internal static class SixSlotBackpack
         if (Encoding.ASCII.GetString(file.ReadBytes(4)) != "U6BP" || file.ReadInt32() != 1)
             throw new InvalidDataException("not a six-slot backpack file");
         var meshes = file.ReadInt32();
-        var gameMeshes = new Dictionary<string, Mesh>();
+        var fileMeshes = new Dictionary<string, Mesh>();
         for (var m = 0; m < meshes; m++)
         {
             var name = Encoding.UTF8.GetString(file.ReadBytes(file.ReadInt32()));
@@ -522,14 +522,14 @@ internal static class SixSlotBackpack
             mesh.RecalculateTangents();
             mesh.RecalculateBounds();                    // else the backpack frustum-culls away
             mesh.hideFlags = HideFlags.HideAndDontSave;
-            gameMeshes[name] = mesh;
+            fileMeshes[name] = mesh;
         }
 
         // Four pouch positions follow the meshes. A short file throws while reading, and Load
         // catches it.
         pouches = new Vector3[4];
         for (var i = 0; i < pouches.Length; i++) pouches[i] = new Vector3(file.ReadSingle(), file.ReadSingle(), file.ReadSingle());
-        if (!gameMeshes.TryGetValue(WornMeshName, out var worn) || !gameMeshes.TryGetValue(GroundMeshName, out var ground))
+        if (!fileMeshes.TryGetValue(WornMeshName, out var worn) || !fileMeshes.TryGetValue(GroundMeshName, out var ground))
             throw new InvalidDataException("the worn or the ground mesh is missing");
         SixSlotBackpack.ground = ground;
         // worn is assigned last because Load treats it as the done mark.

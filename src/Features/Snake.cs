@@ -53,7 +53,7 @@ internal sealed class Snake : MonoBehaviourPun, IPunObservable
     private float circle;
     private Vector3 wanderTo;
     private float lift;
-    private Vector3 heard;
+    private Vector3 lastHead;
     private Vector3 netHead;
     private Vector3 netFacing;
     private Vector3 netNormal = Vector3.up;
@@ -104,7 +104,7 @@ internal sealed class Snake : MonoBehaviourPun, IPunObservable
         else head = home + Vector3.up * Radius;
         facing = Vector3.ProjectOnPlane(transform.forward, normal).normalized;
         if (facing.sqrMagnitude < 0.5f) facing = Vector3.ProjectOnPlane(Vector3.forward, normal).normalized;
-        netHead = heard = head;
+        netHead = lastHead = head;
         netFacing = facing;
         netNormal = normal;
         Coil();
@@ -476,8 +476,8 @@ internal sealed class Snake : MonoBehaviourPun, IPunObservable
         else transform.position = Head;
         Draw();
 
-        bool moving = (head - heard).sqrMagnitude > 1e-6f;
-        heard = head;
+        bool moving = (head - lastHead).sqrMagnitude > 1e-6f;
+        lastHead = head;
         Sound(slither, moving);
         Sound(rattle, kind == Snakes.Kind.Ground
             && (state == State.Chasing || state == State.Circling || state == State.Lunging || state == State.Resting));

@@ -76,10 +76,10 @@ internal static class SnakeParalysis {
         // The next collapse is scheduled only on the first bite, so a repeat bite does not
         // postpone a collapse that is already due.
         if (!Paralysed) {
-            nextCollapse = now + UnityEngine.Random.Range(5f, 15f);
+            nextCollapse = now + UnityEngine.Random.Range(Snakes.FirstCollapseMin, Snakes.FirstCollapseMax);
         }
         // A bite restarts the duration from now rather than adding to the time left.
-        until = now + 120f * NewMobs.Strength;
+        until = now + Snakes.ParalysisSeconds * NewMobs.Strength;
         // Only one collapse coroutine runs at a time. Repeat bites only move `until`.
         if (running == null) {
             running = Snakes.Venom.Runner.StartCoroutine(Collapses(scout));
@@ -97,8 +97,8 @@ internal static class SnakeParalysis {
             // Time moves on during the yield, so this check stops a collapse on the frame the
             // effect runs out.
             if (now >= nextCollapse && now < until) {
-                scout.Fall(4f * NewMobs.Strength, 0f);
-                nextCollapse = now + UnityEngine.Random.Range(15f, 30f);
+                scout.Fall(Snakes.CollapseSeconds * NewMobs.Strength, 0f);
+                nextCollapse = now + UnityEngine.Random.Range(Snakes.CollapseEveryMin, Snakes.CollapseEveryMax);
             }
         }
         // The coroutine also ends here when the scout dies or is gone. Sending 0 then clears the
@@ -349,7 +349,7 @@ internal static class SnakeParalysis {
                 + (ClimbingChalkItem.StatusIconShowing ? new Vector2(IconStep, 0f) : Vector2.zero);
             // Fill is the share of the full duration left. At Strength 1 with 60 s left, that is
             // 60 / 120 = 0.5.
-            drop.fillAmount = Mathf.Clamp01(left / (120f * NewMobs.Strength));
+            drop.fillAmount = Mathf.Clamp01(left / (Snakes.ParalysisSeconds * NewMobs.Strength));
             if (clock != null) {
                 // Rounding up keeps 0.2 s showing as 0:01, and 75.3 s shows as 1:16.
                 int seconds = Mathf.CeilToInt(left);

@@ -118,8 +118,7 @@ internal static class Snakes
                 if (chunk == null || chunk.GrassPoints == null) continue;
                 foreach (var point in chunk.GrassPoints)
                 {
-                    var p = point;
-                    var key = Key(p.worldPos.x, p.worldPos.y, p.worldPos.z, GrassPatchCell);
+                    var key = Key(point.worldPos.x, point.worldPos.y, point.worldPos.z, GrassPatchCell);
                     grass[key] = grass.TryGetValue(key, out var n) ? n + 1 : 1;
                     Blades++;
                 }
@@ -638,7 +637,7 @@ internal static class Snakes
         var up = UpSlope(normal);
         // side is -1 or 1 and picks which way round the trunk.
         var sideways = Vector3.Cross(normal, up).normalized * side;
-        float angle = 32f * Mathf.Deg2Rad;
+        float angle = ClimbPitch * Mathf.Deg2Rad;
         // 32 degrees above horizontal, measured on the surface.
         return (up * Mathf.Sin(angle) + sideways * Mathf.Cos(angle)).normalized;
     }
@@ -877,12 +876,12 @@ internal static class Snakes
         for (int u = 0; u < 64; u++)
             for (int v = 0; v < 32; v++)
             {
-                // ClimbPitch is 32, the texture's height. side runs from 0 at the middle rows to
+                // 32 is the texture's height. side runs from 0 at the middle rows to
                 // about 1 at the edges: v 16 gives 0.03, v 0 gives 0.97.
-                float side = Mathf.Abs((v + 0.5f) / ClimbPitch - 0.5f) * 2f;
+                float side = Mathf.Abs((v + 0.5f) / 32f - 0.5f) * 2f;
                 // u % 32 repeats the mark twice across the 64 texels, with along running 0 to 1
                 // each time.
-                float along = u % 32 / ClimbPitch;
+                float along = u % 32 / 32f;
                 var texel = ground;
                 if (side < 0.3f) texel = belly;                          // the belly: a flat pale band
                 else if (side < 0.38f) texel = Color.Lerp(belly, ground, (side - 0.3f) / 0.08f);

@@ -8,7 +8,7 @@ namespace UltimateAscent.Features
     // climber and loose items from the wind.
     internal static class SnowstormShelter
     {
-        static readonly float[] Heights = { 6f, 12f, 18f, 25f, 35f };
+        static readonly float[] Elevations = { 6f, 12f, 18f, 25f, 35f };
         static readonly float[] Sides = { -20f, -10f, 0f, 10f, 20f };
         const float Reach = 60f;
         const float ShelterFrom = 12f;
@@ -42,14 +42,14 @@ namespace UltimateAscent.Features
             {
                 Vector3 around = Quaternion.AngleAxis(side, Vector3.up) * upwindFlat;
                 float blocked = 0f;
-                foreach (float high in Heights)
+                foreach (float elevation in Elevations)
                 {
-                    float angle = high * Mathf.Deg2Rad;
+                    float angle = elevation * Mathf.Deg2Rad;
                     Vector3 look = around * Mathf.Cos(angle) + Vector3.up * Mathf.Sin(angle);
                     // Rays climb from the lowest angle and stop at the first clear one, so a gap
                     // low down counts as open even with rock above it.
                     if (!Physics.Raycast(eye, look, Reach, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore)) break;
-                    blocked = high;
+                    blocked = elevation;
                 }
                 // Blocked up to 18° gives (18 - 12) / 13 ≈ 0.46, while 6° gives 0 and 25° or 35°
                 // gives 1.

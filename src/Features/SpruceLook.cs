@@ -97,7 +97,7 @@ namespace UltimateAscent.Features
             float thick = length * 0.016f;
             // Spacing scales with length, so the main stem always gets round(1 / 0.011) = 91
             // whorls.
-            Shoot(mesh, from, to, thick, 0.16f, length * 0.17f, length * NeedleRadius, dice);
+            Shoot(mesh, from, to, thick, 0.16f, length * 0.17f, length * 0.011f, dice);
 
             // Three side boughs on alternating sides, shorter towards the tip.
             float[] at = { 0.38f, 0.55f, 0.70f };
@@ -112,7 +112,7 @@ namespace UltimateAscent.Features
                 // Boughs take 30%, 25% and 20% of the stick length, which gives 27, 23 and 18
                 // whorls.
                 Vector3 tip = base_ + lean * (length * Mathf.Lerp(0.30f, 0.20f, i / 2f));
-                Shoot(mesh, base_, tip, thick * 0.5f, 0.05f, length * 0.13f, length * NeedleRadius, dice);
+                Shoot(mesh, base_, tip, thick * 0.5f, 0.05f, length * 0.13f, length * 0.011f, dice);
             }
             return mesh.Build("UA_SpruceBranch");
         }

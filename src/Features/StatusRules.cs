@@ -63,7 +63,7 @@ internal static class StatusRecovery // StatusRules.cs
         if (!Core.Rules.Enabled(22)) { return; }
 
         // Injuries past a small amount keep worsening.
-        if (__instance.GetCurrentStatus(Injury) > DayDrowsyRecovery)
+        if (__instance.GetCurrentStatus(Injury) > 0.02f)
             __instance.AddStatus(Injury, InjuryWorsening * Time.deltaTime, false);
 
         // Weight pulls down a climber who is not climbing and not settled on the ground.
@@ -101,7 +101,7 @@ internal static class StatusReplication // StatusRules.cs
 
     // True while SetAll or ApplyStatusesFromFloatArray runs.
     internal static bool Active => depth > 0 || restoring > 0;
-    static bool Relevant => Core.Rules.Enabled(15) || Core.Rules.Enabled(14) || Core.Rules.Enabled(17);
+    static bool Relevant => Core.Rules.Enabled(15) || Core.Rules.Enabled(Core.Flag.Overheat) || Core.Rules.Enabled(17);
 
     static void Prefix(out bool __state)
     {

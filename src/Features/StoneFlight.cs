@@ -19,7 +19,7 @@ namespace UltimateAscent.Features
         {
             // Only the owner's copy, lying loose and faster than 18 units per second, checks;
             // anything else ends the flight.
-            if (item == null || item.rig == null || item.photonView == null || !item.photonView.IsMine || item.itemState != ItemState.Ground || item.rig.linearVelocity.sqrMagnitude <= 18f * 18f)
+            if (item == null || item.rig == null || item.photonView == null || !item.photonView.IsMine || item.itemState != ItemState.Ground || item.rig.linearVelocity.sqrMagnitude <= StoneItem.BreakSpeed * StoneItem.BreakSpeed)
             {
                 flying = false;
                 return;

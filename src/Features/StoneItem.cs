@@ -285,15 +285,15 @@ static class StoneItem
             if (!IsStone(__instance.GetComponent<Item>())) return true;
 
             var scout = coll.gameObject.GetComponentInParent<Character>();
-            bool charging = scout != null && lastTouch.TryGetValue(__instance, out var launch) &&
-                            launch.scout == scout && Time.time - launch.at <= OwnKickSeconds;
+            bool recentlyTouched = scout != null && lastTouch.TryGetValue(__instance, out var launch) &&
+                                   launch.scout == scout && Time.time - launch.at <= OwnKickSeconds;
             bool own = scout != null && __instance.thrown &&
                        __instance.GetComponent<Item>().lastThrownCharacter == scout;
             float speed = OwnSpeed(__instance);
             // The thrower, or anything that is not a character, is hit at 10 or more; any other
             // character only above 18. No hit lands within 2 s of the last touch of that same
             // character.
-            __result = (own || scout == null ? speed >= HitSpeed : speed > BreakSpeed) && !charging;
+            __result = (own || scout == null ? speed >= HitSpeed : speed > BreakSpeed) && !recentlyTouched;
 
             if (scout != null)
             {

@@ -226,7 +226,7 @@ namespace UltimateAscent.Features
             }
 
             item.UIData.hasSecondInteract = true;
-            item.UIData.secondaryInteractPrompt = "SWING";
+            item.UIData.secondaryInteractPrompt = StickItem.SwingPrompt;
 
             // The swing's animation, shown to everyone.
             if (item.GetComponent<Action_PlayItemAnimation>() == null)
@@ -384,7 +384,7 @@ namespace UltimateAscent.Features
                 }
                 Vector3 away = __instance.transform.position - torch.transform.position;
                 // A ghost 14.5 or more from the torch is left alone.
-                if (away.magnitude >= 14.5f)
+                if (away.magnitude >= GhostReach + GhostBlastRange)
                 {
                     return;
                 }

@@ -68,10 +68,9 @@ namespace UltimateAscent.Features
         internal static bool IsBoost(Affliction_FasterBoi boost)
         {
             // The Toxic boost is recognised by strength alone. Its mod is Speed - 1 = 3, or
-            // SpeedWorse - 1 = 2 at ascent 15, both at least 1.5. SoundSpeed doubles as the
-            // threshold, so changing the pitch factor also moves this test, and any other speed
-            // boost of 1.5 or more counts as the Toxic Drink's.
-            return boost != null && boost.moveSpeedMod >= SoundSpeed;
+            // SpeedWorse - 1 = 2 at ascent 15, both at least 1.5. Any other speed boost of 1.5
+            // or more counts as the Toxic Drink's.
+            return boost != null && boost.moveSpeedMod >= 1.5f;
         }
 
         internal static void Reset()
@@ -347,12 +346,12 @@ namespace UltimateAscent.Features
                 if (Worse && __instance.statusType == CharacterAfflictions.STATUSTYPE.Drowsy && __instance.changeAmount < 0f && IsToxic(__instance.item) && character != null && character.IsLocal)
                 {
                     CharacterAfflictions afflictions = character.refs.afflictions;
-                    float awake = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy);
+                    float drowsy = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy);
                     // The floor is set once per boost. For example, drowsiness 1.0 gives a floor
                     // of 0.2, and at 0.5 it is clamped to 0. Drinking again while the floor exists
                     // keeps the same floor, so repeated drinks wake no further.
-                    if (drowsyFloor < 0f) drowsyFloor = Mathf.Max(0f, awake - WakesWorse);
-                    if (awake > drowsyFloor) afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Drowsy, drowsyFloor, true);
+                    if (drowsyFloor < 0f) drowsyFloor = Mathf.Max(0f, drowsy - WakesWorse);
+                    if (drowsy > drowsyFloor) afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Drowsy, drowsyFloor, true);
                     return false;
                 }
                 return true;
@@ -369,8 +368,8 @@ namespace UltimateAscent.Features
                 Character character = __instance.character;
                 if (Worse && IsBoost(__instance) && character != null && character.IsLocal)
                 {
-                    float awake = character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy);
-                    if (drowsyFloor < 0f) drowsyFloor = Mathf.Max(0f, awake - WakesWorse);
+                    float drowsy = character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy);
+                    if (drowsyFloor < 0f) drowsyFloor = Mathf.Max(0f, drowsy - WakesWorse);
                     __state = drowsyFloor;
                 }
             }
@@ -395,10 +394,10 @@ namespace UltimateAscent.Features
                     // frame.
                     if (character.data.isClimbing) { __instance.climbDelay = 0f; __instance.bonusTime = 0f; }
                     CharacterAfflictions afflictions = character.refs.afflictions;
-                    float awake = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy);
+                    float drowsy = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy);
                     // Drains 1 per second of game time but never goes below the floor. Returning
                     // false replaces the original UpdateEffect for as long as a floor exists.
-                    if (awake > drowsyFloor) afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Drowsy, Mathf.Max(drowsyFloor, awake - Time.deltaTime), true);
+                    if (drowsy > drowsyFloor) afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Drowsy, Mathf.Max(drowsyFloor, drowsy - Time.deltaTime), true);
                     return false;
                 }
                 return true;

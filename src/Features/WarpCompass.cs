@@ -270,7 +270,7 @@ internal static class WarpCompass
             if (!data.HasData)
             {
                 data.HasData = true;
-                data.Value = 1;
+                data.Value = Uses;
                 __instance.SetUseRemainingPercentage(1f);
             }
         }

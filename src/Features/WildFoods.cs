@@ -176,7 +176,7 @@ internal static class WildFoods
         var own = Resources.FindObjectsOfTypeAll<Item>().FirstOrDefault(i =>
             i != null
             && i != wonderberry
-            && ((Object)i.gameObject).name == WonderberryName
+            && i.gameObject.name == WonderberryName
             && !i.gameObject.scene.IsValid());
 
         if (own == null) Plugin.Debug($"The game's own {WonderberryName} is not loaded with this map; the built one keeps the Crispberry's look.");

@@ -165,7 +165,7 @@ internal static class ZombieDagger
         var count = stabs.GetValue(zombie, _ => new StrongBox<int>());
         count.Value++;
         // The stab sound goes to everyone.
-        Net.SendAll(HitMessage, zombie.character != null ? (object)zombie.character.Center : zombie.transform.position,
+        Net.SendAll(HitMessage, zombie.character != null ? zombie.character.Center : zombie.transform.position,
             stabber != null && stabber.photonView != null ? stabber.photonView.ViewID : -1);
         Plugin.Debug($"Ritual Dagger: stab {count.Value} of {StabsNow} on {zombie.name}.");
         // StabsNow is read on every stab, so changing the rule mid-fight moves the threshold. A
