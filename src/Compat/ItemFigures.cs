@@ -191,7 +191,7 @@ internal static class ItemFigures
                 if (!stronger) break;
                 // The energy drink gets a fixed drowsy cost. Others are scaled by the drowsy
                 // factor.
-                float drowsyCost = name == "Energy Drink" ? 0.5f
+                float drowsyCost = name == "Energy Drink" ? A14_Items.EnergyDrinkCrash
                     : vigor.drowsyOnEnd * A15_StrongerAilments.Factor(CharacterAfflictions.STATUSTYPE.Drowsy);
                 Set(vigor.drowsyOnEnd, drowsyCost, v => vigor.drowsyOnEnd = v);
                 break;

@@ -277,8 +277,8 @@ namespace UltimateAscent.Features
                 Core.Overrides.Set(__instance, "moveSpeedMod", energyDrink ? walk : cherryLollipop ? 0.3f : Mathf.Min(walk, 0.6f));
                 Core.Overrides.Set(__instance, "climbSpeedMod", energyDrink ? climb : Mathf.Min(climb, 0.7f));
                 // the energy drink leaves drowsiness when it wears off
-                if (A14_Items.InEnergyDrink && Core.Rules.Enabled(14))
-                    Core.Overrides.Set(__instance, "drowsyOnEnd", A15_StrongerAilments.Raw(CharacterAfflictions.STATUSTYPE.Drowsy, 0.5f));
+                if (A14_Items.InEnergyDrink && Core.Rules.Enabled(Core.Flag.Overheat))
+                    Core.Overrides.Set(__instance, "drowsyOnEnd", A15_StrongerAilments.Raw(CharacterAfflictions.STATUSTYPE.Drowsy, A14_Items.EnergyDrinkCrash));
             }
         }
 

@@ -687,7 +687,7 @@ internal static class Snakes
                 float t = Mathf.Clamp(Vector3.Dot(point - from, unit), 0f, len);
                 // Any body part within 0.8 m of the segment counts. The first such snake in All
                 // wins.
-                if ((from + unit * t - point).sqrMagnitude <= 0.8f * 0.8f) return snake;
+                if ((from + unit * t - point).sqrMagnitude <= StoneReach * StoneReach) return snake;
             }
         }
         return null;
