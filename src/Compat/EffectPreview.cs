@@ -100,13 +100,13 @@ internal static class EffectPreview
         // counts as 1, so the next-stage card drops the egg, tick and mandrake status.
         bool uncooked = BurnedItems.CookedLevel(item) + (cookingDepth > 0 ? 1 : 0) == 0;
         string name = A14_Items.NameOf(item);
-        if (uncooked && (name == "Egg" || A14_WorseItems.Ticks.IsTick(item)))
-            Add(preview, CharacterAfflictions.STATUSTYPE.Poison, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Poison, 0.05f));
-        else if (uncooked && name == "Mandrake")
-            Add(preview, CharacterAfflictions.STATUSTYPE.Spores, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Spores, 0.3f));
+        if (uncooked && (name == A14_Items.EggName || A14_WorseItems.Ticks.IsTick(item)))
+            Add(preview, CharacterAfflictions.STATUSTYPE.Poison, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Poison, A14_Items.RawFoodPoison));
+        else if (uncooked && name == A14_Items.MandrakeName)
+            Add(preview, CharacterAfflictions.STATUSTYPE.Spores, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Spores, A14_Items.MandrakeSpores));
         // Scorpion poison is added at any cooked level.
         if (item.GetComponent<Scorpion>() != null)
-            Add(preview, CharacterAfflictions.STATUSTYPE.Poison, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Poison, 0.15f));
+            Add(preview, CharacterAfflictions.STATUSTYPE.Poison, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Poison, A14_WorseItems.ScorpionPoison));
     }
 
     /// <summary>
@@ -276,7 +276,7 @@ internal static class EffectPreview
         static void Postfix(ref int __result)
         {
             // Rounded to the nearest whole unit, e.g. 40 becomes 26.
-            if (Rules.Enabled(15)) __result = Mathf.RoundToInt(__result * 0.65f);
+            if (Rules.Enabled(15)) __result = Mathf.RoundToInt(__result * A14_Items.JetpackFuelShare);
         }
     }
 
@@ -336,8 +336,8 @@ internal static class EffectPreview
         {
             if (!Rules.Enabled(11)) return;
             // The curse amount is fixed. A null result takes no additions, because Add skips it.
-            Add(__result, CharacterAfflictions.STATUSTYPE.Curse, 0.15f);
-            Add(__result, CharacterAfflictions.STATUSTYPE.Poison, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Poison, 0.5f));
+            Add(__result, CharacterAfflictions.STATUSTYPE.Curse, A11_RuleZero.CannibalCurse - A11_RuleZero.GameCannibalCurse);
+            Add(__result, CharacterAfflictions.STATUSTYPE.Poison, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Poison, A11_RuleZero.CannibalPoison));
         }
     }
 
@@ -351,10 +351,10 @@ internal static class EffectPreview
         {
             // Only closed luggage is charged, and only when Pain reports amounts.
             if (Rules.Enabled(21) && luggage != null && luggage.state == Luggage.LuggageState.Closed
-                && A21_PainfulLuggage.Pain(luggage, out float burn, out float sleep))
+                && A21_PainfulLuggage.Pain(luggage, out float injury, out float curse))
             {
-                Add(__result, CharacterAfflictions.STATUSTYPE.Injury, burn);
-                Add(__result, CharacterAfflictions.STATUSTYPE.Curse, sleep);
+                Add(__result, CharacterAfflictions.STATUSTYPE.Injury, injury);
+                Add(__result, CharacterAfflictions.STATUSTYPE.Curse, curse);
             }
         }
     }

@@ -111,20 +111,20 @@ internal static class ItemFigures
                 case Action_RestoreHunger food:
                     if (!worse) break;
                     // Ticks restore nothing. Other food is halved, e.g. 0.4 becomes 0.2.
-                    Set(food.restorationAmount, A14_WorseItems.Ticks.IsTick(item) ? 0f : food.restorationAmount * 0.5f, v => food.restorationAmount = v);
+                    Set(food.restorationAmount, A14_WorseItems.Ticks.IsTick(item) ? 0f : food.restorationAmount * A14_WorseItems.FoodShare, v => food.restorationAmount = v);
                     break;
                 case Action_ModifyStatus status:
                     Set(status.changeAmount, Landed(status, item), v => status.changeAmount = v);
                     break;
                 case Action_GiveExtraStamina extra:
                     if (!worse) break;
-                    Set(extra.amount, extra.amount * 0.5f, v => extra.amount = v);
+                    Set(extra.amount, extra.amount * A14_WorseItems.ExtraStaminaShare, v => extra.amount = v);
                     break;
                 case Action_InflictPoison poison:
                     if (ToxicDrink.ShowsPoison(poison))
                     {
                         // Shown as a per-second rate over five seconds, e.g. 0.5 becomes 0.1.
-                        Set(poison.poisonPerSecond, ToxicDrink.PoisonNow / 5f, v => poison.poisonPerSecond = v);
+                        Set(poison.poisonPerSecond, ToxicDrink.PoisonNow / ToxicDrink.PoisonSeconds, v => poison.poisonPerSecond = v);
                         break;
                     }
                     // A zero or negative infliction time is skipped, since the total is divided by
@@ -170,20 +170,20 @@ internal static class ItemFigures
     static void Affliction(Affliction affliction, string name, bool worse, bool stronger, Item item)
     {
         // Both affliction types are cut to four seconds.
-        if (worse && name == "Cherry Lollipop" && affliction is Affliction_InfiniteStamina or Affliction_FasterBoi)
-            Set(affliction.totalTime, 4f, v => affliction.totalTime = v);
-        if (worse && name == "Energy Drink" && affliction is Affliction_FasterBoi)
+        if (worse && name == CherryLollipop.ItemName && affliction is Affliction_InfiniteStamina or Affliction_FasterBoi)
+            Set(affliction.totalTime, CherryLollipop.SecondsWorse, v => affliction.totalTime = v);
+        if (worse && name == A14_Items.EnergyDrinkName && affliction is Affliction_FasterBoi)
             Set(affliction.totalTime, A14_Items.EnergyDrinkTime(item), v => affliction.totalTime = v);
         switch (affliction)
         {
             case Affliction_Invincibility invincible:
                 if (worse && invincible.isFromMilk)
-                    Set(invincible.totalTime, BurnedItems.CookedLevel(item) > 0 ? 20f : 12f, v => invincible.totalTime = v);
+                    Set(invincible.totalTime, BurnedItems.CookedLevel(item) > 0 ? A14_Items.MilkSecondsCooked : A14_Items.MilkSeconds, v => invincible.totalTime = v);
                 break;
             case Affliction_FasterBoi vigor:
-                if (worse && name == "Toxic Drink")
+                if (worse && name == ToxicDrink.ItemName)
                 {
-                    Set(vigor.totalTime, 7f, v => vigor.totalTime = v);
+                    Set(vigor.totalTime, ToxicDrink.SecondsWorse, v => vigor.totalTime = v);
                     Set(vigor.moveSpeedMod, 2f, v => vigor.moveSpeedMod = v);
                     Set(vigor.climbSpeedMod, 2.5f, v => vigor.climbSpeedMod = v);
                     break;
@@ -191,7 +191,7 @@ internal static class ItemFigures
                 if (!stronger) break;
                 // The energy drink gets a fixed drowsy cost. Others are scaled by the drowsy
                 // factor.
-                float drowsyCost = name == "Energy Drink" ? A14_Items.EnergyDrinkCrash
+                float drowsyCost = name == A14_Items.EnergyDrinkName ? A14_Items.EnergyDrinkCrash
                     : vigor.drowsyOnEnd * A15_StrongerAilments.Factor(CharacterAfflictions.STATUSTYPE.Drowsy);
                 Set(vigor.drowsyOnEnd, drowsyCost, v => vigor.drowsyOnEnd = v);
                 break;
@@ -202,13 +202,13 @@ internal static class ItemFigures
                 if (worse && stamina.drowsyAffliction is Affliction_AdjustDrowsyOverTime sugar && sugar.statusPerSecond > 0f)
                     if (A14_Items.IsBigLollipop(name))
                     {
-                        Set(sugar.totalTime, 12f, v => sugar.totalTime = v);
-                        Set(sugar.statusPerSecond, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Drowsy, 0.85f) / 12f,
+                        Set(sugar.totalTime, A14_Items.LollipopDrowsySeconds, v => sugar.totalTime = v);
+                        Set(sugar.statusPerSecond, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Drowsy, A14_Items.LollipopDrowsiness) / A14_Items.LollipopDrowsySeconds,
                             v => sugar.statusPerSecond = v);
                     }
                     else Affliction(sugar, name, worse, stronger, item);
-                else if (worse && name == "Wonderberry" && stamina.drowsyAffliction == null)
-                    Set(((Affliction)stamina).totalTime, 5f, v => ((Affliction)stamina).totalTime = v);
+                else if (worse && name == WildFoods.WonderberryName && stamina.drowsyAffliction == null)
+                    Set(((Affliction)stamina).totalTime, WildFoods.WonderberryRushWorse, v => ((Affliction)stamina).totalTime = v);
                 break;
             case Affliction_AdjustDrowsyOverTime drowsy:
                 // Only drowsiness that builds up is scaled. A falling rate is left alone.
@@ -216,8 +216,8 @@ internal static class ItemFigures
                     Set(drowsy.statusPerSecond, A15_StrongerAilments.FromAscent15(CharacterAfflictions.STATUSTYPE.Drowsy, drowsy.statusPerSecond), v => drowsy.statusPerSecond = v);
                 break;
             case Affliction_AdjustColdOverTime cold:
-                if (worse && name == "Heat Pack")
-                    Set(((Affliction)cold).totalTime, 20f, v => ((Affliction)cold).totalTime = v);
+                if (worse && name == A14_Items.HeatPackName)
+                    Set(((Affliction)cold).totalTime, A14_Items.HeatPackSeconds, v => ((Affliction)cold).totalTime = v);
                 break;
         }
     }

@@ -74,11 +74,11 @@ internal static class Tfa
     {
         try
         {
-            var finalAscent = AccessTools.TypeByName("TrueFinalAscent.FinalAscent");
-            var place = AccessTools.TypeByName("TrueFinalAscent.FinalAscentPlace");
-            var apocalypse = AccessTools.TypeByName("TrueFinalAscent.FinalAscentApocalypse");
-            var builder = AccessTools.TypeByName("TrueFinalAscent.FinalAscentBuilder");
-            var weather = AccessTools.TypeByName("TrueFinalAscent.FinalAscentWeather");
+            var finalAscent = AccessTools.TypeByName(Ns + "FinalAscent");
+            var place = AccessTools.TypeByName(Ns + "FinalAscentPlace");
+            var apocalypse = AccessTools.TypeByName(Ns + "FinalAscentApocalypse");
+            var builder = AccessTools.TypeByName(Ns + "FinalAscentBuilder");
+            var weather = AccessTools.TypeByName(Ns + "FinalAscentWeather");
             finalAscentActive = AccessTools.Property(finalAscent, "Active");
             placeCurrent = AccessTools.Method(place, "Current");
             placeInRun = AccessTools.Method(place, "InRun");
@@ -87,17 +87,17 @@ internal static class Tfa
 
             modWeatherApplied = weather == null ? null : AccessTools.Property(weather, "AppliedApi");
             iceFogDrawing = AccessTools.Property(
-                AccessTools.TypeByName("TrueFinalAscent.FinalAscentIceFog"), "Drawing");
-            var terrain = AccessTools.TypeByName("TrueFinalAscent.FinalAscentTerrainRandomiser");
+                AccessTools.TypeByName(Ns + "FinalAscentIceFog"), "Drawing");
+            var terrain = AccessTools.TypeByName(Ns + "FinalAscentTerrainRandomiser");
             terrainComeBack = terrain == null ? null : AccessTools.Method(terrain, "ComeBack");
-            var coldNight = AccessTools.TypeByName("TrueFinalAscent.FinalAscentColdNight");
+            var coldNight = AccessTools.TypeByName(Ns + "FinalAscentColdNight");
             coldNightReached = coldNight == null ? null : AccessTools.Method(coldNight, "Reached",
                 new[] { typeof(MountainProgressHandler) });
-            var modBiomes = AccessTools.TypeByName("TrueFinalAscent.FinalAscentModBiomes");
+            var modBiomes = AccessTools.TypeByName(Ns + "FinalAscentModBiomes");
             mildNights = modBiomes == null ? null : AccessTools.Property(modBiomes, "MildNights");
 
-            var segments = AccessTools.TypeByName("TrueFinalAscent.FinalAscentSegments");
-            var stage = AccessTools.TypeByName("TrueFinalAscent.FinalAscentStage");
+            var segments = AccessTools.TypeByName(Ns + "FinalAscentSegments");
+            var stage = AccessTools.TypeByName(Ns + "FinalAscentStage");
             chainBuild = builder == null ? null : AccessTools.Property(builder, "ChainBuild");
             summitKeeper = builder == null ? null : AccessTools.Property(builder, "SummitKeeper");
             currentStage = segments == null ? null : AccessTools.Property(segments, "CurrentStage");
@@ -122,17 +122,17 @@ internal static class Tfa
                 chainBuild = null;
             }
 
-            var restPause = AccessTools.TypeByName("TrueFinalAscent.FinalAscentRestPause");
+            var restPause = AccessTools.TypeByName(Ns + "FinalAscentRestPause");
             restPaused = restPause == null ? null : AccessTools.Property(restPause, "Paused");
             restSpares = restPause == null ? null : AccessTools.Method(restPause, "Spares", new[] { typeof(Character) });
-            var sunShelter = AccessTools.TypeByName("TrueFinalAscent.FinalAscentSunShelter");
+            var sunShelter = AccessTools.TypeByName(Ns + "FinalAscentSunShelter");
             sunLineCheck = sunShelter == null ? null : AccessTools.Method(sunShelter, "LineCheck");
             var wall = builder == null ? null
                 : AccessTools.Method(builder, "IsFogWall", new[] { typeof(Transform) });
             // With throwOnBindFailure false, a signature that does not match gives null instead of
             // an exception, and the wall check stays off.
             builderWall = wall == null ? null : Delegate.CreateDelegate(typeof(Func<Transform, bool>), wall, false) as Func<Transform, bool>;
-            var size = AccessTools.Method(AccessTools.TypeByName("TrueFinalAscent.FinalAscentSizeRange"), "Of",
+            var size = AccessTools.Method(AccessTools.TypeByName(Ns + "FinalAscentSizeRange"), "Of",
                 new[] { typeof(Character) });
             sizeOf = size == null ? null : Delegate.CreateDelegate(typeof(Func<Character, float>), size, false) as Func<Character, float>;
 
@@ -175,7 +175,7 @@ internal static class Tfa
     /// </summary>
     private static readonly string[] OnGameObjects =
     {
-        "TrueFinalAscent.FinalAscentMandrakeLine",
+        Ns + "FinalAscentMandrakeLine",
     };
 
     private static int builderFrame = -1;
@@ -738,13 +738,13 @@ internal static class Tfa
         {
             // The 0f and QueryTriggerInteraction.Ignore match the fallback call, so both paths
             // probe alike.
-            var escaped = Guard(() => sunLineCheck.Invoke(null, new object[]
+            var answer = Guard(() => sunLineCheck.Invoke(null, new object[]
             {
                 from, to, layer, 0f, QueryTriggerInteraction.Ignore,
             }), null);
             // A null result, a thrown error or a non-RaycastHit value all fall through to
             // HelperFunctions.
-            if (escaped is RaycastHit hit)
+            if (answer is RaycastHit hit)
             {
                 return hit;
             }

@@ -172,7 +172,7 @@ namespace UltimateAscent.Core
             {
                 // Item names are uppercased in every language, Russian included when a Russian
                 // name exists.
-                Put(table, pair.Key, pair.Value.ToUpperInvariant(), Russian.TryGetValue(pair.Key, out string rename) ? rename.ToUpperInvariant() : null);
+                Put(table, pair.Key, pair.Value.ToUpperInvariant(), Russian.TryGetValue(pair.Key, out string russian) ? russian.ToUpperInvariant() : null);
             }
             foreach (var pair in Prompts)
             {
@@ -180,7 +180,7 @@ namespace UltimateAscent.Core
                 // kept.
                 if (!table.ContainsKey(pair.Key.ToUpperInvariant()))
                 {
-                    Put(table, pair.Key, pair.Value, Russian.TryGetValue(pair.Key, out string rename) ? rename : null);
+                    Put(table, pair.Key, pair.Value, Russian.TryGetValue(pair.Key, out string russian) ? russian : null);
                 }
             }
             // If any entry's first text is exactly "SCORPIONS", the threat texts and the ascent

@@ -131,8 +131,8 @@ namespace UltimateAscent.Features
             if (heat <= 0f || inTheShade || Map.InMesa || (local.data.wearingSunscreen && !A14_Items.SunscreenLeaks) || (RunSettings.IsCustomRun && RunSettings.GetValue(RunSettings.SETTINGTYPE.NoSunscreen, false) == 0))
                 return roasting;
             // Leaking sunscreen scales heat down, for example 0.02 × 0.25 = 0.005 per second.
-            float difference = local.data.wearingSunscreen ? A14_Items.SunscreenLeak : 1f;
-            A15_StrongerAilments.AddUnboosted(local.refs.afflictions, CharacterAfflictions.STATUSTYPE.Hot, heat * difference * Time.deltaTime);
+            float share = local.data.wearingSunscreen ? A14_Items.SunscreenLeak : 1f;
+            A15_StrongerAilments.AddUnboosted(local.refs.afflictions, CharacterAfflictions.STATUSTYPE.Hot, heat * share * Time.deltaTime);
             return roasting;
         }
 

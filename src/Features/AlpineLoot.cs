@@ -159,11 +159,11 @@ namespace UltimateAscent.Features
         /// </summary>
         internal static readonly (string prefab, float count)[] Targets =
         {
-            (StovePrefab, 4f), ("Lantern", 2f), (HeatPackPrefab, 7f), (MilkPrefab, 4f), ("Torch", 3f),
+            (StovePrefab, 4f), (MoreLanterns.LanternPrefab, 2f), (HeatPackPrefab, 7f), (MilkPrefab, 4f), (TorchItem.PrefabName, 3f),
         };
 
         internal static readonly string[] InExplorers =
-            { StovePrefab, "Lantern", HeatPackPrefab, MilkPrefab };
+            { StovePrefab, MoreLanterns.LanternPrefab, HeatPackPrefab, MilkPrefab };
 
         internal static readonly Dictionary<string, float> Expected = new Dictionary<string, float>();
         internal static readonly Dictionary<string, int> Weights = new Dictionary<string, int>();
@@ -182,7 +182,7 @@ namespace UltimateAscent.Features
             Item torch = TorchItem.Template;
             if (torch != null && suitcase != null && suitcase.ContainsKey(torch.itemID) && !table.ContainsKey(torch.itemID))
             {
-                table[torch.itemID] = 10;
+                table[torch.itemID] = MoreLanterns.TorchWeight;
             }
             return table;
         }
@@ -224,9 +224,9 @@ namespace UltimateAscent.Features
                 return table;
             }
             // Reduce by the GCD to keep the multiplied weights small.
-            long g = Gcd(rest, 2 * total);
+            long g = Gcd(rest, AncientFactor * total);
             long restM = rest / g;
-            long doubledM = 2 * total / g;
+            long doubledM = AncientFactor * total / g;
             foreach (ushort id in table.Keys.ToList())
             {
                 table[id] *= doubled.Contains(id) ? (int)doubledM : (int)restM;

@@ -40,7 +40,7 @@ internal static class ItemFixes
     }
 
     // Every physical layer except characters, plus the invisible walls.
-    static int DropMask => (int)HelperFunctions.AllPhysicalExceptCharacter | LayerMask.GetMask("InvisWall");
+    static int DropMask => HelperFunctions.AllPhysicalExceptCharacter | LayerMask.GetMask("InvisWall");
 
     // `spot` is where a drop would land; if something solid lies between the dropper and it, the drop is pulled back short of the first hit.
     internal static Vector3 ClearDrop(Character dropper, Vector3 spot)

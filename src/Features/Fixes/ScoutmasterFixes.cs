@@ -51,24 +51,24 @@ namespace UltimateAscent.Features.Fixes
                 // character lets go, since these stops act on the local player.
                 if (___character == null || !___character.data.isScoutmaster || target == null || !target.photonView.IsMine) return;
 
-                bool was = false;
+                bool letGo = false;
                 if (target.data.currentClimbHandle != null)
                 {
                     target.refs.climbing.CancelHandle(false);
-                    was = true;
+                    letGo = true;
                 }
                 if (target.data.isRopeClimbing)
                 {
                     target.refs.ropeHandling.Stop();
-                    was = true;
+                    letGo = true;
                 }
                 if (target.data.isVineClimbing)
                 {
                     target.refs.vineClimbing.Stop();
-                    was = true;
+                    letGo = true;
                 }
                 // Counted once per grab, however many holds were let go.
-                PulledOff += was ? 1 : 0;
+                PulledOff += letGo ? 1 : 0;
             }
         }
 
@@ -183,11 +183,11 @@ namespace UltimateAscent.Features.Fixes
                 Vector2 look = data.lookValues;
                 // Horizontal distance only. A point within one unit sideways of his head keeps the
                 // old yaw.
-                bool watch = HelperFunctions.FlatDistance(__instance.character.Head, lookAtPos) < AboveHim;
+                bool underHead = HelperFunctions.FlatDistance(__instance.character.Head, lookAtPos) < AboveHim;
 
                 // Example: old yaw 350, new 10; DeltaAngle gives 20, so the yaw becomes 370 rather
                 // than jumping back to 10. The yaw is never wrapped into 0 to 360.
-                look.x = watch ? __state : __state + Mathf.DeltaAngle(__state, look.x);
+                look.x = underHead ? __state : __state + Mathf.DeltaAngle(__state, look.x);
                 data.lookValues = look;
             }
         }

@@ -82,10 +82,10 @@ internal static class WeatherGrace
     {
         // Everything from the message is checked before it is believed.
         if (Net.GetRoom(RoomKey) is not object[] value || value.Length != 2
-            || value[0] is not string room || value[1] is not double clock || !Net.Finite(clock))
+            || value[0] is not string runKey || value[1] is not double clock || !Net.Finite(clock))
             return;
 
-        run = room;
+        run = runKey;
         start = clock;
         known = true;
     }
