@@ -96,7 +96,7 @@ internal static class A14_Items {
 
     private static bool On => Rules.Enabled(15);
 
-    internal static bool IsBigLollipop(string name) => name == BigLollipopName || name == "Cherry Lollipop";
+    internal static bool IsBigLollipop(string name) => name == BigLollipopName || name == CherryLollipop.ItemName;
 
     /// <summary>
     /// A cooked level of 0 or below counts as uncooked: 6 s, otherwise 8 s.
@@ -265,7 +265,7 @@ internal static class A14_Items {
                     invincible.totalTime = BurnedItems.CookedLevel(__instance.item) > 0 ? MilkSecondsCooked : MilkSeconds;
             }
             else if (IsBigLollipop(name)) {
-                if (name == "Cherry Lollipop") {
+                if (name == CherryLollipop.ItemName) {
                     cherryScope++;
                     __state = 2;
                 }
@@ -381,7 +381,7 @@ internal static class A14_Items {
     private const int PitonCracks = 5;
 
     internal static void BuildPlacedPiton() {
-        GameObject hammeredPiton = ItemDatabase.TryGetItem("ClimbingSpike", out Item spike) && spike != null && spike.TryGetComponent(out ClimbingSpikeComponent axe) ? axe.hammeredVersionPrefab : null;
+        GameObject hammeredPiton = ItemDatabase.TryGetItem("ClimbingSpike", out Item spike) && spike != null && spike.TryGetComponent(out ClimbingSpikeComponent spikeComponent) ? spikeComponent.hammeredVersionPrefab : null;
         GameObject source = Resources.Load<GameObject>(CrackingPitonPrefab);
         DefaultPool pool = ModItems.GamePool();
         // If any part is missing, crackingPiton stays null and CrackingPitons leaves hammering to
@@ -513,12 +513,12 @@ internal static class A14_Items {
         private static void Postfix(Item __instance) {
             if (!On) return;
             string name = NameOf(__instance);
-            float gift = name == LanternName || name == "Torch" ? LanternWarmth : name == FaerieLanternName ? FaerieLanternHealing : 0f;
-            if (gift <= 0f) return;
+            float fieldStrength = name == LanternName || name == TorchItem.ItemName ? LanternWarmth : name == FaerieLanternName ? FaerieLanternHealing : 0f;
+            if (fieldStrength <= 0f) return;
             // Inactive children are included. Only fields that lower a status are weakened; fields
             // that raise one are left as they are.
             foreach (StatusField field in __instance.GetComponentsInChildren<StatusField>(true))
-                if (field.statusAmountPerSecond < 0f) field.statusAmountPerSecond = -gift;
+                if (field.statusAmountPerSecond < 0f) field.statusAmountPerSecond = -fieldStrength;
         }
     }
 

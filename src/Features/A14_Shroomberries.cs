@@ -91,11 +91,11 @@ namespace UltimateAscent.Features
                     character.Fall(KnockdownSeconds);
                     break;
                 case 8:
-                    CharacterAfflictions.STATUSTYPE spoiled = CharacterAfflictions.STATUSTYPE.Spores;
+                    CharacterAfflictions.STATUSTYPE spores = CharacterAfflictions.STATUSTYPE.Spores;
                     // The dose is at least 0.25 and is raised if the Ascent 15 scaling returns
                     // more.
-                    float dose = Mathf.Max(GameExtraSpores, A15_StrongerAilments.FromAscent15(spoiled, ExtraSpores));
-                    ExactStatus.Add(character.refs.afflictions, spoiled, dose, "shroomberry");
+                    float dose = Mathf.Max(GameExtraSpores, A15_StrongerAilments.FromAscent15(spores, ExtraSpores));
+                    ExactStatus.Add(character.refs.afflictions, spores, dose, "shroomberry");
                     break;
                 case 9:
                     yield return new WaitForSeconds(3f);

@@ -721,7 +721,7 @@ namespace UltimateAscent.Features
                 // Only positive additions of the statuses up to Web, on a character this client
                 // owns, are changed. Cures, replicated statuses and later statuses pass through as
                 // they are.
-                if (!On || StatusReplication.Active || !Core.Rules.Owns(__instance.character) || (int)statusType > (int)CharacterAfflictions.STATUSTYPE.Web || amount <= 0f) return;
+                if (!On || StatusReplication.Active || !Core.Rules.Owns(__instance.character) || statusType > CharacterAfflictions.STATUSTYPE.Web || amount <= 0f) return;
                 var character = __instance.character;
                 bool throughInvincibility = !ignoreInvincibility && character.data.isInvincible && !(statusType == CharacterAfflictions.STATUSTYPE.Curse);
                 if ((!character.data.isSkeleton && !throughInvincibility) || Compat.Tfa.Causing) return;
@@ -762,7 +762,7 @@ namespace UltimateAscent.Features
             {
                 // Overrides the result only inside the skeleton scope, and only for statuses up to
                 // Web.
-                if (FragileSkeletonsAndInvincibility.InSkeletonScope && (int)type <= (int)CharacterAfflictions.STATUSTYPE.Web) __result = true;
+                if (FragileSkeletonsAndInvincibility.InSkeletonScope && type <= CharacterAfflictions.STATUSTYPE.Web) __result = true;
             }
         }
     }

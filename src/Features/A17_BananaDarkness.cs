@@ -135,12 +135,12 @@ namespace UltimateAscent.Features
                     continue;
                 }
                 string groupName = source.outputAudioMixerGroup != null ? source.outputAudioMixerGroup.name : "";
-                bool voice = groupName.IndexOf("Music", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                bool musicOrVoiceGroup = groupName.IndexOf("Music", StringComparison.OrdinalIgnoreCase) >= 0 ||
                              groupName.IndexOf("Voice", StringComparison.OrdinalIgnoreCase) >= 0;
                 // Music and voice groups and voice sources are left to their own handling. A
                 // source that already has a low-pass filter is skipped so that filter is never
                 // taken over or destroyed here.
-                if (voice || source.GetComponent<CharacterVoiceHandler>() != null ||
+                if (musicOrVoiceGroup || source.GetComponent<CharacterVoiceHandler>() != null ||
                     source.GetComponent<AudioLowPassFilter>() != null)
                 {
                     continue;

@@ -81,7 +81,7 @@ internal static class A17_BeeAmbush {
     internal static bool IsAmbush(BeeSwarm swarm) {
         object[] parts = swarm.photonView != null ? swarm.photonView.InstantiationData : null;
         return parts is { Length: > 0 }
-            && (parts[0] as string == Marker || parts[0] as string == "UltimateAscent.bees.waiting");
+            && (parts[0] as string == Marker || parts[0] as string == ScatteredBees.Marker);
     }
 
     // Marks a scout as having been ambushed on this day, so the same one
@@ -294,10 +294,10 @@ internal static class A17_BeeAmbush {
             .ToList();
         // The window runs along the stretch from just past now to its end. The 0.01 hour keeps the
         // moment ahead of the current reading, so Passed can still reach it. A night from 21 to 5
-        // is 8 hours long, and a spare of 5 maps back to 2.0.
-        float spare = PickMoment(Since(now) + 0.01f,
+        // is 8 hours long, and an offset of 5 maps back to 2.0.
+        float offset = PickMoment(Since(now) + 0.01f,
             Mathf.Repeat(stretchTo - stretchFrom, 24f), others, apart);
-        moments[scout.photonView.ViewID] = Mathf.Repeat(stretchFrom + spare, 24f);
+        moments[scout.photonView.ViewID] = Mathf.Repeat(stretchFrom + offset, 24f);
     }
 
     // An hour measured along the stretch from its turn.

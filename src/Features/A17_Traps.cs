@@ -224,8 +224,8 @@ namespace UltimateAscent.Features
         private static GameObject GasTemplate()
         {
             if (gasTemplate != null) return gasTemplate;
-            foreach (var field in Resources.FindObjectsOfTypeAll<TrickLuggage>())
-                if (field != null && field.statusField != null) return gasTemplate = field.gameObject;
+            foreach (var trick in Resources.FindObjectsOfTypeAll<TrickLuggage>())
+                if (trick != null && trick.statusField != null) return gasTemplate = trick.gameObject;
             return null;
         }
 
