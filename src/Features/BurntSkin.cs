@@ -49,16 +49,16 @@ namespace UltimateAscent.Features
             }
 
             // The textures come from the sash's material; without them nothing is painted
-            Material faced = PainSash.MaterialFrom(refs.sashAscentMaterials);
-            Texture basis = faced != null ? faced.GetTexture("_Texture2") : null;
-            Texture more = faced != null ? faced.GetTexture("_Texture3") : null;
+            Material sash = PainSash.MaterialFrom(refs.sashAscentMaterials);
+            Texture charTexture = sash != null ? sash.GetTexture("_Texture2") : null;
+            Texture embers = sash != null ? sash.GetTexture("_Texture3") : null;
             // Both textures are needed, or nothing is painted.
-            if (basis == null || more == null)
+            if (charTexture == null || embers == null)
                 return;
 
             // Channels 3 and 4 carry the char and the embers
-            Layer(mat, 3, basis, Char, 0.31f, 0.41f, 2.5f);
-            Layer(mat, 4, more, Ember, 0.60f, 0.70f, 3.5f);
+            Layer(mat, 3, charTexture, Char, 0.31f, 0.41f, 2.5f);
+            Layer(mat, 4, embers, Ember, 0.60f, 0.70f, 3.5f);
             // Recorded only once both layers are set.
             painted.Add(mat);
         }
@@ -76,7 +76,7 @@ namespace UltimateAscent.Features
         /// <summary>
         /// The skin &gt;= 0 check keeps an index of -1 from ever matching.
         /// </summary>
-        static bool IsBurnt(int skin) => skin >= 0 && skin == ModCosmetics.IndexOf("burntskin");
+        static bool IsBurnt(int skin) => skin >= 0 && skin == ModCosmetics.IndexOf(ModCosmetics.BurntSkinKey);
 
         // -- Following what the game shows --------------------------------------
         //

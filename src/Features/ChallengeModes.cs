@@ -133,9 +133,9 @@ namespace UltimateAscent.Features
                 if (screen == null)
                 {
                     var prefab = Resources.Load<GameObject>("Character_Scoutmaster");
-                    var parts = prefab != null
+                    var scoutmaster = prefab != null
                         ? prefab.GetComponentInChildren<Scoutmaster>(true) : null;
-                    screen = parts != null ? parts.mat : null;
+                    screen = scoutmaster != null ? scoutmaster.mat : null;
                 }
             }
 

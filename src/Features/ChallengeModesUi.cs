@@ -210,17 +210,17 @@ internal static class ChallengeModesUi
 
         var caption = new GameObject("Label", typeof(RectTransform));
         caption.transform.SetParent(row.transform, false);
-        var text2 = caption.AddComponent<TextMeshProUGUI>();
-        text2.font = title.font;
+        var labelText = caption.AddComponent<TextMeshProUGUI>();
+        labelText.font = title.font;
         // The pass title's own material, so its outline and glow match.
-        text2.fontSharedMaterial = title.fontSharedMaterial;
-        text2.color = Color.white;
-        text2.fontSize = LabelSize;
-        text2.text = text;
-        text2.enableWordWrapping = false;
-        text2.alignment = TextAlignmentOptions.MidlineLeft;
-        text2.raycastTarget = false;
-        label = text2;
+        labelText.fontSharedMaterial = title.fontSharedMaterial;
+        labelText.color = Color.white;
+        labelText.fontSize = LabelSize;
+        labelText.text = text;
+        labelText.enableWordWrapping = false;
+        labelText.alignment = TextAlignmentOptions.MidlineLeft;
+        labelText.raycastTarget = false;
+        label = labelText;
 
         var toggle = row.AddComponent<Toggle>();
         toggle.targetGraphic = box;

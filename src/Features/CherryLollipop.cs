@@ -110,8 +110,8 @@ internal static class CherryLollipop
                 {
                     totalTime = Seconds,
                     climbDelay = 0f,
-                    drowsyAffliction = stamina.drowsyAffliction is Affliction_AdjustDrowsyOverTime safe
-                        ? new Affliction_AdjustDrowsyOverTime { statusPerSecond = safe.statusPerSecond, totalTime = safe.totalTime }
+                    drowsyAffliction = stamina.drowsyAffliction is Affliction_AdjustDrowsyOverTime drowsy
+                        ? new Affliction_AdjustDrowsyOverTime { statusPerSecond = drowsy.statusPerSecond, totalTime = drowsy.totalTime }
                         : null,
                 };
                 apply.extraAfflictions = new Affliction[]

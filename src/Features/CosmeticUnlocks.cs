@@ -101,9 +101,9 @@ namespace UltimateAscent.Features {
             // Both the suit and the helmet must be worn, looked up by asset name with their
             // indexes bounds-checked.
             return outfit >= 0 && outfit < data.fits.Length && data.fits[outfit] != null
-                && data.fits[outfit].name == "Fit_Astronaut"
+                && data.fits[outfit].name == ModCosmetics.AstronautFit
                 && hat >= 0 && hat < data.hats.Length && data.hats[hat] != null
-                && data.hats[hat].name == "Hat_26_Astronaut";
+                && data.hats[hat].name == ModCosmetics.AstronautHat;
         }
 
         internal static void Tick() {

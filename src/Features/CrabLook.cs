@@ -99,19 +99,19 @@ internal sealed class CrabLook : MonoBehaviour
         brain = mob;
         item = GetComponent<MobItem>();
 
-        Transform vfx = new GameObject("UA_CrabLook").transform;
-        vfx.SetParent(model, false);
+        Transform holder = new GameObject("UA_CrabLook").transform;
+        holder.SetParent(model, false);
         // The container's own scale has to come out, or the same crab, doubled up by the tool scale,
         // is carried to every client.
         float modelScale = model.localScale.x > 0.0001f ? model.localScale.x : 1f;
-        vfx.localPosition = -model.localPosition / modelScale;
-        vfx.localRotation = Quaternion.identity;
+        holder.localPosition = -model.localPosition / modelScale;
+        holder.localRotation = Quaternion.identity;
         // At a container scale of 2, this child is scaled 0.5, so the crab comes out at its own
         // size.
-        vfx.localScale = Vector3.one / modelScale;
+        holder.localScale = Vector3.one / modelScale;
 
         crabRoot = new GameObject("Crab").transform;
-        crabRoot.SetParent(vfx, false);
+        crabRoot.SetParent(holder, false);
 
         Material[] skins = CrabBody.Materials;
         crabBody = Part("Body", crabRoot, Vector3.zero, Quaternion.identity, CrabBody.BodyMesh, skins).gameObject;

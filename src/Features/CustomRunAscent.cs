@@ -54,8 +54,8 @@ namespace UltimateAscent.Features
             // Ours wins outright on a custom run. With Off, int.MinValue is returned instead of
             // the pass's index.
             if (!RunSettings.IsCustomRun) return pass.ascentIndex;
-            int ascent = Chosen;
-            return ascent <= 0 ? int.MinValue : AscentOf(ascent);
+            int chosen = Chosen;
+            return chosen <= 0 ? int.MinValue : AscentOf(chosen);
         }
 
         /// <summary>

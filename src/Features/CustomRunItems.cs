@@ -194,9 +194,9 @@ internal static class CustomRunItems
         private static void Postfix(Item __instance, ref bool __result)
         {
             if (!RunSettings.IsCustomRun || !A14_Items.IsRootsParasol(__instance)) return;
-            var vanilla = __instance.GetComponent<LootData>();
+            var loot = __instance.GetComponent<LootData>();
             // This sets the result both ways, overriding what the method returned.
-            __result = RunSettings.IsItemEnabled("Parasol_Roots Variant") && (vanilla == null || vanilla.IsValidToSpawn());
+            __result = RunSettings.IsItemEnabled("Parasol_Roots Variant") && (loot == null || loot.IsValidToSpawn());
         }
     }
 }

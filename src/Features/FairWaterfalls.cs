@@ -61,7 +61,6 @@ namespace UltimateAscent.Features
 		// Whether terrain lies in the given direction from the scout.
 		private static bool Blocked(Character scout, Vector3 way)
 		{
-			RaycastHit _;
 			// Only terrain counts, so other scouts and items never block a way out.
 			return Physics.SphereCast(scout.Center + Vector3.up * 0.25f, WayWidth, way, out _, WayReach, HelperFunctions.terrainMapMask);
 		}
@@ -197,12 +196,12 @@ namespace UltimateAscent.Features
 					}
 				}
 			}
-			Vector3 wish = scout.data.avarageVelocity;
-			Vector3 push = state.wayOut * Mathf.Clamp((WashOutSpeed - Vector3.Dot(wish, state.wayOut)) * PushGain, 0f, MaxPush);
+			Vector3 velocity = scout.data.avarageVelocity;
+			Vector3 push = state.wayOut * Mathf.Clamp((WashOutSpeed - Vector3.Dot(velocity, state.wayOut)) * PushGain, 0f, MaxPush);
 			if (!state.downStream)
 			{
 				// A sideways way out also carries the scout down the stream.
-				push += down * Mathf.Clamp((WashDownSpeed - Vector3.Dot(wish, down)) * PushGain, 0f, MaxPush);
+				push += down * Mathf.Clamp((WashDownSpeed - Vector3.Dot(velocity, down)) * PushGain, 0f, MaxPush);
 			}
 			scout.AddForce(push, 1f, 1f);
 		}

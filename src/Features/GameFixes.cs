@@ -51,18 +51,18 @@ namespace UltimateAscent.Features
 			{
 				// Measured from the trap's position. With into 5, a hit 4.9 from the meeting point
 				// lies 0.1 from the trap, beyond SetInWall, so the trap is set.
-				var from_the_met = into - hit.distance;
+				var fromTrap = into - hit.distance;
 				// Skips hits at or behind the trap, and those within 0.001 of the meeting point,
 				// which is the terrain itself.
-				if (from_the_met <= 0f || from_the_met >= into - 0.001f)
+				if (fromTrap <= 0f || fromTrap >= into - 0.001f)
 				{
 					continue; // at either end of the ray
 				}
 				if (hit.collider.GetComponentInParent<ArrowShooter>() == trap)
 				{
-					bore = Mathf.Max(bore, from_the_met);
+					bore = Mathf.Max(bore, fromTrap);
 				}
-				else if (from_the_met > SetInWall)
+				else if (fromTrap > SetInWall)
 				{
 					set = true;
 				}

@@ -62,9 +62,9 @@ namespace UltimateAscent.Features
             var camera = MainCamera.instance != null ? MainCamera.instance.cam : null;
             if (character == null || character.data.dead || !character.data.fullyConscious || camera == null) return;
 
-            foreach (var group in worms)
+            foreach (var earlyWorm in worms)
             {
-                var worm = group != null ? group.item : null;
+                var worm = earlyWorm != null ? earlyWorm.item : null;
                 // Each client reports a worm at most once until Reset, even if the master declined
                 // it.
                 if (!Takeable(worm) || seen.Contains(worm.photonView.ViewID) || !Sees(camera.transform, worm.transform.position))
@@ -107,8 +107,8 @@ namespace UltimateAscent.Features
                 from = perch.transform.position;
                 var raven = perch.PerchedRaven;
                 // The perched raven is removed only if it is idle and this client owns its view.
-                if (raven != null && !raven.IsAssigned && !raven.IsLeaving && raven.TryGetComponent<PhotonView>(out var view2) && view2.IsMine)
-                    PhotonNetwork.Destroy(view2);
+                if (raven != null && !raven.IsAssigned && !raven.IsLeaving && raven.TryGetComponent<PhotonView>(out var ravenView) && ravenView.IsMine)
+                    PhotonNetwork.Destroy(ravenView);
             }
             else
             {

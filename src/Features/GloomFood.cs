@@ -50,11 +50,11 @@ namespace UltimateAscent.Features
             if (pending.Count == 0) return;
 
             // The queue is emptied on every client, but only the master adds Hot Dogs.
-            var groups = pending.ToList();
+            var biomes = pending.ToList();
             pending.Clear();
             if (!PhotonNetwork.IsMasterClient) return;
 
-            foreach (var biome in groups.Where(group => group != null))
+            foreach (var biome in biomes.Where(b => b != null))
             {
                 // A failure in one biome does not stop the others.
                 try

@@ -78,10 +78,10 @@ internal static class GroundItems
         foreach (var template in new[] { StoneItem.Template, stick })
         {
             if (template == null) continue;
-            int left = 0;
+            int placed = 0;
             // At most 20 × 60 = 1200 tries per template, whether a try fails to find a spot or to
             // make the item.
-            for (int tried = 0; tried < PerBiome * AttemptsPerItem && left < PerBiome; tried++)
+            for (int tried = 0; tried < PerBiome * AttemptsPerItem && placed < PerBiome; tried++)
             {
                 if (!TryFindSpot(anchors, taken, water, out var ground)) continue;
                 var item = Lay(template, ground);
@@ -91,10 +91,10 @@ internal static class GroundItems
                 taken.Add(ground.point);
                 laid.Add(item);
                 items.Add(item.photonView);
-                left++;
+                placed++;
             }
-            if (left < PerBiome)
-                Plugin.Debug($"Only {left} spots for {template.UIData.itemName} in {segment.name}.");
+            if (placed < PerBiome)
+                Plugin.Debug($"Only {placed} spots for {template.UIData.itemName} in {segment.name}.");
         }
 
         Placed[segment.name] = laid;

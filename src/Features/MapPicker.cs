@@ -508,7 +508,7 @@ namespace UltimateAscent.Features
                 // When skipping, return whatever an earlier prefix decided, so a load another
                 // patch cancelled stays cancelled. Priority 200 runs after prefixes of the default
                 // 400. Only the master client redirects the load.
-                if (!__runOriginal || ascent >= 1337 || !Photon.Pun.PhotonNetwork.IsMasterClient || MapPicker.Count == 0) return __runOriginal;
+                if (!__runOriginal || ascent >= BoardingPassUi.FinalAscentIndex || !Photon.Pun.PhotonNetwork.IsMasterClient || MapPicker.Count == 0) return __runOriginal;
                 int pick = MapPicker.Picked;
                 if (pick == MapPicker.Today) return true;
                 BuilderMaps.Map b = MapPicker.Builder(pick);

@@ -30,20 +30,20 @@ namespace UltimateAscent.Features
         {
             var off = new System.Collections.Generic.List<string>();
             // Ascents above 25 are treated as 25 when listing switches.
-            int worked = Mathf.Min(Ascents._currentAscent, 25);
+            int ascent = Mathf.Min(Ascents._currentAscent, 25);
 
             // Ascent 8 has its own switch rather than going through AscentOn.
-            if (worked >= 8 && !HostOptions.Ascent8On) off.Add(8.ToString());
+            if (ascent >= 8 && !HostOptions.Ascent8On) off.Add(8.ToString());
 
-            for (int a = 9; a <= worked; a++)
+            for (int a = 9; a <= ascent; a++)
                 if (!HostOptions.AscentOn(a)) off.Add(a.ToString());
 
-            if (worked >= FromAscent && !HostOptions.ColdNightsOn)
+            if (ascent >= FromAscent && !HostOptions.ColdNightsOn)
                 off.Add(Russian ? "ХОЛОДНЫЕ НОЧИ" : "COLD NIGHTS");
 
             // If ascent 17 itself is off, it is already listed as "17", so campfires are not
             // repeated.
-            if (worked >= 17 && HostOptions.AscentOn(17) && !HostOptions.HotCampfiresOn)
+            if (ascent >= 17 && HostOptions.AscentOn(17) && !HostOptions.HotCampfiresOn)
                 off.Add(Russian ? "ГОРЯЧИЕ КОСТРЫ" : "HOT CAMPFIRES");
 
             return off;

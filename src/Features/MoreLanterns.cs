@@ -70,18 +70,18 @@ namespace UltimateAscent.Features
             static void Postfix()
             {
                 if (LootData.AllSpawnWeightData == null) return;
-                if (!ItemDatabase.TryGetItem(LanternPrefab, out Item fire) ||
-                    fire == null ||
-                    !fire.TryGetComponent(out LootData lantern)) return;
+                if (!ItemDatabase.TryGetItem(LanternPrefab, out Item lanternItem) ||
+                    lanternItem == null ||
+                    !lanternItem.TryGetComponent(out LootData loot)) return;
 
                 //its rarity's own weight
-                int weight = LootData.RarityWeights[lantern.Rarity];
+                int weight = LootData.RarityWeights[loot.Rarity];
                 var torch = TorchItem.Template;
 
                 foreach (var found in LootData.AllSpawnWeightData)
                 {
                     var rows = found.Value;
-                    if (!rows.ContainsKey(fire.itemID)) continue;
+                    if (!rows.ContainsKey(lanternItem.itemID)) continue;
 
                     var (own, outOf) = ShareIn(found.Key);
 
@@ -96,7 +96,7 @@ namespace UltimateAscent.Features
 
                     // This division is exact: either weight*own divides by outOf, or scale equals
                     // outOf.
-                    rows[fire.itemID] = weight * own * scale / outOf;
+                    rows[lanternItem.itemID] = weight * own * scale / outOf;
 
                     // The torch is only reweighted where it already has a row, and it gets the
                     // same scale.

@@ -186,7 +186,7 @@ namespace UltimateAscent.Features
         private static Print Take(Character scout)
         {
             Print free = null, oldest = null, mine = null;
-            int shown = 0, worn = 0;
+            int shown = 0, own = 0;
             // Destroyed bodies, such as after a scene change, compare equal to null in Unity and
             // are dropped first.
             prints.RemoveAll(p => p.Body == null);
@@ -201,14 +201,14 @@ namespace UltimateAscent.Features
                 if (oldest == null || print.Born < oldest.Born) oldest = print;
                 if (print.Scout == scout)
                 {
-                    worn++;
+                    own++;
                     if (mine == null || print.Born < mine.Born) mine = print;
                 }
             }
             // The scout's own cap is checked before free quads, so a scout at 40 prints recycles
             // his oldest print even while dormant quads wait. The print returned may still be
             // showing, even one of another scout's, and Step overwrites it.
-            if (worn >= PrintsPerScout) return mine;
+            if (own >= PrintsPerScout) return mine;
             if (free != null) return free;
             if (shown >= PrintsInAll) return oldest;
 

@@ -71,8 +71,8 @@ namespace UltimateAscent.Features
         /* A transform found outside the Builder's summit, when there is one. */
         private static bool Moved(Transform found)
         {
-            Transform mine = Tfa.BuilderSummit;
-            return (object)mine != null && !found.IsChildOf(mine);
+            Transform builderSummit = Tfa.BuilderSummit;
+            return (object)builderSummit != null && !found.IsChildOf(builderSummit);
         }
 
         /* Of the loaded objects of a type in a scene, the first one, under the Builder's summit

@@ -170,15 +170,15 @@ namespace UltimateAscent.Features
                short, the statue's lawn makes up the rest */
             List<Vector3> lawn = PeakHill.InTurn(beside, ByStatue, Apart);
             // With 3 by the statue and 5 on the rocks, the top is asked for 7.
-            List<Vector3> between = PeakHill.InTurn(top, Count - lawn.Count - rocks.Count, Apart);
+            List<Vector3> atTop = PeakHill.InTurn(top, Count - lawn.Count - rocks.Count, Apart);
             // If the top gives only 4, the statue lawn is picked again for 15 − 4 − 5 = 6.
-            if (between.Count + lawn.Count + rocks.Count < Count) lawn = PeakHill.InTurn(beside, Count - between.Count - rocks.Count, Apart);
+            if (atTop.Count + lawn.Count + rocks.Count < Count) lawn = PeakHill.InTurn(beside, Count - atTop.Count - rocks.Count, Apart);
             Places.Clear();
-            Places.AddRange(between);
+            Places.AddRange(atTop);
             Places.AddRange(lawn);
             Places.AddRange(rocks);
             Plugin.Log.LogInfo($"Ascent 17: the peak's hill: {ground_counts}; its top: {ground_top}; its rocks: {ground_rocks}; {Places.Count} places for zombies " +
-                $"({between.Count} at the top, {lawn.Count} by the statue, {rocks.Count} on the rocks).");
+                $"({atTop.Count} at the top, {lawn.Count} by the statue, {rocks.Count} on the rocks).");
             // With no hill ground, the places stand for now but the hill is not done, so the next
             // look picks them again.
             if (ground.Count == 0) return;

@@ -167,8 +167,8 @@ namespace UltimateAscent.Features
 
             // The game's localizer would otherwise write its own heading back over these.
             foreach (var heading in new[] { startedHeading, wonHeading })
-                foreach (var pin in heading.GetComponents<LocalizedText>())
-                    pin.enabled = false;
+                foreach (var localizer in heading.GetComponents<LocalizedText>())
+                    localizer.enabled = false;
             startedHeading.text = Russian ? "ПОПЫТКИ:" : "ATTEMPTS:";
             wonHeading.text = Russian ? "ПРОЙДЕНО:" : "COMPLETIONS:";
 

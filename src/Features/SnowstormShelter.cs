@@ -115,13 +115,13 @@ namespace UltimateAscent.Features
         static float ItemOpenness(Item item, Vector3 eye, Vector3 wind)
         {
             int id = item.GetInstanceID();
-            Vector3 neededUpwind = Vector3.ProjectOnPlane(-wind, Vector3.up).normalized;
+            Vector3 upwind = Vector3.ProjectOnPlane(-wind, Vector3.up).normalized;
             if (itemLooks.TryGetValue(id, out ItemLook seen) && Time.time - seen.at < ItemLookSeconds
-                && (eye - seen.from).sqrMagnitude <= 1f && Vector3.Dot(neededUpwind, seen.upwind) >= 0.999f) return seen.open;
+                && (eye - seen.from).sqrMagnitude <= 1f && Vector3.Dot(upwind, seen.upwind) >= 0.999f) return seen.open;
             // There is no eviction: past 2048 ids every entry is dropped, so looks for destroyed
             // items cannot pile up.
             if (itemLooks.Count > 2048) itemLooks.Clear();
-            seen = itemLooks[id] = new ItemLook { at = Time.time, from = eye, upwind = neededUpwind, open = Openness(eye, wind) };
+            seen = itemLooks[id] = new ItemLook { at = Time.time, from = eye, upwind = upwind, open = Openness(eye, wind) };
             return seen.open;
         }
 

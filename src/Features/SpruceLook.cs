@@ -38,8 +38,8 @@ namespace UltimateAscent.Features
             material.SetColor("_Tint", Color.white);
             material.SetColor("_BaseColor", Color.white);
             material.SetFloat("_BaseSmooth", smooth);
-            foreach (string filter in new[] { "_Texture1", "_Texture2" })
-                if (material.HasProperty(filter)) material.SetTexture(filter, Texture2D.whiteTexture);
+            foreach (string property in new[] { "_Texture1", "_Texture2" })
+                if (material.HasProperty(property)) material.SetTexture(property, Texture2D.whiteTexture);
             return material;
         }
 

@@ -67,10 +67,10 @@ internal static class StatusRecovery // StatusRules.cs
             __instance.AddStatus(Injury, InjuryWorsening * Time.deltaTime, false);
 
         // Weight pulls down a climber who is not climbing and not settled on the ground.
-        var falling = __instance.GetCurrentStatus(Weight);
+        var weight = __instance.GetCurrentStatus(Weight);
         // Weight 0.5 on a 0.02 s frame takes 1 off the hip's upward speed, 50 per second.
-        if (falling > 0f && !character.data.isClimbing && character.data.groundedFor < 0.5f)
-            character.GetBodypart(BodypartType.Hip).rig.linearVelocity -= Vector3.up * falling * 100f * Time.deltaTime;
+        if (weight > 0f && !character.data.isClimbing && character.data.groundedFor < 0.5f)
+            character.GetBodypart(BodypartType.Hip).rig.linearVelocity -= Vector3.up * weight * 100f * Time.deltaTime;
     }
 
     static Exception? Finalizer(CharacterAfflictions __instance, float? __state, Exception? __exception)

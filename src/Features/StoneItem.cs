@@ -285,8 +285,8 @@ static class StoneItem
             if (!IsStone(__instance.GetComponent<Item>())) return true;
 
             var scout = coll.gameObject.GetComponentInParent<Character>();
-            bool recentlyTouched = scout != null && lastTouch.TryGetValue(__instance, out var launch) &&
-                                   launch.scout == scout && Time.time - launch.at <= OwnKickSeconds;
+            bool recentlyTouched = scout != null && lastTouch.TryGetValue(__instance, out var touch) &&
+                                   touch.scout == scout && Time.time - touch.at <= OwnKickSeconds;
             bool own = scout != null && __instance.thrown &&
                        __instance.GetComponent<Item>().lastThrownCharacter == scout;
             float speed = OwnSpeed(__instance);

@@ -437,7 +437,7 @@ namespace UltimateAscent.Features
                 boost.moveSpeedMod = SpeedNow - 1f;
                 boost.climbSpeedMod = ClimbSpeedNow - 1f;
                 Character character = __instance.character;
-                bool cooked = __instance.item.GetData<IntItemData>((DataEntryKey)1).Value > 0;
+                bool cooked = __instance.item.GetData<IntItemData>(DataEntryKey.CookedAmount).Value > 0;
                 // A dose is queued only for the local player and only when cooked is zero. It
                 // starts when this boost ends, so poisoning follows the speed.
                 if (character != null && character.IsLocal && !cooked) doses.Add(new Dose{ startsAt = Time.time + SecondsNow, total = PoisonNow });
@@ -506,12 +506,12 @@ namespace UltimateAscent.Features
             {
                 return;
             }
-            ItemCooking beside = vanilla.gameObject.AddComponent<ItemCooking>();
+            ItemCooking waferCooking = vanilla.gameObject.AddComponent<ItemCooking>();
             // Only fields declared on ItemCooking itself are copied. Reference-type values are
             // shared with the cookies' component, not duplicated.
             foreach (System.Reflection.FieldInfo field in typeof(ItemCooking).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly))
             {
-                field.SetValue(beside, field.GetValue(cooking));
+                field.SetValue(waferCooking, field.GetValue(cooking));
             }
         }
         [HarmonyPatch(typeof(Spawner), "GetObjectsToSpawn")]

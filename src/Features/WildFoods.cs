@@ -104,8 +104,8 @@ internal static class WildFoods
         berry.UIData.itemName = WonderberryName;
 
         // Removed together with the icon flag below, so the copy carries no colour-blind variant.
-        foreach (var reset in berry.GetComponentsInChildren<ColorblindVariant>(true))
-            Object.DestroyImmediate(reset);
+        foreach (var variant in berry.GetComponentsInChildren<ColorblindVariant>(true))
+            Object.DestroyImmediate(variant);
 
         berry.UIData.hasColorBlindIcon = false;
 

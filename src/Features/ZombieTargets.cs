@@ -176,11 +176,11 @@ internal static class ZombieTargets
         // every frame.
         lastAt = Time.time;
         nextAt = Time.time + Every;
-        var scenario = ZombieManager.Instance;
-        if (scenario == null) return;
+        var manager = ZombieManager.Instance;
+        if (manager == null) return;
 
         // Each client only shares out the zombies it owns.
-        var owned = scenario.zombies.Where(Hunting).ToList();
+        var owned = manager.zombies.Where(Hunting).ToList();
         var scouts = Character.AllCharacters.Where(Prey).ToList();
         if (owned.Count == 0) return;
 
