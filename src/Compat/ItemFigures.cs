@@ -130,8 +130,8 @@ internal static class ItemFigures
                     // A zero or negative infliction time is skipped, since the total is divided by
                     // it below.
                     if (!stronger || poison.inflictionTime <= 0f) break;
-                    float total = A15_FoodPoison.TryTotal(item, out float answered)
-                        ? answered
+                    float total = A15_FoodPoison.TryTotal(item, out float foodTotal)
+                        ? foodTotal
                         : poison.poisonPerSecond * poison.inflictionTime * A15_StrongerAilments.Factor(CharacterAfflictions.STATUSTYPE.Poison);
                     // The rate is rewritten so rate times time equals the total. For example, 0.02
                     // per second over 10 s with a factor of 1.5 gives 0.03 per second.

@@ -191,7 +191,7 @@ namespace UltimateAscent.Core
                 { scorpions = true; break; }
             foreach ((RunSettings.SETTINGTYPE type, string key, string english, string russian, RunSettings.SETTINGTYPE unused) in UltimateAscent.Features.CustomRunThreats.Threats)
                 Put(table, key, scorpions ? english.ToUpperInvariant() : english, scorpions ? russian.ToUpperInvariant() : russian);
-            Put(table, "UA_CUSTOM_ASCENT", scorpions ? "ASCENT" : "Ascent", scorpions ? "ВОСХОЖДЕНИЕ" : "Восхождение");
+            Put(table, UltimateAscent.Features.CustomRunAscent.LabelKey, scorpions ? "ASCENT" : "Ascent", scorpions ? "ВОСХОЖДЕНИЕ" : "Восхождение");
 
             textsAdded = true;
         }

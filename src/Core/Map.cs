@@ -219,7 +219,7 @@ namespace UltimateAscent.Core
                 // answers are worked out again. Until then a collider keeps its first answer even
                 // if it is moved to another biome.
                 if (colliderBiomes.Count > 8192) colliderBiomes.Clear();
-                cached = TryGetBiome(ground, out var to) ? (int)to : -1;
+                cached = TryGetBiome(ground, out var biome) ? (int)biome : -1;
                 colliderBiomes[id] = cached;
             }
             // A collider under no biome never counts as another biome.

@@ -131,12 +131,12 @@ namespace UltimateAscent.Core
         /// <summary>Returns Photon's prefab pool, or the one a wrapping pool exposes as DefaultPool.</summary>
         internal static DefaultPool GamePool()
         {
-            var manager = PhotonNetwork.PrefabPool;
-            if (manager is DefaultPool pool) return pool;
+            var prefabPool = PhotonNetwork.PrefabPool;
+            if (prefabPool is DefaultPool pool) return pool;
             // A wrapping pool is asked, by reflection, for a public instance property named
             // DefaultPool. Anything else gives null.
-            return manager?.GetType().GetProperty("DefaultPool", BindingFlags.Public | BindingFlags.Instance)
-                ?.GetValue(manager) as DefaultPool;
+            return prefabPool?.GetType().GetProperty("DefaultPool", BindingFlags.Public | BindingFlags.Instance)
+                ?.GetValue(prefabPool) as DefaultPool;
         }
 
         /// <summary>Builds and registers the mod's items once, however the set-up is reached.</summary>

@@ -17,7 +17,7 @@ internal static class A10_LightLuggage
     /// </summary>
     internal static bool Lightens(Spawner spawner)
     {
-        if (!Rules.Enabled(10) || spawner == null)
+        if (!Rules.Enabled(Cast.Mutators) || spawner == null)
         {
             return false;
         }

@@ -68,18 +68,18 @@ internal static class A11_RuleZero
     /// Reused and refilled on every check.
     /// </summary>
     private static readonly List<Scout> scouts = new(16);
-    private static Scoutmaster? huntingScout;
+    private static Scoutmaster? hunter;
     private static int huntedId;
     private static float nextCheck;
 
-    internal static bool Hunting => huntingScout != null;
+    internal static bool Hunting => hunter != null;
 
     /// <summary>
     /// Clearing nextCheck makes the next Tick check at once.
     /// </summary>
     internal static void Reset()
     {
-        huntingScout = null;
+        hunter = null;
         huntedId = 0;
         nextCheck = 0f;
     }
@@ -98,18 +98,18 @@ internal static class A11_RuleZero
         // While True Final Ascent's scoutmaster event runs, an own hunt is dropped.
         if (Tfa.ScoutmasterEvent)
         {
-            if (huntingScout != null)
+            if (hunter != null)
             {
                 // The target is cleared only if it is still the hunted scout and no throw is under
                 // way. Either way the hunt is forgotten.
-                Character? chasing = huntingScout.currentTarget;
+                Character? chasing = hunter.currentTarget;
                 if (chasing != null && chasing.photonView != null && chasing.photonView.ViewID == huntedId
-                    && !huntingScout.isThrowing)
+                    && !hunter.isThrowing)
                 {
-                    huntingScout.SetCurrentTarget(null);
+                    hunter.SetCurrentTarget(null);
                 }
 
-                huntingScout = null;
+                hunter = null;
             }
 
             return;
@@ -117,21 +117,21 @@ internal static class A11_RuleZero
 
         CollectScouts();
 
-        if (huntingScout != null)
+        if (hunter != null)
         {
-            Character? chasing = huntingScout.currentTarget;
+            Character? chasing = hunter.currentTarget;
             // The target changed elsewhere, so the hunt is forgotten without touching the
             // Scoutmaster. No new target is picked until the next check.
             if (chasing == null || chasing.photonView == null || chasing.photonView.ViewID != huntedId)
             {
-                huntingScout = null;
+                hunter = null;
                 return;
             }
 
-            if (!huntingScout.isThrowing && ShouldRelease())
+            if (!hunter.isThrowing && ShouldRelease())
             {
-                huntingScout.SetCurrentTarget(null);
-                huntingScout = null;
+                hunter.SetCurrentTarget(null);
+                hunter = null;
             }
 
             return;
@@ -161,7 +161,7 @@ internal static class A11_RuleZero
         }
 
         primary.SetCurrentTarget(target, Rules.Enabled(17) ? HazardForceSeconds : ForceSeconds);
-        huntingScout = primary;
+        hunter = primary;
         huntedId = targetId;
         Plugin.Debug("Rule zero: the Scoutmaster now hunts " + target.characterName + ".");
     }

@@ -297,7 +297,7 @@ namespace UltimateAscent.Features
                     {
                         // on the spot once within 2.6 m across and with his feet within 1.5 m of
                         // its height
-                        if (above && Mathf.Abs(Feet(him).y - route.Start.y) < EndUnderFeet)
+                        if (above && Mathf.Abs(Feet(him).y - route.Start.y) < 1.5f)
                         {
                             Note($"is up on the higher ground at {him.Center:F1}");
                             NextLeg(route, Leg.Off);

@@ -426,11 +426,11 @@ internal static class A20_BingBong
         burnedVolume = source.source.volume;
         // Three burns of the item's cooking behaviours, as they would work on
         // the voice's source: the once-only ones count once.
-        ItemCooking? match = pocketable!.GetComponent<ItemCooking>();
-        AdditionalCookingBehavior[] burns = match != null ? match.additionalCookingBehaviors : new AdditionalCookingBehavior[0];
+        ItemCooking? cooking = pocketable!.GetComponent<ItemCooking>();
+        AdditionalCookingBehavior[] burns = cooking != null ? cooking.additionalCookingBehaviors : new AdditionalCookingBehavior[0];
         var counted = new bool[burns.Length];
         // Cook levels 1 to 3 are run through as the item's behaviours would meet them.
-        for (int burn = 1; burn <= 3; burn++)
+        for (int burn = 1; burn <= BurnedItems.BurntCookLevel; burn++)
         {
             for (int i = 0; i < burns.Length; i++)
             {

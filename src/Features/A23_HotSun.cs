@@ -116,9 +116,9 @@ namespace UltimateAscent.Features
             bool usingParasol = held != null && held.TryGetComponent(out parasol);
             // True when the held item takes the light: the line hits it, it is held as a glider,
             // or it is an open parasol.
-            var inTheShade = held != null && (inTheSun || held.gliderHold || (usingParasol && parasol.isOpen));
+            var heldTakesLight = held != null && (inTheSun || held.gliderHold || (usingParasol && parasol.isOpen));
             Item roasting = null;
-            if (inTheShade)
+            if (heldTakesLight)
             {
                 // An open parasol lasts 1.5 times as long (30 s), and Mesa halves either time (10
                 // s or 15 s).
@@ -128,7 +128,7 @@ namespace UltimateAscent.Features
             }
             // The climber gets no heat while the held item takes the light, in Mesa, or when heat
             // is zero.
-            if (heat <= 0f || inTheShade || Map.InMesa || (local.data.wearingSunscreen && !A14_Items.SunscreenLeaks) || (RunSettings.IsCustomRun && RunSettings.GetValue(RunSettings.SETTINGTYPE.NoSunscreen, false) == 0))
+            if (heat <= 0f || heldTakesLight || Map.InMesa || (local.data.wearingSunscreen && !A14_Items.SunscreenLeaks) || (RunSettings.IsCustomRun && RunSettings.GetValue(RunSettings.SETTINGTYPE.NoSunscreen, false) == 0))
                 return roasting;
             // Leaking sunscreen scales heat down, for example 0.02 × 0.25 = 0.005 per second.
             float share = local.data.wearingSunscreen ? A14_Items.SunscreenLeak : 1f;
@@ -144,7 +144,7 @@ namespace UltimateAscent.Features
                 return;
             // An item already at level 3 crumbles in a quarter of its burn time: 20 s gives 5 s,
             // 30 s gives 7.5 s.
-            if (BurnedItems.CookedLevel(item) >= 3)
+            if (BurnedItems.CookedLevel(item) >= BurnedItems.BurntCookLevel)
             {
                 Crumble(item, exposure, burnSeconds * CrumbleSeconds / BurnSeconds);
                 return;
@@ -250,7 +250,7 @@ namespace UltimateAscent.Features
             var smoke = SmokeTemplate();
             if (smoke == null)
                 return false;
-            ashFlakes = KilnAsh.Particles(smoke, "UltimateAscent Crumbled Ash", Vector3.one, 2000, 2.5f, 4.5f, 0.08f, 0.2f, 0.1f, 0.6f, KilnAsh.FlakeDark, KilnAsh.FlakeLight, 0.12f);
+            ashFlakes = KilnAsh.Particles(smoke, "UltimateAscent Crumbled Ash", Vector3.one, 2000, 2.5f, 4.5f, KilnAsh.FlakeSizeMin, KilnAsh.FlakeSizeMax, 0.1f, 0.6f, KilnAsh.FlakeDark, KilnAsh.FlakeLight, 0.12f);
             ashSmoke = KilnAsh.Particles(smoke, "UltimateAscent Crumbled Ash Smoke", Vector3.one, 300, 1.2f, 2.2f, 0.12f, 0.3f, 0.15f, 0.45f, KilnAsh.SmokeDark, KilnAsh.SmokeLight, -0.02f);
             foreach (var particles in new[] { ashFlakes, ashSmoke })
             {
@@ -294,7 +294,7 @@ namespace UltimateAscent.Features
 
             // One level at a time, so each step's cooking behaviours run; it stops at the first
             // explosion.
-            for (int cooked = BurnedItems.CookedLevel(item); cooked < 3; cooked++)
+            for (int cooked = BurnedItems.CookedLevel(item); cooked < BurnedItems.BurntCookLevel; cooked++)
             {
                 item.cooking.FinishCooking();
                 // FinishCooking has already raised the level, hence cooked + 1.
@@ -318,12 +318,12 @@ namespace UltimateAscent.Features
             return false;
         }
 
-        private static ParticleSystem SmokeOf(ItemCooking cooking, bool create)
+        private static ParticleSystem SmokeOf(ItemCooking cooking, bool makeIfMissing)
         {
             var child = cooking.transform.Find(SunSmokeName);
             // A plume is only made when turning smoke on; stopping an item without one does
             // nothing.
-            if (child != null || !create)
+            if (child != null || !makeIfMissing)
                 return child != null ? child.GetComponent<ParticleSystem>() : null;
             var itemParticles = cooking.item != null ? cooking.item.particles : null;
             var template = itemParticles != null && itemParticles.smoke != null ? itemParticles.smoke : SmokeTemplate();

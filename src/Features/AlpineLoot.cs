@@ -204,14 +204,14 @@ namespace UltimateAscent.Features
             {
                 return table;
             }
-            long total = table.Where(e => !doubled.Contains(e.Key) && Valid(e.Key)).Sum(e => (long)e.Value);
+            long others = table.Where(e => !doubled.Contains(e.Key) && Valid(e.Key)).Sum(e => (long)e.Value);
             long doubledBase = doubled.Sum(id => (long)table[id]);
             // With doubled weight D = 10 and the others O = 90 (a 10% share), rest = 80, the
             // doubled items are scaled by 2·90 and the rest by 80, and the GCD 20 reduces these to
             // 9 and 4. That gives 90 against 360, a 20% share. In general the new share is
             // 2D/(D+O), so when D ≥ O the doubled items can only take everything.
-            long rest = total - doubledBase;
-            if (total <= 0 || rest <= 0)
+            long rest = others - doubledBase;
+            if (others <= 0 || rest <= 0)
             {
                 // No room left for the doubling: only the doubled items remain.
                 foreach (ushort id in table.Keys.ToList())
@@ -224,9 +224,9 @@ namespace UltimateAscent.Features
                 return table;
             }
             // Reduce by the GCD to keep the multiplied weights small.
-            long g = Gcd(rest, AncientFactor * total);
+            long g = Gcd(rest, AncientFactor * others);
             long restM = rest / g;
-            long doubledM = AncientFactor * total / g;
+            long doubledM = AncientFactor * others / g;
             foreach (ushort id in table.Keys.ToList())
             {
                 table[id] *= doubled.Contains(id) ? (int)doubledM : (int)restM;

@@ -89,14 +89,14 @@ internal static class AutoParachute
     {
         if (data == null) return;
 
-        OptionableIntItemData entry = data.TryGetDataEntry(DataEntryKey.Uses, out OptionableIntItemData found)
-            ? found : data.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.Uses);
+        OptionableIntItemData entry = data.TryGetDataEntry(DataEntryKey.Uses, out OptionableIntItemData foundUses)
+            ? foundUses : data.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.Uses);
         entry.HasData = true;
         entry.Value = left;
 
         // The bar on the wheel, which is what tells you how many falls it has left.
-        FloatItemData fuel = data.TryGetDataEntry(DataEntryKey.Fuel, out FloatItemData found2)
-            ? found2 : data.RegisterNewEntry<FloatItemData>(DataEntryKey.Fuel);
+        FloatItemData fuel = data.TryGetDataEntry(DataEntryKey.Fuel, out FloatItemData foundFuel)
+            ? foundFuel : data.RegisterNewEntry<FloatItemData>(DataEntryKey.Fuel);
         // The bar is the share of charges left: 6 of 8 gives 0.75. The clamp keeps counts below 0
         // or above Charges inside 0 to 1.
         fuel.Value = Mathf.Clamp01(left / (float)Charges);

@@ -51,7 +51,7 @@ internal static class ItemFixes
         float length = toSpot.magnitude;
         // Very short drops are left as they are, which also keeps the division below away from
         // near-zero lengths.
-        if (length < DropShort) return spot;
+        if (length < 0.05f) return spot;
         var along = toSpot / length;
 
         var held = dropper.data.currentItem;

@@ -26,10 +26,10 @@ namespace UltimateAscent.Features.Fixes
 
         private static bool HeldByHim(Character scout)
         {
-            Character held = scout != null ? scout.data.grabbingPlayer : null;
+            Character grabber = scout != null ? scout.data.grabbingPlayer : null;
             // All four must hold, so a grabbingPlayer reference left behind after a grab has ended
             // does not block climbing.
-            return held != null && held.data.isScoutmaster && held.data.grabbedPlayer == scout && held.data.grabJoint != null;
+            return grabber != null && grabber.data.isScoutmaster && grabber.data.grabbedPlayer == scout && grabber.data.grabJoint != null;
         }
 
         private static bool MayHold(Character scout)
