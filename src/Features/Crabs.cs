@@ -136,7 +136,7 @@ namespace UltimateAscent.Features
             // component.
             if (photonView.ObservedComponents != null)
                 photonView.ObservedComponents = photonView.ObservedComponents
-                    .Select(c => (Component)(c == old ? brain : c)).ToList();
+                    .Select(c => c == old ? brain : c).ToList();
             UnityEngine.Object.DestroyImmediate(old);
             // These are set after the field copy because the copy would otherwise overwrite them
             // with the scorpion's values.

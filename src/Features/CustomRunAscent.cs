@@ -208,10 +208,9 @@ namespace UltimateAscent.Features
             {
                 int chosen = RunSettings.IsCustomRun ? Chosen : 0;
                 if (chosen <= 0 || __instance.ascentDesc == null) return;
-                var ascentDesc = __instance.ascentDesc;
                 // 0xCC is about 80% opacity, so the title sits under the stock text, dimmer and
                 // smaller.
-                ascentDesc.text += "\n\n<alpha=#CC><size=70%>"
+                __instance.ascentDesc.text += "\n\n<alpha=#CC><size=70%>"
                     + CustomRunAscent.Title(CustomRunAscent.AscentOf(chosen));
             }
         }

@@ -164,7 +164,7 @@ internal static class CustomRunItems
         private static void Postfix(CustomOptionItemToggle __instance, Item item)
         {
             if (__instance.text == null || item == null) return;
-            if (A14_Items.IsRootsParasol(item)) __instance.text.SetIndex("NAME_LIGHTWEIGHT PARASOL");
+            if (A14_Items.IsRootsParasol(item)) __instance.text.SetIndex(A14_Items.LightweightParasolKey);
         }
     }
 

@@ -1381,9 +1381,8 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
     // The least extra lift that keeps the head clear, or the most allowed.
     private float LiftFor(float margin, float from)
     {
-        float limit = MaxHeadLift;
         float lift = from;
-        while (lift < limit) { PoseHead(lift); if (HeadClear(margin)) break; lift += 15f; }
+        while (lift < MaxHeadLift) { PoseHead(lift); if (HeadClear(margin)) break; lift += 15f; }
         return lift;
     }
 
@@ -1423,8 +1422,8 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
     private void Hooves(bool galloping, bool inLeap, bool flying, float sinceLeap)
     {
         bool walking = pace > 0.15f && !inLeap;
-        Fade(walkLoop, walking && !galloping ? Goats.HoovesVolume * Mathf.Clamp01(pace / 0.9f) : 0f, 4f, Mathf.Clamp(0.8f + 0.2f * pace / 1.3f, 0.85f, 1.35f));
-        Fade(gallopLoop, walking && galloping ? Goats.GallopVolume * Mathf.Clamp01(pace / 3f) : 0f, 6f, Mathf.Clamp(0.85f + 0.15f * pace / 7f, 0.9f, 1.1f));
+        Fade(walkLoop, walking && !galloping ? Goats.HoovesVolume * Mathf.Clamp01(pace / 0.9f) : 0f, 4f, Mathf.Clamp(0.8f + 0.2f * pace / Goats.WalkSpeed, 0.85f, 1.35f));
+        Fade(gallopLoop, walking && galloping ? Goats.GallopVolume * Mathf.Clamp01(pace / 3f) : 0f, 6f, Mathf.Clamp(0.85f + 0.15f * pace / Goats.ChargeSpeed, 0.9f, 1.1f));
 
         // One thud when it sets down.
         if (flying && sinceLeap >= Crouch + leapSeconds && landedAt < leapStart)

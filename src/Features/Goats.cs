@@ -173,9 +173,9 @@ namespace UltimateAscent.Features
             {
                 // A pair is only drawn while two more still fit under the cap, so the group sizes
                 // always add up to exactly MaxGoats.
-                int pair = UnityEngine.Random.value < 0.5f && goat + 2 <= MaxGoats ? 2 : 1;
-                groups.Add(pair);
-                goat += pair;
+                int size = UnityEngine.Random.value < 0.5f && goat + 2 <= MaxGoats ? 2 : 1;
+                groups.Add(size);
+                goat += size;
             }
             var places = Places(groups, segment);
             int pairNumber = 0;

@@ -51,7 +51,7 @@ namespace UltimateAscent.Features
         private static bool IsRoots(Item.ItemUIData data)
         {
             // Looked up lazily and retried on each call until the prefab exists.
-            if (prefabUIData == null && ItemDatabase.TryGetItem("Parasol_Roots Variant", out var prefab) &&
+            if (prefabUIData == null && ItemDatabase.TryGetItem(A14_Items.RootsParasolPrefab, out var prefab) &&
                 prefab != null)
             {
                 prefabUIData = prefab.UIData;

@@ -435,8 +435,8 @@ namespace UltimateAscent.Features
         {
             // Inactive children are searched too, so sounds are found while parts of the pass are
             // hidden.
-            NicksButtonSFX neat = pass.GetComponentsInChildren<NicksButtonSFX>(true).FirstOrDefault(n => n.sfxClick != null);
-            if (neat != null) return (neat.sfxClick, neat.sfxHover);
+            NicksButtonSFX passSounds = pass.GetComponentsInChildren<NicksButtonSFX>(true).FirstOrDefault(n => n.sfxClick != null);
+            if (passSounds != null) return (passSounds.sfxClick, passSounds.sfxHover);
             CustomOptionToggle t = pass.customOptionsWindow != null
                 ? pass.customOptionsWindow.GetComponentsInChildren<CustomOptionToggle>(true).FirstOrDefault(o => o.sfxClick != null) : null;
             return t != null ? (t.sfxClick, t.sfxHover) : (null, null);
@@ -502,7 +502,7 @@ namespace UltimateAscent.Features
         static class LoadPicked
         {
             // Ascents from 1337 up are left alone.
-            [HarmonyPriority(200)]
+            [HarmonyPriority(Priority.Low)]
             static bool Prefix(AirportCheckInKiosk __instance, int ascent, byte[] serializedRunSettings, bool __runOriginal)
             {
                 // When skipping, return whatever an earlier prefix decided, so a load another

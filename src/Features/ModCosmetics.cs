@@ -50,27 +50,27 @@ namespace UltimateAscent.Features
         }
         private static readonly Piece OrangeHelmet = new Piece
         {
-            Key = "orangehelmet", Unlock = "orangespacesuit", Type = Customization.Type.Hat,
+            Key = "orangehelmet", Unlock = CosmeticUnlocks.OrangeSpacesuit, Type = Customization.Type.Hat,
             Model = "SpaceHelmet Orange", Icon = "OrangeHelmet_icon.png"
         };
         private static readonly Piece VrHeadset = new Piece
         {
-            Key = "vrheadset", Unlock = "vrheadset", Type = Customization.Type.Hat,
+            Key = "vrheadset", Unlock = CosmeticUnlocks.VrHeadset, Type = Customization.Type.Hat,
             Model = "VRHeadset", Icon = "VRHeadset_icon.png"
         };
         private static readonly Piece OrangeSpacesuit = new Piece
         {
-            Key = "orangespacesuit", Unlock = "orangespacesuit", Type = Customization.Type.Fit,
+            Key = "orangespacesuit", Unlock = CosmeticUnlocks.OrangeSpacesuit, Type = Customization.Type.Fit,
             Icon = "OrangeSpacesuit_icon.png"
         };
         private static readonly Piece PainSashPiece = new Piece
         {
-            Key = "painsash", Unlock = "painsash", Type = Customization.Type.Sash,
+            Key = "painsash", Unlock = CosmeticUnlocks.PainSash, Type = Customization.Type.Sash,
             Icon = "PainSash_icon.png"
         };
         private static readonly Piece BurntSkinPiece = new Piece
         {
-            Key = "burntskin", Unlock = "burntskin", Type = Customization.Type.Skin
+            Key = BurntSkinKey, Unlock = CosmeticUnlocks.BurntSkin, Type = Customization.Type.Skin
         };
         /// <summary>
         /// Must stay equal to the Burnt Skin piece's Key.

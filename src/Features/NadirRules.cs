@@ -17,8 +17,8 @@ internal static class NadirRules // NadirRules.cs
     /// The share of the usual recovery of drowsiness, heat, poison and spores: all of it away from
     /// the Nadir, half of it in it.
     /// </summary>
-    const float InNadir = 0.5f;
-    internal static float RecoveryShare => Core.Map.InNadir ? InNadir : 1f;
+    const float NadirShare = 0.5f;
+    internal static float RecoveryShare => Core.Map.InNadir ? NadirShare : 1f;
 }
 
 internal static class SpruceNeedles // NadirRules.cs

@@ -21,7 +21,7 @@ internal static class SnakeParalysis {
     private const float IconStep = 44f;
     private const float ClockSize = 18f;
 
-    private static readonly string[] CureItems = new string[] { "FirstAidKit", "Cure-All", "HealingDart", "Napberry", "MedicinalRoot", "Mandrake_Hidden" };
+    private static readonly string[] CureItems = new string[] { BlindnessCures.FirstAidKitPrefab, BlindnessCures.CureAllPrefab, "HealingDart", "Napberry", "MedicinalRoot", "Mandrake_Hidden" };
     private static readonly Color Drained = new Color(1f, 1f, 1f, 0.35f);
     /// <summary>
     /// Keyed by PhotonView ID. Values are end times on Net.Clock, and only the latest message per
@@ -173,7 +173,7 @@ internal static class SnakeParalysis {
     private static bool InRemedyCloud(Transform part) {
         // Walks up the parents, so any object nested under the cloud counts.
         for (Transform current = part; current != null; current = current.parent) {
-            if (current.name.StartsWith("HealingPuffShroomSpawn", StringComparison.Ordinal)) {
+            if (current.name.StartsWith(A14_Items.RemedyCloudParent, StringComparison.Ordinal)) {
                 return true;
             }
         }

@@ -853,7 +853,7 @@ internal static class Snakes
         var donor = Resources.Load<GameObject>("0_Items/Backpack");
         var peak = donor != null
                ? donor.GetComponentsInChildren<Renderer>(true).Select(r => r.sharedMaterial)
-                      .FirstOrDefault(m => m != null && m.shader != null && m.shader.name == "W/Peak_Standard")
+                      .FirstOrDefault(m => m != null && m.shader != null && m.shader.name == ClimbingChalkModel.ItemShader)
                : null;
         // A copy, so the backpack's own material is left unchanged.
         skinMaterial = peak != null ? new Material(peak) { name = "UA_SnakeSkin" }

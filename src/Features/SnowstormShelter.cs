@@ -141,9 +141,9 @@ namespace UltimateAscent.Features
                 // A hit at minRaycastDistance whose normal points along the wind gives 0. A hit at
                 // maxRaycastDistance gives at least 1, so no shelter. Halfway, with a facing dot
                 // of 0.8, it gives 0.5 + 0.2 = 0.7.
-                float cover = Mathf.InverseLerp(zone.minRaycastDistance, zone.maxRaycastDistance, hit.distance)
+                float open = Mathf.InverseLerp(zone.minRaycastDistance, zone.maxRaycastDistance, hit.distance)
                     + 1f - Mathf.Clamp01(Vector3.Dot(hit.normal, zone.currentWindDirection));
-                exposure *= Mathf.Clamp01(cover);
+                exposure *= Mathf.Clamp01(open);
             }
             return exposure;
         }

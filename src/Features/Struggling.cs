@@ -235,7 +235,7 @@ namespace UltimateAscent.Features
             }
 
             if (item.TryGetComponent<LootData>(out loot)
-                && ItemDatabase.TryGetItem("Lantern", out lantern) && lantern != null
+                && ItemDatabase.TryGetItem(MoreLanterns.LanternPrefab, out lantern) && lantern != null
                 && lantern.TryGetComponent<LootData>(out lanternLoot))
             {
                 // The torch then spawns in the lantern's places, with the lantern's rarity.

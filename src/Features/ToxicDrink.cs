@@ -284,7 +284,7 @@ namespace UltimateAscent.Features
                 __state = drinking;
                 // drinking is static. The previous value is restored in the Finalizer even on an
                 // exception, so a nested RunAction hands back the outer drink's value.
-                drinking = IsToxic(__instance.item) ? SpeedDrink.Toxic : A14_Items.NameOf(__instance.item) == EnergyDrinkPrefab ? SpeedDrink.Energy : SpeedDrink.None;
+                drinking = IsToxic(__instance.item) ? SpeedDrink.Toxic : A14_Items.NameOf(__instance.item) == A14_Items.EnergyDrinkName ? SpeedDrink.Energy : SpeedDrink.None;
             }
             private static Exception Finalizer(SpeedDrink __state, Exception __exception) { drinking = __state; return __exception; }
         }
@@ -524,12 +524,12 @@ namespace UltimateAscent.Features
                 {
                     return;
                 }
-                float half = CustomRunItems.VariantShare(CookiesPrefab, VanillaPrefab, Share);
+                float share = CustomRunItems.VariantShare(CookiesPrefab, VanillaPrefab, Share);
                 for (int i = 0; i < __result.Count; i++)
                 {
-                    // Each cookie slot is replaced independently with probability half. The name
+                    // Each cookie slot is replaced independently with probability share. The name
                     // must equal CookiesPrefab exactly.
-                    if (__result[i] != null && __result[i].name == CookiesPrefab && UnityEngine.Random.value < half)
+                    if (__result[i] != null && __result[i].name == CookiesPrefab && UnityEngine.Random.value < share)
                     {
                         __result[i] = other.gameObject;
                     }

@@ -244,7 +244,7 @@ internal static class WarpCompass
                 // blocks the spot.
                 if (Character.AllCharacters.Any(c => c != null
                                                      && HelperFunctions.FlatDistance(c.Center, spot) < Personal
-                                                     && Mathf.Abs(c.Center.y - spot.y) < Height))
+                                                     && Mathf.Abs(c.Center.y - spot.y) < 1.7f))
                     continue;
 
                 landing = spot;

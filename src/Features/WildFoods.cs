@@ -100,7 +100,7 @@ internal static class WildFoods
             return;
         }
 
-        var berry = ModItems.Copy(crispberry, WonderberryName);
+        var berry = ModItems.Copy(crispberry, WonderberryPrefab);
         berry.UIData.itemName = WonderberryName;
 
         // Removed together with the icon flag below, so the copy carries no colour-blind variant.
@@ -176,7 +176,7 @@ internal static class WildFoods
         var own = Resources.FindObjectsOfTypeAll<Item>().FirstOrDefault(i =>
             i != null
             && i != wonderberry
-            && i.gameObject.name == WonderberryName
+            && i.gameObject.name == WonderberryPrefab
             && !i.gameObject.scene.IsValid());
 
         if (own == null) Plugin.Debug($"The game's own {WonderberryName} is not loaded with this map; the built one keeps the Crispberry's look.");
