@@ -1460,11 +1460,11 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         // Ground is felt 0.34 m ahead, 0.36 m behind and 0.2 m to each side. The body's up comes
         // from the cross of those two spans, flipped to face the same side as the old normal.
         if (measured && Feel(feet - along * 0.36f, normal, out Vector3 behind)
-            && Feel(feet - sideways * 0.2f, normal, out Vector3 right)
-            && Feel(feet + sideways * 0.2f, normal, out Vector3 left))
+            && Feel(feet - sideways * 0.2f, normal, out Vector3 left)
+            && Feel(feet + sideways * 0.2f, normal, out Vector3 right))
         {
             Vector3 dir = (ahead - behind).normalized;
-            Vector3 found = Vector3.Cross(left - right, dir);
+            Vector3 found = Vector3.Cross(right - left, dir);
             if (found.sqrMagnitude > 1e-6f)
             {
                 found.Normalize();
