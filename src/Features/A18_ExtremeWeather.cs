@@ -427,7 +427,7 @@ internal static class A18_ExtremeWeather
             var character = Character.localCharacter;
             var sun = DayNightManager.instance;
             if (character == null || sun == null || sun.sun == null ||
-                !__instance.bounds.Contains(character.Center) || sun.sun.intensity < 5f) return false;
+                !__instance.bounds.Contains(character.Center) || sun.sun.intensity < A23_HotSun.MesaSunIntensity) return false;
             var sunHit = Compat.Tfa.SunLineCheck(character.Center + sun.sun.transform.forward * -1000f, character.Center, HelperFunctions.LayerType.Default);
             // A ray from 1000 units toward the sun that first hits the character's own body does
             // not count as shade.

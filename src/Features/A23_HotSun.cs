@@ -23,7 +23,7 @@ namespace UltimateAscent.Features
         private const float ParasolSlowdown = 1.5f;
         private const float MesaSpeedup = 2f;
         private const float CoolingRate = 0.33333334f;
-        private const float MesaSunIntensity = 5f;
+        internal const float MesaSunIntensity = 5f;
         private const float RoastHeatPerSecond = 0.0032499998f;
         /// <summary>
         /// These values travel through the game's own cooking RPC, so every client sees them; the

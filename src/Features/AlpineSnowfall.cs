@@ -17,7 +17,7 @@ internal static class AlpineSnowfall
     /// </summary>
     private const float FadeSeconds = 3f;
 
-    // The snow box spans this much around the camera, and a roof this close above it counts as cover.
+    // A roof this close above the camera counts as cover.
     private const float Cover = 30f;
 
     private static ParticleSystem snow;
@@ -96,7 +96,7 @@ internal static class AlpineSnowfall
         ParticleSystem smoke = A23_HotSun.SmokeTemplate();
         if (smoke == null) return false;
 
-        snow = KilnAsh.Particles(smoke, "UltimateAscent Alpine Snow", new Vector3(Cover, 6f, Cover), 3200, 12f, 16f, 0.04f, 0.08f, 0f, 0f, new Color(0.9f, 0.93f, 0.97f, 0.9f), Color.white, 0f);
+        snow = KilnAsh.Particles(smoke, "UltimateAscent Alpine Snow", new Vector3(30f, 6f, 30f), 3200, 12f, 16f, 0.04f, 0.08f, 0f, 0f, new Color(0.9f, 0.93f, 0.97f, 0.9f), Color.white, 0f);
 
         ParticleSystemRenderer renderer = snow.GetComponent<ParticleSystemRenderer>();
         // A copy, so the template's shared material keeps its own colours.

@@ -237,7 +237,7 @@ internal static class CustomRunThreats
         if (grid.constraint == GridLayoutGroup.Constraint.FixedRowCount) grid.constraintCount = needed;
     }
 
-    internal static readonly (RunSettings.SETTINGTYPE Setting, string Prefab, string En, string Ru, RunSettings.SETTINGTYPE After)[] Threats =
+    internal static readonly (RunSettings.SETTINGTYPE Setting, string Key, string En, string Ru, RunSettings.SETTINGTYPE After)[] Threats =
     [
         ((RunSettings.SETTINGTYPE)91000, "UA_THREAT_CRABS", "Crabs", "Крабы", RunSettings.SETTINGTYPE.Treacherous),
         ((RunSettings.SETTINGTYPE)91010, "UA_THREAT_SNAKES", "Snakes", "Змеи", RunSettings.SETTINGTYPE.Snake),
@@ -277,11 +277,11 @@ internal static class CustomRunThreats
                 // FitColumns resizes.
                 var source = toggles.FirstOrDefault(t => t.settingType == threat.After && t.transform.parent == scorpions.transform.parent) ?? scorpions;
                 var copy = UnityEngine.Object.Instantiate(source.gameObject, source.transform.parent);
-                copy.name = threat.Prefab;
+                copy.name = threat.Key;
                 copy.transform.SetSiblingIndex(source.transform.GetSiblingIndex() + 1);
                 // The copy carries the source's setting, so it must be replaced.
                 copy.GetComponent<CustomOptionToggle>().settingType = threat.Setting;
-                foreach (var text in copy.GetComponentsInChildren<LocalizedText>(true)) text.SetIndex(threat.Prefab);
+                foreach (var text in copy.GetComponentsInChildren<LocalizedText>(true)) text.SetIndex(threat.Key);
                 added++;
             }
             if (added > 0) FitColumns(scorpions.transform.parent, added);

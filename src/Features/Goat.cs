@@ -1195,10 +1195,10 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         // 7 m/s is the top charge speed. A move per frame above 1.5 times that plus 2 cm, but
         // under 1 m, is taken as a correction: the offset soaks it up so the body glides instead
         // of jumping, and pace is left alone. Moves of 1 m or more snap, with no speed counted.
-        bool moved = travelled > Goats.ChargeSpeed * dt * 1.5f + 0.02f && travelled < 1f;
-        if (moved) { shownShift -= walked; nextTilt = 0f; }
+        bool corrected = travelled > Goats.ChargeSpeed * dt * 1.5f + 0.02f && travelled < 1f;
+        if (corrected) { shownShift -= walked; nextTilt = 0f; }
 
-        float speed = moved ? pace : dt > 0f && travelled < 1f ? travelled / dt : 0f;
+        float speed = corrected ? pace : dt > 0f && travelled < 1f ? travelled / dt : 0f;
         pace = Mathf.Lerp(pace, speed, Mathf.Clamp01(dt * 8f));
 
         // Tilt is measured at most every 0.1 s, and at once after a correction.
@@ -1347,17 +1347,17 @@ internal sealed class Goat : MonoBehaviourPun, IPunObservable
         neckYaw = Mathf.Lerp(neckYaw, neckOffset, Mathf.Clamp01(dt * ease));
         headPitch = Mathf.Lerp(headPitch, headOffset, Mathf.Clamp01(dt * ease));
 
-        float frontLift = 0f;
-        float rearLift = 0f;
+        float neededLift = 0f;
+        float roomyLift = 0f;
         // Grazing skips the lift so the muzzle can reach the ground.
         if (state != State.Grazing)
         {
-            frontLift = LiftFor(0f, 0f);
-            rearLift = LiftFor(0.1f, frontLift);
+            neededLift = LiftFor(0f, 0f);
+            roomyLift = LiftFor(0.1f, neededLift);
         }
-        // The head rises quickly and settles slowly, and never below the lift the front test
+        // The head rises quickly and settles slowly, and never below the least lift the head
         // needs.
-        headLift = Mathf.Max(frontLift, Mathf.Lerp(headLift, rearLift, Mathf.Clamp01(dt * (rearLift > headLift ? 10f : 3f))));
+        headLift = Mathf.Max(neededLift, Mathf.Lerp(headLift, roomyLift, Mathf.Clamp01(dt * (roomyLift > headLift ? 10f : 3f))));
         // LiftFor leaves its last trial pose on the bones, so the real pose has to be set after
         // it.
         PoseHead(headLift);

@@ -14,8 +14,7 @@ namespace UltimateAscent.Features
         /// </summary>
         private const float PressKeptSeconds = 0.5f;
         /// <summary>
-        /// Serves twice: the least time since the last jump unless extra jumps remain, and the
-        /// stamina-free time after a jump made while caught.
+        /// The stamina-free time after a jump made while caught.
         /// </summary>
         private const float JumpStaminaSeconds = 0.3f;
 
@@ -39,7 +38,7 @@ namespace UltimateAscent.Features
             return character.CheckJump()
                 && !data.chargingJump
                 && data.sinceJump >= 0.1f
-                && (data.sinceJump >= JumpStaminaSeconds || data.extraJumps > 0);
+                && (data.sinceJump >= 0.3f || data.extraJumps > 0);
         }
 
         private static void Jump(Character character)

@@ -565,7 +565,7 @@ namespace UltimateAscent.Tests
             foreach (var threat in CustomRunThreats.Threats)
             {
                 int at = toggles.FindIndex(t => t.settingType == threat.Setting);
-                Assert.Equal((threat.Prefab, threat.After, threat.En), (toggles[at].name, toggles[at - 1].settingType, toggles[at].GetComponentInChildren<TMPro.TMP_Text>(true).text));
+                Assert.Equal((threat.Key, threat.After, threat.En), (toggles[at].name, toggles[at - 1].settingType, toggles[at].GetComponentInChildren<TMPro.TMP_Text>(true).text));
                 Assert.Equal(1, RunSettings.GetValue(threat.Setting));
             }
         }

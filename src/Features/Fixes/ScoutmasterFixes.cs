@@ -15,7 +15,7 @@ namespace UltimateAscent.Features.Fixes
         /// Horizontal distance, in world units, under which a look target counts as beneath his
         /// head.
         /// </summary>
-        private const float AboveHim = 1f;
+        private const float UnderHead = 1f;
 
         /// <summary>Players it let go of, for whatever mind the goings-on.</summary>
         internal static int PulledOff;
@@ -183,7 +183,7 @@ namespace UltimateAscent.Features.Fixes
                 Vector2 look = data.lookValues;
                 // Horizontal distance only. A point within one unit sideways of his head keeps the
                 // old yaw.
-                bool underHead = HelperFunctions.FlatDistance(__instance.character.Head, lookAtPos) < AboveHim;
+                bool underHead = HelperFunctions.FlatDistance(__instance.character.Head, lookAtPos) < UnderHead;
 
                 // Example: old yaw 350, new 10; DeltaAngle gives 20, so the yaw becomes 370 rather
                 // than jumping back to 10. The yaw is never wrapped into 0 to 360.
