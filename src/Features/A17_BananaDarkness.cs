@@ -136,7 +136,7 @@ namespace UltimateAscent.Features
                 }
                 string groupName = source.outputAudioMixerGroup != null ? source.outputAudioMixerGroup.name : "";
                 bool musicOrVoiceGroup = groupName.IndexOf("Music", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                             groupName.IndexOf("Voice", StringComparison.OrdinalIgnoreCase) >= 0;
+                                         groupName.IndexOf("Voice", StringComparison.OrdinalIgnoreCase) >= 0;
                 // Music and voice groups and voice sources are left to their own handling. A
                 // source that already has a low-pass filter is skipped so that filter is never
                 // taken over or destroyed here.

@@ -82,7 +82,7 @@ namespace UltimateAscent.Features
         {
             var m = new GoatMesh(Kinds);
             m.Tube(Shell, new[] { new GoatRing(0, 0, 0, .018f, .015f, 2.2f), new GoatRing(side * 0.04f, 0.022f, 0f, .017f, .015f, 2.2f),
-                              new GoatRing(side * 0.078f, 0.036f, 0f, .015f, .014f, 2.2f) }, 8, Vector3.up, 0.2f, true, 1);
+                                  new GoatRing(side * 0.078f, 0.036f, 0f, .015f, .014f, 2.2f) }, 8, Vector3.up, 0.2f, true, 1);
             m.Ball(Joint, new Vector3(side * 0.078f, 0.036f, 0f), new Vector3(.0155f, .0155f, .0155f), 6, 8);
             return m.Build("UA_Crab Leg");
         });
@@ -92,7 +92,7 @@ namespace UltimateAscent.Features
             // The tip tube starts just inside the shin's end ring (y -0.094 against -0.098), so no
             // gap shows at the seam.
             m.Tube(Shell, new[] { new GoatRing(0, 0, 0, .0145f, .013f, 2.2f), new GoatRing(side * 0.032f, -0.05f, 0.0f, .0115f, .0105f, 2.2f),
-                              new GoatRing(side * 0.052f, -0.098f, 0f, .008f, .0072f, 2.2f) }, 8, Vector3.forward, 0.2f, true, 1);
+                                  new GoatRing(side * 0.052f, -0.098f, 0f, .008f, .0072f, 2.2f) }, 8, Vector3.forward, 0.2f, true, 1);
             //the tapered tip
             m.Tube(Tip, new[] { new GoatRing(side * 0.05f, -0.094f, 0f, .008f, .0072f, 2.2f), new GoatRing(side * 0.058f, -0.112f, 0f, .0052f, .0047f, 2.2f),
                                 new GoatRing(side * 0.062f, -0.124f, 0f, .0014f, .0014f, 2.2f) }, 8, Vector3.forward, 0.2f, true, 1);
@@ -117,8 +117,8 @@ namespace UltimateAscent.Features
         {
             var m = new GoatMesh(Kinds);
             m.Tube(Shell, new[] { new GoatRing(Vector3.zero, .015f * size, .013f * size, 2.2f),
-                              new GoatRing(new Vector3(side * 0.024f, 0.007f, 0.036f) * size, .016f * size, .014f * size, 2.2f),
-                              new GoatRing(new Vector3(side * 0.034f, 0.012f, 0.062f) * size, .017f * size, .015f * size, 2.2f) }, 10, Vector3.up, 0.2f, true, 1);
+                                  new GoatRing(new Vector3(side * 0.024f, 0.007f, 0.036f) * size, .016f * size, .014f * size, 2.2f),
+                                  new GoatRing(new Vector3(side * 0.034f, 0.012f, 0.062f) * size, .017f * size, .015f * size, 2.2f) }, 10, Vector3.up, 0.2f, true, 1);
             m.Ball(Joint, new Vector3(side * 0.034f, 0.012f, 0.062f) * size, Vector3.one * .016f * size, 6, 10);
             return m.Build("UA_Crab Arm");
         });
@@ -127,11 +127,11 @@ namespace UltimateAscent.Features
             var m = new GoatMesh(Kinds);
             //palm wrapping the thumb
             m.Tube(Shell, new[] { new GoatRing(new Vector3(0, 0, -0.006f) * size, .019f * size, .016f * size, 2.3f),
-                              new GoatRing(new Vector3(0, 0.004f, 0.026f) * size, .029f * size, .023f * size, 2.3f),
-                              new GoatRing(new Vector3(0, 0.003f, 0.056f) * size, .024f * size, .019f * size, 2.3f) }, 12, Vector3.up, 0.2f, true, 1);
+                                  new GoatRing(new Vector3(0, 0.004f, 0.026f) * size, .029f * size, .023f * size, 2.3f),
+                                  new GoatRing(new Vector3(0, 0.003f, 0.056f) * size, .024f * size, .019f * size, 2.3f) }, 12, Vector3.up, 0.2f, true, 1);
             //the fixed thumb opposing the finger
             m.Tube(Shell, new[] { new GoatRing(new Vector3(-side * 0.004f, -0.006f, 0.052f) * size, .013f * size, .010f * size, 2.2f),
-                              new GoatRing(new Vector3(-side * 0.006f, -0.007f, 0.074f) * size, .010f * size, .008f * size, 2.2f) }, 8, Vector3.up, 0.2f, true, 1);
+                                  new GoatRing(new Vector3(-side * 0.006f, -0.007f, 0.074f) * size, .010f * size, .008f * size, 2.2f) }, 8, Vector3.up, 0.2f, true, 1);
             // This starts at z 0.072, inside the thumb's end at 0.074, to hide the seam.
             m.Tube(Tip, new[] { new GoatRing(new Vector3(-side * 0.006f, -0.007f, 0.072f) * size, .0095f * size, .0078f * size, 2.2f),
                                 new GoatRing(new Vector3(-side * 0.006f, -0.006f, 0.092f) * size, .006f * size, .005f * size, 2.2f),
@@ -155,8 +155,8 @@ namespace UltimateAscent.Features
             var m = new GoatMesh(Kinds);
             //shell loaf
             m.Tube(Shell, new[] { new GoatRing(0, .108f, -0.100f, .035f, .017f, 2.2f), new GoatRing(0, .112f, -.085f, .085f, .031f, 2.4f),
-                              new GoatRing(0, .118f, -.050f, .124f, .042f, 2.6f), new GoatRing(0, .121f, 0, .137f, .046f, 2.6f), new GoatRing(0, .120f, .045f, .130f, .043f, 2.6f),
-                              new GoatRing(0, .116f, .080f, .100f, .034f, 2.4f), new GoatRing(0, .112f, .098f, .055f, .020f, 2.2f) }, 22, Vector3.up, 0.3f, false, 2);
+                                  new GoatRing(0, .118f, -.050f, .124f, .042f, 2.6f), new GoatRing(0, .121f, 0, .137f, .046f, 2.6f), new GoatRing(0, .120f, .045f, .130f, .043f, 2.6f),
+                                  new GoatRing(0, .116f, .080f, .100f, .034f, 2.4f), new GoatRing(0, .112f, .098f, .055f, .020f, 2.2f) }, 22, Vector3.up, 0.3f, false, 2);
             // The second ball sits at the front edge of the shell.
             m.Ball(Belly, new Vector3(0f, .083f, -0.004f), new Vector3(.112f, .022f, .080f), 8, 16);
             m.Ball(Belly, new Vector3(0f, .102f, .097f), new Vector3(.030f, .012f, .009f), 6, 10);
